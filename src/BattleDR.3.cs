@@ -1,0 +1,660 @@
+using Godot;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+public partial class BattleDR : Node2D {
+	IEnumerator DoAttack() {
+		if (forceEnd)
+			yield break;
+		lastPotentialEndState = EndState.Defeated;
+		DWMenu.instance.battleText.Text = "";
+		List<int> partyChoices = new();
+		List<int> order = new();
+		for (int i = 0; i < party.Count; i++) {
+			if (party[i].selectedAction?[0] == Battlers.ActionType.Attack) {
+				partyChoices.Add(i);
+				order.Add(i);
+			}
+		}
+		if (partyChoices.Count > 0) {
+			AttackActionCommand.actionCD = 0f;
+			AttackActionCommand[] bars = new AttackActionCommand[partyChoices.Count];
+			// Bars are dealt out in random order; ProcessPriority falls with that order, so the
+			// first bar gets the highest value.
+			order = order.OrderBy(x => Guid.NewGuid()).ToList();
+			for (int i = 0; i < partyChoices.Count; i++) {
+				bars[i] = GD.Load<PackedScene>("res://Objects/UI/ActionCommand.tscn").Instantiate<AttackActionCommand>();
+				bars[i].ProcessPriority = order.Count - i;
+				bars[i].linked = party[order[i]];
+				CameraController.instance.ui.AddChild(bars[i]);
+				if (SaveFile.current.activeParty.Count > 3) {
+					bars[i].Scale = new Vector2(1,0.5f);
+					bars[i].Position = new Vector2(-94,76+9*partyChoices[i]);
+				} else {
+					bars[i].Position = new Vector2(-94,76+17*partyChoices[i]);
+				}
+			}
+			// Bars whose markers sit within 15 units are snapped to the same X so one press can
+			// hit them together; done keeps a bar from being snapped twice.
+			List<int> done = new();
+			for (int i = 0; i < bars.Length; i++) {
+				for (int j = 0; j < bars.Length; j++) {
+					if (i != j && !done.Contains(j)) {
+						if (Mathf.Abs(bars[j].bar.Position.X - bars[i].bar.Position.X) < 15f) {
+							done.Add(j);
+							bars[j].bar.Position = new Vector2(bars[i].bar.Position.X, bars[j].bar.Position.Y);
+						}
+					}
+				}
+			}
+			// Waits one frame before ordering bars by marker X.
+			yield return null;
+			Common.FillArray(ref order, order.Count, 0);
+			// order now holds bar indices sorted left to right, so each press activates the
+			// leftmost bar that is not yet active.
+			order = order.OrderBy(x => bars[x].bar.Position.X).ToList();
+			do {
+				if (AttackActionCommand.actionCD > 0) {
+					AttackActionCommand.actionCD -= Main.deltaTime;
+				}
+				if (Input.IsActionJustPressed(Main.keys[4])) {
+					for (int i = 0; i < bars.Length; i++) {
+						if (!bars[order[i]].active) {
+							bars[order[i]].Activate();
+							// Bars aligned within 15 units of the activated one fire on the same
+							// press.
+							for (int j = 0; j < bars.Length; j++) {
+								if (order[j] != order[i]) {
+									if (!bars[order[j]].active) {
+										if (Mathf.Abs(bars[order[j]].bar.Position.X - bars[order[i]].bar.Position.X) < 15f) {
+											bars[order[j]].Activate();
+										}
+									}
+								}
+							}
+							break;
+						}
+					}
+				}
+				yield return null;
+			} while (Array.Exists(bars, x => IsInstanceValid(x)));
+		}
+		do {
+			yield return null;
+		} while (Array.Exists(fleeing.ToArray(), x => x?.done == false));
+		fleeing.Clear();
+		yield return null;
+		if (enemies.Count == 0) {
+			if (lastResult == EndState.BattleMemory) {
+				BattleMemory.instance.won = true;
+			}
+			busy = Coroutine.Start(EndBattle(EndState.None));
+			yield break;
+		}
+		yield return null;
+		state = State.DoEnemy;
+	}
+
+	void ChangeTP(in int value) {
+		TP = Mathf.Clamp(TP+value, 0, 100);
+	}
+	/// <summary>
+	/// Counts a graze only when the soul is vulnerable, the bullet has not been grazed before and
+	/// the graze cooldown has run out; the node is still tracked in grazing either way so DoGrazing
+	/// can trickle TP.
+	/// </summary>
+	void Graze(Node other) {
+		if (other.GetParentOrNull<IBullet>() is IBullet b) {
+			if (iFrames <= 0 && !b.grazed && grazeCD <= 0f) {
+				b.grazed = true;
+				Audio.PlaySound("snd_graze.wav");
+				// The first graze of a turn gives 3 TP plus extraTP, later ones give 2 plus
+				// extraTP, because grazed stays set after this.
+				ChangeTP((grazed ? 2 : 3) + extraTP);
+				grazed = true;
+				grazeCD = 5f;
+				// Each fresh graze takes 2 off the board timer.
+				activeBoard.timer -= 2f;
+				DWMenu.instance.grazeIndicator.Modulate = Main.colorWhite;
+				grazeTimer = soulSpeed;
+				if (b.grazeMercy > 0 && b.caller != null) {
+					Acts.AddSpare(b.caller.battleData, b.grazeMercy, true);
+				}
+			}
+			// Paired with LeaveGraze; while this set is non-empty DoGrazing adds 1 TP every
+			// soulSpeed ticks.
+			grazing.Add(other);
+		}
+	}
+	void LeaveGraze(Node other) {
+		grazing.Remove(other);
+	}
+
+	void DoGrazing() {
+		if (grazeCD > 0) {
+			grazeCD -= Main.deltaTime;
+		}
+		if (grazing.Count > 0 && iFrames <= 0) {
+			DWMenu.instance.grazeIndicator.Modulate = DWMenu.instance.grazeIndicator.Modulate.Lerp(Main.colorTransparent, damageRand);
+			if (grazeTimer > 0) {
+				grazeTimer -= Main.deltaTime;
+			} else {
+				grazeTimer = soulSpeed;
+				ChangeTP(1);
+			}
+		} else {
+			DWMenu.instance.grazeIndicator.Modulate = DWMenu.instance.grazeIndicator.Modulate.Lerp(Main.colorClear, damageRand);
+		}
+	}
+	public BattleBlurb DoBlurb(Battlers enemy, int id) {
+		if (!BattleBlurb.HasBlurb(enemy.id)) {
+			return null;
+		}
+		if (enemy.blurbOverride > -1) {
+			id = enemy.blurbOverride;
+		}
+		BattleBlurb blurb = blurbPrefab.Instantiate<BattleBlurb>();
+		blurb.caller = enemy;
+		// Falls back to a fresh BattleBlurbs when the enemy has one blurb set or fewer, or when
+		// the chosen slot is null.
+		BattleBlurbs source = (enemy.blurbs?.Length > 1 && enemy.blurbs[id] != null ? enemy.blurbs[id] : null) ?? new();
+		blurb.source = source;
+		if (blurb.caller.entity.blurbPos != null) {
+			blurb.caller.entity.blurbPos.AddChild(blurb);
+		} else {
+			AddChild(blurb);
+		}
+		blurb.SetText(id);
+		enemy.lastBlurb = id;
+		return blurb;
+	}
+	string AnySpecial() {
+		for (int i = 0; i < enemies.Count; i++) {
+			if (enemies[i].hasSpecial > -1) {
+				if (enemies[i].CanSpecial()) {
+					specialCaller = enemies[i];
+					return enemies[i].bulletBoards[enemies[i].hasSpecial].ResourceName;
+				}
+			}
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// Builds a weighted pool of bullet boards from every enemy not skipping its turn and picks
+	/// one. A board with weight -1 goes only to the fallback list ifNone. Weight N adds N copies,
+	/// so weight 3 against weight 1 is a 3 in 4 chance. Weight 50 or more, forceAttack or a
+	/// matching attackOverride clears the pool, keeps just that board and stops looking at that
+	/// enemy's other boards.
+	/// </summary>
+	static public void GetPossibleBoards(object caller, in IList<Battlers> enemies, ref List<object[]> possible, ref List<object[]> ifNone, ref StringName lastAttack, ref BulletBoards activeBoard, ref List<int> lastBoard) {
+		for (int i = 0; i < enemies.Count; i++) {
+			if (!enemies[i].skipAttack) {
+				for (int j = 0; j < enemies[i].bulletBoards.Length; j++) {
+					if (enemies[i].bulletBoards[j].CanDo(enemies[i]) || enemies[i].attackOverride == j) {
+						if (enemies[i].bulletBoards[j].weight == -1) {
+							ifNone.Add(new object[] { enemies[i].bulletBoards[j].ResourceName, enemies[i] });
+						} else {
+							if (enemies[i].bulletBoards[j].weight >= 50 || enemies[i].forceAttack || enemies[i].attackOverride == j) {
+								possible.Clear();
+								possible.Add(new object[] { enemies[i].bulletBoards[j].ResourceName, enemies[i] });
+								break;
+							}
+							for (int k = 0; k < enemies[i].bulletBoards[j].weight; k++) {
+								possible.Add(new object[] { enemies[i].bulletBoards[j].ResourceName, enemies[i] });
+							}
+						}
+					}
+				}
+			}
+		}
+		// Up to two rerolls when the pick repeats the previous attack; the third pick is kept even
+		// if it repeats.
+		int anti = 2;
+		string attack = null;
+		int rand = 0;
+		while (true) {
+			attack = null;
+			rand = 0;
+			if (possible.Count == 0) {
+				if (ifNone.Count > 0) {
+					rand = Main.RandomRange(0, ifNone.Count-1);
+					attack = (string)ifNone[rand][0];
+				}
+				else if (caller is BattleDR bdr) {
+					bdr.state = State.EndTurn;
+				}
+				break;
+			} else {
+				rand = Main.RandomRange(0, possible.Count-1);
+				attack = (string)possible[rand][0];
+				if ((StringName)attack == lastAttack && anti > 0) {
+					anti--;
+					continue;
+				}
+				break;
+			}
+		}
+		if (attack != null) {
+			activeBoard = GD.Load<PackedScene>($"res://Objects/BulletBoards/{attack}.tscn").Instantiate<BulletBoards>();
+			// An ifNone pick leaves caller unset, because rand indexes ifNone rather than
+			// possible.
+			if (possible.Count > 0) {
+				activeBoard.caller = (Battlers)possible[rand][1];
+			}
+			lastAttack = activeBoard.Name;
+			if (activeBoard.id != null && activeBoard.id.Length > 0) {
+				lastBoard.AddRange(activeBoard.id);
+			}
+		}
+	}
+	void HardCodedEndOfTurnStuff() {
+		for (int i = 0; i < enemies.Count; i++) {
+			switch (enemies[i].id) {
+				case Entity.IDs.CoffeeGuy: {
+					if (enemies.Count < 3 && turn > 0 && turn % 3 == 0) {
+						busy = Coroutine.Start(Acts.instance.JoeSummonMinion(enemies[i]));
+					}
+					break;
+				}
+				case Entity.IDs.DarkWorm: {
+					if (!enemies[i].internalFlags.Contains(stunned)) {
+						continue;
+					}
+					busy = Coroutine.Start(Acts.instance.WormPull2(enemies[i]));
+					break;
+				}
+				case Entity.IDs.LoudHonvicharov or Entity.IDs.QuietHonvicharov: {
+					if (SaveFile.HasFlag(SaveFile.Flags.HonvichDistracted)) {
+						SaveFile.current.flags.Remove(SaveFile.Flags.HonvichDistracted);
+					} else {
+						enemies[i].internalFlags.Remove("Distract");
+					}
+					break;
+				}
+			}
+		}
+	}
+	void SoulPosition() {
+		// Newest position goes first; the history holds at most 200 entries.
+		soulPos.Insert(0,soul.GlobalPosition);
+		if (soulPos.Count > 200) {
+			soulPos.RemoveAt(soulPos.Count-1);
+		}
+	}
+
+	void ShootBullet() {
+		if (shootCD <= 0 && shots.Count < 5) {
+			if ((!Settings.file.autoFire && Input.IsActionJustPressed(Main.keys[4])) || (Settings.file.autoFire && Input.IsActionPressed(Main.keys[4]))) {
+				shootCD = defaultShootCD;
+				
+				SoulBullet bullet;
+				activeBoard.AddChild(bullet = soulBullet.Instantiate<SoulBullet>());
+				bullet.dir = soul.GlobalTransform.Y;
+				bullet.GlobalPosition = soul.GlobalPosition + bullet.dir*3;
+				bullet.GlobalRotationDegrees = soul.GlobalRotationDegrees + 90;
+				shots.Add(bullet);
+			}
+		}
+	}
+	void DodgeInput() {
+		// A dodge needs shootCD to have counted down to -30, which is the recharge shown by
+		// overlayCounter.
+		if (shootCD <= -30 && Input.IsActionJustPressed(Main.keys[4])) {
+			shootCD = 15f;
+			iFrames = 15f;
+			Audio.PlaySound(dodgeSound);
+			// The dash keeps the last non-zero move direction at 4.5 times soulSpeed.
+			lastSoulDir = (lastActualDir.Normalized())*soulSpeed*4.5f;
+			DWMenu.instance.overlayCounter.Size = new Vector2(DWMenu.instance.overlayCounter.Size.X, 0f);
+		}
+	}
+	bool BulletBoardInput() {
+		if (shootCD > 0) {
+			shootCD -= Main.deltaTime;
+		}
+		bool moveNormally = true;
+		switch (currentMode) {
+			case BulletBoards.SoulType.Shoot: {
+				ShootBullet();
+				break;
+			}
+			case BulletBoards.SoulType.Blue: {
+				soul.MotionMode = CharacterBody2D.MotionModeEnum.Grounded;
+				moveNormally = false;
+				break;
+			}
+			case BulletBoards.SoulType.Dodge: {
+				DodgeInput();
+				if (shootCD > 0) {
+					soul.Velocity = lastSoulDir;
+					// time goes from 0 to 1 as shootCD falls from 15 to 0, spinning the soul one
+					// full turn during the dash.
+					float time = 1-(shootCD/15f);
+					soul.GlobalRotationDegrees = Mathf.Lerp(360, 0, time);
+					moveNormally = false;
+				} else {
+					if (shootCD > -30) {
+						shootCD -= Main.deltaTime;
+						DWMenu.instance.overlayCounter.Size = new Vector2(DWMenu.instance.overlayCounter.Size.X, Mathf.Lerp(0, boardSpeed, Mathf.Abs(shootCD)/30f));
+					}
+					soul.GlobalRotationDegrees = 0f;
+				}
+				break;
+			}
+		}
+		if (moveNormally) {
+			lastSoulDir = Main.GetDirection(DiagonalMove.DownDir.None)*Main.deltaTime;
+			if (lastSoulDir != Vector2.Zero) {
+				lastActualDir = lastSoulDir;
+			}
+			soul.Velocity = lastSoulDir.Normalized()*soulSpeed;
+			soul.MotionMode = CharacterBody2D.MotionModeEnum.Floating;
+		}
+		// Holding the slow key or syrup mode halves speed instead of applying speedMult.
+		if (Input.IsActionPressed(Main.keys[5]) || syrupMode != null) {
+			soul.Velocity *= 0.5f;
+		} else {
+			soul.Velocity *= speedMult;
+		}
+		soul.MoveAndSlide();
+		DWMenu.instance.soulOutlineSprite.Visible = DWMenu.instance.soulOutlineCheck.GetCollisionCount() > 0;
+		if (iFrames > 0) {
+			iFrames -= Main.deltaTime;
+			// In Dodge mode hits are still checked during iFrames, so a parry can happen mid-dash;
+			// PlayerHurt lets spiky bullets through iFrames.
+			if (currentMode != BulletBoards.SoulType.Dodge || shootCD <= 0) {
+				DWMenu.instance.soul.SelfModulate = soulColor.Lerp(Main.colorBlack, Mathf.Abs(Mathf.Sin(Mathf.DegToRad(Time.GetTicksMsec()))));
+			}
+			if (currentMode == BulletBoards.SoulType.Dodge) {
+				if (DWMenu.instance.soulHitbox.GetCollisionCount() > 0) {
+					if (PlayerHurt()) {
+						return true;
+					}
+				}
+			}
+		} else {
+			DWMenu.instance.soul.SelfModulate = soulColor;
+			if (DWMenu.instance.soulHitbox.GetCollisionCount() > 0) {
+				if (PlayerHurt()) {
+					return true;
+				}
+			}
+		}
+		DWMenu.instance.soulOutlineSprite.GlobalPosition = soul.GlobalPosition;
+		return false;
+	}
+
+	public IEnumerator SwitchSoulRotation(float newRot, bool playPart = true, bool playSound = true) {
+		shootCD = 40f;
+		// Adds 360 so the lerp makes at least one full spin before reaching newRot.
+		float startRot = Mathf.Abs(soul.RotationDegrees)+360;
+		if (playSound) {
+			Audio.PlaySound("snd_great_shine.ogg");
+		}
+		if (playPart) {
+			Main.Particle("SoulPulseBig", soul.GlobalPosition, soul.ZIndex-1, current, false);
+		}
+		for (float time = 0, duration = 40; time <= duration+1; time += Main.deltaTime) {
+			soul.RotationDegrees = Mathf.Lerp(startRot, newRot, Mathf.SmoothStep(0, 1, Mathf.Min(time/duration, 1)));
+			yield return null;
+		}
+	}
+
+	/// <summary>
+	/// Returns true only when the hit ends the battle or starts a game over, which makes the caller
+	/// stop handling input.
+	/// </summary>
+	bool PlayerHurt() {
+		IBullet hit = null;
+		for (int i = 0; i < DWMenu.instance.soulHitbox.GetCollisionCount(); i++) {
+			if (IsInstanceValid(DWMenu.instance.soulHitbox.GetCollider(i))) {
+				Node b = ((Node)DWMenu.instance.soulHitbox.GetCollider(i)).GetParent();
+				if (b == null) {
+					return false;
+				}
+				if (IsInstanceValid(b)) {
+					if (b is IBullet ib && ib.Visible == true) {
+						hit = ib;
+						break;
+					}
+				}
+				// A collider belonging to the player's own shot ends the check with no damage.
+				if (b is SoulBullet) {
+					return false;
+				}
+			}
+		}
+		if (IsInstanceValid(hit)) {
+			switch (hit.type) {
+				case IBullet.Type.Blue: {
+					// Blue bullets hurt only while the soul moves, orange ones only while it
+					// stands still.
+					if (soul.GetRealVelocity() == Vector2.Zero) {
+						return false;
+					}
+					break;
+				}
+				case IBullet.Type.Orange: {
+					if (soul.GetRealVelocity() != Vector2.Zero) {
+						return false;
+					}
+					break;
+				}
+				case IBullet.Type.Pink: {
+					// A pink, non-spiky bullet met during a dodge dash is a parry: it reflects the
+					// dash, gives 2 TP and short iFrames, and hitCD of 30 stops the same bullet
+					// parrying again straight away.
+					if (currentMode == BulletBoards.SoulType.Dodge && shootCD > 0 && !hit.HasMeta(spikyTag)) {
+						if (hit.hitCD <= 0f) {
+							hit.hitCD = 30f;
+							hit.EmitSignal(IBullet.SignalName.OnShot, soul, hit);
+							iFrames = 15f/2f;
+							shootCD = 15f/2f;
+							Audio.PlaySound(parrySound);
+							TP = Mathf.Clamp(TP+2,0,100);
+							lastSoulDir = -lastSoulDir;
+						}
+						return false;
+					}
+					break;
+				}
+			}
+		} else {
+			return false;
+		}
+		if (iFrames > 0 && !hit.HasMeta(spikyTag)) {
+			return false;
+		}
+		// A shield soaks any non-green hit and is then used up.
+		if (shield != null && hit.type != IBullet.Type.Green) {
+			CameraController.instance.shakeTime = 7f;
+			shield?.Free();
+			shield = null;
+			iFrames = defaultIframe+Party.GetIframes();
+			Audio.PlaySound("snd_ceroba_shield_impact.wav");
+			return false;
+		}
+		float attack = 0f;
+		// With no caller the enemies' attack is averaged. Each step is clamped against the current
+		// enemy's ATK, so the result depends on enemy order.
+		if (activeBoard.caller == null) {
+			for (int i = 0; i < enemies.Count; i++) {
+				attack += enemies[i].ATK;
+				if (enemies[i].atkMod != null) {
+					attack += enemies[i].atkMod[1];
+				}
+				// Example: ATK 10 with atkMod 15 gives 25, which is clamped to 20.
+				attack = Mathf.Clamp(attack, enemies[i].ATK/2f, enemies[i].ATK*2);
+			}
+			attack /= enemies.Count;
+		} else {
+			attack += activeBoard.caller.ATK;
+			if (activeBoard.caller.atkMod != null) {
+				attack += activeBoard.caller.atkMod[1];
+			}
+			attack = Mathf.Clamp(attack, activeBoard.caller.ATK/2f, activeBoard.caller.ATK*2);
+		}
+		attack *= activeBoard.damageMult;
+		List<int> targets = new();
+		if (activeBoard.target == BulletBoards.Target.Single || activeBoard.target == BulletBoards.Target.RandomTwo) {
+			targets.Add(activeBoard.targeted[GD.RandRange(0, activeBoard.targeted.Length-1)]);
+		} else if (activeBoard.target == BulletBoards.Target.All) {
+			for (int i = 0; i < party.Count; i++) {
+				targets.Add(i);
+			}
+		} else if (activeBoard.target == BulletBoards.Target.RandomAll) {
+			int rand;
+			do {
+				rand = Main.RandomRange(0, party.Count-1);
+			} while (party[rand].HP <= 0);
+			targets.Add(rand);
+		}
+		bool hurt = false;
+		for (int i = 0; i < targets.Count; i++) {
+			if (party[targets[i]].HP > 0) {
+				if (hit.type == IBullet.Type.Green) {
+					if (hit.HasMeta("Heal")) {
+						int hurt2 = hit.GetMeta("Heal", default(Variant)).As<int>();
+						party[targets[i]].Heal(hurt2);
+					}
+				} else {
+					// Damage is attack scaled by up to plus or minus damageRand, less DEF, and at
+					// least 1 before modifiers. Example: attack 20, roll 0, DEF 5 gives 15.
+					int hurt2 = Mathf.RoundToInt(Mathf.Clamp((attack*(1+Main.RandomRange(-damageRand, damageRand))) - party[targets[i]].DEF, 1, 999));
+					if (party[targets[i]].defMod != null) {
+						hurt2 = Mathf.Clamp(hurt2-(party[targets[i]].defMod[1]/2), 0, 999);
+					}
+					if (party[targets[i]].selectedAction?[0] == Battlers.ActionType.Guard) {
+						// Guarding halves damage; the 0.2 term is never larger than the half.
+						hurt2 = (int)Mathf.Max(hurt2/2f, hurt2*0.2f);
+					}
+					if (party[targets[i]].HasElecDef() && hit.HasMeta(elecTag)) {
+						hurt2 /= 2;
+					}
+					party[targets[i]].HP -= hurt2;
+					// Endure holds a member at 1 HP only if they were above 1 after the hit; a
+					// cantKill board always clamps to 1.
+					if (activeBoard.cantKill || (party[targets[i]].HasEndure() && party[targets[i]].HP > 1)) {
+						party[targets[i]].HP = Mathf.Clamp(party[targets[i]].HP, 1, party[targets[i]].MAXHP);
+						if (!activeBoard.cantKill && party[targets[i]].HP == 1) {
+							ShowFloatingText(Texts.common[103], party[targets[i]].center+((Node2D)party[targets[i]].entity).GlobalPosition);
+						}
+					}
+					if (party[targets[i]].HP <= 0) {
+						if (Party.AlivePartyAmount() == 0) {
+							Audio.PlaySound(hurtSound).Bus = "Reverb";
+							if (lastResult == EndState.BattleMemory) {
+								CameraController.Shake(30f, 2f);
+								busy = Coroutine.Start(EndBattle(EndState.BattleMemory));
+								activeBoard.QueueFree();
+								soul.Visible = false;
+								DWMenu.instance.bulletBoard.Visible = false;
+								return true;
+							} else {
+								activeBoard.QueueFree();
+								DWMenu.instance.grazeIndicator.Modulate = Main.colorClear;
+								DWMenu.instance.letterBox[1].Reparent(DWMenu.instance, true);
+								DWMenu.instance.letterBox[1].ZIndex = 0;
+								DWMenu.instance.letterBox[1].Position = DWMenu.defaultLetterbox2Pos;
+								Node2D pos = soul;
+								Coroutine.Start(GameOver.DoGameOver(CameraController.GetViewportPoint(pos)));
+								ProcessMode = ProcessModeEnum.Always;
+								return true;
+							}
+						} else {
+							// A downed member drops to minus half of MAXHP.
+							party[targets[i]].HP = -party[targets[i]].MAXHP/2;
+							ShowFloatingText(Texts.common[127], ((Node2D)party[targets[i]].entity).GlobalPosition+new Vector2(-16,0), Main.colorRed);
+							party[targets[i]].entity.currentAnim = Entity.Animations.KO;
+							party[targets[i]].selectedAction = null;
+							// With the single target down, later hits on this board pick a random
+							// living member.
+							if (activeBoard.target == BulletBoards.Target.Single) {
+								activeBoard.target = BulletBoards.Target.RandomAll;
+							}
+						}
+					} else {
+						ShowFloatingText(hurt2.ToString(), ((Node2D)party[targets[i]].entity).GlobalPosition+new Vector2(-16,0), Main.colorWhite);
+						party[targets[i]].entity.currentAnim = Entity.Animations.Hurt;
+						Coroutine.Start(party[targets[i]].entity.DelayedAnim(30, party[targets[i]].selectedAction?[0] == Battlers.ActionType.Guard ? Entity.Animations.ShortArms : Entity.Animations.Hurt2));
+					}
+					turnDamageTaken += hurt2;
+					hurt = true;
+				}
+			}
+		}
+		if (hurt) {
+			Audio.PlaySound(hurtSound);
+			iFrames = defaultIframe+Party.GetIframes();
+			DWMenu.instance.grazeIndicator.Modulate = Main.colorClear;
+			CameraController.instance.shakeTime = 7f;
+			lastHurt = hit;
+			EmitSignal(SignalName.PlayerHurtSignal);
+			for (int i = 0; i < enemies.Count; i++) {
+				if (enemies[i].internalFlags.Contains(hurtMercyFlag)) {
+					Acts.AddSpare(enemies[i], 35, true);
+				}
+			}
+		}
+		Party.UpdateHUD(true);
+		hit.EmitSignal(IBullet.SignalName.OnHit, hit);
+		return false;
+	}
+
+	public int HowManyOf(Entity.IDs id) {
+		int num = 0;
+		for (int i = 0; i < enemies.Count; i++) {
+			if (enemies[i].id == id) {
+				num++;
+			}
+		}
+		return num;
+	}
+
+	public static Node2D NewBullet(in PackedScene type, Vector2 pos, Node2D parent = null, bool local = false) {
+		// With no parent, a bullet is only made while the active board is still valid.
+		if (parent == null && current != null && !IsInstanceValid(current.activeBoard)) {
+			return null;
+		}
+		Node2D newBullet;
+		if (parent == null) {
+			current.activeBoard.AddChild(newBullet = type.Instantiate<Node2D>());
+		} else {
+			parent.AddChild(newBullet = type.Instantiate<Node2D>());
+		}
+		if (local) {
+			newBullet.Position = pos;
+		} else {
+			newBullet.GlobalPosition = pos;
+		}
+		newBullet.ProcessMode = ProcessModeEnum.Inherit;
+		return newBullet;
+	}
+	public static Node2D NewBullet(in Node2D type, Vector2 pos, Node2D parent = null, bool local = false) {
+		if (parent == null && !IsInstanceValid(current.activeBoard)) {
+			return null;
+		}
+		Node2D newBullet;
+		if (parent == null) {
+			current.activeBoard.AddChild(newBullet = (Node2D)type.Duplicate());
+		} else {
+			parent.AddChild(newBullet = (Node2D)type.Duplicate());
+		}
+		if (local) {
+			newBullet.Position = pos;
+		} else {
+			newBullet.GlobalPosition = pos;
+		}
+		newBullet.Visible = true;
+		newBullet.ProcessMode = ProcessModeEnum.Inherit;
+		return newBullet;
+	}
+
+	public void SetMesOverride(int id) {
+		overrideMes = id;
+		skipMesOverride = true;
+	}
+}

@@ -1,0 +1,6 @@
+using Godot;
+using EventParts;
+
+[GlobalClass]
+public partial class DialoguePromptResult : Node {
+}

@@ -1,0 +1,106 @@
+using Godot;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+public partial class MemoryGame : Node2D
+{
+	[Export] public string winDiag;
+	[Export] public string loseDiag;
+	[Export] AudioStream music;
+
+	public MemGameCards last;
+	public bool running;
+	[Export] public int defaultLives = 5;
+	public int lives;
+
+	List<MemGameCards> cards = new();
+	public List<int> flipped = [];
+
+	public static bool result;
+	public static MemoryGame instance;
+
+	public const int max = 18;
+
+	[Signal] public delegate void EndGameSignalEventHandler();
+
+	public override void _Ready()
+	{
+		foreach (Node child in GetChildren())
+		{
+			// Each direct child must hold its card as its first child, and cards keep scene order.
+			cards.Add(child.GetChild<MemGameCards>(0));
+		}
+
+		Modulate = Main.colorClear;
+		instance = this;
+	}
+
+	// Exactly 2 of each value
+	static readonly int[] order = [
+		1, 1,
+		2, 2,
+		3, 3,
+		4, 4,
+		5, 5,
+		6, 6,
+		7, 7,
+		8, 8,
+		9, 9,
+	];
+
+	public IEnumerator StartGame()
+	{
+		// Scramble order
+		int[] shuffled = order.OrderBy(x => Guid.NewGuid()).ToArray();
+
+		// Assign values to cards
+		for (int i = 0; i < cards.Count && i < shuffled.Length; i++)
+		{
+			cards[i].value = shuffled[i].ToString();
+		}
+
+		result = false;
+
+		Tween tween = GetTree().CreateTween().SetParallel();
+		tween.TweenProperty(this, "modulate", Colors.White, 2f);
+		// The 2.5 s wait covers the 2 s fade plus a 0.5 s margin.
+		var task = Main.Wait(2.5f);
+
+		// Wait for messages to end
+		if (Main.textbox != null) Main.textbox.DestroyTextbox();
+
+		yield return task;
+
+		// Running and lives are only set once that wait has finished.
+		running = true;
+		lives = defaultLives;
+	}
+
+	public IEnumerator EndGame(bool won)
+	{
+		// Cleared first, before the ending dialogue starts.
+		running = false;
+
+		string diag = won ? winDiag : loseDiag;
+		result = won;
+
+		yield return StartCoroutine(Main.main.Textbox(diag));
+		yield return new WaitUntil(() => Main.textbox == null);
+
+		// Runs only after the textbox has closed.
+		Main.NextSong(music);
+		EmitSignal(SignalName.EndGameSignal);
+
+		float gameTime = Main.Instance().time;
+		while ((gameTime + 1) > Main.Instance().time) yield return null;
+
+		Tween tween = GetTree().CreateTween().SetParallel();
+		tween.TweenProperty(this, "modulate", Main.colorClear, 0.5f);
+		float fadeTime = Main.Instance().time;
+		while ((fadeTime + 0.5f) > Main.Instance().time) yield return null;
+
+		QueueFree();
+	}
+}

@@ -1,0 +1,6 @@
+using Godot;
+using System.Runtime.Versioning;
+
+public partial class PipeDreams : Node
+{
+}

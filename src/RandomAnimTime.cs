@@ -1,0 +1,20 @@
+using Godot;
+
+public partial class RandomAnimTime : Node
+{
+	[Export] private AnimationPlayer[] anims;
+
+	public override void _EnterTree()
+	{
+		// Deferred so it runs after the tree has finished entering.
+		CallDeferred(MethodName.SetAnims);
+	}
+
+	private void SetAnims()
+	{
+		for (int i = 0; i < anims.Length; i++)
+		{
+			anims[i].Advance(Main.RandomRange(0, anims[i].CurrentAnimation.Length));
+		}
+	}
+}

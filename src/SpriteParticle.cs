@@ -1,0 +1,34 @@
+using Godot;
+
+public partial class SpriteParticle : CpuParticles2D {
+
+	[Export] Sprite2D source;
+	AtlasTexture temp;
+
+	bool lastFlip;
+	static readonly Vector2 invertScale = new Vector2(-1, 1);
+
+
+	public override void _EnterTree()
+	{
+		// Reuses one AtlasTexture when the node re-enters the tree.
+		temp ??= new AtlasTexture();
+		Texture = temp;
+	}
+
+	public override void _Process(double delta)
+	{
+		temp.Region = source.RegionRect;
+		temp.Atlas = source.Texture;
+		// Scale is rewritten only when the flip changes.
+		if (source.FlipH!= lastFlip) {
+			lastFlip = source.FlipH;
+			if (source.FlipH) {
+				Scale = invertScale;
+			}else {
+				Scale = Vector2.One;
+			}
+		}
+	}
+
+}
