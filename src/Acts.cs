@@ -188,7 +188,16 @@ public class Acts
         JoeDrinkAtk,
         JoeDrinkSpd,
         BunBunPlead,
-        BunBunReason
+        BunBunReason,
+        Description, Act, Squeak, Reload, Cool, Avoid,
+        BatCap, Heal_MK, Repel_Prayer, Dispel, Mace, Rend,
+        Snack, Greed, Repair, Coerce, Explosion, LaserJuice,
+        Heal_SP, Bomb, Tightrope, Scramble, Defend, Yak,
+        Cover, Checkup, Agitate, Buzz, EntrustTP, Compose,
+        Suspend, Boo, Stascape, Distract, Reason, Eat,
+        ShockCycle, Grapple, DistractGrasp, GraspBreak, Digest, Chase,
+        Chomp, SpectreTune, BoilHot, Wait_Normal, DigNail, Ambush,
+        Dark, Shackle_Hex, Sap, Caw, Submit
     }
     /// <summary>
     /// Set elsewhere. OtherEnemiesFleeApprehend frees it only if it is still a valid instance.

@@ -579,7 +579,7 @@ public partial class BattleDR : Node2D {
 					} else {
 						ShowFloatingText(hurt2.ToString(), ((Node2D)party[targets[i]].entity).GlobalPosition+new Vector2(-16,0), Main.colorWhite);
 						party[targets[i]].entity.currentAnim = Entity.Animations.Hurt;
-						Coroutine.Start(party[targets[i]].entity.DelayedAnim(30, party[targets[i]].selectedAction?[0] == Battlers.ActionType.Guard ? Entity.Animations.ShortArms : Entity.Animations.Hurt2));
+						Coroutine.Start(party[targets[i]].entity.DelayedAnim(30, party[targets[i]].selectedAction?[0] == Battlers.ActionType.Guard ? Entity.Animations.ShortArms : Entity.Animations.Hurt_2));
 					}
 					turnDamageTaken += hurt2;
 					hurt = true;

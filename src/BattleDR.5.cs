@@ -89,26 +89,4 @@ public partial class BattleDR : Node2D
 			forceMes = lastMes;
 		}
 	}
-
-	/// <summary>
-	/// Godot drops the EventHandler suffix, so this signal is emitted and connected as
-	/// PlayerTurnEnd.
-	/// </summary>
-	[Signal]
-	public delegate void PlayerTurnEndEventHandler();
-
-	[Signal]
-	public delegate void PlayerHurtSignalEventHandler();
-
-	[Signal]
-	public delegate void EnemyTurnEndEventHandler();
-
-	[Signal]
-	public delegate void BattleHasEndedEventHandler();
-
-	[Signal]
-	public delegate void BattleStartedEventHandler();
-
-	[Signal]
-	public delegate void ActionHasEndedSignalEventHandler();
 }

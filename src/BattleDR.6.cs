@@ -1,7 +1,6 @@
 using Godot;
-using Audio;
+using static Audio;
 
-[ScriptPath("res://Scripts/Battle/BattleDR.cs")]
 public partial class BattleDR : Node2D
 {
 	#region Battle Stuff
@@ -29,7 +28,9 @@ public partial class BattleDR : Node2D
 		DoAttack,
 		DoEnemy,
 		EndTurn,
-		SelectAct
+		SelectAct,
+		SelectBonus,
+		SelectBullet
 	}
 
 	/// <summary>
@@ -42,6 +43,15 @@ public partial class BattleDR : Node2D
 		Act,
 		Item,
 		Defend,
+		Spare
+	}
+
+	/// <summary>
+	/// Which command the focused enemy answers to: Spare once it can be spared, otherwise Fight.
+	/// </summary>
+	public enum Command
+	{
+		Fight,
 		Spare
 	}
 

@@ -49,46 +49,10 @@ public partial class BattleDR : Node2D
 	public Coroutine busy;
 	public Coroutine events;
 	public Coroutine action;
-	public enum State
-	{
-		Start, //0
-		Menu, //1
-		Move, //2
-		Attack, //3
-		Defend, //4
-		Next, //5
-		End    //6
-	}
-	[Signal]
-	public delegate void PlayerTurnEndEventHandler();
-	[Signal]
-	public delegate void PlayerHurtSignalEventHandler();
-	[Signal]
-	public delegate void EnemyTurnEndEventHandler();
-	[Signal]
-	public delegate void BattleHasEndedEventHandler();
-	[Signal]
-	public delegate void BattleStartedEventHandler();
-	[Signal]
-	public delegate void ActionHasEndedSignalEventHandler();
 	AudioStream owMusic;
 	public static StartStats? reloadStats;
 	public bool isEnding;
 	public bool forceEnd;
-	public struct StartStats
-	{
-		public Items.IDs[] items;
-		public int[] hp;
-		public int money;
-		public Entity.IDs[] enemies;
-		public Audio.AudioBlock audioBlock;
-		public bool bg, special;
-		public int mes;
-		public Color roomMod;
-		public Vector2 startOffset;
-		public EventBattle isEvent;
-		public PackedScene customBG;
-	}
 	public Entity.IDs[] initialGroup;
 
 	List<Texts.BattleMes> messages;
@@ -307,31 +271,6 @@ public partial class BattleDR : Node2D
 	public bool started;
 	public CharacterBody2D soul;
 	public bool spareAble, specialWarning;
-	public enum EndState
-	{
-		None,
-		Win,
-		Lose,
-		WinCapture,
-		Runaway,
-		BadEscape,
-		LoseCapture,
-		Memory,
-		Special,
-		Unwinnable,
-		BunBunWin,
-		BunBunLose,
-		BattleMemory
-	}
-
-	public enum EventBattle
-	{
-		None,
-		WardenTutorial,
-		Honvich1,
-		BunBun,
-		Toster
-	}
 	public EventBattle eventBattle;
 
 	Vector3[] partyStartPos;

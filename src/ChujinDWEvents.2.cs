@@ -1,4 +1,3 @@
-using DeltaruneYellow;
 using Godot;
 
 using System.Collections;

@@ -1,4 +1,3 @@
-using CartoonHeart;
 using Godot;
 using Newtonsoft.Json;
 using System;

@@ -186,7 +186,12 @@ public partial class Entity : CharacterBody2D {
 		KanakoOC,
 		Sock2,
 		WalkBot,
-		Bero
+		Bero,
+		Shackle, Swatter, ProjecTV, FrogKnight, Hacker, Stamper,
+		Holdout, Hatkid, CardCastle, LuckyRabbit, Distasteful, FoxJockey,
+		FoxRacer, FoxBear, CoveredLegoDeer, Kimiko, LemonMaker, Math,
+		TeaTime, CrowfakerMask, Honvich, Luncher, LoudHonvicharov, QuietHonvicharov,
+		Mimic, Soapmobile
 	}
 	public enum AlignDir {
 		Auto,
@@ -442,6 +447,8 @@ public partial class Entity : CharacterBody2D {
 			Audio.PlaySound(sound);
 		}
 	}
+	// SKELETON: the overworld helper (issue 6) writes this body.
+	public void UpdateAnim(bool immediate = false) { }
 	public void Shake(float time, float intensity = -1) {
 		// A time of zero or below becomes a 5-unit shake; an intensity of zero or below puts back
 		// the default of 5.

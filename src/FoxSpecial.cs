@@ -9,7 +9,7 @@ using System.Linq;
 /// in steps, 3 runs the alleyway until no "circle" bullets remain, 4 steps the dash coroutine and
 /// expires bombs.
 /// </summary>
-public class FoxSpecial:Node2D
+public partial class FoxSpecial:Node2D
     {
     [Export]
     Entity fox;

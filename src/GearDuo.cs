@@ -4,7 +4,7 @@ using Godot;
 /// Repeating timer: once cd runs out, snaps the gear to the soul's row and plays its animation a
 /// single time until ResetTimer rearms it.
 /// </summary>
-public class GearDuo:Control
+public partial class GearDuo:Control
     {
     [Export]
     Node2D warning, gearObj;

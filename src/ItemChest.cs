@@ -2,7 +2,6 @@ using Godot;
 using System;
 using System.Collections;
 
-[ScriptPath("res://Scripts/Envirioment/ItemChest.cs")]
 public partial class ItemChest : StaticBody2D, Interacteable
 {
     /// <summary>

@@ -99,7 +99,19 @@ public partial class Items : Godot.Node
         OvenMitt,
         TPNecklace,
         VideoTape,
-        BrokenSpray
+        BrokenSpray,
+        KetsuNecklace, Pebble, OldWrench, BloomingFrostJuice, RedScarf, Trenchcoat,
+        WorkHat, MetalKey, GoSword, FoamShield, IlluminatingLance, Trident,
+        RoyalKnife, BrokenCD, PistonSpoon, ElectricToothbrush, PowerStapler, PurpleScarf,
+        PurpleCardigan, GaleKippah, GaleScarf, PumpkinJuice, SoccerBall, BeautyTreatment,
+        RefreshingTreatment, EnlighteningTreatment, SausageNCast, WeeBurger, ThousandOJs, HealingBook,
+        BullyWhip, TalkingPencil, Gunblade, FortunePoster, DanielLetter, PhoenixLetter,
+        BloomingLetterShin, BloomingLetterTherapist, RosesAreBlue, Sword, TerrierBlade, WhoopsieDaisies,
+        Icecream, DarkKatana, VacuumSword, ScalpelSword, Flashlight, HandMirror,
+        EnergyDrink, Chowder, RedCard, BlueCard, SavePoint, RedRibbon,
+        Laptop, CornKeyDark, CornKeyLight, CornKeySilver, Syringe, SilverKey,
+        HolyEmpowerment, GreenCard, GoldKey, Firebomb, BrokenPhone, EnigmaticMemo,
+        StrangeNote, eleccAmplifier, DarkincenseIncense, Endure, Pierce
     }
 
     public enum Type

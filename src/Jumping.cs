@@ -1,7 +1,6 @@
 using Godot;
 
 [GlobalClass]
-[ScriptPath("res://Scripts/Actions/Jumping.cs")]
 public partial class Jumping : IBehaviour
 {
     [Export] float height = 15;

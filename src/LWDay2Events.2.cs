@@ -2,7 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 
-[ScriptPath("res://Scripts/Events/LWDay2Events.cs")]
 public partial class LWDay2Events : Node2D
 {
 	#region DAY 2 FUNCTIONALITY (KEEP SEPARATE plz)

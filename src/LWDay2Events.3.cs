@@ -3,8 +3,6 @@ using System.Collections;
 
 public partial class LWDay2Events : Node2D 
 {
-	public static LWDay2Events instance;
-
 	public static IEnumerator ReturnFromDungeonWithD(Entity.Direction dir = Entity.Direction.West)
 	{
 		Room.LoadRoom(Room.IDs.KetsukaneShop);

@@ -1,7 +1,6 @@
 using System.Collections;
 using Godot;
 
-[ScriptPath("res://Scripts/Events/LegendCS.cs")]
 public partial class LegendCS : Sprite2D
 {
 	[Export]

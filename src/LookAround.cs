@@ -3,7 +3,6 @@ using Godot;
 using Godot.Collections;
 
 [GlobalClass]
-[ScriptPath("res://Scripts/Actions/LookAround.cs")]
 public partial class LookAround : IBehaviour
 {
     public enum Type

@@ -5,7 +5,7 @@ using System.Globalization;
 using static Godot.DisplayServer;
 using static MainMenu;
 using static Player;
-using static SaveSystem;
+using static SaveFile;
 using GC = System.GC;
 
 

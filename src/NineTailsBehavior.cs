@@ -1,7 +1,6 @@
 using Godot;
 using Godot.Bridge;
 
-[ScriptPath("res://Scripts/Bullets/Support Type/NineTailsBehavior.cs")]
 public partial class NineTailsBehavior : SupportBulletBase
 {
     [Export]

@@ -46,7 +46,7 @@ public class Party
 		{ SaveFile.Flags.GizmoFollowing, Entity.IDs.Gizmo }
 	};
 
-	private static readonly Script followerScript = GD.Load<Script>("res://Scripts/Entities/Follower.cs");
+	private static readonly Script followerScript = GD.Load<Script>("res://src/Follower.cs");
 	/// <summary>
 	/// Rebuilds the roster from scratch. The order of Add calls must match the Party.IDs values,
 	/// because many methods index `party` directly by ID or by activeParty entry.

@@ -1,6 +1,5 @@
 using Godot;
 using Godot.Bridge;
-[ScriptPath("res://Scripts/Bullets/Support Type/PencellerRider.cs")]
 public partial class PencellerRider : SupportBulletBase
 {
     [Export]

@@ -1,7 +1,6 @@
 using Godot;
 
 [GlobalClass]
-[ScriptPath("res://Scripts/Actions/PlayDialogue.cs")]
 public partial class PlayDialogue : IBehaviour
 {
     [Export] string id;

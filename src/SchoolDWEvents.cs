@@ -10,8 +10,6 @@ using System.Runtime.InteropServices.JavaScript;
 
 using Godot;
 
-using DY;
-using static DY.DialogBox;
 
 using JsonSerializer = System.Text.Json.JsonSerializer;
 

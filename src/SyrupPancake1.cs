@@ -1,6 +1,5 @@
 using Godot;
 
-[ScriptPath("res://Scripts/Bullets/SyrupPancake1.cs")]
 public partial class SyrupPancake1 : Node
 {
 	[Export] Node2D bottle;

@@ -1,7 +1,6 @@
 using Godot;
 using System.Collections.Generic;
 
-[ScriptPath("res://Scripts/Bullets/SyrupPancake2.cs")]
 public partial class SyrupPancake2 : Node
 {
 	[Export] AtlasTexture[] pancakeTex;

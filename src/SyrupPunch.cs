@@ -1,6 +1,5 @@
 using Godot;
 
-[ScriptPath("res://Scripts/Bullets/SyrupPunch.cs")]
 public partial class SyrupPunch : Node
 {
 	[Export] AudioStream launchSound1;

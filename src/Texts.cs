@@ -88,19 +88,19 @@ public class Texts
     /// </summary>
     public static Dictionary<Items.IDs, ItemText> items=new Dictionary<Items.IDs, ItemText>
     {
-        {Items.IDs.RedHat,new ItemText(){descriptionLW = "HAT_DESC",useDiag = "EquipHat",removeDiag = "RemoveHat",nonConsumable =true}},
+        {Items.IDs.Hat,new ItemText(){descriptionLW = "HAT_DESC",useDiag = "EquipHat",removeDiag = "RemoveHat",nonConsumable =true}},
         //banshee junk
-        {Items.IDs.BallJunk,new ItemText(){descriptionLW = "BALLJUNKDESC",useDiag = "BallJunkUse",tossEvent = "BallJunkToss",nonConsumable =true}},
-        {Items.IDs.Phone,new ItemText(){descriptionLW="PHONE_DESC",callEvent="PhoneEvent",instantUse=true,nonConsumable=true}},
+        {Items.IDs.BallOfJunk,new ItemText(){descriptionLW = "BALLJUNKDESC",useDiag = "BallJunkUse",tossEvent = "BallJunkToss",nonConsumable =true}},
+        {Items.IDs.KanakoPhone,new ItemText(){descriptionLW="PHONE_DESC",callEvent="PhoneEvent",instantUse=true,nonConsumable=true}},
         {Items.IDs.KetsuNecklace,new ItemText(){descriptionLW="KETSU_NECKLACE",useDiag="KetsuNecklaceUse",nonConsumable=true, dwEquiv=Items.IDs.FoxNecklace} },
         {Items.IDs.RedLetter,new ItemText(){descriptionLW="REDLETTERDESC",useDiag="RedLetterUse",nonConsumable=true,tossEvent="GenericToss"} },
         {Items.IDs.Pebble,new ItemText(){descriptionLW="PebbleDesc",useDiag="PebbleUse",nonConsumable=true,tossEvent="GenericToss",dwEquiv=Items.IDs.UselessRock,lwEquiv=Items.IDs.UselessRock, sellPrice=1, cantUse=true,convert=true}},
         {Items.IDs.CopperCoil,new ItemText(){descriptionLW="CopperCoilDesc",useDiag="CopperCoilUse",nonConsumable=true,tossEvent="GenericToss",dwEquiv=Items.IDs.CopperCoil,lwEquiv=Items.IDs.CopperCoil, cantUse=true,convert=true,type=Items.Type.Key}},
         {Items.IDs.Firecracker,new ItemText(){descriptionLW="FirecrackerDesc",useDiag="FirecrackerUse",nonConsumable=true,tossEvent="GenericToss"}},
-        {Items.IDs.Tape,new ItemText(){descriptionLW="TapeDesc",useDiag="TapeUse",nonConsumable=true,tossEvent="GenericToss"}},
+        {Items.IDs.VideoTape,new ItemText(){descriptionLW="TapeDesc",useDiag="TapeUse",nonConsumable=true,tossEvent="GenericToss"}},
 
         {Items.IDs.OldWrench,new ItemText(){heal=-2,sellPrice=35}},
-        {Items.IDs.RockCandy,new ItemText(){heal=30,sellPrice=15}},
+        {Items.IDs.BrickCandy,new ItemText(){heal=30,sellPrice=15}},
         {Items.IDs.BloomingFrostJuice,new ItemText(){healVariant=[10,7,100,15,10,20],sellPrice=25,speedUp=true,tp=20}},
 
         {Items.IDs.RedScarf,new ItemText(){type=Items.Type.Equip,sellPrice=50, def=2, healOverTime=2}},
