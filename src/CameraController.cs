@@ -24,6 +24,28 @@ public partial class CameraController : Camera2D
     private Vector2? endShake = null;
     private Vector2 lastPos;
 
+    /// <summary>
+    /// Setting autoMove glides the camera from where it is (lerpFrom) to that point (lerpTo);
+    /// transitioning stays true until it arrives.
+    /// </summary>
+    public Vector2 autoMove
+    {
+        get => lerpTo;
+        set
+        {
+            lerpFrom = GlobalPosition;
+            lerpTo = value;
+            autoMoveTime = 0;
+            transitioning = true;
+            follow = null;
+            target = null;
+        }
+    }
+    public Vector2 lerpFrom, lerpTo;
+    public bool transitioning;
+    private float autoMoveTime;
+    private const float autoMoveLength = 60F;
+
     public static CameraController instance;
 
     public override void _EnterTree()
@@ -69,7 +91,13 @@ public partial class CameraController : Camera2D
     public void UpdatePos()
     {
         lastPos = GlobalPosition;
-        if (GodotObject.IsInstanceValid(follow))
+        if (transitioning)
+        {
+            autoMoveTime += Main.physisDelta;
+            GlobalPosition = lerpFrom.Lerp(lerpTo, Mathf.SmoothStep(0, 1, Mathf.Min(autoMoveTime / autoMoveLength, 1)));
+            transitioning = autoMoveTime < autoMoveLength;
+        }
+        else if (GodotObject.IsInstanceValid(follow))
             GlobalPosition = GlobalPosition.Lerp(follow.GlobalPosition + manualOffset, speed * Main.physisDelta);
         else if (target.HasValue)
             GlobalPosition = GlobalPosition.Lerp(target.Value, speed * Main.physisDelta);

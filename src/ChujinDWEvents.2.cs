@@ -77,7 +77,7 @@ public partial class ChujinDWEvents : Node2D
 		TextSystem.GetText(ref txt);
 		
 		while (TextSystem.instance.Visible) { yield return null; }
-		entities[0].DoAutoMove(new(nodes[5].GlobalPosition.X, entities[0].GlobalPosition.Y), .7f);
+		entities[0].DoAutoMove(new Vector2(nodes[5].GlobalPosition.X, entities[0].GlobalPosition.Y), .7f);
 		entities[0].moving.doFacing = false;
 		for (int i = 0; i < 2; i++)
 		{

@@ -105,6 +105,11 @@ public class Common
     /// Half-sine bump over t in 0..1: 0 at both ends, amp at t = 0.5 (default 0.5).
     /// </summary>
     public static float Arc(float t, float amp = 0.5f) => amp * Mathf.Sin(Mathf.Pi * t);
+    /// <summary>
+    /// Straight from start to end over t in 0..1, lifted by an arc of the given height; a negative
+    /// height rises, since up is negative y.
+    /// </summary>
+    public static Vector2 Hop(Vector2 start, Vector2 end, float t, float height) => start.Lerp(end, t) + Vector2.Down * Arc(t, height);
     public static Vector2[] PosFromNode(in IList<Node2D> list)
     {
         Vector2[] newLst = new Vector2[list.Count];
@@ -219,12 +224,17 @@ public class Common
     }
     public static RayCast DoRaycast(Vector2 pos, uint layers = uint.MaxValue)
 		=> DoRaycast(pos, pos, layers);
-	public static RayCast DoRaycast(Vector2 pos, Vector2 end, uint layers = uint.MaxValue, Godot.Collections.Array<Rid> ignore = null)
+	/// <summary>
+	/// With areas set, areas are hit too, including one the ray starts inside.
+	/// </summary>
+	public static RayCast DoRaycast(Vector2 pos, Vector2 end, uint layers = uint.MaxValue, Godot.Collections.Array<Rid> ignore = null, bool areas = false)
 	{
         RayCast.world = Main.worldSpace.DirectSpaceState;
         RayCast cast = new RayCast();
 
 		PhysicsRayQueryParameters2D ray = PhysicsRayQueryParameters2D.Create(pos, end, layers, ignore);
+		ray.CollideWithAreas = areas;
+		ray.HitFromInside = areas;
 		Godot.Collections.Dictionary result = RayCast.world.IntersectRay(ray);
 
 		// A miss returns null, not an empty RayCast.

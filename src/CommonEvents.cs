@@ -832,7 +832,7 @@ public partial class CommonEvents : Node2D
 		for (int i = 0; i < 5; i++) sidePos[i] = sides.GetChild<Node2D>(i).GlobalPosition;
 		float diff = sidePos[0].Y - sidePos[1].Y;
 
-		Vector2 dir = up ? Entity.Directions[Entity.Direction.North] : Entity.Directions[Entity.Direction.South];
+		Vector2 dir = up ? Entity.dirVectors[Entity.Direction.North] : Entity.dirVectors[Entity.Direction.South];
 		Entity[] party = [.. Party.GetPartyEntities(false)];
 
 		Vector2 partyGoal = partyPos.GlobalPosition + dir * partyY;
@@ -875,7 +875,7 @@ public partial class CommonEvents : Node2D
 
 		if (elevGame)
 		{
-			Party.instance.ChangeMembers(Player.instance.archive[0], Player.instance.archive[1], Player.instance.archive[2]);
+			Party.ChangeParty(Player.instance.archive);
 			Player.instance.archive.Clear();
 		}
 		Player.instance.ResetFollowStep();

@@ -14,10 +14,29 @@ public partial class DiagonalMove : Area2D
     [Export]
     private DiagonalMove.DownDir downDir;
 
+    /// <summary>
+    /// Also serves as a mover: a sprite thrown from startPos to target at speed pixels a second,
+    /// spinning spin degrees a frame; time is the flight in frames and counter the frames flown.
+    /// </summary>
+    public Vector2 target, startPos;
+    public float speed, spin, counter;
+    public float time => startPos.DistanceTo(target) / speed * 60;
+
     public override void _Ready()
     {
         BodyEntered += Enter;
         BodyExited += Exit;
+    }
+    /// <summary>
+    /// Steps the flight once; the sprite grows to the given scale on the way, keeping its flip.
+    /// </summary>
+    public void Update(Sprite2D obj, int scale)
+    {
+        counter += Main.deltaTime;
+        float t = Mathf.Min(counter / time, 1);
+        obj.GlobalPosition = startPos.Lerp(target, t);
+        obj.RotationDegrees += spin * Main.deltaTime;
+        obj.Scale = obj.Scale.Sign() * Mathf.Lerp(1, scale, t);
     }
     private void Enter(Node other)
     {

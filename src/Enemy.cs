@@ -361,7 +361,7 @@ public partial class Enemy : Entity, Interacteable
     void SentinelBehavior()
     {
         extraSprites ??= new Sprite2D[] { extras[0] as Sprite2D };
-        extraNodes ??= new Node2D[] { extras[0], extras[1] };
+        extraNodes ??= new Node2D[] { extras[0] as Node2D, extras[1] as Node2D };
         extraVector ??= new Vector2[] { new Vector2(29, 0), new Vector2(0.8f, 1.5f) };
         if (Player.instance.controlling.GlobalPosition.DistanceTo(GlobalPosition) < radius)
         {
@@ -539,5 +539,7 @@ public partial class Enemy : Entity, Interacteable
             Shake(10, 1);
             OnTouch(Player.instance.controlling);
         }
+        // Other enemies answer nothing, so input goes back.
+        else Player.instance.canInput = true;
     }
 }

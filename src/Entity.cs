@@ -258,7 +258,9 @@ public partial class Entity : CharacterBody2D {
 		OWIdle,
 		Sad,
 		TramSit,
-		Prison
+		Prison,
+		ReadyFax,
+		ShortArms
 	}
 	public enum AnimMods {
 		None = 0,
@@ -306,6 +308,7 @@ public partial class Entity : CharacterBody2D {
 	public Animations oldAnim = Animations.None;
 	[Export] private Vector2[] spriteSideOffset;
 	[Export] public Node[] extras;
+	[Export] public Vector2[] spawnPoints;
 
 	[ExportSubgroup("Components")]
 	[Export] public AnimationPlayer anim;
@@ -337,6 +340,19 @@ public partial class Entity : CharacterBody2D {
 	private const float trailDelay = 2;
 	public AutoMove moving;
 	public Node2D nearestShadow;
+	private Direction oldDirection;
+	private AnimMods oldMod;
+	/// <summary>
+	/// The interactable the player last reached for; Player fills it on Confirm.
+	/// </summary>
+	public static Interacteable closestItem;
+	/// <summary>
+	/// The HP of the party member this entity stands for, so a tween on "hp" changes the roster.
+	/// </summary>
+	public int hp {
+		get => Party.GetIDFromEntity(this) is var i and not Party.IDs.None ? Party.party[(int)i].HP : 0;
+		set { if (Party.GetIDFromEntity(this) is var i and not Party.IDs.None) Party.party[(int)i].HP = value; }
+	}
 
 	public System.Collections.Generic.HashSet<SupportBulletBase> supportBehaviors = new System.Collections.Generic.HashSet<SupportBulletBase>();
 	public override void _EnterTree() {
@@ -447,9 +463,54 @@ public partial class Entity : CharacterBody2D {
 			Audio.PlaySound(sound);
 		}
 	}
-	// SKELETON: the overworld helper (issue 6) writes this body.
-	public void UpdateAnim(bool immediate = false) { }
-	public void Shake(float time, float intensity = -1) {
+	/// <summary>
+	/// Plays the animation named by direction, currentAnim and animMod, e.g. "SouthIdleDW", falling
+	/// back to names without the modifier or the direction. Without immediate it only plays when
+	/// one of the three changed, so animations started by events stay until then; immediate
+	/// restarts it from its first frame. None and Override leave the player alone.
+	/// </summary>
+	public void UpdateAnim(bool immediate = false) {
+		if (anim == null || currentAnim < 0) { return; }
+		if (!immediate && currentAnim == oldAnim && direction == oldDirection && animMod == oldMod) { return; }
+		oldAnim = currentAnim;
+		oldDirection = direction;
+		oldMod = animMod;
+		// The scene's own first pose is kept until something changes.
+		if (skipFirstAnim) {
+			skipFirstAnim = false;
+			return;
+		}
+		string name = currentAnim == Animations.Idle && idleOverride?.Length > 0 ? idleOverride : animStrings[currentAnim];
+		foreach (var pair in replaceAnim) {
+			if ((string)pair[0] == name) {
+				name = (string)pair[1];
+				break;
+			}
+		}
+		string dir = direction switch {
+			_ when singleDirection => sideAnimString,
+			Direction.North or Direction.South => direction.ToString(),
+			Direction.East => asymmetrical ? "East" : sideAnimString,
+			Direction.West => asymmetrical ? "West" : sideAnimString,
+			_ => sideAnimString
+		};
+		string mod = animMod != AnimMods.None && modAnims.Contains(currentAnim) ? animMod.ToString() : "";
+		foreach (string a in new[] { dir + name + mod, dir + name, name + mod, name }) {
+			if (anim.HasAnimation(a)) {
+				if (immediate) {
+					ForceAnim(a);
+				} else {
+					anim.Play(a);
+				}
+				break;
+			}
+		}
+		// Side animations face right; East is the left side.
+		if (flippable.Contains(currentAnim) && sprite != null) {
+			FlipSprite(!asymmetrical && direction == Direction.East);
+		}
+	}
+	public void Shake(float time = 0, float intensity = -1) {
 		// A time of zero or below becomes a 5-unit shake; an intensity of zero or below puts back
 		// the default of 5.
 		if(time <= 0) { time = 5; }

@@ -92,6 +92,6 @@ public partial class JoeGun : Node
         }
         Audio.PlaySound(shootSound);
         // Kicks the entity 20 units to the right over 15 units as recoil.
-        recoil = Coroutine.Start(Common.Move(entity, entity.GlobalPosition, 15, target: entity.GlobalPosition + Vector2.Right * 20), this);
+        recoil = Coroutine.Start(Common.Move(entity, entity.GlobalPosition + Vector2.Right * 20, 15, start: entity.GlobalPosition), this);
     }
 }

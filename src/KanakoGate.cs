@@ -75,7 +75,7 @@ public partial class KanakoGate : Node2D {
 		}
 
 		Party.ChangeCollider(false);
-		kana.DoAutoAlign(sPos, 1, Entity.Animations.Walk, align: Entity.AlignDir.Auto);
+		kana.DoAutoAlign(sPos, 1, Entity.Animations.Walk, alignDir: Entity.AlignDir.Auto);
 		while(kana.moving != null) yield return null;
 
 		CameraController.instance.follow = kana;

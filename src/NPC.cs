@@ -90,12 +90,15 @@ public partial class NPC : Entity, Interacteable
             {
                 current = behaviours[i];
                 behaviours[i].Do();
-                break;
+                return;
             }
+        // Nothing answered the interaction, so the player is unlocked as above.
+        if (trigger == IBehaviour.Triggers.Interact)
+            Player.instance.canInput = true;
     }
     private void OnTriggerEnter(Node other)
     {
-        if (other is Player)
+        if (other == Player.instance.controlling)
             GetNext(IBehaviour.Triggers.Range);
     }
     private void OnTriggerExit(Node other)

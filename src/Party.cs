@@ -280,6 +280,10 @@ public class Party
 		}
 	}
 
+	public static void MoveTo(Vector2 pos, float spd = 1f) => MoveTo([pos], spd);
+
+	public static void MoveTo(Vector2[] pos, float spd, Entity.Direction dir, Entity.AlignDir align) => MoveTo(pos, spd, true, dir, align);
+
 	/// <summary>
 	/// Same as MoveFollowersTo but only moves the group returned by GetSplitParty.
 	/// </summary>
@@ -620,10 +624,10 @@ public class Party
 	{
 		for (int i = 0; i < Player.instance.followers.Count; i++)
 		{
-			Player.instance.followers[i].LookAt(pos, smoothTurnaround: false, DiagonalMove.DownDir.None);
+			Player.instance.followers[i].LookAt(pos, false, DiagonalMove.DownDir.None);
 		}
 
-		Player.entity.LookAt(pos, smoothTurnaround: false);
+		Player.entity.LookAt(pos, false);
 	}
 
 	public static void Emoticon(Entity.Emoticons emoticon, bool noise = false)
@@ -678,6 +682,11 @@ public class Party
 
 		return Player.entity.moving == null;
 	}
+
+	/// <summary>
+	/// With no state the colliders flip: on when the leader's is off, otherwise off.
+	/// </summary>
+	public static void ChangeCollider() => ChangeCollider(Player.instance.baseEntity.collider.Disabled);
 
 	public static void ChangeCollider(bool state)
 	{
@@ -1126,7 +1135,7 @@ public class Party
 		UpdateHUD();
 	}
 
-	public static void AnimMod(Entity.AnimMods a)
+	public static void AnimMod(Entity.AnimMods a = Entity.AnimMods.None)
 	{
 		Player.entity.animMod = a;
 		Player.entity.UpdateAnim(true);

@@ -46,7 +46,7 @@ public partial class PencellerSolo : Node
 		Main.MoveChild(bullet, this);
 
 		// Offset starts equal to rand, so the first pass takes the shoot branch at once.
-		float rand = Common.RandomRange(1, 3) * MathF.Tau / 4f, offset = rand, spd = 0.1f;
+		float rand = Main.RandomRange(1, 3) * MathF.Tau / 4f, offset = rand, spd = 0.1f;
 		while (bullet != null)
 		{
 			// shoot
@@ -65,7 +65,7 @@ public partial class PencellerSolo : Node
 			}
 			else
 			{
-				rand = Common.RandomRange(2, 5) * MathF.Tau / 6f;
+				rand = Main.RandomRange(2, 5) * MathF.Tau / 6f;
 
 				audio.PlaySound(shootSound);
 

@@ -111,7 +111,10 @@ public partial class Room : Node2D
 		ChujinDWSpireCenter,
 		ChujinDWSpireElevator,
 		ChujinDWCoffeeHideout,
-		CafeBackrooms
+		CafeBackrooms,
+		CornTunnel,
+		ChujinDWGardener,
+		ChujinDWEntranceHall
 	}
 	
 	public static readonly StringName puzzleBlockGroup = "PuzzleBlock";
@@ -168,6 +171,11 @@ public partial class Room : Node2D
 	private Node2D coleSpot;
 	[Export]
 	public Node2D[] shadowPoints;
+	/// <summary>
+	/// The node the room's entities stand in; the room itself unless the scene names one.
+	/// </summary>
+	[Export]
+	public Node2D entityHolder;
 	
 	public HashSet<StringName> tempFlags = new HashSet<StringName>();
 	public Dictionary<StringName, int> tempValue = new Dictionary<StringName, int>();
@@ -188,6 +196,7 @@ public partial class Room : Node2D
 	{
 		current = this;
 		YSortEnabled = true;
+		entityHolder ??= this;
 		
 		if (tileMap != null)
 		{
@@ -561,6 +570,19 @@ public partial class Room : Node2D
 		{
 			Player.instance.runTime = 0; //Also in door, but this only comes up on the debug room
 		}
+	}
+	
+	/// <summary>
+	/// Fades a tile layer out, then turns it off so its tiles no longer collide.
+	/// </summary>
+	public IEnumerator DoTileCollider(int layer)
+	{
+		for (float i = 0; i < 30; i += Main.deltaTime)
+		{
+			tileMap.SetLayerModulate(layer, Main.colorWhite.Lerp(Main.colorClear, i / 30));
+			yield return null;
+		}
+		tileMap.SetLayerEnabled(layer, false);
 	}
 	
 	public static Entity NewEntity(Entity.IDs id, Vector2 pos, bool addToArray = false)

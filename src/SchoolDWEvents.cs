@@ -198,7 +198,7 @@ public partial class SchoolDWEvents : Node, IEvent {
 		}
 		for (int i = 2; i <= 5; i++)
 			entities[i].DoAutoMove(entities[i].GlobalPosition + Vector2.Right * 200, 1);
-		entities[6].DoAutoMove(new(-5048, entities[6].GlobalPosition.Y), .5f, Entity.Animations.Walk);
+		entities[6].DoAutoMove(new Vector2(-5048, entities[6].GlobalPosition.Y), .5f, Entity.Animations.Walk);
 		// The target is taken from entity 6's new move, so this must run after entity 6's
 		// DoAutoMove. moving is non-null until the move ends.
 		entities[7].DoAutoMove(entities[6].moving.pos[0] + new Vector2(20, 30), .65f, Entity.Animations.Walk);

@@ -66,6 +66,10 @@ public partial class TwoStateBlock : Sprite2D
         UpdateSprite ();
     }
     
+    void UpdateSprite () {
+        Texture = sprites[raised ? 1 : 0];
+    }
+
     public override void _ExitTree () {
         RemoveFromGroup (Room.puzzleBlockGroup);
     }
