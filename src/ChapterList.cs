@@ -37,6 +37,21 @@ public partial class ChapterList : RichTextLabel
 			UpdateSelected();
 		}
 	}
+	/// <summary>
+	/// Eases into place while shown and moves the cursor; MainMenu acts on confirm and cancel.
+	/// </summary>
+	public override void _Process(double delta) {
+		if (!Visible) return;
+		Position = Position.Lerp(targetPos, 0.2f);
+		Modulate = Modulate.Lerp(Main.colorWhite, 0.2f);
+		if (Input.IsActionJustPressed(Main.keys[0]) && selected > 0) {
+			selected--;
+		} else if (Input.IsActionJustPressed(Main.keys[1]) && selected < max - 1) {
+			selected++;
+		} else return;
+		Audio.PlaySound(Audio.commonSounds[0]);
+		UpdateSelected();
+	}
 	void UpdateSelected() {
 		StringBuilder builder = new("[center]"), descriptor = new();
 		for (int i = 0; i < max; i++) {

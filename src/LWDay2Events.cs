@@ -23,7 +23,7 @@ public partial class LWDay2Events : Node2D
 		}
 		// When the day's last flag is already set, the scene is skipped. The camera limits,
 		// foreground tiles and player position are restored to the state the event leaves behind.
-		if (SaveFile.GetFlag(SaveFile.Flags.JuneRecessDay2))
+		if (SaveFile.HasFlag(SaveFile.Flags.JuneRecessDay2))
 		{
 			Room.current.cameraLimit = new Vector2[] { new Vector2(-138, 9999), new Vector2(999, 9999) };
 			ShowForegroundPassageWHallway(this);

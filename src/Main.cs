@@ -186,6 +186,52 @@ public partial class Main : Node
 
 
 
+	/// <summary>
+	/// Hotkeys that work everywhere: hold Escape to quit, toggle fullscreen, cycle the FPS mode and
+	/// put the key bindings back to their defaults. Each change is saved at once.
+	/// </summary>
+	void GlobalInputs()
+	{
+		if (Input.IsActionPressed(keys[8]))
+		{
+			exitTime += deltaTime;
+			// A dot is added per quarter of exitWait, so the player sees the quit coming.
+			ShowHUDMes(Texts.common[67] + new string('.', (int)(exitTime / exitWait * 4)));
+			if (exitTime >= exitWait)
+				tree.Quit();
+			return;
+		}
+		exitTime = 0;
+		if (Input.IsActionJustPressed(keys[9]))
+		{
+			Settings.file.fullscreen = Settings.file.fullscreen == 0 ? 1 : 0;
+			Settings.UpdateWindow();
+			Settings.SaveSettings(false);
+			ShowHUDMes(Texts.common[63] + " " + (Settings.file.fullscreen == 0 ? Texts.common[58] : Texts.common[160]));
+		}
+		else if (Input.IsActionJustPressed(keys[11]))
+		{
+			Settings.file.fpsMode = (int)Repeat(Settings.file.fpsMode + 1, 3);
+			UpdateFPS();
+			Settings.SaveSettings(false);
+			ShowHUDMes(Texts.common[158] + " " + (Settings.file.fpsMode == 2 ? Texts.common[184] : Texts.common[153 + Settings.file.fpsMode]));
+		}
+		else if (Input.IsActionJustPressed(keys[10]))
+		{
+			Settings.file.keys = new SettingsFile().keys;
+			Settings.UpdateKeys();
+			Settings.SaveSettings(false);
+			ShowHUDMes(Texts.common[64] + ": " + string.Join(" ", Settings.file.keys));
+		}
+		else if (exitMes.Visible)
+		{
+			// Messages fade out once no hotkey is held.
+			exitMes.Modulate = exitMes.Modulate.Lerp(colorClear, 0.05f * deltaTime);
+			if (exitMes.Modulate.A < 0.01f)
+				exitMes.Visible = false;
+		}
+	}
+
 	private void ShowHUDMes(in string mes)
 	{
 		exitMes.Text = mes;

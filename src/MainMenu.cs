@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -130,6 +131,7 @@ public partial class MainMenu : Control
                 Settings.SaveSettings(false);
             }
             firstLoad = true;
+            fileMenu.Visible = current > 0;
         }
     }
     private void SetFileText(in int i)
@@ -245,6 +247,283 @@ public partial class MainMenu : Control
         opt[1].Text = "";
         opt[2].Text = "";
         top.Text = mes[0];
+    }
+    /// <summary>
+    /// current is the stage: -2 the language list, -1 a file loading, 0 the logo, 1 the settings,
+    /// 2 picking a file (rows 0 to 2) or the settings (3), 3 what to do with the file (3 to 5),
+    /// 4 where to copy it, 5 confirming the erase and 6 the chapter list.
+    /// </summary>
+    public override void _Process(double delta)
+    {
+        // The language list frees itself once a language is chosen.
+        if (current == -2 && !IsInstanceValid(langList))
+        {
+            current = 0;
+        }
+        // A pending erase holds the menu still.
+        if (current < 0 || delay != null)
+        {
+            return;
+        }
+        CheckCode();
+        switch (current)
+        {
+            case 0:
+                // The files show once the intro noise has ended, or at once on confirm.
+                if (IsInstanceValid(introsound) && !Input.IsActionJustPressed(Main.keys[4]))
+                {
+                    return;
+                }
+                Audio.ChangeMusic(music);
+                fileMenu.Visible = true;
+                Cancel();
+                break;
+            case 1:
+                // The settings free themselves when closed.
+                if (IsInstanceValid(settings))
+                {
+                    return;
+                }
+                settingsBox.Visible = false;
+                Cancel();
+                break;
+            case 6:
+                ChapterInput();
+                return;
+            default:
+                FileInput();
+                break;
+        }
+        soul.Visible = current >= 2 && current <= 5;
+        soul.Position = optPos[option];
+    }
+    private void FileInput()
+    {
+        if (Input.IsActionJustPressed(Main.keys[5]))
+        {
+            Audio.PlaySound(Audio.commonSounds[0]);
+            if (current == 3)
+            {
+                Cancel();
+            }
+            else if (current > 3)
+            {
+                OpenFile();
+            }
+            return;
+        }
+        if (current == 3)
+        {
+            // The file's options sit in one row.
+            if (Input.IsActionJustPressed(Main.keys[2]) && option > 3)
+            {
+                MoveCursor(-1);
+            }
+            else if (Input.IsActionJustPressed(Main.keys[3]) && option < 5)
+            {
+                MoveCursor(1);
+            }
+        }
+        else if (current != 5)
+        {
+            if (Input.IsActionJustPressed(Main.keys[0]) && option > 0)
+            {
+                MoveCursor(-1);
+            }
+            else if (Input.IsActionJustPressed(Main.keys[1]) && option < (current == 2 ? 3 : 2))
+            {
+                MoveCursor(1);
+            }
+            // Left and right on a file turn the page of three files.
+            else if (option < 3 && ((Input.IsActionJustPressed(Main.keys[2]) && page > 0) || (Input.IsActionJustPressed(Main.keys[3]) && page < filePos.Length - 1)))
+            {
+                page += Input.IsActionJustPressed(Main.keys[2]) ? -1 : 1;
+                fileHolder.Position = filePos[page];
+                MoveCursor(0);
+            }
+        }
+        if (!Input.IsActionJustPressed(Main.keys[4]))
+        {
+            return;
+        }
+        switch (current)
+        {
+            case 2:
+                Audio.PlaySound(Audio.commonSounds[2]);
+                if (option == 3)
+                {
+                    current = 1;
+                    top.Text = mes[3];
+                    settingsBox.Visible = true;
+                    settingsBox.AddChild(settings = GD.Load<PackedScene>("res://Objects/UI/Settings.tscn").Instantiate<Settings>());
+                }
+                else
+                {
+                    file = SelectedFile();
+                    OpenFile();
+                }
+                break;
+            case 3:
+                // Copy and erase need a saved file.
+                if (option > 3 && saves[file] == null)
+                {
+                    Audio.PlaySound(Audio.commonSounds[1]);
+                    return;
+                }
+                Audio.PlaySound(Audio.commonSounds[2]);
+                if (option == 4)
+                {
+                    current = 4;
+                    option = Mathf.Clamp(FileToOpt(), 0, 2);
+                    top.Text = mes[5];
+                }
+                else if (option == 5)
+                {
+                    current = 5;
+                    top.Text = mes[6];
+                }
+                // A new game can start from any chapter the saves have unlocked.
+                else if (saves[file] == null && Settings.file.unlocked > 1)
+                {
+                    current = 6;
+                    chapterList.Visible = true;
+                }
+                else
+                {
+                    Main.inEvent = Coroutine.Start(LoadFile(file, false));
+                }
+                break;
+            case 4:
+                // A file can't be copied onto itself, and copying over a saved file asks twice.
+                if (SelectedFile() == file)
+                {
+                    Audio.PlaySound(Audio.commonSounds[1]);
+                }
+                else if (saves[SelectedFile()] != null && copySlot != SelectedFile())
+                {
+                    copySlot = SelectedFile();
+                    top.Text = mes[6];
+                    Audio.PlaySound(Audio.commonSounds[1]);
+                }
+                else
+                {
+                    FileCopy();
+                }
+                break;
+            case 5:
+                // The erase waits a moment, so the confirming press can't act on the rebuilt menu.
+                Audio.PlaySound(Audio.commonSounds[2]);
+                delay = Coroutine.Start(Coroutine.Wait(30));
+                delay.onEnd = FileDelete;
+                break;
+        }
+    }
+    private void MoveCursor(int amt)
+    {
+        option += amt;
+        copySlot = -1;
+        if (current == 4)
+        {
+            top.Text = mes[5];
+        }
+        Audio.PlaySound(Audio.commonSounds[0]);
+    }
+    /// <summary>
+    /// Shows what can be done with the chosen file and dims the others.
+    /// </summary>
+    private void OpenFile()
+    {
+        current = 3;
+        option = 3;
+        copySlot = -1;
+        top.Text = mes[0];
+        SetOpt();
+        for (int i = 0; i < files.Length; i++)
+        {
+            files[i].Modulate = i == file ? Main.colorWhite : Main.colorDark;
+        }
+    }
+    /// <summary>
+    /// ChapterList moves its own cursor; its last row returns to the file.
+    /// </summary>
+    private void ChapterInput()
+    {
+        if (Input.IsActionJustPressed(Main.keys[5]) || (Input.IsActionJustPressed(Main.keys[4]) && chapterList.selected == chapterList.max - 1))
+        {
+            Audio.PlaySound(Audio.commonSounds[0]);
+            chapterList.Visible = false;
+            OpenFile();
+        }
+        else if (Input.IsActionJustPressed(Main.keys[4]))
+        {
+            if (chapterList.selected >= Settings.file.unlocked)
+            {
+                Audio.PlaySound(Audio.commonSounds[1]);
+                return;
+            }
+            Audio.PlaySound(Audio.commonSounds[2]);
+            Main.inEvent = Coroutine.Start(LoadFile(file, false));
+        }
+    }
+    /// <summary>
+    /// Leaves the title for the game in the given slot: a saved file goes back to its room, an
+    /// empty one starts a new game, from the first day's opening or from the chapter picked.
+    /// instant skips the fade, for a file loaded straight after the scene reloads.
+    /// </summary>
+    private IEnumerator LoadFile(int slot, bool instant)
+    {
+        int chapter = current == 6 ? chapterList.selected : 0;
+        bool newGame = saves[slot] == null;
+        current = -1;
+        if (instant)
+        {
+            CameraController.Transition(Main.colorBlack);
+        }
+        else
+        {
+            Audio.ChangeMusic((AudioStream)null, 1);
+            yield return CameraController.WaitTransition(Main.colorBlack, 30);
+        }
+        if (newGame)
+        {
+            ChapterList.SetFlags(chapter);
+        }
+        else
+        {
+            SaveFile.current = saves[slot];
+            SaveFile.current.LoadStats();
+            FixFlags();
+        }
+        // The slot and version go with the file, so Save writes back to this slot and the title
+        // lists the save.
+        SaveFile.current.slot = slot;
+        SaveFile.current.version = SaveFile.currentVer;
+        Party.UpdateStats();
+        instance = null;
+        QueueFree();
+        if (newGame && chapter == 0)
+        {
+            yield return IntroClassRoom.FirstEvent();
+        }
+        else
+        {
+            Room.LoadRoom(SaveFile.current.room);
+            yield return null;
+            Party.SpawnNewPlayer(Party.party[SaveFile.current.activeParty[0]].id, SaveFile.current.position);
+            CameraController.instance.follow = Player.entity;
+            Party.SpawnFollowers();
+            Room.SpawnFollowers();
+            Player.instance.CallDeferred(Player.MethodName.FollowerSetUp);
+            yield return null;
+            if (SaveFile.HasFlag(SaveFile.Flags.IsInDW))
+            {
+                Party.AnimMod(Entity.AnimMods.DW);
+            }
+            // The room skips its music while this load runs as an event.
+            Room.current.DoMusic();
+            yield return CameraController.WaitTransition(Main.colorClearB, 30);
+        }
+        loaded = true;
     }
     private void SetOpt()
     {

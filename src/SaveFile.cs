@@ -641,6 +641,14 @@ public class SaveFile :ICloneable{
 	public const int currentDay = 9;
 	public const int battlesDefeated = 2;
 	public const int battlesSpared = 1;
+	/// <summary>
+	/// Named indices into values; battleEncounters is the totalFights counter.
+	/// </summary>
+	public enum Values { battleEncounters = totalFights }
+	/// <summary>
+	/// Which entrance of a room the party last came through; lives for the session, not the save.
+	/// </summary>
+	public static int lastEntranceId;
 	
 	//current save file
 	public static SaveFile current;
