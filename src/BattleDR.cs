@@ -134,6 +134,26 @@ public partial class BattleDR : Node2D
 			yield return null;
 		}
 	}
+	/// <summary>
+	/// Starts the lost battle again after a game over. The old battle node is dropped as it stands,
+	/// and StartBattle, finding reloadStats set, puts items, money and HP back as they first were.
+	/// </summary>
+	public static IEnumerator Retry()
+	{
+		var stats = reloadStats.Value;
+		var old = current;
+		if (old.soul.GetParent() != DWMenu.instance)
+		{
+			old.soul.Reparent(DWMenu.instance);
+		}
+		DWMenu.instance.soulGrazebox.AreaEntered -= old.Graze;
+		DWMenu.instance.soulGrazebox.AreaExited -= old.LeaveGraze;
+		// StartBattle keeps the stream in the player as the music to return to afterwards.
+		Audio.music.Stream = old.owMusic;
+		current = null;
+		old.QueueFree();
+		yield return StartBattle(old.caller, stats.bg, stats.enemies, null, stats.audioBlock, false, stats.mes, stats.customBG, stats.startOffset, stats.isEvent);
+	}
 	public static Battlers ReplaceEnemy(Battlers og, Entity.IDs id, bool keepHP = true, bool keepMercy = true)
 	{
 		var arrayPos = 0;

@@ -185,6 +185,8 @@ public partial class BattleMemory : NinePatchRect
 	public override void _Ready()
 	{
 		instance = this;
+		list.Scrolled += ListScrolled;
+		list.Selected += ListSelected;
 		// Deferred so exported fields and type set by the creator are in place before the list is
 		// built.
 		CallDeferred(MethodName.SetUp);

@@ -87,6 +87,21 @@ public partial class DWMenu : Control {
 
 	[Export] public Sprite2D soulOverlay;
 
+	/// <summary>
+	/// Where heal numbers rise for each party member, indexed by Party.IDs.
+	/// </summary>
+	[Export] public Node2D[] dmgNumberPivots;
+
+	/// <summary>
+	/// The sprite material whose "difference" colour tints a member flashing as it heals.
+	/// </summary>
+	public static readonly Material playerPortraitExtra = GD.Load<Material>("res://Materials/SpriteBase.tres");
+
+	/// <summary>
+	/// The souls bullets can aim at; the battle has the one.
+	/// </summary>
+	public Node2D[] souls => [soulBody];
+
 	public static readonly Vector2 defaultLetterbox2Pos = new(-161, 48);
 
 	public static readonly Vector2 boardCenter = new(0, -35);
@@ -147,7 +162,7 @@ public partial class DWMenu : Control {
 		// During a special board at this z-index, the bars are eased toward 125, mostly
 		// off-screen, using a fixed per-frame rate instead of the open/close progress.
 		if (inBattle && BattleDR.current.ZIndex == 900) {
-			BattleBoard activeBoard = BattleDR.current.activeBoard;
+			BulletBoards activeBoard = BattleDR.current.activeBoard;
 			if (activeBoard != null && activeBoard.special) {
 				letterBox[1].Position = new(letterBox[1].Position.X, Mathf.Lerp(letterBox[1].Position.Y, 125, Main.deltaTime * 0.1f));
 				return;
@@ -804,6 +819,89 @@ public partial class DWMenu : Control {
 		UpdateMenus();
 	}
 
+	/// <summary>
+	/// Redraws the page of currentMenu from option, subOption and subberOption; the input methods
+	/// call it after each change. On the equip and power pages, child 0 of equipMenu shows the
+	/// member (the equipped items, or the title), child 3 the stats and child 4 the list.
+	/// </summary>
+	void UpdateMenus() {
+		money.Text = "D$ " + SaveFile.current.dollars;
+		// The button of the open page stays lit; the buttons count from Items, Menus from Main.
+		int lit = currentMenu == Menus.Main ? option : (int)currentMenu - 1;
+		for (int i = 0; i < menuButtons.Length; i++) {
+			menuButtons[i].SelfModulate = buttonColors[lit == i ? 1 : 2];
+		}
+		mainBox.Visible = currentMenu == Menus.Items;
+		equipMenu.Visible = currentMenu is Menus.Equip or Menus.Magic;
+		scrollBar.Visible = currentMenu == Menus.Equip;
+		menuDesc.Text = "";
+		itemDesc.Text = "";
+		RichTextLabel info = equipMenu.GetChild<RichTextLabel>(0);
+		switch (currentMenu) {
+			case Menus.Main:
+				maxOption = 5;
+				soulBody.GlobalPosition = menuButtons[option].GlobalPosition;
+				break;
+			case Menus.Items:
+				itemList = subOption == 2 ? SaveFile.current.dwKey : SaveFile.current.dwItems;
+				maxOption = itemList.Count;
+				for (int i = 0; i < itemOpt.Length; i++) {
+					itemOpt[i].Modulate = i == subOption ? Main.colorYellow : Main.colorWhite;
+				}
+				// Two items a row, matching the cursor columns; an item about to be tossed is red.
+				string list = "";
+				for (int i = 0; i < itemList.Count; i++) {
+					string name = Texts.items[itemList[i]].name;
+					list += (subberOption == 5 && i == option ? "[color=red]" + name + "[/color]" : name) + (i % 2 == 0 ? "\t" : "\n");
+				}
+				mainText.Text = list;
+				if (subberOption != 0 && option < itemList.Count) {
+					itemDesc.Text = Texts.items[itemList[option]].descriptionDW;
+				}
+				break;
+			case Menus.Equip:
+				equipMenu.Texture = menuBg[0];
+				UpdatePartyHead();
+				Battlers member = Party.party[SaveFile.current.activeParty[option]];
+				string equipped = "";
+				for (int i = 0; i < 3; i++) {
+					string name = member.EQUIP[i] > -1 ? Texts.items[(Items.IDs)member.EQUIP[i]].name : noItem;
+					equipped += (subOption > 0 && i == subberOption ? "[color=yellow]" + name + "[/color]" : name) + "\n";
+				}
+				info.Text = equipped;
+				// A slot's list opens at the top.
+				if (subOption < 2) {
+					maxOption = 0;
+					listLow = 5;
+				}
+				if (subOption == 1) {
+					soulBody.GlobalPosition = info.GlobalPosition + new Vector2(-6, 7 + 13 * subberOption);
+				}
+				UpdateEquipList();
+				break;
+			case Menus.Magic:
+				equipMenu.Texture = menuBg[1];
+				UpdatePartyHead();
+				int id = SaveFile.current.activeParty[option];
+				string[] title = Texts.titles[Party.party[id].title];
+				info.Text = Party.party[id].name + "  " + Texts.common[92] + " " + Party.party[id].LV + "\n" + title?[0] + "\n[color=gray]" + title?[1];
+				acts = GetPossibleActs(id);
+				string actList = "";
+				for (int i = 0; i < acts.Length; i++) {
+					actList += Texts.skills[(Acts.IDs)acts[i]].name + "\n";
+				}
+				RichTextLabel label = equipMenu.GetChild<RichTextLabel>(4);
+				label.Text = actList;
+				label.Position = new(4, -6);
+				if (subOption == 1 && maxOption < acts.Length) {
+					Texts.SkillData skill = Texts.skills[(Acts.IDs)acts[maxOption]];
+					menuDesc.Text = skill.menuDesc + (skill.TP > 0 ? "\n[color=#ED7117]" + skill.TP + "% TP" : "");
+				}
+				ShowCharStats(id, equipMenu.GetChild<RichTextLabel>(3));
+				break;
+		}
+	}
+
 	void UpdateEquipList() {
 		if (subOption != 2) {
 			if (subberOption == 0) {
@@ -1000,7 +1098,7 @@ public partial class DWMenu : Control {
 							case 1:
 								textToStore += Texts.common[8];
 								int amt = 1;
-								if (Party.party[(int)Party.IDs.Kanako].HasEquip(Items.IDs.FluffyBand) > 0) {
+								if (Party.party[(int)Party.IDs.Kanako].HasEquip([Items.IDs.FluffyBand]) > 0) {
 									amt++;
 								}
 								for (int j = 0; j < amt; j++) {
@@ -1013,7 +1111,7 @@ public partial class DWMenu : Control {
 								// example, a value of 12 gives 3. Above 5 icons, one icon is shown
 								// with a count.
 								int amt2 = Mathf.FloorToInt(SaveFile.current.values[12] / 5f) + 1;
-								if (Party.party[(int)Party.IDs.Kanako].HasEquip(Items.IDs.MetalKanabo) > 0) {
+								if (Party.party[(int)Party.IDs.Kanako].HasEquip([Items.IDs.MetalKanabo]) > 0) {
 									amt2++;
 								}
 								if (amt2 > 5) {

@@ -19,8 +19,11 @@ public class GameOver
         ((SceneTree)Engine.GetMainLoop()).Root.AddChild(over);
         var s = FirstChildOfType<Sprite2D>(over);
         s.Visible = false;
-        Main.camScripts.startBlackScreen = true;
-        Main.musicSource.StreamPaused = true;
+        CameraController.Transition(Main.colorBlack);
+        Audio.music.StreamPaused = true;
+        // Two choices while there is something to go back to: the lost battle, or else the last
+        // save of this file. With neither, only the way back to the title is left.
+        int choices = BattleDR.reloadStats != null || FileAccess.FileExists("user://Save" + SaveFile.current.slot + ".dat") ? 2 : 1;
 
         if (soulPos == null)
         {
@@ -47,9 +50,10 @@ public class GameOver
         canvas.AddChild(g);
         newOpt.Position = new Vector2(-160, -190);
         g.Position = new Vector2(140, -190);
-        // One shake pass runs per point of VesselSystem.voidHealth, each after a 90-unit wait; at
-        // zero health the loop is skipped.
-        for (int i = 1; i <= VesselSystem.voidHealth; i++)
+        FirstChildOfType<RichTextLabel>(newOpt).Text = Texts.common[125];
+        FirstChildOfType<RichTextLabel>(g).Text = Texts.common[126];
+        // One shake pass runs per choice, each after a 90-unit wait.
+        for (int i = 1; i <= choices; i++)
         {
             for (float wait = 0; wait < 90; wait += Main.deltaTime)
             {
@@ -61,11 +65,10 @@ public class GameOver
             {
                 break;
             }
-            // At one health or less, the left option takes the Texts.common[8] label and the right
-            // option is hidden, leaving one choice.
-            if (VesselSystem.voidHealth <= 1)
+            // With one choice, the left option takes the title label and the right one is hidden.
+            if (choices <= 1)
             {
-                FirstChildOfType<RichTextLabel>(newOpt).Text = Texts.common[8];
+                FirstChildOfType<RichTextLabel>(newOpt).Text = Texts.common[126];
                 g.Visible = false;
             }
             var shakePos = s.Position;
@@ -78,7 +81,7 @@ public class GameOver
 
             if (i % 2 == 0)
             {
-                Player.soul.Position = Player.soul.Position with { X = Player.soul.Position.X - 1 };
+                s.Position = s.Position with { X = s.Position.X - 1 };
             }
         }
         s.Position += Vector2.Right * 16;
@@ -92,11 +95,18 @@ public class GameOver
         };
 
         s.Position = soulPos ?? new Vector2(s.Position.X - 13, s.Position.Y + 11);
+        // The choice starts on the side the soul fell on; a hidden right option means option 0.
+        var option = (int)s.Position.X < 0 || !g.Visible ? 0 : 1;
         while (true)
         {
-            // The choice is read from the player soul's X: negative, or a hidden right option,
-            // means option 0.
-            var option = (int)Player.soul.Position.X < 0 || !g.Visible ? 0 : 1;
+            if (Input.IsActionJustPressed(Main.keys[2]))
+            {
+                option = 0;
+            }
+            else if (Input.IsActionJustPressed(Main.keys[3]) && g.Visible)
+            {
+                option = 1;
+            }
 
             MoveSoul(s, option);
 
@@ -117,6 +127,20 @@ public class GameOver
             yield return null;
         }
         s.Modulate = Colors.Transparent;
+        over.QueueFree();
+        if (option == 0 && g.Visible)
+        {
+            if (BattleDR.reloadStats != null)
+            {
+                Coroutine.Start(BattleDR.Retry());
+                yield break;
+            }
+            // Outside a battle the title loads this file's last save straight away.
+            MainMenu.forceReload = SaveFile.current.slot;
+        }
+        // The scene reload goes back to the title, as the settings' exit does in game.
+        CameraController.instance.GlobalPosition = Vector2.Zero;
+        Main.tree.ReloadCurrentScene();
     }
 
     static void MoveSoul(Node2D s, in int option)

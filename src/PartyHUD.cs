@@ -39,6 +39,34 @@ public partial class PartyHUD : NinePatchRect
 		big.Visible = true;
 		small.Visible = false;
 	}
+	/// <summary>
+	/// Links the panel to the member in active slot id and shows their name, HP and icon.
+	/// Party.UpdateHUD calls it for every panel.
+	/// </summary>
+	public void Update()
+	{
+		if (id >= SaveFile.current.activeParty.Count)
+			return;
+		linked = Party.party[SaveFile.current.activeParty[id]];
+		linked.hud = this;
+		name.Text = linked.name;
+		hp.Text = linked.HP + "/" + linked.MAXHP;
+		smallHP.Text = linked.HP.ToString();
+		// A downed member's negative HP shows as an empty bar.
+		var fill = new Vector2(Mathf.Clamp(linked.HPPercent(), 0, 1), 1);
+		hpBar.Scale = fill;
+		smallHpBar.Scale = fill;
+		SetIcon();
+		UpdatePos();
+	}
+	public override void _Process(double delta)
+	{
+		// Blurbs from the menus stay up for mesTime.
+		if (mesTime > 0 && (mesTime -= Main.deltaTime) <= 0)
+			diag.Text = "";
+		if (Visible && BattleDR.current != null)
+			UpdatePos();
+	}
 	public void SetIcon()
 	{
 

@@ -587,6 +587,22 @@ public partial class Shop : Control
             }
     }
 
+    /// <summary>
+    /// Plays a mood, talking or still. Last keeps the mood played most recently, and leaves an
+    /// animation named by the dialogue running until it ends.
+    /// </summary>
+    private void PlayAnim(Anims anim, bool talk)
+    {
+        if (anim == Anims.Last)
+        {
+            if (keeper.IsPlaying() && Array.IndexOf(anims[lastAnim], keeper.CurrentAnimation) < 0)
+                return;
+            anim = lastAnim;
+        }
+        lastAnim = anim;
+        keeper.Play(anims[anim][talk ? 1 : 0]);
+    }
+
     private void SetText(in string text)
     {
         currentDiag.Text = this.text[text];

@@ -33,6 +33,86 @@ public partial class StorageMenu : Control
 		GetNode<RichTextLabel>("Header2").Text = "[center]" + Texts.common[119];
 		UpdateLists();
 	}
+	private bool started;
+	/// <summary>
+	/// Left picks the storage list and right the carried items; confirm moves the item under the
+	/// cursor to the other list and cancel closes the box.
+	/// </summary>
+	public override void _Process(double delta)
+	{
+		// The press that opened the box is not read here.
+		if (!started)
+		{
+			started = true;
+			return;
+		}
+		if (Input.IsActionJustPressed(Main.keys[5]))
+		{
+			Audio.PlaySound(Audio.commonSounds[0]);
+			Player.instance.canInput = true;
+			QueueFree();
+			return;
+		}
+		if (Input.IsActionJustPressed(Main.keys[4]))
+		{
+			MoveItem();
+			return;
+		}
+		if (Input.IsActionJustPressed(Main.keys[2]) || Input.IsActionJustPressed(Main.keys[3]))
+		{
+			selectedList = Input.IsActionJustPressed(Main.keys[2]) ? 1 : 0;
+			Audio.PlaySound(Audio.commonSounds[0]);
+			UpdateCursor();
+			return;
+		}
+		int dir = Input.IsActionPressed(Main.keys[0]) ? -1 : Input.IsActionPressed(Main.keys[1]) ? 1 : 0;
+		if (dir == 0)
+		{
+			holdTime = 0;
+			return;
+		}
+		// A held key repeats after holdFor, then every holdDelay.
+		if (holdTime == 0 || (holdTime >= holdFor && (holdDelay -= Main.deltaTime) <= 0))
+		{
+			holdDelay = defaultDelay;
+			Scroll(dir);
+		}
+		holdTime += Main.deltaTime;
+	}
+	private void Scroll(int dir)
+	{
+		int o = option[selectedList] + dir;
+		if (o < 0 || o >= names[selectedList].Length)
+		{
+			return;
+		}
+		option[selectedList] = o;
+		// The window of maxList rows follows the cursor.
+		if (o > listLow[selectedList])
+		{
+			listLow[selectedList] = o;
+		}
+		else if (o < listLow[selectedList] - maxList + 1)
+		{
+			listLow[selectedList] = o + maxList - 1;
+		}
+		Audio.PlaySound(Audio.commonSounds[0]);
+		UpdateCursor();
+	}
+	private void MoveItem()
+	{
+		int to = 1 - selectedList;
+		// An empty slot, or no room on the other side, refuses the move.
+		if (option[selectedList] >= listRef[selectedList].Count || listRef[to].Count >= names[to].Length)
+		{
+			Audio.PlaySound(Audio.commonSounds[1]);
+			return;
+		}
+		listRef[to].Add(listRef[selectedList][option[selectedList]]);
+		listRef[selectedList].RemoveAt(option[selectedList]);
+		Audio.PlaySound(Audio.commonSounds[2]);
+		UpdateLists();
+	}
 	private void UpdateCursor()
 	{
 		// Row is option minus listLow plus 5; with listLow at 5, option 0 sits at y 44, each later
