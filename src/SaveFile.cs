@@ -751,11 +751,11 @@ public class SaveFile :ICloneable{
 	public const int currentVer = 2;
 
 	/// <summary>
-	/// MemberwiseClone is shallow. The clone shares the same flags set, arrays and lists, so
-	/// changing one of them in the clone also changes current.
+	/// A deep copy, made through the same JSON as Save, so a snapshot shares no set, array or list
+	/// with the file it was taken from.
 	/// </summary>
 	public object Clone(){
-		return MemberwiseClone();
+		return JsonConvert.DeserializeObject<SaveFile>(JsonConvert.SerializeObject(this));
 	}
 
 	//counts kanako score (affection minus anger)
