@@ -132,6 +132,7 @@ public class GameOver
         {
             if (BattleDR.reloadStats != null)
             {
+                Audio.music.StreamPaused = false;
                 Coroutine.Start(BattleDR.Retry());
                 yield break;
             }

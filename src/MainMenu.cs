@@ -266,6 +266,7 @@ public partial class MainMenu : Control
             return;
         }
         CheckCode();
+        soul.Visible = current >= 2 && current <= 5;
         switch (current)
         {
             case 0:
@@ -294,7 +295,6 @@ public partial class MainMenu : Control
                 FileInput();
                 break;
         }
-        soul.Visible = current >= 2 && current <= 5;
         soul.Position = optPos[option];
     }
     private void FileInput()
