@@ -19,6 +19,7 @@ public partial class StorageMenu : Control
 	private List<Items.IDs>[] listRef = new List<Items.IDs>[2];
 	private const string blankSlot = "----------";
 	private const float listLine = 17;
+	private bool started;
 	public override void _EnterTree()
 	{
 		Player.instance.canInput = false;
@@ -33,7 +34,6 @@ public partial class StorageMenu : Control
 		GetNode<RichTextLabel>("Header2").Text = "[center]" + Texts.common[119];
 		UpdateLists();
 	}
-	private bool started;
 	/// <summary>
 	/// Left picks the storage list and right the carried items; confirm moves the item under the
 	/// cursor to the other list and cancel closes the box.
