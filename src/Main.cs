@@ -44,6 +44,13 @@ public partial class Main : Node
 		"Up", "Down", "Left", "Right", "Confirm", "Cancel", "Menu", "FastForward", "Escape", "Fullscreen",
 		"ResetBindings", "FPS"
 	};
+	/// <summary>
+	/// Indexes into keys.
+	/// </summary>
+	public static class Keybinds
+	{
+		public const int Confirm = 4;
+	}
 	static Timer clock;
 	float exitTime;
 	const float exitWait = 180;

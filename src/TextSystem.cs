@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Collections;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Collections =  System.Collections.Generic;
 using static Texts;
 
@@ -387,7 +388,8 @@ public partial class TextSystem : NinePatchRect {
                                     break;
                                 
                                 case "event": case "callevent":
-                                    e.commonEvent = k[1];
+                                    // [eventPointers index:]method name, run on the room by End().
+                                    e.callEvent = new object[]{ k.Length > 2 ? Convert.ToInt32(k[1]) : 0, k[^1] };
                                     break;
 
                                 case "instant":
@@ -975,6 +977,140 @@ public partial class TextSystem : NinePatchRect {
 			SaveFile.current.ksaves.Add(Room.current.id);
 		}
 		DoText();
+	}
+
+	/// <summary>
+	/// Puts current[0] on screen. Its redirects are followed first; then its flags, values, items,
+	/// turns and animations are applied, and the box, portrait, bleep and sounds are set up for
+	/// _PhysicsProcess to type.
+	/// </summary>
+	static void DoText() {
+		TextBlock a = current[0];
+		foreach (object[] r in a.redirectOnFlag) {
+			if ((SaveFile.Flags)r[0] == SaveFile.Flags.None || SaveFile.HasFlag((SaveFile.Flags)r[0])) {
+				GetText((string)r[1]);
+				return;
+			}
+		}
+		if (a.redirectOnMapFlag != null && Room.current != null && Room.current.tempFlags.Contains(a.redirectOnMapFlag[0])) {
+			GetText(a.redirectOnMapFlag[1]);
+			return;
+		}
+
+		if (a.setFlags != null) {
+			foreach (SaveFile.Flags f in a.setFlags) {
+				SaveFile.AddFlag(f);
+			}
+		}
+		foreach (StringName f in a.setMapFlag) {
+			Room.current.tempFlags.Add(f);
+		}
+		// [index, value, mode]: mode 1 adds to the value, anything else sets it.
+		foreach (int[] v in a.setValue) {
+			SaveFile.current.values[v[0]] = (v[2] == 1 ? SaveFile.current.values[v[0]] : 0) + v[1];
+		}
+		foreach (object[] i in a.addItem) {
+			for (int n = 0; n < (int)i[2] && !Items.CheckFull((Items.Type)i[0]); n++) {
+				Items.AddItem((Items.IDs)i[1], (Items.Type)i[0]);
+			}
+		}
+		if (a.changeHP != 0) {
+			Party.ChangeHP(a.changeHP, true);
+		}
+		if (a.heal) {
+			Party.Heal();
+		}
+		// "party" targets the whole party, any other name goes through Room.GetEntity.
+		foreach (string[] t in a.turnChar) {
+			if (Enum.TryParse(t[1], true, out Entity.Direction d)) {
+				if (t[0] == partyString) {
+					Party.LookAt(d);
+				} else {
+					Room.GetEntity(t[0])?.LookAt(d);
+				}
+			} else if (Room.GetEntity(t[1]) is Entity look) {
+				if (t[0] == partyString) {
+					Party.LookAt(look.GlobalPosition);
+				} else {
+					Room.GetEntity(t[0])?.LookAt(look.GlobalPosition);
+				}
+			}
+		}
+		foreach (object[] n in a.anims) {
+			Entity e = (StringName)n[0] == partyString ? null : Room.GetEntity((StringName)n[0]);
+			if (e is null) {
+				Party.PlayAnim((StringName)n[1]);
+			} else if ((bool)n[2]) {
+				e.ShakeAnimChange((StringName)n[1], sound: (string)n[3]);
+			} else {
+				e.anim.Play((StringName)n[1]);
+			}
+		}
+		if (a.camShake != null) {
+			CameraController.Shake(a.camShake[0], a.camShake[1]);
+		}
+		if (a.getTalker != null) {
+			a.talking = Room.GetEntity(a.getTalker);
+		}
+		if (overridePlayer && IsInstanceValid(Player.instance)) {
+			Party.StopMoving();
+		}
+		if (Room.current?.stopOnDiag?.Length > 0) {
+			for (int i = 0; i < Room.current.stopOnDiag.Length; i++) {
+				Room.current.stopOnDiag[i].ProcessMode = ProcessModeEnum.Disabled;
+			}
+		}
+
+		bool dw = SaveFile.HasFlag(SaveFile.Flags.IsInDW);
+		string t2 = a.tags != null ? string.Concat(a.tags) : a.text ?? "";
+		t2 = Regex.Replace(t2, regex["money"], m => (dw ? "D$" : "$") + m.Groups[2].Value);
+		t2 = Regex.Replace(t2, regex["var"], m => SaveFile.current.values[Convert.ToInt32(m.Groups[2].Value)].ToString());
+		SetButtonString(ref t2);
+
+		DestroyMiniText();
+		instance.Texture = dw ? dwTex : lwTex;
+		instance.text.Material = dw ? DWMat : null;
+		instance.text.AddThemeColorOverride(dropShadowColor, dw ? shadowColor : Main.colorClearB);
+		instance.Position = new Vector2(instance.Position.X, a.top ? topY : bottomY);
+		instance.Modulate = a.hide ? Main.colorClear : Main.colorWhite;
+		instance.SelfModulate = a.noBG ? Main.colorClear : Main.colorWhite;
+		instance.moneyBox.Visible = a.showMoney;
+		if (a.showMoney) {
+			instance.moneyBox.Text = dw ? " D$ " + SaveFile.current.dollars : " $ " + SaveFile.current.gold;
+		}
+		for (int i = 0; i < instance.promptText.Length; i++) {
+			instance.promptText[i].Visible = false;
+		}
+		instance.soul.Visible = false;
+		instance.ksoul.Visible = false;
+
+		bool face = a.portrait != null && !a.portrait.IsEmpty;
+		instance.portrait.Visible = face;
+		if (face) {
+			instance.portrait.Play(a.portrait);
+		}
+		instance.text.Position = face ? textDiagPos : textDefaultPos;
+		instance.text.Size = face ? textDiagSize : textDefaultSize;
+		instance.text.Text = t2;
+		instance.text.VisibleRatio = a.instant ? 1 : 0;
+
+		// The bleep follows the block's own bleep, else the portrait, else the talker's name.
+		instance.continuous = false;
+		float volume = 1;
+		AssignBleep(a.bleep ?? (face ? (string)a.portrait : a.talking?.Name), ref volume);
+		if (a.soundStart?.Length > 1) {
+			extraSound = Audio.PlaySound(a.soundStart);
+		}
+
+		wait = 0;
+		inPrompt = false;
+		instance.advance = false;
+		firstFrame = false;
+		instance.Visible = true;
+		TalkerIdle(true);
+		if (a.signal == 2) {
+			instance.EmitSignal(SignalName.EventNotifierEarly);
+		}
 	}
 
 	public static void End() {

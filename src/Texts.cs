@@ -227,6 +227,28 @@ public class Texts
         }
         return newBlock.ToArray();
     }
+    /// <summary>
+    /// A copy of the key's first block whose text is cut at each '|' into tags, so a caller can
+    /// swap single parts before showing it.
+    /// </summary>
+    public static TextBlock GetTextClone(string key)
+    {
+        TextBlock a = (TextBlock)FindDiag(key)[0].Clone();
+        a.tags = a.text?.Split('|') ?? [];
+        return a;
+    }
+    /// <summary>
+    /// Indexes into Main.keys, named as the intro's mock battle menu reads them.
+    /// </summary>
+    public enum Controls
+    {
+        UpArrow_2,
+        DownArrow_2,
+        LeftArrow_2,
+        RightArrow_2,
+        Confirm_2,
+        ExitMenu
+    }
     public class TextBlock : ICloneable
     {
         public string text;
@@ -276,10 +298,26 @@ public class Texts
         public bool showMoney;
         public Entity talking;
         public StringName endAnim;
+        /// <summary>
+        /// Parts of the text set by GetTextClone; when present they are joined in place of text.
+        /// </summary>
+        public string[] tags;
+        /// <summary>
+        /// True while this block is the one on screen.
+        /// </summary>
+        public bool open => TextSystem.instance.Visible && TextSystem.current.Count > 0 && TextSystem.current[0] == this;
         public object Clone()
         {
             // Shallow copy; the lists and arrays stay shared with the source block.
             return MemberwiseClone();
+        }
+        /// <summary>
+        /// Shows this block alone, in the top or the bottom box.
+        /// </summary>
+        public void Open(bool top)
+        {
+            this.top = top;
+            TextSystem.SingleText([this]);
         }
     }
     //BattleMess
