@@ -9,6 +9,7 @@ public class Audio
         public AudioStream stream;
         public float volume = 1F;
         public float pitch = 1F;
+        public string file => stream?.ResourcePath.GetFile();
     }
 
     public static readonly AudioStream[] commonSounds = new[]{ GD.Load<AudioStream>("res://Audio/Sounds/snd_menumove.wav"),
@@ -23,6 +24,10 @@ public class Audio
 
     public static readonly StringName soundBus = "Sound", reverbBus = "Reverb";
 
+    /// <summary>
+    /// The node PlaySound puts its players under.
+    /// </summary>
+    public static Node system => Main.instance;
     public static AudioStreamPlayer music;
     public static AudioStreamPlayer bleep;
 
@@ -43,7 +48,7 @@ public class Audio
         ChangeMusic(block.stream, fadeTime, block.volume, block.pitch);
     }
 
-    public static void ChangeMusic(AudioStream music, float fadeTime = 0.5F, float volume = 1F, float pitch = 1F)
+    public static void ChangeMusic(AudioStream music = null, float fadeTime = 0.5F, float volume = 1F, float pitch = 1F)
     {
         // Asking for the track already loaded does nothing, so its volume and pitch stay as they
         // are.
@@ -88,9 +93,9 @@ public class Audio
     #endregion
 
     #region sounds
-    public static AudioStreamPlayer PlaySound(AudioBlock block)
+    public static AudioStreamPlayer PlaySound(AudioBlock block, float volume = 1F, float pitch = 1F, bool loop = false)
     {
-        return PlaySound(block.stream, block.volume, block.pitch);
+        return PlaySound(block.stream, block.volume * volume, block.pitch * pitch, loop);
     }
 
     public static AudioStreamPlayer PlaySound(AudioStream clip, float volume = 1F, float pitch = 1F, bool loop = false)
@@ -125,6 +130,18 @@ public class Audio
         // Null, empty or the literal "null" all mean no sound, and PlaySound then returns null.
         if (name is null || name.IsEmpty || name == "null") return null;
         return GD.Load<AudioStream>("res://Audio/Sounds/" + name);
+    }
+
+    /// <summary>
+    /// Frees every player under parent whose sound file name holds name.
+    /// </summary>
+    public static void StopSoundsWithName(Node parent, string name)
+    {
+        foreach (Node n in parent.GetChildren())
+        {
+            if (n is AudioStreamPlayer p && p != music && p.Stream?.ResourcePath.GetFile().Contains(name) == true)
+                p.QueueFree();
+        }
     }
 
     public static Tween FadeSound(AudioStreamPlayer sound, float time)

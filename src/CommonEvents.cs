@@ -430,7 +430,7 @@ public partial class CommonEvents : Node2D
 		// The rooms table is indexed with an offset of 3, so day 1 reads LWMenu.rooms[4].
 		text.tags[4] = LWMenu.rooms[day + 3][1];
 
-		TextSystem.SingleText(text);
+		TextSystem.SingleText([text]);
 		while (TextSystem.instance.Visible) yield return null;
 
 		yield return DarkWorldTransition.ReturnToLW(Main.colorWhite, Main.colorBlack);

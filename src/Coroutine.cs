@@ -12,6 +12,10 @@ public class Coroutine
     private bool physics = false;
     public Node caller;
     public Action onEnd;
+    /// <summary>
+    /// What the routine has still to run; null once it is done.
+    /// </summary>
+    public IEnumerator next => done ? null : enumerator;
     private static List<Coroutine> coroutines = new List<Coroutine>();
     private static List<Coroutine> stop = new List<Coroutine>();
     public static Coroutine Start(IEnumerator enumerator, Node caller = null, bool inPhysics = false, bool tickNow = false)

@@ -15,6 +15,19 @@ public partial class DarkWorldTransition : Control
     [Export] public Node2D holder;
     [Export] public AudioStreamPlayer[] audios;
 
+    // One entry per day, read by CommonEvents.DayAnim: the BBCode and the dark-world guide set
+    // into the "DayComplete" card, and the HP the day's end takes from the player.
+    public static readonly string[] transitionTags = ["[color=yellow]", "[color=orange]", "[color=red]", "[color=purple]"];
+    public static readonly string[] charCutsceneDark = ["Kanako", "Chujin", "Kanako", "Chujin"];
+    public static readonly int[] dmgValues = [1, 2, 3, 4];
+    /// <summary>
+    /// Played in order once the card closes: the "complete" jingle as a sound, the rest as music.
+    /// </summary>
+    public static readonly Audio.AudioBlock[] endMusic = [
+        new() { stream = GD.Load<AudioStream>("res://Audio/Sounds/snd_daycomplete.ogg") },
+        new() { stream = GD.Load<AudioStream>("res://Audio/Music/AUDIO_STORY.ogg") },
+    ];
+
     /// <summary>
     /// Pulls the party onto animPoint, hides them, loads target, fades in and places them at
     /// targetPoints; both arrays need one entry per active party member.
@@ -59,17 +72,17 @@ public partial class DarkWorldTransition : Control
             Party.party[SaveFile.current.activeParty[i]].oEntity.Visible = false;
         }
 
-        Enemies wanderer = null;
+        Enemy wanderer = null;
         // In CornTunnel the first enemy within 150 of the player is hidden for the fade and shown
         // again once it finishes.
         if (Room.current.id == Room.IDs.CornTunnel)
         {
-            foreach (var enemy in Enemies.ins)
+            foreach (Node n in Room.current.FindChildren("*", "", true, false))
             {
-                if (enemy.entity.GlobalPosition.DistanceTo(Player.entity.GlobalPosition) <= 150f)
+                if (n is Enemy enemy && enemy.GlobalPosition.DistanceTo(Player.entity.GlobalPosition) <= 150f)
                 {
                     wanderer = enemy;
-                    wanderer.entity.Visible = false;
+                    wanderer.Visible = false;
                     break;
                 }
             }
@@ -89,7 +102,7 @@ public partial class DarkWorldTransition : Control
         while (!CameraController.transitionRoutine.done)
             yield return null;
         if (wanderer != null)
-            wanderer.entity.Visible = true;
+            wanderer.Visible = true;
 
         for (int i = 0; i < party; i++)
         {
@@ -240,10 +253,11 @@ public partial class DarkWorldTransition : Control
         }
     }
     /// <summary>
-    /// Gathers the party, lifts them into a white fade, loads SchoolSupplyCave and converts items
-    /// back. CommonEvents nodes needs at least four entries and one per party member.
+    /// Gathers the party, lifts them into a fade (white unless fadeColor is given), loads
+    /// SchoolSupplyCave, fades to endColor (clear by default) and converts items back.
+    /// CommonEvents nodes needs at least four entries and one per party member.
     /// </summary>
-    public static IEnumerator ReturnToLW()
+    public static IEnumerator ReturnToLW(Color? fadeColor = null, Color? endColor = null)
     {
         int party = SaveFile.current.activeParty.Count;
         Party.ChangeCollider(false);
@@ -273,7 +287,7 @@ public partial class DarkWorldTransition : Control
             Party.party[SaveFile.current.activeParty[i]].oEntity.anim.Play("Jumped3");
         }
         // The 250-unit fade matches the 250-unit, 200-pixel rise below.
-        CameraController.Transition(Main.colorWhite, 250);
+        CameraController.Transition(fadeColor ?? Main.colorWhite, 250);
         {
             float toCenter = 250f;
 
@@ -307,7 +321,7 @@ public partial class DarkWorldTransition : Control
             for (float counter = 0; counter < time; counter += Main.deltaTime)
                 yield return null;
         }
-        CameraController.Transition(Main.colorClear, 100f);
+        CameraController.Transition(endColor ?? Main.colorClear, 100f);
         while (!CameraController.transitionRoutine.done)
             yield return null;
         if (!SaveFile.HasFlag(SaveFile.Flags.Day1End))
