@@ -13,7 +13,7 @@ public partial class ChujinDWEvents : Node2D
 	/// Scripted tram cutscene run as a coroutine; each yield waits a frame, a routine or a signal,
 	/// so the step order is the on-screen order. Durations are in frames scaled by Main.deltaTime.
 	/// </summary>
-	private IEnumerator TramAlt()
+	public IEnumerator TramAlt()
 	{
 		nodes[2].Visible = false;
 		Party.LookAt(Vector2.Up);

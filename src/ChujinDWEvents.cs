@@ -6,6 +6,13 @@ using System.Linq;
 
 public partial class ChujinDWEvents : Node2D
 {
+	[Export] public Entity[] entities;
+	[Export] public Node2D[] nodes;
+	[Export] public Node[] objects;
+	/// <summary>
+	/// Flight time of the alt tram's bomb, which is also the height the thrower drops from.
+	/// </summary>
+	[Export] public float tramTime = 60;
 	private List<int> elevatorPos = new List<int> {  };
 	private readonly int[] elevatorGame = { 2,1,3,2,0 };
 
@@ -220,5 +227,33 @@ public partial class ChujinDWEvents : Node2D
         ellen.ProcessMode = Node.ProcessModeEnum.Inherit;
 
     }
+
+	/// <summary>
+	/// The batter hops for each ball hit back.
+	/// </summary>
+	System.Collections.IEnumerator BatterAnim()
+	{
+		yield return CommonEvents.EntityJump(entities[2], entities[2].GlobalPosition, 20, null, "Idle", 12, false);
+	}
+
+	/// <summary>
+	/// Ends the minigame: the party drops the bat pose and faces the batter, and the camera goes
+	/// back to the player.
+	/// </summary>
+	System.Collections.IEnumerator BatterEnd()
+	{
+		Party.UpdateAnim(true);
+		Party.LookAt(entities[2].GlobalPosition);
+		yield return CameraController.PanToObj(Player.entity, 0.75f);
+	}
+
+	System.Collections.IEnumerator BatterWon()
+	{
+		yield return BatterEnd();
+		TextSystem.caller = entities[2];
+		yield return TextSystem.Routine("BatterWon");
+		SaveFile.AddFlag(SaveFile.Flags.BatterGotCard);
+		Room.current.DoMusic(-1);
+	}
 
 }

@@ -436,6 +436,19 @@ public partial class CommonEvents : Node2D
 		yield return DarkWorldTransition.ReturnToLW(Main.colorWhite, Main.colorBlack);
 	}
 
+	/// <summary>
+	/// Flashes the screen red the given number of times, each flash fading in and out over
+	/// frames.
+	/// </summary>
+	public static IEnumerator RedBorderFlash(int times, int frames)
+	{
+		for (int i = 0; i < times; i++)
+		{
+			yield return CameraController.WaitTransition(new Color(Main.colorRed, 0.5f), frames, null, new Color(Main.colorRed, 0));
+			yield return CameraController.WaitTransition(new Color(Main.colorRed, 0), frames);
+		}
+	}
+
 	public static IEnumerator ItemOpenLetter()
 	{
 		Texts.Letters letter = new()

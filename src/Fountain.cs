@@ -210,7 +210,7 @@ public partial class Fountain : Sprite2D
 
 	public static IEnumerator ChujinDW()
 	{
-		yield return CameraController.WaitTransition(Main.colorBlack, speed: 60);
+		yield return CameraController.WaitTransition(Main.colorBlack, 60);
 		// Done while the screen is fully black so the change is not seen.
 		Party.Remove(2, true);
 		yield return null;
@@ -237,7 +237,7 @@ public partial class Fountain : Sprite2D
 		}
 
 		DarkWorldTransition.ConvertItemsToLW();
-		Main.inEvent = Coroutine.Start(LWDay2Events.PostDWEvent());
+		Main.inEvent = Coroutine.Start(LWDay2Events.ReturnFromDungeonWithD());
 	}
 	#endregion
 
@@ -304,8 +304,8 @@ public partial class Fountain : Sprite2D
 	}
 	private void DoubleSoulPulse()
 	{
-		Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true).Scale *= 1.5f;
-		var par2 = Main.Particle("SoulPulseBig", Vector2.Zero, null, kSoul, true);
+		((Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true)).Scale *= 1.5f;
+		var par2 = (Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, kSoul, true);
 		par2.Scale *= 1.5f;
 		par2.Modulate = Main.colorWhite;
 		par2.RotationDegrees = 180f;
@@ -343,7 +343,7 @@ public partial class Fountain : Sprite2D
 		soul.GlobalPosition = Player.entity.GlobalPosition + Vector2.Up * 16f;
 		soul.Visible = true;
 
-		Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true).Scale *= 1.5f;
+		((Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true)).Scale *= 1.5f;
 		Audio.PlaySound("snd_great_shine.ogg", 1f, 1f);
 
 		yield return Coroutine.Wait(60);
@@ -372,7 +372,7 @@ public partial class Fountain : Sprite2D
 			max += Main.deltaTime;
 		}
 		yield return Coroutine.Wait(50);
-		Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true).Scale *= 1.5f;
+		((Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true)).Scale *= 1.5f;
 		yield return EndFountainAnim();
 	}
 	private IEnumerator EndFountainAnim()

@@ -641,7 +641,7 @@ public partial class LWDay1Events : Node2D
 		// Calls Heal on the PlayerDW child found under nodes[4].
 		nodes[4].FindChild("PlayerDW").Call("Heal");
 		yield return CommonEvents.RedBorderFlash(5, 5);
-		TextSystem.GetText("MartLetter", true);
+		TextSystem.GetText("MartLetter");
 		while (TextSystem.instance.Visible) yield return null;
 		// Clears the nearest item so the next interact does not pick up a stale target.
 		Entity.closestItem = null;
@@ -651,7 +651,7 @@ public partial class LWDay1Events : Node2D
 		// Gives the camera a frame to begin its move, so the transitioning check below sees the
 		// new move rather than the old state.
 		yield return null;
-		yield return new WaitWhile(() => (cam.transitioning));
+		while (cam.transitioning) yield return null;
 		time = 0f;
 		while (time < 100f) {
 			yield return null;
@@ -668,7 +668,7 @@ public partial class LWDay1Events : Node2D
 		// The camera receives its new target one frame before the party is sent to walk.
 		yield return null;
 		Party.MoveTo(nodes[3].GlobalPosition, 0.5f);
-		yield return new WaitWhile(() => (!Party.IsStopped()));
+		while (!Party.IsStopped()) yield return null;
 		player.Play("Sounds");
 		while (player.IsPlaying()) yield return null;
 	}

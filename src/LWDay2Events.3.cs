@@ -158,6 +158,25 @@ public partial class LWDay2Events : Node2D
 		Party.ChangeCollider(true);
 	}
 
+	/// <summary>
+	/// Sadie's back door on day 2: the party slips into her house and is found there.
+	/// </summary>
+	public static IEnumerator SadieEnterBasement()
+	{
+		yield return LWDay1Events.DoorSound();
+		yield return CameraController.WaitTransition(Main.colorBlack, 30);
+		Room.LoadRoom(Room.IDs.SadiesHouse, true);
+		yield return null;
+		instance = (LWDay2Events)Room.current.eventPointers[0];
+		Party.SetPosition(instance.nodes[0]);
+		Party.LookAt(Entity.Direction.North);
+		Player.instance.ResetFollowStep();
+		CameraController.instance.follow = Player.entity;
+		Room.current.DoMusic(-1);
+		yield return CameraController.WaitTransition(Main.colorClearB, 30);
+		yield return TextSystem.Routine("SadieEnterBasement");
+	}
+
 	public IEnumerator DateWithSadie()
 	{
 		yield return TextSystem.Routine("SadieEventD2_1", null);

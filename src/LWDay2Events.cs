@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Godot;
 using static Godot.Control;
 
@@ -9,17 +11,17 @@ public partial class LWDay2Events : Node2D
 	public List<IEnumerator<object>> handlers = [];
 	public Node2D[] nodes;
 	public Entity[] entities;
-	public void Awake()
+	public override void _Ready()
 	{
 		instance = this;
 		// The order of the children under "Nodes" and "Entities" fixes which path points and
 		// characters the indexes in the event refer to. entities 0 to 2 and nodes 0 to 5 must
 		// exist.
-		nodes = GetChild("Nodes").GetChildren();
-		entities = new Entity[GetChild("Entities").GetChildCount()];
+		nodes = GetNode("Nodes").GetChildren().Cast<Node2D>().ToArray();
+		entities = new Entity[GetNode("Entities").GetChildCount()];
 		for (int i = 0; i < entities.Length; i++)
 		{
-			entities[i] = GetChild<Entity>("Entities", i);
+			entities[i] = GetNode("Entities").GetChild<Entity>(i);
 		}
 		// When the day's last flag is already set, the scene is skipped. The camera limits,
 		// foreground tiles and player position are restored to the state the event leaves behind.
@@ -27,12 +29,13 @@ public partial class LWDay2Events : Node2D
 		{
 			Room.current.cameraLimit = new Vector2[] { new Vector2(-138, 9999), new Vector2(999, 9999) };
 			ShowForegroundPassageWHallway(this);
-			Main.ResetFollow();
+			Player.instance.ResetFollowStep();
 			Player.entity.GlobalPosition = new Vector2(-160, -20);
 		}
 		else
 		{
-			handlers.Add(Day2MorningEvent());
+			// Run as the room's event, so the routines it yields are waited on.
+			Main.inEvent = Coroutine.Start(Day2MorningEvent());
 		}
 	}
 	public override void _Process(double delta)
@@ -392,19 +395,18 @@ public partial class LWDay2Events : Node2D
 	}
 	public static void ShowForegroundPassageWHallway(LWDay2Events e)
 	{
-		// Adds a layer so that the "Foreground" layer looked up below exists.
 		Room.current.tileMap.AddLayer(-1);
-		TileMapLayer t = Room.current.tileMap.GetLayer("Foreground");
-		int id = Room.current.tileMap.GetLayerID("Foreground");
+		TileMap t = Room.current.tileMap;
+		int id = Enumerable.Range(0, t.GetLayersCount()).First(l => t.GetLayerName(l) == "Foreground");
 		Vector2I tileP = new Vector2I(8, 0);
 		for (int i = 0; i <= 2; i++)
 		{
 			// For i = 0 to 2, this fills rows -1 to 1 of column 8 with atlas rows -5, -6 and -7 of
 			// column 5.
-			t.SetCell(new Vector2I(tileP.X, (tileP.Y - 1) + i), id, new Vector2I(5, (3 - i) + 0 - 8));
+			t.SetCell(id, new Vector2I(tileP.X, (tileP.Y - 1) + i), 0, new Vector2I(5, (3 - i) + 0 - 8));
 		}
-		t.SetCell(new Vector2I(tileP.X, tileP.Y - 4), id, new Vector2I(5, (3 - 3) + 0 - 8));
+		t.SetCell(id, new Vector2I(tileP.X, tileP.Y - 4), 0, new Vector2I(5, (3 - 3) + 0 - 8));
 		// This overwrites the row-1 cell set by the loop with atlas tile (6, 4).
-		t.SetCell(new Vector2I(tileP.X, tileP.Y + 1), id, new Vector2I(6, 4));
+		t.SetCell(id, new Vector2I(tileP.X, tileP.Y + 1), 0, new Vector2I(6, 4));
 	}
 }

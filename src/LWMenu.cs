@@ -1,5 +1,6 @@
 using Godot;
 using System.Collections.Generic;
+using System.Linq;
 using Godot.Collections;
 
 public partial class LWMenu : Control
@@ -39,6 +40,10 @@ public partial class LWMenu : Control
 	/// Index of the item slot last acted on, recorded before use, info or toss runs.
 	/// </summary>
 	public static int lastItem;
+	/// <summary>
+	/// Every room as [Room.IDs name, shown name], in Room.IDs order from DebugRoom.
+	/// </summary>
+	public static string[][] rooms => [.. System.Enum.GetValues<Room.IDs>().Where(r => r != Room.IDs.None).Select(r => new[] { r.ToString(), SaveFile.GetRoomName(r) })];
 	public Menus currentMenu;
 	private Settings settings;
 	private int option;

@@ -398,11 +398,13 @@ public partial class Room : Node2D
 	
 	/// <summary>
 	/// Calls a public parameterless method by name on the given event node, using reflection. An
-	/// unknown name returns null from GetMethod and throws.
+	/// unknown name returns null from GetMethod and throws. A method that returns a routine is run
+	/// as the current event.
 	/// </summary>
 	public void DoEvent(int objID, string name)
 	{
-		eventPointers[objID].GetType().GetMethod(name).Invoke(eventPointers[objID], null);
+		if (eventPointers[objID].GetType().GetMethod(name).Invoke(eventPointers[objID], null) is IEnumerator e)
+			Main.inEvent = Coroutine.Start(e);
 	}
 	
 	public override void _Process(double delta)

@@ -435,7 +435,7 @@ public partial class SchoolDWEvents : Node, IEvent
 
     public IEnumerator EndChase() // Reset timeline
     {
-        yield return EndChase();
+        yield return null;
 
         Party.LookAt(Entity.Direction.West);
         // Reward is 100 times the party's HP fraction, rounded up. For example, 0.456 gives 46,
@@ -460,6 +460,80 @@ public partial class SchoolDWEvents : Node, IEvent
         yield return CameraController.WaitTransition(Main.colorClearB, 30);
         SaveFile.AddFlag(SaveFile.Flags.KanakoPencellerComment);
         SaveFile.AddFlag(SaveFile.Flags.PencellerMinigameCompletedOnce);
+    }
+    /// <summary>
+    /// Drops entities[id] from above onto its spot, then shakes the camera with the given
+    /// intensity for shakeTime.
+    /// </summary>
+    IEnumerator FallingAnim(int id, int intensity, int shakeTime)
+    {
+        Entity e = entities[id];
+        Vector2 end = e.GlobalPosition;
+        Vector2 start = end + Vector2.Up * 200;
+        e.Visible = true;
+        for (float t = 0; t <= 20; t += Main.deltaTime)
+        {
+            e.GlobalPosition = start.Lerp(end, Mathf.Min(t / 20, 1));
+            yield return null;
+        }
+        e.GlobalPosition = end;
+        CameraController.Shake(shakeTime, intensity);
+    }
+
+    /// <summary>
+    /// Clover fires at the target until the routine is stopped.
+    /// </summary>
+    IEnumerator CloverShoot(Entity target, Entity clover)
+    {
+        for (;;)
+        {
+            yield return Coroutine.Wait(20);
+            Audio.PlaySound("snd_arrow.wav");
+            Main.Particle("ShootHit", target.GlobalPosition + (clover.GlobalPosition - target.GlobalPosition).Normalized() * 10);
+            target.Shake(5);
+        }
+    }
+
+    /// <summary>
+    /// Bearing's voice in bursts that space out as the laugh winds down.
+    /// </summary>
+    IEnumerator BearingLaugh()
+    {
+        AudioStreamPlayer laugh = new();
+        float volume = 1;
+        TextSystem.AssignBleep("Bearing", ref volume, laugh);
+        AddChild(laugh);
+        for (float gap = 6; gap < 40; gap *= 1.3f)
+        {
+            laugh.Play();
+            yield return Coroutine.Wait(gap);
+        }
+        laugh.QueueFree();
+    }
+
+    /// <summary>
+    /// Walks the chasers to their slots on the chase, hands them to it to carry, and gives the
+    /// camera back to the player.
+    /// </summary>
+    IEnumerator PrepareChase(SchoolDWChase chase, Entity[] chasers)
+    {
+        Vector2[] from = new Vector2[chasers.Length];
+        for (int i = 0; i < chasers.Length; i++)
+        {
+            from[i] = chasers[i].GlobalPosition;
+            chasers[i].currentAnim = Entity.Animations.Walk;
+        }
+        for (float t = 0; t <= 60; t += Main.deltaTime)
+        {
+            for (int i = 0; i < chasers.Length; i++)
+                chasers[i].GlobalPosition = from[i].Lerp(chase.pos[i].GlobalPosition, Mathf.Min(t / 60, 1));
+            yield return null;
+        }
+        for (int i = 0; i < chasers.Length; i++)
+            chasers[i].Reparent(chase);
+        chase.entities = chasers;
+        CameraController.instance.follow = Player.entity;
+        Player.instance.ResetFollowStep();
     }
     #endregion
 }

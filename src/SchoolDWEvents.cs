@@ -14,6 +14,9 @@ using Godot;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
 public partial class SchoolDWEvents : Node, IEvent {
+	[Export] public Entity[] entities;
+	[Export] public Node2D[] objects;
+
 	/// <summary>
 	/// Cutscene after the chase in the dark school. Branches on the last prompt answer: 0 takes the
 	/// flee path, any other value takes the fight path. Both paths end in a fade to black and a
@@ -239,5 +242,18 @@ public partial class SchoolDWEvents : Node, IEvent {
 		Room.LoadRoom(Room.IDs.SchoolDWLake);
 		yield return null;
 		Main.inEvent = Coroutine.Start(LakeFallEvent());
+	}
+
+	/// <summary>
+	/// Runs in the lake room after this node's room is gone, so it only touches the party: they
+	/// come to on the shore under the fade in.
+	/// </summary>
+	static IEnumerator LakeFallEvent() {
+		CameraController.instance.follow = Player.entity;
+		Party.StopMoving();
+		Party.LookAt(Entity.Direction.South);
+		yield return CameraController.WaitTransition(Main.colorClearB, 60);
+		yield return TextSystem.Routine("LakeFall");
+		Player.instance.ResetFollowStep();
 	}
 }
