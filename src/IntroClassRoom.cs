@@ -169,6 +169,38 @@ public partial class IntroClassRoom : Node2D, IEvent
 		Player.instance.canInput = true;											//DeltaTarg Line 173
 	}
 
+	/// <summary>
+	/// In the corridor Sadie and Gizmo come out of the door to the marker, talk with Kanako and
+	/// the player, and go back in.
+	/// </summary>
+	IEnumerator CorridorEvent()
+	{
+		yield return CameraController.Pan(marker.GlobalPosition, 0.75f);
+
+		Audio.PlaySound("snd_dooropen_ch1.wav", 1, 1, false);
+		door.Visible = false;
+		Vector2 doorPos = sadie.GlobalPosition;
+		sadie.DoAutoMove(marker.GlobalPosition, 1, Entity.Animations.Walk, Entity.Animations.Idle);
+		yield return gizmo.WaitAutoMove(marker.GlobalPosition + Vector2.Right * 20, 1);
+		while (sadie.moving != null) { yield return null; }
+		sadie.LookAt(Player.entity.GlobalPosition, false, DiagonalMove.DownDir.None);
+		gizmo.LookAt(Player.entity.GlobalPosition, false, DiagonalMove.DownDir.None);
+		kanako.LookAt(sadie.GlobalPosition, false, DiagonalMove.DownDir.None);
+
+		yield return TextSystem.Routine("IntroCorridor1");
+
+		sadie.DoAutoMove(doorPos, 1, Entity.Animations.Walk, Entity.Animations.Idle);
+		yield return gizmo.WaitAutoMove(doorPos, 1);
+		while (sadie.moving != null) { yield return null; }
+		sadie.QueueFree();
+		gizmo.QueueFree();
+		door.Visible = true;
+		Audio.PlaySound("snd_doorclose_ch1.wav", 1, 1, false);
+
+		yield return TextSystem.Routine("IntroCorridor2", kanako);
+		yield return CommonEvents.EndRoutine();
+	}
+
 	public void StartCorridorEvent()
 	{
 		// Stops the player first so no walk carries into the corridor cutscene.

@@ -58,7 +58,87 @@ public partial class IntroScene : Node2D
 
 	private static readonly AudioStream step = GD.Load<AudioStream >("res://Audio/Sounds/snd_step1.wav");
 
+	/// <summary>
+	/// Steps forward it takes before the outlaw comes out.
+	/// </summary>
+	private const int outlawSteps = 2;
+
+	/// <summary>
+	/// Types the text a character every other frame, makes the outlaw's call pulse and hands the
+	/// menu to the player while the cursor shows and no step is playing.
+	/// </summary>
+	public override void _Process(double delta)
+	{
+		if (text.VisibleRatio < 1 && (textDelay = !textDelay))
+		{
+			text.VisibleCharacters++;
+			bleeps.Play();
+		}
+		if (call.Visible)
+		{
+			kCall += Main.deltaTime;
+			call.Modulate = Main.colorWhite.Lerp(Main.colorYellow, (Mathf.Sin(kCall * 0.1f) + 1) / 2);
+		}
+		if (soul.Visible && busy?.done != false)
+		{
+			MenuInput();
+		}
+	}
+
 	#region Coroutines
+	/// <summary>
+	/// The dream before the first day: the road fades in, the player walks until the outlaw steps
+	/// out, and once the player draws on him the shot ends the dream in black and the day starts.
+	/// </summary>
+	private IEnumerator Cutscene()
+	{
+		call.Visible = false;
+		outlaw.Visible = false;
+		for (int i = 0; i < gun.Length; i++)
+		{
+			gun[i].Visible = false;
+		}
+		for (float t = 0; t < 60; t += Main.deltaTime)
+		{
+			box.Modulate = treeHolder.Modulate = Main.colorClear.Lerp(Main.colorWhite, t / 60);
+			yield return null;
+		}
+		box.Modulate = treeHolder.Modulate = Main.colorWhite;
+		baseText = texts[0];
+		UpdateButtons(true);
+
+		while (steps < outlawSteps || busy?.done == false)
+		{
+			yield return null;
+		}
+		state = 1;
+		Audio.PlaySound("snd_weaponpull.wav");
+		outlaw.Visible = true;
+		outlaw.Play();
+		call.Visible = true;
+		baseText = texts[1];
+		menu = 0;
+		option = 0;
+		UpdateButtons(true);
+
+		// MenuInput sets state 3 when the first button is picked with the outlaw there.
+		while (state != 3)
+		{
+			yield return null;
+		}
+		Deselect();
+		text.Text = "";
+		call.Visible = false;
+		for (int i = 0; i < gun.Length; i++)
+		{
+			gun[i].Visible = true;
+		}
+		yield return Coroutine.Wait(30);
+		Audio.PlaySound("snd_curtgunshot.ogg");
+		yield return CameraController.WaitTransition(Main.colorBlack, 60);
+		QueueFree();
+		Main.inEvent = Coroutine.Start(IntroClassRoom.FirstEvent());
+	}
 
 	private IEnumerator TreeAnim(int amt = 1, float time = 60, bool updateButtons = false)
 	{
