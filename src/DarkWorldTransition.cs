@@ -89,7 +89,7 @@ public partial class DarkWorldTransition : Control
         }
         // Added before LoadRoom so the flag is already set while the target room loads.
         SaveFile.AddFlag(SaveFile.Flags.IsInDW);
-        Room.LoadRoom(target, fast);
+        Room.LoadRoom(target, true);
         CameraController.instance.GlobalPosition = animPoint;
         
         Color fadeColor;

@@ -16,6 +16,8 @@ public partial class EventController : Node {
 		if (events == null){
 			events = new();
 			foreach (EventPart e in GetChildren()){
+				// Parts such as MoveTo read the controller's entities through parent.
+				e.parent = this;
 				events.Add(e);
 			}
 		}
