@@ -79,6 +79,30 @@ public partial class BearFortDuoMinigame : EventCaller
             area.SetMeta(parent.ballTag, obj);
         }
 
+        /// <summary>
+        /// Flies the ball along its arc; a ball that lands unshot is deleted. A deleted ball fades
+        /// over 10 units, Delete having reset current, and then leaves the list.
+        /// </summary>
+        public void Update()
+        {
+            current += Main.deltaTime;
+            if (delete)
+            {
+                obj.Modulate = Main.colorWhite.Lerp(Main.colorClear, current / 10);
+                if (current >= 10)
+                {
+                    obj.QueueFree();
+                    parent.balls.Remove(this);
+                }
+                return;
+            }
+            obj.GlobalPosition = Common.Beizier(start, mid, target, current / time);
+            if (current >= time)
+            {
+                Delete();
+            }
+        }
+
         public void Delete()
         {
             delete = true;

@@ -526,6 +526,75 @@ public partial class FightingGame : Node2D
 			Damage(1, other.GetMeta(hitbox).AsInt32Array(), projType);
 		}
 	}
+	/// <summary>
+	/// hit is the hitbox payload: damage, then knockback ticks. A block takes a fifth of the damage
+	/// and block-stun instead of knockback; hyper armor takes the damage without being interrupted.
+	/// Melee hits on the opponent charge TP and the combo count, projectiles do neither.
+	/// </summary>
+	void Damage(int id, int[] hit, bool projectile)
+	{
+		// Hits that land during a round call or after a knockout are ignored.
+		if (!active || busy?.done == false) return;
+		FigherData d = data[id];
+		if (d.block)
+		{
+			d.hp -= hit[0] / 5f;
+			d.stun = hit[1] / 2f;
+			Audio.PlaySound("snd_damage.wav", 1, 0.6f);
+		}
+		else
+		{
+			d.hp -= hit[0];
+			d.armorBuildup += hit[0];
+			fighters[id].Modulate = Main.colorRed;
+			Audio.PlaySound("snd_damage.wav");
+			if (d.hyperArmor <= 0)
+			{
+				Coroutine.Stop(d.move);
+				d.knockback = hit[1];
+				fighters[id].anim.Play(anims[Animations.Hurt]);
+				// Too much damage in a short time grants hyper armor, so no combo goes on forever.
+				if (d.armorBuildup >= armorLimit)
+				{
+					d.hyperArmor = armorLimit;
+					d.armorTime = 0;
+				}
+			}
+		}
+		if (id == 1 && !projectile)
+		{
+			tp = Mathf.Min(tp + hit[0], 100);
+			combo++;
+			comboTime = 60;
+		}
+		if (d.hp <= 0) busy = Coroutine.Start(KnockOut(id));
+	}
+	private const int armorLimit = 40;
+	/// <summary>
+	/// The opponent down before round 3 starts the next round; otherwise the game ends, lost when
+	/// the player was the one knocked out.
+	/// </summary>
+	IEnumerator KnockOut(int id)
+	{
+		StopRoutines();
+		for (int i = 0; i < 2; i++) fighters[i].Velocity = Vector2.Zero;
+		fighters[id].anim.Play(anims[Animations.Hurt]);
+		CameraController.Shake(15, 2);
+		Audio.PlaySound("snd_bell_ch1.wav");
+		// Each round won leaves the opponent smoking a little more; Reset puts these out.
+		if (id == 1) ((CpuParticles2D)fighters[1].extras[round]).Emitting = true;
+		for (float i = 0; i < 60; i += Main.deltaTime) yield return null;
+		if (id == 1 && round < 3)
+		{
+			round++;
+			yield return IntroStuff();
+			yield break;
+		}
+		lost = id == 0;
+		yield return Reset();
+		active = false;
+		EmitSignal(SignalName.OnEnd);
+	}
 	void StopRoutines()
 	{
 		Coroutine.Stop(healing);

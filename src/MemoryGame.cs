@@ -55,10 +55,14 @@ public partial class MemoryGame : Node2D
 		// Scramble order
 		int[] shuffled = order.OrderBy(x => Guid.NewGuid()).ToArray();
 
-		// Assign values to cards
+		// Assign values to cards; a rematch also starts from face-down cards and an empty record.
+		flipped.Clear();
+		last = null;
 		for (int i = 0; i < cards.Count && i < shuffled.Length; i++)
 		{
-			cards[i].value = shuffled[i].ToString();
+			cards[i].id = shuffled[i];
+			cards[i].flipped = false;
+			cards[i].sprite.Frame = 0;
 		}
 
 		result = false;
@@ -66,10 +70,10 @@ public partial class MemoryGame : Node2D
 		Tween tween = GetTree().CreateTween().SetParallel();
 		tween.TweenProperty(this, "modulate", Colors.White, 2f);
 		// The 2.5 s wait covers the 2 s fade plus a 0.5 s margin.
-		var task = Main.Wait(2.5f);
+		var task = Coroutine.Wait(150);
 
-		// Wait for messages to end
-		if (Main.textbox != null) Main.textbox.DestroyTextbox();
+		// Any box still open is closed.
+		if (TextSystem.instance.Visible) TextSystem.End();
 
 		yield return task;
 
@@ -86,21 +90,18 @@ public partial class MemoryGame : Node2D
 		string diag = won ? winDiag : loseDiag;
 		result = won;
 
-		yield return StartCoroutine(Main.main.Textbox(diag));
-		yield return new WaitUntil(() => Main.textbox == null);
+		TextSystem.GetText(diag);
+		while (TextSystem.instance.Visible) yield return null;
 
 		// Runs only after the textbox has closed.
-		Main.NextSong(music);
+		Audio.ChangeMusic(music);
 		EmitSignal(SignalName.EndGameSignal);
 
-		float gameTime = Main.Instance().time;
-		while ((gameTime + 1) > Main.Instance().time) yield return null;
+		yield return Coroutine.Wait(60);
 
 		Tween tween = GetTree().CreateTween().SetParallel();
 		tween.TweenProperty(this, "modulate", Main.colorClear, 0.5f);
-		float fadeTime = Main.Instance().time;
-		while ((fadeTime + 0.5f) > Main.Instance().time) yield return null;
-
-		QueueFree();
+		// The board stays in the room, hidden, for the rematches PenGuyEvents offers.
+		yield return Coroutine.Wait(30);
 	}
 }

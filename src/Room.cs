@@ -295,6 +295,20 @@ public partial class Room : Node2D
 		}
 	}
 	
+	/// <summary>
+	/// Fades a tile layer out and switches it off, so a barrier drawn in tiles stops colliding.
+	/// </summary>
+	public IEnumerator DoTileCollider(int layer)
+	{
+		Color start = tileMap.GetLayerModulate(layer);
+		for (float i = 0; i < 30; i += Main.deltaTime)
+		{
+			tileMap.SetLayerModulate(layer, start.Lerp(Main.colorClear, i / 30));
+			yield return null;
+		}
+		tileMap.SetLayerEnabled(layer, false);
+	}
+	
 	public static void SpawnFollowers()
 	{
 		if (SaveFile.current.followers.Count > 0)
