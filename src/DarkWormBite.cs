@@ -60,7 +60,7 @@ public partial class DarkWormBite : Node
    public override void _EnterTree()
    {
       foreach (var t in warning)
-         t.SetActive(false);
+         Main.SetActive(t, false);
    }
 
 
@@ -68,7 +68,7 @@ public partial class DarkWormBite : Node
    {
       // Worm 0 is always the enemy that called the active board.
       entities[0] = BattleDR.current.activeBoard.caller.entity;
-      cd = new[]
+      cd = new float[]
       {
          GD.RandRange(30, 80), GD.RandRange(30, 80)
       };
@@ -141,7 +141,7 @@ public partial class DarkWormBite : Node
                   state[i] = 1;
                   cd[i] = 30f;
 
-                  warning[i].SetActive(true);
+                  Main.SetActive(warning[i], true);
                   warning[i].GlobalPosition = new Vector2(entities[i].GlobalPosition.X, warning[i].GlobalPosition.Y);
                   continue;
                }
@@ -186,7 +186,7 @@ public partial class DarkWormBite : Node
 
                if (cd[i] > 0f) continue;
                
-               warning[i].SetActive(false);
+               Main.SetActive(warning[i], false);
                Audio.PlaySound(attackSound);
                
                entities[i].anim.Play(biteAnim);

@@ -330,9 +330,8 @@ public partial class Fish : Node2D
 		BattleDR.ShowFloatingText(Texts.common[122], cast.GlobalPosition);
 		combo = 0;
 		state = State.Casting;
-		// Index 0 is assumed to be the hooked fish, because all others were set to flee and
-		// removed before the reel ends.
-		RemoveFish(0);
+		// Fish set to flee may still be in the list, so the hooked one is looked up.
+		RemoveFish(fishes.IndexOf(fishing));
 		fishing = null;
 		CancelReel();
 		if (SaveFile.HasFlag(SaveFile.Flags.KanakoFollowing))
@@ -581,7 +580,7 @@ public partial class Fish : Node2D
 				text2[0].portrait = "Fish" + fishing.type.ToString();
 				// Removed before the dialogue, but fishing is still read below for the save
 				// record, so it must be cleared only afterwards.
-				RemoveFish(0);
+				RemoveFish(fishes.IndexOf(fishing));
 				if (SaveFile.HasFlag(SaveFile.Flags.KanakoFollowing))
 				{
 					Party.party[1].oEntity.anim.Play("SitHappy");

@@ -49,13 +49,15 @@ public partial class FoxSpecial:Node2D
         shapes[0].GetParent().ProcessMode = ProcessModeEnum.Always;
         }
 
-    Coroutine routine;
+    IEnumerator routine;
+    // This pattern counts its timers in seconds, while Main.deltaTime counts 60ths of one.
+    static float Seconds => Main.deltaTime / 60f;
 
     private IEnumerator DashAttack()
         {
-        // RandFloat(-200f) is added to the sign of the fox's start X before taking the sign, so
-        // the start side only tips the result when the random part is small.
-        int dir = Math.Sign(Main.RandFloat(-200f) + Math.Sign(startP.X));
+        // A random value in -200..200 is added to the sign of the fox's start X before taking the
+        // sign, so the start side only tips the result when the random part is small.
+        int dir = Math.Sign(Main.RandomRange(-200f, 200f) + Math.Sign(startP.X));
         Node2D tempWarning = NewBullet(warning, fox.GlobalPosition + (Vector2.Right * 24f) * -dir);
         Vector2 foxPos = fox.GlobalPosition;
         float t = -0.5f;
@@ -73,19 +75,19 @@ public partial class FoxSpecial:Node2D
             // Successive lifetimes are 2.5, 2.75, 3 and 3.25 seconds, matching the 12-frame spawn
             // spacing.
             t += 0.25f; //-0.5, -0.25, 0, 0.25 so it's perfect :)
-            yield return new WaitForFrames(12);
+            for (float f = 0; f < 12; f += Main.deltaTime) yield return null;
             }
         GlobalPosition = foxPos;
-        yield return new WaitForSeconds(0.2f);
+        for (float f = 0; f < 12; f += Main.deltaTime) yield return null;
 
         tempWarning.QueueFree();
         // instantly warp to the warned position without fading :)
         fox.GlobalPosition -= new Vector2(100f * dir, 0f);
         fox.Modulate = Main.colorWhite;
 
-        CameraController.Transition(new Color("363636ff"), 0.5f, Easings.BackOut, new Color("000000ff"));
+        CameraController.Transition(new Color("363636ff"), 30, startColor: new Color("000000ff"));
 
-        GetTree().CallGroup("follow", "set", "Position", new Vector2(0f, 0f));
+        GetTree().CallGroup("follow", "set", Node2D.PropertyName.Position, new Vector2(0f, 0f));
         // Only circles inside the board, inset 19 units from each edge, are fired.
         Node2D[] bullets = GetTree().GetNodesInGroup("circle").Cast<Node2D>().ToArray();
         for (int i = 0; i < bullets.Length; i++)
@@ -99,15 +101,15 @@ public partial class FoxSpecial:Node2D
             }
         foreach(CollisionShape2D shape in shapes)
             shape.Disabled = false;
-        AudioEngine.PlayBattleSound("punch_a");
+        Audio.PlaySound("punch_a.wav");
         CameraController.Shake(3f, 0.1f);
 
-        yield return new WaitForSeconds(1f);
+        for (float f = 0; f < 60; f += Main.deltaTime) yield return null;
 
         NewBullet(warning, foxPos + new Vector2(40f * -dir, -15f)).GlobalPosition = GlobalPosition;
         NewBullet(circleSmall, foxPos + new Vector2(40f * -dir, -15f)).GlobalPosition = GlobalPosition;
-        yield return new WaitForSeconds(1f);
-        AudioEngine.PlayBattleSound("cannon");
+        for (float f = 0; f < 60; f += Main.deltaTime) yield return null;
+        Audio.PlaySound("cannon.wav");
         CameraController.Shake(10f, 0.5f);
         AddChild(blueRing.Duplicate());
         // The duplicate was just added, so it is the last child.
@@ -121,7 +123,7 @@ public partial class FoxSpecial:Node2D
         // Scale grows by 4 per second, so reaching 10 takes about 2.5 seconds from scale 1.
         while(blue.Scale.X < 10f)
             {
-            blue.Scale += new Vector2(4f * (float)Main.deltaTime, 4f * (float)Main.deltaTime);
+            blue.Scale += new Vector2(4f * Seconds, 4f * Seconds);
             yield return null;
             }
         DWMenu.instance.bulletBoard.SelfModulate = Main.colorWhite;
@@ -131,12 +133,8 @@ public partial class FoxSpecial:Node2D
         bulletTime = 2f;
         GlobalPosition = foxPos;
         blue.Visible = false;
-        // When MainBG.freeze is set, the state reset to 0 above stands and cd is set to 15.
-        if (!MainBG.freeze)
-            state = 4;
-        else
-            cd = 15f;
-        yield return new WaitForFrames(1);
+        state = 4;
+        yield return null;
         fox.GlobalPosition = new Vector2(0f, -63f);
         fox.Modulate = Main.colorClear;
 
@@ -173,7 +171,7 @@ public partial class FoxSpecial:Node2D
                 if(!BattleDR.current.allowAttack)
                     startDelay = 20f;
                 if (startDelay > 0f)
-                    startDelay -= Main.deltaTime;
+                    startDelay -= Seconds;
                 else
                     {
                     state = 2; // skip the dumb bullets, start with the alleyway, this way the player can dodge the actual threatening bullets
@@ -184,7 +182,7 @@ public partial class FoxSpecial:Node2D
             case 1: // dumb bullets (technically unused lmao)
                 if (bulletTime > 0f)
                     {
-                    bulletTime -= Main.deltaTime;
+                    bulletTime -= Seconds;
                     return;
                     }
                 state = 2;
@@ -194,7 +192,7 @@ public partial class FoxSpecial:Node2D
             case 2: // pre alleyway
                 if (cd > 0f)
                     {
-                    cd -= Main.deltaTime;
+                    cd -= Seconds;
                     return;
                     }
                 // cd is pushed to -100 so this block runs once per countdown; each branch that
@@ -238,7 +236,7 @@ public partial class FoxSpecial:Node2D
             case 3: // alleyway
                 if (bulletTime > 0f)
                     {
-                    bulletTime -= Main.deltaTime;
+                    bulletTime -= Seconds;
                     return;
                     }
                 bulletTime = 0f;
@@ -254,21 +252,20 @@ public partial class FoxSpecial:Node2D
                     }
                 // Moves by a fraction of the gap to the soul each frame; the negative divisor
                 // makes it move away from the soul.
-                fox.GlobalPosition += (BattleDR.current.soul.GlobalPosition - fox.GlobalPosition) * (float)(Main.deltaTime / -0.01f);
+                fox.GlobalPosition += (BattleDR.current.soul.GlobalPosition - fox.GlobalPosition) * (Seconds / -0.01f);
                 for (int i = 0; i < fireBullets.Length; i++)
-                    fireBullets[i].Rotation -= (float)(Math.PI / 8f * Main.deltaTime);
+                    fireBullets[i].Rotation -= (float)(Math.PI / 8f * Seconds);
                 break;
             case 4:
                 if (cd > 0f)
                     {
-                    cd -= Main.deltaTime;
+                    cd -= Seconds;
                     return;
                     }
                 if (routine != null)
                     {
                     if (!routine.MoveNext())
                         {
-                        routine.Dispose();
                         routine = null;
                         }
                     }
@@ -277,7 +274,7 @@ public partial class FoxSpecial:Node2D
                     // Iterates backwards so RemoveAt does not shift entries not yet visited.
                     for(int i = bombs.Count - 1; i > -1; i--)
                         {
-                        bombTime[i] -= (float)Main.deltaTime;
+                        bombTime[i] -= Seconds;
                         if(bombTime[i] <= 0f)
                             {
                             bombs[i].QueueFree();

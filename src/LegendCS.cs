@@ -13,14 +13,14 @@ public partial class LegendCS : Sprite2D
 		// Needs at least two exported sprites, or indexing throws.
 		sprites[1].Visible = false;
 		Modulate = Main.colorClear;
-		// Runs on every tree entry, so re-entering starts another routine.
-		routine = Coroutine.Start(Routine());
+		// Runs on every tree entry, so re-entering starts another routine; it ends with the node.
+		routine = Coroutine.Start(Routine(), this);
 	}
 
 	private IEnumerator Routine()
 	{
-		float startTime = (float)Main.timeInSecs;
-		while (startTime + 1f > (float)Main.timeInSecs)
+		float startTime = (Time.GetTicksMsec() / 1000f);
+		while (startTime + 1f > (Time.GetTicksMsec() / 1000f))
 			yield return null;
 
 		float duration = 2f;
@@ -37,12 +37,12 @@ public partial class LegendCS : Sprite2D
 
 		while (true)
 		{
-			startTime = (float)Main.timeInSecs;
+			startTime = (Time.GetTicksMsec() / 1000f);
 			// Each phase lasts duration/2, so duration 2 gives one-second fades; t runs from 0
 			// toward 1 and never reaches 1 inside the loop.
-			while (startTime + duration/2f > (float)Main.timeInSecs)
+			while (startTime + duration/2f > (Time.GetTicksMsec() / 1000f))
 			{
-				float t = ((float)Main.timeInSecs - startTime)/(duration/2);
+				float t = ((Time.GetTicksMsec() / 1000f) - startTime)/(duration/2);
 				start = sprite.Modulate;
 				start.A = t;
 				sprite.Modulate = start;
@@ -62,10 +62,10 @@ public partial class LegendCS : Sprite2D
 				sprite.Modulate = sprite.Modulate with { A = 0f };
 			}
 
-			startTime = (float)Main.timeInSecs;
-			while (startTime + duration/2f > (float)Main.timeInSecs)
+			startTime = (Time.GetTicksMsec() / 1000f);
+			while (startTime + duration/2f > (Time.GetTicksMsec() / 1000f))
 			{
-				float t = ((float)Main.timeInSecs - startTime)/(duration/2);
+				float t = ((Time.GetTicksMsec() / 1000f) - startTime)/(duration/2);
 				end = sprite.Modulate;
 				end.A = 1f - t;
 				sprite.Modulate = end;

@@ -37,26 +37,26 @@ public partial class PencellerSolo : Node
 
 	IEnumerator Routine(float delay, int i)
 	{
-		yield return new WaitForSeconds(delay);
+		yield return Coroutine.Wait(delay);
 
 		MoveAhead bullet = bulletPrefab.Instantiate<MoveAhead>().With(x => x.index = 15 - i);
 
-		audio.PlaySound(appearSound);
+		Audio.PlaySound(appearSound);
 
-		Main.MoveChild(bullet, this);
+		AddChild(bullet);
 
 		// Offset starts equal to rand, so the first pass takes the shoot branch at once.
-		float rand = Common.RandomRange(1, 3) * MathF.Tau / 4f, offset = rand, spd = 0.1f;
+		float rand = Main.RandomRange(1, 3) * MathF.Tau / 4f, offset = rand, spd = 0.1f;
 		while (bullet != null)
 		{
 			// shoot
 			if (offset != rand)
 			{
-				// choose the nearest soul
-				Node2D soul = DWMenu.instance.souls.Best(x => x.GlobalPosition.DistanceTo(((Node2D)bullet).GlobalPosition));
+				// aim at the soul
+				Node2D soul = BattleDR.current.soul;
 
 				// angle offset is based on the position of the soul (narrower gaps should be more to the center)
-				float snap = ((Node2D)bullet).AngleToward(soul.GlobalPosition).Snapped(rand);
+				float snap = Mathf.Snapped(((Node2D)bullet).GlobalPosition.AngleToPoint(soul.GlobalPosition), rand);
 				offset = Mathf.LerpAngle(offset, snap % MathF.Tau, Main.deltaTime * spd);
 				// Turning speeds up the longer the bullet aims, and drops back to 0.1 after each
 				// shot.
@@ -65,13 +65,13 @@ public partial class PencellerSolo : Node
 			}
 			else
 			{
-				rand = Common.RandomRange(2, 5) * MathF.Tau / 6f;
+				rand = Main.RandomRange(2, 5) * MathF.Tau / 6f;
 
-				audio.PlaySound(shootSound);
+				Audio.PlaySound(shootSound);
 
 				Node n = bullet.Duplicate();
 				MoveAhead p = n as MoveAhead;
-				Main.MoveChild(p, bullet);
+				bullet.AddSibling(p);
 				p.Fade(rand);
 				p.index = 15 - i;
 
@@ -87,7 +87,7 @@ public partial class PencellerSolo : Node
 				spd = 0.1f;
 			}
 
-			yield return new WaitForNone();
+			yield return null;
 		}
 	}
 }

@@ -83,7 +83,7 @@ public partial class SchoolDWBridgeChase : Node2D
 
    IEnumerator StartEvent()
    {
-      Party.MoveTo(Party.GetPosFromNode(movePos[0]), 0.75f, dir: Entity.Direction.West, align: Entity.AlignDir.Vertical);
+      Party.MoveTo(Party.GetPosFromNode(movePos[0]), 0.75f, true, Entity.Direction.West, Entity.AlignDir.Vertical);
       while (!Party.IsStopped())
       {
          yield return null;

@@ -177,8 +177,8 @@ public partial class TosterRockets : Node2D
 
         entity.GlobalPosition = GlobalPosition + Vector2.Up * 200;
         entity.anim.Play("LaughFront");
-        entity.extras[5].Play("Front");
-        entity.extras[4].Visible = true;
+        ((AnimationPlayer)entity.extras[5]).Play("Front");
+        ((CanvasItem)entity.extras[4]).Visible = true;
         pos = GlobalPosition + Vector2.Up * 60;
         spos = entity.GlobalPosition;
     }
@@ -252,7 +252,7 @@ public partial class TosterRockets : Node2D
     {
         // One volley in five uses the mirrored tilt pattern.
         bool left = GD.RandRange(0, 4) == 0;
-        float offset = GD.RandRange(-0.05f, 0.05f);
+        float offset = Main.RandomRange(-0.05f, 0.05f);
         for (int i = 0; i < 3; i++)
         {
             MoveAhead bullet = BattleDR.NewBullet(this.bullet, entity.GlobalPosition + origins[i], offset: offset);
@@ -261,8 +261,8 @@ public partial class TosterRockets : Node2D
             bulletData.obj = bullet;
             // Maps the three origins to a tilt side, so the outer rockets splay apart and the top
             // one picks a side per pattern.
-            if (left) { bulletData.SetUp(i < 2 ? !i.ToBool() : true); }
-            else { bulletData.SetUp(i > 1 ? i.ToBool() : false); }
+            if (left) { bulletData.SetUp(i < 2 ? !System.Convert.ToBoolean(i) : true); }
+            else { bulletData.SetUp(i > 1 ? System.Convert.ToBoolean(i) : false); }
             bulletData.parent = this;
 
             bullets.Add(bulletData);
@@ -277,6 +277,6 @@ public partial class TosterRockets : Node2D
 
     public override void _ExitTree()
     {
-        entity.extras[4].Visible = false;
+        ((CanvasItem)entity.extras[4]).Visible = false;
     }
 }
