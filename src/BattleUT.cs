@@ -35,6 +35,7 @@ public partial class BattleUT : Node2D
 	public int option;
 	public int turns;
 	int maxOption;
+	int command;
 	int currentActor;
 	int lastMes;
 	bool textSound;
@@ -146,6 +147,7 @@ public partial class BattleUT : Node2D
 		switch (state)
 		{
 			case State.MAIN:
+				command = option;
 				actor.selectedAction = [option, -1];
 				ShowList(State.TARGET);
 				break;
@@ -225,6 +227,8 @@ public partial class BattleUT : Node2D
 	void NextActor()
 	{
 		partyHUDs[currentActor].Update();
+		// The cursor goes back to the command just used.
+		option = command;
 		currentActor++;
 		if (currentActor < party.Count)
 		{
@@ -449,7 +453,7 @@ public partial class BattleUT : Node2D
 	public void ClearText()
 	{
 		mainText.Text = "";
-		mainText.VisibleRatio = 0;
+		mainText.VisibleRatio = 1;
 		textSound = false;
 		TextSystem.bleepPlayer.Stop();
 	}
