@@ -297,7 +297,7 @@ public class Acts
     /// Closes a battle-memory fight. If a text box is already open, it only waits for the current
     /// busy routine and skips the ending sequence.
     /// </summary>
-    public IEnumerator EndBattleMem(Battlers target)
+    public IEnumerator EndBattleMem(Battlers target = null)
     {
         if (TextSystem.instance.Visible)
         {
@@ -3028,7 +3028,7 @@ public class Acts
         Audio.PlaySound("snd_jump_ch1.wav");
         for (float i = 0, time = 30; i <= time + 1; i += Main.deltaTime)
         {
-            testObj.RotationDegrees = testObj.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y));
+            testObj.RotationDegrees = Mathf.RadToDeg(testObj.GlobalPosition.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y)));
             Vector2 f = target.center + target.entity.GlobalPosition;
             float d = 100f;
             Vector2 ap = BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y);
@@ -3049,7 +3049,7 @@ public class Acts
             stoppedBefore = true;
         for (float i = 0, time = 60; i <= time + 1; i += Main.deltaTime)
         {
-            testObj.RotationDegrees = testObj.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-160, 0));
+            testObj.RotationDegrees = Mathf.RadToDeg(testObj.GlobalPosition.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-160, 0)));
             Vector2 f = target.center + target.entity.GlobalPosition;
             float d = 100f;
             Vector2 ap = BattleDR.current.GlobalPosition + new Vector2(-160, 0);

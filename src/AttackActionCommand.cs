@@ -78,8 +78,8 @@ public partial class AttackActionCommand : Sprite2D
                 }
                 if (linked.selectedAction[1] < BattleDR.current.enemies.Count)
                 {
-                    Main.Particle("AttackShine", linked.atkPartOffset, linked.entity);
-                    Main.Particle(Party.party[linked.internalID].hitPart, BattleDR.current.enemies[linked.selectedAction[1]].GetCenter(), BattleDR.current.enemies[linked.selectedAction[1]].entity);
+                    Main.Particle("AttackShine", linked.atkPartOffset, parent: linked.entity);
+                    Main.Particle(Party.party[linked.internalID].hitPart, BattleDR.current.enemies[linked.selectedAction[1]].GetCenter(), parent: BattleDR.current.enemies[linked.selectedAction[1]].entity);
                 }
                 crit = true;
             }

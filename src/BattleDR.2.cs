@@ -83,6 +83,65 @@ public partial class BattleDR : Node2D
 		UpdateDiag();
 	}
 
+	/// <summary>
+	/// Moves the battle on by state: the next member's choice, the menus while one chooses, and the
+	/// acts, the attacks, the enemies' turn and the turn's end as routines, one after the other.
+	/// </summary>
+	public override void _Process(double delta)
+	{
+		if (inputCD > 0f)
+		{
+			inputCD -= Main.deltaTime;
+		}
+		// Nothing moves before the intro is over or once the battle ends, and an event or text box
+		// holds the turn until it is done.
+		if (!started || isEnding)
+		{
+			return;
+		}
+		bool choosing = state is State.PlayerTurn or State.SelectTarget or State.SelectAct or State.SelectSkill or State.SelectItem;
+		bool talking = diag?.Count > 0;
+		Party.ShowBattleCommands(choosing && !talking ? currentActor : -1);
+		if (busy?.done == false || events?.done == false || TextSystem.instance.Visible)
+		{
+			return;
+		}
+		switch (state)
+		{
+			case State.Next:
+				NextActor();
+				break;
+			case State.DoSpells:
+			case State.DoAttack:
+			case State.DoEnemy:
+			case State.EndTurn:
+				if (action?.done == false)
+				{
+					break;
+				}
+				// An event that cleared the field mid-turn leaves the phases nothing to do.
+				if (forceEnd)
+				{
+					busy = Coroutine.Start(EndBattle());
+					break;
+				}
+				action = Coroutine.Start(state switch
+				{
+					State.DoSpells => DoSpells(),
+					State.DoAttack => DoAttack(),
+					State.DoEnemy => DoEnemy(),
+					_ => EndTurn()
+				});
+				break;
+			default:
+				if (choosing && !talking && inputCD <= 0f)
+				{
+					MenuInput();
+				}
+				break;
+		}
+	}
+
 	public void ActionHasEnded()
 	{
 		EmitSignal(SignalName.ActionHasEndedSignal);
@@ -293,10 +352,10 @@ public partial class BattleDR : Node2D
 			SaveFile.current.values[7]++;
 			for (int k = 0; k < SaveFile.current.activeParty.Count; k++)
 			{
-				Party.party[SaveFile.current.activeParty[k]].AddBonus(onlyHP: false, 5, 10, 5);
+				Party.party[SaveFile.current.activeParty[k]].AddBonus(increaseLV: false, 5, 10, 5);
 			}
 			Party.UpdateStats();
-			Party.UpdateHUD(instant: true);
+			Party.UpdateHUD(resetPos: true);
 		}
 		else
 		{
@@ -420,7 +479,7 @@ public partial class BattleDR : Node2D
 			}
 		}
 		DWMenu.instance.battleBG.Modulate = Main.colorClear;
-		Party.StopMoving(instant: true);
+		Party.StopMoving(idleAnim: true);
 		current.EmitSignal(SignalName.BattleHasEnded);
 		Main.instance.EmitSignal(Main.SignalName.BattleConcluded);
 		// The static current is cleared before QueueFree so static helpers such as DoingAction
@@ -532,7 +591,7 @@ public partial class BattleDR : Node2D
 		// Results, kill counters and money only count when this is not a battle memory, the enemy
 		// is counted, and the encounter either has no caller, never respawns, or is a NoMoney
 		// respawn whose flag is not set yet.
-		if (lastResult != EndState.BattleMemory && !target.dontCount && (current.caller == null || current.caller.respawnType == Enemy.Respawn.Never || (current.caller.respawnType == Enemy.Respawn.NoMoney && !SaveFile.HasFlag(current.caller.flag))))
+		if (lastResult != EndState.BattleMemory && !target.dontCount && (current.caller == null || current.caller.respawnType == Enemy.Respawn.No || (current.caller.respawnType == Enemy.Respawn.NoMoney && !SaveFile.HasFlag(current.caller.flag))))
 		{
 			current.resultAmts[(int)defeatType][1]++;
 			switch (defeatType)
@@ -678,7 +737,7 @@ public partial class BattleDR : Node2D
 
 	private IEnumerator DoSpells()
 	{
-		CursorVisibility(visible: false);
+		CursorVisibility(state: false);
 		for (int i = 0; i < party.Count; i++)
 		{
 			if (forceEnd)

@@ -97,6 +97,194 @@ public partial class BattleDR : Node2D {
 		state = State.DoEnemy;
 	}
 
+	/// <summary>
+	/// The enemies' turn: queued turns and support moves, the blurbs while the bullet board opens,
+	/// then the board until its timer runs out.
+	/// </summary>
+	IEnumerator DoEnemy() {
+		DWMenu.instance.battleText.Text = "";
+		ResetEnemyHighlight();
+		for (int i = 0; i < enemies.Count; i++) {
+			if (enemies[i].nextTurn != null) {
+				IEnumerator queued = enemies[i].nextTurn;
+				enemies[i].nextTurn = null;
+				yield return queued;
+			}
+		}
+		activeBoard = null;
+		lastBoard.Clear();
+		// An enemy that qualifies for its special board uses it this turn instead of the usual pick.
+		string special = AnySpecial();
+		if (special != null) {
+			activeBoard = GD.Load<PackedScene>($"res://Objects/BulletBoards/{special}.tscn").Instantiate<BulletBoards>();
+			activeBoard.caller = specialCaller;
+			specialCaller.internalFlags.Add("Special");
+			specialWarning = false;
+			lastAttack = activeBoard.Name;
+			if (activeBoard.id?.Length > 0) {
+				lastBoard.AddRange(activeBoard.id);
+			}
+		} else {
+			List<object[]> possibleBoards = new(), ifNone = new();
+			GetPossibleBoards(this, enemies, ref possibleBoards, ref ifNone, ref lastAttack, ref activeBoard, ref lastBoard);
+		}
+		BulletConds conds = activeBoard?.caller?.bulletBoards.FirstOrDefault(x => x.ResourceName == (string)activeBoard.Name);
+		if (conds?.setInternal != null) {
+			activeBoard.caller.internalFlags.UnionWith(conds.setInternal);
+		}
+		// Enemies that don't lead the attack lend their support moves first.
+		foreach (Battlers enemy in enemies.ToArray()) {
+			if (enemy == activeBoard?.caller) {
+				continue;
+			}
+			foreach (SupportBulletBase behavior in enemy.entity.supportBehaviors.ToArray()) {
+				if (behavior.hasSupport) {
+					yield return behavior.DoSupport();
+				}
+			}
+		}
+		List<BattleBlurb> blurbs = new();
+		foreach (Battlers enemy in enemies) {
+			if (BattleBlurb.HasBlurb(enemy.id)) {
+				blurbs.Add(DoBlurb(enemy, GetBlurb(enemy)));
+			}
+		}
+		Vector2 boardPos = DWMenu.boardCenter;
+		if (activeBoard != null) {
+			boardPos += activeBoard.boardStartOffset;
+			elementsCurrent.position = Vector2.Zero;
+			Main.SetActive(DWMenu.instance.bulletBoardPivot, true);
+			DWMenu.instance.bulletBoard.Visible = true;
+		}
+		// The board opens while the enemies speak; the attack waits for both.
+		for (float time = 0; blurbs.Exists(x => IsInstanceValid(x) && !x.finished) || time < activeBoard?.growTime; time += Main.deltaTime) {
+			if (activeBoard != null) {
+				PlaceBoard(boardPos, activeBoard.boardSize * Mathf.Clamp(time / activeBoard.growTime, 0, 1));
+			}
+			yield return null;
+		}
+		foreach (BattleBlurb blurb in blurbs) {
+			blurb.QueueFree();
+		}
+		if (activeBoard == null) {
+			// GetPossibleBoards found nothing and has moved on to EndTurn.
+			EnemyTurnOver();
+			yield break;
+		}
+		float growTime = activeBoard.growTime;
+		Vector2 boardSize = activeBoard.boardSize;
+		PlaceBoard(boardPos, boardSize);
+		if (activeBoard.special) {
+			ZIndex = 900;
+		}
+		// Single-target boards pick one living member, or two for RandomTwo.
+		activeBoard.targeted = Enumerable.Range(0, party.Count).Where(x => party[x].HP > 0).OrderBy(x => Guid.NewGuid()).Take(activeBoard.target == BulletBoards.Target.RandomTwo ? 2 : 1).ToArray();
+		activeBoard.Position = boardPos;
+		AddChild(activeBoard);
+		if (!activeBoard.noReparent) {
+			soul.Reparent(this);
+		}
+		soul.GlobalPosition = activeBoard.GlobalPosition + activeBoard.soulStartOffset;
+		soul.Visible = true;
+		UpdateSoul(activeBoard.soulType);
+		soulColor = DWMenu.instance.soul.SelfModulate;
+		iFrames = 0;
+		grazeCD = 0;
+		soulController.state = 1;
+		allowAttack = true;
+		while (IsInstanceValid(activeBoard) && activeBoard.timer > 0) {
+			activeBoard.timer -= Main.deltaTime;
+			PlaceBoard(boardPos, DWMenu.instance.bulletBoard.Size);
+			SoulPosition();
+			DoGrazing();
+			// A hit that ends the battle or the game hands over to that routine, and the turn stops.
+			if (soulController.state != 0 && BulletBoardInput()) {
+				state = State.Override;
+				yield break;
+			}
+			yield return null;
+		}
+		allowAttack = false;
+		if (IsInstanceValid(activeBoard)) {
+			activeBoard.QueueFree();
+		}
+		activeBoard = null;
+		ZIndex = sort - 1000;
+		soul.Visible = false;
+		if (soul.GetParent() != DWMenu.instance) {
+			soul.Reparent(DWMenu.instance);
+		}
+		grazing.Clear();
+		DWMenu.instance.grazeIndicator.Modulate = Main.colorClear;
+		for (float time = 0; time < growTime; time += Main.deltaTime) {
+			PlaceBoard(boardPos, boardSize * (1 - time / growTime));
+			yield return null;
+		}
+		DWMenu.instance.bulletBoard.Visible = false;
+		UpdateSoul();
+		state = State.EndTurn;
+		EnemyTurnOver();
+	}
+	/// <summary>
+	/// Centres the board's box on pos, plus the offset patterns have slid it by.
+	/// </summary>
+	void PlaceBoard(Vector2 pos, Vector2 size) {
+		DWMenu.instance.bulletBoard.Size = size;
+		DWMenu.instance.bulletBoard.GlobalPosition = GlobalPosition + pos + elementsCurrent.position - size / 2;
+		BulletBoards.UpdateCenter();
+	}
+	void EnemyTurnOver() {
+		EnemyAnims();
+		EmitSignal(SignalName.EnemyTurnEnd);
+		foreach (Battlers enemy in enemies) {
+			foreach (SupportBulletBase behavior in enemy.entity.supportBehaviors) {
+				behavior.EmitSignal(SupportBulletBase.SignalName.EndOfTurn);
+			}
+		}
+	}
+	/// <summary>
+	/// Picks the enemy's line for this turn: the board's forced blurb, its fixed order, then a
+	/// weighted draw of the blurbs whose conditions hold, else its random list or any line, the last
+	/// one said only if nothing else is left.
+	/// </summary>
+	int GetBlurb(Battlers enemy) {
+		if (activeBoard?.forceBlurb > -1 && activeBoard.caller == enemy) {
+			return activeBoard.forceBlurb;
+		}
+		if (enemy.blurbOrder?.Length > enemy.blurbCount) {
+			return enemy.blurbOrder[enemy.blurbCount++];
+		}
+		List<int> pool = new();
+		for (int i = 0; i < enemy.blurbs?.Length; i++) {
+			if (enemy.blurbs[i]?.Can(enemy) != true) {
+				continue;
+			}
+			if (enemy.blurbs[i].overrideIndex > -1) {
+				return enemy.blurbs[i].overrideIndex;
+			}
+			for (int j = 0; j < enemy.blurbs[i].weight; j++) {
+				pool.Add(i);
+			}
+		}
+		if (pool.Count == 0) {
+			pool.AddRange(enemy.randomBlurbs?.Length > 0 ? enemy.randomBlurbs : Enumerable.Range(0, blurbText[enemy.id].Length));
+		}
+		if (pool.Exists(x => x != enemy.lastBlurb)) {
+			pool.RemoveAll(x => x == enemy.lastBlurb);
+		}
+		return pool[Main.RandomRange(0, pool.Count - 1)];
+	}
+	/// <summary>
+	/// Closes the enemy turn: the fixed end-of-turn events, then the next turn.
+	/// </summary>
+	IEnumerator EndTurn() {
+		HardCodedEndOfTurnStuff();
+		while (busy?.done == false) {
+			yield return null;
+		}
+		yield return AdvanceTurn();
+	}
+
 	void ChangeTP(in int value) {
 		TP = Mathf.Clamp(TP+value, 0, 100);
 	}
@@ -169,6 +357,58 @@ public partial class BattleDR : Node2D {
 		blurb.SetText(id);
 		enemy.lastBlurb = id;
 		return blurb;
+	}
+	/// <summary>
+	/// The white afterimage that swells off a battler as it acts, after delay frames.
+	/// </summary>
+	public static IEnumerator ActEffect(Battlers target, int delay = 0) {
+		if (delay > 0) {
+			yield return Coroutine.Wait(delay);
+		}
+		yield return ActEffect(target.entity);
+	}
+	/// <summary>
+	/// behind draws the afterimage under the entity instead of over it.
+	/// </summary>
+	public static IEnumerator ActEffect(Entity entity, bool behind = false) {
+		Sprite2D sprite = entity.sprite;
+		Sprite2D ghost = new() { Texture = sprite.Texture, Hframes = sprite.Hframes, Vframes = sprite.Vframes, Frame = sprite.Frame,
+			RegionEnabled = sprite.RegionEnabled, RegionRect = sprite.RegionRect, FlipH = sprite.FlipH, FlipV = sprite.FlipV,
+			Offset = sprite.Offset, Centered = sprite.Centered, SelfModulate = Main.colorGlow, ZAsRelative = false,
+			ZIndex = entity.ZIndex + (behind ? -1 : 1) };
+		current.AddChild(ghost);
+		ghost.GlobalTransform = sprite.GlobalTransform;
+		Vector2 scale = ghost.Scale;
+		for (float time = 0, duration = 20; time < duration; time += Main.deltaTime) {
+			ghost.Scale = scale * (1 + time / duration);
+			ghost.Modulate = Main.colorWhite.Lerp(Main.colorClear, time / duration);
+			yield return null;
+		}
+		ghost.QueueFree();
+	}
+	/// <summary>
+	/// Turns the battle's soul into the parry (Dodge) soul; instant skips the spin, as on a retry.
+	/// </summary>
+	public static IEnumerator ParrySoulChangeAnim(bool instant) {
+		current.defaultSoul = BulletBoards.SoulType.Dodge;
+		yield return SoulChangeAnim(0, instant);
+	}
+	/// <summary>
+	/// Shows the shooting soul that defaultSoul was set to, turning it to face up.
+	/// </summary>
+	public static IEnumerator ShootSoulChangeAnim() {
+		yield return SoulChangeAnim(-90, false);
+	}
+	static IEnumerator SoulChangeAnim(float rotation, bool instant) {
+		// The soul comes out of the leader while it changes.
+		current.soul.GlobalPosition = current.party[0].entity.GlobalPosition + current.party[0].center;
+		current.soul.Visible = true;
+		if (!instant) {
+			yield return current.SwitchSoulRotation(rotation);
+		}
+		current.UpdateSoul();
+		current.soulColor = DWMenu.instance.soul.SelfModulate;
+		current.soul.Visible = false;
 	}
 	string AnySpecial() {
 		for (int i = 0; i < enemies.Count; i++) {
@@ -499,7 +739,7 @@ public partial class BattleDR : Node2D {
 		}
 		attack *= activeBoard.damageMult;
 		List<int> targets = new();
-		if (activeBoard.target == BulletBoards.Target.Single || activeBoard.target == BulletBoards.Target.RandomTwo) {
+		if (activeBoard.target == BulletBoards.Target.OnlyOne || activeBoard.target == BulletBoards.Target.RandomTwo) {
 			targets.Add(activeBoard.targeted[GD.RandRange(0, activeBoard.targeted.Length-1)]);
 		} else if (activeBoard.target == BulletBoards.Target.All) {
 			for (int i = 0; i < party.Count; i++) {
@@ -572,7 +812,7 @@ public partial class BattleDR : Node2D {
 							party[targets[i]].selectedAction = null;
 							// With the single target down, later hits on this board pick a random
 							// living member.
-							if (activeBoard.target == BulletBoards.Target.Single) {
+							if (activeBoard.target == BulletBoards.Target.OnlyOne) {
 								activeBoard.target = BulletBoards.Target.RandomAll;
 							}
 						}
@@ -650,6 +890,20 @@ public partial class BattleDR : Node2D {
 		}
 		newBullet.Visible = true;
 		newBullet.ProcessMode = ProcessModeEnum.Inherit;
+		return newBullet;
+	}
+
+	public static T NewBullet<T>(in PackedScene type, Vector2 pos, Node2D parent = null, bool local = false) where T : Node2D {
+		return NewBullet(type, pos, parent, local) as T;
+	}
+	/// <summary>
+	/// As NewBullet, turned by offset radians.
+	/// </summary>
+	public static MoveAhead NewBullet(in PackedScene type, Vector2 pos, float offset, Node2D parent = null, bool local = false) {
+		MoveAhead newBullet = NewBullet<MoveAhead>(type, pos, parent, local);
+		if (newBullet != null) {
+			newBullet.Rotation += offset;
+		}
 		return newBullet;
 	}
 

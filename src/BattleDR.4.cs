@@ -116,7 +116,7 @@ public partial class BattleDR : Node2D
     {
         for (int i = 0; i < enemies.Count; i++)
         {
-            if (enemies[i].lockAnim && enemies[i].entity.animMod != Entity.Animations.None)
+            if (enemies[i].lockAnim && enemies[i].entity.animMod != Entity.AnimMods.None)
             {
                 enemies[i].entity.anim.Play(enemies[i].entity.animMod.ToString() + "Idle");
                 continue;
@@ -429,7 +429,7 @@ public partial class BattleDR : Node2D
                 target.entity.currentAnim = Entity.Animations.BattleIdle;
             if (playSound)
                 Audio.PlaySound("snd_vurt.wav");
-            target.HP += amt;
+            target.HP = Mathf.Min(target.HP + amt, target.MAXHP);
             if (playParticles)
             {
                 HealParticle part = Main.SpawnPrefab<HealParticle>(targPivot, "Damageables/Particles/Healing");
@@ -443,13 +443,17 @@ public partial class BattleDR : Node2D
                     var nodePos = (DWMenu.instance.partyHUDs[target.internalID].GetNodeOrNull<Control>("Portrait")) == null;
                     spr.GlobalPosition = part.sprite.GlobalPosition;
                     part.QueueFree();
+                    DWMenu.instance.GetParent().AddChild(spr);
                     Main.SetChildIndex(spr, DWMenu.instance.GetIndex() + 1 - (nodePos ? 0 : 1));
                     spr.TopLevel = true;
                     spr.Material = (ShaderMaterial)DWMenu.playerPortraitExtra.Duplicate();
                     ((ShaderMaterial)spr.Material).SetShaderParameter("difference", healColor);
+                    // The tinted copy fades out in the particle's place.
+                    Coroutine.Start(Common.Modulate(spr, Main.colorClear, 30)).onEnd += spr.QueueFree;
                 }
                 // When doColor frees the particle, this wait ends on the next check.
-                yield return new WaitUntil(() => !Main.Exists(part));
+                while (Main.Exists(part))
+                    yield return null;
             }
         }
         // The HP is recorded even when amt is 0 or less, so the next turn's baseline matches the
@@ -459,7 +463,10 @@ public partial class BattleDR : Node2D
             ShowFloatingText(text, DWMenu.instance.dmgNumberPivots[target.internalID].GlobalPosition, healColor);
     }
 
-    public void DoDamage(Battlers attacker, Battlers target, float multiplier = 1f, bool miss = false, bool noTP = false, bool dontKill = false, bool showNumber = true, int? overrideDamage = default, List<StringName> tags = null)
+    /// <summary>
+    /// Returns the damage dealt, or 0 for a miss.
+    /// </summary>
+    public int DoDamage(Battlers attacker, Battlers target, float multiplier = 1f, bool miss = false, bool noTP = false, bool dontKill = false, bool showNumber = true, int? overrideDamage = default, List<StringName> tags = null)
     {
         attacker ??= new Battlers() { EQUIP = [-1, -1, -1] };
         bool onlyOnExecutable = !attacker.enemy && attacker.selectedAction != null && attacker.selectedAction[0] == 1 && Texts.skills[(Acts.IDs)attacker.selectedAction[2]].onlyOnExecutable;
@@ -568,6 +575,7 @@ public partial class BattleDR : Node2D
         }
         if (showNumber)
             ShowFloatingText(text, hitPos, col);
+        return miss ? 0 : trueDamage;
     }
 
     static public Control ShowFloatingText(string text, Vector2 pos, Color? color = default)
@@ -598,6 +606,256 @@ public partial class BattleDR : Node2D
         {
             DWMenu.instance.itemArrow[i].Visible = state;
         }
+    }
+
+    /// <summary>
+    /// Hands the turn to the first living member who has not chosen yet; once all have, the
+    /// chosen acts, spells and items play out.
+    /// </summary>
+    void NextActor()
+    {
+        if (EventCheck())
+            return;
+        currentActor = party.FindIndex(x => x.CanAct() && x.selectedAction == null);
+        if (currentActor == -1)
+        {
+            soul.Visible = false;
+            DWMenu.instance.battleText.Text = "";
+            EmitSignal(SignalName.PlayerTurnEnd);
+            state = State.DoSpells;
+            return;
+        }
+        state = State.PlayerTurn;
+        option = 0;
+        maxOption = 5;
+        UpdateMenu();
+    }
+
+    /// <summary>
+    /// Player input for the command row, the target list and the act, spell and item lists. The
+    /// command row runs Fight, Act or Magic, Item, Spare, Defend.
+    /// </summary>
+    void MenuInput()
+    {
+        bool confirm = Input.IsActionJustPressed(Main.keys[4]);
+        bool cancel = Input.IsActionJustPressed(Main.keys[5]);
+        int move = (Input.IsActionJustPressed(Main.keys[3]) ? 1 : 0) - (Input.IsActionJustPressed(Main.keys[2]) ? 1 : 0);
+        int moveV = (Input.IsActionJustPressed(Main.keys[1]) ? 1 : 0) - (Input.IsActionJustPressed(Main.keys[0]) ? 1 : 0);
+        int[] chosen = party[currentActor].selectedAction;
+        switch (state)
+        {
+            case State.PlayerTurn:
+                CheckStats();
+                // The turn's message types out one letter a frame.
+                if (DWMenu.instance.battleText.VisibleRatio < 1)
+                    DWMenu.instance.battleText.VisibleCharacters++;
+                if (move != 0)
+                {
+                    ChangeOption(move);
+                    UpdateMenu();
+                }
+                else if (confirm)
+                    ChooseCommand();
+                else if (cancel)
+                    ReturnToPrevious();
+                break;
+            case State.SelectTarget:
+                if (moveV != 0)
+                {
+                    ChangeOption(moveV);
+                    UpdateMenu(1);
+                }
+                ResetEnemyHighlight();
+                if (!playerSelect)
+                    enemies[option].entity.Modulate = Main.colorWhite.Lerp(Main.colorGlow, Mathf.Abs(Common.SinOverTime(0.5f)));
+                if (confirm)
+                {
+                    chosen[1] = option;
+                    ResetEnemyHighlight();
+                    // An act is picked once its enemy is; the other commands are complete here.
+                    if (chosen[0] == (int)Selected.Act && chosen.Length == 2)
+                        OpenList(State.SelectAct);
+                    else
+                        ConfirmAction(chosen);
+                }
+                else if (cancel)
+                {
+                    if (chosen[0] == (int)Selected.Magic)
+                        OpenList(State.SelectSkill, possibleActs.IndexOf((Acts.IDs)chosen[2]));
+                    else if (chosen[0] == (int)Selected.Item)
+                        OpenList(State.SelectItem, SaveFile.current.dwItems.IndexOf((Items.IDs)chosen[2]));
+                    else
+                        CancelEnemySelect();
+                }
+                break;
+            default:
+                if (move != 0 || moveV != 0)
+                {
+                    ChangeOption(move + moveV * 2, true);
+                    UpdateMenu(1);
+                }
+                if (confirm)
+                    ListChosen(chosen);
+                else if (cancel && state == State.SelectAct)
+                    ChooseTarget(false, chosen[1]);
+                else if (cancel)
+                    CancelEnemySelect();
+                break;
+        }
+    }
+
+    void ChooseCommand()
+    {
+        Battlers actor = party[currentActor];
+        if (blockedCommands?.Contains(option) == true || (option == 2 && SaveFile.current.dwItems.Count == 0))
+        {
+            Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
+            return;
+        }
+        Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
+        selectedLast = option;
+        switch (option)
+        {
+            case 0:
+                actor.selectedAction = [Battlers.ActionType.Attack, 0];
+                ChooseTarget(false);
+                break;
+            case 1 when actor.doMagicMenu:
+                actor.selectedAction = [(int)Selected.Magic, 0, -1];
+                OpenList(State.SelectSkill);
+                break;
+            case 1:
+                actor.selectedAction = [(int)Selected.Act, 0];
+                ChooseTarget(false);
+                break;
+            case 2:
+                actor.selectedAction = [(int)Selected.Item, 0, -1];
+                OpenList(State.SelectItem);
+                break;
+            case 3:
+                actor.selectedAction = [(int)Selected.Act, 0, (int)Acts.IDs.Spare];
+                ChooseTarget(false);
+                break;
+            default:
+                ConfirmAction([Battlers.ActionType.Guard]);
+                break;
+        }
+    }
+
+    void ChooseTarget(bool partySide, int start = 0)
+    {
+        playerSelect = partySide;
+        state = State.SelectTarget;
+        option = start;
+        UpdateMenu(partySide ? 2 : 0);
+    }
+
+    void OpenList(State list, int start = 0)
+    {
+        state = list;
+        option = Mathf.Max(start, 0);
+        UpdateMenu();
+    }
+
+    void ListChosen(int[] chosen)
+    {
+        if (state == State.SelectItem)
+        {
+            Items.IDs item = SaveFile.current.dwItems[option];
+            chosen[2] = (int)item;
+            if (Texts.items[item].skipSelection || Texts.items[item].instantUse)
+                ConfirmAction(chosen);
+            else
+                ChooseTarget(!Texts.items[item].useOnEnemy);
+            return;
+        }
+        Acts.IDs skill = possibleActs[option];
+        if (Texts.skills[skill].TP > TP)
+        {
+            Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
+            return;
+        }
+        if (state == State.SelectAct)
+            ConfirmAction([chosen[0], chosen[1], (int)skill]);
+        else
+        {
+            chosen[2] = (int)skill;
+            if (Texts.skills[skill].skipSelection)
+                ConfirmAction(chosen);
+            else
+                ChooseTarget(Texts.skills[skill].useOnParty);
+        }
+    }
+
+    /// <summary>
+    /// Locks in the current member's choice. What it costs, the TP and a consumable item, is
+    /// recorded so that ReturnToPrevious can give it back, and the members an act takes along
+    /// lose their own turn. Defending gives TP instead.
+    /// </summary>
+    void ConfirmAction(int[] chosen)
+    {
+        Battlers actor = party[currentActor];
+        int tpChange = chosen[0] == Battlers.ActionType.Guard ? defendTP : chosen[0] is (int)Selected.Act or (int)Selected.Magic ? -Texts.skills[(Acts.IDs)chosen[2]].TP : 0;
+        Items.IDs item = chosen[0] == (int)Selected.Item && !Texts.items[(Items.IDs)chosen[2]].nonConsumable ? (Items.IDs)chosen[2] : Items.IDs.None;
+        lastActor.Add(currentActor);
+        lastTP.Add(TP);
+        consumeItems.Add(item);
+        SaveFile.current.dwItems.Remove(item);
+        ChangeTP(tpChange);
+        actor.selectedAction = chosen;
+        if ((chosen[0] == (int)Selected.Act || chosen[0] == (int)Selected.Magic) && Texts.skills[(Acts.IDs)chosen[2]].useTurns is List<Party.IDs> turns)
+        {
+            Battlers[] extra = party.Where(x => x != actor && x.CanAct() && x.selectedAction == null && (turns.Contains(Party.IDs.ALL) || turns.Contains((Party.IDs)x.internalID))).ToArray();
+            foreach (Battlers member in extra)
+            {
+                member.acted = true;
+                member.entity.currentAnim = Entity.Animations.ActReady;
+            }
+            if (extra.Length > 0)
+                actExtra[currentActor] = extra.Select(x => (Party.IDs)x.internalID).ToArray();
+        }
+        actor.entity.currentAnim = (Selected)chosen[0] switch
+        {
+            Selected.Attack => Entity.Animations.AttackReady,
+            Selected.Magic => Entity.Animations.SkillReady,
+            Selected.Act => Entity.Animations.ActReady,
+            Selected.Item => Entity.Animations.ItemReady,
+            _ => Entity.Animations.Defend
+        };
+        actor.hud.SetIcon();
+        soul.Visible = false;
+        ResetEnemyHighlight();
+        state = State.Next;
+        UpdateMenu();
+    }
+
+    /// <summary>
+    /// Shows the page of list that holds option, two columns of three rows, and puts the soul on
+    /// option; the arrows tell of pages above and below. Acts that cost more TP than there is are
+    /// greyed, and an item shows its short description.
+    /// </summary>
+    void MultiPageSelection<T>(List<T> list)
+    {
+        const int pageSize = 6;
+        maxOption = list.Count;
+        int page = option / pageSize;
+        string text = "[table=2]";
+        for (int i = page * pageSize; i < Mathf.Min(list.Count, (page + 1) * pageSize); i++)
+        {
+            text += "[cell expand=1]\t\t" + list[i] switch
+            {
+                Items.IDs item => Texts.items[item].name,
+                Acts.IDs act when Texts.skills[act].TP > TP => neutralColor + Texts.skills[act].name + colorTagEnd,
+                Acts.IDs act => Texts.skills[act].name,
+                _ => list[i].ToString()
+            } + "[/cell]";
+        }
+        DWMenu.instance.battleText.Text = text + "[/table]";
+        soul.Visible = true;
+        soul.Position = new Vector2(-147 + option % 2 * DWMenu.instance.battleText.Size.X / 2, 77 + option % pageSize / 2 * 17);
+        CursorVisibility(page > 0, (page + 1) * pageSize < list.Count);
+        if (list[option] is Items.IDs chosen)
+            DWMenu.instance.battleDesc.Text = "[color=gray]" + Texts.items[chosen].shortDesc;
     }
 
     void UpdateMenu(int mod = 0)

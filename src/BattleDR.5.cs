@@ -1,4 +1,7 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Godot;
 
 public partial class BattleDR : Node2D
@@ -75,6 +78,53 @@ public partial class BattleDR : Node2D
 	public Command focusPhase => (spareAble || specialWarning) ? Command.Spare : Command.Fight;
 	public bool isPartyTurn => state is State.SelectAct or State.SelectBonus
 	or State.SelectSkill or State.SelectItem or State.SelectBullet;
+	/// <summary>
+	/// Each party member's choice this turn: its own index and the index it targets, -1 before it
+	/// has chosen.
+	/// </summary>
+	public (int performer, int target)[] actions => party.Select((x, i) => (i, x.selectedAction?.Length > 1 ? x.selectedAction[1] : -1)).ToArray();
+	/// <summary>
+	/// Set while the bullet board is fully open and its timer runs.
+	/// </summary>
+	public bool allowAttack;
+	/// <summary>
+	/// Offset of the bullet board's box from where it opened; patterns slide it about.
+	/// </summary>
+	public BoardOffset elementsCurrent = new();
+	/// <summary>
+	/// state 0 holds the soul still on the board; any other value lets it move.
+	/// </summary>
+	public SoulControl soulController = new();
+
+	public class BoardOffset
+	{
+		public Vector2 position;
+		Coroutine move;
+
+		/// <summary>
+		/// Slides position to the target over the given seconds, then calls onEnd if one is given.
+		/// </summary>
+		public void SetPositionTransition(Vector2 target, float seconds, Action onEnd)
+		{
+			Coroutine.Stop(move, true);
+			move = Coroutine.Start(Slide(target, seconds * 60));
+			move.onEnd += onEnd;
+		}
+		IEnumerator Slide(Vector2 target, float time)
+		{
+			Vector2 start = position;
+			for (float i = 0; i < time; i += Main.deltaTime)
+			{
+				position = start.Lerp(target, Mathf.SmoothStep(0, 1, i / time));
+				yield return null;
+			}
+			position = target;
+		}
+	}
+	public class SoulControl
+	{
+		public int state = 1;
+	}
 	public int currentEnemy
 	{
 		// An override above -1 always wins; otherwise the current action's target is used on the

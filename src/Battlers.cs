@@ -104,6 +104,14 @@ public partial class Battlers : Resource, BattleStats
 	public Entity entity, oEntity;
 	static readonly StringName specialString = "Special";
 
+	/// <summary>
+	/// Values of selectedAction[0], the BattleDR.Selected command a member chose.
+	/// </summary>
+	public static class ActionType
+	{
+		public const int Attack = (int)BattleDR.Selected.Attack, Guard = (int)BattleDR.Selected.Defend;
+	}
+
 	public bool CanAct()
 	{
 		return HP > 0 && !acted;
@@ -120,7 +128,7 @@ public partial class Battlers : Resource, BattleStats
 		return entity.sprite.RegionRect.Size.Y / 2 * Vector2.Up;
 	}
 
-	public int HasEquip(Items.IDs[] equip)
+	public int HasEquip(params Items.IDs[] equip)
 	{
 		int count = 0;
 		// Only the first three equipment slots are scanned. The same item in two slots counts
@@ -214,6 +222,18 @@ public partial class Battlers : Resource, BattleStats
 		{
 			entity.anim.Play("Idle");
 		}
+	}
+
+	/// <summary>
+	/// The hit reaction for damage already dealt by DoDamage: the hurt pose, then back to idle. A
+	/// miss (0) or a knockout leaves the pose to the flee or kill routine.
+	/// </summary>
+	public void Hurt(int amt)
+	{
+		if (amt <= 0 || HP <= 0) return;
+		entity.currentAnim = Entity.Animations.Hurt;
+		Coroutine.Stop(animRoutine, false);
+		animRoutine = Coroutine.Start(entity.DelayedAnim(30f, defaultIdle));
 	}
 
 	public void Delete()

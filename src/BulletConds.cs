@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 using Godot.Collections;
 
@@ -119,4 +120,31 @@ public partial class BulletConds : Resource
     /// What flags to set to true after the act is preformed
     /// </summary>
     [Export] public Array<StringName> setInternal;
+
+    /// <summary>
+    /// Whether caller may use this pattern on the current turn. Special patterns are left to the
+    /// special pick and never come up here.
+    /// </summary>
+    public bool CanDo(Battlers caller)
+    {
+        int turn = BattleDR.current.turn;
+        float hp = caller.HPPercent() * 100;
+        if (special || (onlyOnTurn > -1 && turn != onlyOnTurn) || turn < order || turn >= orderLimit)
+            return false;
+        if ((everyXTurns > 0 && turn % everyXTurns != 0) || (turnBelow > -1 && turn >= turnBelow) || (turnAbove > -1 && turn <= turnAbove))
+            return false;
+        if ((hpPercentGreater > -1 && hp <= hpPercentGreater) || (hpPercentLower > -1 && hp >= hpPercentLower))
+            return false;
+        if (lastAct > -1 && (exactMatch ? !caller.latestAct.SequenceEqual([(Acts.IDs)lastAct]) : !caller.latestAct.Contains((Acts.IDs)lastAct)))
+            return false;
+        if (lastActIsNot?.Any(caller.latestAct.Contains) == true)
+            return false;
+        if (neededGroup?.Count > 0 && !neededGroup.All(x => BattleDR.current.enemies.Any(y => y.id == x)))
+            return false;
+        if (!SaveFile.HasFlags(need) || limit?.Any(SaveFile.HasFlag) == true)
+            return false;
+        if ((battleFlagNeed?.All(BattleDR.current.tempFlags.Contains) == false) || battleFlagLimit?.Any(BattleDR.current.tempFlags.Contains) == true)
+            return false;
+        return internalNeeds?.All(caller.internalFlags.Contains) != false && internalLimit?.Any(caller.internalFlags.Contains) != true;
+    }
 }

@@ -48,7 +48,7 @@ public partial class BunBunDrag : Node
 	}
 	IEnumerator Intro()
 	{
-		var warn = CommonEvents.WarningSize(warning, this, BattleDR.current.activeBoard.GlobalPosition + Vector2.Right * 20);
+		var warn = CommonEvents.WarningSize(warning, this, BattleDR.current.activeBoard.GlobalPosition + Vector2.Right * 20, 1);
 		Coroutine.Start(Common.Move(entity, entity.GlobalPosition + Vector2.Right * 30, 10));
 
 		while (GodotObject.IsInstanceValid(warn))

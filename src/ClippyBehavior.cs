@@ -52,7 +52,7 @@ public partial class ClippyBehavior : SupportBulletBase
         // Aims at the soul from the spawn point, faster when assisted.
         newBullet.speed = direction.DirectionTo(BattleDR.current.soul.GlobalPosition) * (fast ? 1.75f : 1.1f);
         newBullet.Modulate = fast ? Main.colorWhite : Main.colorCyan;
-        newBullet.type = fast ? IBullet.Type.RedSoul : IBullet.Type.GreenShield;
+        newBullet.type = IBullet.Type.Normal;
         newBullet.LookAt(BattleDR.current.soul.GlobalPosition);
         newBullet.RotationDegrees += 110;
 

@@ -91,7 +91,7 @@ public partial class FoxNecklace : Node2D
         // colour for at most two swings.
         if (Main.RandomRange(0, 3) == 0 || flipCD <= 0)
         {
-            necklaceData.type = necklaceData.type == IBullet.Type.Red ? IBullet.Type.Blue : IBullet.Type.Red;
+            necklaceData.type = necklaceData.type == IBullet.Type.Normal ? IBullet.Type.Blue : IBullet.Type.Normal;
             ((CanvasItem)necklace).Modulate = necklaceData.type == IBullet.Type.Blue ? Main.colorCyan : Main.colorWhite;
             Audio.PlaySound("snd_victor.wav");
             flipCD = 2;

@@ -17,7 +17,7 @@ public partial class HonvichShoot : Node2D
 		var entity = BattleDR.current.activeBoard.caller.entity;
 		entity.Modulate = Main.colorWhite;
 		entity.anim.Play("Point", -1, 1, false);
-		BattleDR.ActEffect(entity);
+		Coroutine.Start(BattleDR.ActEffect(entity));
 		if (BattleDR.current.turn == 0)
 			BattleDR.DoDiag(103, BattleDR.current.activeBoard.caller);
 		Coroutine.Start(BattleDR.current.SwitchSoulRotation(-90, true));
@@ -43,7 +43,7 @@ public partial class HonvichShoot : Node2D
 		delay = GD.RandRange(7, 24);
 		// Spawns right of the board at x 200 with a random height between -30 and 30, moving left
 		// within 5 degrees of level.
-		var b = BattleDR.NewBullet<MoveAhead>(bullet, new Vector2(200, GD.RandRange(-30, 30)));
+		var b = BattleDR.NewBullet<MoveAhead>(bullet, new Vector2(200, GD.RandRange(-30, 30)), local: true);
 		b.speed = Vector2.Left.Rotated(DegToRad((float)GD.RandRange(-5.0, 5.0))) * (float)GD.RandRange(1.75, 2.25);
 		b.type = IBullet.Type.Yellow;
 		b.Modulate = Main.colorYellow;

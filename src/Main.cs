@@ -226,6 +226,24 @@ public partial class Main : Node
 	}
 
 
+	/// <summary>
+	/// Instantiates res://Objects/&lt;path&gt;.tscn under Main at pos.
+	/// </summary>
+	public static T SpawnPrefab<T>(Vector2 pos, string path) where T : Node2D
+	{
+		var obj = GD.Load<PackedScene>("res://Objects/" + path + ".tscn").Instantiate<T>();
+		instance.AddChild(obj);
+		obj.GlobalPosition = pos;
+		return obj;
+	}
+
+	public static void SetChildIndex(Node node, int index) => node.GetParent().MoveChild(node, index);
+
+	/// <summary>
+	/// False once obj is freed or queued to be.
+	/// </summary>
+	public static bool Exists(GodotObject obj) => IsInstanceValid(obj) && !(obj is Node node && node.IsQueuedForDeletion());
+
 	public static Vector2 GetDirection(DiagonalMove.DownDir diagonalMode = DiagonalMove.DownDir.None)
 	{
 		// Up takes priority over Down and Left takes priority over Right. When opposite keys are

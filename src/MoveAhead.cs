@@ -10,6 +10,10 @@ public partial class MoveAhead : IBullet {
 	[Export] public float lifeTime = -100, homing;
 
 	[Export] public bool local, rotateTowards;
+	/// <summary>
+	/// Scales the speed the bullet travels at.
+	/// </summary>
+	[Export] public float metaSpd = 1;
 	bool sound;
 	Vector2 ogSpd;
 
@@ -23,6 +27,21 @@ public partial class MoveAhead : IBullet {
 	/// </summary>
 	public override void _EnterTree() => CallDeferred("SetSpd");
 	private void SetSpd() => ogSpd = speed;
+
+	/// <summary>
+	/// Heading of speed in radians; setting it turns speed and keeps its length.
+	/// </summary>
+	public float angle { get => speed.Angle(); set => speed = Vector2.FromAngle(value) * speed.Length(); }
+	public int index { get => ZIndex; set => ZIndex = value; }
+	public Vector2 scale { get => Scale; set => Scale = value; }
+	/// <summary>
+	/// Starts the lifeTime fade-out after delay frames.
+	/// </summary>
+	public void Fade(float delay) => lifeTime = delay;
+	public MoveAhead With(System.Action<MoveAhead> set) {
+		set(this);
+		return this;
+	}
 
 	public override void _Process(double delta) {
 		base._Process(delta);
@@ -54,8 +73,8 @@ public partial class MoveAhead : IBullet {
 
 		RotationDegrees += rotation;
 		if (!local)
-			GlobalPosition += speed * deltaTime;
+			GlobalPosition += speed * metaSpd * deltaTime;
 		else
-			Position += speed * deltaTime;
+			Position += speed * metaSpd * deltaTime;
 	}
 }

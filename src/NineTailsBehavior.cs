@@ -72,7 +72,7 @@ public partial class NineTailsBehavior : SupportBulletBase
 	{
 		Audio.PlaySound(shootSound);
 		// The int RandRange is inclusive, so extras needs at least five entries.
-		MoveAhead b = (MoveAhead)BattleDR.NewBullet(bullet, entity.extras[GD.RandRange(0, 4)].GlobalPosition);
+		MoveAhead b = (MoveAhead)BattleDR.NewBullet(bullet, ((Node2D)entity.extras[GD.RandRange(0, 4)]).GlobalPosition);
 		b.LookAt(BattleDR.current.soul.GlobalPosition);
 		b.RotationDegrees+=90;
 		b.type = IBullet.Type.Blue;

@@ -173,7 +173,7 @@ public partial class PinstripeSpecial : Node2D {
 			bullets[i] = (MoveAhead)BattleDR.NewBullet(bulletPrefab, entity.GlobalPosition + new Vector2(-30, GD.RandRange(-40, 40)));
 			bullets[i].Modulate = Main.colorClear;
 			bullets[i].Scale *= part2Scale;
-			bullets[i].type = IBullet.Type.Chain3;
+			bullets[i].type = IBullet.Type.Normal;
 		}
 		for (int i = 0; i < bullets.Length; i++) {
 			Audio.PlaySound(bulletAppear);
@@ -182,7 +182,7 @@ public partial class PinstripeSpecial : Node2D {
 			for (; t <= db + 1; t += Main.deltaTime) {
 				float pr = Mathf.Min(1, t / db);
 				bullets[i].GlobalRotationDegrees = Mathf.Lerp(360, 180, pr);
-				// Every bullet here is Chain3, never Orange, so the fade always ends on cyan.
+				// Every bullet here is Normal, never Orange, so the fade always ends on cyan.
 				bullets[i].Modulate = Main.colorClear.Lerp(bullets[i].type != IBullet.Type.Orange ? Main.colorCyan : Main.colorOrange, pr);
 				yield return null;
 			}
