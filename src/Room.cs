@@ -304,6 +304,20 @@ public partial class Room : Node2D
 		}
 	}
 	
+	/// <summary>
+	/// Fades a tile layer out and switches it off, so a barrier drawn in tiles stops colliding.
+	/// </summary>
+	public IEnumerator DoTileCollider(int layer)
+	{
+		Color start = tileMap.GetLayerModulate(layer);
+		for (float i = 0; i < 30; i += Main.deltaTime)
+		{
+			tileMap.SetLayerModulate(layer, start.Lerp(Main.colorClear, i / 30));
+			yield return null;
+		}
+		tileMap.SetLayerEnabled(layer, false);
+	}
+	
 	public static void SpawnFollowers()
 	{
 		if (SaveFile.current.followers.Count > 0)
@@ -407,11 +421,13 @@ public partial class Room : Node2D
 	
 	/// <summary>
 	/// Calls a public parameterless method by name on the given event node, using reflection. An
-	/// unknown name returns null from GetMethod and throws.
+	/// unknown name returns null from GetMethod and throws. A method that returns a routine is run
+	/// as the current event.
 	/// </summary>
 	public void DoEvent(int objID, string name)
 	{
-		eventPointers[objID].GetType().GetMethod(name).Invoke(eventPointers[objID], null);
+		if (eventPointers[objID].GetType().GetMethod(name).Invoke(eventPointers[objID], null) is IEnumerator e)
+			Main.inEvent = Coroutine.Start(e);
 	}
 	
 	public override void _Process(double delta)
