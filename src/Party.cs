@@ -1269,6 +1269,9 @@ public class Party
 				obj.followIndex = startFollowIndex;
 				obj.asymmetrical = asymmetrical;
 				obj.id = followers[key];
+				// A new follower starts on the leader, in the look of the world it is in.
+				obj.Position = Room.current.ToLocal(Player.instance.baseEntity.GlobalPosition + Vector2.Up);
+				Player.SetDWMod(obj);
 				// Each new follower takes the next follow index.
 				startFollowIndex++;
 			}

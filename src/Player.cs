@@ -65,8 +65,7 @@ public partial class Player : Node
 		instance.baseEntity = e;
 		AssumeControl(e, true);
 		SetDWMod(e);
-		// Spawns the members whose follow flags are set; they walk the trail from the new leader.
-		Party.SpawnFollowers();
+		instance.ResetFollowStep();
 	}
 
 	/// <summary>
@@ -125,15 +124,12 @@ public partial class Player : Node
 
 	/// <summary>
 	/// In the dark world an entity that has dark-world animations gets the DW modifier, as
-	/// Room.SpawnFollowers gives it to spawned followers.
+	/// Room.SpawnFollowers gives it to spawned followers; its animation follows on the next update.
 	/// </summary>
-	private static void SetDWMod(Entity e)
+	public static void SetDWMod(Entity e)
 	{
 		if (SaveFile.current.flags.Contains(SaveFile.Flags.IsInDW) && (e.anim.HasAnimation(dwAnimTest) || e.anim.HasAnimation(dwAnimTest2)))
-		{
 			e.animMod = Entity.AnimMods.DW;
-			e.UpdateAnim(true);
-		}
 	}
 
 	public override void _Process(double delta)
@@ -273,8 +269,13 @@ public partial class Player : Node
 		return false;
 	}
 
+	/// <summary>
+	/// Deferred after a new leader is spawned: spawns the flagged members still missing, gives the
+	/// followers the world's look and gathers them on the leader.
+	/// </summary>
 	public void FollowerSetUp()
 	{
+		Party.SpawnFollowers();
 		foreach (Follower f in followers) SetDWMod(f);
 		Party.TeleportFollowers();
 	}

@@ -588,19 +588,6 @@ public partial class Room : Node2D
 		}
 	}
 	
-	/// <summary>
-	/// Fades a tile layer out, then turns it off so its tiles no longer collide.
-	/// </summary>
-	public IEnumerator DoTileCollider(int layer)
-	{
-		for (float i = 0; i < 30; i += Main.deltaTime)
-		{
-			tileMap.SetLayerModulate(layer, Main.colorWhite.Lerp(Main.colorClear, i / 30));
-			yield return null;
-		}
-		tileMap.SetLayerEnabled(layer, false);
-	}
-	
 	public static Entity NewEntity(Entity.IDs id, Vector2 pos, bool addToArray = false)
 	{
 		string path = "res://Objects/Characters/" + id + ".tscn";
