@@ -407,7 +407,7 @@ public partial class CommonEvents : Node2D
 
 		foreach (Audio.AudioBlock n in DarkWorldTransition.endMusic)
 		{
-			if (n.file.ContainsN("complete")) Audio.PlaySound(n, 1, 1, false);
+			if (n.file.Contains("complete", StringComparison.OrdinalIgnoreCase)) Audio.PlaySound(n, 1, 1, false);
 			else Audio.ChangeMusic(n, 2);
 
 			while (Audio.routine.next != null) yield return null;
