@@ -87,8 +87,8 @@ public partial class IntroScene : Node2D
 
 	#region Coroutines
 	/// <summary>
-	/// The dream before the first day: the road fades in, the player walks until the outlaw steps
-	/// out, and once the player draws on him the shot ends the dream in black and the day starts.
+	/// The road fades in, the player walks until the outlaw steps out, and once the player draws
+	/// on him the shot ends the scene in black.
 	/// </summary>
 	private IEnumerator Cutscene()
 	{
@@ -137,7 +137,6 @@ public partial class IntroScene : Node2D
 		Audio.PlaySound("snd_curtgunshot.ogg");
 		yield return CameraController.WaitTransition(Main.colorBlack, 60);
 		QueueFree();
-		Main.inEvent = Coroutine.Start(IntroClassRoom.FirstEvent());
 	}
 
 	private IEnumerator TreeAnim(int amt = 1, float time = 60, bool updateButtons = false)

@@ -1092,7 +1092,8 @@ public partial class TextSystem : NinePatchRect {
 		instance.text.Position = face ? textDiagPos : textDefaultPos;
 		instance.text.Size = face ? textDiagSize : textDefaultSize;
 		instance.text.Text = t2;
-		instance.text.VisibleRatio = a.instant ? 1 : 0;
+		// An empty block has nothing to type, so it counts as shown.
+		instance.text.VisibleRatio = a.instant || t2.Length == 0 ? 1 : 0;
 
 		// The bleep follows the block's own bleep, else the portrait, else the talker's name.
 		instance.continuous = false;
