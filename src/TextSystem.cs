@@ -1037,13 +1037,14 @@ public partial class TextSystem : NinePatchRect {
 			}
 		}
 		foreach (object[] n in a.anims) {
-			Entity e = (StringName)n[0] == partyString ? null : Room.GetEntity((StringName)n[0]);
-			if (e is null) {
+			if (n[0].ToString() == partyString) {
 				Party.PlayAnim((StringName)n[1]);
-			} else if ((bool)n[2]) {
-				e.ShakeAnimChange((StringName)n[1], sound: (string)n[3]);
-			} else {
-				e.anim.Play((StringName)n[1]);
+			} else if (Room.GetEntity(n[0].ToString()) is Entity e) {
+				if ((bool)n[2]) {
+					e.ShakeAnimChange((StringName)n[1], sound: (string)n[3]);
+				} else {
+					e.anim.Play((StringName)n[1]);
+				}
 			}
 		}
 		if (a.camShake != null) {
