@@ -159,7 +159,7 @@ public partial class BattleDR : Node2D {
 		// The board opens while the enemies speak; the attack waits for both.
 		for (float time = 0; blurbs.Exists(x => IsInstanceValid(x) && !x.finished) || time < activeBoard?.growTime; time += Main.deltaTime) {
 			if (activeBoard != null) {
-				PlaceBoard(boardPos, activeBoard.boardSize * Mathf.Clamp(time / activeBoard.growTime, 0, 1));
+				PlaceBoard(GlobalPosition + boardPos, activeBoard.boardSize * Mathf.Clamp(time / activeBoard.growTime, 0, 1));
 			}
 			yield return null;
 		}
@@ -172,8 +172,7 @@ public partial class BattleDR : Node2D {
 			yield break;
 		}
 		float growTime = activeBoard.growTime;
-		Vector2 boardSize = activeBoard.boardSize;
-		PlaceBoard(boardPos, boardSize);
+		PlaceBoard(GlobalPosition + boardPos, activeBoard.boardSize);
 		if (activeBoard.special) {
 			ZIndex = 900;
 		}
@@ -194,7 +193,6 @@ public partial class BattleDR : Node2D {
 		allowAttack = true;
 		while (IsInstanceValid(activeBoard) && activeBoard.timer > 0) {
 			activeBoard.timer -= Main.deltaTime;
-			PlaceBoard(boardPos, DWMenu.instance.bulletBoard.Size);
 			SoulPosition();
 			DoGrazing();
 			// A hit that ends the battle or the game hands over to that routine, and the turn stops.
@@ -216,8 +214,11 @@ public partial class BattleDR : Node2D {
 		}
 		grazing.Clear();
 		DWMenu.instance.grazeIndicator.Modulate = Main.colorClear;
+		// The box closes where patterns have left it.
+		Vector2 boardSize = DWMenu.instance.bulletBoard.Size;
+		Vector2 center = DWMenu.instance.bulletBoard.GlobalPosition + boardSize / 2;
 		for (float time = 0; time < growTime; time += Main.deltaTime) {
-			PlaceBoard(boardPos, boardSize * (1 - time / growTime));
+			PlaceBoard(center, boardSize * (1 - time / growTime));
 			yield return null;
 		}
 		DWMenu.instance.bulletBoard.Visible = false;
@@ -226,11 +227,11 @@ public partial class BattleDR : Node2D {
 		EnemyTurnOver();
 	}
 	/// <summary>
-	/// Centres the board's box on pos, plus the offset patterns have slid it by.
+	/// Sizes the board's box and centres it on center, in global coordinates.
 	/// </summary>
-	void PlaceBoard(Vector2 pos, Vector2 size) {
+	static void PlaceBoard(Vector2 center, Vector2 size) {
 		DWMenu.instance.bulletBoard.Size = size;
-		DWMenu.instance.bulletBoard.GlobalPosition = GlobalPosition + pos + elementsCurrent.position - size / 2;
+		DWMenu.instance.bulletBoard.GlobalPosition = center - size / 2;
 		BulletBoards.UpdateCenter();
 	}
 	void EnemyTurnOver() {

@@ -88,7 +88,7 @@ public partial class BattleDR : Node2D
 	/// </summary>
 	public bool allowAttack;
 	/// <summary>
-	/// Offset of the bullet board's box from where it opened; patterns slide it about.
+	/// How far patterns have slid the bullet board's box from where it opened.
 	/// </summary>
 	public BoardOffset elementsCurrent = new();
 	/// <summary>
@@ -102,7 +102,8 @@ public partial class BattleDR : Node2D
 		Coroutine move;
 
 		/// <summary>
-		/// Slides position to the target over the given seconds, then calls onEnd if one is given.
+		/// Slides the box, and position with it, to the target offset over the given seconds, then
+		/// calls onEnd if one is given.
 		/// </summary>
 		public void SetPositionTransition(Vector2 target, float seconds, Action onEnd)
 		{
@@ -113,12 +114,13 @@ public partial class BattleDR : Node2D
 		IEnumerator Slide(Vector2 target, float time)
 		{
 			Vector2 start = position;
-			for (float i = 0; i < time; i += Main.deltaTime)
+			for (float i = 0; i <= time; i += Main.deltaTime)
 			{
-				position = start.Lerp(target, Mathf.SmoothStep(0, 1, i / time));
+				Vector2 next = start.Lerp(target, Mathf.SmoothStep(0, 1, Mathf.Min(i / Mathf.Max(time, 1), 1)));
+				DWMenu.instance.bulletBoard.Position += next - position;
+				position = next;
 				yield return null;
 			}
-			position = target;
 		}
 	}
 	public class SoulControl

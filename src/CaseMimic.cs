@@ -14,6 +14,43 @@ public partial class CaseMimic : SupportBulletBase
         busy = Coroutine.Start(GD.RandRange(0, 2) == 0 ? BigShot() : SmallShot());
     }
 
+    /// <summary>
+    /// One large bullet (bullets[0]) spat at the soul.
+    /// </summary>
+    IEnumerator BigShot()
+    {
+        entity.anim.Play("Prepare");
+        yield return Coroutine.Wait(20);
+        yield return Spit(bullets[0], 0, 1.5f);
+        yield return Coroutine.Wait(60);
+    }
+
+    /// <summary>
+    /// Three small bullets (bullets[1]) spread 15 degrees apart around the soul.
+    /// </summary>
+    IEnumerator SmallShot()
+    {
+        entity.anim.Play("Prepare");
+        yield return Coroutine.Wait(10);
+        for (int i = -1; i <= 1; i++)
+        {
+            yield return Spit(bullets[1], 15 * i, 2);
+            yield return Coroutine.Wait(10);
+        }
+        yield return Coroutine.Wait(40);
+    }
+
+    IEnumerator Spit(PackedScene prefab, float angle, float speed)
+    {
+        entity.anim.Play("Spit");
+        Audio.PlaySound("snd_swing.wav");
+        MoveAhead bullet = (MoveAhead)BattleDR.NewBullet(prefab, entity.GlobalPosition + new Vector2(-20, -10));
+        bullet.speed = bullet.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition).Rotated(Mathf.DegToRad(angle)) * speed;
+        bullet.LookAt(bullet.GlobalPosition + bullet.speed);
+        yield return Coroutine.Wait(5);
+        entity.anim.Play("Idle");
+    }
+
     public IEnumerator ShootACT(Battlers caller)
     {
         List<Node2D> targets = new();

@@ -54,6 +54,8 @@ public partial class HonvichBehavior : SupportBulletBase
         }
     }
 
+    public override void _Ready() => EndOfTurn += EndTurn;
+
     public override void Start() {}
 
     public override void End() {}
@@ -65,6 +67,34 @@ public partial class HonvichBehavior : SupportBulletBase
      *	ATTACK
      *
     */
+    /// <summary>
+    /// Three waves from the book, each a fan of letters towards the soul; five letters a wave once
+    /// the fight is half won, three before. Honvich then waits for the next turn.
+    /// </summary>
+    private IEnumerator Attack()
+    {
+        noAttack = true;
+        hard = entity.battleData.GetProgress() >= 0.5f;
+        entity.anim.Play("Point");
+        book = bookPrefab.Instantiate<Sprite2D>();
+        BattleDR.current.activeBoard.AddChild(book);
+        book.GlobalPosition = entity.GlobalPosition + entity.battleData.center + Vector2.Left * 20;
+        int count = hard ? 5 : 3;
+        for (int wave = 0; wave < 3; wave++)
+        {
+            Vector2 aim = book.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
+            for (int i = 0; i < count; i++)
+            {
+                // Letters ripple out from the middle of the fan, 15 degrees apart.
+                CreateWordBullet(bulletPrefab, book.GlobalPosition, i % 2 == 0, aim.Rotated(Mathf.DegToRad(15 * (i - (count - 1) / 2f))) * 0.85f);
+                yield return Coroutine.Wait(5);
+            }
+            yield return Coroutine.Wait(hard ? 50 : 70);
+        }
+        book.QueueFree();
+        entity.anim.Play("Idle");
+    }
+
     public static MoveAhead CreateWordBullet(PackedScene prefab, in Vector2 pos,
                                             bool flip, Vector2? direction = null,
                                             float speed = 0.85f, float growTime = 30, float scale = 0.5f)

@@ -55,6 +55,30 @@ public partial class PinstripeDrag : Node2D
 		cd = GD.RandRange(30, 60);
 		amt += 1;
 	}
+	/// <summary>
+	/// The bullet fades in, then flies at the board and drags it along on impact.
+	/// </summary>
+	IEnumerator BulletMove(MoveAhead b, bool left)
+	{
+		for (float t = 0; t < 20; t += Main.deltaTime)
+		{
+			b.Modulate = Main.colorClear.Lerp(Main.colorWhite, t / 20);
+			yield return null;
+		}
+		Audio.PlaySound(bulletLaunch);
+		Vector2 dir = left ? Vector2.Right : Vector2.Left;
+		b.speed = dir * 6;
+		// It hits the board's near wall, which sits half the board's width from this centred node.
+		while (IsInstanceValid(b) && (b.GlobalPosition.X - GlobalPosition.X) * dir.X < -board.Size.X / 2)
+			yield return null;
+		if (!IsInstanceValid(b))
+			yield break;
+		Audio.PlaySound(bulletHit);
+		CameraController.Shake(5, 1);
+		b.QueueFree();
+		Coroutine.Stop(pushing, true);
+		pushing = Coroutine.Start(Common.Move(board, board.Position + dir * 25, 15, true, null, true), this);
+	}
 	void SetPos()
 	{
 		GlobalPosition = board.GlobalPosition + board.Size / 2;

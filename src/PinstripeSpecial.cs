@@ -166,6 +166,110 @@ public partial class PinstripeSpecial : Node2D {
 		entity.ShakeAnimChange(shot2anim, 10, 1, "snd_wing_ch1.wav");
 	}
 
+	/// <summary>
+	/// First part: Gancho rises to hover over the board and drops rows of pins at the soul, three
+	/// volleys, then moves to the side for the second part.
+	/// </summary>
+	private IEnumerator GanchoShot1() {
+		if (!ganchoset) {
+			entity.anim.Play(southAnim);
+			Vector2 s = entity.Position;
+			for (float t = 0, db = 30; t <= db + 1; t += Main.deltaTime) {
+				entity.Position = s.Lerp(ep, Mathf.SmoothStep(0, 1, Mathf.Min(1, t / db)));
+				yield return null;
+			}
+			ganchoset = true;
+		}
+		lastBullets = new MoveAhead[4];
+		for (int i = 0; i < lastBullets.Length; i++) {
+			Audio.PlaySound(bulletAppear);
+			lastBullets[i] = (MoveAhead)BattleDR.NewBullet(bulletPrefab, entity.GlobalPosition + new Vector2(-45 + 30 * i, 20));
+			lastBullets[i].GlobalRotationDegrees = 90;
+			yield return Coroutine.Wait(8);
+		}
+		for (int i = 0; i < lastBullets.Length; i++) {
+			Audio.PlaySound(bulletShot);
+			entity.ShakeAnimChange(i % 2 != 0 ? launchanim2 : launchanim1, 10, 2);
+			lastBullets[i].LookAt(BattleDR.current.soul.GlobalPosition);
+			lastBullets[i].speed = lastBullets[i].Transform.X * 5;
+			lastBullets[i].Fade(60);
+			yield return Coroutine.Wait(15);
+		}
+		entity.anim.Play(southAnim);
+		count++;
+		if (count >= 3) {
+			count = 0;
+			state = 1;
+			yield return GanchoAppear2();
+		}
+		yield return Coroutine.Wait(30);
+	}
+
+	/// <summary>
+	/// The finale's launch: the first time Gancho drops in from above with four pins circling him;
+	/// each time he then sets off in a random downward direction.
+	/// </summary>
+	private IEnumerator GanchoAppear3(bool first) {
+		if (first) {
+			Audio.PlaySound(wooshSound);
+			entity.anim.Play(southAnim);
+			entity.FlipSprite(false);
+			bulletHolder = new Node2D();
+			entity.AddChild(bulletHolder);
+			for (int i = 0; i < 4; i++) {
+				MoveAhead pin = (MoveAhead)BattleDR.NewBullet(bulletPrefab, Vector2.Right.Rotated(Mathf.Tau * i / 4) * 30, bulletHolder, true);
+				pin.Rotation = Mathf.Tau * i / 4;
+			}
+			Vector2 s = Vector2.Up * 300;
+			for (float t = 0, db = 40; t <= db + 1; t += Main.deltaTime) {
+				entity.Position = s.Lerp(Vector2.Zero, Mathf.SmoothStep(0, 1, Mathf.Min(1, t / db)));
+				yield return null;
+			}
+			GiantPinLand();
+		}
+		entity.ShakeAnimChange(launchanim1, 10, 2);
+		yield return Coroutine.Wait(20);
+		dir = Vector2.Down.Rotated(Mathf.DegToRad(GD.RandRange(-45, 45)));
+	}
+
+	/// <summary>
+	/// Every ten bounces: two giant pins fall on either side of the soul. After the third time the
+	/// show ends; otherwise Gancho sets off again.
+	/// </summary>
+	private IEnumerator GanchoShot3() {
+		entity.anim.Play(southAnim);
+		giantPins = new MoveAhead[2];
+		float x = ToLocal(BattleDR.current.soul.GlobalPosition).X;
+		for (int i = 0; i < giantPins.Length; i++) {
+			Audio.PlaySound(bulletAppear);
+			giantPins[i] = (MoveAhead)BattleDR.NewBullet(bulletPrefab, GlobalPosition + new Vector2(x + (i * 2 - 1) * 20, -blimit.Y - 40));
+			giantPins[i].Scale *= part2Scale;
+			giantPins[i].GlobalRotationDegrees = 90;
+		}
+		yield return Coroutine.Wait(20);
+		Audio.PlaySound(bulletShot);
+		foreach (MoveAhead pin in giantPins) {
+			pin.speed = Vector2.Down * 8;
+		}
+		while (IsInstanceValid(giantPins[0]) && giantPins[0].GlobalPosition.Y < GlobalPosition.Y + blimit.Y) {
+			yield return null;
+		}
+		GiantPinLand();
+		foreach (MoveAhead pin in giantPins) {
+			if (IsInstanceValid(pin)) {
+				pin.speed = Vector2.Zero;
+				pin.Fade(30);
+			}
+		}
+		times++;
+		if (times >= 3) {
+			state = 5;
+			yield return Ending();
+		} else {
+			yield return GanchoAppear3(false);
+		}
+	}
+
 	private IEnumerator GanchoShot2() {
 		entity.anim.Play(shot2anim);
 		var bullets = new MoveAhead[3];
