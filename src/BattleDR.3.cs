@@ -193,6 +193,8 @@ public partial class BattleDR : Node2D {
 		allowAttack = true;
 		while (IsInstanceValid(activeBoard) && activeBoard.timer > 0) {
 			activeBoard.timer -= Main.deltaTime;
+			// Spent shots leave room for new ones.
+			shots.RemoveAll(x => !IsInstanceValid(x));
 			SoulPosition();
 			DoGrazing();
 			// A hit that ends the battle or the game hands over to that routine, and the turn stops.

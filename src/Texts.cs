@@ -79,6 +79,12 @@ public class Texts
         {Acts.IDs.Sap, new SkillData{neededMembers=new(){Party.IDs.ALL},useTurns=new(){Party.IDs.ALL}}},
         {Acts.IDs.Caw, new SkillData{useTurns=new(){Party.IDs.ALL},neededMembers=new(){Party.IDs.ALL}}},
         {Acts.IDs.Submit, new SkillData{limitInternal=new(){BattleDR.stunned}}},
+        // The party's own ACT in the Magic menu, under the names Party and PartyHUD use; like Repair,
+        // Coerce, Ambush and Shackle_Hex, DoSpells turns each into the act its target answers to.
+        {Acts.IDs.KAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
+        {Acts.IDs.AAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
+        {Acts.IDs.JAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
+        {Acts.IDs.GAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
     };
     public static Dictionary<Entity.IDs, string[]> checks=new Dictionary<Entity.IDs, string[]>();
     public static Dictionary<Entity.IDs, string[]> prisonDesc=new Dictionary<Entity.IDs, string[]>();
