@@ -430,10 +430,23 @@ public partial class CommonEvents : Node2D
 		// The rooms table is indexed with an offset of 3, so day 1 reads LWMenu.rooms[4].
 		text.tags[4] = LWMenu.rooms[day + 3][1];
 
-		TextSystem.SingleText(text);
+		TextSystem.SingleText([text]);
 		while (TextSystem.instance.Visible) yield return null;
 
 		yield return DarkWorldTransition.ReturnToLW(Main.colorWhite, Main.colorBlack);
+	}
+
+	/// <summary>
+	/// Flashes the screen red the given number of times, each flash fading in and out over
+	/// frames.
+	/// </summary>
+	public static IEnumerator RedBorderFlash(int times, int frames)
+	{
+		for (int i = 0; i < times; i++)
+		{
+			yield return CameraController.WaitTransition(new Color(Main.colorRed, 0.5f), frames, null, new Color(Main.colorRed, 0));
+			yield return CameraController.WaitTransition(new Color(Main.colorRed, 0), frames);
+		}
 	}
 
 	public static IEnumerator ItemOpenLetter()

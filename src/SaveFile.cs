@@ -641,6 +641,14 @@ public class SaveFile :ICloneable{
 	public const int currentDay = 9;
 	public const int battlesDefeated = 2;
 	public const int battlesSpared = 1;
+	/// <summary>
+	/// Named indices into values; battleEncounters is the totalFights counter.
+	/// </summary>
+	public enum Values { battleEncounters = totalFights }
+	/// <summary>
+	/// Which entrance of a room the party last came through; lives for the session, not the save.
+	/// </summary>
+	public static int lastEntranceId;
 	
 	//current save file
 	public static SaveFile current;
@@ -743,11 +751,11 @@ public class SaveFile :ICloneable{
 	public const int currentVer = 2;
 
 	/// <summary>
-	/// MemberwiseClone is shallow. The clone shares the same flags set, arrays and lists, so
-	/// changing one of them in the clone also changes current.
+	/// A deep copy, made through the same JSON as Save, so a snapshot shares no set, array or list
+	/// with the file it was taken from.
 	/// </summary>
 	public object Clone(){
-		return MemberwiseClone();
+		return JsonConvert.DeserializeObject<SaveFile>(JsonConvert.SerializeObject(this));
 	}
 
 	//counts kanako score (affection minus anger)
