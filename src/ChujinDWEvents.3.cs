@@ -324,7 +324,7 @@ public partial class ChujinDWEvents : Node2D
 		// Party slot 2 is removed before the room load. Kanako and Axis are re-added after one
 		// frame, so followers[0] is Kanako and followers[1] is Axis from then on.
 		Party.Remove(2);
-		Room.LoadRoom(Room.IDs.ChujinDWPostTram1);
+		Room.LoadRoom(Room.IDs.ChujinDWPostTram1, true);
 		yield return null;
 		Party.AddFollower(Party.IDs.Kanako, false, false);
 		Party.AddFollower(Party.IDs.Axis, true, false);

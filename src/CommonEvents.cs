@@ -940,7 +940,7 @@ public partial class CommonEvents : Node2D
 			AudioStreamPlayer effect = Audio.PlaySound("snd_steamworks_13_vent.wav", 1.1f, 0.9f);
 			effect.Bus = "Reverb";
 
-			Room.LoadRoom(rooms[TextSystem.lastPrompt]);
+			Room.LoadRoom(rooms[TextSystem.lastPrompt], true);
 			Party.SetPosition(pos[TextSystem.lastPrompt]);
 			Party.LookAt(dir[TextSystem.lastPrompt]);
 

@@ -115,7 +115,7 @@ public partial class Fountain : Sprite2D
 			yield return null;
 			yield return CameraController.WaitTransition(Main.colorBlack, 30);
 		}
-		Room.LoadRoom(Room.IDs.FountainRoom);
+		Room.LoadRoom(Room.IDs.FountainRoom, true);
 		yield return null;
 
 		CameraController.Transition(Main.colorClearB, 120);
@@ -151,7 +151,7 @@ public partial class Fountain : Sprite2D
 		else yield return instance.FountainClose();
 
 		// Loading a new room frees this one, so nothing after this yield uses instance.
-		Room.LoadRoom(Room.IDs.SchoolCloset);
+		Room.LoadRoom(Room.IDs.SchoolCloset, true);
 		yield return null;
 
 		Main.inEvent = Coroutine.Start(LWDay1Events.ClosetPostDWEvent());

@@ -935,7 +935,7 @@ public partial class LWDay1Events : Node2D
 		while (!CameraController.transitionRoutine.done) yield return null;
 		// One extra frame after the fade lets the black screen settle before the room is swapped.
 		yield return null;
-		Room.LoadRoom(Room.IDs.WildEastWest);
+		Room.LoadRoom(Room.IDs.WildEastWest, true);
 		// The new room's eventPointers are used below, so a frame passes after LoadRoom before
 		// reading Room.current.
 		yield return null;

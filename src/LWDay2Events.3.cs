@@ -5,7 +5,7 @@ public partial class LWDay2Events : Node2D
 {
 	public static IEnumerator ReturnFromDungeonWithD(Entity.Direction dir = Entity.Direction.West)
 	{
-		Room.LoadRoom(Room.IDs.KetsukaneShop);
+		Room.LoadRoom(Room.IDs.KetsukaneShop, true);
 		yield return null;
 		// The event object only exists after the room has loaded and one frame has passed, so this
 		// must follow the yield above; reading it earlier would hit the previous room's pointers.
@@ -211,7 +211,7 @@ public partial class LWDay2Events : Node2D
 		// falls when neither holds; a score of 5 without the flag gives the failed date at night.
 		bool goodRoute = SaveFile.KanakoScore() >= 6 || SaveFile.HasFlag(SaveFile.Flags.KanaAltRouteCh2);
 		if(!goodRoute) SaveFile.AddFlag(SaveFile.Flags.NightTime);
-		Room.LoadRoom(Room.IDs.WildEastMain);
+		Room.LoadRoom(Room.IDs.WildEastMain, true);
 		Audio.PlaySound("snd_doorclose_ch1.wav");
 		yield return null;
 
@@ -270,7 +270,7 @@ public partial class LWDay2Events : Node2D
 				// Reloading the room resets the party, so positions are saved and restored to keep
 				// the scene continuous under the black screen.
 				Vector2[] poss = Party.GetPositions();
-				Room.LoadRoom(Room.IDs.WildEastMain);
+				Room.LoadRoom(Room.IDs.WildEastMain, true);
 				Party.SetPosition(poss);
 
 				yield return TextSystem.Routine("Day2MinesDate_1P3_2");

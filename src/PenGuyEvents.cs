@@ -508,7 +508,7 @@ public partial class PenGuyEvents : Node2D
                 yield return null;
             yield return null;
 
-            Room.LoadRoom(Room.IDs.SchoolDWFortressRightmost);
+            Room.LoadRoom(Room.IDs.SchoolDWFortressRightmost, true);
             // One frame after LoadRoom before placing the party, so the new room is in place
             // before positions are set.
             yield return null;

@@ -455,7 +455,7 @@ public partial class SchoolDWEvents : Node, IEvent
         yield return null;
         // The room is reloaded while the screen is black, so the rebuild is hidden before the fade
         // back in.
-        Room.LoadRoom(Room.current.id);
+        Room.LoadRoom(Room.current.id, true);
         yield return null;
         yield return CameraController.WaitTransition(Main.colorClearB, 30);
         SaveFile.AddFlag(SaveFile.Flags.KanakoPencellerComment);

@@ -239,7 +239,7 @@ public partial class SchoolDWEvents : Node, IEvent {
 		// Entity 1 was hidden in the flee branch, so it is made visible again before the room
 		// change.
 		entities[1].Visible = !!Convert.ToBoolean(1);
-		Room.LoadRoom(Room.IDs.SchoolDWLake);
+		Room.LoadRoom(Room.IDs.SchoolDWLake, true);
 		yield return null;
 		Main.inEvent = Coroutine.Start(LakeFallEvent());
 	}
