@@ -41,9 +41,11 @@ public partial class CommonEvents : Node2D
 	{
 		Party.StopMoving();
 		if (instance == null) instance = new();
-		// Looks up a public instance method by name through reflection. An unknown name or a
-		// method that doesn't return IEnumerator throws.
-		Main.inEvent = Coroutine.Start((IEnumerator)instance.GetType().GetMethod(name).Invoke(instance, null));
+		// Looks up a public method by name through reflection; an unknown name throws. A method
+		// that returns a routine runs as the current event, others (OpenStorage, ReturnToLWAnim)
+		// act when called.
+		if (instance.GetType().GetMethod(name).Invoke(instance, null) is IEnumerator e)
+			Main.inEvent = Coroutine.Start(e);
 	}
 
 	public IEnumerator WantedPoster()
