@@ -446,7 +446,6 @@ public partial class BattleDR : Node2D
 			loaded.ZIndex = sort + i;
 			loaded.doTrail = true;
 			DWMenu.instance.partyHUDs[i].battleStuff.Visible = true;
-			current.allBattlers[^1].hud = DWMenu.instance.partyHUDs[i];
 		}
 		var hasCriminal = false;
 		for (int i = 0; i < enemies.Length; i++)
