@@ -176,8 +176,9 @@ public partial class BattleDR : Node2D {
 		if (activeBoard.special) {
 			ZIndex = 900;
 		}
-		// Single-target boards pick one living member, or two for RandomTwo.
-		activeBoard.targeted = Enumerable.Range(0, party.Count).Where(x => party[x].HP > 0).OrderBy(x => Guid.NewGuid()).Take(activeBoard.target == BulletBoards.Target.RandomTwo ? 2 : 1).ToArray();
+		// Single-target boards pick one living member, or two for RandomTwo, unless a member has
+		// drawn the enemies' focus.
+		activeBoard.targeted = focusAtk > -1 ? [focusAtk] : Enumerable.Range(0, party.Count).Where(x => party[x].HP > 0).OrderBy(x => Guid.NewGuid()).Take(activeBoard.target == BulletBoards.Target.RandomTwo ? 2 : 1).ToArray();
 		activeBoard.Position = boardPos;
 		AddChild(activeBoard);
 		if (!activeBoard.noReparent) {

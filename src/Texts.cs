@@ -85,6 +85,17 @@ public class Texts
         {Acts.IDs.AAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
         {Acts.IDs.JAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
         {Acts.IDs.GAction, new SkillData{spAction=true,limitFlags=new(){SaveFile.Flags.MercyLocked}}},
+        // The party's spells: whom each one's routine works on, and a TP cost.
+        {Acts.IDs.HealBell, new SkillData{useOnParty=true,TP=32}},
+        {Acts.IDs.ShieldBarrier, new SkillData{skipSelection=true,TP=40}},
+        {Acts.IDs.Foxfire, new SkillData{TP=25}},
+        {Acts.IDs.ExecutionerBlow, new SkillData{onlyOnExecutable=true,TP=50}},
+        {Acts.IDs.Homerun, new SkillData{skipSelection=true,TP=45}},
+        {Acts.IDs.HeatWave, new SkillData{skipSelection=true,TP=50}},
+        {Acts.IDs.HealShower, new SkillData{skipSelection=true,useOnParty=true,TP=60}},
+        {Acts.IDs.AxisAtkUP, new SkillData{skipSelection=true,useOnParty=true,TP=35}},
+        {Acts.IDs.UnnerveGas, new SkillData{TP=30}},
+        {Acts.IDs.AxisSiren, new SkillData{skipSelection=true,useOnParty=true,TP=20}},
     };
     public static Dictionary<Entity.IDs, string[]> checks=new Dictionary<Entity.IDs, string[]>();
     public static Dictionary<Entity.IDs, string[]> prisonDesc=new Dictionary<Entity.IDs, string[]>();
