@@ -93,8 +93,7 @@ public partial class BattleDR : Node2D
 		{
 			inputCD -= Main.deltaTime;
 		}
-		// Nothing moves before the intro is over or once the battle ends, and an event or text box
-		// holds the turn until it is done.
+		// Nothing moves before the intro is over or once the battle ends.
 		if (!started || isEnding)
 		{
 			return;
@@ -102,6 +101,7 @@ public partial class BattleDR : Node2D
 		bool choosing = state is State.PlayerTurn or State.SelectTarget or State.SelectAct or State.SelectSkill or State.SelectItem;
 		bool talking = diag?.Count > 0;
 		Party.ShowBattleCommands(choosing && !talking ? currentActor : -1);
+		// An event or a text box holds the turn until it is done.
 		if (busy?.done == false || events?.done == false || TextSystem.instance.Visible)
 		{
 			return;
