@@ -407,7 +407,7 @@ public partial class CommonEvents : Node2D
 
 		foreach (Audio.AudioBlock n in DarkWorldTransition.endMusic)
 		{
-			if (n.file.ContainsN("complete")) Audio.PlaySound(n, 1, 1, false);
+			if (n.file.Contains("complete", StringComparison.OrdinalIgnoreCase)) Audio.PlaySound(n, 1, 1, false);
 			else Audio.ChangeMusic(n, 2);
 
 			while (Audio.routine.next != null) yield return null;
@@ -845,7 +845,7 @@ public partial class CommonEvents : Node2D
 		for (int i = 0; i < 5; i++) sidePos[i] = sides.GetChild<Node2D>(i).GlobalPosition;
 		float diff = sidePos[0].Y - sidePos[1].Y;
 
-		Vector2 dir = up ? Entity.Directions[Entity.Direction.North] : Entity.Directions[Entity.Direction.South];
+		Vector2 dir = up ? Entity.dirVectors[Entity.Direction.North] : Entity.dirVectors[Entity.Direction.South];
 		Entity[] party = [.. Party.GetPartyEntities(false)];
 
 		Vector2 partyGoal = partyPos.GlobalPosition + dir * partyY;
@@ -888,7 +888,7 @@ public partial class CommonEvents : Node2D
 
 		if (elevGame)
 		{
-			Party.instance.ChangeMembers(Player.instance.archive[0], Player.instance.archive[1], Player.instance.archive[2]);
+			Party.ChangeParty(Player.instance.archive);
 			Player.instance.archive.Clear();
 		}
 		Player.instance.ResetFollowStep();
