@@ -159,7 +159,7 @@ public partial class BattleDR : Node2D {
 		// The board opens while the enemies speak; the attack waits for both.
 		for (float time = 0; blurbs.Exists(x => IsInstanceValid(x) && !x.finished) || time < activeBoard?.growTime; time += Main.deltaTime) {
 			if (activeBoard != null) {
-				PlaceBoard(GlobalPosition + boardPos, activeBoard.boardSize * Mathf.Clamp(time / activeBoard.growTime, 0, 1));
+				PlaceBoard(GlobalPosition + boardPos, activeBoard.boardSize * (time >= activeBoard.growTime ? 1 : time / activeBoard.growTime));
 			}
 			yield return null;
 		}

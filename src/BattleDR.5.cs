@@ -114,13 +114,18 @@ public partial class BattleDR : Node2D
 		IEnumerator Slide(Vector2 target, float time)
 		{
 			Vector2 start = position;
-			for (float i = 0; i <= time; i += Main.deltaTime)
+			for (float i = 0; i < time; i += Main.deltaTime)
 			{
-				Vector2 next = start.Lerp(target, Mathf.SmoothStep(0, 1, Mathf.Min(i / Mathf.Max(time, 1), 1)));
-				DWMenu.instance.bulletBoard.Position += next - position;
-				position = next;
+				MoveTo(start.Lerp(target, Mathf.SmoothStep(0, 1, i / time)));
 				yield return null;
 			}
+			// It lands exactly on target, which patterns compare against.
+			MoveTo(target);
+		}
+		void MoveTo(Vector2 next)
+		{
+			DWMenu.instance.bulletBoard.Position += next - position;
+			position = next;
 		}
 	}
 	public class SoulControl
