@@ -92,6 +92,7 @@ public partial class IntroScene : Node2D
 	/// </summary>
 	private IEnumerator Cutscene()
 	{
+		Deselect();
 		call.Visible = false;
 		outlaw.Visible = false;
 		for (int i = 0; i < gun.Length; i++)
