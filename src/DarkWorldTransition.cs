@@ -89,6 +89,8 @@ public partial class DarkWorldTransition : Control
         }
         // Added before LoadRoom so the flag is already set while the target room loads.
         SaveFile.AddFlag(SaveFile.Flags.IsInDW);
+        // The light-world items take their dark-world forms, as ReturnToLW turns them back.
+        ConvertItemsToDW();
         Room.LoadRoom(target, true);
         CameraController.instance.GlobalPosition = animPoint;
         
