@@ -47,7 +47,8 @@ public partial class PencellerSolo : Node
 
 		// Offset starts equal to rand, so the first pass takes the shoot branch at once.
 		float rand = Main.RandomRange(1, 3) * MathF.Tau / 4f, offset = rand, spd = 0.1f;
-		while (bullet != null)
+		// The routine lasts as long as the current bullet; shooting it down frees it.
+		while (IsInstanceValid(bullet))
 		{
 			// shoot
 			if (offset != rand)
@@ -57,10 +58,10 @@ public partial class PencellerSolo : Node
 
 				// angle offset is based on the position of the soul (narrower gaps should be more to the center)
 				float snap = Mathf.Snapped(((Node2D)bullet).GlobalPosition.AngleToPoint(soul.GlobalPosition), rand);
-				offset = Mathf.LerpAngle(offset, snap % MathF.Tau, Main.deltaTime * spd);
-				// Turning speeds up the longer the bullet aims, and drops back to 0.1 after each
-				// shot.
-				spd += Main.deltaTime;
+				offset = Mathf.LerpAngle(offset, snap % MathF.Tau, Main.deltaTime / 60f * spd);
+				// Turning speeds up by 1 a second the longer the bullet aims, and drops back to 0.1
+				// after each shot.
+				spd += Main.deltaTime / 60f;
 				bullet.angle = offset;
 			}
 			else
@@ -84,6 +85,7 @@ public partial class PencellerSolo : Node
 					x.metaSpd *= 1.1f;
 					x.speed *= 1.2f;
 				});
+				AddChild(bullet);
 				spd = 0.1f;
 			}
 
