@@ -490,7 +490,7 @@ public partial class BearFortDuoMinigame : EventCaller
                 yield return null;
             }
             Coroutine open = Coroutine.Start(BridgeOpen());
-            while (open.done)
+            while (!open.done)
             {
                 yield return null;
             }
