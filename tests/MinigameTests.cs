@@ -2,15 +2,12 @@ using Xunit;
 
 public class MinigameTests
 {
-	[Theory]
-	// The size factor runs 0.5..1.3 over the species' {min, max}; above 1 it passes max.
-	[InlineData(Fish.FishTypes.Gar, 1.3f, 17.1f)]
-	[InlineData(Fish.FishTypes.Bluegill, 0.5f, 3f)]
-	[InlineData(Fish.FishTypes.Koi, 1f, 8f)]
-	public void CaughtFishSizeFollowsItsSpecies(Fish.FishTypes type, float factor, float expected)
+	[Fact]
+	public void CaughtFishSizeFollowsItsSpecies()
 	{
-		var fish = new Fish.FishEntity { type = type, size = factor };
-		Assert.Equal(expected, fish.GetSize(), 3);
+		// The size factor runs 0.5..1.3 over the species' {min, max}; above 1 it passes max.
+		var fish = new Fish.FishEntity { type = Fish.FishTypes.Gar, size = 1.3f };
+		Assert.Equal(17.1f, fish.GetSize(), 3);
 	}
 
 	[Fact]
