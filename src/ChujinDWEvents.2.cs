@@ -207,6 +207,7 @@ public partial class ChujinDWEvents : Node2D
 			yield return null;
 		}
 		(nodes[9] as FightingGame).Start(true);
-		yield return null;
+		// The event lasts as long as the fight, so input comes back when it ends.
+		while ((nodes[9] as FightingGame).active) { yield return null; }
 	}
 }
