@@ -148,6 +148,8 @@ public partial class BattleDR : Node2D
 		}
 		DWMenu.instance.soulGrazebox.AreaEntered -= old.Graze;
 		DWMenu.instance.soulGrazebox.AreaExited -= old.LeaveGraze;
+		// The lost turn's box was left open by the game over.
+		DWMenu.instance.bulletBoard.Visible = false;
 		// StartBattle keeps the stream in the player as the music to return to afterwards.
 		Audio.music.Stream = old.owMusic;
 		current = null;
