@@ -152,7 +152,8 @@ public partial class BattleDR : Node2D
 		DWMenu.instance.bulletBoard.Visible = false;
 		// StartBattle keeps the stream in the player as the music to return to afterwards.
 		Audio.music.Stream = old.owMusic;
-		current = null;
+		// current stays on the old battle until StartBattle replaces it, so events waiting for
+		// the battle to close don't take the retry for its end.
 		old.QueueFree();
 		yield return StartBattle(old.caller, stats.bg, stats.enemies, null, stats.audioBlock, false, stats.mes, stats.customBG, stats.startOffset, stats.isEvent);
 	}
