@@ -346,6 +346,14 @@ public partial class LWMenu : Control
 						return;
 					}
 					break;
+				case Menus.Stats:
+					// Cancel goes back with the cursor on the Stats entry of the main list.
+					if (Input.IsActionJustPressed(Main.keys[5]))
+					{
+						Return(1);
+						Audio.PlaySound(Audio.commonSounds[0]);
+					}
+					break;
 				case Menus.Settings:
 					// The settings scene frees itself on close; once it is gone, control returns
 					// to the main menu.
