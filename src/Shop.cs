@@ -595,7 +595,7 @@ public partial class Shop : Control
     {
         if (anim == Anims.Last)
         {
-            if (keeper.IsPlaying() && Array.IndexOf(anims[lastAnim], keeper.CurrentAnimation) < 0)
+            if (keeper.IsPlaying() && Array.IndexOf(anims[lastAnim], (StringName)keeper.CurrentAnimation) < 0)
                 return;
             anim = lastAnim;
         }
