@@ -110,7 +110,11 @@ public partial class DarkWorldTransition : Control
         {
             Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition = targetPoints[i];
             Party.party[SaveFile.current.activeParty[i]].oEntity.Visible = true;
+            // The dark-world look, as ReturnToLW takes it off again.
+            Player.SetDWMod(Party.party[SaveFile.current.activeParty[i]].oEntity);
         }
+        // The trail still holds the light-world room's steps.
+        Player.instance.ResetFollowStep();
         if (setCamAtEnd)
             CameraController.instance.follow = Player.entity;
     }
