@@ -1182,7 +1182,7 @@ public partial class LWDay1Events : Node2D
 	IEnumerator ChowderEvent()
     {
 		yield return TextSystem.Routine("ChowderEvent");
-		SaveFile.current.lwItems.Add(Items.IDs.CornChowder);
+		SaveFile.current.lwItems.Add(Items.IDs.Chowder);
 		SaveFile.AddFlag(SaveFile.Flags.GotChowder);
 		// Removes the pickup so the chowder cannot be taken twice.
 		nodes[17].QueueFree();

@@ -167,7 +167,7 @@ public class Texts
         {Items.IDs.VacuumSword,new ItemText(){partyOnly=Party.IDs.Kanako,type=Items.Type.Weapon,sellPrice=300,atk=15}},
         {Items.IDs.ScalpelSword,new ItemText(){partyOnly=Party.IDs.Clover,type=Items.Type.Weapon,sellPrice=200,atk=15, tags=new(1){"DarkUP" }}},
         
-        {Items.IDs.Flashlight,new ItemText(){descriptionLW="FlashlightDesc",dwEquiv=Items.IDs.Flashbang,tossEvent="GenericToss",useDiag="FlashlightUse",nonConsumable=true, convert=true}},
+        {Items.IDs.BrokenFlashlight,new ItemText(){descriptionLW="FlashlightDesc",dwEquiv=Items.IDs.Flashbang,tossEvent="GenericToss",useDiag="FlashlightUse",nonConsumable=true, convert=true}},
         {Items.IDs.MetalPipe,new ItemText(){descriptionLW="MetalPipeDesc",dwEquiv=Items.IDs.MetalKanabo,tossEvent="GenericToss", useDiag="MetalPipeUse", nonConsumable=true, convert=true}},
         {Items.IDs.Motherboard,new ItemText(){descriptionLW="MotherboardDesc",tossEvent="GenericToss",useDiag="MotherboardUse",nonConsumable=true}},
         {Items.IDs.HandMirror,new ItemText(){descriptionLW="HandMirrorDesc",tossEvent=null,useDiag="HandMirrorUse",nonConsumable=true}},
