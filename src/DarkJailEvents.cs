@@ -290,7 +290,13 @@ public partial class DarkJailEvents : Node, IEvent
                 // 0 opens storage, 1 the shop; any other choice just closes the dialogue.
                 switch(TextSystem.lastPrompt)
                 {
-                    case 0: CameraController.instance.contents.AddChild(GD.Load<PackedScene>("res://Objects/UI/StorageMenu.tscn").Instantiate()); break;
+                    case 0:
+                        Node box = GD.Load<PackedScene>("res://Objects/UI/StorageMenu.tscn").Instantiate();
+                        CameraController.instance.contents.AddChild(box);
+                        // Held until the box closes, or the event's end would give input back under it.
+                        while(IsInstanceValid(box))
+                            yield return null;
+                        break;
                     // Depends on the room's first event pointer being a ShopCaller.
                     case 1: ((ShopCaller)Room.current.eventPointers[0]).CallShop(); break;
                 }
