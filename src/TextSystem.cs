@@ -184,7 +184,7 @@ public partial class TextSystem : NinePatchRect {
                 } else {
 					// The keyboard path casts the first event bound to the action to a key event.
 					// If that event is anything else, the cast throws.
-					a = a.Replace(b, $"[{((InputEventKey)(InputMap.ActionGetEvents(Main.keys[(int)buttonText[b][0]])[0])).PhysicalKeycode}]");
+					a = a.Replace(b, $"[{((InputEventKey)(InputMap.ActionGetEvents(Main.keys[(int)buttonText[b][0]])[0])).Keycode}]");
 				}
             }
         }
