@@ -107,6 +107,8 @@ public partial class Main : Node
 		FakeLoadzone.ogLimit = null;
 		FakeLoadzone.party = null;
 		Check.last = null;
+		// The old leader was freed with the scene it stood in.
+		Player.entity = null;
 		TextSystem.lastPrompt = -1;
 		Room.current = null;
 		BattleDR.current = null;
