@@ -189,7 +189,7 @@ public class Acts
         JoeDrinkSpd,
         BunBunPlead,
         BunBunReason,
-        Description, Act, Squeak, Reload, Cool, Avoid,
+        Description, Squeak, Reload, Cool, Avoid,
         BatCap, Heal_MK, Repel_Prayer, Dispel, Mace, Rend,
         Snack, Greed, Repair, Coerce, Explosion, LaserJuice,
         Heal_SP, Bomb, Tightrope, Scramble, Defend, Yak,

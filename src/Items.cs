@@ -107,7 +107,7 @@ public partial class Items : Godot.Node
         RefreshingTreatment, EnlighteningTreatment, SausageNCast, WeeBurger, ThousandOJs, HealingBook,
         BullyWhip, TalkingPencil, Gunblade, FortunePoster, DanielLetter, PhoenixLetter,
         BloomingLetterShin, BloomingLetterTherapist, RosesAreBlue, Sword, TerrierBlade, WhoopsieDaisies,
-        Icecream, DarkKatana, VacuumSword, ScalpelSword, Flashlight, HandMirror,
+        Icecream, DarkKatana, VacuumSword, ScalpelSword, HandMirror,
         EnergyDrink, Chowder, RedCard, BlueCard, SavePoint, RedRibbon,
         Laptop, CornKeyDark, CornKeyLight, CornKeySilver, Syringe, SilverKey,
         HolyEmpowerment, GreenCard, GoldKey, Firebomb, BrokenPhone, EnigmaticMemo,

@@ -26,7 +26,7 @@ public class Texts
     public static Dictionary<Acts.IDs, SkillData> skills=new Dictionary<Acts.IDs, SkillData>
     {
         {Acts.IDs.Description, new SkillData{exclude=new(1){Party.IDs.Clover}}},
-        {Acts.IDs.Act, new SkillData{instant=true}},
+        {Acts.IDs.ACT, new SkillData{instant=true}},
         {Acts.IDs.Check, new SkillData{instant=true,useTurns=new(){Party.IDs.ALL},neededMembers=new(){Party.IDs.ALL}, noIcons=true}},
         {Acts.IDs.Squeak, new SkillData{TP=40,needFlags=new(){SaveFile.Flags.ApprehendTutorial},limitFlags=new(){SaveFile.Flags.MercyLocked}}},
         {Acts.IDs.Reload, new SkillData{TP=25}},
