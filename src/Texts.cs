@@ -26,7 +26,7 @@ public class Texts
     public static Dictionary<Acts.IDs, SkillData> skills=new Dictionary<Acts.IDs, SkillData>
     {
         {Acts.IDs.Description, new SkillData{exclude=new(1){Party.IDs.Clover}}},
-        {Acts.IDs.Act, new SkillData{instant=true}},
+        {Acts.IDs.ACT, new SkillData{instant=true}},
         {Acts.IDs.Check, new SkillData{instant=true,useTurns=new(){Party.IDs.ALL},neededMembers=new(){Party.IDs.ALL}, noIcons=true}},
         {Acts.IDs.Squeak, new SkillData{TP=40,needFlags=new(){SaveFile.Flags.ApprehendTutorial},limitFlags=new(){SaveFile.Flags.MercyLocked}}},
         {Acts.IDs.Reload, new SkillData{TP=25}},
@@ -167,7 +167,7 @@ public class Texts
         {Items.IDs.VacuumSword,new ItemText(){partyOnly=Party.IDs.Kanako,type=Items.Type.Weapon,sellPrice=300,atk=15}},
         {Items.IDs.ScalpelSword,new ItemText(){partyOnly=Party.IDs.Clover,type=Items.Type.Weapon,sellPrice=200,atk=15, tags=new(1){"DarkUP" }}},
         
-        {Items.IDs.Flashlight,new ItemText(){descriptionLW="FlashlightDesc",dwEquiv=Items.IDs.Flashbang,tossEvent="GenericToss",useDiag="FlashlightUse",nonConsumable=true, convert=true}},
+        {Items.IDs.BrokenFlashlight,new ItemText(){descriptionLW="FlashlightDesc",dwEquiv=Items.IDs.Flashbang,tossEvent="GenericToss",useDiag="FlashlightUse",nonConsumable=true, convert=true}},
         {Items.IDs.MetalPipe,new ItemText(){descriptionLW="MetalPipeDesc",dwEquiv=Items.IDs.MetalKanabo,tossEvent="GenericToss", useDiag="MetalPipeUse", nonConsumable=true, convert=true}},
         {Items.IDs.Motherboard,new ItemText(){descriptionLW="MotherboardDesc",tossEvent="GenericToss",useDiag="MotherboardUse",nonConsumable=true}},
         {Items.IDs.HandMirror,new ItemText(){descriptionLW="HandMirrorDesc",tossEvent=null,useDiag="HandMirrorUse",nonConsumable=true}},
