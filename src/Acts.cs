@@ -1111,6 +1111,13 @@ public class Acts
         while (BattleDR.current.diag.Count != 0)
             yield return null;
         actBar.QueueFree();
+        // A caught enemy leaves the battle apprehended; as with sparing, some chain a follow-up act.
+        if (!pressed)
+        {
+            BattleDR.RemoveEnemy(target, BattleDR.EndState.Apprehended);
+            if (target.callOnApprehend != IDs.None)
+                BattleDR.current.busy = DoActRoutine(target.callOnApprehend.ToString(), target, actors.ToArray());
+        }
     }
     /// <summary>
     /// Bat swing that hits every enemy at 0.9x. It leaps in front of a lone enemy, or to a fixed
