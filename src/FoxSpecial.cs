@@ -133,7 +133,11 @@ public partial class FoxSpecial:Node2D
         bulletTime = 2f;
         GlobalPosition = foxPos;
         blue.Visible = false;
-        state = 4;
+        // When MainBG.freeze is set, the state reset to 0 above stands and cd is set to 15.
+        if (!MainBG.freeze)
+            state = 4;
+        else
+            cd = 15f;
         yield return null;
         fox.GlobalPosition = new Vector2(0f, -63f);
         fox.Modulate = Main.colorClear;
