@@ -840,6 +840,9 @@ public partial class DWMenu : Control {
 		switch (currentMenu) {
 			case Menus.Main:
 				maxOption = 5;
+				// The item page can be left on any tab, or closed from its list by an item's event;
+				// every page starts from its first step.
+				subOption = subberOption = 0;
 				soulBody.GlobalPosition = menuButtons[option].GlobalPosition;
 				break;
 			case Menus.Items:
