@@ -1101,7 +1101,7 @@ public partial class DWMenu : Control {
 							case 1:
 								textToStore += Texts.common[8];
 								int amt = 1;
-								if (Party.party[(int)Party.IDs.Kanako].HasEquip([Items.IDs.FluffyBand]) > 0) {
+								if (Party.party[(int)Party.IDs.Kanako].HasEquip(Items.IDs.FluffyBand) > 0) {
 									amt++;
 								}
 								for (int j = 0; j < amt; j++) {
@@ -1114,7 +1114,7 @@ public partial class DWMenu : Control {
 								// example, a value of 12 gives 3. Above 5 icons, one icon is shown
 								// with a count.
 								int amt2 = Mathf.FloorToInt(SaveFile.current.values[12] / 5f) + 1;
-								if (Party.party[(int)Party.IDs.Kanako].HasEquip([Items.IDs.MetalKanabo]) > 0) {
+								if (Party.party[(int)Party.IDs.Kanako].HasEquip(Items.IDs.MetalKanabo) > 0) {
 									amt2++;
 								}
 								if (amt2 > 5) {
