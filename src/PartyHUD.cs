@@ -57,7 +57,15 @@ public partial class PartyHUD : NinePatchRect
 		hpBar.Scale = fill;
 		smallHpBar.Scale = fill;
 		SetIcon();
-		UpdatePos();
+		// Out of battle UpdateHUD places a party of up to three at pPos, on the wide panels.
+		if (BattleDR.current == null && SaveFile.current.activeParty.Count <= 3)
+		{
+			big.Visible = true;
+			small.Visible = false;
+			Size = new Vector2(sizeBig, Size.Y);
+		}
+		else
+			UpdatePos();
 	}
 	public override void _Process(double delta)
 	{
