@@ -11,6 +11,7 @@ public partial class LWDay2Events : Node2D
 	public List<IEnumerator<object>> handlers = [];
 	public Node2D[] nodes;
 	public Entity[] entities;
+	static Coroutine morning;
 	public override void _Ready()
 	{
 		instance = this;
@@ -32,10 +33,11 @@ public partial class LWDay2Events : Node2D
 			Player.instance.ResetFollowStep();
 			Player.entity.GlobalPosition = new Vector2(-160, -20);
 		}
-		else
+		// Only on day 2 (day 1 ended, or a day-2 start), and not again when the event reloads a room.
+		else if ((SaveFile.HasFlag(SaveFile.Flags.Day1End) || SaveFile.HasFlag(SaveFile.Flags.StartFromD2)) && (morning?.done != false || morning != Main.inEvent))
 		{
 			// Run as the room's event, so the routines it yields are waited on.
-			Main.inEvent = Coroutine.Start(Day2MorningEvent());
+			Main.inEvent = morning = Coroutine.Start(Day2MorningEvent());
 		}
 	}
 	public override void _Process(double delta)
