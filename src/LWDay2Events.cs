@@ -397,8 +397,10 @@ public partial class LWDay2Events : Node2D
 	}
 	public static void ShowForegroundPassageWHallway(LWDay2Events e)
 	{
+		// Adds a layer so that the "Foreground" layer looked up below exists.
 		Room.current.tileMap.AddLayer(-1);
 		TileMap t = Room.current.tileMap;
+		t.SetLayerName(t.GetLayersCount() - 1, "Foreground");
 		int id = Enumerable.Range(0, t.GetLayersCount()).First(l => t.GetLayerName(l) == "Foreground");
 		Vector2I tileP = new Vector2I(8, 0);
 		for (int i = 0; i <= 2; i++)
