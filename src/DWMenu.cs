@@ -97,11 +97,6 @@ public partial class DWMenu : Control {
 	/// </summary>
 	public static readonly Material playerPortraitExtra = GD.Load<Material>("res://Materials/SpriteBase.tres");
 
-	/// <summary>
-	/// The souls bullets can aim at; the battle has the one.
-	/// </summary>
-	public Node2D[] souls => [soulBody];
-
 	public static readonly Vector2 defaultLetterbox2Pos = new(-161, 48);
 
 	public static readonly Vector2 boardCenter = new(0, -35);
