@@ -209,7 +209,6 @@ public partial class BattleDR : Node2D {
 		if (IsInstanceValid(activeBoard)) {
 			activeBoard.QueueFree();
 		}
-		activeBoard = null;
 		ZIndex = sort - 1000;
 		soul.Visible = false;
 		if (soul.GetParent() != DWMenu.instance) {
@@ -282,6 +281,8 @@ public partial class BattleDR : Node2D {
 	/// Closes the enemy turn: the fixed end-of-turn events, then the next turn.
 	/// </summary>
 	IEnumerator EndTurn() {
+		// Dropped only now: the freed board's patterns still read it on its last frame.
+		activeBoard = null;
 		HardCodedEndOfTurnStuff();
 		while (busy?.done == false) {
 			yield return null;
