@@ -19,8 +19,8 @@ public partial class LegendCS : Sprite2D
 
 	private IEnumerator Routine()
 	{
-		float startTime = (Time.GetTicksMsec() / 1000f);
-		while (startTime + 1f > (Time.GetTicksMsec() / 1000f))
+		float startTime = (float)Main.timeInSecs;
+		while (startTime + 1f > (float)Main.timeInSecs)
 			yield return null;
 
 		float duration = 2f;
@@ -37,12 +37,12 @@ public partial class LegendCS : Sprite2D
 
 		while (true)
 		{
-			startTime = (Time.GetTicksMsec() / 1000f);
+			startTime = (float)Main.timeInSecs;
 			// Each phase lasts duration/2, so duration 2 gives one-second fades; t runs from 0
 			// toward 1 and never reaches 1 inside the loop.
-			while (startTime + duration/2f > (Time.GetTicksMsec() / 1000f))
+			while (startTime + duration/2f > (float)Main.timeInSecs)
 			{
-				float t = ((Time.GetTicksMsec() / 1000f) - startTime)/(duration/2);
+				float t = ((float)Main.timeInSecs - startTime)/(duration/2);
 				start = sprite.Modulate;
 				start.A = t;
 				sprite.Modulate = start;
@@ -62,10 +62,10 @@ public partial class LegendCS : Sprite2D
 				sprite.Modulate = sprite.Modulate with { A = 0f };
 			}
 
-			startTime = (Time.GetTicksMsec() / 1000f);
-			while (startTime + duration/2f > (Time.GetTicksMsec() / 1000f))
+			startTime = (float)Main.timeInSecs;
+			while (startTime + duration/2f > (float)Main.timeInSecs)
 			{
-				float t = ((Time.GetTicksMsec() / 1000f) - startTime)/(duration/2);
+				float t = ((float)Main.timeInSecs - startTime)/(duration/2);
 				end = sprite.Modulate;
 				end.A = 1f - t;
 				sprite.Modulate = end;

@@ -51,6 +51,10 @@ public partial class Main : Node
 	{
 		public const int Confirm = 4;
 	}
+	/// <summary>
+	/// Seconds since the engine started.
+	/// </summary>
+	public static double timeInSecs => Time.GetTicksMsec() / 1000d;
 	static Timer clock;
 	float exitTime;
 	const float exitWait = 180;

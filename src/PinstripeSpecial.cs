@@ -173,11 +173,7 @@ public partial class PinstripeSpecial : Node2D {
 	private IEnumerator GanchoShot1() {
 		if (!ganchoset) {
 			entity.anim.Play(southAnim);
-			Vector2 s = entity.Position;
-			for (float t = 0, db = 30; t <= db + 1; t += Main.deltaTime) {
-				entity.Position = s.Lerp(ep, Mathf.SmoothStep(0, 1, Mathf.Min(1, t / db)));
-				yield return null;
-			}
+			yield return Common.Move(entity, ep, 30, true, null, true);
 			ganchoset = true;
 		}
 		lastBullets = new MoveAhead[4];
@@ -220,11 +216,7 @@ public partial class PinstripeSpecial : Node2D {
 				MoveAhead pin = (MoveAhead)BattleDR.NewBullet(bulletPrefab, Vector2.Right.Rotated(Mathf.Tau * i / 4) * 30, bulletHolder, true);
 				pin.Rotation = Mathf.Tau * i / 4;
 			}
-			Vector2 s = Vector2.Up * 300;
-			for (float t = 0, db = 40; t <= db + 1; t += Main.deltaTime) {
-				entity.Position = s.Lerp(Vector2.Zero, Mathf.SmoothStep(0, 1, Mathf.Min(1, t / db)));
-				yield return null;
-			}
+			yield return Common.Move(entity, Vector2.Zero, 40, true, Vector2.Up * 300, true);
 			GiantPinLand();
 		}
 		entity.ShakeAnimChange(launchanim1, 10, 2);

@@ -468,15 +468,8 @@ public partial class SchoolDWEvents : Node, IEvent
     IEnumerator FallingAnim(int id, int intensity, int shakeTime)
     {
         Entity e = entities[id];
-        Vector2 end = e.GlobalPosition;
-        Vector2 start = end + Vector2.Up * 200;
         e.Visible = true;
-        for (float t = 0; t <= 20; t += Main.deltaTime)
-        {
-            e.GlobalPosition = start.Lerp(end, Mathf.Min(t / 20, 1));
-            yield return null;
-        }
-        e.GlobalPosition = end;
+        yield return Common.Move(e, e.GlobalPosition, 20, false, e.GlobalPosition + Vector2.Up * 200);
         CameraController.Shake(shakeTime, intensity);
     }
 
