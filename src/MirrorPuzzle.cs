@@ -20,6 +20,13 @@ public partial class MirrorPuzzle : CratePush
 	public Direction beamDirection;
 	SegmentShape2D beamLine;
 
+	public override void _Ready()
+	{
+		base._Ready();
+		// Registers with the beam on ready, as MirrorSwitch does, so the beam can hide and reset it.
+		beam.mirrors.Add(this);
+	}
+
 	void Pushed()
 	{
 		reflection.Visible = false;

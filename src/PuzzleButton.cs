@@ -21,6 +21,7 @@ public partial class PuzzleButton : ShapeCast2D, IPuzzle
 
     public override void _EnterTree()
     {
+        firstStep = true;
     }
 
     public virtual void Pressed()
@@ -32,5 +33,27 @@ public partial class PuzzleButton : ShapeCast2D, IPuzzle
     {
         // Stops the method early when the scene is running inside the editor.
         if (Engine.IsEditorHint()) return;
+        // Anything standing on the button presses it; with onlyCrates, only a crate does. The
+        // first step casts at once, so a button already down when its room loads is seen down.
+        if (firstStep) ForceShapecastUpdate();
+        lastPress = false;
+        for (int i = 0; i < GetCollisionCount() && !lastPress; i++)
+            lastPress = !onlyCrates || GetCollider(i) is CratePush;
+        active = lastPress;
+        if (active != lastState || firstStep)
+        {
+            sprite.Texture = texs[active ? 1 : 0];
+            if (active)
+            {
+                // A button already down when its room loads makes no sound.
+                if (!firstStep && pressSound != null)
+                    Audio.PlaySound(pressSound);
+                if (!pressed || repeatableCall)
+                    Pressed();
+                pressed = true;
+            }
+            lastState = active;
+        }
+        firstStep = false;
     }
 }
