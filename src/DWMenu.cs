@@ -811,6 +811,8 @@ public partial class DWMenu : Control {
 		letterBox[0].Visible = true;
 		showHP = -100;
 		Room.current.ProcessMode = ProcessModeEnum.Disabled;
+		// Links the party panels, which nothing else does before the first battle or a join.
+		Party.UpdateHUD();
 		UpdateMenus();
 	}
 

@@ -105,7 +105,7 @@ public partial class Items : Godot.Node
         RoyalKnife, BrokenCD, PistonSpoon, ElectricToothbrush, PowerStapler, PurpleScarf,
         PurpleCardigan, GaleKippah, GaleScarf, PumpkinJuice, SoccerBall, BeautyTreatment,
         RefreshingTreatment, EnlighteningTreatment, SausageNCast, WeeBurger, ThousandOJs, HealingBook,
-        BullyWhip, TalkingPencil, Gunblade, FortunePoster, DanielLetter, PhoenixLetter,
+        BullyWhip, TalkingPencil, Gunblade, DanielLetter, PhoenixLetter,
         BloomingLetterShin, BloomingLetterTherapist, RosesAreBlue, Sword, TerrierBlade, WhoopsieDaisies,
         Icecream, DarkKatana, VacuumSword, ScalpelSword, HandMirror,
         EnergyDrink, Chowder, RedCard, BlueCard, SavePoint, RedRibbon,

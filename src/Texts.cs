@@ -126,7 +126,7 @@ public class Texts
         {Items.IDs.MetalKey,new ItemText(){type=Items.Type.Equip,sellPrice=150}},
         {Items.IDs.GoSword,new ItemText(){type=Items.Type.Weapon,sellPrice=150,atk=5, partyOnly=Party.IDs.Clover, tags=new(1){BattleDR.pierceTag} }},
         {Items.IDs.FoamShield,new ItemText(){type=Items.Type.Equip,sellPrice=150,def=4, tags=new(1){ BattleDR.endureTag} }},
-        {Items.IDs.KetsukaneHeirloom,new ItemText(){type=Items.Type.Equip,sellPrice=100,def=4,magic=3,lwEquiv=Items.IDs.KetsukaneHeirloom, convert=true}},
+        {Items.IDs.KetsukaneHeirloom,new ItemText(){descriptionLW="KETSU_NECKLACE",useDiag="KetsuNecklaceUse",nonConsumable=true,type=Items.Type.Equip,sellPrice=100,def=4,magic=3,lwEquiv=Items.IDs.KetsukaneHeirloom, convert=true}},
         {Items.IDs.IlluminatingLance,new ItemText(){type=Items.Type.Weapon,sellPrice=150,partyOnly=Party.IDs.Kanako,atk=6,magic=3,lwEquiv=Items.IDs.KetsukaneHeirloom, convert=true}},
         {Items.IDs.Trident,new ItemText(){type=Items.Type.Weapon,sellPrice=150,partyOnly=Party.IDs.Kanako,atk=9, magic=0 }},
         {Items.IDs.RoyalKnife,new ItemText(){type=Items.Type.Weapon,sellPrice=30,partyOnly=Party.IDs.Axis}},
@@ -150,7 +150,7 @@ public class Texts
         {Items.IDs.BullyWhip,new ItemText(){partyOnly=Party.IDs.Clover,type=Items.Type.Weapon,sellPrice=30}},
         {Items.IDs.TalkingPencil,new ItemText(){atk=7,partyOnly=Party.IDs.Clover,type=Items.Type.Weapon,sellPrice=60}},
         {Items.IDs.Gunblade,new ItemText(){type=Items.Type.Weapon,sellPrice=300,partyOnly=Party.IDs.Clover, atk=40}},
-        {Items.IDs.FortunePoster,new ItemText(){callEvent="WantedPoster",nonConsumable=true, instantUse=true}},
+        {Items.IDs.WantedPoster,new ItemText(){callEvent="WantedPoster",nonConsumable=true, instantUse=true}},
         {Items.IDs.DanielLetter,new ItemText(){callEvent="ItemOpenLetter",nonConsumable=true, instantUse=true}},
         {Items.IDs.PhoenixLetter,new ItemText(){callEvent="ItemOpenLetter",nonConsumable=true, instantUse=true}},
         {Items.IDs.BloomingLetterShin,new ItemText(){callEvent="ItemOpenLetter",nonConsumable=true, instantUse=true}},
@@ -159,8 +159,8 @@ public class Texts
         {Items.IDs.Sword,new ItemText(){atk=4,partyOnly=Party.IDs.Clover,type=Items.Type.Weapon,sellPrice=27}},
         {Items.IDs.TerrierBlade,new ItemText(){atk=4,partyOnly=Party.IDs.Kanako,type=Items.Type.Weapon,sellPrice=30}},
         {Items.IDs.KingFeast,new ItemText(){descriptionLW="LunchDesc",dwEquiv=Items.IDs.KingFeast,tossEvent="GenericToss",useDiag="EatLunch",convert=true}},
-        {Items.IDs.HomemadeLunch,new ItemText(){sellPrice=150,heal=50150,skipSelection=true,lwEquiv=Items.IDs.HomemadeLunch,convert=true}},
-        {Items.IDs.CornChowder,new ItemText(){sellPrice=250,heal=50100,tp=50,skipSelection=true,lwEquiv=Items.IDs.CornChowder,convert=true}},
+        {Items.IDs.HomemadeLunch,new ItemText(){descriptionLW="LunchDesc",tossEvent="GenericToss",useDiag="EatLunch",sellPrice=150,heal=50150,skipSelection=true,lwEquiv=Items.IDs.HomemadeLunch,convert=true}},
+        {Items.IDs.CornChowder,new ItemText(){descriptionLW="ChowderCheck",tossEvent="GenericToss",useDiag="ChowderEat",sellPrice=250,heal=50100,tp=50,skipSelection=true,lwEquiv=Items.IDs.CornChowder,convert=true}},
         {Items.IDs.WhoopsieDaisies,new ItemText(){sellPrice=50,heal=50050,skipSelection=true}},
         {Items.IDs.Icecream,new ItemText(){sellPrice=40,heal=50030,skipSelection=true}},
         {Items.IDs.DarkKatana,new ItemText(){partyOnly=Party.IDs.Kanako,type=Items.Type.Weapon,sellPrice=200,atk=25,magic=-4}},
@@ -191,6 +191,7 @@ public class Texts
         {Items.IDs.BrokenPhone,new ItemText(){cantUse=true, type=Items.Type.Key}},
         {Items.IDs.EnigmaticMemo,new ItemText(){cantUse=true, type=Items.Type.Key}},
         {Items.IDs.StrangeNote,new ItemText(){cantUse=true, type=Items.Type.Key}},
+        {Items.IDs.Lasso,new ItemText(){cantUse=true, type=Items.Type.Key}},
     };
     //battle
     public const string portraitSpace="\t\t\t\t\t\t";
