@@ -1066,6 +1066,8 @@ public class Acts
         DWMenu.instance.AddChild(actBar);
         actBar.Activate(0, 100);
         bool pressed = false;
+        // The Confirm that closed the narration is still just-pressed this frame.
+        yield return null;
         while (actBar.currentTime > 0)
         {
             if (Input.IsActionJustPressed(Main.keys[4]))

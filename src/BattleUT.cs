@@ -18,6 +18,9 @@ public partial class BattleUT : Node2D
 	const int fight = 0, act = 1, mercy = 2;
 	const float rowHeight = 17;
 	static readonly Vector2 listSoulOffset = new(8, 10);
+	// An enemy's HP bar, shown for hpBarTime frames after each hit.
+	static readonly Vector2 hpBarSize = new(100, 13);
+	const float hpBarTime = 60;
 
 	[Export] public RichTextLabel mainText;
 	[Export] public Node2D soul;
@@ -112,6 +115,11 @@ public partial class BattleUT : Node2D
 
 	public override void _Process(double delta)
 	{
+		foreach (var enemy in enemies)
+		{
+			if (enemy.UThpBarTime > 0 && (enemy.UThpBarTime -= Main.deltaTime) <= 0)
+				enemy.UTHPBar.Visible = false;
+		}
 		if (state > State.ACTMENU)
 		{
 			if (state == State.ATTACKING && Input.IsActionJustPressed(Main.keys[4]))
@@ -336,15 +344,33 @@ public partial class BattleUT : Node2D
 			return;
 		// BattleDR's roll: ATK scaled by the hit and a random spread of damageRand, minus DEF.
 		int damage = Mathf.Clamp(Mathf.RoundToInt(attacker.ATK * accuracy * (1 + Main.RandomRange(-BattleDR.damageRand, BattleDR.damageRand))) - target.DEF, 0, 999);
-		target.HP = Mathf.Max(target.HP - damage, 0);
+		target.UTHP = Mathf.Max(target.UTHP - damage, 0);
+		ShowHPBar(target);
 		Audio.PlaySound("snd_damage.wav");
 		target.entity.Shake(20, 1);
 		BattleDR.ShowFloatingText(damage.ToString(), target.entity.GlobalPosition + target.center, Main.instance.partyColors[attacker.internalID]);
-		if (target.HP <= 0)
+		if (target.UTHP <= 0)
 		{
 			Coroutine.Start(BattleDR.KillAnim(target.entity));
 			RemoveEnemy(target, BattleDR.EndState.Defeated);
 		}
+	}
+
+	/// <summary>
+	/// Made on the enemy's first hit: a dark back holding the green fill, UTHPBarBar, sized by
+	/// UTHP of MAXUTHP and placed UTHPBAR_Offset from the enemy.
+	/// </summary>
+	static void ShowHPBar(Battlers target)
+	{
+		if (target.UTHPBar == null)
+		{
+			target.entity.AddChild(target.UTHPBar = new Node2D { Position = target.UTHPBAR_Offset, ZIndex = 10 });
+			target.UTHPBar.AddChild(new ColorRect { Color = Main.colorDark, Size = hpBarSize });
+			target.UTHPBar.AddChild(target.UTHPBarBar = new ColorRect { Color = Main.colorGreen, Size = hpBarSize });
+		}
+		target.UTHPBarBar.Size = new(hpBarSize.X * target.UTHP / target.MAXUTHP, hpBarSize.Y);
+		target.UTHPBar.Visible = true;
+		target.UThpBarTime = hpBarTime;
 	}
 
 	/// <summary>
