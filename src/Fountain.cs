@@ -151,6 +151,7 @@ public partial class Fountain : Sprite2D
 		else yield return instance.FountainClose();
 
 		// Loading a new room frees this one, so nothing after this yield uses instance.
+		DarkWorldTransition.ConvertItemsToLW();
 		Room.LoadRoom(Room.IDs.SchoolCloset, true);
 		yield return null;
 

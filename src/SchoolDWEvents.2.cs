@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using static Godot.DisplayServer;
 
-public partial class SchoolDWEvents : Node, IEvent
+public partial class SchoolDWEvents : Node2D, IEvent
 {
 #region Self Chase
 

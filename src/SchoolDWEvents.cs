@@ -13,7 +13,7 @@ using Godot;
 
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
-public partial class SchoolDWEvents : Node, IEvent {
+public partial class SchoolDWEvents : Node2D, IEvent {
 	[Export] public Entity[] entities;
 	[Export] public Node2D[] objects;
 

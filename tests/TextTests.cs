@@ -19,7 +19,8 @@ public class TextTests
 
 	static string Source => string.Concat(Directory.GetFiles(Path.Combine(root, "src"), "*.cs").Select(File.ReadAllText));
 
-	static string[] Lines(string file) => File.ReadAllText(Path.Combine(data, file)).Replace("\r", "").Split('\n');
+	// The file's last newline ends its last line and starts none.
+	static string[] Lines(string file) => File.ReadAllText(Path.Combine(data, file)).Replace("\r", "").TrimEnd('\n').Split('\n');
 
 	static int MaxIndex(string pattern) => Regex.Matches(Source, pattern).Max(m => int.Parse(m.Groups[1].Value));
 
@@ -38,9 +39,9 @@ public class TextTests
 		Assert.True(Lines("CommonText.txt").Length > MaxIndex(@"common\[(\d+)\]"));
 		Assert.True(Lines("BattleNarration.txt").Length > MaxIndex(@"(?:GetNarration\(|battleNarration\[)(\d+)"));
 		Assert.True(Lines("BattleMes.txt").Length > MaxIndex(@"GetEnemyMes\((\d+)\)"));
-		// HonvichQuiz's last answer block starts at line 47; Intro reads line 9, the warp door 6.
+		// HonvichQuiz's last answer block starts at line 47; Intro reads line 9.
 		Assert.True(Lines("HonvichQuiz.txt").Length > 50);
 		Assert.True(Lines("Rooms/Intro.txt").Length > 9);
-		Assert.True(Lines("WarpDoor.txt").Length > 6);
+		Assert.True(Lines("WarpDoor.txt").Length > MaxIndex(@"names\[(?:\w+ \? )?(\d+)"));
 	}
 }
