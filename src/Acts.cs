@@ -3054,6 +3054,7 @@ public class Acts
         Main.Particle("SkeletonGibs", target.center + target.entity.GlobalPosition);
         target.entity.Modulate = Main.colorClear;
         bool stoppedBefore = false;
+        bool stunApplied = false;
         if (target.HasMeta(BattleDR.stunned))
             stoppedBefore = true;
         for (float i = 0, time = 60; i <= time + 1; i += Main.deltaTime)
@@ -3064,8 +3065,9 @@ public class Acts
             Vector2 ap = BattleDR.current.GlobalPosition + new Vector2(-160, 0);
             float i2 = Mathf.SmoothStep(0, 1, Mathf.Min(1, i / time));
             testObj.GlobalPosition = Common.Beizier(in f, in d, in ap, in i2);
-            if (i == 60)
+            if (!stunApplied && i >= time)
             {
+                stunApplied = true;
                 target.SetMeta(BattleDR.stunned, 4);
                 target.internalFlags.Add(BattleDR.stunned);
                 target.lockAnim = true;
@@ -3497,7 +3499,7 @@ public class Acts
     {
         Audio.PlaySound("snd_boost.wav");
         BattleDR.current.speedMult = 1.5f;
-        BattleDR.DoDiag(new string[] { GetNarration(12, target) });
+        BattleDR.DoDiag(new string[] { GetNarration(182, target) });
         while (BattleDR.current.diag.Count != 0)
             yield return null;
     }
