@@ -68,6 +68,7 @@ public partial class BattleActBar : Node2D
         else
         {
             this.bullets = bullets;
+            bulletHolder.Visible = true;
             UpdateBullets();
         }
         Visible = true;
