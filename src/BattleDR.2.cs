@@ -574,17 +574,18 @@ public partial class BattleDR : Node2D
 	public static void RemoveEnemy(Battlers target, EndState defeatType)
 	{
 		current.toDelete.Add(target.entity);
+		int removedIndex = current.enemies.IndexOf(target);
 		current.enemies.Remove(target);
 		current.allBattlers.Remove(target);
 		target.entity.ProcessMode = ProcessModeEnum.Disabled;
 		current.ResetEnemyPosID();
 		for (int i = 0; i < current.party.Count; i++)
 		{
-			if (current.party[i].selectedAction?.Length > 1 && !current.UseOnParty(i))
+			if (current.party[i].selectedAction?.Length > 1 && !current.UseOnParty(i) && current.party[i].selectedAction[1] >= removedIndex)
 			{
 				// Removing an enemy shifts later enemies down one index, so each enemy-targeted
-				// selection is moved back by one and clamped into 0..enemies.Count-1, or to 0 once
-				// no enemies remain.
+				// selection at or after the removed enemy is moved back by one and clamped into
+				// 0..enemies.Count-1, or to 0 once no enemies remain.
 				current.party[i].selectedAction[1] = Mathf.Clamp(current.party[i].selectedAction[1] - 1, 0, Mathf.Max(0, current.enemies.Count - 1));
 			}
 		}
