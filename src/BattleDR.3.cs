@@ -31,9 +31,9 @@ public partial class BattleDR : Node2D {
 				CameraController.instance.ui.AddChild(bars[i]);
 				if (SaveFile.current.activeParty.Count > 3) {
 					bars[i].Scale = new Vector2(1,0.5f);
-					bars[i].Position = new Vector2(-94,76+9*partyChoices[i]);
+					bars[i].Position = new Vector2(-94,76+9*order[i]);
 				} else {
-					bars[i].Position = new Vector2(-94,76+17*partyChoices[i]);
+					bars[i].Position = new Vector2(-94,76+17*order[i]);
 				}
 			}
 			// Bars whose markers sit within 15 units are snapped to the same X so one press can
@@ -723,16 +723,16 @@ public partial class BattleDR : Node2D {
 			return false;
 		}
 		float attack = 0f;
-		// With no caller the enemies' attack is averaged. Each step is clamped against the current
-		// enemy's ATK, so the result depends on enemy order.
+		// With no caller the enemies' attack is averaged. Each enemy's attack is clamped against
+		// its own ATK before it is added.
 		if (activeBoard.caller == null) {
 			for (int i = 0; i < enemies.Count; i++) {
-				attack += enemies[i].ATK;
+				float single = enemies[i].ATK;
 				if (enemies[i].atkMod != null) {
-					attack += enemies[i].atkMod[1];
+					single += enemies[i].atkMod[1];
 				}
 				// Example: ATK 10 with atkMod 15 gives 25, which is clamped to 20.
-				attack = Mathf.Clamp(attack, enemies[i].ATK/2f, enemies[i].ATK*2);
+				attack += Mathf.Clamp(single, enemies[i].ATK/2f, enemies[i].ATK*2);
 			}
 			attack /= enemies.Count;
 		} else {
@@ -779,10 +779,11 @@ public partial class BattleDR : Node2D {
 					if (party[targets[i]].HasElecDef() && hit.HasMeta(elecTag)) {
 						hurt2 /= 2;
 					}
+					bool endure = party[targets[i]].HasEndure() && party[targets[i]].HP > 1;
 					party[targets[i]].HP -= hurt2;
-					// Endure holds a member at 1 HP only if they were above 1 after the hit; a
+					// Endure holds a member at 1 HP only if they were above 1 before the hit; a
 					// cantKill board always clamps to 1.
-					if (activeBoard.cantKill || (party[targets[i]].HasEndure() && party[targets[i]].HP > 1)) {
+					if (activeBoard.cantKill || endure) {
 						party[targets[i]].HP = Mathf.Clamp(party[targets[i]].HP, 1, party[targets[i]].MAXHP);
 						if (!activeBoard.cantKill && party[targets[i]].HP == 1) {
 							ShowFloatingText(Texts.common[103], party[targets[i]].center+((Node2D)party[targets[i]].entity).GlobalPosition);
