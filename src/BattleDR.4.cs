@@ -265,7 +265,7 @@ public partial class BattleDR : Node2D
             // reject messages that have no bound enemy.
             if (check.hpCheck > 0 && !(enemyCheck?.HPPercent() <= check.hpCheck))
                 continue;
-            if (check.mercyCheck > 0 && !(enemyCheck?.spare <= check.mercyCheck))
+            if (check.mercyCheck > 0 && !(enemyCheck?.spare >= check.mercyCheck))
                 continue;
             if (check.atMesCount > 0 && mesCount != check.atMesCount)
                 continue;
