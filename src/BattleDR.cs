@@ -181,6 +181,7 @@ public partial class BattleDR : Node2D
 		var newEnemy = NewEnemy(id, og.entity.GlobalPosition, false);
 		current.enemies[arrayPos] = newEnemy;
 		current.allBattlers[allPos] = newEnemy;
+		newEnemy.posID = arrayPos;
 		if (keepHP)
 		{
 			// HP is carried over as a percentage of the new enemy's maximum, with a floor of 1.
