@@ -155,7 +155,12 @@ public partial class CameraController : Camera2D
             instance.cover.ZIndex = 4000;
         instance.cover.Visible = true;
         if (time == 0F)
+        {
+            if (transitionRoutine?.done == false)
+                Coroutine.Stop(transitionRoutine, false);
+            transitionRoutine = null;
             instance.cover.SelfModulate = color;
+        }
         else
         {
             // Without startColor the fade begins from whatever colour the cover currently has.
