@@ -186,7 +186,7 @@ public partial class ChujinDWEvents : Node2D
 		Audio.PlaySound("snd_spearappear_ch1.wav");
 		for (float i = 0; i <= 100; i += Main.deltaTime)
 		{
-			nodes[8].GlobalPosition = spearEnd.Lerp(spearStart, i / 60);
+			nodes[8].GlobalPosition = spearEnd.Lerp(spearStart, Mathf.Min(i / 60, 1));
 			yield return null;
 		}
 		Audio.PlaySound("snd_break2.wav");
