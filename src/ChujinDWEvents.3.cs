@@ -67,7 +67,7 @@ public partial class ChujinDWEvents : Node2D
 			{
 				// Each party member flies along a curve from where they stood, using node 3 or 4
 				// as the control point and its first child as the landing spot.
-				enemies[i].GlobalPosition = Common.Beizier(enemyStarts[i], enemyTargets[i], nodes[3 + i].GlobalPosition, f);
+				enemies[i].GlobalPosition = Common.Beizier(enemyStarts[i], nodes[3 + i].GlobalPosition, enemyTargets[i], f);
 			}
 			// The sliding entity drops from 140 units above node 1 to 20 below it over the same 30
 			// frames as the party.
