@@ -46,7 +46,10 @@ public class Coroutine
     {
         if (routine == null) return;
         if (now)
+        {
+            routine.done = true;
             coroutines.Remove(routine);
+        }
         else
             stop.Add(routine);
     }

@@ -31,4 +31,23 @@ public class CoroutineTests
 		Assert.True(c.done);
 		Assert.Equal(new[] { "before", "child0", "child1", "after" }, log);
 	}
+
+	static IEnumerator WaitFor(Coroutine other)
+	{
+		while (!other.done)
+			yield return null;
+	}
+
+	[Fact]
+	public void StoppingARoutineAtOnceReleasesWhatWaitsOnIt()
+	{
+		Coroutine.Clear();
+		var stopped = Coroutine.Start(Steps(new List<string>(), "s", 100));
+		var waiting = Coroutine.Start(WaitFor(stopped));
+		Coroutine.DoLoop();
+		Coroutine.Stop(stopped, true);
+		for (int i = 0; i < 3; i++)
+			Coroutine.DoLoop();
+		Assert.True(waiting.done);
+	}
 }
