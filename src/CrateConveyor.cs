@@ -23,7 +23,7 @@ public partial class CrateConveyor : Node2D
 	
 	public override void _Process(double delta)
 	{
-		if (Player.instance.onPlatform == this)
+		if (running && Player.instance.onPlatform == this)
 		{
 			// The conveyor carries the controlled entity; recording a follower step keeps the
 			// party trailing it.
