@@ -716,7 +716,7 @@ public partial class DWMenu : Control {
 	/// </summary>
 	public static void UseItem(int selectedParty, Items.IDs id) {
 		Items.lastUsed = id;
-		if (selectedParty > -1) {
+		if (selectedParty > -1 && Texts.items[id].heal < 50000) {
 			int healAmt = Texts.items[id].heal;
 			if (Texts.items[id].healVariant?.Length > 0) {
 				healAmt = Texts.items[id].healVariant[SaveFile.current.activeParty[selectedParty]];
