@@ -33,9 +33,9 @@ public partial class DarkJailEvents : Node, IEvent
                 TextSystem.GetText("WardenCapturedHonvich");
                 SaveFile.AddFlag(SaveFile.Flags.WardenHonvichTalk);
             }
-            // Not chained to the Honvich check above, so both lines can be queued in one talk; the
-            // else here belongs only to the innocents check.
-            if(SaveFile.current.apprehended.Count > 0 && !SaveFile.HasFlag(SaveFile.Flags.WardenInnocentTalk))
+            // Chained to the Honvich check above, so only one line is shown per talk; the else here
+            // runs only when neither earlier line applies.
+            else if(SaveFile.current.apprehended.Count > 0 && !SaveFile.HasFlag(SaveFile.Flags.WardenInnocentTalk))
             {
                 TextSystem.GetText("WardenCapturedInnocents");
                 SaveFile.AddFlag(SaveFile.Flags.WardenInnocentTalk);
@@ -278,9 +278,13 @@ public partial class DarkJailEvents : Node, IEvent
             {
                 TextSystem.GetText("PenGuyPrisonD2");
                 SaveFile.AddFlag(SaveFile.Flags.PenGuyTalkDay2);
-                // Queued right after the intro line so it shows as part of the same talk.
+                // Shown once the intro line closes, so it is part of the same talk.
                 if(SaveFile.HasFlag(SaveFile.Flags.PenGuyDebt))
+                {
+                    while(TextSystem.instance.Visible)
+                        yield return null;
                     TextSystem.GetText("PenGuyPrisonDebt");
+                }
             }
             else
             {
