@@ -359,6 +359,7 @@ public partial class FightingGame : Node2D
 			OneShot = true,
 		};
 		b.AddChild(t);
+		t.Timeout += () => proj.Remove(b);
 		t.Timeout += b.QueueFree;
 		for (float i = 0; i < 30; i += Main.deltaTime)
 			yield return null;
