@@ -299,7 +299,7 @@ public partial class Fish : Node2D
 						promptTime -= Main.deltaTime;
 						// Any wrong arrow pressed in the same frame fails the catch, even if the
 						// correct one was also pressed.
-						for (int i = 0; i <= 3; i++)
+						for (int i = 0; i <= 3 && fishing != null; i++)
 						{
 							if (Input.IsActionJustPressed(Main.keys[i]))
 							{
