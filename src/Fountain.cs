@@ -397,9 +397,9 @@ public partial class Fountain : Sprite2D
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
 			// Every active member gets the same bonus and one level.
-			Party.party[i].AddBonus(false, 5, 10, 5);
-			Party.party[i].LV++;
-			Party.party[i].oEntity.animMod = Entity.AnimMods.None;
+			Party.party[SaveFile.current.activeParty[i]].AddBonus(false, 5, 10, 5);
+			Party.party[SaveFile.current.activeParty[i]].LV++;
+			Party.party[SaveFile.current.activeParty[i]].oEntity.animMod = Entity.AnimMods.None;
 		}
 
 		Party.LookAt(Vector2.Down);
