@@ -63,7 +63,7 @@ public class GameOver
             // sprite.
             if (!GodotObject.IsInstanceValid(s))
             {
-                break;
+                yield break;
             }
             // With one choice, the left option takes the title label and the right one is hidden.
             if (choices <= 1)
