@@ -280,6 +280,7 @@ public partial class LWDay2Events : Node2D
 			}
 			else
 			{
+				SaveFile.current.values[5] = 201;
 				SaveFile.AddFlag(SaveFile.Flags.KanakoDateDay2Start);
 				SaveFile.AddFlag(SaveFile.Flags.CanEnterMines);
 				SaveFile.current.values[0]++;
