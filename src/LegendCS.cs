@@ -81,6 +81,9 @@ public partial class LegendCS : Sprite2D
 					start = sprite.Modulate;
 					start.A = t;
 					sprite.Modulate = start;
+					end = sprite2.Modulate;
+					end.A = 1f - t;
+					sprite2.Modulate = end;
 				}
 				yield return null;
 			}
