@@ -131,9 +131,17 @@ public partial class LightBeam : Line2D
     {
         tester.Position = from;
         tester.TargetPosition = direction * maxDist;
-        // This also drops the player and follower exceptions added in _Process, so from here on
-        // the cast can hit them.
+        // This also drops the player and follower exceptions added in _Process, so they are
+        // added again once they have been set.
         tester.ClearExceptions();
+        if (set)
+        {
+            tester.AddExceptionRid(Player.entity.GetRid());
+            for (int i = 0; i < Player.instance.followers.Count; i++)
+            {
+                tester.AddExceptionRid(Player.instance.followers[i].GetRid());
+            }
+        }
         while (true)
         {
             bool rescan = false;
