@@ -1174,11 +1174,11 @@ public class Party
 		// After SetScript the old managed reference is no longer the Follower. The new instance is
 		// fetched again by its instance ID.
 		ulong instanceId = entity.GetInstanceId();
-		entity.SetScript(followerScript);
 		// These are read before the script swap and written back after it, so the Follower keeps
 		// them.
 		Array<Array<Variant>> replaceAnim = entity.replaceAnim.Duplicate();
 		bool asymmetrical = entity.asymmetrical;
+		entity.SetScript(followerScript);
 		Follower obj = (Follower)GodotObject.InstanceFromId(instanceId);
 		if (!npc)
 		{
@@ -1374,8 +1374,9 @@ public class Party
 		SaveFile.current.activeParty = new List<int> { 0 };
 		for (int i = 1; i < party.Length; i++)
 		{
-			AddFollower((IDs)party[i], updateEntities: true, spawnInvisible: false);
+			AddFollower((IDs)party[i], updateEntities: false, spawnInvisible: false);
 		}
+		SpawnFollowers();
 
 		UpdateFollowerIDs();
 		Room.SpawnFollowers();
