@@ -50,7 +50,7 @@ public partial class PencilEraser : Node2D
 		Add();
 	}
 
-	static readonly Vector2 snapVec = Vector2.One.Rotated(snap);
+	static readonly Vector2 snapVec = Vector2.Right.Rotated(snap);
 	void Add()
 	{
 		// The newest segment is kept at index 0 (pencil end) and the oldest at the last index
