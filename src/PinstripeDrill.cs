@@ -31,8 +31,8 @@ public partial class PinstripeDrill : Node2D
 			bullets[i] = (IBullet)BattleDR.NewBullet(needlePrefab, Vector2.Up * 30f, entity, true);
 			bullets[i].Modulate = Main.colorClear;
 			bullets[i].Scale *= 1.35f;
-			// Only the last needle's coroutine is kept in busy, so _Process waits on that one.
-			busy = Coroutine.Start(MoveToPos(bullets[i], i), this);
+			// Needle coroutines run until exit, so none of them is kept in busy.
+			Coroutine.Start(MoveToPos(bullets[i], i), this);
 
 			bullets[i].AddChild(new TrailLite { target = bullets[i].GetChild<Sprite2D>(0) });
 		}
@@ -41,7 +41,7 @@ public partial class PinstripeDrill : Node2D
 			BattleDR.current.activeBoard.timer += 60f;
 		}
 		entity.GlobalPosition = BattleDR.current.activeBoard.GlobalPosition + Vector2.Up * 40f;
-		Coroutine.Start(Common.Move(entity, entity.GlobalPosition + Vector2.Up * 20f, 30f), this);
+		busy = Coroutine.Start(Common.Move(entity, entity.GlobalPosition + Vector2.Up * 20f, 30f), this);
 		entity.Modulate = Main.colorWhite;
 		zindex = entity.ZIndex;
 		entity.ZIndex = 4096;
