@@ -34,7 +34,7 @@ public partial class PlayDialogue : IBehaviour
         else
             parent.GetNode(eventCaller).EmitSignal(EventCaller.SignalName.DoEvent);
 
-        parent.current = null;
+        if(isEvent) parent.current = null;
     }
 
     public void DiagEnd()
