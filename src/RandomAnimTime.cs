@@ -14,7 +14,7 @@ public partial class RandomAnimTime : Node
 	{
 		for (int i = 0; i < anims.Length; i++)
 		{
-			anims[i].Advance(Main.RandomRange(0, anims[i].CurrentAnimation.Length));
+			anims[i].Advance(GD.RandRange(0.0, anims[i].CurrentAnimationLength));
 		}
 	}
 }
