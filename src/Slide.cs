@@ -7,6 +7,7 @@ public partial class Slide : Area2D {
 	private System.Collections.Generic.List<Node2D> areas = new ();
 	private readonly Vector2 hidden = Vector2.One * 999999f;
 	public override void _EnterTree() {
+		if (particle != null) return;
 		AddChild(particle = GD.Load<PackedScene>("res://Objects/Particles/SlideDust.tscn").Instantiate<Node2D>());
 		particle.Position = hidden;
 		BodyEntered += Enter;
