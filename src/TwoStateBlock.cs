@@ -39,8 +39,8 @@ public partial class TwoStateBlock : Sprite2D
             }
 
             for (int i = 0; i < entities.Count; i++) {
-                var blockRect = new Rect2 (GlobalPosition, ((RectangleShape2D)collider.Shape).Size / 2f);
-                var entityRect = new Rect2 (entities[i].GlobalPosition, ((RectangleShape2D)entities[i].collider.Shape).Size);
+                var blockRect = new Rect2 (GlobalPosition - ((RectangleShape2D)collider.Shape).Size / 2f, ((RectangleShape2D)collider.Shape).Size);
+                var entityRect = new Rect2 (entities[i].GlobalPosition - ((RectangleShape2D)entities[i].collider.Shape).Size / 2f, ((RectangleShape2D)entities[i].collider.Shape).Size);
 
                 if (blockRect.Intersects (entityRect)) {
                     var validPositions = new List<Vector2> ();
