@@ -122,8 +122,8 @@ public partial class WrenchSpin : Node2D
                 DWMenu.instance.bulletBoardPivot.RotationDegrees = -nut.RotationDegrees / 2;
 
                 // Clockwise checks >= and counter-clockwise checks <=, so overshooting the target
-                // still counts as reached; stop forces this branch on the next tick.
-                if ((flip && nut.RotationDegrees <= nextTarget) || (!flip && nut.RotationDegrees >= nextTarget) || stop)
+                // still counts as reached.
+                if ((flip && nut.RotationDegrees <= nextTarget) || (!flip && nut.RotationDegrees >= nextTarget))
                 {
                     // Each target reached has about an even chance of simply extending the spin by
                     // another 60 degrees without shaking; stop ensures that a skip is always
