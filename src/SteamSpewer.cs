@@ -13,7 +13,7 @@ public partial class SteamSpewer : Node2D
 	[Export] SaveFile.Flags needsFlag = SaveFile.Flags.None;
 
 	float cd, bcd;
-	int cb;
+	int volleys;
 	public override void _EnterTree()
 	{
 		cd = delay;
@@ -42,13 +42,13 @@ public partial class SteamSpewer : Node2D
 			((MoveAhead)BattleDR.NewBullet(bullet, points[i].GlobalPosition, this)).speed = direction;
 		}
 
-		cb++;
+		volleys++;
 		// After bulletAmt volleys the long delay restarts; otherwise the next volley waits
 		// delayPerBullet.
-		if (cb >= bulletAmt)
+		if (volleys >= bulletAmt)
 		{
 			cd = delay;
-			cb = 0;
+			volleys = 0;
 		}
 		else
 		{
