@@ -30,13 +30,13 @@ public partial class DiagonalMove : Area2D
     /// <summary>
     /// Steps the flight once; the sprite grows to the given scale on the way, keeping its flip.
     /// </summary>
-    public void Update(Sprite2D obj, int scale)
+    public void Update(Sprite2D sprite, int scale)
     {
         counter += Main.deltaTime;
         float t = Mathf.Min(counter / time, 1);
-        obj.GlobalPosition = startPos.Lerp(target, t);
-        obj.RotationDegrees += spin * Main.deltaTime;
-        obj.Scale = obj.Scale.Sign() * Mathf.Lerp(1, scale, t);
+        sprite.GlobalPosition = startPos.Lerp(target, t);
+        sprite.RotationDegrees += spin * Main.deltaTime;
+        sprite.Scale = sprite.Scale.Sign() * Mathf.Lerp(1, scale, t);
     }
     private void Enter(Node other)
     {
