@@ -6,7 +6,7 @@ public partial class AxisSpin : Node2D
 	[Export] private AudioStream sound;
 
 	private float cd = 30, current;
-	private int z;
+	private int originalZ;
 	private Entity entity;
 
 	private const float time = 150;
@@ -18,13 +18,13 @@ public partial class AxisSpin : Node2D
 
 		entity.anim.Play("SpinAtk");
 		// Saves the enemy's z-index so exit can restore it; 4000 draws the enemy above the board.
-		z = entity.ZIndex;
+		originalZ = entity.ZIndex;
 		entity.ZIndex = 4000;
 	}
 
 	public override void _ExitTree()
 	{
 		entity.anim.Play("Idle");
-		entity.ZIndex = z;
+		entity.ZIndex = originalZ;
 	}
 }

@@ -14,10 +14,10 @@ public partial class DrillLaunch : Node2D
    private float cd = delay;
 
    /// <summary>The horizontal range for the movement.</summary>
-   private float x;
+   private float targetX;
    
    /// <summary>The characters original Z index,</summary>
-   private int z;
+   private int originalZ;
 
    /// <summary>The routine.</summary>
    private Coroutine routine;
@@ -32,8 +32,8 @@ public partial class DrillLaunch : Node2D
       entity.Modulate = Main.colorWhite;
 
       // The target X is fixed one board width to the right of this node.
-      x = GlobalPosition.X + BattleDR.current.activeBoard.boardSize.X;
-      z = entity.ZIndex;
+      targetX = GlobalPosition.X + BattleDR.current.activeBoard.boardSize.X;
+      originalZ = entity.ZIndex;
       entity.ZIndex = 4000;
    }
 
@@ -48,7 +48,7 @@ public partial class DrillLaunch : Node2D
          Coroutine.Stop(routine, false);
 
       entity.anim.SpeedScale = 1f;
-      entity.ZIndex = z;
+      entity.ZIndex = originalZ;
    }
 
 
@@ -62,8 +62,8 @@ public partial class DrillLaunch : Node2D
       {
          entity.doTrail = true;
          cd -= Main.deltaTime;
-         // The drill eases toward the soul's height plus 15, keeping X at x.
-         entity.GlobalPosition = entity.GlobalPosition.Lerp(new Vector2(x, BattleDR.current.soul.GlobalPosition.Y + 15f), Main.deltaTime * 0.15f);
+         // The drill eases toward the soul's height plus 15, keeping X at targetX.
+         entity.GlobalPosition = entity.GlobalPosition.Lerp(new Vector2(targetX, BattleDR.current.soul.GlobalPosition.Y + 15f), Main.deltaTime * 0.15f);
       }
       else
       {
@@ -90,7 +90,7 @@ public partial class DrillLaunch : Node2D
       
       Audio.PlaySound("snd_enemy_bullet_shot.wav", 0.9f, 0.8f);
       
-      var node = (MoveAhead)BattleDR.NewBullet(drill, entity.GlobalPosition + new Vector2(-20f, -15f), this);
+      var drillBullet = (MoveAhead)BattleDR.NewBullet(drill, entity.GlobalPosition + new Vector2(-20f, -15f), this);
 
       for (float i = 0f; i < 15f; i += Main.deltaTime)
          yield return null;

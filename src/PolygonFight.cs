@@ -17,8 +17,8 @@ public partial class PolygonFight : Node
 	enum Moves { Uppercut, Kick, Jump }
 	Moves nextMove;
 	Entity entity;
-	int state, z;
-	float ground, x;
+	int state, originalZ;
+	float ground, halfWidth;
 	float cd, time;
 	bool faceLeft, first;
 	Vector2 target, start;
@@ -39,16 +39,16 @@ public partial class PolygonFight : Node
 		bullet = (IBullet)entity.extras[1];
 		collider.SetDeferred(CollisionShape2D.PropertyName.Disabled, false);
 		entity.Modulate = Main.colorWhite;
-		z = entity.ZIndex;
+		originalZ = entity.ZIndex;
 		// Drawn above everything during the attack; the old Z is restored on exit.
 		entity.ZIndex = 4096;
 		Audio.PlaySound(jumpSound);
 		// The floor line sits 4 units above the board's bottom edge.
 		ground = BattleDR.current.activeBoard.boardSize.Y / 2 - 4;
-		x = BattleDR.current.activeBoard.boardSize.X / 2;
+		halfWidth = BattleDR.current.activeBoard.boardSize.X / 2;
 		time = 50;
 		start = entity.GlobalPosition;
-		target = BattleDR.current.activeBoard.GlobalPosition + new Vector2(x / 2, ground);
+		target = BattleDR.current.activeBoard.GlobalPosition + new Vector2(halfWidth / 2, ground);
 	}
 	void DoCharge()
 	{
@@ -214,7 +214,7 @@ public partial class PolygonFight : Node
 		entity.FlipSprite(false);
 		entity.Scale = Vector2.One;
 		entity.anim.Play("Idle");
-		entity.ZIndex = z;
+		entity.ZIndex = originalZ;
 		entity.GlobalPosition = entity.battleData.startPos;
 		collider.SetDeferred(CollisionShape2D.PropertyName.Disabled, true);
 		ResetColor();
