@@ -55,15 +55,15 @@ public partial class BearingCart : Node2D {
     }
 
     IEnumerator CartPunch() {
-        Vector2 cs = cartPos.GlobalPosition + Vector2.Up * 300f;
-        Node2D cart = BattleDR.NewBullet(cartBase, cs, this, false);
-        int c = Main.RandomRange(2, 4);
-        IBullet b = cart.GetChild<IBullet>(c, false);
-        b.Modulate = Main.colorYellow;
-        b.type = IBullet.Type.Yellow;
+        Vector2 cartStart = cartPos.GlobalPosition + Vector2.Up * 300f;
+        Node2D cart = BattleDR.NewBullet(cartBase, cartStart, this, false);
+        int yellowIndex = Main.RandomRange(2, 4);
+        IBullet yellowBullet = cart.GetChild<IBullet>(yellowIndex, false);
+        yellowBullet.Modulate = Main.colorYellow;
+        yellowBullet.type = IBullet.Type.Yellow;
         Audio.PlaySound("snd_arrow.wav");
         for(float t = 0, d = fallTime; t <= d; t += Main.deltaTime) {
-            cart.GlobalPosition = cs.Lerp(cartPos.GlobalPosition, t/d);
+            cart.GlobalPosition = cartStart.Lerp(cartPos.GlobalPosition, t/d);
             yield return null;
         }
         // Snaps to the end, since the loop can stop short of t/d reaching 1.
