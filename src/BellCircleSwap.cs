@@ -61,14 +61,14 @@ public partial class BellCircleSwap : Node2D
 			// Prune freed rings before adding the new one so the list only grows with live
 			// bullets.
 			bullets.RemoveAll(x => !IsInstanceValid(x));
-			MoveAhead b = (MoveAhead)BattleDR.NewBullet(bullet, offset, this);
+			MoveAhead ring = (MoveAhead)BattleDR.NewBullet(bullet, offset, this);
 			
-			bullets.Add(b);
+			bullets.Add(ring);
 			
 			// The first ring after an unaltered spawn is frozen, so consecutive rings alternate
 			// between moving and frozen states.
 			if(alter)
-				Alter(b);
+				Alter(ring);
 			else
 				alter = !alter;
 			
@@ -81,7 +81,7 @@ public partial class BellCircleSwap : Node2D
 		entity.Modulate = entity.Modulate.Lerp(Main.colorWhite, Main.deltaTime * 0.2f);
 	}
 	
-	public void Shot(Node node, Node node2) {
+	public void Shot(Node hitBy, Node thisBullet) {
 		if(shotCD > 0) {
 			return;
 		}
