@@ -29,10 +29,10 @@ public partial class NineTailsBehavior : SupportBulletBase
 			{
 				if (BattleDR.current.enemies[i].id == Entity.IDs.NineTails)
 				{
-					float c = (float)BattleDR.current.enemies[i].GetMeta(staticTag);
-					if(c > max)
+					float staticLevel = (float)BattleDR.current.enemies[i].GetMeta(staticTag);
+					if(staticLevel > max)
 					{
-						max = c;
+						max = staticLevel;
 					}
 				}
 			}
@@ -72,12 +72,12 @@ public partial class NineTailsBehavior : SupportBulletBase
 	{
 		Audio.PlaySound(shootSound);
 		// The int RandRange is inclusive, so extras needs at least five entries.
-		MoveAhead b = (MoveAhead)BattleDR.NewBullet(bullet, ((Node2D)entity.extras[GD.RandRange(0, 4)]).GlobalPosition);
-		b.LookAt(BattleDR.current.soul.GlobalPosition);
-		b.RotationDegrees+=90;
-		b.type = IBullet.Type.Blue;
-		b.speed = b.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
-		b.Modulate = Main.colorCyan;
+		MoveAhead shot = (MoveAhead)BattleDR.NewBullet(bullet, ((Node2D)entity.extras[GD.RandRange(0, 4)]).GlobalPosition);
+		shot.LookAt(BattleDR.current.soul.GlobalPosition);
+		shot.RotationDegrees+=90;
+		shot.type = IBullet.Type.Blue;
+		shot.speed = shot.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
+		shot.Modulate = Main.colorCyan;
 	}
 
 	public override void End()
@@ -89,8 +89,8 @@ public partial class NineTailsBehavior : SupportBulletBase
 			staticTex = null;
 		}
 		cd = 0;
-		var c = (float)entity.battleData.GetMeta(staticTag);
+		var staticLevel = (float)entity.battleData.GetMeta(staticTag);
 		// Each end lowers the value by 0.35, floored at 0: 0.5 becomes 0.15, 0.2 becomes 0.
-		entity.battleData.SetMeta(staticTag, Mathf.Max(0,c-.35f));
+		entity.battleData.SetMeta(staticTag, Mathf.Max(0,staticLevel-.35f));
 	}
 }
