@@ -21,7 +21,7 @@ public partial class TosterGeyser : Node
 	int zindex;
     public override void _Ready()
     {
-        entity = (Entity)BattleDR.current.activeBoard.caller.entity;
+        entity = BattleDR.current.activeBoard.caller.entity;
 		hard = entity.battleData.GetProgress() >= 0.5f;
 		((AnimationPlayer)entity.extras[5]).Play("Side");
 		((Node2D)entity.extras[4]).Visible = true;
@@ -64,12 +64,12 @@ public partial class TosterGeyser : Node
 		{
 			for(int a = 0; a < 3; a++)
 			{
-				var el = (MoveAhead)BattleDR.NewBullet(elecBullet, entity.GlobalPosition + offset);
-				el.speed = Vector2.Up.Rotated(Mathf.DegToRad(rot + 120 * (a+1))) * (hard ? 1.25f : 1.1f);
-				el.LookAt(el.GlobalPosition + el.speed);
-				el.GlobalRotationDegrees += 90;
-				el.Scale *= 1.25f;
-				el.SetMeta(BattleDR.elecTag, true);
+				var bolt = (MoveAhead)BattleDR.NewBullet(elecBullet, entity.GlobalPosition + offset);
+				bolt.speed = Vector2.Up.Rotated(Mathf.DegToRad(rot + 120 * (a+1))) * (hard ? 1.25f : 1.1f);
+				bolt.LookAt(bolt.GlobalPosition + bolt.speed);
+				bolt.GlobalRotationDegrees += 90;
+				bolt.Scale *= 1.25f;
+				bolt.SetMeta(BattleDR.elecTag, true);
 			}
 			rot += GD.RandRange(15, 25);
 			yield return Coroutine.Wait(hard ? 15 : 25);
@@ -86,10 +86,10 @@ public partial class TosterGeyser : Node
 	}
 	void PipeBroken(Node other)
 	{
-		var ex = CommonEvents.BadExplosion(pipePos, 0.75f, GetParent(), 20, 2);
-		ex.ZIndex = 4096;
-		ex.ProcessMode = ProcessModeEnum.Always;
-		ex.MoveToFront();
+		var explosion = CommonEvents.BadExplosion(pipePos, 0.75f, GetParent(), 20, 2);
+		explosion.ZIndex = 4096;
+		explosion.ProcessMode = ProcessModeEnum.Always;
+		explosion.MoveToFront();
 		// A clap that is still running is stopped so no more volleys fire after the pipe breaks.
 		if(!busy?.done == true)
 		{
