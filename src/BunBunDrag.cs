@@ -117,10 +117,10 @@ public partial class BunBunDrag : Node
 			var spiky = hard && BattleDR.current.tempFlags.Contains(canSpike) && GD.RandRange(0, 1) == 0;
 			debrisCD = GD.RandRange(30, 90);
 			var scene = spiky ? spikyPrefab : debrisPrefab;
-			var b = (MoveAhead)BattleDR.NewBullet(scene, BattleDR.current.activeBoard.GlobalPosition + new Vector2(250, GD.RandRange(-70, 70)));
-			b.rotation = -10;
-			b.Scale *= 0.8f;
-			b.speed = Vector2.Left * (float)GD.RandRange(1f, 1.5f);
+			var debris = (MoveAhead)BattleDR.NewBullet(scene, BattleDR.current.activeBoard.GlobalPosition + new Vector2(250, GD.RandRange(-70, 70)));
+			debris.rotation = -10;
+			debris.Scale *= 0.8f;
+			debris.speed = Vector2.Left * (float)GD.RandRange(1f, 1.5f);
 		}
 		time += Main.deltaTime;
 		// boardStart is set only at the end of Intro, and the guard above keeps this line from

@@ -39,11 +39,11 @@ public partial class BunBunHits : Node {
 
 	private System.Collections.IEnumerator SpawnNew() {
 		Audio.PlaySound(chargeSound);
-		bool h = GD.RandRange(0,1)==0;
-		entity.anim.Play(h ? chargeAnimH : chargeAnimV);
+		bool horizontal = GD.RandRange(0,1)==0;
+		entity.anim.Play(horizontal ? chargeAnimH : chargeAnimV);
 		entity.Shake();
-		var ball = (MoveAhead)BattleDR.NewBullet(h ? spikeBall : regularBall, entity.GlobalPosition + startPoint);
-		if (!h) {
+		var ball = (MoveAhead)BattleDR.NewBullet(horizontal ? spikeBall : regularBall, entity.GlobalPosition + startPoint);
+		if (!horizontal) {
 			ball.type = IBullet.Type.Pink;
 			ball.Modulate = Main.instance.partyColors[1];
 			ball.OnShot += BallHit;
@@ -53,10 +53,10 @@ public partial class BunBunHits : Node {
 		Audio.PlaySound(fallSound);
 		yield return Common.Move(ball, entity.GlobalPosition + hitPoint, hard ? 20 : 30);
 		entity.shake = 5;
-		entity.anim.Play(h ? hitAnimH : hitAnimV);
+		entity.anim.Play(horizontal ? hitAnimH : hitAnimV);
 		Audio.PlaySound(hitSound, 1 , 0.9f)!.Bus = Audio.reverbBus;
 		var bulletData = new BulletData {bullet = ball};
-		if (h) {
+		if (horizontal) {
 			ball.rotation = 10;
 			bulletData.arc = true;
 			bulletData.routine = Coroutine.Start(Common.Arc(ball,ball.GlobalPosition, GD.RandRange(80,170), BattleDR.current.activeBoard.GlobalPosition + new Vector2(GD.RandRange(-70,-10),50), GD.RandRange(60,120)),ball);
@@ -66,7 +66,7 @@ public partial class BunBunHits : Node {
 			ball.speed = ball.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition) * 6.5f;
 		}
 		bullets.Add(bulletData);
-		if (h) {
+		if (horizontal) {
 			spikedOnce = true;
 		}
 		// Pause between swings: 30 to 50 ticks, or 20 to 40 when hard.
