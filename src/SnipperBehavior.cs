@@ -59,7 +59,7 @@ public partial class SnipperBehavior : SupportBulletBase
 			}
 			// Taken before the drop, so it is completed only by a hit during this pass. Spare is
 			// granted only when no hit happened.
-			var did = ToSignal(BattleDR.current, BattleDR.SignalName.PlayerHurtSignal);
+			var playerHurt = ToSignal(BattleDR.current, BattleDR.SignalName.PlayerHurtSignal);
 			bullet.GlobalPosition = BattleDR.current.activeBoard.GlobalPosition +
 				new Vector2(BattleDR.current.activeBoard.ToLocal(BattleDR.current.soul.GlobalPosition).X, -80);
 			bullet.speed = Vector2.Down * (float)GD.RandRange(2d, 3.15d) * mult[BattleDR.current.enemies.Count - 1];
@@ -68,7 +68,7 @@ public partial class SnipperBehavior : SupportBulletBase
 			{
 				yield return null;
 			}
-			if(!did.IsCompleted && entity.battleData.spare < 100)
+			if(!playerHurt.IsCompleted && entity.battleData.spare < 100)
 			{
 				Acts.AddSpare(entity.battleData, 10, true);
 			}
@@ -89,17 +89,17 @@ public partial class SnipperBehavior : SupportBulletBase
 			new Vector2(BattleDR.current.activeBoard.ToLocal(BattleDR.current.soul.GlobalPosition).X, -BattleDR.current.activeBoard.boardSize.Y / 2f - 20);
 		bullet.RotationDegrees = 90;
 		bullet.Scale = Vector2.One * 0.5f;
-		Coroutine c = null;
+		Coroutine wait = null;
 		if(count > 0)
 		{
 			// The second follower waits 20 and the third waits 40, so their trails stay apart.
-			c = Coroutine.Start(Coroutine.Wait(count * delay));
+			wait = Coroutine.Start(Coroutine.Wait(count * delay));
 		}
 		count++;
 
 		float dotCounter = 0;
 
-		while(c?.done == false)
+		while(wait?.done == false)
 		{
 			yield return null;
 		}
@@ -122,10 +122,10 @@ public partial class SnipperBehavior : SupportBulletBase
 				if(dotCounter >= 10)
 				{
 					dotCounter = 0;
-					Node2D f;
-					BattleDR.current.activeBoard.AddChild(f = dot.Instantiate<Node2D>(), false, Node.InternalMode.Disabled);
-					f.GlobalPosition = BattleDR.current.soul.GlobalPosition;
-					f.Scale *= 0.3f;
+					Node2D newDot;
+					BattleDR.current.activeBoard.AddChild(newDot = dot.Instantiate<Node2D>(), false, Node.InternalMode.Disabled);
+					newDot.GlobalPosition = BattleDR.current.soul.GlobalPosition;
+					newDot.Scale *= 0.3f;
 				}
 
 				yield return null;
