@@ -17,8 +17,8 @@ public class GameOver
     {
         var over = GD.Load<PackedScene>("res://Room/GameOver/GameOverScreen.tscn").Instantiate();
         ((SceneTree)Engine.GetMainLoop()).Root.AddChild(over);
-        var s = FirstChildOfType<Sprite2D>(over);
-        s.Visible = false;
+        var soul = FirstChildOfType<Sprite2D>(over);
+        soul.Visible = false;
         CameraController.Transition(Main.colorBlack);
         Audio.music.StreamPaused = true;
         // Two choices while there is something to go back to: the lost battle, or else the last
@@ -29,7 +29,7 @@ public class GameOver
         {
             // Without a given soul position, the cursor starts 13 left of and 11 below the
             // sprite's scene position.
-            soulPos = new Vector2(s.Position.X - 13, s.Position.Y + 11);
+            soulPos = new Vector2(soul.Position.X - 13, soul.Position.Y + 11);
         }
 
         // The screen stays black and the music paused for 30 units of Main.deltaTime before the
@@ -39,19 +39,19 @@ public class GameOver
             yield return null;
         }
 
-        s.Visible = true;
-        var t = FirstChildOfType<AudioStreamPlayer>(over);
-        t.Stream = goTheme;
-        t.Play();
-        var canvas = s.GetParent();
-        var newOpt = opt.Instantiate<Control>();
-        var g = opt.Instantiate<Control>();
-        canvas.AddChild(newOpt);
-        canvas.AddChild(g);
-        newOpt.Position = new Vector2(-160, -190);
-        g.Position = new Vector2(140, -190);
-        FirstChildOfType<RichTextLabel>(newOpt).Text = Texts.common[125];
-        FirstChildOfType<RichTextLabel>(g).Text = Texts.common[126];
+        soul.Visible = true;
+        var music = FirstChildOfType<AudioStreamPlayer>(over);
+        music.Stream = goTheme;
+        music.Play();
+        var canvas = soul.GetParent();
+        var leftOpt = opt.Instantiate<Control>();
+        var rightOpt = opt.Instantiate<Control>();
+        canvas.AddChild(leftOpt);
+        canvas.AddChild(rightOpt);
+        leftOpt.Position = new Vector2(-160, -190);
+        rightOpt.Position = new Vector2(140, -190);
+        FirstChildOfType<RichTextLabel>(leftOpt).Text = Texts.common[125];
+        FirstChildOfType<RichTextLabel>(rightOpt).Text = Texts.common[126];
         // One shake pass runs per choice, each after a 90-unit wait.
         for (int i = 1; i <= choices; i++)
         {
@@ -61,54 +61,54 @@ public class GameOver
             }
             // The screen can be freed while this waits, so stop shaking rather than touch a freed
             // sprite.
-            if (!GodotObject.IsInstanceValid(s))
+            if (!GodotObject.IsInstanceValid(soul))
             {
                 yield break;
             }
             // With one choice, the left option takes the title label and the right one is hidden.
             if (choices <= 1)
             {
-                FirstChildOfType<RichTextLabel>(newOpt).Text = Texts.common[126];
-                g.Visible = false;
+                FirstChildOfType<RichTextLabel>(leftOpt).Text = Texts.common[126];
+                rightOpt.Visible = false;
             }
-            var shakePos = s.Position;
+            var shakePos = soul.Position;
             // Each pass nudges the sprite by up to 0.2 on each axis, so the offset builds up over
             // passes.
             shakePos.X += GD.Randf() * 0.4f - 0.2f;
             shakePos.Y += GD.Randf() * 0.4f - 0.2f;
 
-            s.Position = shakePos;
+            soul.Position = shakePos;
 
             if (i % 2 == 0)
             {
-                s.Position = s.Position with { X = s.Position.X - 1 };
+                soul.Position = soul.Position with { X = soul.Position.X - 1 };
             }
         }
-        s.Position += Vector2.Right * 16;
+        soul.Position += Vector2.Right * 16;
 
         repeatable = true;
 
         text = new RichTextLabel[2]
         {
-            FirstChildOfType<RichTextLabel>(newOpt),
-            FirstChildOfType<RichTextLabel>(g)
+            FirstChildOfType<RichTextLabel>(leftOpt),
+            FirstChildOfType<RichTextLabel>(rightOpt)
         };
 
-        s.Position = soulPos ?? new Vector2(s.Position.X - 13, s.Position.Y + 11);
+        soul.Position = soulPos ?? new Vector2(soul.Position.X - 13, soul.Position.Y + 11);
         // The choice starts on the side the soul fell on; a hidden right option means option 0.
-        var option = (int)s.Position.X < 0 || !g.Visible ? 0 : 1;
+        var option = (int)soul.Position.X < 0 || !rightOpt.Visible ? 0 : 1;
         while (true)
         {
             if (Input.IsActionJustPressed(Main.keys[2]))
             {
                 option = 0;
             }
-            else if (Input.IsActionJustPressed(Main.keys[3]) && g.Visible)
+            else if (Input.IsActionJustPressed(Main.keys[3]) && rightOpt.Visible)
             {
                 option = 1;
             }
 
-            MoveSoul(s, option);
+            MoveSoul(soul, option);
 
             if (Input.IsActionJustPressed(Main.keys[4]))
             {
@@ -119,16 +119,16 @@ public class GameOver
 
         // Each frame moves alpha a share of Main.deltaTime * 0.2 toward zero; it only nears zero,
         // so alpha is forced to zero after the loop.
-        while (s.Modulate.A > 0.01f)
+        while (soul.Modulate.A > 0.01f)
         {
-            s.Modulate = s.Modulate.Lerp(Colors.Transparent, Main.deltaTime * 0.2f);
-            newOpt.Modulate = newOpt.Modulate.Lerp(Colors.Transparent, Main.deltaTime * 0.2f);
-            g.Modulate = g.Modulate.Lerp(Colors.Transparent, Main.deltaTime * 0.2f);
+            soul.Modulate = soul.Modulate.Lerp(Colors.Transparent, Main.deltaTime * 0.2f);
+            leftOpt.Modulate = leftOpt.Modulate.Lerp(Colors.Transparent, Main.deltaTime * 0.2f);
+            rightOpt.Modulate = rightOpt.Modulate.Lerp(Colors.Transparent, Main.deltaTime * 0.2f);
             yield return null;
         }
-        s.Modulate = Colors.Transparent;
+        soul.Modulate = Colors.Transparent;
         over.QueueFree();
-        if (option == 0 && g.Visible)
+        if (option == 0 && rightOpt.Visible)
         {
             if (BattleDR.reloadStats != null)
             {
@@ -144,10 +144,10 @@ public class GameOver
         Main.tree.ReloadCurrentScene();
     }
 
-    static void MoveSoul(Node2D s, in int option)
+    static void MoveSoul(Node2D soul, in int option)
     {
         // Only X eases toward the chosen label's centre; Y stays unchanged.
-        s.Position = s.Position.Lerp(new Vector2(text[option].Position.X + text[option].PivotOffset.X, s.Position.Y), Main.deltaTime * 0.2f);
+        soul.Position = soul.Position.Lerp(new Vector2(text[option].Position.X + text[option].PivotOffset.X, soul.Position.Y), Main.deltaTime * 0.2f);
     }
 
     /// <summary>
