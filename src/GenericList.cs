@@ -54,8 +54,7 @@ public partial class GenericList : RichTextLabel
 			Visible = false;
 			return;
 		}
-		var t = this;
-		DWMenu.UpdateEquipListCurrent(ref listlow, t, ref options, maxItems);
+		DWMenu.UpdateEquipListCurrent(ref listlow, this, ref options, maxItems);
 		scrollBar.max = options.Length;
 		scrollBar.current = current;
 		
