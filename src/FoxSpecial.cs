@@ -145,21 +145,21 @@ public partial class FoxSpecial:Node2D
         BattleDR.current.soulController.state = 5;
         }
 
-    private Node2D NewBullet(in PackedScene type, Vector2 pos)
+    private Node2D NewBullet(in PackedScene prefab, Vector2 pos)
         {
         Node2D newBullet;
         // The instance is added as a child before its global position is set, so the position is
         // applied under this node's transform.
-        AddChild(newBullet = type.Instantiate<Node2D>());
+        AddChild(newBullet = prefab.Instantiate<Node2D>());
         newBullet.GlobalPosition = pos;
         newBullet.ProcessMode = ProcessModeEnum.Inherit;
         return newBullet;
         }
 
-    private Node2D NewBullet(in Node2D type, Vector2 pos)
+    private Node2D NewBullet(in Node2D template, Vector2 pos)
         {
         Node2D newBullet;
-        AddChild(newBullet = (Node2D)type.Duplicate());
+        AddChild(newBullet = (Node2D)template.Duplicate());
         newBullet.GlobalPosition = pos;
         newBullet.ProcessMode = ProcessModeEnum.Inherit;
         return newBullet;
