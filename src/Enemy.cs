@@ -133,9 +133,9 @@ public partial class Enemy : Entity, Interacteable
 
             // The patrol starts moving from the current point toward the following one; current
             // then names the target, wrapping to 0 after the last point.
-            int next = (int)Main.Repeat(current + 1, points.Length);
-            this.next = points[next].GlobalPosition;
-            current = next;
+            int nextIndex = (int)Main.Repeat(current + 1, points.Length);
+            next = points[nextIndex].GlobalPosition;
+            current = nextIndex;
         }
     }
 
@@ -206,8 +206,8 @@ public partial class Enemy : Entity, Interacteable
                         // circleState runs from 0 to moveTime and wraps, so one full circle takes
                         // moveTime frames; circleMulti gives the ellipse's radii around startPos.
                         circleState = Main.Repeat(circleState + Main.deltaTime, moveTime);
-                        float deg = Mathf.DegToRad(Mathf.Lerp(0, 360, circleState / moveTime));
-                        Vector2 pos = startPos + new Vector2(Mathf.Cos(deg) * circleMulti.X, Mathf.Sin(deg) * circleMulti.Y);
+                        float angle = Mathf.DegToRad(Mathf.Lerp(0, 360, circleState / moveTime));
+                        Vector2 pos = startPos + new Vector2(Mathf.Cos(angle) * circleMulti.X, Mathf.Sin(angle) * circleMulti.Y);
                         LookAt(pos);
                         GlobalPosition = GlobalPosition.Lerp(pos, Main.deltaTime * 0.065f);
                         break;
@@ -296,19 +296,19 @@ public partial class Enemy : Entity, Interacteable
                         {
                             currentAnim = Animations.Walk;
                             anim.Play(animStrings[Animations.Walk]);
-                            // att is the fraction of the leg covered: with moveTime 100 and
+                            // progress is the fraction of the leg covered: with moveTime 100 and
                             // cooldown 25 it is 0.75, eased by SmoothStep when smooth is set.
-                            float att = 1 - Mathf.Clamp(cooldown / moveTime, 0, 1);
-                            if (smooth) att = Mathf.SmoothStep(0, 1, att);
+                            float progress = 1 - Mathf.Clamp(cooldown / moveTime, 0, 1);
+                            if (smooth) progress = Mathf.SmoothStep(0, 1, progress);
                             // Small radii snap exactly onto the path; larger ones trail behind it,
                             // easing into place.
                             if (radius < 10)
                             {
-                                GlobalPosition = last.Lerp(next, att);
+                                GlobalPosition = last.Lerp(next, progress);
                             }
                             else
                             {
-                                GlobalPosition = GlobalPosition.Lerp(last.Lerp(next, att), Main.deltaTime * 0.1f);
+                                GlobalPosition = GlobalPosition.Lerp(last.Lerp(next, progress), Main.deltaTime * 0.1f);
                             }
 
                             cooldown -= Main.deltaTime;
