@@ -34,14 +34,14 @@ public partial class ShopCaller : Check
 	}
 	public void LateStart()
 	{
-		var list = items.ToList();
+		var kept = items.ToList();
 		// Walks backwards so RemoveAt on the copy keeps indices aligned with items; items with
 		// Flags.None are always kept.
 		for (int i = items.Length - 1; i >= 0; i--)
 		{
-			if (items[i].needFlag != SaveFile.Flags.None && !SaveFile.HasFlag(items[i].needFlag)) { list.RemoveAt(i); }
+			if (items[i].needFlag != SaveFile.Flags.None && !SaveFile.HasFlag(items[i].needFlag)) { kept.RemoveAt(i); }
 		}
-		available = list.ToArray();
+		available = kept.ToArray();
 	}
 
 	/// <summary>
