@@ -16,7 +16,7 @@ public partial class IntroScene : Node2D
 	private int option, menu, state;
 	private int steps;
 	private bool textDelay, rand;
-	private float kCall;
+	private float callPulse;
 
 	private Coroutine busy;
 
@@ -76,8 +76,8 @@ public partial class IntroScene : Node2D
 		}
 		if (call.Visible)
 		{
-			kCall += Main.deltaTime;
-			call.Modulate = Main.colorWhite.Lerp(Main.colorYellow, (Mathf.Sin(kCall * 0.1f) + 1) / 2);
+			callPulse += Main.deltaTime;
+			call.Modulate = Main.colorWhite.Lerp(Main.colorYellow, (Mathf.Sin(callPulse * 0.1f) + 1) / 2);
 		}
 		if (soul.Visible && busy?.done != false)
 		{
@@ -148,7 +148,7 @@ public partial class IntroScene : Node2D
 			
 			for (float t = 0; t < time; t += Main.deltaTime)
 			{
-				float kLerp = Mathf.SmoothStep(0, 1, t / time);
+				float eased = Mathf.SmoothStep(0, 1, t / time);
 
 				for (int j = 0; j < trees.Length / 2; j++)
 				{
@@ -156,22 +156,22 @@ public partial class IntroScene : Node2D
 					{
 						// Each tree lerps into the position and scale the next-nearer tree started
 						// from, so after one step the row looks shifted forward by one slot.
-						trees[j].Position = new Vector2(-124, 1).Lerp(new Vector2(-221, 32), kLerp);
-						trees[j].Scale = Vector2.One * Mathf.Lerp(2.153f, 3, kLerp);
+						trees[j].Position = new Vector2(-124, 1).Lerp(new Vector2(-221, 32), eased);
+						trees[j].Scale = Vector2.One * Mathf.Lerp(2.153f, 3, eased);
 					}
 					else if( j == 1)
 					{
-						trees[j].Position = new Vector2(-81, -33).Lerp(new Vector2(-124, 1), kLerp);
-						trees[j].Scale = Vector2.One * Mathf.Lerp(1.583f, 2.153f, kLerp);
+						trees[j].Position = new Vector2(-81, -33).Lerp(new Vector2(-124, 1), eased);
+						trees[j].Scale = Vector2.One * Mathf.Lerp(1.583f, 2.153f, eased);
 					}else if (j == 2)
 					{
-						trees[j].Position = new Vector2(-58, -60).Lerp(new Vector2(-81, -33), kLerp);
-						trees[j].Scale = Vector2.One * Mathf.Lerp(1.08f, 1.583f, kLerp);
+						trees[j].Position = new Vector2(-58, -60).Lerp(new Vector2(-81, -33), eased);
+						trees[j].Scale = Vector2.One * Mathf.Lerp(1.08f, 1.583f, eased);
 					}else if (j == 3)
 					{
 						// The farthest tree only slides into slot 2's position and keeps its own
 						// scale.
-						trees[j].Position = new Vector2(-78, -70).Lerp(new Vector2(-58, -60), kLerp);
+						trees[j].Position = new Vector2(-78, -70).Lerp(new Vector2(-58, -60), eased);
 					}
 					// The second half of trees mirrors the first half across the vertical axis, so
 					// trees must hold an even count with left-side trees first; only indices 0-3
