@@ -97,8 +97,7 @@ public partial class Sukoban : Node2D
 		// An already solved puzzle only shows the done text and never takes control.
 		if (SaveFile.HasFlag(flag) || Room.current.tempFlags.Contains(mapFlag))
 		{
-			string id = "SukobanDone";
-			TextSystem.GetText(in id);
+			TextSystem.GetText("SukobanDone");
 			return;
 		}
 		Reset();
