@@ -31,33 +31,33 @@ public partial class ChujinDWEvents : Node2D
 		CameraController.Shake(30f, 1f);
 		Party.UpdateFollowerEntities();
 		entities[0].anim.Play("Fall");
-		Entity[] enemies = new Entity[2]
+		Entity[] partyMembers = new Entity[2]
 		{
 			Player.entity,
 			Player.instance.followers[0]
 		};
-		Vector2 end = nodes[1].GlobalPosition + Vector2.Up * 140f;
-		Vector2 target = nodes[1].GlobalPosition + Vector2.Down * 20f;
-		Vector2[] enemyStarts = new Vector2[2]
+		Vector2 dropFrom = nodes[1].GlobalPosition + Vector2.Up * 140f;
+		Vector2 dropTo = nodes[1].GlobalPosition + Vector2.Down * 20f;
+		Vector2[] partyStarts = new Vector2[2]
 		{
 			Player.entity.GlobalPosition,
 			Player.instance.followers[0].GlobalPosition
 		};
-		Vector2[] enemyTargets = null;
-		enemies[1].anim.Play("Slide");
-		enemies[1].sprite.FlipH = true;
-		enemies[0].anim.Play("Hurt");
-		float jump3 = 0f;
+		Vector2[] partyTargets = null;
+		partyMembers[1].anim.Play("Slide");
+		partyMembers[1].sprite.FlipH = true;
+		partyMembers[0].anim.Play("Hurt");
+		float elapsed = 0f;
 		float jumpDur = 30f;
-		float f;
-		while (jump3 <= jumpDur)
+		float progress;
+		while (elapsed <= jumpDur)
 		{
-			f = Mathf.Min(jump3 / jumpDur, 1f);
+			progress = Mathf.Min(elapsed / jumpDur, 1f);
 			// The targets are read on the first pass of the loop rather than before it, after the
 			// first frame of the fall has been set up.
-			if (enemyTargets == null)
+			if (partyTargets == null)
 			{
-				enemyTargets = new Vector2[2]
+				partyTargets = new Vector2[2]
 				{
 					nodes[3].GetChild<Node2D>(0).GlobalPosition,
 					nodes[4].GetChild<Node2D>(0).GlobalPosition
@@ -67,27 +67,27 @@ public partial class ChujinDWEvents : Node2D
 			{
 				// Each party member flies along a curve from where they stood, using node 3 or 4
 				// as the control point and its first child as the landing spot.
-				enemies[i].GlobalPosition = Common.Beizier(enemyStarts[i], nodes[3 + i].GlobalPosition, enemyTargets[i], f);
+				partyMembers[i].GlobalPosition = Common.Beizier(partyStarts[i], nodes[3 + i].GlobalPosition, partyTargets[i], progress);
 			}
 			// The sliding entity drops from 140 units above node 1 to 20 below it over the same 30
 			// frames as the party.
-			entities[0].GlobalPosition = end.Lerp(target, f);
+			entities[0].GlobalPosition = dropFrom.Lerp(dropTo, progress);
 			yield return null;
-			jump3 += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		entities[0].anim.Play("Land");
 		entities[0].Shake(10f);
 		CameraController.Shake(30f, 2f);
-		for (jump3 = 0f; jump3 < 120f; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed < 120f; elapsed += Main.deltaTime)
 		{
 			yield return null;
 		}
 		entities[0].LookAt(Vector2.Left);
 		for (int j = 0; j < 2; j++)
 		{
-			enemies[j].LookAt(Vector2.Right);
+			partyMembers[j].LookAt(Vector2.Right);
 		}
-		for (jump3 = 0f; jump3 < 60f; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed < 60f; elapsed += Main.deltaTime)
 		{
 			yield return null;
 		}
@@ -97,25 +97,25 @@ public partial class ChujinDWEvents : Node2D
 		entities[0].moving.doFacing = false;
 		for (int j = 0; j < 2; j++)
 		{
-			enemies[j].DoAutoMove(enemies[j].GlobalPosition + Vector2.Left * 30f, 0.2f, Entity.Animations.Walk, Entity.Animations.Idle);
-			enemies[j].moving.doFacing = false;
+			partyMembers[j].DoAutoMove(partyMembers[j].GlobalPosition + Vector2.Left * 30f, 0.2f, Entity.Animations.Walk, Entity.Animations.Idle);
+			partyMembers[j].moving.doFacing = false;
 		}
-		AudioStreamPlayer footstep2 = null;
+		AudioStreamPlayer footstep = null;
 		// Loops while the move is running and the party has not stopped, starting a new footstep
 		// sound only after the previous one has finished, so the steps never overlap.
 		while (entities[0].moving != null && !Party.IsStopped())
 		{
-			if (entities[0].moving != null && !IsInstanceValid(footstep2))
+			if (entities[0].moving != null && !IsInstanceValid(footstep))
 			{
-				footstep2 = Audio.PlaySound("snd_footstep2.wav");
+				footstep = Audio.PlaySound("snd_footstep2.wav");
 			}
 			yield return null;
 		}
-		jump3 = 0f;
-		while (jump3 < 30f)
+		elapsed = 0f;
+		while (elapsed < 30f)
 		{
 			yield return null;
-			jump3 += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		yield return TextSystem.Routine("TramEvent7Alt");
 		yield return Coroutine.Wait(80f);
@@ -130,12 +130,12 @@ public partial class ChujinDWEvents : Node2D
 		yield return TextSystem.Routine("TramEvent7BAlt");
 		Node2D wingTarget = nodes[11];
 		Vector2 start = new Vector2(400f, 0f);
-		Vector2 target2 = new Vector2(115f, 17f);
+		Vector2 target = new Vector2(115f, 17f);
 		// The bound of 50 + 1 lets the last frame clamp to exactly 1 even when deltaTime
 		// overshoots 50, so the wing always reaches the target.
 		for (float i = 0f; i <= 50f + 1f; i += Main.deltaTime)
 		{
-			wingTarget.GlobalPosition = start.Lerp(target2, Mathf.Min(1f, i / 50f));
+			wingTarget.GlobalPosition = start.Lerp(target, Mathf.Min(1f, i / 50f));
 			yield return null;
 		}
 		Audio.PlaySound("snd_explosion.wav");
@@ -154,20 +154,20 @@ public partial class ChujinDWEvents : Node2D
 		// swap.
 		yield return null;
 		wingSprite.Visible = false;
-		StringName anim = "Fallen";
-		StringName anim2 = "Hurt_2";
-		StringName anim3 = "Angry2";
-		target2 = new Vector2(14f, 22f);
+		StringName fallenAnim = "Fallen";
+		StringName hurtAnim = "Hurt_2";
+		StringName angryAnim = "Angry2";
+		target = new Vector2(14f, 22f);
 		kanako.ZIndex = 1;
 		for (float i = 0f; i <= 90f + 1f; i += Main.deltaTime)
 		{
-			kanako.anim.Play(anim2);
+			kanako.anim.Play(hurtAnim);
 			// Kanako's start is read from the wing sprite every frame, and 50 is the height of the
 			// arc.
-			kanako.GlobalPosition = Common.Beizier(wingSprite.GlobalPosition, 50f, target2, Mathf.Min(1f, i / 90f));
+			kanako.GlobalPosition = Common.Beizier(wingSprite.GlobalPosition, 50f, target, Mathf.Min(1f, i / 90f));
 			yield return null;
 		}
-		kanako.ShakeAnimChange(anim);
+		kanako.ShakeAnimChange(fallenAnim);
 		kanako.ZIndex = 0;
 		yield return Coroutine.Wait(60f);
 		kanako.ShakeAnimChange("Kneel4");
@@ -191,7 +191,7 @@ public partial class ChujinDWEvents : Node2D
 		{
 			if (eventFinishedNotify.IsCompleted)
 			{
-				kanako.anim.Play(anim3);
+				kanako.anim.Play(angryAnim);
 			}
 			yield return null;
 		}
@@ -204,13 +204,13 @@ public partial class ChujinDWEvents : Node2D
 			yield return null;
 		}
 		start = axis.GlobalPosition;
-		target2 = entities[0].GlobalPosition + new Vector2(-10f, -20f);
+		target = entities[0].GlobalPosition + new Vector2(-10f, -20f);
 		Audio.PlaySound("snd_heavyswing.wav");
 		axis.ZIndex = 1;
 		axis.anim.Play("Jump");
-		for (jump3 = 0f; jump3 <= 90f + 1f; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed <= 90f + 1f; elapsed += Main.deltaTime)
 		{
-			axis.GlobalPosition = Common.Beizier(start, 70f, target2, Mathf.Min(1f, jump3 / 90f));
+			axis.GlobalPosition = Common.Beizier(start, 70f, target, Mathf.Min(1f, elapsed / 90f));
 			yield return null;
 		}
 		axis.anim.Play("Grab");
@@ -243,17 +243,17 @@ public partial class ChujinDWEvents : Node2D
 		Vector2 axisFrom = axis.GlobalPosition;
 		Vector2 axisTo = start + Vector2.Right * 10f;
 		start = entities[0].GlobalPosition + new Vector2(10f, -40f);
-		target2 = entities[0].GlobalPosition + new Vector2(10f, -200f);
+		target = entities[0].GlobalPosition + new Vector2(10f, -200f);
 		axis.anim.Play("Hurt");
 		entities[2].anim.Play("Jump");
 		entities[2].FlipSprite(true);
 		Audio.ChangeMusic((AudioStream)null, 0.5f, 1f, 1f);
 		axis.ZIndex = 0;
-		for (jump3 = 0f; jump3 <= 40f + 1f; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed <= 40f + 1f; elapsed += Main.deltaTime)
 		{
-			float q = Mathf.Min(1f, jump3 / 40f);
-			axis.GlobalPosition = axisFrom.Lerp(axisTo, q);
-			entities[2].GlobalPosition = start.Lerp(target2, q);
+			float t = Mathf.Min(1f, elapsed / 40f);
+			axis.GlobalPosition = axisFrom.Lerp(axisTo, t);
+			entities[2].GlobalPosition = start.Lerp(target, t);
 			yield return null;
 		}
 		yield return Coroutine.Wait(60f);
@@ -261,14 +261,14 @@ public partial class ChujinDWEvents : Node2D
 		kanako.moving.dirAtEnd = Entity.Direction.West;
 		Audio.PlaySound("snd_fall2.wav");
 		entities[2].FlipSprite(false);
-		target2 = new Vector2(40f, 20f);
+		target = new Vector2(40f, 20f);
 		// The drop height equals tramTime; with a tramTime of 60, the fall would start 60 units
 		// above (40, 20).
-		start = target2 + Vector2.Up * tramTime;
-		for (jump3 = 0f; jump3 <= 40f + 1f; jump3 += Main.deltaTime)
+		start = target + Vector2.Up * tramTime;
+		for (elapsed = 0f; elapsed <= 40f + 1f; elapsed += Main.deltaTime)
 		{
-			float t = Mathf.Min(1f, jump3 / 40f);
-			entities[2].GlobalPosition = start.Lerp(target2, t);
+			float t = Mathf.Min(1f, elapsed / 40f);
+			entities[2].GlobalPosition = start.Lerp(target, t);
 			yield return null;
 		}
 		entities[2].ShakeAnimChange("Idle", 30f, 1f, "snd_grab.wav");
@@ -282,7 +282,7 @@ public partial class ChujinDWEvents : Node2D
 		Player.entity.FlipSprite(false);
 		Audio.PlaySound("snd_grab.wav");
 		nodes[10].GlobalPosition = entities[2].GlobalPosition + new Vector2(-12f, -40f);
-		for (jump3 = 0f; jump3 <= 60f; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed <= 60f; elapsed += Main.deltaTime)
 		{
 			yield return null;
 		}
@@ -290,20 +290,20 @@ public partial class ChujinDWEvents : Node2D
 		Audio.PlaySound("snd_heavyswing.wav");
 		Node2D bombTarget = nodes[10];
 		start = bombTarget.GlobalPosition;
-		target2 = axis.GlobalPosition + new Vector2(10f, -50f);
-		bool flashFlash = false;
+		target = axis.GlobalPosition + new Vector2(10f, -50f);
+		bool exploded = false;
 		entities[2].anim.Play("Bomb2");
-		for (jump3 = 0f; jump3 <= tramTime; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed <= tramTime; elapsed += Main.deltaTime)
 		{
 			// The bomb arcs through a control point halfway across in X and at Y = -80. It is not
-			// clamped, so the last frame can overshoot slightly past target2.
-			bombTarget.GlobalPosition = Common.Beizier(start, new Vector2(Mathf.Lerp(start.X, target2.X, 0.5f), -80f), target2, jump3 / tramTime);
+			// clamped, so the last frame can overshoot slightly past target.
+			bombTarget.GlobalPosition = Common.Beizier(start, new Vector2(Mathf.Lerp(start.X, target.X, 0.5f), -80f), target, elapsed / tramTime);
 			// The explosion animation fires once, at 65% of the flight, so the flash begins before
 			// the bomb lands.
-			if (!flashFlash && jump3 / tramTime > 0.65f)
+			if (!exploded && elapsed / tramTime > 0.65f)
 			{
 				bombTarget.GetChild<AnimationPlayer>(0).Play("Explode");
-				flashFlash = true;
+				exploded = true;
 			}
 			yield return null;
 		}
@@ -317,7 +317,7 @@ public partial class ChujinDWEvents : Node2D
 		{
 			yield return null;
 		}
-		for (jump3 = 0f; jump3 <= 60f; jump3 += Main.deltaTime)
+		for (elapsed = 0f; elapsed <= 60f; elapsed += Main.deltaTime)
 		{
 			yield return null;
 		}
