@@ -306,8 +306,7 @@ public class Acts
             yield break;
         }
 
-        string text = "BattleMemEnd";
-        TextSystem.GetText(text);
+        TextSystem.GetText("BattleMemEnd");
         while (TextSystem.instance.Visible)
             yield return null;
 
@@ -414,8 +413,7 @@ public class Acts
     {
         while (!BattleDR.current.started)
             yield return null;
-        string text = "KanakoFirstBattle";
-        TextSystem.GetText(text);
+        TextSystem.GetText("KanakoFirstBattle");
         while (TextSystem.instance.Visible)
             yield return null;
     }
@@ -426,8 +424,7 @@ public class Acts
     {
         while (!BattleDR.current.started)
             yield return null;
-        string text = "WardenTutorial" + (1 + state);
-        TextSystem.GetText(text);
+        TextSystem.GetText("WardenTutorial" + (1 + state));
         while (TextSystem.instance.Visible)
             yield return null;
     }
@@ -678,33 +675,33 @@ public class Acts
             // The second party member is added to the actor list, so actors[1] below is that
             // member.
             actors.Add(BattleDR.current.party[1]);
-            int z = actors[0].entity.ZIndex;
+            int originalZ = actors[0].entity.ZIndex;
             actors[0].entity.ZIndex = 3000;
             // If the partner's animation was stopped before the hug, it is stopped again at the
             // end so its pose is restored.
             bool stoppedAnim = !actors[1].entity.anim.IsPlaying();
 
             bool pushed = false;
-            var pos = actors[0].entity.GlobalPosition;
-            var pos2 = actors[1].entity.GlobalPosition + new Vector2(8, 0);
-            var targetP = pos2 + new Vector2(16, 0);
+            var startPos = actors[0].entity.GlobalPosition;
+            var hugPos = actors[1].entity.GlobalPosition + new Vector2(8, 0);
+            var targetP = hugPos + new Vector2(16, 0);
             actors[0].entity.doTrail = true;
             actors[0].entity.direction = Entity.Direction.East;
             actors[0].entity.currentAnim = Entity.Animations.Idle;
             for (float i = 0; i < 20; i += Main.deltaTime)
             {
-                actors[0].entity.GlobalPosition = pos.Lerp(targetP, i / 20);
+                actors[0].entity.GlobalPosition = startPos.Lerp(targetP, i / 20);
 
                 yield return null;
             }
-            actors[0].entity.GlobalPosition = pos2;
+            actors[0].entity.GlobalPosition = hugPos;
             actors[0].entity.doTrail = false;
             actors[0].entity.anim.Play("Hug");
             actors[0].entity.sprite.FlipH = true;
 
             for (float i = 0; i < 20; i += Main.deltaTime)
             {
-                actors[0].entity.GlobalPosition = targetP.Lerp(pos2, i / 20);
+                actors[0].entity.GlobalPosition = targetP.Lerp(hugPos, i / 20);
                 yield return null;
             }
 
@@ -717,8 +714,7 @@ public class Acts
 
             if (!SaveFile.HasFlag(SaveFile.Flags.FirstHug))
             {
-                string text = "KanaHugFirst";
-                TextSystem.GetText(text);
+                TextSystem.GetText("KanaHugFirst");
                 SaveFile.AddFlag(SaveFile.Flags.FirstHug);
                 // Only the very first hug increments values[0]. Later hugs advance values[13]
                 // instead.
@@ -726,8 +722,7 @@ public class Acts
             }
             else
             {
-                string text = "KanaHug" + SaveFile.current.values[13];
-                TextSystem.GetText(text);
+                TextSystem.GetText("KanaHug" + SaveFile.current.values[13]);
                 if (SaveFile.current.values[13] >= 3)
                     actors[1].entity.anim.Play("HugUpset");
                 if (SaveFile.current.values[13] < 5)
@@ -750,7 +745,7 @@ public class Acts
 
             for (float i = 0, time = pushed ? 15 : 20; i <= time; i += Main.deltaTime)
             {
-                actors[0].entity.GlobalPosition = pos2.Lerp(targetP, pushed ? Mathf.SmoothStep(0, 1, i / time) : i / time);
+                actors[0].entity.GlobalPosition = hugPos.Lerp(targetP, pushed ? Mathf.SmoothStep(0, 1, i / time) : i / time);
                 yield return null;
             }
             for (float i = 0; i < (pushed ? 50 : 5); i += Main.deltaTime)
@@ -770,15 +765,15 @@ public class Acts
 
             for (float i = 0; i < 20; i += Main.deltaTime)
             {
-                actors[0].entity.GlobalPosition = targetP.Lerp(pos, i / 20);
+                actors[0].entity.GlobalPosition = targetP.Lerp(startPos, i / 20);
                 yield return null;
             }
-            actors[0].entity.GlobalPosition = pos;
+            actors[0].entity.GlobalPosition = startPos;
             actors[0].entity.doTrail = false;
             actors[0].entity.UpdateAnim(true);
             actors[1].entity.UpdateAnim(true);
 
-            actors[0].entity.ZIndex = z;
+            actors[0].entity.ZIndex = originalZ;
             actors[0].entity.sprite.FlipH = false;
             if (stoppedAnim)
                 actors[1].entity.anim.Stop();
@@ -902,8 +897,8 @@ public class Acts
             actors[0].entity.anim.Play("LassoDo");
             // Waits for the animation signal so the rope appears on the throw frame of the
             // animation.
-            SignalAwaiter sa = actors[0].entity.ToSignal(actors[0].entity, Entity.SignalName.AnimSignal);
-            while (!sa.IsCompleted)
+            SignalAwaiter animSignal = actors[0].entity.ToSignal(actors[0].entity, Entity.SignalName.AnimSignal);
+            while (!animSignal.IsCompleted)
                 yield return null;
             var lassoRope = lassoPrefab.Instantiate<Line2D>();
             BattleDR.current.AddChild(lassoRope);
@@ -1096,10 +1091,10 @@ public class Acts
             sprite.GlobalPosition = actors[0].center + actors[0].entity.GlobalPosition + Vector2.Right * 30;
             Vector2 end = target.entity.GlobalPosition + target.center;
 
-            DiagonalMove dm = new() { target = end, speed = 350, startPos = sprite.GlobalPosition, spin = 30 };
-            while (dm.counter < dm.time)
+            DiagonalMove mover = new() { target = end, speed = 350, startPos = sprite.GlobalPosition, spin = 30 };
+            while (mover.counter < mover.time)
             {
-                dm.Update(sprite, 2);
+                mover.Update(sprite, 2);
                 yield return null;
             }
             Audio.PlaySound("snd_impact_ch1.wav");
@@ -1178,7 +1173,7 @@ public class Acts
     public IEnumerator ExecutionerBlow(Battlers target)
     {
         BattleDR.DoDiag(new string[1] { GetNarration(21, target) });
-        int z = actors[0].entity.ZIndex;
+        int originalZ = actors[0].entity.ZIndex;
         actors[0].entity.anim.Play("Execution_Jump");
         actors[0].entity.ZIndex = 4096;
         var start = actors[0].entity.GlobalPosition;
@@ -1208,10 +1203,10 @@ public class Acts
         Main.Particle(Party.party[actors[0].internalID].hitPart, target.center, 4086, target.entity, true);
         // Multiplier 1.15, or 1.35 with the MetalKanabo equipped. values[12]/20 adds to it, so
         // values[12] = 4 with the kanabo gives 1.55x.
-        float damage = 1.15f;
+        float multiplier = 1.15f;
         if (actors[0].HasEquip(Items.IDs.MetalKanabo) > 0)
-            damage = 1.35f;
-        BattleDR.current.DoDamage(actors[0], target, damage + SaveFile.current.values[12] / 20f, false, true, false, true);
+            multiplier = 1.35f;
+        BattleDR.current.DoDamage(actors[0], target, multiplier + SaveFile.current.values[12] / 20f, false, true, false, true);
 
         Audio.PlaySound("snd_heavydamage.wav");
         CameraController.Shake(20, 4);
@@ -1225,7 +1220,7 @@ public class Acts
         actors[0].entity.GlobalPosition = start;
         actors[0].entity.doTrail = false;
 
-        actors[0].entity.ZIndex = z;
+        actors[0].entity.ZIndex = originalZ;
         while (BattleDR.current.diag.Count != 0)
             yield return null;
     }
@@ -1344,10 +1339,10 @@ public class Acts
                     Audio.PlaySound("snd_badexplosion.wav").Bus = "Reverb";
                     Vector2 hitP = sPoint + Vector2.Down * 10;
                     Main.Particle("PennyExplosion", hitP, 4096, BattleDR.current, false);
-                    var s = Main.Particle("PennyDeathBen", sPoint - Vector2.Up * 10, 4096, BattleDR.current, false);
+                    var particles = Main.Particle("PennyDeathBen", sPoint - Vector2.Up * 10, 4096, BattleDR.current, false);
                     CameraController.Shake(15, 2);
                     icon.Visible = false;
-                    while (s is CpuParticles2D cpu && cpu.Emitting)
+                    while (particles is CpuParticles2D cpu && cpu.Emitting)
                         yield return null;
                     for (float i = 0, time = 60; i < time; i += Main.deltaTime)
                     {
@@ -1593,8 +1588,7 @@ public class Acts
             if (!target.internalFlags.Contains("KDiag"))
             {
                 target.internalFlags.Add("KDiag");
-                var text = "AxisParadoxKanako";
-                TextSystem.GetText(text);
+                TextSystem.GetText("AxisParadoxKanako");
                 while (TextSystem.instance.Visible)
                     yield return null;
                 yield break;
@@ -1605,8 +1599,7 @@ public class Acts
             if (!target.internalFlags.Contains("CDiag"))
             {
                 target.internalFlags.Add("CDiag");
-                var text = "AxisParadoxCole";
-                TextSystem.GetText(text);
+                TextSystem.GetText("AxisParadoxCole");
                 while (TextSystem.instance.Visible)
                     yield return null;
             }
@@ -1838,7 +1831,7 @@ public class Acts
             yield return null;
             soundWait -= Main.deltaTime;
         }
-        var start2 = actors[0].entity.GlobalPosition;
+        var spinEnd = actors[0].entity.GlobalPosition;
         // Hits every enemy as fire. For example, ATK 10 and MAGIC 5 gives 8 + 15 = 23, and 1.5x
         // for fire-weak enemies.
         int damage = Mathf.RoundToInt(actors[0].ATK * 0.8f + actors[0].MAGIC * 3);
@@ -1850,7 +1843,7 @@ public class Acts
         part.QueueFree();
         for (float i = 0, time = 10; i <= time; i += Main.deltaTime)
         {
-            actors[0].entity.GlobalPosition = start2.Lerp(start, i / time);
+            actors[0].entity.GlobalPosition = spinEnd.Lerp(start, i / time);
             yield return null;
         }
         actors[0].entity.doTrail = false;
@@ -2017,8 +2010,8 @@ public class Acts
         DWMenu.instance.battleText.Text = TextSystem.SetButtonString(GetNarration(75, target));
         DWMenu.instance.battleText.VisibleRatio = 1;
 
-        var shoot = (target.entity.extras[0] as CaseMimic);
-        var routine = Coroutine.Start(shoot.ShootACT(target));
+        var mimic = (target.entity.extras[0] as CaseMimic);
+        var routine = Coroutine.Start(mimic.ShootACT(target));
 
         while (!routine.done)
             yield return null;
@@ -2058,14 +2051,14 @@ public class Acts
     {
         BattleDR.DoDiag(new string[] { GetNarration(80, target), GetNarration(81, target), GetNarration(82, target) }, 
             new string[] { null, "KanakoTongue", null });
-        // p is the no-hit mercy reward: 100 by default, 65 when the target is a Polygon. Enemies
-        // of the target's type get p, and others get half.
-        int p = 100;
+        // mercy is the no-hit mercy reward: 100 by default, 65 when the target is a Polygon. Enemies
+        // of the target's type get mercy, and others get half.
+        int mercy = 100;
 
         switch (target.id)
         {
             case Entity.IDs.Polygon:
-                p = 65;
+                mercy = 65;
                 break;
             case Entity.IDs.CoolPenceller:
                 target.blurbOverride = 5;
@@ -2077,7 +2070,7 @@ public class Acts
             // doesn't stack rewards.
             if (BattleDR.current.noHitMercy.FirstOrDefault(x => x[0] == BattleDR.current.enemies[i].posID) == null)
                 BattleDR.current.noHitMercy.Add(new int[] { BattleDR.current.enemies[i].posID, 
-                    BattleDR.current.enemies[i].id == target.id ? p : p / 2 });
+                    BattleDR.current.enemies[i].id == target.id ? mercy : mercy / 2 });
         }
         while (BattleDR.current.diag.Count != 0)
             yield return null;
@@ -2269,7 +2262,7 @@ public class Acts
     public IEnumerator HonvichDistract(Battlers target)
     {
         // First() requires the target to have a HonvichBehavior. Without one it throws.
-        var hb = target.entity.supportBehaviors.First(x => x is HonvichBehavior) as HonvichBehavior;
+        var honvich = target.entity.supportBehaviors.First(x => x is HonvichBehavior) as HonvichBehavior;
 
         if (target.id == Entity.IDs.Honvich2)
         {
@@ -2285,7 +2278,7 @@ public class Acts
             // The animation cycles Wiggle, Spinning, TPose by distraction count. The first three
             // distractions play scripted texts in order, and later ones pick one of them at
             // random.
-            switch (Main.Repeat(hb.distractCount, 3))
+            switch (Main.Repeat(honvich.distractCount, 3))
             {
                 case 0:
                     actors[0].entity.anim.Play("Wiggle");
@@ -2300,27 +2293,27 @@ public class Acts
             BattleDR.DoDiag(new string[] { GetNarration(96, target) });
             while (BattleDR.current.diag.Count != 0)
                 yield return null;
-            if (hb.distractCount == 0)
+            if (honvich.distractCount == 0)
                 yield return TextSystem.Routine("HonvichDistract1");
-            else if (hb.distractCount == 1)
+            else if (honvich.distractCount == 1)
                 yield return TextSystem.Routine("HonvichDistract2");
-            else if (hb.distractCount == 2)
+            else if (honvich.distractCount == 2)
                 yield return TextSystem.Routine("HonvichDistract3");
             else
                 yield return TextSystem.Routine("HonvichDistract" + GD.RandRange(1, 3));
-            int fakeID = 0;
+            int rewarded = 0;
 
             for (int i = 0; i < BattleDR.current.enemies.Count; i++)
             {
                 if (BattleDR.current.enemies[i] != target)
                 {
                     // Gives the other enemies 10% each, with the sound only for the first.
-                    AddSpare(BattleDR.current.enemies[i], 10, fakeID == 0);
-                    fakeID++;
+                    AddSpare(BattleDR.current.enemies[i], 10, rewarded == 0);
+                    rewarded++;
                 }
             }
-            target.internalFlags.Add(hb.distract);
-            hb.distractCount++;
+            target.internalFlags.Add(honvich.distract);
+            honvich.distractCount++;
             BattleDR.DoDiag(new string[] { GetNarration(98, target) });
             while (BattleDR.current.diag.Count != 0)
                 yield return null;
@@ -2542,7 +2535,7 @@ public class Acts
     }
     public IEnumerator LegoDeerDecorate(Battlers target)
     {
-        int rid = GD.RandRange(0, 2);
+        int hintedHat = GD.RandRange(0, 2);
         var head = target.entity.extras[3] as LegoDeerBehavior;
 
         BattleDR.DoDiag(new string[1] { GetNarration(149, target) });
@@ -2558,11 +2551,11 @@ public class Acts
             yield break;
         }
 
-        var head2 = target.entity.extras[0] as Node2D;
+        var headNode = target.entity.extras[0] as Node2D;
         BattleBlurb blurb;
 
         if (head.hats.Count == 0)
-            blurb = target.DoBlurb(13 + rid);
+            blurb = target.DoBlurb(13 + hintedHat);
         else if (head.hats.Count == 1)
             blurb = target.DoBlurb(16);
         else
@@ -2581,7 +2574,7 @@ public class Acts
             animation[i].Advance(i * 0.33f);
             animation[i].SpeedScale = 0.65f;
         }
-        hatHolder.GlobalPosition = head2.GlobalPosition + Vector2.Left * 130;
+        hatHolder.GlobalPosition = headNode.GlobalPosition + Vector2.Left * 130;
 
         while (BattleDR.current.diag.Count != 0)
             yield return null;
@@ -2612,14 +2605,14 @@ public class Acts
             selected.Visible = true;
         }
 
-        selected.Reparent(head2);
+        selected.Reparent(headNode);
         if (head.hats.Count == 0)
         {
             target.internalFlags.Add("Hatted");
             selected.GlobalPosition = head.headTop.GlobalPosition;
             // The bonus is given only for the first hat, when its ID meta matches the hat the
-            // blurb hinted at (rid).
-            if (selected.GetMeta("ID").As<int>() == rid)
+            // blurb hinted at (hintedHat).
+            if (selected.GetMeta("ID").As<int>() == hintedHat)
             {
                 Audio.PlaySound("snd_coin_ch1.wav");
                 AddSpare(target, 50);
@@ -3027,9 +3020,9 @@ public class Acts
         BattleDR.DoDiag(new string[1] { GetNarration(146, target) });
         while (BattleDR.current.diag.Count != 0)
             yield return null;
-        var testObj = GD.Load<PackedScene>("res://Objects/Events/MarkerSkeleton.tscn").Instantiate<Node2D>();
-        BattleDR.current.AddChild(testObj);
-        testObj.GlobalPosition = target.center + target.entity.GlobalPosition;
+        var skeleton = GD.Load<PackedScene>("res://Objects/Events/MarkerSkeleton.tscn").Instantiate<Node2D>();
+        BattleDR.current.AddChild(skeleton);
+        skeleton.GlobalPosition = target.center + target.entity.GlobalPosition;
         target.entity.ZIndex += 100;
 
         for (float i = 0; i < 25; i += Main.deltaTime)
@@ -3037,12 +3030,12 @@ public class Acts
         Audio.PlaySound("snd_jump_ch1.wav");
         for (float i = 0, time = 30; i <= time + 1; i += Main.deltaTime)
         {
-            testObj.RotationDegrees = Mathf.RadToDeg(testObj.GlobalPosition.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y)));
-            Vector2 f = target.center + target.entity.GlobalPosition;
-            float d = 100f;
-            Vector2 ap = BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y);
-            float i2 = Mathf.SmoothStep(0, 1, Mathf.Min(1, i / time));
-            testObj.GlobalPosition = Common.Beizier(in f, in d, in ap, in i2);
+            skeleton.RotationDegrees = Mathf.RadToDeg(skeleton.GlobalPosition.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y)));
+            Vector2 start = target.center + target.entity.GlobalPosition;
+            float arcHeight = 100f;
+            Vector2 end = BattleDR.current.GlobalPosition + new Vector2(-BattleDR.partyPos[2][0].X, BattleDR.partyPos[2][0].Y);
+            float eased = Mathf.SmoothStep(0, 1, Mathf.Min(1, i / time));
+            skeleton.GlobalPosition = Common.Beizier(in start, in arcHeight, in end, in eased);
             yield return null;
         }
         actors[0].entity.GetNode<AnimationPlayer>("Flashlight").Play("Flash");
@@ -3059,12 +3052,12 @@ public class Acts
             stoppedBefore = true;
         for (float i = 0, time = 60; i <= time + 1; i += Main.deltaTime)
         {
-            testObj.RotationDegrees = Mathf.RadToDeg(testObj.GlobalPosition.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-160, 0)));
-            Vector2 f = target.center + target.entity.GlobalPosition;
-            float d = 100f;
-            Vector2 ap = BattleDR.current.GlobalPosition + new Vector2(-160, 0);
-            float i2 = Mathf.SmoothStep(0, 1, Mathf.Min(1, i / time));
-            testObj.GlobalPosition = Common.Beizier(in f, in d, in ap, in i2);
+            skeleton.RotationDegrees = Mathf.RadToDeg(skeleton.GlobalPosition.AngleToPoint(BattleDR.current.GlobalPosition + new Vector2(-160, 0)));
+            Vector2 start = target.center + target.entity.GlobalPosition;
+            float arcHeight = 100f;
+            Vector2 end = BattleDR.current.GlobalPosition + new Vector2(-160, 0);
+            float eased = Mathf.SmoothStep(0, 1, Mathf.Min(1, i / time));
+            skeleton.GlobalPosition = Common.Beizier(in start, in arcHeight, in end, in eased);
             if (!stunApplied && i >= time)
             {
                 stunApplied = true;
@@ -3091,7 +3084,7 @@ public class Acts
         }
         if (!stoppedBefore)
             Audio.PlaySound("snd_deermove.wav", 2);
-        testObj.QueueFree();
+        skeleton.QueueFree();
 
         target.entity.ZIndex -= 100;
     }
@@ -3128,11 +3121,11 @@ public class Acts
         float count = 0; float score = 0;
         while (actBar.currentTime > 0)
         {
-            var mod = Input.IsActionPressed(Main.keys[5]) ? 2f : 1f;
+            var speed = Input.IsActionPressed(Main.keys[5]) ? 2f : 1f;
             if (Input.IsActionPressed(Main.keys[2]))
-                button.RotationDegrees += Main.deltaTime * -mod;
+                button.RotationDegrees += Main.deltaTime * -speed;
             else if (Input.IsActionPressed(Main.keys[3]))
-                button.RotationDegrees += Main.deltaTime * mod;
+                button.RotationDegrees += Main.deltaTime * speed;
 
             // score is 0 when perfectly tuned and 1 when 30 degrees or more off. It also sets the
             // static overlay's opacity.
@@ -3161,15 +3154,15 @@ public class Acts
             BattleDR.DoDiag(new string[] { GetNarration(158, target) });
             target.entity.anim.Play("Happy");
 
-            int s = Mathf.RoundToInt(50f * (1f - score));
+            int mercy = Mathf.RoundToInt(50f * (1f - score));
             if (count == 1000)
                 AddSpare(target, 50);
             else
-                AddSpare(target, s);
+                AddSpare(target, mercy);
             for (int i = 0; i < BattleDR.current.enemies.Count; i++)
             {
                 if (target != BattleDR.current.enemies[i] && BattleDR.current.enemies[i].id == Entity.IDs.NineTails)
-                    AddSpare(BattleDR.current.enemies[i], Mathf.Min(s, 20));
+                    AddSpare(BattleDR.current.enemies[i], Mathf.Min(mercy, 20));
             }
             if (dog)
                 Audio.PlaySound("snd_pombark.wav");
@@ -3264,10 +3257,10 @@ public class Acts
         BattleDR.DoDiag(new string[] { GetNarration(167, target) });
         // Weighted roll: outcome 0 with 2/5, 1 with 2/5 and 2 with 1/5. Before the "Chujin" flag
         // is set in this battle, the result is always 1.
-        int[] poss = new[] { 0, 0, 1, 1, 2 };
-        int r = poss[GD.RandRange(0, poss.Length - 1)];
+        int[] outcomes = new[] { 0, 0, 1, 1, 2 };
+        int outcome = outcomes[GD.RandRange(0, outcomes.Length - 1)];
         if (!BattleDR.current.tempFlags.Contains("Chujin"))
-            r = 1;
+            outcome = 1;
         var chujin = Entity.Create(Entity.IDs.Chujin, BattleDR.current.GlobalPosition + Vector2.Left * 200,
             BattleDR.current, Entity.Direction.South);
         chujin.animMod = Entity.AnimMods.DW;
@@ -3278,7 +3271,7 @@ public class Acts
         chujin.anim.Play("SideRunDW");
 
 
-        switch (r)
+        switch (outcome)
         {
             case 0:
                 // Picks the party member with the lowest HP percent.
@@ -3314,8 +3307,8 @@ public class Acts
                     yield return null;
                 }
                 var gpos = bomb.GlobalPosition;
-                var bm = CommonEvents.BadExplosion(gpos, 1, BattleDR.current, 20, 2);
-                bm.ZIndex = 4000; bm.ProcessMode = Node.ProcessModeEnum.Always;
+                var explosion = CommonEvents.BadExplosion(gpos, 1, BattleDR.current, 20, 2);
+                explosion.ZIndex = 4000; explosion.ProcessMode = Node.ProcessModeEnum.Always;
                 bomb.QueueFree();
                 BattleDR.current.DoDamage(null, target, 1, false, false, true, true, 50, new() { BattleDR.fireTag, BattleDR.pierceTag });
                 yield return Coroutine.Wait(30);
