@@ -20,7 +20,7 @@ public partial class PolygonFight : Node
 	int state, originalZ;
 	float ground, halfWidth;
 	float cd, time;
-	bool faceLeft, first;
+	bool faceLeft, jumpedOnce;
 	Vector2 target, start;
 	const float moveSpd = 1;
 	const float moveTime = 20;
@@ -74,14 +74,14 @@ public partial class PolygonFight : Node
 				{
 					cd += Main.deltaTime;
 					// The entry jump arcs 100 high; every later jump arcs 60.
-					entity.GlobalPosition = Common.Beizier(start, first ? 60 : 100, target, cd / time);
+					entity.GlobalPosition = Common.Beizier(start, jumpedOnce ? 60 : 100, target, cd / time);
 
-					if (!first)
+					if (!jumpedOnce)
 						entity.Scale = Vector2.One.Lerp(size, cd / time);
 				}
 				else
 				{
-					first = true;
+					jumpedOnce = true;
 					nextMove = (Moves)GD.RandRange(0, 2);
 					cd = 0;
 					SetTime();
