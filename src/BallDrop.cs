@@ -46,26 +46,26 @@ public partial class BallDrop : Node
         }
         // Reuses a parked sphere before instantiating, so the pool grows only when all are in
         // flight.
-        var g = spheres.FirstOrDefault(x => GodotObject.IsInstanceValid(x) && x.ProcessMode == ProcessModeEnum.Disabled);
-        if (g == null)
+        var sphere = spheres.FirstOrDefault(x => GodotObject.IsInstanceValid(x) && x.ProcessMode == ProcessModeEnum.Disabled);
+        if (sphere == null)
         {
-            AddChild(g = prefab.Instantiate<Node2D>());
-            spheres.Add(g);
+            AddChild(sphere = prefab.Instantiate<Node2D>());
+            spheres.Add(sphere);
         }
         // RandRange is inclusive, giving 101 outcomes; bigPercent 20 means 21 of 101, about 21%
         // big.
         if (GD.RandRange(0, 100) <= bigPercent)
         {
-            g.Scale = Vector2.One * bigScale;
+            sphere.Scale = Vector2.One * bigScale;
             // Assumes the chosen spawner array is non-empty.
-            g.GlobalPosition = bigSpawners[GD.RandRange(0, bigSpawners.Length - 1)].GlobalPosition;
+            sphere.GlobalPosition = bigSpawners[GD.RandRange(0, bigSpawners.Length - 1)].GlobalPosition;
         }
         else
         {
-            g.Scale = Vector2.One * smallScale;
-            g.GlobalPosition = smallSpawners[GD.RandRange(0, smallSpawners.Length - 1)].GlobalPosition;
+            sphere.Scale = Vector2.One * smallScale;
+            sphere.GlobalPosition = smallSpawners[GD.RandRange(0, smallSpawners.Length - 1)].GlobalPosition;
         }
-		Main.SetActive(g,true);
+		Main.SetActive(sphere,true);
         if (screenCheck.IsOnScreen()) Audio.PlaySound(sound);
         cd = delay;
     }

@@ -23,7 +23,7 @@ public partial class JoeTapHit : Area2D
 		if (visualHP > 0 && visualHP > hp)
 		{
 			// Trails hp slowly, so closing waits until the bar catches up to hp at or below zero.
-			visualHP -= (float)Main.deltaTime;
+			visualHP -= Main.deltaTime;
 		}
 		else if (hp <= 0)
 		{
@@ -41,11 +41,11 @@ public partial class JoeTapHit : Area2D
 
 	private void Hit(Node other)
 	{
-		if (other.GetParent() is SoulBullet a)
+		if (other.GetParent() is SoulBullet bullet)
 		{
 			Audio.PlaySound(SoulBullet.impact);
 			hp -= GD.RandRange(10, 20);
-			a.QueueFree();
+			bullet.QueueFree();
 		}
 	}
 }

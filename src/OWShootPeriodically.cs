@@ -29,20 +29,20 @@ public partial class OWShootPeriodically : VisibleOnScreenNotifier2D {
 				cd = delay;
 
 				if (sound!=null) Audio.PlaySound(sound);
-				MoveAhead b = (MoveAhead)BattleDR.NewBullet(bullet, point.GlobalPosition, Room.current);
-				b.LookAt(Player.entity.soul.GlobalPosition);
-				b.RotationDegrees += angleFix;
-				b.ZIndex = 1;
-				b.speed = b.GlobalPosition.DirectionTo(Player.entity.soul.GlobalPosition)*speed;
-				var a = Common.FindChildOfType<Area2D>(b);
+				MoveAhead shot = (MoveAhead)BattleDR.NewBullet(bullet, point.GlobalPosition, Room.current);
+				shot.LookAt(Player.entity.soul.GlobalPosition);
+				shot.RotationDegrees += angleFix;
+				shot.ZIndex = 1;
+				shot.speed = shot.GlobalPosition.DirectionTo(Player.entity.soul.GlobalPosition)*speed;
+				var areas = Common.FindChildOfType<Area2D>(shot);
 				// Layer and mask 8 keep the bullet in the overworld collision group rather than
 				// the battle one.
-				a[0].CollisionLayer = 8;
-				a[0].CollisionMask = 8;
+				areas[0].CollisionLayer = 8;
+				areas[0].CollisionMask = 8;
 
 				// Freed bullets are pruned before adding, so the list only grows with live shots.
 				bullets.RemoveAll(x => !IsInstanceValid(x));
-				bullets.Add(b);
+				bullets.Add(shot);
 			}
 
 		}
