@@ -43,15 +43,15 @@ using Godot;
 				cd = 0.5f * 60f;
 				state = 2;
 				Audio.PlaySound(shootSound);
-				var mv = (MoveAhead)BattleDR.NewBullet(bullet, entity.GlobalPosition + shootPoint);
-				mv.speed = mv.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
+				var shot = (MoveAhead)BattleDR.NewBullet(bullet, entity.GlobalPosition + shootPoint);
+				shot.speed = shot.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
 				if (persuaded)
 				{
 					// DirectionTo gives a unit vector, so persuaded shots move at 0.65 of the
 					// normal speed.
-					mv.speed *= 0.65f;
-					mv.type = IBullet.Type.Blue;
-					mv.Modulate = Main.colorCyan;
+					shot.speed *= 0.65f;
+					shot.type = IBullet.Type.Blue;
+					shot.Modulate = Main.colorCyan;
 				}
 				break;
 			case 2:

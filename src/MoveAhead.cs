@@ -14,12 +14,12 @@ public partial class MoveAhead : IBullet {
 	/// Scales the speed the bullet travels at.
 	/// </summary>
 	[Export] public float metaSpd = 1;
-	bool sound;
+	bool soundPlayed;
 	Vector2 ogSpd;
 
 	public override void _Ready() {
-		var nots = Common.FindChildOfType<VisibleOnScreenNotifier2D>(this);
-		if (nots.Length>0)notifier = nots[0];
+		var notifiers = Common.FindChildOfType<VisibleOnScreenNotifier2D>(this);
+		if (notifiers.Length>0)notifier = notifiers[0];
 	}
 	/// <summary>
 	/// Deferred so speed is captured after any values set on the same frame the node enters the
@@ -61,15 +61,15 @@ public partial class MoveAhead : IBullet {
 		if (rotateTowards)
 			LookAt(GlobalPosition + speed);
 
-		if (!sound && spawnSound != null) {
+		if (!soundPlayed && spawnSound != null) {
 			if (notifier==null) {
 				Audio.PlaySound(spawnSound);
-				sound = true;
+				soundPlayed = true;
 			} else if (notifier.IsOnScreen()) {
 				Audio.PlaySound(spawnSound);
-				sound = true;
+				soundPlayed = true;
 			}
-		} else if (!(notifier?.IsOnScreen() ?? true)) sound = false;
+		} else if (!(notifier?.IsOnScreen() ?? true)) soundPlayed = false;
 
 		RotationDegrees += rotation;
 		if (!local)

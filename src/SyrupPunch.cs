@@ -56,14 +56,14 @@ public partial class SyrupPunch : Node
 		cd = GD.RandRange(20, 40);
 
 		//create the punch
-		var b = (MoveAhead)BattleDR.NewBullet(punch, (entity).GlobalPosition + offset);
+		var shot = (MoveAhead)BattleDR.NewBullet(punch, (entity).GlobalPosition + offset);
 
 		//set direction to face the soul
 		var target = BattleDR.current.soul.GlobalPosition + Vector2.Up * 25 * Mathf.Sin(Main.frameCount);
-		b.speed = (b).GlobalPosition.DirectionTo(target);
+		shot.speed = (shot).GlobalPosition.DirectionTo(target);
 
 		//set acceleration
-		b.acceleration = b.speed * 0.1f;
+		shot.acceleration = shot.speed * 0.1f;
 
 		//play sound
 		Audio.PlaySound(launchSound2);
