@@ -33,7 +33,7 @@ public partial class CratePush : AnimatableBody2D, Interacteable
 		{
 			if (Player.entity.singleDirection)
 				pushing = Coroutine.Start(Push(((Node2D)Player.instance.controlling).GlobalPosition.DirectionTo(GlobalPosition).Snapped(Vector2.One)));
-			else pushing = Coroutine.Start(Push((Vector2)Entity.dirVectors[Player.entity.direction]));
+			else pushing = Coroutine.Start(Push(Entity.dirVectors[Player.entity.direction]));
 		}
 		else Player.instance.canInput = true;
 	}
@@ -48,9 +48,9 @@ public partial class CratePush : AnimatableBody2D, Interacteable
 			Vector2 to = from + direction * 20;
 			for (int i = 0; i < tiles.Count; i++)
 			{
-				Vector2 whichTile = GlobalPosition + (Vector2)(tiles[i] * 20);
-				Vector2 almost = whichTile + direction * 20;
-				if (Common.DoRaycast(whichTile, almost) != null)
+				Vector2 tilePos = GlobalPosition + (Vector2)(tiles[i] * 20);
+				Vector2 tileAhead = tilePos + direction * 20;
+				if (Common.DoRaycast(tilePos, tileAhead) != null)
 				{
 					canPush = false;
 					break;
