@@ -67,13 +67,13 @@ public partial class BulletGenerator : Node2D
 			node.GlobalPosition = GlobalPosition;
 			Vector2 point = spawnPoints[Main.RandomRange(0, spawnPoints.Length-1)].GlobalPosition;
 			node.LookAt(point);
-			if(node is MoveAhead m) {
+			if(node is MoveAhead bullet) {
 				if(speed.LengthSquared() > 0) {
 					// Component-wise product scales the unit direction by speed's X and Y
 					// separately.
-					m.speed = node.GlobalPosition.DirectionTo(point) * speed;
+					bullet.speed = node.GlobalPosition.DirectionTo(point) * speed;
 				} else {
-					m.speed = node.GlobalPosition.DirectionTo(point);
+					bullet.speed = node.GlobalPosition.DirectionTo(point);
 				}
 			}
 		} else {
@@ -92,8 +92,8 @@ public partial class BulletGenerator : Node2D
 			node.GlobalPosition += new Vector2(
 				Main.RandomRange(-randomizePos.X, randomizePos.X), Main.RandomRange(-randomizePos.Y, randomizePos.Y));
 			if(speed.LengthSquared() > 0) {
-				if(node is MoveAhead m) {
-					m.speed = speed;
+				if(node is MoveAhead bullet) {
+					bullet.speed = speed;
 				}
 			}
 		}

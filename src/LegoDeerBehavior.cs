@@ -13,8 +13,8 @@ public partial class LegoDeerBehavior : SupportBulletBase
 	private float cd;
 	private float time;
 	private int state;
-	private readonly StringName anim1 = "DragonCharge";
-	private readonly StringName anim2 = "DragonShoot";
+	private readonly StringName chargeAnim = "DragonCharge";
+	private readonly StringName shootAnim = "DragonShoot";
 	private int zindex;
 
 	private Vector2 pos;
@@ -58,7 +58,7 @@ public partial class LegoDeerBehavior : SupportBulletBase
 				time = RandRange(30, 50);
 				break;
 			case 1:
-				entity.anim.Play(anim1);
+				entity.anim.Play(chargeAnim);
 				if (cd < time)
 				{
 					cd += Main.deltaTime;
@@ -86,13 +86,13 @@ public partial class LegoDeerBehavior : SupportBulletBase
 
 	private void Shoot()
 	{
-		entity.anim.Play(anim2);
+		entity.anim.Play(shootAnim);
 
-		var b = (MoveAhead)BattleDR.NewBullet(bullet, point.GlobalPosition);
+		var shot = (MoveAhead)BattleDR.NewBullet(bullet, point.GlobalPosition);
 		// Aimed once, at spawn: a unit direction to the soul scaled to 1.2, so it does not home.
-		b.speed = b.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition) * 1.2f;
-		b.type = IBullet.Type.Blue;
-		b.Modulate = Main.colorCyan;
+		shot.speed = shot.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition) * 1.2f;
+		shot.type = IBullet.Type.Blue;
+		shot.Modulate = Main.colorCyan;
 
 		Audio.PlaySound(bulletSound);
 	}

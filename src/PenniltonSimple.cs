@@ -58,17 +58,17 @@ public partial class PenniltonSimple : Node2D
 			if (objs[a].bounce)
 			{
 				// Bounce progress from 0 to 1; 40 of 80 gives 0.5.
-				float b = objs[a].bounceTime / bounceTime;
-				if (b >= 1)
+				float progress = objs[a].bounceTime / bounceTime;
+				if (progress >= 1)
 				{
 					objs[a].obj.QueueFree();
 					objs.RemoveAt(a);
 				}
 				else
 				{
-					objs[a].obj.Position = Common.Beizier(objs[a].bounceS, objs[a].bounceM, objs[a].bounceE, b);
+					objs[a].obj.Position = Common.Beizier(objs[a].bounceS, objs[a].bounceM, objs[a].bounceE, progress);
 					// Fades only over the last fifth of the bounce.
-					if (b >= 0.8f)
+					if (progress >= 0.8f)
 					{
 						objs[a].obj.Modulate = objs[a].obj.Modulate.Lerp(Main.colorClear, 0.2f * Main.deltaTime);
 					}
