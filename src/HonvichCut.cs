@@ -44,12 +44,12 @@ public partial class HonvichCut : Node2D
 		{
 			// Next page spawns after 15 to 40 units of Main.deltaTime.
 			cd = GD.RandRange(15, 40);
-			BulletData bullet = new();
+			BulletData page = new();
 			// A per-page phase offset keeps the pages from swaying in step.
-			bullet.variance = GD.RandRange(0, 500);
-			bullet.startX = GD.RandRange(-35, 35);
-			bullet.bullet = (IBullet)BattleDR.NewBullet(pageNormal, new(bullet.startX, -150));
-			bullets.Add(bullet);
+			page.variance = GD.RandRange(0, 500);
+			page.startX = GD.RandRange(-35, 35);
+			page.bullet = (IBullet)BattleDR.NewBullet(pageNormal, new(page.startX, -150));
+			bullets.Add(page);
 		}
 		// Walk backwards so RemoveAt does not skip an entry.
 		for (int i = bullets.Count - 1; i >= 0; i--)

@@ -24,8 +24,8 @@ public partial class JoeCups : Node2D
         Coroutine.Start(BattleDR.current.SwitchSoulRotation(180, true, true), this);
         // Past half progress a third cup is added and later bounces are 20 units faster.
         hard = BattleDR.current.activeBoard.caller.GetProgress() > 0.5f;
-        int n = hard ? 3 : 2;
-        for (int i = 0; i < n; i++)
+        int cupCount = hard ? 3 : 2;
+        for (int i = 0; i < cupCount; i++)
         {
             IBullet cup = (IBullet)BattleDR.NewBullet(cupPrefab, startP, this, true);
             cup.type = IBullet.Type.Yellow;
@@ -46,19 +46,19 @@ public partial class JoeCups : Node2D
     void CupShot(Node other, Node thisObj)
     {
         if (!GodotObject.IsInstanceValid(thisObj)) return;
-        Node2D obj = (Node2D)thisObj;
+        Node2D cup = (Node2D)thisObj;
         // Deferred because shards are spawned from inside the shot callback.
-        CallDeferred(nameof(SpawnShards), obj);
+        CallDeferred(nameof(SpawnShards), cup);
     }
-    void SpawnShards(Node2D obj)
+    void SpawnShards(Node2D cup)
     {
         // The cooldown meta stops one cup from cracking again within 30 units of the last crack.
-        if (!GodotObject.IsInstanceValid(obj) || obj.GetMeta(cooldown).As<float>() > 0) return;
-        obj.SetMeta(cooldown, 30);
-        int n = GD.RandRange(1, 3);
-        for (int i = 0; i < n; i++)
+        if (!GodotObject.IsInstanceValid(cup) || cup.GetMeta(cooldown).As<float>() > 0) return;
+        cup.SetMeta(cooldown, 30);
+        int shardCount = GD.RandRange(1, 3);
+        for (int i = 0; i < shardCount; i++)
         {
-            BasicGravity shard = (BasicGravity)BattleDR.NewBullet(crackPrefab, obj.GlobalPosition);
+            BasicGravity shard = (BasicGravity)BattleDR.NewBullet(crackPrefab, cup.GlobalPosition);
             // Dividing by 4/3 scales each shard to three quarters of its size.
             shard.Scale /= 4 / 3f;
             shard.gravity /= 2;
