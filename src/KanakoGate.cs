@@ -62,40 +62,40 @@ public partial class KanakoGate : Node2D {
 		Entity kana = Party.GetOWEntityByID(Entity.IDs.Kanako);
 
 		//choose where kanako will go based on the position of the gate and kanako
-		//pos - the position where kanako will go (up above or down below), sPos - the position kanako starts from
-		Vector2 pos, sPos;
+		//endPos - the position where kanako will go (up above or down below), startPos - the position kanako starts from
+		Vector2 endPos, startPos;
 		// The companion crosses from whichever side she stands on: starting below the gate, she
 		// begins 20 units below and ends 20 above.
 		if(kana.GlobalPosition.Y > GlobalPosition.Y) {
-			pos = GlobalPosition + Vector2.Up * 20;
-			sPos = GlobalPosition + Vector2.Down * 20;
+			endPos = GlobalPosition + Vector2.Up * 20;
+			startPos = GlobalPosition + Vector2.Down * 20;
 		} else {
-			pos = GlobalPosition + Vector2.Down * 20;
-			sPos = GlobalPosition + Vector2.Up * 20;
+			endPos = GlobalPosition + Vector2.Down * 20;
+			startPos = GlobalPosition + Vector2.Up * 20;
 		}
 
 		Party.ChangeCollider(false);
-		kana.DoAutoAlign(sPos, 1, Entity.Animations.Walk, alignDir: Entity.AlignDir.Auto);
+		kana.DoAutoAlign(startPos, 1, Entity.Animations.Walk, alignDir: Entity.AlignDir.Auto);
 		while(kana.moving != null) yield return null;
 
 		CameraController.instance.follow = kana;
 		kana.currentAnim = Entity.Animations.Walk;
 
-		bool sound = false;
+		bool soundPlayed = false;
 		float t = 0;
 
 		// A repeat crossing takes half the time of the first, 30 against 60.
 		float time = SaveFile.HasFlag(SaveFile.Flags.KanakoGateEvent) ? 30 : 60;
 		while(t <= time + 1) {
-			Vector2 tpos = sPos.Lerp(pos, t / time);
+			Vector2 pathPos = startPos.Lerp(endPos, t / time);
 			// Chases a moving target by lerp, so the position trails the line and settles in the
 			// extra unit of time past the end.
-			kana.GlobalPosition = kana.GlobalPosition.Lerp(tpos, Main.deltaTime * 0.2f);
-			kana.LookAt(pos);
+			kana.GlobalPosition = kana.GlobalPosition.Lerp(pathPos, Main.deltaTime * 0.2f);
+			kana.LookAt(endPos);
 
-			if(!sound && t / time > 0.5f) {
+			if(!soundPlayed && t / time > 0.5f) {
 				Audio.PlaySound("snd_shadowpendant_ch1.wav");
-				sound = true;
+				soundPlayed = true;
 			}
 
 			yield return null;

@@ -34,10 +34,10 @@ public partial class PinstripeIntro : Node
             // First turn uses two bullets 30 units left and right. Otherwise six bullets fan from
             // straight up in 30° steps up to 150°; i = 3 gives (30, 0). All sit 25 units above the
             // entity.
-            Vector2 off = first
+            Vector2 offset = first
                 ? (i == 0 ? Vector2.Left : Vector2.Right) * 30f
                 : Vector2.Up.Rotated(Mathf.DegToRad(i * 30f)) * 30f;
-            MoveAhead bullet = (MoveAhead)BattleDR.NewBullet(bulletPrefab, entity.GlobalPosition + off + Vector2.Up * 25f);
+            MoveAhead bullet = (MoveAhead)BattleDR.NewBullet(bulletPrefab, entity.GlobalPosition + offset + Vector2.Up * 25f);
             bullets.Add(bullet);
             bullet.Modulate = Main.colorClear;
             bullet.Scale = Vector2.One * 1.25f;
@@ -74,7 +74,7 @@ public partial class PinstripeIntro : Node
             case 1:
                 busy = Coroutine.Start(BulletFly(bullets[0]), this);
                 // Read before removal. A blue launch followed by an orange one adds 15 to the gap.
-                bool was = bullets[0].type == IBullet.Type.Blue;
+                bool wasBlue = bullets[0].type == IBullet.Type.Blue;
                 bullets.RemoveAt(0);
                 // The last launch goes straight to state 2 with no cooldown.
                 if (bullets.Count == 0)
@@ -84,7 +84,7 @@ public partial class PinstripeIntro : Node
                 }
                 // The integer RandRange includes both ends, from 30 to 50.
                 cd = first ? 40f : GD.RandRange(30, 50);
-                if (was && bullets.Count > 0 && bullets[0].type == IBullet.Type.Orange) cd += 15;
+                if (wasBlue && bullets.Count > 0 && bullets[0].type == IBullet.Type.Orange) cd += 15;
                 break;
             case 2:
                 if (busy?.done == false) return;
@@ -101,13 +101,13 @@ public partial class PinstripeIntro : Node
         if (delay > 0) yield return Coroutine.Wait(delay);
         Audio.PlaySound(appearSound);
         float t = 0f, total = 40f;
-        // Runs one unit past total so p reaches exactly 1 and the final colour and 110° rotation
+        // Runs one unit past total so progress reaches exactly 1 and the final colour and 110° rotation
         // are applied.
         while (t <= total + 1)
         {
-            float p = Mathf.Min(1f, t / total);
-            bullet.GlobalRotationDegrees = Mathf.Lerp(360f, 110f, p);
-            bullet.Modulate = Main.colorClear.Lerp(bullet.type == IBullet.Type.Blue ? Main.colorCyan : Main.colorOrange, p);
+            float progress = Mathf.Min(1f, t / total);
+            bullet.GlobalRotationDegrees = Mathf.Lerp(360f, 110f, progress);
+            bullet.Modulate = Main.colorClear.Lerp(bullet.type == IBullet.Type.Blue ? Main.colorCyan : Main.colorOrange, progress);
             yield return null;
             t += Main.deltaTime;
         }
