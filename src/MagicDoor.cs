@@ -106,9 +106,9 @@ public partial class MagicDoor : Sprite2D
 		Main.inEvent = Coroutine.Start(Event(tpNotes.ToArray()));
 	}
 
-	System.Collections.IEnumerator Event(string[] p)
+	System.Collections.IEnumerator Event(string[] options)
 	{
-		TextSystem.SingleText(Texts.mainDiag["MagicDoorPrompt"][0].text, null, null, p);
+		TextSystem.SingleText(Texts.mainDiag["MagicDoorPrompt"][0].text, null, null, options);
 
 		while (TextSystem.instance.Visible)
 			yield return null;
