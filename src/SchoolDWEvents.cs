@@ -28,7 +28,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 		// where the target was last seen.
 		var pos = chase.GlobalPosition;
 		yield return EndChase();
-		string text2 = "PostChase1"; TextSystem.GetText(ref text2);
+		TextSystem.GetText("PostChase1");
 		while (TextSystem.instance.Visible) yield return null;
 		double time = 0;
 		while (time < 30) {
@@ -41,7 +41,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 			yield return null;
 			time += Main.deltaTime;
 		}
-		string text = "PostChase2"; TextSystem.GetText(ref text);
+		TextSystem.GetText("PostChase2");
 		while (TextSystem.instance.Visible) yield return null;
 		Room.current.DoMusic(2);
 		entities[6].Reparent(chase, true); entities[6].ProcessMode = Node.ProcessModeEnum.Always;
@@ -84,7 +84,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 			yield return null;
 			time += Main.deltaTime;
 		}
-		string stt = "PostChase3"; TextSystem.GetText(ref stt);
+		TextSystem.GetText("PostChase3");
 		while (TextSystem.instance.Visible) yield return null;
 		// lastPrompt is read again after the branch, so nothing in either branch may show another
 		// prompt.
@@ -127,7 +127,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 			// This is reset before each dialog in this branch, because showing a dialog may change
 			// it.
 			TextSystem.overridePlayer = false;
-			string text0 = "PostChase3B"; TextSystem.GetText(ref text0);
+			TextSystem.GetText("PostChase3B");
 			while (TextSystem.instance.Visible) yield return null;
 			entities[6].anim.SpeedScale = 1;
 			entities[6].anim.Play("Punch0");
@@ -139,7 +139,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 				time += Main.deltaTime;
 			}
 			TextSystem.overridePlayer = false;
-			text2 = "PostChase3B2"; TextSystem.GetText(ref text2);
+			TextSystem.GetText("PostChase3B2");
 			entities[1].DoAutoMove(entities[6].GlobalPosition + Vector2.Left * 40, 2f, Entity.Animations.Walk, Entity.Animations.Idle);
 			time = 0;
 			while (time < 30) {
@@ -214,7 +214,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 			yield return null;
 			time += Main.deltaTime;
 		}
-		string text1 = "PostChase4"; TextSystem.GetText(ref text1);
+		TextSystem.GetText("PostChase4");
 		while (TextSystem.instance.Visible) yield return null;
 		CameraController.Transition(Main.colorBlack, 80);
 		while (!CameraController.transitionRoutine.done) yield return null;
