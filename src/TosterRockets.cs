@@ -23,7 +23,7 @@ public partial class TosterRockets : Node2D
             target = obj.GlobalPosition + Vector2.Up.Rotated(Mathf.DegToRad(GD.RandRange(10, 45) * (left ? -1 : 1))) * 40;
             rotation = obj.GetChild<Node2D>(0);
 
-            obj.OnDestroy += Explode2;
+            obj.OnDestroy += ExplodeOnDestroy;
             obj.OnShot += Shot;
         }
         public void Update()
@@ -95,7 +95,7 @@ public partial class TosterRockets : Node2D
                 }
             }
         }
-        void Explode2(Node other)
+        void ExplodeOnDestroy(Node other)
         {
             Explode();
         }
@@ -113,11 +113,11 @@ public partial class TosterRockets : Node2D
             else
             {
                 Audio.PlaySound(parent.explodeSound);
-                Node explode = BattleDR.NewBullet(parent.blueCircle, obj.GlobalPosition);
+                Node circle = BattleDR.NewBullet(parent.blueCircle, obj.GlobalPosition);
                 CameraController.Shake();
                 Timer timer = new Timer() { WaitTime = 1, Autostart = true, OneShot = true };
-                explode.AddChild(timer);
-                timer.Timeout += explode.QueueFree;
+                circle.AddChild(timer);
+                timer.Timeout += circle.QueueFree;
             }
 
             obj.QueueFree();
@@ -159,8 +159,8 @@ public partial class TosterRockets : Node2D
 
     bool hard;
     bool moveDone;
-    Vector2 pos;
-    Vector2 spos;
+    Vector2 glideEnd;
+    Vector2 glideStart;
 
     Vector2[] origins = new Vector2[] { new Vector2(-8, -32), new Vector2(8, -32), new Vector2(0, -40) };
 
@@ -179,8 +179,8 @@ public partial class TosterRockets : Node2D
         entity.anim.Play("LaughFront");
         ((AnimationPlayer)entity.extras[5]).Play("Front");
         ((CanvasItem)entity.extras[4]).Visible = true;
-        pos = GlobalPosition + Vector2.Up * 60;
-        spos = entity.GlobalPosition;
+        glideEnd = GlobalPosition + Vector2.Up * 60;
+        glideStart = entity.GlobalPosition;
     }
 
     public override void _Process(double delta)
@@ -199,11 +199,11 @@ public partial class TosterRockets : Node2D
 
         if (!moveDone)
         {
-            float p = cd / 40f;
-            entity.GlobalPosition = spos.Lerp(pos, Mathf.SmoothStep(0, 1, p));
+            float progress = cd / 40f;
+            entity.GlobalPosition = glideStart.Lerp(glideEnd, Mathf.SmoothStep(0, 1, progress));
             cd += Main.deltaTime;
 
-            if (p >= 1)
+            if (progress >= 1)
             {
                 moveDone = true;
                 // The first volley waits one full normal interval after the glide ends.
