@@ -35,7 +35,7 @@ public partial class PinstripeSpecial : Node2D {
 	private readonly StringName launchanim2 = "CapeDown";
 	private readonly StringName shot2anim = "SideFloat";
 
-	private readonly Vector2 ep = Vector2.Up * 60;
+	private readonly Vector2 hoverPos = Vector2.Up * 60;
 	private readonly Vector2 part2Scale = new Vector2(2f, 2.5f);
 
 	public override void _EnterTree() {
@@ -110,13 +110,13 @@ public partial class PinstripeSpecial : Node2D {
 
 	private IEnumerator Ending() {
 		entity.FlipSprite(false);
-		Vector2 sp = Vector2.Up * 300;
+		Vector2 startPos = Vector2.Up * 300;
 		entity.anim.Play(southAnim);
 		Audio.PlaySound(bulletAppear);
-		// db is 60, so the move lasts about 61 units; SmoothStep clamps, holding ep over the last
+		// duration is 60, so the move lasts about 61 units; SmoothStep clamps, holding hoverPos over the last
 		// unit.
-		for (float t = 0, db = t + 60; t <= db + 1; t += Main.deltaTime) {
-			entity.Position = sp.Lerp(ep, Mathf.SmoothStep(0, 1, t / db));
+		for (float t = 0, duration = t + 60; t <= duration + 1; t += Main.deltaTime) {
+			entity.Position = startPos.Lerp(hoverPos, Mathf.SmoothStep(0, 1, t / duration));
 			yield return null;
 		}
 		yield return Coroutine.Wait(30);
@@ -143,11 +143,11 @@ public partial class PinstripeSpecial : Node2D {
 	}
 
 	private IEnumerator GanchoAppear1() {
-		Vector2 s = entity.Position;
-		Vector2 tp = new Vector2(0, 20);
+		Vector2 startPos = entity.Position;
+		Vector2 targetPos = new Vector2(0, 20);
 		entity.ShakeAnimChange("SideFloatT", 10, 1, "snd_wing_ch1.wav");
-		for (float t = 0, db = 10; t <= db + 1; t += Main.deltaTime) {
-			entity.Position = s.Lerp(tp, Mathf.Min(1, t / db));
+		for (float t = 0, duration = 10; t <= duration + 1; t += Main.deltaTime) {
+			entity.Position = startPos.Lerp(targetPos, Mathf.Min(1, t / duration));
 			yield return null;
 		}
 		Audio.PlaySound(transitionSound);
@@ -155,11 +155,11 @@ public partial class PinstripeSpecial : Node2D {
 	}
 
 	private IEnumerator GanchoAppear2() {
-		Vector2 s = entity.Position;
-		Vector2 tp = new Vector2(120, 30);
+		Vector2 startPos = entity.Position;
+		Vector2 targetPos = new Vector2(120, 30);
 		entity.ShakeAnimChange("SideFloatT", 10, 1, "snd_wing_ch1.wav");
-		for (float t = 0, db = 40; t <= db + 1; t += Main.deltaTime) {
-			entity.Position = s.Lerp(tp, Mathf.Min(1, t / db));
+		for (float t = 0, duration = 40; t <= duration + 1; t += Main.deltaTime) {
+			entity.Position = startPos.Lerp(targetPos, Mathf.Min(1, t / duration));
 			yield return null;
 		}
 		Audio.PlaySound(transitionSound);
@@ -173,7 +173,7 @@ public partial class PinstripeSpecial : Node2D {
 	private IEnumerator GanchoShot1() {
 		if (!ganchoset) {
 			entity.anim.Play(southAnim);
-			yield return Common.Move(entity, ep, 30, true, null, true);
+			yield return Common.Move(entity, hoverPos, 30, true, null, true);
 			ganchoset = true;
 		}
 		lastBullets = new MoveAhead[4];
@@ -231,10 +231,10 @@ public partial class PinstripeSpecial : Node2D {
 	private IEnumerator GanchoShot3() {
 		entity.anim.Play(southAnim);
 		giantPins = new MoveAhead[2];
-		float x = ToLocal(BattleDR.current.soul.GlobalPosition).X;
+		float soulX = ToLocal(BattleDR.current.soul.GlobalPosition).X;
 		for (int i = 0; i < giantPins.Length; i++) {
 			Audio.PlaySound(bulletAppear);
-			giantPins[i] = (MoveAhead)BattleDR.NewBullet(bulletPrefab, GlobalPosition + new Vector2(x + (i * 2 - 1) * 20, -blimit.Y - 40));
+			giantPins[i] = (MoveAhead)BattleDR.NewBullet(bulletPrefab, GlobalPosition + new Vector2(soulX + (i * 2 - 1) * 20, -blimit.Y - 40));
 			giantPins[i].Scale *= part2Scale;
 			giantPins[i].GlobalRotationDegrees = 90;
 		}
@@ -274,28 +274,28 @@ public partial class PinstripeSpecial : Node2D {
 		for (int i = 0; i < bullets.Length; i++) {
 			Audio.PlaySound(bulletAppear);
 			float t = 0;
-			const float db = 20;
-			for (; t <= db + 1; t += Main.deltaTime) {
-				float pr = Mathf.Min(1, t / db);
-				bullets[i].GlobalRotationDegrees = Mathf.Lerp(360, 180, pr);
+			const float duration = 20;
+			for (; t <= duration + 1; t += Main.deltaTime) {
+				float progress = Mathf.Min(1, t / duration);
+				bullets[i].GlobalRotationDegrees = Mathf.Lerp(360, 180, progress);
 				// Every bullet here is Normal, never Orange, so the fade always ends on cyan.
-				bullets[i].Modulate = Main.colorClear.Lerp(bullets[i].type != IBullet.Type.Orange ? Main.colorCyan : Main.colorOrange, pr);
+				bullets[i].Modulate = Main.colorClear.Lerp(bullets[i].type != IBullet.Type.Orange ? Main.colorCyan : Main.colorOrange, progress);
 				yield return null;
 			}
 		}
-		int _ui = 0;
-		for (; _ui < bullets.Length; _ui++) {
+		int shotIndex = 0;
+		for (; shotIndex < bullets.Length; shotIndex++) {
 			Audio.PlaySound(bulletShot);
-			// Alternates cape animations using _ui + count, so each wave begins on a different
+			// Alternates cape animations using shotIndex + count, so each wave begins on a different
 			// pose from the last.
-			entity.ShakeAnimChange((_ui + count) % 2 != 0 ? launchanim2 : launchanim1, 10, 2);
-			bullets[_ui].LookAt(BattleDR.current.soul.GlobalPosition);
-			const float db = 30;
-			for (float t = 0; t <= db + 1; t += Main.deltaTime) {
-				bullets[_ui].GlobalPosition += bullets[_ui].Transform.X * (Main.deltaTime * 11.5f);
+			entity.ShakeAnimChange((shotIndex + count) % 2 != 0 ? launchanim2 : launchanim1, 10, 2);
+			bullets[shotIndex].LookAt(BattleDR.current.soul.GlobalPosition);
+			const float duration = 30;
+			for (float t = 0; t <= duration + 1; t += Main.deltaTime) {
+				bullets[shotIndex].GlobalPosition += bullets[shotIndex].Transform.X * (Main.deltaTime * 11.5f);
 				yield return null;
 			}
-			bullets[_ui].QueueFree();
+			bullets[shotIndex].QueueFree();
 		}
 		count++;
 		if (count >= 3) {
@@ -326,7 +326,7 @@ public partial class PinstripeSpecial : Node2D {
 			}
 		}
 		if (ganchoset && state == 0)
-			entity.Position = entity.Position.Lerp(ep + new Vector2(Common.SinOverTime(0.125f) * 80, Common.SinOverTime(0.1f) * 20), Main.deltaTime * 0.025f);
+			entity.Position = entity.Position.Lerp(hoverPos + new Vector2(Common.SinOverTime(0.125f) * 80, Common.SinOverTime(0.1f) * 20), Main.deltaTime * 0.025f);
 		if (state == 1) {
 			entity.GlobalPosition = entity.GlobalPosition.Lerp(new Vector2(entity.GlobalPosition.X, BattleDR.current.soul.GlobalPosition.Y + 30), Main.deltaTime * 0.02f);
 		} else if (state == 3) {
@@ -335,17 +335,17 @@ public partial class PinstripeSpecial : Node2D {
 		if (cd > 0) {
 			cd -= Main.deltaTime;
 		} else if (state < 3) {
-			Node2D c;
-			AddChild(c = (Node2D)corridorPart.Duplicate());
+			Node2D piece;
+			AddChild(piece = (Node2D)corridorPart.Duplicate());
 			// timer drives the sine so successive pieces form a wave; the offset stays between -80
 			// and +20 for an output in [-1, 1].
-			c.GlobalPosition += Vector2.Up * (Common.SinOverVar(timer, 1.25f) * 50 - 30);
-			corridorPieces.Add(c);
-			c.Modulate = Main.colorGray;
-			c.ZIndex = -1;
+			piece.GlobalPosition += Vector2.Up * (Common.SinOverVar(timer, 1.25f) * 50 - 30);
+			corridorPieces.Add(piece);
+			piece.Modulate = Main.colorGray;
+			piece.ZIndex = -1;
 			// The first two children are set to 90 and -90 degrees on every copy.
 			for (int i = 0; i < 2; i++) {
-				c.GetChild<Node2D>(i).GlobalRotationDegrees = i == 0 ? 90 : -90;
+				piece.GetChild<Node2D>(i).GlobalRotationDegrees = i == 0 ? 90 : -90;
 			}
 			// A new wall piece spawns every 10 units of Main.deltaTime while state < 3.
 			cd = 10;
