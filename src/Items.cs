@@ -361,16 +361,14 @@ public partial class Items : Godot.Node
             {
                 Player.entity.animMod = Entity.AnimMods.Hat;
                 Player.entity.UpdateAnim(true);
-                string aux = "EquipHat";
-                TextSystem.GetText(in aux);
+                TextSystem.GetText("EquipHat");
                 SaveFile.AddFlag(SaveFile.Flags.HatIsOn);
             }
             else
             {
                 Player.entity.animMod = Entity.AnimMods.None;
                 Player.entity.UpdateAnim(true);
-                string aux = "RemoveHat";
-                TextSystem.GetText(in aux);
+                TextSystem.GetText("RemoveHat");
                 SaveFile.current.flags.Remove(SaveFile.Flags.HatIsOn);
             }
         }
