@@ -193,45 +193,45 @@ public partial class BattleMemory : NinePatchRect
 	}
 	public static int[] UnlockedBosses()
 	{
-		List<int> temp = new();
-		if (SaveFile.HasFlag(SaveFile.Flags.PenniltonFought)) temp.Add((int)Bosses.Pennilton);
-		if (SaveFile.HasFlag(SaveFile.Flags.LuncherFought)) temp.Add((int)Bosses.Ringo);
-		if (SaveFile.HasFlag(SaveFile.Flags.BearFortMiniboss) || SaveFile.HasFlag(SaveFile.Flags.SchoolFountainSealed)) temp.Add((int)Bosses.Honvich);
-		if (SaveFile.HasFlag(SaveFile.Flags.BearingDefeated) || SaveFile.HasFlag(SaveFile.Flags.SchoolFountainSealed)) temp.Add((int)Bosses.Bearing);
-		if (SaveFile.HasFlag(SaveFile.Flags.FoxDefeated)) temp.Add((int)Bosses.Foxlace);
-		if (SaveFile.HasFlag(SaveFile.Flags.AxisEvent) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) temp.Add((int)Bosses.Axis);
+		List<int> bosses = new();
+		if (SaveFile.HasFlag(SaveFile.Flags.PenniltonFought)) bosses.Add((int)Bosses.Pennilton);
+		if (SaveFile.HasFlag(SaveFile.Flags.LuncherFought)) bosses.Add((int)Bosses.Ringo);
+		if (SaveFile.HasFlag(SaveFile.Flags.BearFortMiniboss) || SaveFile.HasFlag(SaveFile.Flags.SchoolFountainSealed)) bosses.Add((int)Bosses.Honvich);
+		if (SaveFile.HasFlag(SaveFile.Flags.BearingDefeated) || SaveFile.HasFlag(SaveFile.Flags.SchoolFountainSealed)) bosses.Add((int)Bosses.Bearing);
+		if (SaveFile.HasFlag(SaveFile.Flags.FoxDefeated)) bosses.Add((int)Bosses.Foxlace);
+		if (SaveFile.HasFlag(SaveFile.Flags.AxisEvent) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) bosses.Add((int)Bosses.Axis);
 		// TosterAxis is hidden once TramAltD2 is set, even if the other flags unlock it.
-		if (SaveFile.HasFlag(SaveFile.Flags.TramEvent) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) if (!SaveFile.HasFlag(SaveFile.Flags.TramAltD2)) temp.Add((int)Bosses.TosterAxis);
-		if (SaveFile.HasFlag(SaveFile.Flags.SyrupFought) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) temp.Add((int)Bosses.MsSyrup);
-		if (SaveFile.HasFlag(SaveFile.Flags.CoffeeFought)) temp.Add((int)Bosses.CoffeeMan);
-		if (SaveFile.HasFlag(SaveFile.Flags.ToasterFought) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) temp.Add((int)Bosses.Toster);
-		if (SaveFile.HasFlag(SaveFile.Flags.BunBunFought)) temp.Add((int)Bosses.BunBun);
-		if (SaveFile.HasFlag(SaveFile.Flags.GanchoEncounter)) temp.Add((int)Bosses.Pinstripe);
-		return temp.ToArray();
+		if (SaveFile.HasFlag(SaveFile.Flags.TramEvent) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) if (!SaveFile.HasFlag(SaveFile.Flags.TramAltD2)) bosses.Add((int)Bosses.TosterAxis);
+		if (SaveFile.HasFlag(SaveFile.Flags.SyrupFought) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) bosses.Add((int)Bosses.MsSyrup);
+		if (SaveFile.HasFlag(SaveFile.Flags.CoffeeFought)) bosses.Add((int)Bosses.CoffeeMan);
+		if (SaveFile.HasFlag(SaveFile.Flags.ToasterFought) || SaveFile.HasFlag(SaveFile.Flags.ChujinFountainSealed)) bosses.Add((int)Bosses.Toster);
+		if (SaveFile.HasFlag(SaveFile.Flags.BunBunFought)) bosses.Add((int)Bosses.BunBun);
+		if (SaveFile.HasFlag(SaveFile.Flags.GanchoEncounter)) bosses.Add((int)Bosses.Pinstripe);
+		return bosses.ToArray();
 	}
 	public static int[] GetApprehended()
 	{
-		List<int> temp = new();
-		for (int i = 0; i < SaveFile.current.apprehended.Count; i++) if (!exclude.Contains(SaveFile.current.apprehended[i])) temp.Add((int)SaveFile.current.apprehended[i]);
+		List<int> apprehended = new();
+		for (int i = 0; i < SaveFile.current.apprehended.Count; i++) if (!exclude.Contains(SaveFile.current.apprehended[i])) apprehended.Add((int)SaveFile.current.apprehended[i]);
 		// Caught flags add bosses that may not be in the apprehended list, without duplicating
 		// ones that are.
-		if (SaveFile.HasFlag(SaveFile.Flags.PenniltonCaught) && !temp.Contains((int)Entity.IDs.Pennilton)) temp.Add((int)Entity.IDs.Pennilton);
-		if (SaveFile.HasFlag(SaveFile.Flags.LuncherCaught) && !temp.Contains((int)Entity.IDs.Luncher)) temp.Add((int)Entity.IDs.Luncher);
-		if (SaveFile.HasFlag(SaveFile.Flags.HonvichCaptured) && !temp.Contains((int)Entity.IDs.Honvich)) temp.Add((int)Entity.IDs.Honvich);
-		if (SaveFile.HasFlag(SaveFile.Flags.BearingCaught) && !temp.Contains((int)Entity.IDs.Bearing)) temp.Add((int)Entity.IDs.Bearing);
-		if (SaveFile.HasFlag(SaveFile.Flags.SyrupCapture) && !temp.Contains((int)Entity.IDs.MsSyrup)) temp.Add((int)Entity.IDs.MsSyrup);
-		if (SaveFile.HasFlag(SaveFile.Flags.CoffeeCaptured) && !temp.Contains((int)Entity.IDs.CoffeeGuy)) temp.Add((int)Entity.IDs.CoffeeGuy);
-		if (SaveFile.HasFlag(SaveFile.Flags.BunBunCapture) && !temp.Contains((int)Entity.IDs.BunBun)) temp.Add((int)Entity.IDs.BunBun);
-		if (SaveFile.HasFlag(SaveFile.Flags.ToasterCaptured) && !temp.Contains((int)Entity.IDs.Toaster)) temp.Add((int)Entity.IDs.Toaster);
-		return temp.ToArray();
+		if (SaveFile.HasFlag(SaveFile.Flags.PenniltonCaught) && !apprehended.Contains((int)Entity.IDs.Pennilton)) apprehended.Add((int)Entity.IDs.Pennilton);
+		if (SaveFile.HasFlag(SaveFile.Flags.LuncherCaught) && !apprehended.Contains((int)Entity.IDs.Luncher)) apprehended.Add((int)Entity.IDs.Luncher);
+		if (SaveFile.HasFlag(SaveFile.Flags.HonvichCaptured) && !apprehended.Contains((int)Entity.IDs.Honvich)) apprehended.Add((int)Entity.IDs.Honvich);
+		if (SaveFile.HasFlag(SaveFile.Flags.BearingCaught) && !apprehended.Contains((int)Entity.IDs.Bearing)) apprehended.Add((int)Entity.IDs.Bearing);
+		if (SaveFile.HasFlag(SaveFile.Flags.SyrupCapture) && !apprehended.Contains((int)Entity.IDs.MsSyrup)) apprehended.Add((int)Entity.IDs.MsSyrup);
+		if (SaveFile.HasFlag(SaveFile.Flags.CoffeeCaptured) && !apprehended.Contains((int)Entity.IDs.CoffeeGuy)) apprehended.Add((int)Entity.IDs.CoffeeGuy);
+		if (SaveFile.HasFlag(SaveFile.Flags.BunBunCapture) && !apprehended.Contains((int)Entity.IDs.BunBun)) apprehended.Add((int)Entity.IDs.BunBun);
+		if (SaveFile.HasFlag(SaveFile.Flags.ToasterCaptured) && !apprehended.Contains((int)Entity.IDs.Toaster)) apprehended.Add((int)Entity.IDs.Toaster);
+		return apprehended.ToArray();
 	}
 	private static int[] GetDark()
 	{
-		List<int> temp = new();
+		List<int> enemies = new();
 		// Dark enemies are listed in dictionary order, each group shown once its fountain flag is
 		// set.
-		foreach (SaveFile.Flags flag in instance.darkEnemies.Keys) if (SaveFile.HasFlag(flag)) foreach (Entity.IDs enemy in instance.darkEnemies[flag]) temp.Add((int)enemy);
-		return temp.ToArray();
+		foreach (SaveFile.Flags flag in instance.darkEnemies.Keys) if (SaveFile.HasFlag(flag)) foreach (Entity.IDs enemy in instance.darkEnemies[flag]) enemies.Add((int)enemy);
+		return enemies.ToArray();
 	}
 	private void SetUp()
 	{
@@ -287,7 +287,7 @@ public partial class BattleMemory : NinePatchRect
 		if (Input.IsActionJustPressed(Main.keys[5]))
 		{
 			list.ProcessMode = ProcessModeEnum.Disabled;
-			Audio.PlaySound(Audio.commonSounds[2]);
+			Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 			QueueFree();
 			Player.instance.canInput = true;
 		}
@@ -378,8 +378,8 @@ public partial class BattleMemory : NinePatchRect
 		yield return CameraController.WaitTransition(Main.colorClear, 30);
 		fighting.Start(true);
 		while (fighting.active) yield return null;
-		bool won = !fighting.lost;
-		if (!won)
+		bool fightWon = !fighting.lost;
+		if (!fightWon)
 		{
 			Audio.ChangeMusic(null);
 			yield return CameraController.WaitTransition(Main.colorWhite, 100);
@@ -388,7 +388,7 @@ public partial class BattleMemory : NinePatchRect
 		yield return Coroutine.Wait(30);
 		// This path does not use BattleDR; EndMemory still reads BattleDR.lastTurns when recording
 		// a win.
-		yield return EndMemory(Bosses.TosterAxis, won);
+		yield return EndMemory(Bosses.TosterAxis, fightWon);
 	}
 	private IEnumerator EndMemory(Bosses boss, bool won)
 	{
@@ -424,7 +424,7 @@ public partial class BattleMemory : NinePatchRect
 		// The whole save is cloned before the party is swapped and restored after the fight, so
 		// nothing gained or lost in a memory battle persists; only play time is carried over from
 		// the battle.
-		SaveFile temp = (SaveFile)SaveFile.current.Clone();
+		SaveFile snapshot = (SaveFile)SaveFile.current.Clone();
 		Party.ChangeParty(bossData[boss].party);
 		Party.Heal(false);
 		if (boss != Bosses.TosterAxis)
@@ -441,14 +441,14 @@ public partial class BattleMemory : NinePatchRect
 			// battle then ends as a memory rather than a normal result.
 			BattleDR.lastResult = BattleDR.EndState.BattleMemory;
 			while (BattleDR.current == null) yield return null;
-			var wait = BattleDR.current.ToSignal(BattleDR.current, BattleDR.SignalName.BattleStarted);
-			while (!wait.IsCompleted || BattleDR.current.started) yield return null;
+			var battleStarted = BattleDR.current.ToSignal(BattleDR.current, BattleDR.SignalName.BattleStarted);
+			while (!battleStarted.IsCompleted || BattleDR.current.started) yield return null;
 			battle = Coroutine.Start(BattleDR.current.FinalizeBattle(null, true));
 			while (!battle.done) yield return null;
 			// Play time is kept from the battle so the clock does not roll back when the
 			// pre-battle snapshot is restored.
 			int[] time = SaveFile.current.time;
-			SaveFile.current = (SaveFile)temp.Clone();
+			SaveFile.current = (SaveFile)snapshot.Clone();
 			SaveFile.current.time = time;
 			Party.ChangeParty(SaveFile.current.activeParty);
 			Party.Heal(false);
