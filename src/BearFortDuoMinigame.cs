@@ -33,7 +33,7 @@ public partial class BearFortDuoMinigame : EventCaller
     Coroutine tossing;
 
     private int state = -1;
-    int[] pos = new int[2];
+    int[] lanes = new int[2];
     List<Balls> balls = new List<Balls>();
     Vector2 ballerpos;
     readonly Vector2 colOffset = new Vector2(0, -20);
@@ -52,7 +52,7 @@ public partial class BearFortDuoMinigame : EventCaller
         Area2D area;
 
         private bool delete;
-        private float current;
+        private float elapsed;
         public void Start()
         {
             // The ball spawns at the tosser's hand offset (20, -50). Its flight time is drawn from
@@ -81,23 +81,23 @@ public partial class BearFortDuoMinigame : EventCaller
 
         /// <summary>
         /// Flies the ball along its arc; a ball that lands unshot is deleted. A deleted ball fades
-        /// over 10 units, Delete having reset current, and then leaves the list.
+        /// over 10 units, Delete having reset elapsed, and then leaves the list.
         /// </summary>
         public void Update()
         {
-            current += Main.deltaTime;
+            elapsed += Main.deltaTime;
             if (delete)
             {
-                obj.Modulate = Main.colorWhite.Lerp(Main.colorClear, current / 10);
-                if (current >= 10)
+                obj.Modulate = Main.colorWhite.Lerp(Main.colorClear, elapsed / 10);
+                if (elapsed >= 10)
                 {
                     obj.QueueFree();
                     parent.balls.Remove(this);
                 }
                 return;
             }
-            obj.GlobalPosition = Common.Beizier(start, mid, target, current / time);
-            if (current >= time)
+            obj.GlobalPosition = Common.Beizier(start, mid, target, elapsed / time);
+            if (elapsed >= time)
             {
                 Delete();
             }
@@ -106,7 +106,7 @@ public partial class BearFortDuoMinigame : EventCaller
         public void Delete()
         {
             delete = true;
-            current = 0;
+            elapsed = 0;
             // Deferred because this can run from inside an area-entered callback, and Godot
             // rejects changing monitoring state while physics is flushing queries.
             area.SetDeferred("monitorable", false);
@@ -173,8 +173,7 @@ public partial class BearFortDuoMinigame : EventCaller
         }
         if (!SaveFile.HasFlag(SaveFile.Flags.BBallTalk1))
         {
-            string key = "BearFortBBall1";
-            TextSystem.GetText(key);
+            TextSystem.GetText("BearFortBBall1");
             while (TextSystem.instance.Visible)
             {
                 yield return null;
@@ -187,8 +186,7 @@ public partial class BearFortDuoMinigame : EventCaller
         }
         else if (!SaveFile.HasFlag(SaveFile.Flags.BBallTalk2))
         {
-            string key = "BBallTalk1.5";
-            TextSystem.GetText(key);
+            TextSystem.GetText("BBallTalk1.5");
             while (TextSystem.instance.Visible)
             {
                 yield return null;
@@ -200,8 +198,7 @@ public partial class BearFortDuoMinigame : EventCaller
         }
         else if (!SaveFile.HasFlag(SaveFile.Flags.BearFortLeftMinigame))
         {
-            string key = "BBallRepeat";
-            TextSystem.GetText(key);
+            TextSystem.GetText("BBallRepeat");
             while (TextSystem.instance.Visible)
             {
                 yield return null;
@@ -214,8 +211,7 @@ public partial class BearFortDuoMinigame : EventCaller
         }
         else
         {
-            string key = "BBallAfter";
-            TextSystem.GetText(key);
+            TextSystem.GetText("BBallAfter");
             while (TextSystem.instance.Visible)
             {
                 yield return null;
@@ -233,13 +229,13 @@ public partial class BearFortDuoMinigame : EventCaller
         SaveFile.AddFlag(SaveFile.Flags.BBallTalk2);
         // Starts the state machine. Both heroes begin in the middle lane, index 1 of 3.
         state = 0;
-        pos[0] = 1;
+        lanes[0] = 1;
         score = 0;
         lives = 3;
         // The first pencil waits 150 units, then each later one waits 180 to 250.
         pencilCD = 150;
         help.Text = TextSystem.SetButtonString("[center][color=gray]" + Texts.FindDiag("BBallInstructions")[0].text);
-        pos[1] = 1;
+        lanes[1] = 1;
         ballerpos = baller.GlobalPosition;
         player = Player.instance.baseEntity;
         kanako = Player.instance.followers[0];
@@ -336,32 +332,32 @@ public partial class BearFortDuoMinigame : EventCaller
                     // Kanako's lane below can change at any time.
                     if (shoot == null || shoot.done)
                     {
-                        if (Input.IsActionJustPressed(Main.keys[4]))
+                        if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                         {
                             shoot = Coroutine.Start(Shoot());
                         }
                         if (Input.IsActionJustPressed(Main.keys[0]))
                         {
-                            if (pos[0] > 0)
+                            if (lanes[0] > 0)
                             {
-                                pos[0]--;
+                                lanes[0]--;
                             }
                         }
-                        else if (Input.IsActionJustPressed(Main.keys[1]) && pos[0] < 2)
+                        else if (Input.IsActionJustPressed(Main.keys[1]) && lanes[0] < 2)
                         {
-                            pos[0]++;
+                            lanes[0]++;
                         }
                     }
                     if (Input.IsActionJustPressed(Main.keys[2]))
                     {
-                        if (pos[1] > 0)
+                        if (lanes[1] > 0)
                         {
-                            pos[1]--;
+                            lanes[1]--;
                         }
                     }
-                    else if (Input.IsActionJustPressed(Main.keys[3]) && pos[1] < 2)
+                    else if (Input.IsActionJustPressed(Main.keys[3]) && lanes[1] < 2)
                     {
-                        pos[1]++;
+                        lanes[1]++;
                     }
 
                     //ball tossing
@@ -387,8 +383,8 @@ public partial class BearFortDuoMinigame : EventCaller
         {
             Player.instance.canInput = false;
             CameraController.instance.GlobalPosition = CameraController.instance.GlobalPosition.Lerp(camPos.GlobalPosition, 0.2f * Main.deltaTime);
-            kanako.GlobalPosition = kanako.GlobalPosition.Lerp(kPoints[pos[1]].GlobalPosition, 0.2f * Main.deltaTime);
-            player.GlobalPosition = player.GlobalPosition.Lerp(cPoints[pos[0]].GlobalPosition, 0.2f * Main.deltaTime);
+            kanako.GlobalPosition = kanako.GlobalPosition.Lerp(kPoints[lanes[1]].GlobalPosition, 0.2f * Main.deltaTime);
+            player.GlobalPosition = player.GlobalPosition.Lerp(cPoints[lanes[0]].GlobalPosition, 0.2f * Main.deltaTime);
             baller.GlobalPosition = baller.GlobalPosition.Lerp(ballerMove.GlobalPosition, 0.2f * Main.deltaTime);
             // The hit areas follow the sprites with a fixed lift of 20 up, so they sit on the body
             // rather than at the feet.
@@ -482,8 +478,7 @@ public partial class BearFortDuoMinigame : EventCaller
 
         if (won)
         {
-            string key = "BBallWon";
-            TextSystem.GetText(key);
+            TextSystem.GetText("BBallWon");
             SaveFile.AddFlag(SaveFile.Flags.BearFortLeftMinigame);
             while (TextSystem.instance.Visible)
             {
@@ -502,14 +497,12 @@ public partial class BearFortDuoMinigame : EventCaller
             SaveFile.AddFlag(SaveFile.Flags.BBallKanakoTalk1);
             if (!SaveFile.HasFlag(SaveFile.Flags.BBallPity1))
             {
-                string diag = "BBallLost";
-                TextSystem.GetText(diag);
+                TextSystem.GetText("BBallLost");
                 SaveFile.AddFlag(SaveFile.Flags.BBallPity1);
             }
             else if (!SaveFile.HasFlag(SaveFile.Flags.BBallPity2))
             {
-                string diag = "BBallLost2";
-                TextSystem.GetText(diag);
+                TextSystem.GetText("BBallLost2");
                 SaveFile.AddFlag(SaveFile.Flags.BBallPity2);
             }
 
@@ -518,8 +511,8 @@ public partial class BearFortDuoMinigame : EventCaller
                 yield return null;
             }
         }
-        Coroutine c = Coroutine.Start(CameraController.PanToObj(kanako));
-        while (!c.done)
+        Coroutine pan = Coroutine.Start(CameraController.PanToObj(kanako));
+        while (!pan.done)
         {
             baller.GlobalPosition = baller.GlobalPosition.Lerp(ballerpos, 0.1f * Main.deltaTime);
             yield return null;
@@ -538,40 +531,40 @@ public partial class BearFortDuoMinigame : EventCaller
 
     IEnumerator BridgeOpen()
     {
-        float iter = 0;
+        float elapsed = 0;
         // Waits for the bridge to be shown by something outside this coroutine. After 40 units,
         // Cancel can hide the blocker early.
         while (!bridge.Visible)
         {
-            if (iter > 40 && bridgeBlocker.Visible && Input.IsActionJustPressed("Cancel"))
+            if (elapsed > 40 && bridgeBlocker.Visible && Input.IsActionJustPressed("Cancel"))
             {
                 bridgeBlocker.Visible = false;
             }
-            iter += Main.deltaTime;
+            elapsed += Main.deltaTime;
             yield return null;
         }
         // Tile collision change runs alongside the slide. The loop below ends when it finishes,
         // not when the bridge arrives.
-        Coroutine open = Coroutine.Start(Room.current.DoTileCollider(5));
+        Coroutine colliderChange = Coroutine.Start(Room.current.DoTileCollider(5));
         Audio.PlaySound("snd_together.wav");
 
-        for (iter = 0; iter < 30; iter += Main.deltaTime) { yield return null; }
+        for (elapsed = 0; elapsed < 30; elapsed += Main.deltaTime) { yield return null; }
 
         bool upTop = false;
-        while (!open.done)
+        while (!colliderChange.done)
         {
-            iter += Main.deltaTime;
+            elapsed += Main.deltaTime;
             // Eases the bridge toward (216, -16) until it first comes within 0.5 on X. After that
             // it only moves again if it drifts away.
             if (Mathf.Abs(bridge.Position.X - 216) > 0.5f || !upTop) { bridge.Position = bridge.Position.Lerp(new Vector2(216, -16), 0.1f * Main.deltaTime); }
             if (Mathf.Abs(bridge.Position.X - 216) <= 0.5f) { upTop = true; }
-            if (iter > 40 && bridgeBlocker.Visible && Input.IsActionJustPressed("Cancel"))
+            if (elapsed > 40 && bridgeBlocker.Visible && Input.IsActionJustPressed("Cancel"))
             {
                 // Skipping with Cancel also disables the blocking shapes under event pointer 2, so
                 // the path opens at once.
-                foreach (CollisionShape2D c in Room.current.eventPointers[2].FindChildren("", recursive: false))
+                foreach (CollisionShape2D shape in Room.current.eventPointers[2].FindChildren("", recursive: false))
                 {
-                    c.Disabled = true;
+                    shape.Disabled = true;
                 }
                 bridgeBlocker.Visible = false;
             }
@@ -652,7 +645,7 @@ public partial class BearFortDuoMinigame : EventCaller
     /// <summary>
     /// Countdown digit for each state. For example, state 2 shows "03" and state 4 shows "01".
     /// </summary>
-    static readonly Dictionary<int, int> count = new Dictionary<int, int>
+    static readonly Dictionary<int, int> countdownDigits = new Dictionary<int, int>
     {
         { 2, 3 }, { 3, 2 }, { 4, 1 }
     };
@@ -678,6 +671,6 @@ public partial class BearFortDuoMinigame : EventCaller
             return;
         }
         cd = 60;
-        indicator.Text = "0" + count[state].ToString();
+        indicator.Text = "0" + countdownDigits[state].ToString();
     }
 }
