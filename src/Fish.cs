@@ -99,15 +99,13 @@ public partial class Fish : Node2D
 	{
 		if (SaveFile.current.followers.Count > 0)
 		{
-			string text = "FishCant";
-			TextSystem.GetText(text);
+			TextSystem.GetText("FishCant");
 			return;
 		}
 
 		if (!SaveFile.HasFlag(SaveFile.Flags.AfterDinnerDay1))
 		{
-			string text = "KanakoFishD1";
-			TextSystem.GetText(text);
+			TextSystem.GetText("KanakoFishD1");
 			return;
 		}
 		Main.inEvent = Coroutine.Start(Routine());
@@ -146,8 +144,7 @@ public partial class Fish : Node2D
 			SaveFile.AddFlag(SaveFile.Flags.GizmoFishComment);
 			yield return TextSystem.Routine("GizmoFish");
         }
-		string text = "FishPrompt";
-		TextSystem.GetText(text);
+		TextSystem.GetText("FishPrompt");
 		while (TextSystem.instance.Visible)
 		{
 			yield return null;
@@ -226,7 +223,7 @@ public partial class Fish : Node2D
 						cursor.RotationDegrees += Main.deltaTime * -0.75f;
 						cursor.GlobalPosition += Main.GetDirection().Normalized() * 2;
 						cursor.Position = cursor.Position.LimitLength(85);
-						if (Input.IsActionJustPressed(Main.keys[4]))
+						if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 						{
 							action = Coroutine.Start(Cast());
 							state = State.Main;
@@ -234,7 +231,7 @@ public partial class Fish : Node2D
 						}
 						else if (Input.IsActionJustPressed(Main.keys[5]) || Input.IsActionJustPressed(Main.keys[6]))
 						{
-							Audio.PlaySound(Audio.commonSounds[0]);
+							Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 							return false;
 						}
 					}
@@ -242,7 +239,7 @@ public partial class Fish : Node2D
 				case State.Main:
 					FishLoop();
 					CastTexture();
-					if (Input.IsActionJustPressed(Main.keys[4]))
+					if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 					{
 						// A bite is only possible while a fish is in state 6; pressing confirm
 						// with nothing hooked reels the line back in.
@@ -500,7 +497,7 @@ public partial class Fish : Node2D
 			if (state == State.Main || state == State.Casting)
 			{
 				// Caps the pond at 5 fish; spawning pauses during reeling.
-				if (fishes.Count < 5)
+				if (fishes.Count < max)
 				{
 					spawn = GD.RandRange(120, 300);
 					SpawnFish();
@@ -520,9 +517,9 @@ public partial class Fish : Node2D
 		// hp is the species size for this fish, rounded and kept in 3..8.
 		fish.hp = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(difficulty[fishes[fishes.Count - 1].type][0], difficulty[fishes[fishes.Count - 1].type][1], fishes[fishes.Count - 1].size)), 3, 8);
 		// Starts at scale zero so FishScale grows it in, and its alpha follows scale.
-		var sp = new Sprite2D { Texture = texs[4], Scale = Vector2.Zero, Position = GetRandomPoint(0.8f) };
-		fish.sprite = sp;
-		AddChild(sp);
+		var shadow = new Sprite2D { Texture = texs[4], Scale = Vector2.Zero, Position = GetRandomPoint(0.8f) };
+		fish.sprite = shadow;
+		AddChild(shadow);
 	}
 	
 	IEnumerator Cast(bool back = false)
@@ -544,25 +541,25 @@ public partial class Fish : Node2D
 			}
 		}
 		Audio.PlaySound("snd_swing.wav");
-		float i = 0;
-		while (i < 5)
+		float elapsed = 0;
+		while (elapsed < 5)
 		{
 			yield return null;
-			i += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		cast.Visible = true;
 		cast.Texture = texs[0];
-		Vector2 sp = Player.entity.GlobalPosition + Vector2.Up * 32;
+		Vector2 startPos = Player.entity.GlobalPosition + Vector2.Up * 32;
 		// Control point sits above the midpoint, giving the bobber an arc; when back is true the
 		// same curve is run in reverse.
-		Vector2 m = sp.Lerp(cursor.GlobalPosition, 0.5f) + Vector2.Up * 50;
-		i = 0;
-		var t = 60f;
-		while (i < t)
+		Vector2 mid = startPos.Lerp(cursor.GlobalPosition, 0.5f) + Vector2.Up * 50;
+		elapsed = 0;
+		var duration = 60f;
+		while (elapsed < duration)
 		{
-			cast.GlobalPosition = Common.Beizier(sp, m, cursor.GlobalPosition, back ? 1 - (i/t) : i / t);
+			cast.GlobalPosition = Common.Beizier(startPos, mid, cursor.GlobalPosition, back ? 1 - (elapsed/duration) : elapsed / duration);
 			yield return null;
-			i += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		if (back)
 		{
@@ -571,13 +568,12 @@ public partial class Fish : Node2D
 			if (fishing?.hp <= 0)
 			{
 				BattleDR.ShowFloatingText(Texts.common[124], Player.entity.GlobalPosition);
-				string text = "FishGet";
-				var text2 = Texts.GetDiagClone(text);
+				var dialogue = Texts.GetDiagClone("FishGet");
 				Audio.PlaySound("snd_item_ch1.wav");
 				Player.entity.anim.Play("SideIdleHat");
 				var size = fishing.GetSize();
-				text2[0].text = text2[0].text.Replace("[NAME]", fishNames[(int)fishing.type]).Replace("[SIZE]", size.ToString("0.00"));
-				text2[0].portrait = "Fish" + fishing.type.ToString();
+				dialogue[0].text = dialogue[0].text.Replace("[NAME]", fishNames[(int)fishing.type]).Replace("[SIZE]", size.ToString("0.00"));
+				dialogue[0].portrait = "Fish" + fishing.type.ToString();
 				// Removed before the dialogue, but fishing is still read below for the save
 				// record, so it must be cleared only afterwards.
 				RemoveFish(fishes.IndexOf(fishing));
@@ -585,7 +581,7 @@ public partial class Fish : Node2D
 				{
 					Party.party[1].oEntity.anim.Play("SitHappy");
 				}
-				TextSystem.SingleText(text2);
+				TextSystem.SingleText(dialogue);
 				while (TextSystem.instance.Visible)
 				{
 					yield return null;
@@ -642,18 +638,18 @@ public partial class Fish : Node2D
 	}
 	void FishScale()
 	{
-		var s = Main.deltaTime * 0.05f;
+		var lerpWeight = Main.deltaTime * 0.05f;
 		for (int i = 0; i < fishes.Count; i++)
 		{
 			if (state == State.None || fishes[i].state == 3)
 			{
-				fishes[i].sprite.Scale = fishes[i].sprite.Scale.Lerp(Vector2.Zero, s);
+				fishes[i].sprite.Scale = fishes[i].sprite.Scale.Lerp(Vector2.Zero, lerpWeight);
 			}
 			else
 			{
 				// Displayed scale maps size 4..10 onto 0.5..1.5 with a small pulse; e.g. size 7
 				// gives 0.5 plus a ±0.1 wobble.
-				fishes[i].sprite.Scale = fishes[i].sprite.Scale.Lerp((Mathf.Clamp(Mathf.InverseLerp(4,10, fishes[i].GetSize()), 0.5f,1.5f) + Mathf.Sin(fishes[i].lifeTime * 0.1f) * 0.1f) * Vector2.One, s);
+				fishes[i].sprite.Scale = fishes[i].sprite.Scale.Lerp((Mathf.Clamp(Mathf.InverseLerp(4,10, fishes[i].GetSize()), 0.5f,1.5f) + Mathf.Sin(fishes[i].lifeTime * 0.1f) * 0.1f) * Vector2.One, lerpWeight);
 				fishes[i].lifeTime += Main.deltaTime;
 			}
             fishes[i].sprite.Modulate = Main.colorClear.Lerp(Main.colorWhite, fishes[i].sprite.Scale.Length());
@@ -669,31 +665,26 @@ public partial class Fish : Node2D
 	}
 	void FishFanEventD2()
 	{
-		string text;
         if (SaveFile.HasFlag(SaveFile.Flags.FishGuyTaskDay2))
 		{
-			text = "FishFanD2After";
-			TextSystem.GetText(text);
+			TextSystem.GetText("FishFanD2After");
 			return;
 		}
 		if (!SaveFile.HasFlag(SaveFile.Flags.FishGuyFirstTalk))
 		{
-			text = "FishFanFirstDiag";
-			TextSystem.GetText(text);
+			TextSystem.GetText("FishFanFirstDiag");
 			SaveFile.AddFlag(SaveFile.Flags.FishGuyFirstTalk);
 			return;
 		}
 		// Counts distinct species caught, since the fishes record is keyed by type.
 		if (SaveFile.current.fishes.Count >= 5)
 		{
-			text = "FishFanD2Got";
-			TextSystem.GetText(text);
+			TextSystem.GetText("FishFanD2Got");
 			SaveFile.current.gold += 5;
             SaveFile.AddFlag(SaveFile.Flags.FishGuyTaskDay2);
 			return;
 		}
-        text = "FishFanD2";
-        TextSystem.GetText(text);
+        TextSystem.GetText("FishFanD2");
     }
 	void FishSign()
 	{
@@ -701,29 +692,25 @@ public partial class Fish : Node2D
 	}
 	IEnumerator FishSignRoutine()
 	{
-		string text = "FishSign";
-		TextSystem.GetText(text);
+		TextSystem.GetText("FishSign");
 		while (TextSystem.instance.Visible)
 		{
 			yield return null;
 		}
 		if (TextSystem.lastPrompt == 0)
 		{
-			text = "FishInstructions";
-			TextSystem.GetText(text);
+			TextSystem.GetText("FishInstructions");
 		}else if (TextSystem.lastPrompt == 1)
 		{
 			if (SaveFile.current.fishes.Count == 0)
 			{
-				text = "FishNone";
-				TextSystem.GetText(text);
+				TextSystem.GetText("FishNone");
 			}
 			else
 			{
 				foreach(int fish in SaveFile.current.fishes.Keys)
 				{
-                    text = "FishStat";
-                    var texts = Texts.GetDiagClone(text);
+                    var texts = Texts.GetDiagClone("FishStat");
                     texts[0].text = texts[0].text.Replace("[NAME]", fishNames[fish]).Replace("[SIZE]", SaveFile.current.fishes[fish][1].ToString("0.00")).Replace("[AMT]", SaveFile.current.fishes[fish][0].ToString());
 					texts[0].portrait = "Fish" + ((FishTypes)fish).ToString();
 					TextSystem.SingleText(texts);
