@@ -105,17 +105,17 @@ public partial class Shop : Control
         for (int i = 0; i < content.Count; i++)
             if (content[i].Length > 3 && content[i][0] == '@')
             {
-                string s = "";
+                string body = "";
                 for (int j = i + 1; j < content.Count; j++)
                 {
                     if (content[j].Length <= 3)
                         break;
                     if (content[j][0] != '>')
-                        s += content[j].Replace("  ", "\t") + "\n";
+                        body += content[j].Replace("  ", "\t") + "\n";
                 }
                 // Dictionary.Add throws on a duplicate key, so the same key can't appear in both
                 // files or twice in one.
-                text.Add(content[i].Remove(0, 1), s);
+                text.Add(content[i].Remove(0, 1), body);
             }
     }
 
@@ -123,7 +123,7 @@ public partial class Shop : Control
     {
         PlayAnim(Anims.Sad, true);
         UpdateShopText("SellDontHave");
-        Audio.PlaySound(Audio.commonSounds[1]);
+        Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
     }
 
     private void CheckSell()
@@ -211,17 +211,17 @@ public partial class Shop : Control
                     {
                         if (option > 0)
                             option--;
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                     }
                     else if (Input.IsActionJustPressed(Main.keys[1]))
                     {
                         if (option < 3)
                             option++;
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                     }
-                    else if (Input.IsActionJustPressed(Main.keys[4]))
+                    else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[2]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                         switch (option)
                         {
                             case 0:
@@ -250,7 +250,7 @@ public partial class Shop : Control
                     }
                     break;
                 case Menu.Diag:
-                    if (Input.IsActionJustPressed(Main.keys[4]))
+                    if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                         if (mainText.VisibleRatio < 1)
                             mainText.VisibleRatio = 1;
                         else
@@ -263,7 +263,7 @@ public partial class Shop : Control
                                 // EndDiagFlag uses option as the topic index, so it must run
                                 // before option is changed.
                                 EndDiagFlag();
-                                int temp = option;
+                                int savedOption = option;
                                 // returnTo 1 marks the can't-sell message from the main menu. It
                                 // goes back there with the cursor on Sell, not to the topic list.
                                 if (returnTo == 1)
@@ -275,7 +275,7 @@ public partial class Shop : Control
                                 UpdateText(Menu.Talk);
                                 // UpdateText(Talk) resets option to 0, so the saved value is put
                                 // back to keep the cursor on the topic just read.
-                                option = temp;
+                                option = savedOption;
                             }
                             else
                                 NextDiag();
@@ -288,18 +288,18 @@ public partial class Shop : Control
                     {
                         if (option > 0)
                             option--;
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                     }
                     else if (Input.IsActionJustPressed(Main.keys[1]))
                     {
                         // Row topics.Length is the Back entry below the topics.
                         if (option < topics.Length)
                             option++;
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                     }
-                    else if (Input.IsActionJustPressed(Main.keys[4]))
+                    else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[2]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                         if (option == topics.Length)
                         {
                             option = 2;
@@ -313,7 +313,7 @@ public partial class Shop : Control
                     }
                     else if (Input.IsActionJustPressed(Main.keys[5]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         option = 2;
                         UpdateText(Menu.Main);
                     }
@@ -330,7 +330,7 @@ public partial class Shop : Control
                     {
                         if (option > 0)
                             option--;
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         if (subOption > 0)
                         {
                             if ((listlow - 4) > option)
@@ -344,7 +344,7 @@ public partial class Shop : Control
                         // category menu, and at the last slot in a list, counting empty slots.
                         if (option < (subOption == -1 ? 1 : (subOption == 0 ? 4 : talk.Length - 1)))
                             option++;
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         if (subOption > 0)
                         {
                             if (listlow < option)
@@ -352,9 +352,9 @@ public partial class Shop : Control
                             UpdateSellList();
                         }
                     }
-                    else if (Input.IsActionJustPressed(Main.keys[4]))
+                    else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[2]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                         if (subOption == -1)
                         {
                             if (option == 0)
@@ -389,7 +389,7 @@ public partial class Shop : Control
                         {
                             // Empty placeholder slots can be scrolled to but not sold.
                             if (option >= currentList.Count)
-                                Audio.PlaySound(Audio.commonSounds[1]);
+                                Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                             else
                             {
                                 lastsub = subOption;
@@ -406,7 +406,7 @@ public partial class Shop : Control
                     }
                     else if (Input.IsActionJustPressed(Main.keys[5]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         if (subOption == 0)
                         {
                             option = 1;
@@ -432,7 +432,7 @@ public partial class Shop : Control
                         soul.Position = new(62, 58 + option * 20);
                     if (Input.IsActionJustPressed(Main.keys[0]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         if (subOption == 0)
                         {
                             if (option > 0)
@@ -448,7 +448,7 @@ public partial class Shop : Control
                     }
                     else if (Input.IsActionJustPressed(Main.keys[1]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         if (subOption == 0)
                         {
                             if (option < caller.available.Length)
@@ -462,9 +462,9 @@ public partial class Shop : Control
                         else if (option == 0)
                             option = 1;
                     }
-                    else if (Input.IsActionJustPressed(Main.keys[4]))
+                    else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[2]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                         if (subOption == 0)
                         {
                             if (option == caller.available.Length)
@@ -477,7 +477,7 @@ public partial class Shop : Control
                             // An item whose sold flag is already set can't be chosen again.
                             if (caller.available[last].soldFlag != SaveFile.Flags.None && SaveFile.HasFlag(caller.available[last].soldFlag))
                             {
-                                Audio.PlaySound(Audio.commonSounds[1]);
+                                Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                                 break;
                             }
                             subOption = 1;
@@ -557,7 +557,7 @@ public partial class Shop : Control
                     }
                     else if (Input.IsActionJustPressed(Main.keys[5]))
                     {
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         if (subOption == 0)
                         {
                             option = 0;
@@ -575,7 +575,7 @@ public partial class Shop : Control
                     }
                     break;
                 case Menu.Exit:
-                    if (Input.IsActionJustPressed(Main.keys[4]))
+                    if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                         if (mainText.VisibleRatio < 1)
                             mainText.VisibleRatio = 1;
                         else
@@ -681,21 +681,21 @@ public partial class Shop : Control
                         party[i].SelfModulate = Main.colorWhite;
                         if (Texts.items[id].type == Items.Type.Equip)
                         {
-                            string s = "";
+                            string stats = "";
                             for (int j = 0; j < 2; j++)
                             {
-                                s += "[img]res://Sprites/Menus/Menu Sprites/Armor" + (j + 1) + ".tres[/img] ";
+                                stats += "[img]res://Sprites/Menus/Menu Sprites/Armor" + (j + 1) + ".tres[/img] ";
                                 // Compares against armour slots 1 and 2, with an empty slot (-1)
                                 // counted as 0 defence. For example, new defence 3 against worn 1
                                 // shows +2 in cyan, and against worn 5 shows -2 in red.
-                                int a = Party.party[SaveFile.current.activeParty[i]].EQUIP[j + 1] == -1 ? 0 : Texts.items[(Items.IDs)Party.party[SaveFile.current.activeParty[i]].EQUIP[j + 1]].def;
-                                int n = Texts.items[id].def;
-                                if (n >= a)
-                                    s += "[color=cyan]+" + (n - a) + "[/color]\n";
+                                int wornDef = Party.party[SaveFile.current.activeParty[i]].EQUIP[j + 1] == -1 ? 0 : Texts.items[(Items.IDs)Party.party[SaveFile.current.activeParty[i]].EQUIP[j + 1]].def;
+                                int newDef = Texts.items[id].def;
+                                if (newDef >= wornDef)
+                                    stats += "[color=cyan]+" + (newDef - wornDef) + "[/color]\n";
                                 else
-                                    s += "[color=red]" + (n - a) + "[/color]\n";
+                                    stats += "[color=red]" + (newDef - wornDef) + "[/color]\n";
                             }
-                            partyStat[i].Text = s;
+                            partyStat[i].Text = stats;
                         }
                     }
                     else if ((int)Texts.items[id].partyOnly.Value != SaveFile.current.activeParty[i])
@@ -709,23 +709,23 @@ public partial class Shop : Control
                         if (Texts.items[id].type == Items.Type.Weapon)
                         {
                             // The weapon comparison uses EQUIP[0] as the current weapon's item id.
-                            int a = Texts.items[(Items.IDs)Party.party[SaveFile.current.activeParty[i]].EQUIP[0]].atk;
-                            int n = Texts.items[id].atk;
-                            string s = "[img=13]res://Sprites/Menus/Menu Sprites/StatAtk.tres[/img] ";
-                            if (n >= a)
-                                s += "[color=cyan]+" + (n - a) + "[/color]\n";
+                            int wornAtk = Texts.items[(Items.IDs)Party.party[SaveFile.current.activeParty[i]].EQUIP[0]].atk;
+                            int newAtk = Texts.items[id].atk;
+                            string stats = "[img=13]res://Sprites/Menus/Menu Sprites/StatAtk.tres[/img] ";
+                            if (newAtk >= wornAtk)
+                                stats += "[color=cyan]+" + (newAtk - wornAtk) + "[/color]\n";
                             else
-                                s += "[color=red]" + (n - a) + "[/color]\n";
-                            partyStat[i].Text = s;
+                                stats += "[color=red]" + (newAtk - wornAtk) + "[/color]\n";
+                            partyStat[i].Text = stats;
                         }
                     }
                 }
     }
 
-    private void UpdateShopText(in string tex)
+    private void UpdateShopText(in string key)
     {
         currentDiag = sideText;
-        sideText.Text = text[tex];
+        sideText.Text = text[key];
         sideText.VisibleRatio = 0;
     }
 
@@ -932,17 +932,17 @@ public partial class Shop : Control
         // text, so it is parsed only once.
         if (talk[subOption].Contains("anim:"))
         {
-            string[] s = talk[subOption].Split(':');
-            if (Enum.TryParse(typeof(Anims), s[1], out object result))
+            string[] fields = talk[subOption].Split(':');
+            if (Enum.TryParse(typeof(Anims), fields[1], out object result))
                 PlayAnim((Anims)result, true);
             else
             {
                 // A name that isn't an Anims value is played directly on the keeper, and the
                 // remembered mood falls back to Default.
                 lastAnim = Anims.Default;
-                keeper.Play(s[1]);
+                keeper.Play(fields[1]);
             }
-            talk[subOption] = s[2].Remove(0, 1);
+            talk[subOption] = fields[2].Remove(0, 1);
         }
         // Turns the tabs made by LoadText back into double spaces for the mono theme used in
         // dialogue.
@@ -960,16 +960,16 @@ public partial class Shop : Control
         topics = new int[4];
         for (int i = 0; i < topics.Length; i++)
         {
-            int temp = i + 1;
+            int topic = i + 1;
             if (caller.talkReplacers?.Count > 0)
                 for (int j = 0; j < caller.talkReplacers.Count; j++)
                     if (caller.talkReplacers[j][1] - 1 == i && SaveFile.HasFlag((SaveFile.Flags)caller.talkReplacers[j][0]))
                     {
-                        temp = caller.talkReplacers[j][2];
+                        topic = caller.talkReplacers[j][2];
                         break;
                     }
-            mainText.Text += "\t" + text["Topic" + temp];
-            topics[i] = temp - 1;
+            mainText.Text += "\t" + text["Topic" + topic];
+            topics[i] = topic - 1;
         }
         mainText.Text += "\t" + Texts.common[45];
     }
