@@ -244,15 +244,15 @@ public class Party
 	/// </summary>
 	public static Vector2[] GetPosFromNode(Node2D node)
 	{
-		List<Vector2> list = new List<Vector2> { node.GlobalPosition };
+		List<Vector2> positions = new List<Vector2> { node.GlobalPosition };
 		for (int i = 0; i < node.GetChildCount(); i++)
 		{
 			if (node.GetChild(i) is Node2D node2D)
 			{
-				list.Add(node2D.GlobalPosition);
+				positions.Add(node2D.GlobalPosition);
 			}
 		}
-		return list.ToArray();
+		return positions.ToArray();
 	}
 
 	/// <summary>
@@ -261,21 +261,21 @@ public class Party
 	/// </summary>
 	public static void MoveFollowersTo(Vector2[] pos, float spd = 1f, bool align = false, Entity.Direction endDir = Entity.Direction.None, Entity.AlignDir alignDir = Entity.AlignDir.Auto)
 	{
-		Entity[] party = GetAllFollowers();
-		for (int i = 0; i < party.Length && i < pos.Length; i++)
+		Entity[] members = GetAllFollowers();
+		for (int i = 0; i < members.Length && i < pos.Length; i++)
 		{
 			if (align)
 			{
-				party[i].DoAutoAlign(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle, alignDir);
+				members[i].DoAutoAlign(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle, alignDir);
 			}
 			else
 			{
-				party[i].DoAutoMove(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle);
+				members[i].DoAutoMove(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle);
 			}
 
 			if (endDir != Entity.Direction.None)
 			{
-				party[i].moving.dirAtEnd = endDir;
+				members[i].moving.dirAtEnd = endDir;
 			}
 		}
 	}
@@ -289,21 +289,21 @@ public class Party
 	/// </summary>
 	public static void MoveTo(Vector2[] pos, float spd = 1f, bool align = false, Entity.Direction endDir = Entity.Direction.None, Entity.AlignDir alignDir = Entity.AlignDir.Auto)
 	{
-		Entity[] splitPar = GetSplitParty();
-		for (int i = 0; i < splitPar.Length && i < pos.Length; i++)
+		Entity[] splitParty = GetSplitParty();
+		for (int i = 0; i < splitParty.Length && i < pos.Length; i++)
 		{
 			if (align)
 			{
-				splitPar[i].DoAutoAlign(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle, alignDir);
+				splitParty[i].DoAutoAlign(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle, alignDir);
 			}
 			else
 			{
-				splitPar[i].DoAutoMove(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle);
+				splitParty[i].DoAutoMove(in pos[i], spd, Entity.Animations.Walk, Entity.Animations.Idle);
 			}
 
 			if (endDir != Entity.Direction.None)
 			{
-				splitPar[i].moving.dirAtEnd = endDir;
+				splitParty[i].moving.dirAtEnd = endDir;
 			}
 		}
 	}
@@ -350,8 +350,8 @@ public class Party
 
 	public static void PlayAnim(StringName anim)
 	{
-		Entity[] splitPar = GetSplitParty();
-		foreach (Entity entity in splitPar)
+		Entity[] splitParty = GetSplitParty();
+		foreach (Entity entity in splitParty)
 		{
 			entity.anim.Play(anim);
 		}
@@ -373,19 +373,19 @@ public class Party
 	/// </summary>
 	public static int GetIframes()
 	{
-		int num = 0;
+		int iframes = 0;
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
 			for (int j = 0; j < 3; j++)
 			{
 				if (party[SaveFile.current.activeParty[i]].EQUIP[j] > -1)
 				{
-					num += Texts.items[(Items.IDs)party[SaveFile.current.activeParty[i]].EQUIP[j]].iframes;
+					iframes += Texts.items[(Items.IDs)party[SaveFile.current.activeParty[i]].EQUIP[j]].iframes;
 				}
 			}
 		}
 
-		return num;
+		return iframes;
 	}
 
 	/// <summary>
@@ -395,16 +395,16 @@ public class Party
 	public static IEnumerator Arc(Vector2[] target, float time, float height = 15f)
 	{
 		UpdateFollowerEntities();
-		Vector2[] sPos = GetPositions();
+		Vector2[] startPos = GetPositions();
 		Entity[] entities = GetPartyEntities();
-		// The loop runs past `time`. num is clamped to 1, so the remaining frames keep everyone on
+		// The loop runs past `time`. progress is clamped to 1, so the remaining frames keep everyone on
 		// the target.
 		for (float t = 0f; t <= time + 1f; t += Main.deltaTime)
 		{
-			float num = Mathf.Min(1f, t / time);
+			float progress = Mathf.Min(1f, t / time);
 			for (int i = 0; i < entities.Length; i++)
 			{
-				entities[i].GlobalPosition = Common.Beizier(in sPos[i], in height, in target[i], in num);
+				entities[i].GlobalPosition = Common.Beizier(in startPos[i], in height, in target[i], in progress);
 			}
 
 			yield return null;
@@ -416,13 +416,13 @@ public class Party
 	/// </summary>
 	public static int[] GetPartyHP()
 	{
-		List<int> list = new List<int>();
+		List<int> hp = new List<int>();
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
-			list.Add(party[SaveFile.current.activeParty[i]].HP);
+			hp.Add(party[SaveFile.current.activeParty[i]].HP);
 		}
 
-		return list.ToArray();
+		return hp.ToArray();
 	}
 
 	public static void SetPartyHP(int[] hp)
@@ -451,32 +451,32 @@ public class Party
 			return new Entity[1] { Player.instance.splitEntity };
 		}
 
-		List<Entity> list = new List<Entity>();
+		List<Entity> members = new List<Entity>();
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
 			if (party[SaveFile.current.activeParty[i]].oEntity != Player.instance.splitEntity)
 			{
-				list.Add(party[SaveFile.current.activeParty[i]].oEntity);
+				members.Add(party[SaveFile.current.activeParty[i]].oEntity);
 			}
 		}
 
-		return list.ToArray();
+		return members.ToArray();
 	}
 
 	public static Entity[] GetAllFollowers(bool withPlayer = true)
 	{
-		List<Entity> list = new List<Entity>();
+		List<Entity> entities = new List<Entity>();
 		if (withPlayer)
 		{
-			list.Add(Player.instance.baseEntity);
+			entities.Add(Player.instance.baseEntity);
 		}
 
 		for (int i = 0; i < Player.instance.followers.Count; i++)
 		{
-			list.Add(Player.instance.followers[i]);
+			entities.Add(Player.instance.followers[i]);
 		}
 
-		return list.ToArray();
+		return entities.ToArray();
 	}
 
 	/// <summary>
@@ -491,24 +491,24 @@ public class Party
 			return new Entity[1] { Player.entity };
 		}
 
-		List<Entity> list = new List<Entity>();
+		List<Entity> entities = new List<Entity>();
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
-			list.Add(party[SaveFile.current.activeParty[i]].oEntity);
+			entities.Add(party[SaveFile.current.activeParty[i]].oEntity);
 		}
 
-		return list.ToArray();
+		return entities.ToArray();
 	}
 
 	public static Vector2[] GetPositions()
 	{
-		List<Vector2> list = new List<Vector2> { Player.entity.GlobalPosition };
+		List<Vector2> positions = new List<Vector2> { Player.entity.GlobalPosition };
 		for (int i = 0; i < Player.instance.followers.Count; i++)
 		{
-			list.Add(Player.instance.followers[i].GlobalPosition);
+			positions.Add(Player.instance.followers[i].GlobalPosition);
 		}
 
-		return list.ToArray();
+		return positions.ToArray();
 	}
 
 	public static Battlers GetMember(IDs id, bool onlyInParty = true)
@@ -534,28 +534,28 @@ public class Party
 	/// </summary>
 	public static float HPPercent()
 	{
-		float num = 0f;
+		float total = 0f;
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
-			num += party[SaveFile.current.activeParty[i]].HPPercent();
+			total += party[SaveFile.current.activeParty[i]].HPPercent();
 		}
 
-		return num / (float)SaveFile.current.activeParty.Count;
+		return total / (float)SaveFile.current.activeParty.Count;
 	}
 
 	public static void LookAtFollowers(Entity.Direction direction)
 	{
 		Entity[] allFollowers = GetAllFollowers();
-		foreach (Entity obj in allFollowers)
+		foreach (Entity follower in allFollowers)
 		{
-			obj.LookAt(direction);
+			follower.LookAt(direction);
 		}
 	}
 
 	public static void LookAt(Entity.Direction direction)
 	{
-		Entity[] splitPar = GetSplitParty();
-		foreach (Entity entity in splitPar)
+		Entity[] splitParty = GetSplitParty();
+		foreach (Entity entity in splitParty)
 		{
 			entity.LookAt(direction);
 		}
@@ -584,10 +584,10 @@ public class Party
 		{
 			if (party[SaveFile.current.activeParty[i]].oEntity != Player.entity && Common.DoRaycast(party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition, 524289u)?.obj != null)
 			{
-				uint collisionMask = party[SaveFile.current.activeParty[i]].oEntity.CollisionLayer;
+				uint collisionLayer = party[SaveFile.current.activeParty[i]].oEntity.CollisionLayer;
 				party[SaveFile.current.activeParty[i]].oEntity.CollisionLayer = 1u;
 				party[SaveFile.current.activeParty[i]].oEntity.MoveAndSlide();
-				party[SaveFile.current.activeParty[i]].oEntity.CollisionLayer = collisionMask;
+				party[SaveFile.current.activeParty[i]].oEntity.CollisionLayer = collisionLayer;
 			}
 		}
 	}
@@ -598,10 +598,10 @@ public class Party
 	/// </summary>
 	public static void ChangeParty(IList<int> ids)
 	{
-		Vector2 globalPosition = Player.entity.GlobalPosition;
+		Vector2 leaderPos = Player.entity.GlobalPosition;
 		DeleteAllEntities();
 		SaveFile.current.activeParty = ids.ToList();
-		SpawnNewPlayer(party[ids[0]].id, globalPosition);
+		SpawnNewPlayer(party[ids[0]].id, leaderPos);
 		Room.SpawnFollowers();
 		// Deferred, so FollowerSetUp runs after the current call finishes.
 		Player.instance.CallDeferred(Player.MethodName.FollowerSetUp);
@@ -611,13 +611,13 @@ public class Party
 
 	public static void ChangeParty(IList<Party.IDs> ids)
 	{
-		List<int> list = new List<int>();
+		List<int> indices = new List<int>();
 		for (int i = 0; i < ids.Count; i++)
 		{
-			list.Add((int)ids[i]);
+			indices.Add((int)ids[i]);
 		}
 
-		ChangeParty(list);
+		ChangeParty(indices);
 	}
 
 	public static void LookAt(Vector2 pos)
@@ -632,11 +632,11 @@ public class Party
 
 	public static void Emoticon(Entity.Emoticons emoticon, bool noise = false)
 	{
-		Entity[] splitPar = GetSplitParty();
-		for (int i = 0; i < splitPar.Length; i++)
+		Entity[] splitParty = GetSplitParty();
+		for (int i = 0; i < splitParty.Length; i++)
 		{
 			// Only the first entity may play the sound, so it is heard once.
-			splitPar[i].Emoticon(emoticon, i == 0 && noise);
+			splitParty[i].Emoticon(emoticon, i == 0 && noise);
 		}
 	}
 
@@ -718,7 +718,7 @@ public class Party
 	/// </summary>
 	public static int[] StatPreview(int partyIndex, Items.IDs id, int replaceSlot)
 	{
-		int[] array = new int[3]
+		int[] stats = new int[3]
 		{
 			partyDefault[partyIndex].ATK + party[partyIndex].ATKBONUS,
 			partyDefault[partyIndex].DEF + party[partyIndex].DEFBONUS,
@@ -728,19 +728,19 @@ public class Party
 		{
 			if (i == replaceSlot)
 			{
-				array[0] += Texts.items[id].atk;
-				array[1] += Texts.items[id].def;
-				array[2] += Texts.items[id].magic;
+				stats[0] += Texts.items[id].atk;
+				stats[1] += Texts.items[id].def;
+				stats[2] += Texts.items[id].magic;
 			}
 			else if (party[partyIndex].EQUIP[i] > 0)
 			{
-				array[0] += Texts.items[(Items.IDs)party[partyIndex].EQUIP[i]].atk;
-				array[1] += Texts.items[(Items.IDs)party[partyIndex].EQUIP[i]].def;
-				array[2] += Texts.items[(Items.IDs)party[partyIndex].EQUIP[i]].magic;
+				stats[0] += Texts.items[(Items.IDs)party[partyIndex].EQUIP[i]].atk;
+				stats[1] += Texts.items[(Items.IDs)party[partyIndex].EQUIP[i]].def;
+				stats[2] += Texts.items[(Items.IDs)party[partyIndex].EQUIP[i]].magic;
 			}
 		}
 
-		return array;
+		return stats;
 	}
 
 	/// <summary>
@@ -951,21 +951,21 @@ public class Party
 		}
 	}
 
-	public static void FlipSprites(bool p)
+	public static void FlipSprites(bool flip)
 	{
 		Entity[] partyEntities = GetPartyEntities();
-		foreach (Entity obj in partyEntities)
+		foreach (Entity entity in partyEntities)
 		{
-			obj.FlipSprite(p);
+			entity.FlipSprite(flip);
 		}
 	}
 
-	public static void FlipSprites(bool[] p)
+	public static void FlipSprites(bool[] flips)
 	{
 		Entity[] partyEntities = GetPartyEntities();
-		for (int i = 0; i < partyEntities.Length && i < p.Length; i++)
+		for (int i = 0; i < partyEntities.Length && i < flips.Length; i++)
 		{
-			partyEntities[i].FlipSprite(p[i]);
+			partyEntities[i].FlipSprite(flips[i]);
 		}
 	}
 
@@ -1015,16 +1015,16 @@ public class Party
 
 	public static int AlivePartyAmount()
 	{
-		int num = 0;
+		int alive = 0;
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
 			if (party[SaveFile.current.activeParty[i]].HP > 0)
 			{
-				num++;
+				alive++;
 			}
 		}
 
-		return num;
+		return alive;
 	}
 
 	/// <summary>
@@ -1135,13 +1135,13 @@ public class Party
 		UpdateHUD();
 	}
 
-	public static void AnimMod(Entity.AnimMods a = Entity.AnimMods.None)
+	public static void AnimMod(Entity.AnimMods mod = Entity.AnimMods.None)
 	{
-		Player.entity.animMod = a;
+		Player.entity.animMod = mod;
 		Player.entity.UpdateAnim(true);
 		for (int i = 0; i < Player.instance.followers.Count; i++)
 		{
-			Player.instance.followers[i].animMod = a;
+			Player.instance.followers[i].animMod = mod;
 			Player.instance.followers[i].UpdateAnim(true);
 		}
 	}
@@ -1152,13 +1152,13 @@ public class Party
 	/// </summary>
 	public static List<int[]> GetPartyStats()
 	{
-		List<int[]> list = new List<int[]>();
+		List<int[]> stats = new List<int[]>();
 		for (int i = 0; i < party.Count; i++)
 		{
-			list.Add(new int[10] { party[i].HP, party[i].MAXHP, party[i].ATKBONUS, party[i].DEFBONUS, party[i].LV, party[i].EQUIP[0], party[i].EQUIP[1], party[i].EQUIP[2], party[i].title, party[i].HPBONUS });
+			stats.Add(new int[10] { party[i].HP, party[i].MAXHP, party[i].ATKBONUS, party[i].DEFBONUS, party[i].LV, party[i].EQUIP[0], party[i].EQUIP[1], party[i].EQUIP[2], party[i].title, party[i].HPBONUS });
 		}
 
-		return list;
+		return stats;
 	}
 
 	/// <summary>
@@ -1179,24 +1179,24 @@ public class Party
 		Array<Array<Variant>> replaceAnim = entity.replaceAnim.Duplicate();
 		bool asymmetrical = entity.asymmetrical;
 		entity.SetScript(followerScript);
-		Follower obj = (Follower)GodotObject.InstanceFromId(instanceId);
+		Follower follower = (Follower)GodotObject.InstanceFromId(instanceId);
 		if (!npc)
 		{
 			// Called after the member is added to activeParty. With 3 active members, the new one
 			// gets index 1, the second follower spot.
-			obj.followIndex = SaveFile.current.activeParty.Count - 2;
+			follower.followIndex = SaveFile.current.activeParty.Count - 2;
 		}
 		else
 		{
-			obj.followIndex = SaveFile.current.activeParty.Count + (SaveFile.current.followers.Count - 2);
+			follower.followIndex = SaveFile.current.activeParty.Count + (SaveFile.current.followers.Count - 2);
 		}
 
-		obj.replaceAnim = replaceAnim;
-		obj.asymmetrical = asymmetrical;
-		obj.TryUpdateComponents(true);
-		obj.id = id;
+		follower.replaceAnim = replaceAnim;
+		follower.asymmetrical = asymmetrical;
+		follower.TryUpdateComponents(true);
+		follower.id = id;
 		Player.instance?.ResetFollowStep();
-		return obj;
+		return follower;
 	}
 
 	public static void UpdateFollowerDistances()
@@ -1260,18 +1260,18 @@ public class Party
 					entity.Visible = false;
 				}
 				ulong instanceId = entity.GetInstanceId();
-				Array<Array<Variant>> arrays = entity.replaceAnim.Duplicate();
+				Array<Array<Variant>> replaceAnim = entity.replaceAnim.Duplicate();
 				bool asymmetrical = entity.asymmetrical;
 				entity.SetScript(followerScript);
-				Follower obj = (Follower)GodotObject.InstanceFromId(instanceId);
-				obj.TryUpdateComponents(true);
-				obj.replaceAnim = arrays;
-				obj.followIndex = startFollowIndex;
-				obj.asymmetrical = asymmetrical;
-				obj.id = followers[key];
+				Follower follower = (Follower)GodotObject.InstanceFromId(instanceId);
+				follower.TryUpdateComponents(true);
+				follower.replaceAnim = replaceAnim;
+				follower.followIndex = startFollowIndex;
+				follower.asymmetrical = asymmetrical;
+				follower.id = followers[key];
 				// A new follower starts on the leader, in the look of the world it is in.
-				obj.Position = Room.current.ToLocal(Player.instance.baseEntity.GlobalPosition + Vector2.Up);
-				Player.SetDWMod(obj);
+				follower.Position = Room.current.ToLocal(Player.instance.baseEntity.GlobalPosition + Vector2.Up);
+				Player.SetDWMod(follower);
 				// Each new follower takes the next follow index.
 				startFollowIndex++;
 			}
@@ -1307,11 +1307,11 @@ public class Party
 	/// <summary>
 	/// Returns the roster index as a Party.IDs, or None when no member has this entity's ID.
 	/// </summary>
-	public static Party.IDs GetIDFromEntity(Entity en)
+	public static Party.IDs GetIDFromEntity(Entity entity)
 	{
 		for (int i = 0; i < party.Count; i++)
 		{
-			if (party[i].id == en.id)
+			if (party[i].id == entity.id)
 			{
 				return (Party.IDs)i;
 			}
@@ -1366,7 +1366,7 @@ public class Party
 		// The controlled entity's ID, position, facing and animation mode are saved before every
 		// entity is deleted. Control then returns to the respawned entity with the same ID.
 		Entity.IDs id = Player.entity.id;
-		Vector2 globalPosition = Player.entity.GlobalPosition;
+		Vector2 position = Player.entity.GlobalPosition;
 		Entity.Direction direction = Player.entity.direction;
 		Entity.AnimMods animMod = Player.entity.animMod;
 		DeleteAllEntities();
@@ -1382,7 +1382,7 @@ public class Party
 		Room.SpawnFollowers();
 		UpdateFollowerEntities();
 		Player.AssumeControl(GetOWEntityByID(id), unSplit: true);
-		Player.entity.GlobalPosition = globalPosition;
+		Player.entity.GlobalPosition = position;
 		Player.entity.animMod = animMod;
 		Player.entity.LookAt(direction, true);
 	}
