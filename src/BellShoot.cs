@@ -51,16 +51,16 @@ public partial class BellShoot : Node2D
 
 			Vector2 spawn = entity.GlobalPosition + point;
 
-			RingoWave bullet = (RingoWave)BattleDR.NewBullet(this.bullet, spawn, this);
-			bullet.speed = bulletSpeed * spawn.DirectionTo(BattleDR.current.soul.GlobalPosition);
-			bullet.LookAt(BattleDR.current.soul.GlobalPosition);
-			bullet.RotationDegrees += 180;
+			RingoWave wave = (RingoWave)BattleDR.NewBullet(this.bullet, spawn, this);
+			wave.speed = bulletSpeed * spawn.DirectionTo(BattleDR.current.soul.GlobalPosition);
+			wave.LookAt(BattleDR.current.soul.GlobalPosition);
+			wave.RotationDegrees += 180;
 
             // When weak, about 30% of waves become Normal and white.
             if (weak && Main.RandomRange(0, 100) <= 30)
             {
-                bullet.Modulate = Main.colorWhite;
-                bullet.type = IBullet.Type.Normal;
+                wave.Modulate = Main.colorWhite;
+                wave.type = IBullet.Type.Normal;
             }
         }
 	}
