@@ -93,13 +93,13 @@ public partial class BearingPush : Node2D
 		if (sporeCD <= 0)
 		{
 			cd = bulletCD;
-			var p = (MoveAhead)BattleDR.NewBullet(bullet, entity.GlobalPosition + offset, this);
-			p.speed = p.speed.Rotated(Mathf.DegToRad(Main.RandomRange(-15, bulletAngle)));
-			p.RotationDegrees = Main.RandomRange(0, 360);
+			var spore = (MoveAhead)BattleDR.NewBullet(bullet, entity.GlobalPosition + offset, this);
+			spore.speed = spore.speed.Rotated(Mathf.DegToRad(Main.RandomRange(-15, bulletAngle)));
+			spore.RotationDegrees = Main.RandomRange(0, 360);
 			sporeCD = 15;
 		}
 	}
-	private void Shot(Node node, Node node2)
+	private void Shot(Node hitBy, Node thisBullet)
 	{
 		entity.Modulate = Main.colorGlow;
 		// A hit spawns a spore only if the last hit was at least 10 units ago, and even then

@@ -25,7 +25,7 @@ public partial class PenniltonPush : Node2D
 		one.Modulate = one.Modulate.Lerp(Main.colorYellow, Main.deltaTime * 0.05f);
 	}
 
-	public void Push(Node node, Node node2)
+	public void Push(Node hitBy, Node thisBullet)
 	{
 		if (speed < 1)
 		{
