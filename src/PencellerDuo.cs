@@ -27,7 +27,7 @@ public partial class PencellerDuo : Control {
 
 		for (int j = 0; j < 3; j++) {
 			int i = order[j];
-			float startY = bullets[i].Position.Y;
+			float y = bullets[i].Position.Y;
 			cd[i] -= Main.deltaTime;
 			
 			if (cd[i] < 0) {
@@ -38,15 +38,15 @@ public partial class PencellerDuo : Control {
 						Audio.PlaySound(sounds[0]);
 						state[i] = 1;
 					}
-					startY = Mathf.Lerp(startY, showY, Main.deltaTime*0.1f);
+					y = Mathf.Lerp(y, showY, Main.deltaTime*0.1f);
 				} else {
 					if (state[i] == 1) { 
 						Audio.PlaySound(sounds[1]);
 						state[i] = 2;
 					}
-					startY += 1;
+					y += 1;
 				}
-				bullets[i].Position = new Vector2(bullets[i].Position.X, startY);
+				bullets[i].Position = new Vector2(bullets[i].Position.X, y);
 
 				// Below 140 it resets to the top with a new wait of 30 to 60 and can be grazed
 				// again.
