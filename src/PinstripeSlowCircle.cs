@@ -61,10 +61,10 @@ public partial class PinstripeSlowCircle : Node2D
             bullet.SetMeta(angleMeta, bullet.GlobalRotationDegrees);
             bullets.Add(bullet);
         }
-        IBullet circle0 = (IBullet)BattleDR.NewBullet(circle, Vector2.Zero, this, true);
-        circle0.SelfModulate = Main.colorOrange;
-        circle0.type = IBullet.Type.Orange;
-        circle0.GetChild<AnimationPlayer>(1).SpeedScale = 0.4f;
+        IBullet ring = (IBullet)BattleDR.NewBullet(circle, Vector2.Zero, this, true);
+        ring.SelfModulate = Main.colorOrange;
+        ring.type = IBullet.Type.Orange;
+        ring.GetChild<AnimationPlayer>(1).SpeedScale = 0.4f;
         rot = GD.RandRange(0, 360);
         cd = hard ? 70f : 85f;
     }
