@@ -22,9 +22,9 @@ public partial class NineTailsElec : Node
 	{
 		BattleDR.current.activeBoard.caller.entity.anim.Play("Attack2");
 
-		// This local shadows the constant: tails with index below it fire, while the constant
-		// count is always spawned.
-		int amt = BattleDR.current.HowManyOf(Entity.IDs.NineTails) + 1;
+		// Tails with index below activeCount fire, while the constant count (amt) is always
+		// spawned.
+		int activeCount = BattleDR.current.HowManyOf(Entity.IDs.NineTails) + 1;
 		tails = new TailData[NineTailsElec.amt];
 		int actives = 0;
 		for (int i = 0; i < NineTailsElec.amt; i++)
@@ -38,7 +38,7 @@ public partial class NineTailsElec : Node
 			{
 				tail = t.GetChild<Node2D>(1),
 				point = t.GetChild<Node2D>(1).GetChild<Node2D>(0),
-				active = i < amt,
+				active = i < activeCount,
 				id = i,
 				parent = this
 			};
