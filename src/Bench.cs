@@ -45,7 +45,7 @@ public partial class Bench : Area2D, Interacteable {
 	}
 
 	public IEnumerator SitEvent() {
-		var _music = Audio.music.Stream;
+		var previousMusic = Audio.music.Stream;
 		Party.ChangeCollider(false);
 		Audio.FadeSound(Audio.music, 1.0f);
 		Party.MoveFollowersTo(pos, 0.65f, false, Entity.Direction.South, Entity.AlignDir.Auto);
@@ -92,7 +92,7 @@ public partial class Bench : Area2D, Interacteable {
 			yield return null;
 		}
 		
-		Audio.ChangeMusic(_music, 0.5f, 1.0f, 1.0f);
+		Audio.ChangeMusic(previousMusic, 0.5f, 1.0f, 1.0f);
 		Party.LookAt(Entity.Direction.South);
 		Party.UpdateAnim();
 		Party.ChangeCollider(true);
