@@ -106,23 +106,23 @@ public class Coroutine
     /// Marks the routine done before onEnd, so a handler sees it as finished; the removal still
     /// happens after the handler returns.
     /// </summary>
-    static void Finish(int id)
+    static void Finish(int index)
     {
-		if (id >= coroutines.Count) return;
-		coroutines[id].done = true;
-		coroutines[id].onEnd?.Invoke();
-		coroutines.RemoveAt(id);
+		if (index >= coroutines.Count) return;
+		coroutines[index].done = true;
+		coroutines[index].onEnd?.Invoke();
+		coroutines.RemoveAt(index);
     }
     public static IEnumerator Wait(float frames)
     {
         for (float i = 0; i < frames; i += Main.deltaTime)
 			yield return null;
     }
-	public static IEnumerator WaitSignal(StringName signal, Node obj)
+	public static IEnumerator WaitSignal(StringName signal, Node emitter)
     {
 		// Yields once per frame until the signal fires; no timeout applies, so a signal that never
 		// fires keeps the routine alive.
-		var wait = obj.ToSignal(obj, signal);
+		var wait = emitter.ToSignal(emitter, signal);
 		while (!wait.IsCompleted) yield return null;
     }
 }
