@@ -12,7 +12,7 @@ public partial class StorageMenu : Control
 	private int selectedList;
 	private float holdTime;
 	private string[][] names = new string[2][];
-	private float holdDelay = 7;
+	private float holdDelay = defaultDelay;
 	private const int maxList = 6;
 	private const int defaultDelay = 7;
 	private const int holdFor = 30;
@@ -81,20 +81,20 @@ public partial class StorageMenu : Control
 	}
 	private void Scroll(int dir)
 	{
-		int o = option[selectedList] + dir;
-		if (o < 0 || o >= names[selectedList].Length)
+		int next = option[selectedList] + dir;
+		if (next < 0 || next >= names[selectedList].Length)
 		{
 			return;
 		}
-		option[selectedList] = o;
+		option[selectedList] = next;
 		// The window of maxList rows follows the cursor.
-		if (o > listLow[selectedList])
+		if (next > listLow[selectedList])
 		{
-			listLow[selectedList] = o;
+			listLow[selectedList] = next;
 		}
-		else if (o < listLow[selectedList] - maxList + 1)
+		else if (next < listLow[selectedList] - maxList + 1)
 		{
-			listLow[selectedList] = o + maxList - 1;
+			listLow[selectedList] = next + maxList - 1;
 		}
 		Audio.PlaySound(Audio.commonSounds[0]);
 		UpdateCursor();
