@@ -107,11 +107,11 @@ public partial class LightBeam : Line2D
             {
                 Vector2 lensPos = ToLocal(mirror.lens.GlobalPosition);
                 AddPoint(lensPos);
-                Vector2 collPos = -dir;
+                Vector2 reverseDir = -dir;
                 Vector2 dirToMirrorPoint = mirror.lens.GlobalPosition.DirectionTo(mirror.points[0].GlobalPosition);
                 // The angle between the incoming ray reversed and the mirror's exit direction is
                 // snapped to 45 degrees. For example, 43.7 becomes 45.
-                float snap = Mathf.Snapped(Mathf.Abs(Mathf.RadToDeg(collPos.AngleTo(dirToMirrorPoint))), 45);
+                float snap = Mathf.Snapped(Mathf.Abs(Mathf.RadToDeg(reverseDir.AngleTo(dirToMirrorPoint))), 45);
                 // An angle near 0 or 180 means the beam is arriving along the mirror's own axis,
                 // so the beam ends at the lens.
                 if (snap < 10 || Mathf.Abs(snap - 180) < 10)
