@@ -201,16 +201,16 @@ public partial class PartyHUD : NinePatchRect
 		}
 		return DWMenu.instance.partyHUDs[id - 1].Position.X + offset;
 	}
-	public void UpdateOpt(int id)
+	public void UpdateOpt(int selected)
 	{
 		for (int i = 0; i < battleButtons.Length; i++)
 		{
 			// Blocked commands are dimmed, staying a little lighter when highlighted; the rest use
 			// the menu's selected or idle color.
 			if (BattleDR.current?.blockedCommands?.Contains(i) == true)
-				battleButtons[i].SelfModulate = id == i ? Main.colorGray : Main.colorDark;
+				battleButtons[i].SelfModulate = selected == i ? Main.colorGray : Main.colorDark;
 			else
-				battleButtons[i].SelfModulate = DWMenu.instance.buttonColors[id == i ? 1 : 2];
+				battleButtons[i].SelfModulate = DWMenu.instance.buttonColors[selected == i ? 1 : 2];
 		}
 	}
 
