@@ -90,9 +90,9 @@ public partial class CaseMimic : SupportBulletBase
         } while (targetMove.Count > 0);
 
         entity.anim.Play("Idle");
-        var z = BattleDR.current;
+        var battle = BattleDR.current;
         var reticle = new Sprite2D() { Texture = shootActSprites[0], Scale = Vector2.One * 0.75f, ZIndex = 4000 };
-        z.AddChild(reticle);
+        battle.AddChild(reticle);
         var actBar = Acts.barPrefab.Instantiate<BattleActBar>();
         DWMenu.instance.AddChild(actBar);
         actBar.Activate(6, 350);
