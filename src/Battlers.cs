@@ -280,51 +280,51 @@ public partial class Battlers : Resource, BattleStats
 		}
 	}
 
-	public BattleBlurb DoBlurb(int bid)
+	public BattleBlurb DoBlurb(int index)
 	{
 		BattleBlurb blurb;
 		// Needs a running battle and a blurb index inside the blurbs array. The bubble is parented
 		// to the battle node, not to the entity.
 		BattleDR.current.AddChild(blurb = BattleDR.blurbPrefab.Instantiate<BattleBlurb>());
 		blurb.caller = this;
-		blurb.source = blurbs[bid];
-		blurb.SetText(bid);
+		blurb.source = blurbs[index];
+		blurb.SetText(index);
 		if (entity.blurbPos != null) { blurb.GlobalPosition = entity.blurbPos.GlobalPosition; }
 		return blurb;
 	}
 
 	public bool HasElecDef()
 	{
-		for (int id = 0; id < EQUIP.Length; id++)
+		for (int i = 0; i < EQUIP.Length; i++)
 		{
-			if (EQUIP[id] == (int)Items.IDs.eleccAmplifier) { return true; }
+			if (EQUIP[i] == (int)Items.IDs.eleccAmplifier) { return true; }
 		}
 		return false;
 	}
 
 	public bool HasDarkAttack()
 	{
-		for (int id = 0; id < EQUIP.Length; id++)
+		for (int i = 0; i < EQUIP.Length; i++)
 		{
-			if (EQUIP[id] == (int)Items.IDs.DarkincenseIncense) { return true; }
+			if (EQUIP[i] == (int)Items.IDs.DarkincenseIncense) { return true; }
 		}
 		return false;
 	}
 
 	public bool HasEndure()
 	{
-		for (int id = 0; id < EQUIP.Length; id++)
+		for (int i = 0; i < EQUIP.Length; i++)
 		{
-			if (EQUIP[id] == (int)Items.IDs.Endure) { return true; }
+			if (EQUIP[i] == (int)Items.IDs.Endure) { return true; }
 		}
 		return false;
 	}
 
 	public bool HasPierce()
 	{
-		for (int id = 0; id < EQUIP.Length; id++)
+		for (int i = 0; i < EQUIP.Length; i++)
 		{
-			if (EQUIP[id] == (int)Items.IDs.Pierce) { return true; }
+			if (EQUIP[i] == (int)Items.IDs.Pierce) { return true; }
 		}
 		return false;
 	}
