@@ -11,9 +11,9 @@ public partial class AxisPunch : Node2D
 	[Export()] private CollisionShape2D collider;
 	private int state = 0;
 	private float cd;
-	private float scd;
+	private float smokeCD;
 	private float multi = 1;
-	private Vector2 temp;
+	private Vector2 phaseStart;
 	private const float y = -60;
 	private const float ty = 25;
 	private bool canSmoke = false;
@@ -42,7 +42,7 @@ public partial class AxisPunch : Node2D
 						return;
 					}
 					(hand as Blank).grazed = false;
-					temp = hand.GlobalPosition;
+					phaseStart = hand.GlobalPosition;
 					state = 1;
 					cd = 0;
 					handSpr.Texture = anim[1];
@@ -56,7 +56,7 @@ public partial class AxisPunch : Node2D
 					{
 						// Divides by time twice, so rising for time/2 frames covers only a quarter
 						// of the lift: 15 of 60 units.
-						hand.GlobalPosition = temp.Lerp(temp + Vector2.Up * 60, cd / time / 2);
+						hand.GlobalPosition = phaseStart.Lerp(phaseStart + Vector2.Up * 60, cd / time / 2);
 						return;
 					}
 					else if (cd < time)
@@ -65,7 +65,7 @@ public partial class AxisPunch : Node2D
 					{
 						state = 2;
 						hand.Modulate = Main.colorWhite;
-						temp = hand.GlobalPosition;
+						phaseStart = hand.GlobalPosition;
 						cd = 0;
 
 						collider.SetDeferred("disabled", false);
@@ -79,24 +79,24 @@ public partial class AxisPunch : Node2D
 					{
 						// Targets the board's bottom edge less 15, keeping the current X, so the
 						// slam is straight down.
-						hand.GlobalPosition = temp.Lerp(new Vector2(hand.GlobalPosition.X, GlobalPosition.Y + BattleDR.current.activeBoard.boardSize.Y / 2 - 15), cd / (time / 2.2f));
+						hand.GlobalPosition = phaseStart.Lerp(new Vector2(hand.GlobalPosition.X, GlobalPosition.Y + BattleDR.current.activeBoard.boardSize.Y / 2 - 15), cd / (time / 2.2f));
 						if (canSmoke)
 						{
 							// Every 5 frames of the slam drops smoke, each puff 10% faster than
 							// the one before; multi resets after impact.
-							if (scd <= 0)
+							if (smokeCD <= 0)
 							{
-								scd = 5;
+								smokeCD = 5;
 								SpawnSmoke(multi);
 								multi += 0.1f;
 							}
 							else
-								scd -= Main.deltaTime;
+								smokeCD -= Main.deltaTime;
 						}
 					}
 					else
 					{
-						scd = 0;
+						smokeCD = 0;
 						state = 3;
 						cd = 0;
 
@@ -134,9 +134,9 @@ public partial class AxisPunch : Node2D
 		}
 	}
 
-	private void SpawnSmoke(float m = 1)
+	private void SpawnSmoke(float speedMult = 1)
 	{
 		MoveAhead move = (MoveAhead)BattleDR.NewBullet(smoke, hand.GlobalPosition, this);
-		move.speed = new Vector2((move.GlobalPosition.X < BattleDR.current.soul.GlobalPosition.X ? 0.25f : -0.25f) * m, -0.15f);
+		move.speed = new Vector2((move.GlobalPosition.X < BattleDR.current.soul.GlobalPosition.X ? 0.25f : -0.25f) * speedMult, -0.15f);
 	}
 }
