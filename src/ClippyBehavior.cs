@@ -48,9 +48,8 @@ public partial class ClippyBehavior : SupportBulletBase
 
         MoveAhead newBullet = (MoveAhead)BattleDR.NewBullet(bulletBase, entity.GlobalPosition + new Vector2(-20, -20));
 
-        Vector2 direction = newBullet.GlobalPosition;
         // Aims at the soul from the spawn point, faster when assisted.
-        newBullet.speed = direction.DirectionTo(BattleDR.current.soul.GlobalPosition) * (fast ? 1.75f : 1.1f);
+        newBullet.speed = newBullet.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition) * (fast ? 1.75f : 1.1f);
         newBullet.Modulate = fast ? Main.colorWhite : Main.colorCyan;
         newBullet.type = IBullet.Type.Normal;
         newBullet.LookAt(BattleDR.current.soul.GlobalPosition);
