@@ -48,14 +48,14 @@ public partial class JoeTaps : Node2D
 		{
 			if (cd[i] > 0)
 			{
-				cd[i] -= (float)Main.deltaTime;
+				cd[i] -= Main.deltaTime;
 			}
 			else if (!taps[i].closed)
 			{
 				// Cooldown counts down by Main.deltaTime, so a new burst of one or two drops
 				// follows every 30 to 90 units.
 				cd[i] = GD.RandRange(30, 90);
-				for (int a = 0, b = GD.RandRange(1, 2); a < b; a++)
+				for (int a = 0, count = GD.RandRange(1, 2); a < count; a++)
 				{
 					MoveAhead bullet = (MoveAhead)BattleDR.NewBullet(droppletPrefab, taps[i].GlobalPosition, mask);
 					bullet.speed = (a == 0 ? Vector2.Down : Vector2.Down.Rotated(Mathf.DegToRad(GD.RandRange(-5, 5)))) * (float)GD.RandRange(.85f, 1.2f);
