@@ -18,7 +18,7 @@ public partial class MainMenu : Control
 
     string[][] langs;
     public int option = 0, maxOption = 6, current = 0, subOption = 0, copySlot = -1, file = 0, page = 0;
-    static SaveFile[] saves = new SaveFile[9];
+    static SaveFile[] saves = new SaveFile[maxFiles];
     private float sec;
     public static string lastLang = null;
     public static bool firstLoad, loaded, altStart;
