@@ -90,25 +90,25 @@ public partial class MainMenu : Control
                 // throws here.
                 if (dirs.Length != 0)
                 {
-                    List<string> _langs = [];
+                    List<string> langNames = [];
                     // Slot 0 is always the built-in EnUS pack, so user folder i-1 maps to
                     // langs[i]. Each LangInfo.txt needs at least three lines, since index 2 is
                     // overwritten.
                     langs = new string[dirs.Length + 1][];
                     langs[0] = FileAccess.Open("res://Data/Text_EnUS/LangInfo.txt", FileAccess.ModeFlags.Read).GetAsText().Split('\n');
                     langs[0][2] = "EnUS";
-                    _langs.Add(langs[0][1]);
+                    langNames.Add(langs[0][1]);
                     for (int i = 1; i < langs.Length; i++)
                     {
                         langs[i] = FileAccess.Open("user://Text/" + dirs[i - 1] + "/LangInfo.txt", FileAccess.ModeFlags.Read).GetAsText().Split('\n');
                         langs[i][2] = dirs[i - 1].Split('_', 2)[1];
-                        _langs.Add(langs[i][1]);
+                        langNames.Add(langs[i][1]);
                     }
                     // -2 marks the language picker as open; it also keeps the intro sound from
                     // playing below.
                     current = -2;
                     AddChild(langList = GD.Load<PackedScene>("res://Objects/UI/GenericList.tscn").Instantiate<GenericList>());
-                    langList.options = [.. _langs];
+                    langList.options = [.. langNames];
                     langList.Scrolled += UpdateLangHeader;
                     langList.Selected += LangSelected;
                     langList.Position = new Vector2(-74, -70);
@@ -205,22 +205,22 @@ public partial class MainMenu : Control
             string dataPath = "user://Text/Text_" + langs[langList.current][2] + "/";
             if (FileAccess.FileExists(dataPath + "LangInfo.txt"))
             {
-                var text = FileAccess.Open(dataPath + "LangInfo.txt", FileAccess.ModeFlags.Read).GetAsText().Split('\n');
-                foreach (var line in text)
+                var lines = FileAccess.Open(dataPath + "LangInfo.txt", FileAccess.ModeFlags.Read).GetAsText().Split('\n');
+                foreach (var line in lines)
                 {
-                    var lang = line.Split(':');
+                    var fields = line.Split(':');
                     // A font line is read as font:ThemeKey:FileName[:Size]. Only keys present in
                     // themes are applied, and the font file is loaded from the Fonts folder of the
                     // pack.
-                    if (lang[0] == "font" && themes.TryGetValue(lang[1], out Theme theme))
+                    if (fields[0] == "font" && themes.TryGetValue(fields[1], out Theme theme))
                     {
                         FontFile font = new();
-                        font.LoadDynamicFont(dataPath + "Fonts/" + lang[2]);
+                        font.LoadDynamicFont(dataPath + "Fonts/" + fields[2]);
                         font.Oversampling = 10f;
                         font.Hinting = TextServer.Hinting.None;
-                        if (lang.Length > 3)
+                        if (fields.Length > 3)
                         {
-                            theme.DefaultFontSize = Convert.ToInt32(lang[3]);
+                            theme.DefaultFontSize = Convert.ToInt32(fields[3]);
                         }
                         theme.DefaultFont = font;
                     }
