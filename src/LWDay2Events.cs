@@ -74,9 +74,9 @@ public partial class LWDay2Events : Node2D
 		{
 			yield return null;
 		}
-		Entity Kanako = Entity.Create(Entity.IDs.Kanako, new Vector2(-249, -115), direction: Entity.Direction.East);
+		Entity kanako = Entity.Create(Entity.IDs.Kanako, new Vector2(-249, -115), direction: Entity.Direction.East);
 		Entity chujin = Entity.Create(Entity.IDs.Chujin, new Vector2(-305, -115), direction: Entity.Direction.West);
-		yield return CameraController.Pan(Kanako.GlobalPosition + Vector2.Left * 40, 0.65f, true, 400);
+		yield return CameraController.Pan(kanako.GlobalPosition + Vector2.Left * 40, 0.65f, true, 400);
 		Player.entity.GlobalPosition = new Vector2(11, -60);
 		// Effectively removes the camera limits so the pans below are not clamped by the room
 		// bounds.
@@ -84,7 +84,7 @@ public partial class LWDay2Events : Node2D
 		Player.entity.LookAt(Entity.Direction.North, false);
 		yield return TextSystem.Routine("Day2MorningEvent_2");
 		Coroutine coroutine = Coroutine.Start(CameraController.Pan(new Vector2(Player.entity.GlobalPosition.X, CameraController.instance.GlobalPosition.Y + 30), 0.65f, true, 600));
-		Kanako.DoAutoMove([new Vector2(Kanako.GlobalPosition.X, -104), new Vector2(Player.entity.GlobalPosition.X, -104)], 1);
+		kanako.DoAutoMove([new Vector2(kanako.GlobalPosition.X, -104), new Vector2(Player.entity.GlobalPosition.X, -104)], 1);
 		yield return Coroutine.Wait(50);
 		chujin.collider.Disabled = true;
 		chujin.DoAutoAlign(new Vector2(-320, -125), 0.5f, Entity.Animations.Walk, Entity.Animations.Idle, Entity.AlignDir.Horizontal, Entity.Direction.None);
@@ -96,21 +96,21 @@ public partial class LWDay2Events : Node2D
 		yield return Coroutine.Wait(50);
 		Audio.PlaySound("snd_doorclose_ch1.wav");
 		chujin.QueueFree();
-		while (Kanako.moving != null)
+		while (kanako.moving != null)
 		{
 			yield return null;
 		}
-		Kanako.LookAt(Entity.Direction.South);
-		Kanako.Emoticon(Entity.Emoticons.Exclaim);
+		kanako.LookAt(Entity.Direction.South);
+		kanako.Emoticon(Entity.Emoticons.Exclaim);
 		// Waits for both the emoticon to vanish and the camera pan started earlier to finish,
 		// whichever ends last.
-		while (IsInstanceValid(Kanako.emoticonObj) || !coroutine.done)
+		while (IsInstanceValid(kanako.emoticonObj) || !coroutine.done)
 		{
 			yield return null;
 		}
 		yield return TextSystem.Routine("Day2MorningEvent_3");
 		Player.entity.DoAutoMove(Player.entity.GlobalPosition + Vector2.Down * 100, 0.35f);
-		Kanako.DoAutoMove(Kanako.GlobalPosition + Vector2.Down * 100, 0.35f);
+		kanako.DoAutoMove(kanako.GlobalPosition + Vector2.Down * 100, 0.35f);
 		Audio.ChangeMusic(null, 3);
 		CameraController.instance.follow = null;
 		yield return CameraController.WaitTransition(Main.colorBlack, 120, 100);
@@ -158,22 +158,22 @@ public partial class LWDay2Events : Node2D
 		Audio.music.StreamPaused = true;
 		// Timers here add Main.deltaTime each frame, so every wait is measured in the same units
 		// as deltaTime, not in seconds.
-		float f = 0;
-		while (f < 120)
+		float elapsed = 0;
+		while (elapsed < 120)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		TextSystem.GetText("SchoolEventDay2-4");
 		while (TextSystem.instance.Visible)
 		{
 			yield return null;
 		}
-		f = 0;
-		while (f < 100)
+		elapsed = 0;
+		while (elapsed < 100)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		Audio.music.StreamPaused = false;
 		TextSystem.GetText("SchoolEventDay2-5");
@@ -182,11 +182,11 @@ public partial class LWDay2Events : Node2D
 			yield return null;
 		}
 		Audio.music.StreamPaused = true;
-		f = 0;
-		while (f < 120)
+		elapsed = 0;
+		while (elapsed < 120)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		TextSystem.GetText("SchoolEventDay2-6");
 		while (TextSystem.instance.Visible)
@@ -212,11 +212,11 @@ public partial class LWDay2Events : Node2D
 			yield return null;
 		}
 		instance.entities[1].anim.Play("Note");
-		f = 0;
-		while (f < 45)
+		elapsed = 0;
+		while (elapsed < 45)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		instance.entities[1].anim.Play("NoteToss");
 		Sprite2D crumple = new Sprite2D()
@@ -229,27 +229,27 @@ public partial class LWDay2Events : Node2D
 		Vector2 pointA = instance.entities[1].GlobalPosition + new Vector2(-15, -20);
 		Vector2 pointC = Player.entity.GlobalPosition + Vector2.Up * 16;
 		// The control point sits 30 px above the midpoint of the throw, so the note arcs upward.
-		// At f/t = 0.5 a quadratic curve reaches halfway to that lift, 15 px above the straight
-		// line.
+		// At elapsed/duration = 0.5 a quadratic curve reaches halfway to that lift, 15 px above the
+		// straight line.
 		Vector2 pointB = pointA.Lerp(pointC, 0.5f) + Vector2.Up * 30;
-		f = 0;
+		elapsed = 0;
 		// The flight takes 60 deltaTime units. The sprite turns 1 degree per unit, 60 degrees in
 		// all.
-		float t = 60;
-		while (f < t)
+		float duration = 60;
+		while (elapsed < duration)
 		{
-			crumple.GlobalPosition = Common.Beizier(pointA, pointB, pointC, f / t);
+			crumple.GlobalPosition = Common.Beizier(pointA, pointB, pointC, elapsed / duration);
 			crumple.RotationDegrees -= Main.deltaTime;
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		crumple.QueueFree();
 		Audio.PlaySound("snd_item_ch1.wav");
-		f = 0;
-		while (f < 30)
+		elapsed = 0;
+		while (elapsed < 30)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		crumple = null;
 		TextSystem.GetText("SchoolEventDay2-8");
@@ -273,19 +273,19 @@ public partial class LWDay2Events : Node2D
 				Audio.PlaySound("snd_bell_ch1.wav");
 				Player.entity.Shake(10);
 				Player.entity.anim.Play(Player.entity.animMod == Entity.AnimMods.Hat ? "ThumbsUpBackHat" : "ThumbsUpBack");
-				f = 0;
-				while (f < 30)
+				elapsed = 0;
+				while (elapsed < 30)
 				{
 					yield return null;
-					f += Main.deltaTime;
+					elapsed += Main.deltaTime;
 				}
 			}
 		}
-		f = 0;
-		while (f < 100)
+		elapsed = 0;
+		while (elapsed < 100)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		Player.entity.direction = Entity.Direction.North;
 		instance.entities[1].LookAt(Vector2.Up, true);
@@ -301,11 +301,11 @@ public partial class LWDay2Events : Node2D
 		}
 		Audio.ChangeMusic(null, 3);
 		CameraController.Transition(Main.colorBlack, 120, 10);
-		f = 0;
-		while (f < 80)
+		elapsed = 0;
+		while (elapsed < 80)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		TextSystem.GetText("SchoolEventDay2-10");
 		while (TextSystem.instance.Visible || !CameraController.transitionRoutine.done)
@@ -348,11 +348,11 @@ public partial class LWDay2Events : Node2D
 			yield return null;
 		}
 		Player.instance.followers[0].LookAt(Vector2.Right);
-		f = 0;
-		while (f < 30)
+		elapsed = 0;
+		while (elapsed < 30)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		TextSystem.GetText("SchoolEventDay2-12");
 		while (TextSystem.instance.Visible)
@@ -365,18 +365,18 @@ public partial class LWDay2Events : Node2D
 			yield return null;
 		}
 		coroutine = Coroutine.Start(LWDay1Events.DoorSound());
-		f = 0;
-		while (f < 30)
+		elapsed = 0;
+		while (elapsed < 30)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		instance.entities[2].QueueFree();
-		f = 0;
-		while (f < 30)
+		elapsed = 0;
+		while (elapsed < 30)
 		{
 			yield return null;
-			f += Main.deltaTime;
+			elapsed += Main.deltaTime;
 		}
 		Player.instance.followers[0].DoAutoMove(Player.entity.GlobalPosition + Vector2.Right * 30, 0.5f);
 		while (Player.instance.followers[0].moving != null)
@@ -399,18 +399,18 @@ public partial class LWDay2Events : Node2D
 	{
 		// Adds a layer so that the "Foreground" layer looked up below exists.
 		Room.current.tileMap.AddLayer(-1);
-		TileMap t = Room.current.tileMap;
-		t.SetLayerName(t.GetLayersCount() - 1, "Foreground");
-		int id = Enumerable.Range(0, t.GetLayersCount()).First(l => t.GetLayerName(l) == "Foreground");
+		TileMap tileMap = Room.current.tileMap;
+		tileMap.SetLayerName(tileMap.GetLayersCount() - 1, "Foreground");
+		int layer = Enumerable.Range(0, tileMap.GetLayersCount()).First(l => tileMap.GetLayerName(l) == "Foreground");
 		Vector2I tileP = new Vector2I(8, 0);
 		for (int i = 0; i <= 2; i++)
 		{
 			// For i = 0 to 2, this fills rows -1 to 1 of column 8 with atlas rows -5, -6 and -7 of
 			// column 5.
-			t.SetCell(id, new Vector2I(tileP.X, (tileP.Y - 1) + i), 0, new Vector2I(5, (3 - i) + 0 - 8));
+			tileMap.SetCell(layer, new Vector2I(tileP.X, (tileP.Y - 1) + i), 0, new Vector2I(5, (3 - i) + 0 - 8));
 		}
-		t.SetCell(id, new Vector2I(tileP.X, tileP.Y - 4), 0, new Vector2I(5, (3 - 3) + 0 - 8));
+		tileMap.SetCell(layer, new Vector2I(tileP.X, tileP.Y - 4), 0, new Vector2I(5, (3 - 3) + 0 - 8));
 		// This overwrites the row-1 cell set by the loop with atlas tile (6, 4).
-		t.SetCell(id, new Vector2I(tileP.X, tileP.Y + 1), 0, new Vector2I(6, 4));
+		tileMap.SetCell(layer, new Vector2I(tileP.X, tileP.Y + 1), 0, new Vector2I(6, 4));
 	}
 }
