@@ -269,9 +269,9 @@ public partial class LWDay2Events : Node2D
 				SaveFile.AddFlag(SaveFile.Flags.NightTime);
 				// Reloading the room resets the party, so positions are saved and restored to keep
 				// the scene continuous under the black screen.
-				Vector2[] poss = Party.GetPositions();
+				Vector2[] positions = Party.GetPositions();
 				Room.LoadRoom(Room.IDs.WildEastMain, true);
-				Party.SetPosition(poss);
+				Party.SetPosition(positions);
 
 				yield return TextSystem.Routine("Day2MinesDate_1P3_2");
 				Room.current.DoMusic(-1);
