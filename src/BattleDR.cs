@@ -82,7 +82,7 @@ public partial class BattleDR : Node2D
 					// end of the file.
 					if (blurbs[j] == '@' + battleData.enemies[i].ResourceName)
 					{
-						List<string> blurbsP = [];
+						List<string> blockLines = [];
 						for (int k = j + 1; k < blurbs.Length; k++)
 						{
 							if (blurbs[k].Length < 3)
@@ -91,10 +91,10 @@ public partial class BattleDR : Node2D
 							}
 							else
 							{
-								blurbsP.Add(blurbs[k]);
+								blockLines.Add(blurbs[k]);
 							}
 						}
-						blurbText.Add(id, [.. blurbsP]);
+						blurbText.Add(id, [.. blockLines]);
 					}
 				}
 			}
@@ -361,8 +361,8 @@ public partial class BattleDR : Node2D
 			current.caller = caller;
 			caller.anim.ProcessMode = ProcessModeEnum.Always;
 			caller.anim.Play(caller.battleAnim);
-		var tIntro = Coroutine.Start(IntroNoise());
-			while (!tIntro.done)
+		var introRoutine = Coroutine.Start(IntroNoise());
+			while (!introRoutine.done)
 			{
 				yield return null;
 			}
@@ -499,23 +499,23 @@ public partial class BattleDR : Node2D
 			// allBattlers holds the party first, followed by the enemies, in the same order as
 			// positions. Both lists must be filled in that order for positions[x] to match battler
 			// x.
-			for (int x = 0, g = 0; x < current.allBattlers.Count; x++)
+			for (int x = 0, enemyIndex = 0; x < current.allBattlers.Count; x++)
 			{
 				Vector2 dest;
 				if (current.allBattlers[x].enemy)
 				{
 					// Enemies mirror the party's layout table across the X axis. The row is picked
-					// by enemy count, and g counts only enemies, so it indexes within that row. A
-					// lone enemy sits 20 units lower, and a pair is shifted up by 16. The vertical
-					// step reuses defendTP (16).
-					dest = new Vector2(-partyPos[current.enemies.Count - 1][g].X, partyPos[current.enemies.Count - 1][g].Y) + Vector2.Down * (current.enemies.Count == 1 ? -20 : defendTP) + current.allBattlers[x].positionOffset;
+					// by enemy count, and enemyIndex counts only enemies, so it indexes within that
+					// row. A lone enemy sits 20 units lower, and a pair is shifted up by 16. The
+					// vertical step reuses defendTP (16).
+					dest = new Vector2(-partyPos[current.enemies.Count - 1][enemyIndex].X, partyPos[current.enemies.Count - 1][enemyIndex].Y) + Vector2.Down * (current.enemies.Count == 1 ? -20 : defendTP) + current.allBattlers[x].positionOffset;
 					if (enemies.Length == 2)
 					{
 						dest += Vector2.Up * 16;
 					}
 					dest += startOffset.Value;
 					current.allBattlers[x].startPos = dest;
-					g++;
+					enemyIndex++;
 
 				}
 				else
@@ -708,8 +708,8 @@ public partial class BattleDR : Node2D
 				DWMenu.instance.battlePortrait.Play(portraits[0]);
 				if (!TextSystem.bleepPlayer.Playing)
 				{
-					float test = 1f;
-					TextSystem.AssignBleep(portraits[0], ref test);
+					float volume = 1f;
+					TextSystem.AssignBleep(portraits[0], ref volume);
 					TextSystem.bleepPlayer.Play();
 				}
 			}
