@@ -141,13 +141,13 @@ public partial class BattleDR : Node2D
             return 0;
         if (id == -1)
         {
-            int summ = 0;
+            int total = 0;
             for (int i = 0; i < enemies.Count; i++)
             {
-                summ += enemies[i].spare;
+                total += enemies[i].spare;
             }
             // Integer average: spares of 50 and 75 give 62.
-            return summ / enemies.Count;
+            return total / enemies.Count;
         }
         return enemies[id].spare;
     }
@@ -162,19 +162,19 @@ public partial class BattleDR : Node2D
             initialGroup = initialGroup.OrderBy(x => (int)x).ToArray();
             if (initialGroup.Length > 1)
             {
-                foreach (var item in Texts.battleMes.Keys)
+                foreach (var group in Texts.battleMes.Keys)
                 {
-                    if (Common.Compare(item, initialGroup))
+                    if (Common.Compare(group, initialGroup))
                     {
-                        var all = Texts.battleMes[item];
+                        var groupMessages = Texts.battleMes[group];
                         // The first group message keeps no needGroup so it can serve as the
                         // opening text. Later ones only show while the exact group is still
                         // present.
-                        for (int i = 1; i < all.Length; i++)
+                        for (int i = 1; i < groupMessages.Length; i++)
                         {
-                            all[i].needGroup = initialGroup;
+                            groupMessages[i].needGroup = initialGroup;
                         }
-                        messages.AddRange(all);
+                        messages.AddRange(groupMessages);
                         break;
                     }
                 }
@@ -183,18 +183,18 @@ public partial class BattleDR : Node2D
                 messages.Add(new Texts.BattleMes() { text = Texts.GetEnemyMes(104) });
             for (int i = 0; i < initialGroup.Length; i++)
             {
-                if (Texts.enemyMes.TryGetValue(initialGroup[i], out Texts.BattleMes[] toReplace))
+                if (Texts.enemyMes.TryGetValue(initialGroup[i], out Texts.BattleMes[] enemyMessages))
                 {
-                    var ls = new List<Texts.BattleMes>(toReplace);
+                    var ownMessages = new List<Texts.BattleMes>(enemyMessages);
                     // In a group, each enemy's own first entry is its solo opening line. It is
                     // dropped so the group opening stays at index 0.
                     if (initialGroup.Length > 1)
-                        ls.RemoveAt(0);
-                    for (int j = 0; j < ls.Count; j++)
+                        ownMessages.RemoveAt(0);
+                    for (int j = 0; j < ownMessages.Count; j++)
                     {
-                        ls[j].idToCheck = initialGroup[i];
+                        ownMessages[j].idToCheck = initialGroup[i];
                     }
-                    messages.AddRange(ls);
+                    messages.AddRange(ownMessages);
                 }
             }
             // If nothing matched, generic messages are added so that lastMes 0 always exists.
@@ -397,9 +397,9 @@ public partial class BattleDR : Node2D
     /// Without clamp the selection wraps, so going left from 0 reaches maxOption-1. With clamp it
     /// stops at the ends.
     /// </summary>
-    void ChangeOption(int d, bool clamp = false)
+    void ChangeOption(int step, bool clamp = false)
     {
-        option += d;
+        option += step;
         if (clamp)
         {
             if (option < 0)
@@ -438,13 +438,13 @@ public partial class BattleDR : Node2D
                 {
                     var spr = new Sprite2D() { Texture = part.sprite.Texture };
                     spr.Scale = part.sprite.Scale;
-                    // nodePos is true when the HUD has no Portrait node, and that moves the
+                    // noPortrait is true when the HUD has no Portrait node, and that moves the
                     // sprite's child index up by one.
-                    var nodePos = (DWMenu.instance.partyHUDs[target.internalID].GetNodeOrNull<Control>("Portrait")) == null;
+                    var noPortrait = (DWMenu.instance.partyHUDs[target.internalID].GetNodeOrNull<Control>("Portrait")) == null;
                     spr.GlobalPosition = part.sprite.GlobalPosition;
                     part.QueueFree();
                     DWMenu.instance.GetParent().AddChild(spr);
-                    Main.SetChildIndex(spr, DWMenu.instance.GetIndex() + 1 - (nodePos ? 0 : 1));
+                    Main.SetChildIndex(spr, DWMenu.instance.GetIndex() + 1 - (noPortrait ? 0 : 1));
                     spr.TopLevel = true;
                     spr.Material = (ShaderMaterial)DWMenu.playerPortraitExtra.Duplicate();
                     ((ShaderMaterial)spr.Material).SetShaderParameter("difference", healColor);
@@ -473,17 +473,17 @@ public partial class BattleDR : Node2D
         // Each posID raises the number by 16 px so that hits from different attackers do not
         // overlap.
         Vector2 hitPos = target.entity.GlobalPosition + Vector2.Up * 16 * attacker.posID + Vector2.Left * Main.RandomRange(-16, 3);
-        int mod = attacker.atkMod == null ? 0 : attacker.atkMod[1];
-        int def = target.defMod == null ? 0 : target.defMod[1];
+        int atkBonus = attacker.atkMod == null ? 0 : attacker.atkMod[1];
+        int defBonus = target.defMod == null ? 0 : target.defMod[1];
         overrideDamage ??= attacker.ATK;
-        int defToUse = target.DEF + def;
+        int defToUse = target.DEF + defBonus;
         if (attacker.HasPierce() || tags?.Contains(pierceTag) == true)
             defToUse = 0;
         // Raw damage is (ATK or the override, plus the attack modifier) times the multiplier times
         // a random factor of 1 ± damageRand, rounded, minus defence, then clamped to 0..999. With
         // ATK 10, modifier 2, multiplier 1, a roll of 0 and DEF 3, that gives 9. Pierce sets
         // defence to 0.
-        int trueDamage = Mathf.Clamp(Mathf.RoundToInt(((float)overrideDamage + mod) * multiplier * (1 + Main.RandomRange(-damageRand, damageRand))) - defToUse, 0, 999); //Calculate the true damage with a random roll
+        int trueDamage = Mathf.Clamp(Mathf.RoundToInt(((float)overrideDamage + atkBonus) * multiplier * (1 + Main.RandomRange(-damageRand, damageRand))) - defToUse, 0, 999); //Calculate the true damage with a random roll
         Color col = Main.colorWhite;
         string text = "";
 
@@ -581,17 +581,17 @@ public partial class BattleDR : Node2D
     static public Control ShowFloatingText(string text, Vector2 pos, Color? color = default)
     {
         color ??= Main.colorWhite;
-        var obj = GD.Load<PackedScene>("res://Objects/UI/DamageNumberDR.tscn").Instantiate<Control>();
-        obj.GetChild<RichTextLabel>(0).Text = text;
-        obj.Modulate = color.Value;
+        var label = GD.Load<PackedScene>("res://Objects/UI/DamageNumberDR.tscn").Instantiate<Control>();
+        label.GetChild<RichTextLabel>(0).Text = text;
+        label.Modulate = color.Value;
         if (current != null)
-            current.AddChild(obj);
+            current.AddChild(label);
         else if (Room.current != null)
-            Room.current.AddChild(obj);
+            Room.current.AddChild(label);
         else
-            Main.instance.AddChild(obj);
-        obj.GlobalPosition = pos;
-        return obj;
+            Main.instance.AddChild(label);
+        label.GlobalPosition = pos;
+        return label;
     }
 
     void CursorVisibility(bool up, bool down)
@@ -858,7 +858,7 @@ public partial class BattleDR : Node2D
             DWMenu.instance.battleDesc.Text = "[color=gray]" + Texts.items[chosen].shortDesc;
     }
 
-    void UpdateMenu(int mod = 0)
+    void UpdateMenu(int mode = 0)
     {
         bool descActive = extended.Contains(state);
         // Any ratio of 1 or more shows all the text. PlayerTurn resets it to 0 only the first
@@ -887,20 +887,20 @@ public partial class BattleDR : Node2D
                 firstMes = true;
                 break;
             case State.SelectTarget:
-                if (mod == 0 || mod == 2)
+                if (mode == 0 || mode == 2)
                 {
-                    // A mod of 2 lists the party instead of the enemies. Any other non-zero mod
+                    // A mode of 2 lists the party instead of the enemies. Any other non-zero mode
                     // keeps the current text and only moves the cursor.
-                    maxOption = mod == 2 ? party.Count : enemies.Count;
+                    maxOption = mode == 2 ? party.Count : enemies.Count;
                     soul.Visible = true;
                     string text = "\t\t";
-                    string text2 = "";
+                    string barsText = "";
                     for (int i = 0; i < maxOption; i++)
                     {
-                        if (mod == 2)
+                        if (mode == 2)
                         {
                             text += party[i].name;
-                            text2 += GetTextBar(party[i].HPPercent()) + "[color=black].\t\t\n";
+                            barsText += GetTextBar(party[i].HPPercent()) + "[color=black].\t\t\n";
                         }
                         else
                         {
@@ -910,15 +910,15 @@ public partial class BattleDR : Node2D
                             text += enemies[i].name;
                             if (canSpare)
                                 text += colorTagEnd;
-                            text2 += GetTextBar(enemies[i].HPPercent()) + "\t\t";
+                            barsText += GetTextBar(enemies[i].HPPercent()) + "\t\t";
                             if (!enemies[i].noMercy)
-                                text2 += GetTextBar(enemies[i].spare / 100f, Main.colorYellow) + " [color=gray]" + enemies[i].spare + "%[/color]\n";
+                                barsText += GetTextBar(enemies[i].spare / 100f, Main.colorYellow) + " [color=gray]" + enemies[i].spare + "%[/color]\n";
                             else
-                                text2 += "[img]res://Sprites/Menus/Menu Sprites/NoMercy.tres[/img]\n";
+                                barsText += "[img]res://Sprites/Menus/Menu Sprites/NoMercy.tres[/img]\n";
                         }
                         text += "\n\t\t";
                     }
-                    DWMenu.instance.battleText2.Text = text2;
+                    DWMenu.instance.battleText2.Text = barsText;
                     DWMenu.instance.battleText2.VisibleCharacters = -1;
                     DWMenu.instance.battleText.Text = text;
                 }
@@ -931,7 +931,7 @@ public partial class BattleDR : Node2D
                 break;
             case State.SelectSkill:
             case State.SelectAct:
-                if (mod == 0)
+                if (mode == 0)
                 {
                     var options = new List<int>(GetPossibleActs(-1));
                     if (state == State.SelectAct)
@@ -958,18 +958,18 @@ public partial class BattleDR : Node2D
                     string text = "";
                     for (int i = 0; i < enemies.Count; i++)
                     {
-                        var enem = enemies[i];
-                        if (enem.partySpecificAct?.Count > 0 && enem.partySpecificAct.TryGetValue((Party.IDs)allBattlers[currentActor].internalID, out var result))
+                        var enemy = enemies[i];
+                        if (enemy.partySpecificAct?.Count > 0 && enemy.partySpecificAct.TryGetValue((Party.IDs)allBattlers[currentActor].internalID, out var result))
                         {
                             text += "* " + Texts.skills[result].name + "\n";
                         }
-                        else if (enem.partyAction == null || enem.partyAction.Count == 0 || enem.partyAction[0] == -1 || enem.acts[enem.partyAction[0]] == Acts.IDs.DefaultAct)
+                        else if (enemy.partyAction == null || enemy.partyAction.Count == 0 || enemy.partyAction[0] == -1 || enemy.acts[enemy.partyAction[0]] == Acts.IDs.DefaultAct)
                         {
                             text += "* " + Texts.skills[Acts.IDs.DefaultAct].name + "\n";
                         }
                         else
                         {
-                            text += "* " + Texts.skills[enemies[i].acts[enem.partyAction[0]]].name + "\n";
+                            text += "* " + Texts.skills[enemies[i].acts[enemy.partyAction[0]]].name + "\n";
                         }
                     }
                     DWMenu.instance.battleDesc.Text = "[color=gray]" + text;
