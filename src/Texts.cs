@@ -237,13 +237,13 @@ public class Texts
     /// </summary>
     public static TextBlock[] GetDiagClone(in string key)
     {
-        List<TextBlock> newBlock=new();
-        TextBlock[] mes = FindDiag(key);
-        for (int i = 0; i < mes.Length; i++)
+        List<TextBlock> clones=new();
+        TextBlock[] blocks = FindDiag(key);
+        for (int i = 0; i < blocks.Length; i++)
         {
-            newBlock.Add((TextBlock)mes[i].Clone());
+            clones.Add((TextBlock)blocks[i].Clone());
         }
-        return newBlock.ToArray();
+        return clones.ToArray();
     }
     /// <summary>
     /// A copy of the key's first block whose text is cut at each '|' into tags, so a caller can
@@ -251,9 +251,9 @@ public class Texts
     /// </summary>
     public static TextBlock GetTextClone(string key)
     {
-        TextBlock a = (TextBlock)FindDiag(key)[0].Clone();
-        a.tags = a.text?.Split('|') ?? [];
-        return a;
+        TextBlock block = (TextBlock)FindDiag(key)[0].Clone();
+        block.tags = block.text?.Split('|') ?? [];
+        return block;
     }
     /// <summary>
     /// Indexes into Main.keys, named as the intro's mock battle menu reads them.
@@ -564,42 +564,42 @@ public class Texts
         // Each line is "RoomId;Name", and ids that do not parse are skipped. A line whose id
         // parses but has no ';' throws, a name containing ';' keeps only the part before it, and a
         // repeated id throws on Add.
-        string[] stuff = FileAccess.Open(textFolder + "RoomNames.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
-        foreach (var item in stuff)
+        string[] lines = FileAccess.Open(textFolder + "RoomNames.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
+        foreach (var line in lines)
         {
-            string[] thing=item.Split(';');
-            if(Enum.TryParse<Room.IDs>(thing[0], true, out Room.IDs id))
+            string[] parts=line.Split(';');
+            if(Enum.TryParse<Room.IDs>(parts[0], true, out Room.IDs id))
             {
-                roomNames.Add(id, thing[1]);
+                roomNames.Add(id, parts[1]);
             }
         }
     }
     static void LoadTitles()
     {
-        string[] stuff = FileAccess.Open(textFolder+"Titles.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
+        string[] lines = FileAccess.Open(textFolder+"Titles.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
         // One slot per line, so titles[i] is line i. A line without ':' leaves a null slot; others
         // split at the first ':' into two parts: "Hero:Of the dawn: one" gives "Hero" and "Of the
         // dawn: one".
-        titles=new string[stuff.Length][];
+        titles=new string[lines.Length][];
         for (int i = 0; i < titles.Length; i++)
         {
-            string[] title= stuff[i].Split(':',2);
+            string[] title= lines[i].Split(':',2);
             if(title.Length >= 2){titles[i]=title;}
         }
 
     }
     static void LoadItems()
     {
-        string[] stuff = FileAccess.Open(textFolder + "Items.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
-        for (int y = 0; y < stuff.Length; y++)
+        string[] lines = FileAccess.Open(textFolder + "Items.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
+        for (int y = 0; y < lines.Length; y++)
         {
-            string item=stuff[y];
-            if (item.Length > 0 && item[0] == '@')
+            string line=lines[y];
+            if (line.Length > 0 && line[0] == '@')
             {
-                item=item.Remove(0, 1);
+                line=line.Remove(0, 1);
                 // Enum.TryParse ignores case here and also accepts a number, so "@12" maps to the
                 // item whose value is 12.
-                if (Enum.TryParse<Items.IDs>(item, true, out Items.IDs id))
+                if (Enum.TryParse<Items.IDs>(line, true, out Items.IDs id))
                 {
                     // Items missing from the static table get a blank ItemText, so they exist with
                     // text only and default stats.
@@ -607,58 +607,58 @@ public class Texts
                     {
                         items.Add(id, new ItemText());
                     }
-                    for (int i = y+1; i < stuff.Length; i++)
+                    for (int i = y+1; i < lines.Length; i++)
                     {
-                        string tempCom = stuff[i];
+                        string entry = lines[i];
                         // A line shorter than two characters, such as a blank one, ends the item's
                         // block.
-                        if(tempCom.Length<2){break;}
+                        if(entry.Length<2){break;}
                         // Lines starting with '|' are the payload read by the party and partyalt
                         // keys, not keys themselves.
-                        if (tempCom[0] == '|')
+                        if (entry[0] == '|')
                         {
                             continue;
                         }
                         {
                             // Splits at the first ':' only, so values may contain colons. Only a
-                            // matched key reads stat[1], so a known key written without ':'
+                            // matched key reads pair[1], so a known key written without ':'
                             // throws, while unknown keys are ignored.
-                            string[] stat = tempCom.Split(':',2);
-                            switch (stat[0].ToLower())
+                            string[] pair = entry.Split(':',2);
+                            switch (pair[0].ToLower())
                             {
                                 case "name":
                                     {
-                                        items[id].name = stat[1].Replace("\\n", "\n");
+                                        items[id].name = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "shopdesc":
                                     {
-                                        items[id].shopDesc = stat[1].Replace("\\n", "\n");
+                                        items[id].shopDesc = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "shopname":
                                     {
-                                        items[id].shopName = stat[1].Replace("\\n", "\n");
+                                        items[id].shopName = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "descriptiondw":
                                     {
-                                        items[id].descriptionDW = stat[1].Replace("\\n", "\n");
+                                        items[id].descriptionDW = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "shortdesc":
                                     {
-                                        items[id].shortDesc = stat[1].Replace("\\n", "\n");
+                                        items[id].shortDesc = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "lwequip":
                                     {
-                                        items[id].lwEquip = stat[1].Replace("\\n", "\n");
+                                        items[id].lwEquip = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "equipeffect":
                                     {
-                                        items[id].equipEffect = stat[1].Replace("\\n", "\n");
+                                        items[id].equipEffect = pair[1].Replace("\\n", "\n");
                                         break;
                                     }
                                 case "party":
@@ -672,7 +672,7 @@ public class Texts
                                         items[id].partyDiag = new string[6][];
                                         for (int k = 0; k < 6; k++)
                                         {
-                                            items[id].partyDiag[k] = stuff[i+1+k].Split('|');
+                                            items[id].partyDiag[k] = lines[i+1+k].Split('|');
                                         }
                                         break;
                                     }
@@ -681,7 +681,7 @@ public class Texts
                                         items[id].partyDiagAlt = new string[6][];
                                         for (int k = 0; k < 6; k++)
                                         {
-                                            items[id].partyDiagAlt[k] = stuff[i+1+k].Split('|');
+                                            items[id].partyDiagAlt[k] = lines[i+1+k].Split('|');
                                         }
                                         break;
                                     }
@@ -694,14 +694,14 @@ public class Texts
     }
     static void LoadActs()
     {
-        string[] stuff = FileAccess.Open(textFolder + "Acts.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
-        for (int y = 0; y < stuff.Length; y++)
+        string[] lines = FileAccess.Open(textFolder + "Acts.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
+        for (int y = 0; y < lines.Length; y++)
         {
-            string act=stuff[y];
-            if (act.Length > 0 && act[0] == '@')
+            string line=lines[y];
+            if (line.Length > 0 && line[0] == '@')
             {
-                act=act.Remove(0, 1);
-                if (Enum.TryParse<Acts.IDs>(act, true, out Acts.IDs id))
+                line=line.Remove(0, 1);
+                if (Enum.TryParse<Acts.IDs>(line, true, out Acts.IDs id))
                 {
                     // Acts without an entry in the static table get default rules, such as zero
                     // TP.
@@ -709,31 +709,31 @@ public class Texts
                     {
                         skills.Add(id, new SkillData());
                     }
-                    for (int i = y + 1; i < stuff.Length; i++)
+                    for (int i = y + 1; i < lines.Length; i++)
                     {
-                        string tempCom = stuff[i];
+                        string entry = lines[i];
                         // Same block format as Items.txt, but without the '|' skip, so every line
                         // up to a short one is read as a key.
-                        if (tempCom.Length < 2) { break; }
+                        if (entry.Length < 2) { break; }
                         {
-                        string[] stat = tempCom.Split(':',2);
-                        switch (stat[0].ToLower())
+                        string[] pair = entry.Split(':',2);
+                        switch (pair[0].ToLower())
                         {
                             case "name":
                                 {
                                     // The name keeps "\n" escapes as written; only desc and
                                     // menudesc are unescaped.
-                                    skills[id].name = stat[1];
+                                    skills[id].name = pair[1];
                                     break;
                                 }
                             case "desc":
                                 {
-                                    skills[id].desc = stat[1].Replace("\\n", "\n");
+                                    skills[id].desc = pair[1].Replace("\\n", "\n");
                                     break;
                                 }
                             case "menudesc":
                                 {
-                                    skills[id].menuDesc = stat[1].Replace("\\n", "\n");
+                                    skills[id].menuDesc = pair[1].Replace("\\n", "\n");
                                     break;
                                 }
                         }}
@@ -752,38 +752,38 @@ public class Texts
         checks.Clear();
         prisonDesc.Clear();
         enemyNames.Clear();
-        string[] stuff = FileAccess.Open(textFolder + "Enemies.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
-        for (int y = 0; y < stuff.Length; y++)
+        string[] lines = FileAccess.Open(textFolder + "Enemies.txt", FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
+        for (int y = 0; y < lines.Length; y++)
         {
-            string act=stuff[y];
+            string line=lines[y];
             //check names
-            if (act.Length > 0 && act[0] == '@')
+            if (line.Length > 0 && line[0] == '@')
             {
-                act=act.Remove(0, 1);
-                if (Enum.TryParse<Entity.IDs>(act, true, out Entity.IDs id))
+                line=line.Remove(0, 1);
+                if (Enum.TryParse<Entity.IDs>(line, true, out Entity.IDs id))
                 {
-                    for (int i = y + 1; i < stuff.Length; i++)
+                    for (int i = y + 1; i < lines.Length; i++)
                     {
-                        string[] stat = stuff[i].Split(':',2);
+                        string[] pair = lines[i].Split(':',2);
                         // A block ends at the first line without a ':'.
-                        if(stat.Length<2 || !BattleDR.enemyData.ContainsKey(id)){break; }
-                        switch (stat[0].ToLower())
+                        if(pair.Length<2 || !BattleDR.enemyData.ContainsKey(id)){break; }
+                        switch (pair[0].ToLower())
                         {
                             case "name":
                                 {
-                                    enemyNames.Add(id, stat[1]);
+                                    enemyNames.Add(id, pair[1]);
                                     break;
                                 }
                             case "check":
                                 {
                                     // Pages are separated by ';': "It is cold.;It bites." gives
                                     // two strings.
-                                    checks.Add(id, stat[1].Replace("\\n", "\n").Split(';'));
+                                    checks.Add(id, pair[1].Replace("\\n", "\n").Split(';'));
                                     break;
                                 }
                             case "prison":
                                 {
-                                    prisonDesc.Add(id, stat[1].Replace("\\n", "\n").Split(';'));
+                                    prisonDesc.Add(id, pair[1].Replace("\\n", "\n").Split(';'));
                                     break;
                                 }
                         }
@@ -797,11 +797,11 @@ public class Texts
         // Cleared first so a reload does not hit duplicate keys; the same id twice in one file
         // still throws on Add.
         dialList.Clear();
-        string[] stuff = FileAccess.Open(textFolder + filename, FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
-        for (int y = 0; y < stuff.Length; y++)
+        string[] lines = FileAccess.Open(textFolder + filename, FileAccess.ModeFlags.Read).GetAsText(true).Split('\n');
+        for (int y = 0; y < lines.Length; y++)
         {
-            string act=stuff[y];
-            if (act.Length > 0 && act[0] == '@')
+            string line=lines[y];
+            if (line.Length > 0 && line[0] == '@')
             {
                 T1 id;
                 try
@@ -809,36 +809,36 @@ public class Texts
                     // Enum.Parse throws for a name not in T1, and the catch then skips that
                     // header. Its block lines are then met by the outer loop, which ignores them
                     // because they do not start with '@'.
-                    id = (T1)Enum.Parse(typeof(T1), act.Remove(0, 1), true);
+                    id = (T1)Enum.Parse(typeof(T1), line.Remove(0, 1), true);
                 }catch
                 {
                     continue;
                 }
                 Letters letter = new();
-                for (int i = y + 1; i < stuff.Length; i++)
+                for (int i = y + 1; i < lines.Length; i++)
                 {
-                    string[] stat = stuff[i].Split(':',2);
+                    string[] pair = lines[i].Split(':',2);
                     // A line without ':' ends the letter.
-                    if (stat.Length < 2) { break; }
-                    switch (stat[0].ToLower())
+                    if (pair.Length < 2) { break; }
+                    switch (pair[0].ToLower())
                     {
                         case "name":
                             {
-                                letter.name = stat[1];
+                                letter.name = pair[1];
                                 break;
                             }
                         case "text":
                             {
                                 // padding goes before the text; posters pass posterLine, so their
                                 // text starts seven lines down.
-                                letter.text = padding+stat[1].Replace("\\n", "\n");
+                                letter.text = padding+pair[1].Replace("\\n", "\n");
                                 break;
                             }
                         case "needflag":
                             {
                                 // An unknown flag name leaves the field at None instead of
                                 // failing.
-                                if (Enum.TryParse<SaveFile.Flags>(stat[1], true, out SaveFile.Flags flag))
+                                if (Enum.TryParse<SaveFile.Flags>(pair[1], true, out SaveFile.Flags flag))
                                 {
                                     letter.needFlag = flag;
                                 }
@@ -846,7 +846,7 @@ public class Texts
                             }
                         case "missflag":
                             {
-                                if (Enum.TryParse<SaveFile.Flags>(stat[1], true, out SaveFile.Flags flag))
+                                if (Enum.TryParse<SaveFile.Flags>(pair[1], true, out SaveFile.Flags flag))
                                 {
                                     letter.missFlag = flag;
                                 }
@@ -854,7 +854,7 @@ public class Texts
                             }
                         case "deadflag":
                             {
-                                if (Enum.TryParse<SaveFile.Flags>(stat[1], true, out SaveFile.Flags flag))
+                                if (Enum.TryParse<SaveFile.Flags>(pair[1], true, out SaveFile.Flags flag))
                                 {
                                     letter.deadFlag = flag;
                                 }
@@ -862,7 +862,7 @@ public class Texts
                             }
                         case "captureflag":
                             {
-                                if (Enum.TryParse<SaveFile.Flags>(stat[1], true, out SaveFile.Flags flag))
+                                if (Enum.TryParse<SaveFile.Flags>(pair[1], true, out SaveFile.Flags flag))
                                 {
                                     letter.captureFlag = flag;
                                 }
@@ -874,13 +874,13 @@ public class Texts
                                 // Color(1, 0.5, 0) with alpha 1. Because the split uses ',',
                                 // decimals must be written with '.', and Convert.ToSingle parses
                                 // with the current culture.
-                                var args=stat[1].Split(',');
+                                var args=pair[1].Split(',');
                                 letter.backColor=new Color(Convert.ToSingle(args[0]), Convert.ToSingle(args[1]), Convert.ToSingle(args[2]));
                                 break;
                             }
                         case "sound":
                             {
-                                letter.sound=Audio.LoadSound(stat[1]);
+                                letter.sound=Audio.LoadSound(pair[1]);
                                 break;
                             }
                     }
