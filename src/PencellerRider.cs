@@ -10,7 +10,7 @@ public partial class PencellerRider : SupportBulletBase
     private IBullet bullet;
     private readonly StringName grazing = "Graze";
     private float speed, wait;
-    private Vector2 target;
+    private Vector2 heading;
     private const float max = 200;
     private int zindex;
     private bool sounded;
@@ -61,13 +61,13 @@ public partial class PencellerRider : SupportBulletBase
             sounded = false;
             return;
         }
-        entity.Position += target * speed * Main.deltaTime;
+        entity.Position += heading * speed * Main.deltaTime;
     }
 
     private void GetTarget()
     {    
         // Unit direction toward the left edge at a random height within ±0.75 of boardSize.Y.
-        target = entity.Position.DirectionTo(new Vector2(-max, (float)GD.RandRange(-BattleDR.current.activeBoard.boardSize.Y,BattleDR.current.activeBoard.boardSize.Y)*0.75f));
+        heading = entity.Position.DirectionTo(new Vector2(-max, (float)GD.RandRange(-BattleDR.current.activeBoard.boardSize.Y,BattleDR.current.activeBoard.boardSize.Y)*0.75f));
         // Lets each new pass be grazed again.
         bullet.grazed = false;
     }
