@@ -8,7 +8,7 @@ public partial class RingoWave : MoveAhead
         base._EnterTree();
         OnShot += Shot;
     }
-    public void Shot(Node node, Node node2)
+    public void Shot(Node hitBy, Node thisBullet)
 	{
 		// Parts 1 to 3 stay visible only while HP is at least their index; HP 2 shows two.
 		for (int i = 1; i <= 3; i++)
