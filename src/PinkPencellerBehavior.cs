@@ -54,16 +54,16 @@ public partial class PinkPencellerBehavior : SupportBulletBase
 			if (moving == null || moving.done)
 			{
 				time += Main.deltaTime * 2;
-				float order = Common.SinOverVar(time, 1, 70);
-				arm.RotationDegrees = order * maxAngle;
+				float swing = Common.SinOverVar(time, 1, 70);
+				arm.RotationDegrees = swing * maxAngle;
 
 				// dir flips only past ±0.9, so graze is re-armed once per swing, not on every
 				// frame near the peak.
-				if (!dir && order > 0.9f)
+				if (!dir && swing > 0.9f)
 				{
 					dir = true;
 					laser.grazed = false;
-				} else if (dir && order < -0.9f)
+				} else if (dir && swing < -0.9f)
 				{
 					dir = false;
 					laser.grazed = false;
