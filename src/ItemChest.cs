@@ -7,7 +7,7 @@ public partial class ItemChest : StaticBody2D, Interacteable
     /// <summary>
     /// Indexed by (int)invType, so this order must match the order of Items.Type values.
     /// </summary>
-    private static readonly string[] invers = new string[]
+    private static readonly string[] inventoryNames = new string[]
     {
         Texts.common[41], //Normal
 		Texts.common[34], //Key
@@ -61,7 +61,7 @@ public partial class ItemChest : StaticBody2D, Interacteable
             {
                 if (invType != Items.Type.Money)
                 {
-                    TextSystem.SingleText(new Texts.TextBlock[] { new Texts.TextBlock { text = Texts.common[2].Replace("@BREAK@", "\n").Replace("@@", invers[(int)invType]) } });
+                    TextSystem.SingleText(new Texts.TextBlock[] { new Texts.TextBlock { text = Texts.common[2].Replace("@BREAK@", "\n").Replace("@@", inventoryNames[(int)invType]) } });
                     for (int i = 0; i < qtd; i++)
                     {
                         // Fullness is rechecked per unit, so with qtd 3 and two free slots only
