@@ -16,17 +16,17 @@ public partial class PuzzleGate : StaticBody2D, IPuzzle
 	[Export] private AudioStream activeSound;
 	[Export] public Node2D[] failsafePoint;
 	public bool active {get; set;}
-	private IPuzzle[] linkedp;
+	private IPuzzle[] linkedPuzzles;
 	public bool overrideState;
 
 	public override void _EnterTree()
 	{
-		linkedp = new IPuzzle[linked.Length];
+		linkedPuzzles = new IPuzzle[linked.Length];
 		for (int i = 0; i < linked.Length; i++)
 		{
 			// The cast throws InvalidCastException when a linked node does not implement IPuzzle,
 			// so every entry must be a puzzle element.
-			linkedp[i] = (IPuzzle)linked[i];
+			linkedPuzzles[i] = (IPuzzle)linked[i];
 		}
 
 		if (flags?.Count > 0 && SaveFile.HasFlags(flags))
@@ -42,9 +42,9 @@ public partial class PuzzleGate : StaticBody2D, IPuzzle
 	public void Active(bool doEffects = true)
 	{
 		active = true;
-		foreach (Sprite2D i in sprite)
+		foreach (Sprite2D gateSprite in sprite)
 		{
-			i.Texture = tex?.Length > 1 ? tex[1] : null;
+			gateSprite.Texture = tex?.Length > 1 ? tex[1] : null;
 		}
 
 		// The collider is disabled deferred, since changing it directly during a physics callback
@@ -114,9 +114,9 @@ public partial class PuzzleGate : StaticBody2D, IPuzzle
 
 	private bool CheckLinked()
 	{
-		for (int i = 0; i < linkedp.Length; i++)
+		for (int i = 0; i < linkedPuzzles.Length; i++)
 		{
-			if (linkedp[i] == null || !linkedp[i].active)
+			if (linkedPuzzles[i] == null || !linkedPuzzles[i].active)
 			{
 				return false;
 			}
