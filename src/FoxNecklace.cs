@@ -37,22 +37,22 @@ public partial class FoxNecklace : Node2D
         necklace = GetNode<Node2D>(necklaceObj);
         sprite = necklace.GetChild<AnimatedSprite2D>(1);
         bcd = delay;
-        Node a = GetNode(chainHolder);
+        Node holder = GetNode(chainHolder);
         // chain holds chainLength*2 nodes, so chainHolder needs at least 12 children: the first
         // six hang from one anchor and the next six from the other.
         for (int i = 0; i < chain.Length; i++)
         {
-            chain[i] = a.GetChild<Node2D>(i);
+            chain[i] = holder.GetChild<Node2D>(i);
         }
         // Anchors are converted to global once, so later movement of this node does not carry
         // them.
         chainPoint1 = ToGlobal(chainPoint1);
         chainPoint2 = ToGlobal(chainPoint2);
-        a = GetNode(pointHolder);
-        points = new Node2D[a.GetChildCount()];
+        holder = GetNode(pointHolder);
+        points = new Node2D[holder.GetChildCount()];
         for (int i = 0; i < points.Length; i++)
         {
-            points[i] = a.GetChild<Node2D>(i);
+            points[i] = holder.GetChild<Node2D>(i);
         }
         UpdatePos();
     }
@@ -92,7 +92,7 @@ public partial class FoxNecklace : Node2D
         if (Main.RandomRange(0, 3) == 0 || flipCD <= 0)
         {
             necklaceData.type = necklaceData.type == IBullet.Type.Normal ? IBullet.Type.Blue : IBullet.Type.Normal;
-            ((CanvasItem)necklace).Modulate = necklaceData.type == IBullet.Type.Blue ? Main.colorCyan : Main.colorWhite;
+            necklace.Modulate = necklaceData.type == IBullet.Type.Blue ? Main.colorCyan : Main.colorWhite;
             Audio.PlaySound("snd_victor.wav");
             flipCD = 2;
         }
