@@ -14,13 +14,13 @@ public partial class BearingJump : Node2D
 	Color glow = new Color(2.5f, 2.5f, 2.5f);
 
 	Entity entity;
-	Vector2 sp, bp;
+	Vector2 startPos, boardPos;
 
 	int state = 0;
 	float cd = 0, wait = 0;
 
-	bool bul = false, hard = false;
-	Vector2[] pos = null, bspd = {
+	bool landed = false, hard = false;
+	Vector2[] pos = null, debrisSpeeds = {
 		new Vector2(0.7f, 1.7f),
 		new Vector2(-0.7f, 1.7f),
 		new Vector2(0.7f, -0.7f),
@@ -36,9 +36,9 @@ public partial class BearingJump : Node2D
 	{
 		entity = BattleDR.current.enemies[0].entity;
 		entity.Modulate = Main.colorWhite;
-		sp = entity.GlobalPosition;
+		startPos = entity.GlobalPosition;
 		entity.doTrail = true;
-		bp = BattleDR.current.activeBoard.GlobalPosition;
+		boardPos = BattleDR.current.activeBoard.GlobalPosition;
 		entity.Reparent(this, true);
 		// The entity moves to collision layer bit 2 for this attack, and _ExitTree puts it back on
 		// bit 0.
@@ -86,12 +86,12 @@ public partial class BearingJump : Node2D
 				{
 					pos = new Vector2[] {
 						entity.GlobalPosition,
-						new Vector2(BattleDR.current.soul.GlobalPosition.X, bp.Y - 55),
+						new Vector2(BattleDR.current.soul.GlobalPosition.X, boardPos.Y - 55),
 						Vector2.Zero
 					};
 					// The control point sits halfway across and 80 above the board centre, higher
 					// than the landing point at 55, so the jump arcs over.
-					pos[2] = new Vector2(Mathf.Lerp(pos[0].X, pos[1].X, 0.5f), bp.Y - 80);
+					pos[2] = new Vector2(Mathf.Lerp(pos[0].X, pos[1].X, 0.5f), boardPos.Y - 80);
 					Audio.PlaySound(jump);
 					entity.anim.Play(jumpAnim);
 				}
@@ -108,7 +108,7 @@ public partial class BearingJump : Node2D
 					// half the board height below its centre.
 					pos = new Vector2[] {
 						entity.GlobalPosition,
-						new Vector2(pos[1].X, bp.Y + BattleDR.current.activeBoard.boardSize.Y / 2f)
+						new Vector2(pos[1].X, boardPos.Y + BattleDR.current.activeBoard.boardSize.Y / 2f)
 					};
 					entity.Shake(waitDelay, 1f);
 					entity.anim.Play(chargeAnim);
@@ -137,27 +137,27 @@ public partial class BearingJump : Node2D
 				}
 				else if (cd < wait)
 				{
-					// The bul flag makes the impact run once per slam; it is cleared when the
+					// The landed flag makes the impact run once per slam; it is cleared when the
 					// cycle restarts.
-					if (!bul)
+					if (!landed)
 					{
 						entity.GlobalPosition = pos[1];
 						Audio.PlaySound(impact);
 						CameraController.Shake(15, 2);
 						entity.Shake(10, 2);
-						bul = true;
+						landed = true;
 						// No debris is spawned once the board timer is 10 or below.
 						if (BattleDR.current.activeBoard.timer > 10)
 						{
-							// Hard mode uses all six bspd directions, normal mode only the first
+							// Hard mode uses all six debrisSpeeds directions, normal mode only the first
 							// four.
 							for (int i = 0; i < (hard ? 6 : 4); i++)
 							{
 								var bul = BattleDR.NewBullet(bullet, entity.GlobalPosition + Vector2.Up * 32, this, false) as MoveAhead;
-								bul.speed = bspd[i] * bulletSpeedMod;
+								bul.speed = debrisSpeeds[i] * bulletSpeedMod;
 								bullets.Add(bul);
 								bul.RotationDegrees = Main.RandomRange(0, 360);
-								if (bspd[i].X > 0)
+								if (debrisSpeeds[i].X > 0)
 								{
 									bul.rotation *= -1f;
 								}
@@ -181,7 +181,7 @@ public partial class BearingJump : Node2D
 				{
 					// Clearing pos makes state 0 plan a fresh jump from the current spot to the
 					// soul, so the attack loops.
-					bul = false;
+					landed = false;
 					cd = 0;
 					state = 0;
 					pos = null;
