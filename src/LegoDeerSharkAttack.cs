@@ -15,7 +15,7 @@ public partial class LegoDeerSharkAttack : Node
 	private Vector2 start;
 	private Vector2 target;
 
-	private int z;
+	private int savedZIndex;
 
 	private CollisionShape2D hitbox;
 	private IBullet bullet;
@@ -37,7 +37,7 @@ public partial class LegoDeerSharkAttack : Node
 		// Wait before the first lunge. Later lunges take a random 40–50, and retracts take 30.
 		time = 50;
 
-		z = entity.ZIndex;
+		savedZIndex = entity.ZIndex;
 		entity.Modulate = Main.colorWhite;
 		entity.ZIndex = 1000;
 		entity.anim.Deterministic = false;
@@ -123,7 +123,7 @@ public partial class LegoDeerSharkAttack : Node
 	{
 		entity.Reparent(BattleDR.current, true);
 
-		entity.ZIndex = z;
+		entity.ZIndex = savedZIndex;
 		entity.anim.Deterministic = true;
 		hitbox.SetDeferred(CollisionShape2D.PropertyName.Disabled, true);
 	}
