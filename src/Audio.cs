@@ -66,13 +66,13 @@ public class Audio
     {
         if (music.Playing)
         {
-            Tween t = music.CreateTween();
-            t.TweenProperty(music, volDb, -80, time);
+            Tween fade = music.CreateTween();
+            fade.TweenProperty(music, volDb, -80, time);
 
-            var s = t.ToSignal(t, Tween.SignalName.Finished);
+            var finished = fade.ToSignal(fade, Tween.SignalName.Finished);
             // Polls each frame until the fade-out tween signals it has finished, and only then
             // switches tracks.
-            while (s.GetResult() is null)
+            while (finished.GetResult() is null)
             {
                 yield return null;
             }
