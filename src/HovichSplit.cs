@@ -210,13 +210,13 @@ public partial class HovichSplit : Node2D
 	}
 	private IEnumerator SpinScissor()
 	{
-		var sp = scissor.GlobalPosition;
+		var start = scissor.GlobalPosition;
 		var end = ToGlobal(new Vector2(200, -30));
-		var m = sp.Lerp(end, 0.5f) + Vector2.Up * 150;
+		var apex = start.Lerp(end, 0.5f) + Vector2.Up * 150;
 		// The flight lasts 80 units and turns 2 degrees per unit.
 		for (float i = 0, j = 80; i < j; i += Main.deltaTime)
 		{
-			scissor.GlobalPosition = Common.Beizier(sp, m, end, i / j);
+			scissor.GlobalPosition = Common.Beizier(start, apex, end, i / j);
 			scissor.GlobalRotationDegrees += 2 * Main.deltaTime;
 			yield return null;
 		}
