@@ -101,12 +101,12 @@ public partial class HonvichBehavior : SupportBulletBase
     {
         MoveAhead b = (MoveAhead)BattleDR.NewBullet(prefab, pos);
 
-        RichTextLabel l = b.GetChild<RichTextLabel>(1);
+        RichTextLabel label = b.GetChild<RichTextLabel>(1);
         // Integer RandRange includes both ends, so one of six entries, 171 to 176, is picked.
-        l.Text = Texts.common[GD.RandRange(171, 176)];
+        label.Text = Texts.common[GD.RandRange(171, 176)];
         // Starts invisible; GrowWordBullet scales it up to the given scale over growTime.
         b.Scale = Vector2.Zero;
-        Coroutine.Start(GrowWordBullet(b, l, scale, growTime), b);
+        Coroutine.Start(GrowWordBullet(b, label, scale, growTime), b);
 
         if (!flip)
             b.RotationDegrees += 180;
@@ -127,9 +127,9 @@ public partial class HonvichBehavior : SupportBulletBase
         return b;
     }
 
-    private static IEnumerator GrowWordBullet(Node2D bullet, RichTextLabel l, float size, float growTime)
+    private static IEnumerator GrowWordBullet(Node2D bullet, RichTextLabel label, float size, float growTime)
     {
-        bool first = false;
+        bool sized = false;
         float time = 0;
 
         while (time <= growTime)
@@ -139,16 +139,16 @@ public partial class HonvichBehavior : SupportBulletBase
             
             // Done once, after the first yield, using the label's size for the pivot and hitbox.
             // The hitbox spans the full width and 80% of the height, centred on the label.
-            if (!first)
+            if (!sized)
             {
-                l.PivotOffset = new Vector2(l.Size.X / 2, l.Size.Y / 2);
+                label.PivotOffset = new Vector2(label.Size.X / 2, label.Size.Y / 2);
 
-                CollisionShape2D c = bullet.GetChild(0).GetChild<CollisionShape2D>(0);
-                RectangleShape2D r = new RectangleShape2D();
-                c.Shape = r;
-                c.Position = l.PivotOffset;
-                r.Size = new Vector2(l.Size.X, l.Size.Y * 0.8f);
-                first = true;
+                CollisionShape2D hitbox = bullet.GetChild(0).GetChild<CollisionShape2D>(0);
+                RectangleShape2D rect = new RectangleShape2D();
+                hitbox.Shape = rect;
+                hitbox.Position = label.PivotOffset;
+                rect.Size = new Vector2(label.Size.X, label.Size.Y * 0.8f);
+                sized = true;
             }
 
             time += Main.deltaTime;
