@@ -223,12 +223,12 @@ public partial class CameraController : Camera2D
             int lastCount = 0;
             while (failsafe > 0)
             {
-                float dis = instance.GlobalPosition.DistanceSquaredTo(pos);
-                if (dis <= 1.1F)
+                float distSq = instance.GlobalPosition.DistanceSquaredTo(pos);
+                if (distSq <= 1.1F)
                     break;
                 // Speed scales with squared distance until it reaches 3, so the last pixel slows
                 // down; the direction is snapped to whole units, giving 8-way movement.
-                instance.GlobalPosition += instance.GlobalPosition.DirectionTo(pos).Snapped(Vector2.One) * time * Mathf.Clamp(dis / 3F, 0F, 1F) * Main.deltaTime;
+                instance.GlobalPosition += instance.GlobalPosition.DirectionTo(pos).Snapped(Vector2.One) * time * Mathf.Clamp(distSq / 3F, 0F, 1F) * Main.deltaTime;
 
                 if (last == instance.GlobalPosition)
                     lastCount++;
