@@ -19,12 +19,12 @@ public partial class TosterTurnTable : Node2D
 	private float nthurt;
 
 	private bool start;
-	private float entityPos;
+	private float entityX;
 	private Coroutine busy;
 	public override void _Ready()
 	{
 		entity = BattleDR.current.activeBoard.caller.entity;
-		entityPos = BattleDR.current.activeBoard.GlobalPosition.X + 120;
+		entityX = BattleDR.current.activeBoard.GlobalPosition.X + 120;
 		// Hard mode starts once progress reaches half: the heart switches to shoot mode and the
 		// turn gets 40 more.
 		hard = entity.battleData.GetProgress() >= 0.5f;
@@ -44,7 +44,7 @@ public partial class TosterTurnTable : Node2D
 		// The enemy follows the heart's height only while no clap runs, so it holds still through
 		// charge and fire.
 		if (busy == null || busy.done)
-			entity.GlobalPosition = entity.GlobalPosition.Lerp(new Vector2(entityPos, BattleDR.current.soul.GlobalPosition.Y + 20), Main.deltaTime);
+			entity.GlobalPosition = entity.GlobalPosition.Lerp(new Vector2(entityX, BattleDR.current.soul.GlobalPosition.Y + 20), Main.deltaTime);
 
 		if (!start)
 		{
