@@ -40,9 +40,9 @@ public partial class DarkWorldTransition : Control
             Audio.PlaySound("snd_dtrans_dw_fast.ogg");
         }
 
-        int party = SaveFile.current.activeParty.Count;
+        int partyCount = SaveFile.current.activeParty.Count;
         float playerAnimVal = 0;
-        Vector2[] wobbleOffsets = new Vector2[party];
+        Vector2[] wobbleOffsets = new Vector2[partyCount];
         // Zero marks an offset not yet rolled, so any roll landing exactly on zero is drawn again.
         while (wobbleOffsets.Any(w => w == Vector2.Zero))
         {
@@ -54,7 +54,7 @@ public partial class DarkWorldTransition : Control
         }
         for (; ; )
         {
-            for (int i = 0; i < party; i++)
+            for (int i = 0; i < partyCount; i++)
             {
                 Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition = partyPos[i].Lerp(animPoint + wobbleOffsets[i], playerAnimVal);
             }
@@ -66,7 +66,7 @@ public partial class DarkWorldTransition : Control
         }
 
         // Hidden before the room changes so they stay out of sight until moved to targetPoints.
-        for (int i = 0; i < party; i++)
+        for (int i = 0; i < partyCount; i++)
         {
             Party.party[SaveFile.current.activeParty[i]].oEntity.anim.Play(null, 0);
             Party.party[SaveFile.current.activeParty[i]].oEntity.Visible = false;
@@ -106,7 +106,7 @@ public partial class DarkWorldTransition : Control
         if (wanderer != null)
             wanderer.Visible = true;
 
-        for (int i = 0; i < party; i++)
+        for (int i = 0; i < partyCount; i++)
         {
             Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition = targetPoints[i];
             Party.party[SaveFile.current.activeParty[i]].oEntity.Visible = true;
@@ -235,26 +235,26 @@ public partial class DarkWorldTransition : Control
         }
     }
 
-    static IEnumerator DarkWorldIndividualDoor(Control c)
+    static IEnumerator DarkWorldIndividualDoor(Control door)
     {
         // Outside SchoolCloset each door restarts at 40 by 60, centred; in SchoolCloset its set
         // size is kept.
         if (Room.current.id != Room.IDs.SchoolCloset)
         {
-            c.Size = new Vector2(40f, 60f);
-            c.Position = c.Size / -2f;
+            door.Size = new Vector2(40f, 60f);
+            door.Position = door.Size / -2f;
         }
-        Vector2 start = c.Size;
-        c.Visible = true;
+        Vector2 start = door.Size;
+        door.Visible = true;
         float time = 50f;
         for (float counter = 0f; counter <= time; counter += Main.deltaTime)
         {
             // Grows to ten times its start size over 50 units, centred and turning 10 degrees
             // about its middle: 40 by 60 ends at 400 by 600, position (-200, -300).
-            c.Size = start.Lerp(start * 10f, counter / time);
-            c.Position = c.Size / -2f;
-            c.PivotOffset = c.Position * -1f;
-            c.RotationDegrees = Mathf.Lerp(0f, 10f, counter / time);
+            door.Size = start.Lerp(start * 10f, counter / time);
+            door.Position = door.Size / -2f;
+            door.PivotOffset = door.Position * -1f;
+            door.RotationDegrees = Mathf.Lerp(0f, 10f, counter / time);
             yield return null;
         }
     }
@@ -265,7 +265,7 @@ public partial class DarkWorldTransition : Control
     /// </summary>
     public static IEnumerator ReturnToLW(Color? fadeColor = null, Color? endColor = null)
     {
-        int party = SaveFile.current.activeParty.Count;
+        int partyCount = SaveFile.current.activeParty.Count;
         Party.ChangeCollider(false);
         Audio.ChangeMusic(null, 3f);
         Party.UpdateFollowerEntities();
@@ -277,7 +277,7 @@ public partial class DarkWorldTransition : Control
             int p;
             for (float counter = 0; counter < time; counter += Main.deltaTime)
             {
-                for (p = 0; p < party; p++)
+                for (p = 0; p < partyCount; p++)
                 {
                     Party.party[SaveFile.current.activeParty[p]].oEntity.GlobalPosition = startPos[p].Lerp(CommonEvents.instance.nodes[p].GlobalPosition, counter / time);
                 }
@@ -288,7 +288,7 @@ public partial class DarkWorldTransition : Control
         startPos = Party.GetPositions();
 
         Audio.PlaySound("snd_dtrans_lw.ogg");
-        for (int i = 0; i < party; i++)
+        for (int i = 0; i < partyCount; i++)
         {
             Party.party[SaveFile.current.activeParty[i]].oEntity.anim.Play("Jumped3");
         }
@@ -300,7 +300,7 @@ public partial class DarkWorldTransition : Control
             int p;
             for (float counter = 0f; counter <= toCenter; counter += Main.deltaTime)
             {
-                for (p = 0; p < party; p++)
+                for (p = 0; p < partyCount; p++)
                 {
                     Party.party[SaveFile.current.activeParty[p]].oEntity.GlobalPosition = startPos[p].Lerp(startPos[p] + offset, Mathf.SmoothStep(0f, 1f, counter / toCenter));
                 }
@@ -315,12 +315,12 @@ public partial class DarkWorldTransition : Control
         // Removed only after the light-world room has loaded.
         SaveFile.current.flags.Remove(SaveFile.Flags.IsInDW);
         yield return null;
-        int p2;
-        for (p2 = 0; p2 < party; p2++)
+        int slot;
+        for (slot = 0; slot < partyCount; slot++)
         {
-            Party.party[SaveFile.current.activeParty[p2]].oEntity.animMod = Entity.AnimMods.None;
-            Party.party[SaveFile.current.activeParty[p2]].oEntity.LookAt(Vector2.Down, false, DiagonalMove.DownDir.None);
-            Party.party[SaveFile.current.activeParty[p2]].oEntity.Position = Room.current.eventPointers[p2].GlobalPosition;
+            Party.party[SaveFile.current.activeParty[slot]].oEntity.animMod = Entity.AnimMods.None;
+            Party.party[SaveFile.current.activeParty[slot]].oEntity.LookAt(Vector2.Down, false, DiagonalMove.DownDir.None);
+            Party.party[SaveFile.current.activeParty[slot]].oEntity.Position = Room.current.eventPointers[slot].GlobalPosition;
         }
         {
             float time = 30;
