@@ -75,18 +75,18 @@ public partial class Fountain : Sprite2D
 
 	private static Vector2[] SetPartyPos()
 	{
-		var sa = new System.Collections.Generic.List<Vector2>();
+		var positions = new System.Collections.Generic.List<Vector2>();
 		Party.UpdateFollowerEntities();
 		for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 		{
 			// Members start 100 px below their marks so MoveParty walks them up into place.
 			Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition = instance.partyPos[i].GlobalPosition + Vector2.Down * 100;
 			Party.party[SaveFile.current.activeParty[i]].oEntity.anim.Play(instance.moveFront);
-			sa.Add(Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition);
+			positions.Add(Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition);
 		}
-		return sa.ToArray();
+		return positions.ToArray();
 	}
-	private static IEnumerator MoveParty(Vector2[] pos)
+	private static IEnumerator MoveParty(Vector2[] startPositions)
 	{
 		float time = 0f;
 		float max = 250;
@@ -96,7 +96,7 @@ public partial class Fountain : Sprite2D
 		{
 			for (int i = 0; i < SaveFile.current.activeParty.Count; i++)
 			{
-				Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition = pos[i].Lerp(instance.partyPos[i].GlobalPosition, time / max);
+				Party.party[SaveFile.current.activeParty[i]].oEntity.GlobalPosition = startPositions[i].Lerp(instance.partyPos[i].GlobalPosition, time / max);
 			}
 			yield return null;
 			time += Main.deltaTime;
@@ -186,9 +186,9 @@ public partial class Fountain : Sprite2D
 		{
 			// Clamped because the loop runs one step past max. Without it the Lerp would overshoot
 			// hardModePos.
-			float pos = Mathf.Min(i / max, 1);
-			Player.entity.GlobalPosition = positions[0].Lerp(hardModePos[0].GlobalPosition, pos);
-			kris.GlobalPosition = positions[1].Lerp(hardModePos[1].GlobalPosition, pos);
+			float progress = Mathf.Min(i / max, 1);
+			Player.entity.GlobalPosition = positions[0].Lerp(hardModePos[0].GlobalPosition, progress);
+			kris.GlobalPosition = positions[1].Lerp(hardModePos[1].GlobalPosition, progress);
 			yield return null;
 		}
 		// Play followed by Stop leaves the player frozen on the side-facing pose.
@@ -265,7 +265,7 @@ public partial class Fountain : Sprite2D
 
 		yield return Coroutine.Wait(60);
 
-		var sd = Coroutine.Start(SoulDance());
+		var dance = Coroutine.Start(SoulDance());
 
 		float time = 0;
 		float max = 400;
@@ -298,7 +298,7 @@ public partial class Fountain : Sprite2D
 		DoubleSoulPulse();
 		yield return EndFountainAnim();
 		// SoulDance loops forever, so it has to be stopped here after the ending has played.
-		Coroutine.Stop(sd, true);
+		Coroutine.Stop(dance, true);
 
 		// Only the hard-mode close increments this value.
 		SaveFile.current.values[0]++;
@@ -306,30 +306,30 @@ public partial class Fountain : Sprite2D
 	private void DoubleSoulPulse()
 	{
 		((Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, soul, true)).Scale *= 1.5f;
-		var par2 = (Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, kSoul, true);
-		par2.Scale *= 1.5f;
-		par2.Modulate = Main.colorWhite;
-		par2.RotationDegrees = 180f;
+		var kPulse = (Node2D)Main.Particle("SoulPulseBig", Vector2.Zero, null, kSoul, true);
+		kPulse.Scale *= 1.5f;
+		kPulse.Modulate = Main.colorWhite;
+		kPulse.RotationDegrees = 180f;
 	}
 	private IEnumerator SoulDance()
 	{
 		float danceT = 0f;
-		Vector2 sp = new(0, soul.GlobalPosition.Y);
-		Vector2 dist = Vector2.Right * 10f;
+		Vector2 start = new(0, soul.GlobalPosition.Y);
+		Vector2 radius = Vector2.Right * 10f;
 		while (true)
 		{
 			// soulDanceTime only advances during the 400-long rise in FountainCloseHardMode, so
 			// this weight goes from 0 to 1 and then holds. The centre rises from x = 0 at the
 			// soul's starting height to targetPos.
-			Vector2 dance = sp.Lerp(targetPos, soulDanceTime / 400);
+			Vector2 centre = start.Lerp(targetPos, soulDanceTime / 400);
 			// A 10 px arm rotated by danceT. One soul is placed at +arm and the other at -arm, so
 			// they circle opposite each other 20 px apart.
-			var dance2 = dist.Rotated(Mathf.DegToRad(danceT));
+			var arm = radius.Rotated(Mathf.DegToRad(danceT));
 			// Each frame the souls ease 15% of the way toward their dance points, scaled by
 			// deltaTime, so they trail rather than snap.
 			float spd = Main.deltaTime * 0.15f;
-			soul.GlobalPosition = soul.GlobalPosition.Lerp(dance + dance2, spd);
-			kSoul.GlobalPosition = kSoul.GlobalPosition.Lerp(dance - dance2, spd);
+			soul.GlobalPosition = soul.GlobalPosition.Lerp(centre + arm, spd);
+			kSoul.GlobalPosition = kSoul.GlobalPosition.Lerp(centre - arm, spd);
 			danceT += Main.deltaTime * soulDanceSpeed;
 			yield return null;
 		}
@@ -349,13 +349,13 @@ public partial class Fountain : Sprite2D
 
 		yield return Coroutine.Wait(60);
 
-		Vector2 sp = soul.GlobalPosition;
+		Vector2 start = soul.GlobalPosition;
 
 		float time = 0;
 		float max = 400;
 		while (time < max)
 		{
-			soul.GlobalPosition = sp.Lerp(targetPos, time / max);
+			soul.GlobalPosition = start.Lerp(targetPos, time / max);
 			yield return null;
 			time += Main.deltaTime;
 		}
@@ -381,12 +381,12 @@ public partial class Fountain : Sprite2D
 		Audio.PlaySound("snd_revival.ogg", 1f, 1f);
 		soulAnim.Play("Soul");
 		yield return Coroutine.Wait(100);
-		Color sc = soul.SelfModulate;
-		Color kc = kSoul.SelfModulate;
+		Color soulColor = soul.SelfModulate;
+		Color kSoulColor = kSoul.SelfModulate;
 		for (float i = 0, max = 160; i < max; i += Main.deltaTime)
 		{
-			soul.SelfModulate = sc.Lerp(Main.colorClear, i / max);
-			kSoul.SelfModulate = kc.Lerp(Main.colorClear, i / max);
+			soul.SelfModulate = soulColor.Lerp(Main.colorClear, i / max);
+			kSoul.SelfModulate = kSoulColor.Lerp(Main.colorClear, i / max);
 			yield return null;
 		}
 		// The dark-world flag is cleared before the level gains and the fade out.
