@@ -142,7 +142,7 @@ public partial class BattleUT : Node2D
 	void ChangeOption(int d)
 	{
 		option = (int)Main.Repeat(option + d, maxOption);
-		Audio.PlaySound(Audio.commonSounds[0]);
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		if (state == State.MAIN)
 			UpdateSelectedButton();
 		else
