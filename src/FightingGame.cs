@@ -150,14 +150,14 @@ public partial class FightingGame : Node2D
 		fighters[1].anim.Play();
 		CameraController.Shake(15, 2);
 		Audio.PlaySound("snd_rudebuster_hit.wav");
-		Node b = BattleDR.NewBullet(shockWave, fighters[1].GlobalPosition + new Vector2(-30, 0), this);
-		Timer t = new Timer(){
+		Node wave = BattleDR.NewBullet(shockWave, fighters[1].GlobalPosition + new Vector2(-30, 0), this);
+		Timer timer = new Timer(){
 			Autostart = true,
 			WaitTime = 5,
 			OneShot = true,
 		};
-		b.AddChild(t);
-		t.Timeout += b.QueueFree;
+		wave.AddChild(timer);
+		timer.Timeout += wave.QueueFree;
 		for (float i = 0; i < 15; i += Main.deltaTime)
 			yield return null;
 		fighters[1].anim.Pause();
@@ -225,7 +225,7 @@ public partial class FightingGame : Node2D
 	/// Returns true when the opponent spent this frame blocking or walking, so the caller only
 	/// punches when it returns false.
 	/// </summary>
-	bool EnemyBase(float d)
+	bool EnemyBase(float dist)
 	{
 		// More than two hits in a combo window make the opponent block for 80 ticks.
 		if (combo > 2) blockTime = 80;
@@ -244,7 +244,7 @@ public partial class FightingGame : Node2D
 			Move(fighters[1], Animations.Walk, 0.8f);
 			return true;
 		}
-		if (d > enemyDist)
+		if (dist > enemyDist)
 		{
 			Move(fighters[1], Animations.Walk, -1);
 			// Roughly a 3% roll on every third frame starts a random 30 to 60 tick walk.
@@ -322,14 +322,14 @@ public partial class FightingGame : Node2D
 	{
 		kanako.anim.Play(anims[Animations.Heal]);
 		Audio.PlaySound("snd_spellcast_ch1.wav");
-		var p = Main.Particle("HealBell", new Vector2(0, -50), 1, fighters[0], true);
+		var bell = Main.Particle("HealBell", new Vector2(0, -50), 1, fighters[0], true);
 		for (float i = 0; i < 70; i += Main.deltaTime) yield return null;
 		Audio.PlaySound("snd_power.wav");
 		// Heal is capped at 100 HP.
 		data[0].hp = Mathf.Min(data[0].hp + kanakoHeal, 100);
 		BattleDR.ShowFloatingText(kanakoHeal.ToString(), fighters[0].GlobalPosition, Main.colorGreen);
 		fighters[0].Modulate = Main.colorGreen;
-		while (IsInstanceValid(p)) yield return null;
+		while (IsInstanceValid(bell)) yield return null;
 	}
 	void Move(Entity entity, Animations anim, float spd = 1)
 	{
@@ -343,24 +343,24 @@ public partial class FightingGame : Node2D
 		fighters[0].anim.Play(anims[Animations.Hadouken]);
 		// Outside a memory sequence the projectile is parented to the current room rather than
 		// this node.
-		MoveAhead b = (MoveAhead)BattleDR.NewBullet(axisSphere, fighters[0].GlobalPosition + new Vector2(26, -23), isMemory ? this : (Node2D)Room.current);
-		b.speed = Vector2.Right * 1.3f;
-		var a = b.GetChild<Area2D>(0);
-		a.CollisionLayer = 8;
+		MoveAhead sphere = (MoveAhead)BattleDR.NewBullet(axisSphere, fighters[0].GlobalPosition + new Vector2(26, -23), isMemory ? this : (Node2D)Room.current);
+		sphere.speed = Vector2.Right * 1.3f;
+		var area = sphere.GetChild<Area2D>(0);
+		area.CollisionLayer = 8;
 		// The metadata array is read back as the hit payload by Damage; this projectile uses 8 and
 		// the heal amount as its values.
-		a.SetMeta(hitbox, new int[] { 8, kanakoHeal });
+		area.SetMeta(hitbox, new int[] { 8, kanakoHeal });
 		// Tracked so the AI can react to projectile count and airtime; EnemyHit removes it on
 		// contact.
-		proj.Add(b);
-		Timer t = new Timer(){
+		proj.Add(sphere);
+		Timer timer = new Timer(){
 			WaitTime = 6,
 			Autostart = true,
 			OneShot = true,
 		};
-		b.AddChild(t);
-		t.Timeout += () => proj.Remove(b);
-		t.Timeout += b.QueueFree;
+		sphere.AddChild(timer);
+		timer.Timeout += () => proj.Remove(sphere);
+		timer.Timeout += sphere.QueueFree;
 		for (float i = 0; i < 30; i += Main.deltaTime)
 			yield return null;
 	}
@@ -536,29 +536,29 @@ public partial class FightingGame : Node2D
 	{
 		// Hits that land during a round call or after a knockout are ignored.
 		if (!active || busy?.done == false) return;
-		FigherData d = data[id];
-		if (d.block)
+		FigherData fighter = data[id];
+		if (fighter.block)
 		{
-			d.hp -= hit[0] / 5f;
-			d.stun = hit[1] / 2f;
+			fighter.hp -= hit[0] / 5f;
+			fighter.stun = hit[1] / 2f;
 			Audio.PlaySound("snd_damage.wav", 1, 0.6f);
 		}
 		else
 		{
-			d.hp -= hit[0];
-			d.armorBuildup += hit[0];
+			fighter.hp -= hit[0];
+			fighter.armorBuildup += hit[0];
 			fighters[id].Modulate = Main.colorRed;
 			Audio.PlaySound("snd_damage.wav");
-			if (d.hyperArmor <= 0)
+			if (fighter.hyperArmor <= 0)
 			{
-				Coroutine.Stop(d.move);
-				d.knockback = hit[1];
+				Coroutine.Stop(fighter.move);
+				fighter.knockback = hit[1];
 				fighters[id].anim.Play(anims[Animations.Hurt]);
 				// Too much damage in a short time grants hyper armor, so no combo goes on forever.
-				if (d.armorBuildup >= armorLimit)
+				if (fighter.armorBuildup >= armorLimit)
 				{
-					d.hyperArmor = armorLimit;
-					d.armorTime = 0;
+					fighter.hyperArmor = armorLimit;
+					fighter.armorTime = 0;
 				}
 			}
 		}
@@ -568,7 +568,7 @@ public partial class FightingGame : Node2D
 			combo++;
 			comboTime = 60;
 		}
-		if (d.hp <= 0) busy = Coroutine.Start(KnockOut(id));
+		if (fighter.hp <= 0) busy = Coroutine.Start(KnockOut(id));
 	}
 	private const int armorLimit = 40;
 	/// <summary>
