@@ -4,7 +4,7 @@ using System.Collections.Generic;
 public class Talk
 {
     private static List<StringName> possible = new();
-    private static List<int> mult = new();
+    private static List<int> speakers = new();
     /// <summary>
     /// Picks one line through an ordered chain of checks, and the first match shows its text and
     /// returns. Order is priority: a check placed earlier hides every later one for as long as it
@@ -16,9 +16,9 @@ public class Talk
     {
 
         // Both lists are static and live across calls, so they are emptied first. Without this,
-        // mult would keep the ids from earlier talks and skew the random pick.
+        // speakers would keep the ids from earlier talks and skew the random pick.
         possible.Clear();
-        mult.Clear();
+        speakers.Clear();
         // Party movement is stopped before any branch runs, so every path, including the early
         // returns, starts its text with the party stopped.
         Party.StopMoving(true);
@@ -809,14 +809,14 @@ public class Talk
         {
             if (SaveFile.current.activeParty.Contains(i))
             {
-                mult.Add(i);
+                speakers.Add(i);
             }
         }
-        // The index must fall within 0..mult.Count - 1, so at least one party id from 1 to 5 has
+        // The index must fall within 0..speakers.Count - 1, so at least one party id from 1 to 5 has
         // to be in activeParty when this point is reached. Each present member has the same
-        // weight. With members 1 and 3, for example, mult is [1, 3] and each is picked half the
+        // weight. With members 1 and 3, for example, speakers is [1, 3] and each is picked half the
         // time.
-        switch (mult[Main.RandomRange(0, mult.Count - 1)])
+        switch (speakers[Main.RandomRange(0, speakers.Count - 1)])
         {
             case 1:
                 if (SaveFile.current.flags.Contains(SaveFile.Flags.WeirdStart))
@@ -848,11 +848,11 @@ public class Talk
     /// now" and the line is now marked as seen. Pass activate = false for a plain check that leaves
     /// the save untouched, as is done for story milestones like Day1End or LuncherFought.
     /// </summary>
-    static bool HasFlag(SaveFile.Flags f, bool activate = true)
+    static bool HasFlag(SaveFile.Flags flag, bool activate = true)
     {
-        if (SaveFile.current.flags.Contains(f)) return true;
+        if (SaveFile.current.flags.Contains(flag)) return true;
         if (activate)
-            SaveFile.AddFlag(f);
+            SaveFile.AddFlag(flag);
         return false;
     }
 }
