@@ -428,13 +428,13 @@ public partial class Entity : CharacterBody2D {
 			// A shake value of -200 shakes with no end, because the countdown only runs while
 			// shake is positive.
 			if (shake > 0 || shake == -200) {
-				int val = Mathf.RoundToInt(Main.RandomRange(-shakeIntensity, shakeIntensity));
-				if (val == 0) {
+				int offset = Mathf.RoundToInt(Main.RandomRange(-shakeIntensity, shakeIntensity));
+				if (offset == 0) {
 					// A rounded offset of zero is pushed to -1 or 1, so every shaking frame really
 					// moves the sprite.
-					val = GD.RandRange(0, 1) == 0 ? -1 : 1;
+					offset = GD.RandRange(0, 1) == 0 ? -1 : 1;
 				}
-				sprite.Position = Vector2.Right * val;
+				sprite.Position = Vector2.Right * offset;
 				if (shake > 0) {
 					shake -= Main.deltaTime;
 				}
@@ -538,7 +538,7 @@ public partial class Entity : CharacterBody2D {
 		// With a time of zero the lerp divides by zero, and the loop still ends on the exact
 		// target colour.
 		for(float i = 0; i <= time; i += Main.deltaTime) {
-			Modulate = start.Value.Lerp(target, (float)i / time);
+			Modulate = start.Value.Lerp(target, i / time);
 			yield return null;
 		}
 		Modulate = target;
@@ -637,7 +637,7 @@ public partial class Entity : CharacterBody2D {
 			ForceAnim(str);
 		}
 		for (float a = 0; a <= time; a += Main.deltaTime) {
-			float progress = (float)a / time;
+			float progress = a / time;
 			GlobalPosition = Common.Beizier(pos, mid, pos, progress);
 			yield return null;
 		}
@@ -876,8 +876,8 @@ public partial class Entity : CharacterBody2D {
 			sprite.FlipH = false;
 		}
 	}
-	public void LookAt(Direction pos, bool forceAnimUpdate = false) {
-		switch(pos) {
+	public void LookAt(Direction dir, bool forceAnimUpdate = false) {
+		switch(dir) {
 			case Direction.North:
 				LookAt(Vector2.Up, forceAnimUpdate); break;
 			case Direction.South:
@@ -931,13 +931,13 @@ public partial class Entity : CharacterBody2D {
 		var curAnim = currentAnim;
 		// With tempChange, the animation is swapped now and the previous one is put back after the
 		// wait; atEnd or no tempChange sets it only after the wait.
-		if(!atEnd && (bool)tempChange) {
+		if(!atEnd && tempChange) {
 			currentAnim = anim;
 		}
 		yield return Coroutine.Wait(waitTime);
 		if(atEnd) {
 			currentAnim = anim;
-		} else if((bool)tempChange) {
+		} else if(tempChange) {
 			currentAnim = curAnim;
 		} else {
 			currentAnim = anim;
