@@ -155,7 +155,7 @@ public partial class LWDay1Events : Node2D
 		{
 			Audio.PlaySound("snd_locked_door.wav");
 			// Waits 40 units of Main.deltaTime between the sound and the text.
-			for (float t2 = 0; t2 < 40f; t2 += Main.deltaTime) yield return null;
+			for (float waited = 0; waited < 40f; waited += Main.deltaTime) yield return null;
 			TextSystem.GetText("SchoolLocked");
 			while (TextSystem.instance.Visible) yield return null;
 			SaveFile.AddFlag(SaveFile.Flags.SchoolCheckedLock);
@@ -271,7 +271,7 @@ public partial class LWDay1Events : Node2D
 	IEnumerator CerobaFirstShop()
     {
 		// The pan runs beside the walk and is not awaited, so movement and camera go together.
-		Coroutine co = Coroutine.Start(CameraController.Pan(new Vector2(-40, -90), 0.25f));
+		Coroutine pan = Coroutine.Start(CameraController.Pan(new Vector2(-40, -90), 0.25f));
 		Player.entity.DoAutoAlign(nodes[2].GlobalPosition, 0.7f);
 		Player.entity.moving.dirAtEnd = Entity.Direction.North;
 		for (float t = 0; t < 30; t += Main.deltaTime) yield return null;
@@ -296,8 +296,8 @@ public partial class LWDay1Events : Node2D
 		TextSystem.GetText("CerobaBeforeDinner2");
 		while (TextSystem.instance.Visible) yield return null;
 		SaveFile.AddFlag(SaveFile.Flags.FirstKetsuShopEvent);
-		co = Coroutine.Start(CameraController.Pan(new Vector2(-40, -40), 0.5f));
-		while (!co.done) yield return null;
+		pan = Coroutine.Start(CameraController.Pan(new Vector2(-40, -40), 0.5f));
+		while (!pan.done) yield return null;
 		// The camera follow is handed back to the player after the return pan completes.
 		CameraController.instance.follow = Player.entity;
 		Player.instance.ResetFollowStep();
@@ -352,8 +352,8 @@ public partial class LWDay1Events : Node2D
 
 	IEnumerator KetsuDinner()
     {
-		// Order in en matters: 0 is the player, 1 the follower, 2 and 3 the two family members.
-		Entity[] en = new Entity[] { Player.entity, Player.instance.followers[0], entities[1], entities[2] };
+		// Order in diners matters: 0 is the player, 1 the follower, 2 and 3 the two family members.
+		Entity[] diners = new Entity[] { Player.entity, Player.instance.followers[0], entities[1], entities[2] };
 		entities[1].LookAt(Vector2.Right);
 		TextSystem.GetText("KetsuDinnerDay1-1");
 		while (TextSystem.instance.Visible) yield return null;
@@ -387,9 +387,9 @@ public partial class LWDay1Events : Node2D
 		for (int i = 0; i < 3; i++)
         {
 			Audio.PlaySound("snd_wing_ch1.wav");
-			if (i == 0 && en[i].animMod == Entity.AnimMods.Hat) en[i].anim.Play("SouthSitHat");
-			else en[i].currentAnim = Entity.Animations.Sit;
-			en[i].Shake();
+			if (i == 0 && diners[i].animMod == Entity.AnimMods.Hat) diners[i].anim.Play("SouthSitHat");
+			else diners[i].currentAnim = Entity.Animations.Sit;
+			diners[i].Shake();
 			timer = 0f;
 			while (timer < 30f)
 			{
@@ -404,7 +404,7 @@ public partial class LWDay1Events : Node2D
 			timer += Main.deltaTime;
 		}
 		// Indices 1 to 3 eat; the player at index 0 is left out.
-		for (int i = 1; i < 4; i++) en[i].anim.Play("SitEat");
+		for (int i = 1; i < 4; i++) diners[i].anim.Play("SitEat");
 		timer = 0f;
 		while (timer < 100f)
 		{
@@ -416,7 +416,7 @@ public partial class LWDay1Events : Node2D
 		TextSystem.overridePlayer = false;
 		TextSystem.GetText("KetsuDinnerDay1-2");
 		while (TextSystem.instance.Visible) yield return null;
-		en[1].anim.Play("SitEat");
+		diners[1].anim.Play("SitEat");
 		timer = 0f;
 		while (timer < 100f)
 		{
@@ -426,7 +426,7 @@ public partial class LWDay1Events : Node2D
 		TextSystem.overridePlayer = false;
 		TextSystem.GetText("KetsuDinnerDay1-3");
 		while (TextSystem.instance.Visible) yield return null;
-		for (int i = 1; i < 4; i++) en[i].anim.Play("SitEat");
+		for (int i = 1; i < 4; i++) diners[i].anim.Play("SitEat");
 		timer = 0f;
 		while (timer < 100f)
 		{
@@ -437,8 +437,8 @@ public partial class LWDay1Events : Node2D
 		if (SaveFile.current.lwItems.Contains(Items.IDs.KetsukaneHeirloom))
         {
 			TextSystem.GetText("KetsuDinnerDay1-NecklacePrompt");
-			if (en[0].animMod == Entity.AnimMods.Hat) en[0].anim.Play("SouthSitHat");
-			else en[0].currentAnim = Entity.Animations.Sit;
+			if (diners[0].animMod == Entity.AnimMods.Hat) diners[0].anim.Play("SouthSitHat");
+			else diners[0].currentAnim = Entity.Animations.Sit;
 			while (TextSystem.instance.Visible) yield return null;
 			if (TextSystem.lastPrompt == 0)
 			{
@@ -457,19 +457,19 @@ public partial class LWDay1Events : Node2D
 				timer += Main.deltaTime;
 			}			
 		}
-		en[3].anim.Play("SideSit");
+		diners[3].anim.Play("SideSit");
 		timer = 0f;
 		while (timer < 30f)
 		{
 			yield return null;
 			timer += Main.deltaTime;
 		}
-		en[3].currentAnim = Entity.Animations.Idle;
-		en[3].LookAt(Vector2.Right, true);
-		en[3].Shake();
+		diners[3].currentAnim = Entity.Animations.Idle;
+		diners[3].LookAt(Vector2.Right, true);
+		diners[3].Shake();
 		Audio.PlaySound("snd_wing_ch1.wav");
-		en[1].anim.Play("SitLook");
-		en[2].anim.Play("SideSit");
+		diners[1].anim.Play("SitLook");
+		diners[2].anim.Play("SideSit");
 		timer = 0f;
 		while (timer < 50f)
 		{
@@ -479,17 +479,17 @@ public partial class LWDay1Events : Node2D
 		TextSystem.overridePlayer = false;
 		TextSystem.GetText("KetsuDinnerDay1-4");
 		while (TextSystem.instance.Visible) yield return null;
-		en[3].DoAutoMove(new Vector2[] { nodes[8].GlobalPosition, nodes[9].GlobalPosition }, 1f);
+		diners[3].DoAutoMove(new Vector2[] { nodes[8].GlobalPosition, nodes[9].GlobalPosition }, 1f);
 		timer = 0f;
 		while (timer < 30f)
 		{
 			yield return null;
 			timer += Main.deltaTime;
 		}
-		en[2].Shake();
-		en[2].currentAnim = Entity.Animations.Idle;
+		diners[2].Shake();
+		diners[2].currentAnim = Entity.Animations.Idle;
 		Audio.PlaySound("snd_wing_ch1.wav");
-		en[3].collider.Disabled = true;
+		diners[3].collider.Disabled = true;
 		timer = 0f;
 		while (timer < 30f)
 		{
@@ -498,15 +498,15 @@ public partial class LWDay1Events : Node2D
 		}
 		// Walks straight down to the row of nodes[8] first, then across, so the path stays in
 		// line.
-		en[2].DoAutoMove(new Vector2[] { new Vector2(en[2].GlobalPosition.X, nodes[8].GlobalPosition.Y), nodes[8].GlobalPosition }, 1f);
-		while (en[2].moving != null) yield return null;
+		diners[2].DoAutoMove(new Vector2[] { new Vector2(diners[2].GlobalPosition.X, nodes[8].GlobalPosition.Y), nodes[8].GlobalPosition }, 1f);
+		while (diners[2].moving != null) yield return null;
 		timer = 0f;
 		while (timer < 30f)
 		{
 			yield return null;
 			timer += Main.deltaTime;
 		}
-		en[2].LookAt(Vector2.Right);
+		diners[2].LookAt(Vector2.Right);
 		timer = 0f;
 		while (timer < 30f)
 		{
@@ -516,8 +516,8 @@ public partial class LWDay1Events : Node2D
 		TextSystem.overridePlayer = false;
 		TextSystem.GetText("KetsuDinnerDay1-5");
 		while (TextSystem.instance.Visible) yield return null;
-		en[2].DoAutoMove(nodes[9].GlobalPosition, 1f);
-		while (en[2].moving != null) yield return null;
+		diners[2].DoAutoMove(nodes[9].GlobalPosition, 1f);
+		while (diners[2].moving != null) yield return null;
 		Audio.PlaySound("snd_dooropen_ch1.wav");
 		timer = 0f;
 		while (timer < 40)
@@ -527,8 +527,8 @@ public partial class LWDay1Events : Node2D
         }
 		Audio.PlaySound("snd_doorclose_ch1.wav");
 		// Both leaving family members are freed after the door shuts.
-		en[2].QueueFree();
-		en[3].QueueFree();
+		diners[2].QueueFree();
+		diners[3].QueueFree();
 		timer = 0f;
 		while (timer < 60)
         {
@@ -538,9 +538,9 @@ public partial class LWDay1Events : Node2D
 		// Stands up the player and follower, indices 0 and 1.
 		for (int i = 0; i < 2; i++)
         {
-			en[i].currentAnim = Entity.Animations.Idle;
-			en[i].UpdateAnim(true);
-			en[i].Shake();
+			diners[i].currentAnim = Entity.Animations.Idle;
+			diners[i].UpdateAnim(true);
+			diners[i].Shake();
 			Audio.PlaySound("snd_wing_ch1.wav");
 			timer = 0f;
 			while (timer < 30f)
@@ -1129,22 +1129,22 @@ public partial class LWDay1Events : Node2D
     {
 		// Prices: 10 by default for the flashlight, 9 for the pipe and 8 for the motherboard. The
 		// dialogue key is "Mo" followed by the item id name.
-		int value = 10;
-		string text = "Mo" + id.ToString();
+		int price = 10;
+		string key = "Mo" + id.ToString();
 		switch (id)
         {
 			case Items.IDs.MetalPipe:
 				{
-					value = 9;
+					price = 9;
 					break;
 				}
 			case Items.IDs.Motherboard:
 				{
-					value = 8;
+					price = 8;
 					break;
 				}
         }
-		TextSystem.GetText(text);
+		TextSystem.GetText(key);
 		while (TextSystem.instance.Visible) yield return null;
 		// Prompt 1 cancels; every other choice tries to buy.
 		if (TextSystem.lastPrompt == 1)
@@ -1154,10 +1154,10 @@ public partial class LWDay1Events : Node2D
         {
 			// Gold never drops below zero here, since it is only taken when at least the price is
 			// held.
-			if (SaveFile.current.gold >= value)
+			if (SaveFile.current.gold >= price)
             {
 				Audio.PlaySound("snd_buyitem.wav");
-				SaveFile.current.gold -= value;
+				SaveFile.current.gold -= price;
 				TextSystem.GetText("MoThanks");
 				while (TextSystem.instance.Visible) yield return null;
 				// index picks which shop display node is removed, so it must match the order of
@@ -1203,18 +1203,18 @@ public partial class LWDay1Events : Node2D
 
 	void BulletinBoard()
     {
-		IEnumerator event1;
+		IEnumerator routine;
 		// A player below the last checked position reads the front of the board; otherwise the
 		// back.
 		if (Player.entity.GlobalPosition.Y > Check.lastPos.Y)
 		{
-			event1 = BoardEvent(false);
-			CommonEvents.DoEvent(event1);
+			routine = BoardEvent(false);
+			CommonEvents.DoEvent(routine);
 		}
 		else
 		{
-			event1 = BoardEvent(true);
-			CommonEvents.DoEvent(event1);
+			routine = BoardEvent(true);
+			CommonEvents.DoEvent(routine);
 		}
 	}
 
