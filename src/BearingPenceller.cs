@@ -40,11 +40,11 @@ public partial class BearingPenceller : Node2D
 				// Climb speed is the distance to the jump apex divided by 20, and fall speed the
 				// distance divided by 10, clamped to 1..4 per frame unit. So a creature slows as
 				// it nears the apex and falls faster the farther it drops.
-				float xAble = Mathf.Clamp(Mathf.Abs(pencellers[i].Position.Y - jumpY) / (goingDown[i] ? 10 : 20), minSpd, maxSpd) * Main.deltaTime;
+				float step = Mathf.Clamp(Mathf.Abs(pencellers[i].Position.Y - jumpY) / (goingDown[i] ? 10 : 20), minSpd, maxSpd) * Main.deltaTime;
 				if (!goingDown[i]) //処理
 				{
 					pencellers[i].anim.Play(jumpAnim);
-					pencellers[i].Position += Vector2.Up * xAble; //ジャンプ値をもらって移動させる
+					pencellers[i].Position += Vector2.Up * step; //ジャンプ値をもらって移動させる
 					if (pencellers[i].Position.Y < jumpY)//ジャンプ頂点
 					{
 						Audio.PlaySound(tossSound);
@@ -60,7 +60,7 @@ public partial class BearingPenceller : Node2D
 				}
 				else //下がる
 				{
-					pencellers[i].Position += Vector2.Down * xAble; //ジャンプ値をもらって移動させる
+					pencellers[i].Position += Vector2.Down * step; //ジャンプ値をもらって移動させる
 					if (pencellers[i].Position.Y > startY)
 					{
 						// After landing, a random 0..20 delay staggers each creature's next hop.

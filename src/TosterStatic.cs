@@ -27,7 +27,7 @@ public partial class TosterStatic : Node2D
 	/// A hit lowers the static by 30, floored at 0, only when the hurt timer has run out. Each hit
 	/// restarts the timer at 30 and nudges the body 5 units along hurtDir.
 	/// </summary>
-	private void Hit(Node other, Node other2)
+	private void Hit(Node hitBy, Node thisBullet)
 	{
 		if (nthurt <= 0)
 		{
