@@ -43,27 +43,27 @@ using Godot;
 					toss = true;
 					entity.anim.Play((StringName)"Toss");
 					Audio.PlaySound((StringName)"snd_swing.wav", 1f, 1.1f);
-					var mv = (MoveAhead)BattleDR.NewBullet(bullet, entity.GlobalPosition + new Vector2(-13, -30f));
-					mv.LookAt(BattleDR.current.soul.GlobalPosition);
-					mv.RotationDegrees -= 90f;
-					mv.speed = mv.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
+					var pencil = (MoveAhead)BattleDR.NewBullet(bullet, entity.GlobalPosition + new Vector2(-13, -30f));
+					pencil.LookAt(BattleDR.current.soul.GlobalPosition);
+					pencil.RotationDegrees -= 90f;
+					pencil.speed = pencil.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition);
 					if (!slow)
 					{
 						// Multipliers: fast 2.3, hard 1.5 to 2.2, normal 1 to 1.5, slow stays at
 						// 1.
 						if (fast)
 						{
-							mv.speed *= 2.3f;
+							pencil.speed *= 2.3f;
 						}
 						else
 						{
 							if (hard)
 							{
-								mv.speed *= (float)GD.RandRange(1.5, 2.2);
+								pencil.speed *= (float)GD.RandRange(1.5, 2.2);
 							}
 							else
 							{
-								mv.speed *= (float)GD.RandRange(1, 1.5);
+								pencil.speed *= (float)GD.RandRange(1, 1.5);
 							}
 						}
 					}

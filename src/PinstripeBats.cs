@@ -35,13 +35,13 @@ public partial class PinstripeBats : Node
     private void Shoot()
     {
         Audio.PlaySound(shootSound).Bus = Audio.reverbBus;
-        var bt = (MoveAhead)BattleDR.NewBullet(batPrefab, entity.GlobalPosition + bpos);
+        var bat = (MoveAhead)BattleDR.NewBullet(batPrefab, entity.GlobalPosition + bpos);
         // The aim point swings up to 55 units above and below the soul over time, spreading the
         // bats.
-        bt.speed = bt.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition +
+        bat.speed = bat.GlobalPosition.DirectionTo(BattleDR.current.soul.GlobalPosition +
         55 * Common.SinOverTime(.6f) * Vector2.Up) * .5f;
         // A constant leftward pull bends every bat left whatever its aim.
-        bt.acceleration = Vector2.Left * .05f;
+        bat.acceleration = Vector2.Left * .05f;
         // The next bat comes after 27 to 45 units of Main.deltaTime.
         cd = GD.RandRange(27, 45);
     }
