@@ -48,7 +48,7 @@ public partial class AttackActionCommand : Sprite2D
     {
         linked.entity.anim.Play();
         bool miss = !active || bar.Position.X >= 35 || bar.Position.X <= missX;
-        bool crit = false;
+        bool particlesShown = false;
         // Accuracy falls off linearly with distance from X = -28 and reaches zero 60 units away. X
         // = 2 gives 1 - 30/60 = 0.5, and X = -26 gives 0.967.
         float damageFrac = 1 - Mathf.Clamp(Mathf.Abs(-28 - bar.Position.X), 0, 60) / 60f;
@@ -67,9 +67,9 @@ public partial class AttackActionCommand : Sprite2D
         for (float t = 0; t < AttackActionCommand.dist; t += Main.deltaTime)
         {
             if (!miss) bar.Scale = new Vector2(1, 1).Lerp(new(1.5f, 2), t / 10);
-            // Here the local crit only makes the particle block run once, five units into the
+            // Here particlesShown only makes the particle block run once, five units into the
             // swing.
-            if (t >= 5 && !crit)
+            if (t >= 5 && !particlesShown)
             {
                 if (BattleDR.current.enemies.Count <= 0)
                 {
@@ -81,7 +81,7 @@ public partial class AttackActionCommand : Sprite2D
                     Main.Particle("AttackShine", linked.atkPartOffset, parent: linked.entity);
                     Main.Particle(Party.party[linked.internalID].hitPart, BattleDR.current.enemies[linked.selectedAction[1]].GetCenter(), parent: BattleDR.current.enemies[linked.selectedAction[1]].entity);
                 }
-                crit = true;
+                particlesShown = true;
             }
             bar.SelfModulate = Main.colorWhite.Lerp(miss ? Main.colorClear : damageFrac >= AttackActionCommand.crit ? AttackActionCommand.critical : AttackActionCommand.bright, t / AttackActionCommand.dist);
             yield return null;
