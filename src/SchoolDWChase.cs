@@ -21,27 +21,27 @@ public partial class SchoolDWChase : Node2D
         Vector2 playerStart = Player.entity.GlobalPosition;
         Vector2 kStart = playerStart;
         float dur = 12.5f;
-        Vector2 t;
+        Vector2 landing;
         Common.RayCast ray;
         // Step 20 units left at a time, probing from the last spot and ignoring the player and
         // follower, until a step hits nothing. Each step adds 2.5 to the duration: one clear step
         // gives 15, two give 17.5.
         do
         {
-            t = kStart + Vector2.Left * 20f;
-            ray = Common.DoRaycast(kStart, t, 1u, new Godot.Collections.Array<Rid> { Player.entity.GetRid(), Player.instance.followers[0].GetRid() });
-            kStart = t;
+            landing = kStart + Vector2.Left * 20f;
+            ray = Common.DoRaycast(kStart, landing, 1u, new Godot.Collections.Array<Rid> { Player.entity.GetRid(), Player.instance.followers[0].GetRid() });
+            kStart = landing;
             dur += 2.5f;
         }
         while (ray != null);
-        Vector2 middlePoint = playerStart.Lerp(t, 0.5f) + Vector2.Up * 15f;
+        Vector2 middlePoint = playerStart.Lerp(landing, 0.5f) + Vector2.Up * 15f;
         kStart = Player.instance.followers[0].GlobalPosition;
         for (float i = 0; i <= dur; i += Main.deltaTime)
         {
-            float dt = Mathf.Min(i / dur, 1f);
+            float progress = Mathf.Min(i / dur, 1f);
             // The follower lands one unit above the player's landing spot.
-            Player.instance.followers[0].GlobalPosition = Common.Beizier(kStart, middlePoint, t + Vector2.Up, dt);
-            Player.entity.GlobalPosition = Common.Beizier(playerStart, middlePoint, t, dt);
+            Player.instance.followers[0].GlobalPosition = Common.Beizier(kStart, middlePoint, landing + Vector2.Up, progress);
+            Player.entity.GlobalPosition = Common.Beizier(playerStart, middlePoint, landing, progress);
             yield return null;
         }
         Player.instance.ResetFollowStep();
