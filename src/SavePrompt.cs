@@ -38,10 +38,10 @@ public partial class SavePrompt : NinePatchRect
             PatchMarginRight = 13;
         }
 
-        var array = BattleMemory.UnlockedBosses();
+        var unlockedBosses = BattleMemory.UnlockedBosses();
         // The memory option is only offered in the dark world, when at least one boss is unlocked
         // and noMemory is false.
-        options[2].Visible = array.Length > 0 && !noMemory && SaveFile.HasFlag(SaveFile.Flags.IsInDW);
+        options[2].Visible = unlockedBosses.Length > 0 && !noMemory && SaveFile.HasFlag(SaveFile.Flags.IsInDW);
         
         UpdateCursor(true);
     }
@@ -49,7 +49,7 @@ public partial class SavePrompt : NinePatchRect
 	{
         if (saved)
         {
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 QueueFree();
             }
@@ -90,7 +90,7 @@ public partial class SavePrompt : NinePatchRect
                     return;
                 }
             }
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 switch (current)
                 {
