@@ -144,29 +144,29 @@ public partial class WrenchSpin : Node2D
                         GetTarget();
                         for (int i = 0; i < 3; i++)
                         {
-                            var new_bul = (MoveAhead)BattleDR.NewBullet(bullet, Vector2.Zero, BattleDR.current);
-                            new_bul.ZIndex = 4096;
-                            new_bul.Scale *= .8f;
-                            new_bul.RotationDegrees = Main.RandomRange(0, 360);
-                            float pos;
+                            var screw = (MoveAhead)BattleDR.NewBullet(bullet, Vector2.Zero, BattleDR.current);
+                            screw.ZIndex = 4096;
+                            screw.Scale *= .8f;
+                            screw.RotationDegrees = Main.RandomRange(0, 360);
+                            float spawnX;
 
                             if (i == 0)
                             {
-                                pos = Main.RandomRange(-BattleDR.current.activeBoard.boardSize.X / 2.1f, BattleDR.current.activeBoard.boardSize.X / 2.1f);
+                                spawnX = Main.RandomRange(-BattleDR.current.activeBoard.boardSize.X / 2.1f, BattleDR.current.activeBoard.boardSize.X / 2.1f);
                             }
                             else if (wrench.GlobalPosition < nut.GlobalPosition)
                             {
-                                pos = Main.RandomRange(0, BattleDR.current.activeBoard.boardSize.X / 2.1f);
+                                spawnX = Main.RandomRange(0, BattleDR.current.activeBoard.boardSize.X / 2.1f);
                             }
                             else
                             {
-                                pos = Main.RandomRange(-BattleDR.current.activeBoard.boardSize.X / 2.1f, 0);
+                                spawnX = Main.RandomRange(-BattleDR.current.activeBoard.boardSize.X / 2.1f, 0);
                             }
 
                             // Each later screw spawns 15 higher so the three do not overlap.
-                            new_bul.GlobalPosition = GlobalPosition + new Vector2(pos, -100 - 15 * i);
-                            new_bul.speed *= Main.RandomRange(.9f, 1.1f);
-                            screws.Add(new_bul);
+                            screw.GlobalPosition = GlobalPosition + new Vector2(spawnX, -100 - 15 * i);
+                            screw.speed *= Main.RandomRange(.9f, 1.1f);
+                            screws.Add(screw);
                         }
                     }
                 }
