@@ -10,7 +10,7 @@ public partial class PinstripeDash : Node2D
 	private Entity entity;
 	private float cd = 30;
 	private bool hard, returning, fast;
-	private Vector2 p, target;
+	private Vector2 passStart, target;
 	private Control warning;
 	private float accel;
 	private readonly Vector2 point = new Vector2(230, -50);
@@ -25,7 +25,7 @@ public partial class PinstripeDash : Node2D
 		entity.anim.Play("Dash");
 		entity.doTrail = true;
 		entity.Modulate = Main.colorWhite;
-		p = entity.GlobalPosition;
+		passStart = entity.GlobalPosition;
 		zindex = entity.ZIndex;
 		// Drawn above the board; the old value is restored in _ExitTree.
 		entity.ZIndex = 4096;
@@ -54,21 +54,21 @@ public partial class PinstripeDash : Node2D
 					cd = GD.RandRange(15, 25);
 					if (hard) cd -= GD.RandRange(5, 7);
 
-					var b = (MoveAhead)BattleDR.NewBullet(bulletPrefab, entity.GlobalPosition);
-					b.Modulate = Main.colorClear;
+					var bullet = (MoveAhead)BattleDR.NewBullet(bulletPrefab, entity.GlobalPosition);
+					bullet.Modulate = Main.colorClear;
 					Audio.PlaySound(bulletAppear);
-					Coroutine.Start(BulletBehavior(b), this);
+					Coroutine.Start(BulletBehavior(bullet), this);
 				}
 			}
-			// Direction is taken from the pass start p rather than the current position, so the
+			// Direction is taken from passStart rather than the current position, so the
 			// path stays a straight line while speed builds up.
-			entity.GlobalPosition += p.DirectionTo(GlobalPosition + target) * accel;
+			entity.GlobalPosition += passStart.DirectionTo(GlobalPosition + target) * accel;
 			if (entity.GlobalPosition.X < GlobalPosition.X - point.X)
 			{
 				// The return pass runs along the soul's row, 8 units lower.
 				entity.GlobalPosition = new Vector2(GlobalPosition.X - point.X, ((Node2D)BattleDR.current.soul).GlobalPosition.Y + 8);
-				p = entity.GlobalPosition;
-				target = new Vector2(GlobalPosition.X + point.X, p.Y);
+				passStart = entity.GlobalPosition;
+				target = new Vector2(GlobalPosition.X + point.X, passStart.Y);
 				entity.FlipSprite(true);
 				hitbox.grazed = false;
 				returning = true;
@@ -111,7 +111,7 @@ public partial class PinstripeDash : Node2D
 				accel = 1;
 				entity.FlipSprite(false);
 				entity.GlobalPosition = GlobalPosition + new Vector2(point.X, point.Y);
-				p = entity.GlobalPosition;
+				passStart = entity.GlobalPosition;
 				hitbox.grazed = false;
 				cd = 30;
 				target = new Vector2(-point.X, point.Y);
