@@ -112,14 +112,14 @@ public partial class SchoolDWBridgeChase : Node2D
       SignalAwaiter pull = ToSignal(Player.instance.controlling, Entity.SignalName.AnimSignal);
       Vector2[] pos = Party.GetPositions();
       Player.instance.controlling.anim.Play("SideRunDW");
-      Vector2 tg = pos[1] + Vector2.Right * 25;
+      Vector2 runEnd = pos[1] + Vector2.Right * 25;
       timer = 0;
       float time = 5;
-      // Runs one unit past `time`, so the run ends exactly at tg (ratio 1) before the pull
+      // Runs one unit past `time`, so the run ends exactly at runEnd (ratio 1) before the pull
       // animation.
       while (timer <= time + 1)
       {
-         Player.instance.controlling.GlobalPosition = pos[0].Lerp(tg, timer / time);
+         Player.instance.controlling.GlobalPosition = pos[0].Lerp(runEnd, timer / time);
          yield return null;
          timer += Main.deltaTime;
       }
@@ -190,39 +190,39 @@ public partial class SchoolDWBridgeChase : Node2D
    }
 
    /// <summary>
-   /// Scissors coroutine for bridge piece c: drops a copy of snipperBase from 300 above the piece
+   /// Scissors coroutine for bridge piece `piece`: drops a copy of snipperBase from 300 above the piece
    /// to 300 below over `time` frames. When it crosses the piece's Limit height, the piece is
    /// destroyed once, and the hero ends the game if still west of Limit.
    /// </summary>
-   IEnumerator LowerScissors(int c, float time = 100)
+   IEnumerator LowerScissors(int piece, float time = 100)
    {
-      if (c >= bridgeParts.Length)
+      if (piece >= bridgeParts.Length)
          yield break;
 
       Node2D snipper = (Node2D)snipperBase.Duplicate();
       AddChild(snipper);
-      snipper.GlobalPosition = bridgeParts[c].GlobalPosition + new Vector2(40, -300);
+      snipper.GlobalPosition = bridgeParts[piece].GlobalPosition + new Vector2(40, -300);
       Vector2 start = snipper.GlobalPosition;
       Vector2 endPos = start + new Vector2(0, 600);
       Audio.PlaySound("snd_rudebuster_swing.wav");
 
       bool touch = false;
 
-      for (float i = 0, time2 = time; i <= time2; i += Main.deltaTime)
+      for (float i = 0; i <= time; i += Main.deltaTime)
       {
          // Piece 0 is cut during the cutscene before `started` is set, so only later cuts abort
          // when the chase stops without ending.
-         if (c > 0 && !started && !end)
+         if (piece > 0 && !started && !end)
             yield break;
 
-         snipper.GlobalPosition = start.Lerp(endPos, i / time2);
-         if (!touch && snipper.GlobalPosition.Y > bridgePos[c].Y)
+         snipper.GlobalPosition = start.Lerp(endPos, i / time);
+         if (!touch && snipper.GlobalPosition.Y > bridgePos[piece].Y)
          {
             touch = true;
 
             // Main.inEvent is checked so the opening cut, made while StartEvent still runs, never
             // triggers game over.
-            if (!end && Main.inEvent == null && Player.instance.controlling.GlobalPosition.X < bridgePos[c].X)
+            if (!end && Main.inEvent == null && Player.instance.controlling.GlobalPosition.X < bridgePos[piece].X)
             {
                started = false;
                Audio.ChangeMusic((AudioStream)null, volume: 1, pitch: 1);
@@ -236,22 +236,22 @@ public partial class SchoolDWBridgeChase : Node2D
                Main.inEvent = Coroutine.Start(GameOver.DoGameOver());
                // Other cuts still running are stopped so no further pieces fall during the game
                // over.
-               for (int i2 = 0; i2 < fall.Count; i2++)
+               for (int k = 0; k < fall.Count; k++)
                {
-                  Coroutine.Stop(fall[i2]);
+                  Coroutine.Stop(fall[k]);
                }
                yield break;
             }
 
             if (!end)
             {
-               for (int i2 = 0; i2 < Player.instance.followers.Count; i2++)
+               for (int k = 0; k < Player.instance.followers.Count; k++)
                {
                   // Followers left behind are snapped to the cut edge instead of failing the
                   // chase; only the hero can lose.
-                  if (Player.instance.followers[i2].GlobalPosition.X < bridgePos[c].X)
+                  if (Player.instance.followers[k].GlobalPosition.X < bridgePos[piece].X)
                   {
-                     Player.instance.followers[i2].GlobalPosition = new Vector2(bridgePos[c].X, Player.instance.followers[i2].GlobalPosition.Y);
+                     Player.instance.followers[k].GlobalPosition = new Vector2(bridgePos[piece].X, Player.instance.followers[k].GlobalPosition.Y);
                      Player.instance.ResetFollowStep();
                   }
                }
@@ -264,12 +264,12 @@ public partial class SchoolDWBridgeChase : Node2D
             CameraController.Shake(10);
             Audio.PlaySound("snd_explosion.wav", volume: 0.5f, 1.1f);
 
-            Main.SetActive(bridgeParts[c], false);
+            Main.SetActive(bridgeParts[piece], false);
 
-            var cb = (CpuParticles2D)particles.Duplicate();
-            AddChild(cb);
-            cb.GlobalPosition = bridgeParts[c].GetChild<Node2D>(1).GlobalPosition;
-            cb.Emitting = true;
+            var burst = (CpuParticles2D)particles.Duplicate();
+            AddChild(burst);
+            burst.GlobalPosition = bridgeParts[piece].GetChild<Node2D>(1).GlobalPosition;
+            burst.Emitting = true;
          }
          yield return null;
       }
