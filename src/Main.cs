@@ -98,9 +98,9 @@ public partial class Main : Node
 		if (!firstLoad)
 			BattleDR.ShowFloatingText("999", Vector2.One * 999);
 		CommonEvents.instance ??= new CommonEvents(); //done here bc used as default event
-		var _music = new AudioStreamPlayer {Name = "Music", Bus = "Music"};
-		Audio.music = _music;
-		AddChild(_music);
+		var music = new AudioStreamPlayer {Name = "Music", Bus = "Music"};
+		Audio.music = music;
+		AddChild(music);
 		firstLoad = true;
 		UpdateFPS();
 		ResetVars();
@@ -257,31 +257,31 @@ public partial class Main : Node
 	{
 		// The particle scene is loaded by name from the Particles folder. With no parent given, it
 		// is attached under Main.
-		var par = GD.Load<PackedScene>("res://Objects/Particles/" + name + ".tscn").Instantiate();
+		var particle = GD.Load<PackedScene>("res://Objects/Particles/" + name + ".tscn").Instantiate();
 		if (parent == null)
-			instance.AddChild(par);
+			instance.AddChild(particle);
 		else
-			parent.AddChild(par);
-		if (sort != null && par is Node2D p2d1)
-			p2d1.ZIndex = sort.Value;
-		if (par is CpuParticles2D p2d)
+			parent.AddChild(particle);
+		if (sort != null && particle is Node2D sortable)
+			sortable.ZIndex = sort.Value;
+		if (particle is CpuParticles2D emitter)
 		{
-			p2d.Emitting = true;
+			emitter.Emitting = true;
 			if (localSpace)
-				p2d.Position = pos;
+				emitter.Position = pos;
 			else
-				p2d.GlobalPosition = pos;
+				emitter.GlobalPosition = pos;
 		}
-		else if (par is Node2D p2d2)
+		else if (particle is Node2D node2D)
 		{
 			if (localSpace)
-				p2d2.Position = pos;
+				node2D.Position = pos;
 			else
-				p2d2.GlobalPosition = pos;
+				node2D.GlobalPosition = pos;
 		}
 		// Always mode keeps particles running even when the tree or their parent is paused.
-		par.ProcessMode = ProcessModeEnum.Always;
-		return par;
+		particle.ProcessMode = ProcessModeEnum.Always;
+		return particle;
 	}
 
 
@@ -290,10 +290,10 @@ public partial class Main : Node
 	/// </summary>
 	public static T SpawnPrefab<T>(Vector2 pos, string path) where T : Node2D
 	{
-		var obj = GD.Load<PackedScene>("res://Objects/" + path + ".tscn").Instantiate<T>();
-		instance.AddChild(obj);
-		obj.GlobalPosition = pos;
-		return obj;
+		var spawned = GD.Load<PackedScene>("res://Objects/" + path + ".tscn").Instantiate<T>();
+		instance.AddChild(spawned);
+		spawned.GlobalPosition = pos;
+		return spawned;
 	}
 
 	public static void SetChildIndex(Node node, int index) => node.GetParent().MoveChild(node, index);
