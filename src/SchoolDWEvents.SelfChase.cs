@@ -206,7 +206,7 @@ public partial class SchoolDWEvents : Node2D, IEvent
             entities[1].anim.Play("Execution_Jump", -1, 1, false);
             entities[1].sprite.FlipH = false;
             Audio.PlaySound("snd_wing_ch1.wav").Bus = "Reverb";
-            bool flag = false;
+            bool flashStarted = false;
             // Jump attack
             routineTimer = 0;
             routineTimerMax = 60;
@@ -217,9 +217,9 @@ public partial class SchoolDWEvents : Node2D, IEvent
                 // the hit. It must be put back to 1 once the flash ends, or the whole game stays
                 // slowed.
                 Engine.TimeScale = Mathf.Lerp(1, 0.1f, (routineTimer / routineTimerMax));
-                if (!flag && routineTimer / routineTimerMax > 0.5f)
+                if (!flashStarted && routineTimer / routineTimerMax > 0.5f)
                 {
-                    flag = true;
+                    flashStarted = true;
                     CameraController.Transition(Main.colorWhite, 30);
                 }
                 yield return null;
@@ -307,8 +307,7 @@ public partial class SchoolDWEvents : Node2D, IEvent
             // over the same span.
             while (routineTimer <= routineTimerMax)
             {
-                Vector2 pl = posA.Lerp(posB, routineTimer / routineTimerMax);
-                Player.entity.GlobalPosition = pl;
+                Player.entity.GlobalPosition = posA.Lerp(posB, routineTimer / routineTimerMax);
                 yield return null;
                 routineTimer += Main.deltaTime;
             }
