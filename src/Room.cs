@@ -324,19 +324,19 @@ public partial class Room : Node2D
 		{
 			for (int i = 0; i < SaveFile.current.followers.Count; i++)
 			{
-				Entity a = GD.Load<PackedScene>("res://Objects/Characters/" + SaveFile.current.followers[i] + ".tscn").Instantiate<Entity>();
-				current.AddChild(a);
-				a.GlobalPosition = Player.entity.GlobalPosition + Vector2.Up;
-				if (a.anim.HasAnimation(Player.dwAnimTest) || a.anim.HasAnimation(Player.dwAnimTest2))
+				Entity follower = GD.Load<PackedScene>("res://Objects/Characters/" + SaveFile.current.followers[i] + ".tscn").Instantiate<Entity>();
+				current.AddChild(follower);
+				follower.GlobalPosition = Player.entity.GlobalPosition + Vector2.Up;
+				if (follower.anim.HasAnimation(Player.dwAnimTest) || follower.anim.HasAnimation(Player.dwAnimTest2))
 				{
 					if (SaveFile.current.flags.Contains(SaveFile.Flags.IsInDW))
 					{
-						a.animMod = Entity.AnimMods.DW;
-						a.UpdateAnim(true);
+						follower.animMod = Entity.AnimMods.DW;
+						follower.UpdateAnim(true);
 					}
 				}
 				
-				Party.AddNPCFollower(a);
+				Party.AddNPCFollower(follower);
 			}
 		}
 	}
@@ -371,9 +371,9 @@ public partial class Room : Node2D
 			// should share timing for the switch to be seamless.
 			if (seamlessMusic?.Count > 0 && seamlessMusic.Contains(lastRoom))
 			{
-				float next = Audio.music.GetPlaybackPosition();
+				float position = Audio.music.GetPlaybackPosition();
 				Audio.music.Stream = music[id];
-				Audio.music.Play(next);
+				Audio.music.Play(position);
 			}
 			else
 			{
@@ -409,7 +409,7 @@ public partial class Room : Node2D
 			default:
 				foreach (Entity e in current.entities)
 				{
-					if ((StringName)e.Name == (StringName)name)
+					if (e.Name == (StringName)name)
 					{
 						return e;
 					}
