@@ -21,25 +21,25 @@ public partial class BattleDR : Node2D
 			}
 			if (checkingStats > 0)
 			{
-				List<Battlers> list = ((checkingStats != 1) ? enemies : party);
+				List<Battlers> battlers = ((checkingStats != 1) ? enemies : party);
 				StringBuilder stringBuilder = new StringBuilder();
-				for (int i = 0; i < list.Count; i++)
+				for (int i = 0; i < battlers.Count; i++)
 				{
-					stringBuilder.Append("* " + list[i].name + "   ");
-					bool flag = false;
+					stringBuilder.Append("* " + battlers[i].name + "   ");
+					bool hasModifier = false;
 					// atkMod and defMod hold [turns left, amount]; a null array or zero turns
 					// means no modifier is shown.
-					if (list[i].atkMod?[0] > 0)
+					if (battlers[i].atkMod?[0] > 0)
 					{
-						stringBuilder.Append("[color=#ca3a3aff]" + Texts.common[198].Replace("@VAR@", list[i].atkMod[1].ToString()).Replace("@TURNS@", list[i].atkMod[0].ToString()) + "[/color]   ");
-						flag = true;
+						stringBuilder.Append("[color=#ca3a3aff]" + Texts.common[198].Replace("@VAR@", battlers[i].atkMod[1].ToString()).Replace("@TURNS@", battlers[i].atkMod[0].ToString()) + "[/color]   ");
+						hasModifier = true;
 					}
-					if (list[i].defMod?[0] > 0)
+					if (battlers[i].defMod?[0] > 0)
 					{
-						stringBuilder.Append("[color=#535bd6ff]" + Texts.common[199].Replace("@VAR@", list[i].defMod[1].ToString()).Replace("@TURNS@", list[i].defMod[0].ToString()) + "[/color]   ");
-						flag = true;
+						stringBuilder.Append("[color=#535bd6ff]" + Texts.common[199].Replace("@VAR@", battlers[i].defMod[1].ToString()).Replace("@TURNS@", battlers[i].defMod[0].ToString()) + "[/color]   ");
+						hasModifier = true;
 					}
-					if (!flag)
+					if (!hasModifier)
 					{
 						stringBuilder.Append("[color=#555555]" + Texts.common[197] + "[/color]");
 					}
@@ -173,17 +173,16 @@ public partial class BattleDR : Node2D
 
 	public static string GetTextBar(float amt, Color? color = null, float segments = 15f)
 	{
-		Color valueOrDefault = color ?? new Color(0f, 1f, 0f);
-		string text = valueOrDefault.ToHtml(false);
-		string text2 = "#870900";
+		Color fill = color ?? new Color(0f, 1f, 0f);
+		string fillHex = fill.ToHtml(false);
+		string emptyHex = "#870900";
 		// amt is a 0..1 fraction: 0.4 on 15 segments fills the first 6 segments with the color and
 		// draws the other 9 in dark red.
 		amt *= segments;
 		StringBuilder stringBuilder = new StringBuilder();
 		for (int i = 0; i < segments; i++)
 		{
-			float num = i;
-			stringBuilder.Append("[img color=" + ((num < amt) ? text : text2) + "]res://Sprites/Menus/Menu Sprites/HPBar3.tres[/img]");
+			stringBuilder.Append("[img color=" + ((i < amt) ? fillHex : emptyHex) + "]res://Sprites/Menus/Menu Sprites/HPBar3.tres[/img]");
 		}
 		return stringBuilder.ToString();
 	}
@@ -194,18 +193,18 @@ public partial class BattleDR : Node2D
 		{
 			id = currentActor;
 		}
-		List<int> list = new List<int>();
+		List<int> possible = new List<int>();
 		for (int i = 0; i < party[id].acts.Count; i++)
 		{
 			if (CanUseAct(party[id].acts[i]))
 			{
-				list.Add((int)party[id].acts[i]);
+				possible.Add((int)party[id].acts[i]);
 			}
 		}
 		// Act 64 is offered in a battle memory only while lastActor is empty.
 		if (lastResult == EndState.BattleMemory && lastActor.Count == 0)
 		{
-			list.Add(64);
+			possible.Add(64);
 		}
 		if (party[id].internalID == 0)
 		{
@@ -214,12 +213,12 @@ public partial class BattleDR : Node2D
 			{
 				// The FluffyBand act needs Kanako in the party and the band equipped on party slot
 				// 1.
-				list.Add(5);
+				possible.Add(5);
 			}
 			// -2 entries are dropped for the actor whose internalID is 0.
-			list.RemoveAll((int x) => x == -2);
+			possible.RemoveAll((int x) => x == -2);
 		}
-		return list.ToArray();
+		return possible.ToArray();
 	}
 
 	private bool CanUseAct(Acts.IDs id)
@@ -291,7 +290,7 @@ public partial class BattleDR : Node2D
 		soul.RotationDegrees = 0f;
 		reloadStats = null;
 		state = State.Override;
-		Vector2[] p = new Vector2[party.Count];
+		Vector2[] startPositions = new Vector2[party.Count];
 		// values[13] is counted down once per finished battle and never goes below zero.
 		if (SaveFile.current.values[13] > 0)
 		{
@@ -299,7 +298,7 @@ public partial class BattleDR : Node2D
 		}
 		for (int j = 0; j < party.Count; j++)
 		{
-			p[j] = party[j].entity.GlobalPosition;
+			startPositions[j] = party[j].entity.GlobalPosition;
 			// Downed members are revived to 1 HP so no one leaves the battle at zero.
 			if (party[j].HP <= 0)
 			{
@@ -370,14 +369,14 @@ public partial class BattleDR : Node2D
 		Audio.ChangeMusic(owMusic, 0.5f);
 		started = false;
 		doBG = false;
-		Coroutine c = Coroutine.Start(FinalizeBattle(p));
+		Coroutine c = Coroutine.Start(FinalizeBattle(startPositions));
 		while (!c.done)
 		{
 			yield return null;
 		}
 	}
 
-	public IEnumerator FinalizeBattle(Vector2[] p = null, bool instant = false)
+	public IEnumerator FinalizeBattle(Vector2[] startPositions = null, bool instant = false)
 	{
 		if (action?.done == false)
 		{
@@ -403,12 +402,12 @@ public partial class BattleDR : Node2D
 		}
 		// When called without start positions, the current battle positions are taken so the lerp
 		// back to the map still has a start point.
-		if (p == null)
+		if (startPositions == null)
 		{
-			p = new Vector2[party.Count];
+			startPositions = new Vector2[party.Count];
 			for (int k = 0; k < party.Count; k++)
 			{
-				p[k] = party[k].entity.GlobalPosition;
+				startPositions[k] = party[k].entity.GlobalPosition;
 			}
 		}
 		for (int l = 0; l < party.Count; l++)
@@ -427,7 +426,7 @@ public partial class BattleDR : Node2D
 				for (int j = 0; j < party.Count; j++)
 				{
 					party[j].entity.doTrail = true;
-					party[j].entity.GlobalPosition = p[j].Lerp(party[j].oEntity.GlobalPosition, i / 20f);
+					party[j].entity.GlobalPosition = startPositions[j].Lerp(party[j].oEntity.GlobalPosition, i / 20f);
 				}
 				DWMenu.instance.battleBG.Modulate = DWMenu.instance.battleBG.Modulate.Lerp(Main.colorClear, i / 20f);
 				if (customBG != null)
@@ -552,9 +551,8 @@ public partial class BattleDR : Node2D
 	{
 		if (current != null && IsInstanceValid(current.activeBoard))
 		{
-			bool flag = ignoreActive;
-			Entity entity2 = current?.activeBoard?.caller?.entity;
-			if (flag || entity2 != entity)
+			Entity boardCaller = current?.activeBoard?.caller?.entity;
+			if (ignoreActive || boardCaller != entity)
 			{
 				// Bullets are allowed only once the board has run more than one timer unit and is
 				// in the tree; the board's own caller is excluded unless ignoreActive.
@@ -633,14 +631,14 @@ public partial class BattleDR : Node2D
 
 	public void UpdateSoul(BulletBoards.SoulType mode = BulletBoards.SoulType.Current)
 	{
-		bool flag = SaveFile.HasFlag(SaveFile.Flags.KanakoLeading);
+		bool kanakoLeading = SaveFile.HasFlag(SaveFile.Flags.KanakoLeading);
 		DWMenu.instance.soulOutlineSprite.FlipV = DWMenu.instance.soul.FlipV;
 		if (mode == BulletBoards.SoulType.Current)
 		{
 			mode = defaultSoul;
 		}
 		// The hollow soul texture is used in hard mode unless Kanako is leading.
-		DWMenu.instance.soul.Texture = ((!flag && SaveFile.HasFlag(SaveFile.Flags.HardMode)) ? DWMenu.soulHollowTex : DWMenu.soulTex);
+		DWMenu.instance.soul.Texture = ((!kanakoLeading && SaveFile.HasFlag(SaveFile.Flags.HardMode)) ? DWMenu.soulHollowTex : DWMenu.soulTex);
 		switch (mode)
 		{
 		case BulletBoards.SoulType.Blue:
@@ -650,12 +648,12 @@ public partial class BattleDR : Node2D
 			break;
 		case BulletBoards.SoulType.Yellow:
 			soul.RotationDegrees = 0f;
-			DWMenu.instance.soul.SelfModulate = (flag ? Main.colorWhite : Main.colorYellow);
+			DWMenu.instance.soul.SelfModulate = (kanakoLeading ? Main.colorWhite : Main.colorYellow);
 			DWMenu.instance.soulOverlay.Modulate = Main.colorClear;
 			break;
 		case BulletBoards.SoulType.Shoot:
 			soul.RotationDegrees = -90f;
-			DWMenu.instance.soul.SelfModulate = (flag ? Main.colorWhite : Main.colorYellow);
+			DWMenu.instance.soul.SelfModulate = (kanakoLeading ? Main.colorWhite : Main.colorYellow);
 			DWMenu.instance.soulOverlay.Modulate = Main.colorClear;
 			break;
 		case BulletBoards.SoulType.Dodge:
@@ -686,10 +684,10 @@ public partial class BattleDR : Node2D
 				internalValue++;
 			}
 		}
-		float num = internalValue / 100f;
-		DWMenu.instance.tpBar[1].Scale = new Vector2(1f, num);
+		float fill = internalValue / 100f;
+		DWMenu.instance.tpBar[1].Scale = new Vector2(1f, fill);
 		DWMenu.instance.tpBar[2].Visible = internalValue > 2f;
-		DWMenu.instance.tpBar[2].Position = new Vector2(0f, Mathf.Lerp(98f, -98f, num));
+		DWMenu.instance.tpBar[2].Position = new Vector2(0f, Mathf.Lerp(98f, -98f, fill));
 		// The preview is clamped to current TP and to at least 0.01 scale.
 		DWMenu.instance.tpBar[2].Scale = new Vector2(1f, Mathf.Clamp(Mathf.Clamp(preview, 0, amt) / 100f, 0.01f, 1f));
 		if (amt >= 100)
@@ -748,12 +746,12 @@ public partial class BattleDR : Node2D
 			if (enemies.Count > 0 && party[i].CanAct() && party[i].selectedAction?.Length > 0 && (party[i].selectedAction[0] == 2 || party[i].selectedAction[0] == 1 || party[i].selectedAction[0] == 3))
 			{
 				currentlyActing = party[i];
-				Acts.IDs acts = (Acts.IDs)party[i].selectedAction[2];
+				Acts.IDs act = (Acts.IDs)party[i].selectedAction[2];
 				if (party[i].selectedAction[0] == 3)
 				{
-					acts = Acts.IDs.UseItem;
+					act = Acts.IDs.UseItem;
 				}
-				Battlers battlers;
+				Battlers target;
 				if (UseOnParty(i))
 				{
 					// Stored targets are wrapped by Main.Repeat so an index left over from a
@@ -763,27 +761,27 @@ public partial class BattleDR : Node2D
 					{
 						if (!Texts.items[(Items.IDs)party[i].selectedAction[2]].useOnEnemy)
 						{
-							battlers = party[party[i].selectedAction[1]];
+							target = party[party[i].selectedAction[1]];
 						}
 						else
 						{
 							party[i].selectedAction[1] = (int)Main.Repeat(party[i].selectedAction[1], enemies.Count);
-							battlers = enemies[party[i].selectedAction[1]];
+							target = enemies[party[i].selectedAction[1]];
 						}
 					}
 					else
 					{
-						battlers = party[party[i].selectedAction[1]];
+						target = party[party[i].selectedAction[1]];
 					}
 				}
 				else
 				{
 					party[i].selectedAction[1] = (int)Main.Repeat(party[i].selectedAction[1], enemies.Count);
-					battlers = enemies[party[i].selectedAction[1]];
+					target = enemies[party[i].selectedAction[1]];
 				}
 				// An act aimed at a battler other than the actor's fixed actTarget is skipped,
 				// except act 12.
-				if (party[i].actTarget != null && party[i].selectedAction[0] == 2 && party[i].selectedAction[2] != 12 && battlers.id != party[i].actTarget.id)
+				if (party[i].actTarget != null && party[i].selectedAction[0] == 2 && party[i].selectedAction[2] != 12 && target.id != party[i].actTarget.id)
 				{
 					GD.Print("DIFFERENT TARGET!");
 					DWMenu.instance.battleText.Text = "";
@@ -792,28 +790,28 @@ public partial class BattleDR : Node2D
 				{
 					// Special actions are resolved per enemy: a member-specific act, then -2 when
 					// the enemy has no party actions, otherwise a random one of its party actions.
-					if (party[i].selectedAction[0] == 1 && Texts.skills[acts].spAction)
+					if (party[i].selectedAction[0] == 1 && Texts.skills[act].spAction)
 					{
 						party[i].selectedAction[0] = 2;
-						if (enemyData[battlers.id].partySpecificAct?.Count > 0 && enemyData[battlers.id].partySpecificAct.TryGetValue((Party.IDs)party[i].internalID, out var value))
+						if (enemyData[target.id].partySpecificAct?.Count > 0 && enemyData[target.id].partySpecificAct.TryGetValue((Party.IDs)party[i].internalID, out var specificAct))
 						{
-							party[i].selectedAction[2] = (int)value;
+							party[i].selectedAction[2] = (int)specificAct;
 						}
-						else if (enemyData[battlers.id].partyAction == null || enemyData[battlers.id].partyAction.Count == 0 || enemyData[battlers.id].partyAction[0] == -1)
+						else if (enemyData[target.id].partyAction == null || enemyData[target.id].partyAction.Count == 0 || enemyData[target.id].partyAction[0] == -1)
 						{
 							party[i].selectedAction[2] = -2;
 						}
 						else
 						{
-							party[i].selectedAction[2] = (int)enemyData[battlers.id].acts[enemyData[battlers.id].partyAction[Main.RandomRange(0, enemyData[battlers.id].partyAction.Count - 1)]];
+							party[i].selectedAction[2] = (int)enemyData[target.id].acts[enemyData[target.id].partyAction[Main.RandomRange(0, enemyData[target.id].partyAction.Count - 1)]];
 						}
-						acts = (Acts.IDs)party[i].selectedAction[2];
+						act = (Acts.IDs)party[i].selectedAction[2];
 					}
 					List<Battlers> potTargets = new List<Battlers> { party[i] };
 					if (party[i].selectedAction[0] == 2)
 					{
 						party[i].entity.currentAnim = Entity.Animations.ActDo;
-						battlers.latestAct.Add((Acts.IDs)party[i].selectedAction[2]);
+						target.latestAct.Add((Acts.IDs)party[i].selectedAction[2]);
 						Coroutine.Start(ActEffect(party[i]));
 						if (actExtra.ContainsKey(i))
 						{
@@ -834,7 +832,7 @@ public partial class BattleDR : Node2D
 						party[i].entity.currentAnim = Entity.Animations.SkillDo;
 					}
 					DWMenu.instance.battleText.Text = "";
-					Coroutine acting = Acts.DoActRoutine(acts.ToString(), battlers, potTargets.ToArray());
+					Coroutine acting = Acts.DoActRoutine(act.ToString(), target, potTargets.ToArray());
 					while (!acting.done)
 					{
 						yield return null;
