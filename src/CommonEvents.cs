@@ -29,8 +29,8 @@ public partial class CommonEvents : Node2D
 	public static void EndEvent() => Main.inEvent = Coroutine.Start(EndRoutine());
 	public static IEnumerator EndRoutine(bool doFacing = true, float camSpeed = 0.5f)
 	{
-		Coroutine c = Coroutine.Start(CameraController.PanToObj(Player.entity, camSpeed, true, true, true));
-		while (!c.done) yield return null;
+		Coroutine pan = Coroutine.Start(CameraController.PanToObj(Player.entity, camSpeed, true, true, true));
+		while (!pan.done) yield return null;
 
 		if (doFacing) Player.instance.controlling.LookAt(Entity.Direction.South);
 		if (Player.entity == Player.instance.baseEntity)
@@ -72,10 +72,10 @@ public partial class CommonEvents : Node2D
 			{
 				// Stamp index into stamps: 0 wanted, 1 caught, 2 at large, 3 dead. Dead wins over
 				// caught, and caught wins over missed.
-				int a = 0;
-				if (SaveFile.HasFlag(letter.deadFlag)) a = 3;
-				else if (SaveFile.current.apprehended.Contains(id) || SaveFile.HasFlag(letter.captureFlag)) a = 1;
-				else if (SaveFile.HasFlag(letter.missFlag)) a = 2;
+				int stamp = 0;
+				if (SaveFile.HasFlag(letter.deadFlag)) stamp = 3;
+				else if (SaveFile.current.apprehended.Contains(id) || SaveFile.HasFlag(letter.captureFlag)) stamp = 1;
+				else if (SaveFile.HasFlag(letter.missFlag)) stamp = 2;
 
 				letter.sprites = [
 					new() {
@@ -84,7 +84,7 @@ public partial class CommonEvents : Node2D
 						scale = Vector2.One * 1.25f,
 					},
 					new() {
-						tex = stamps[a],
+						tex = stamps[stamp],
 						pos = new(0, 0),
 					},
 				];
@@ -94,14 +94,14 @@ public partial class CommonEvents : Node2D
 
 		// Assumes at least one poster passed its flag check. With none, posters[0] throws before
 		// anything is shown.
-		Coroutine c = Coroutine.Start(ReadLetter(posters[0]), null, false, true);
+		Coroutine reader = Coroutine.Start(ReadLetter(posters[0]), null, false, true);
 		int index = 0;
 		yield return null;
 
 		Sprite2D[] arrows = new Sprite2D[2];
 		float arrowAnim = 0;
 		bool arrowBob = false;
-		while (!c.done)
+		while (!reader.done)
 		{
 			// The first ReadLetter only builds its letter node after a frame has run, and every
 			// page turn frees that node along with its children. The arrows are rebuilt whenever
@@ -127,20 +127,20 @@ public partial class CommonEvents : Node2D
 
 			// Remembers the page before input so a turn can be spotted. Main.Repeat wraps the
 			// index, so going left from page 0 lands on the last poster.
-			int goal = index;
+			int previous = index;
 			if (Input.IsActionJustPressed(Main.keys[2]))
 				index = (int)Main.Repeat(index - 1, posters.Count);
 			else if (Input.IsActionJustPressed(Main.keys[3]))
 				index = (int)Main.Repeat(index + 1, posters.Count);
-			if (goal != index)
+			if (previous != index)
 			{
 				// Stops the running reader before freeing its node. It is the only place letterObj
 				// is cleared apart from the reader's own ending, so stopping in the other order
 				// would leave a freed node behind.
-				Coroutine.Stop(c);
+				Coroutine.Stop(reader);
 
 				letterObj.QueueFree();
-				c = Coroutine.Start(ReadLetter(posters[index]));
+				reader = Coroutine.Start(ReadLetter(posters[index]));
 			}
 
 			yield return null;
@@ -149,14 +149,14 @@ public partial class CommonEvents : Node2D
 
 	public IEnumerator LockedDoorKnock()
 	{
-		AudioStreamPlayer ap = Audio.PlaySound("snd_knock_ch1.wav");
+		AudioStreamPlayer knock = Audio.PlaySound("snd_knock_ch1.wav");
 		yield return null;
-		while (ap.Playing) yield return null;
+		while (knock.Playing) yield return null;
 		for (float i = 0; i < 30; i += Main.deltaTime)
 			yield return null;
 
-		string item = "LockedDoor";
-		TextSystem.GetText(item);
+		string key = "LockedDoor";
+		TextSystem.GetText(key);
 		while (TextSystem.instance.Visible)
 			yield return null;
 	}
@@ -168,28 +168,28 @@ public partial class CommonEvents : Node2D
 
 	public IEnumerator LockedDoorKnockNoResponse()
 	{
-		AudioStreamPlayer ap = Audio.PlaySound("snd_knock_ch1.wav");
+		AudioStreamPlayer knock = Audio.PlaySound("snd_knock_ch1.wav");
 		yield return null;
-		while (ap.Playing) yield return null;
+		while (knock.Playing) yield return null;
 		for (float i = 0; i < 30; i += Main.deltaTime)
 			yield return null;
 
-		string item = "NoResponse";
-		TextSystem.GetText(item);
+		string key = "NoResponse";
+		TextSystem.GetText(key);
 		while (TextSystem.instance.Visible)
 			yield return null;
 	}
 
 	public IEnumerator LockedDoorBearingTown()
 	{
-		AudioStreamPlayer ap = Audio.PlaySound("snd_knock_ch1.wav");
+		AudioStreamPlayer knock = Audio.PlaySound("snd_knock_ch1.wav");
 		yield return null;
-		while (ap.Playing) yield return null;
+		while (knock.Playing) yield return null;
 		for (float i = 0; i < 30; i += Main.deltaTime)
 			yield return null;
 
-		string item = "SchoolDWScaredGuy";
-		TextSystem.GetText(item);
+		string key = "SchoolDWScaredGuy";
+		TextSystem.GetText(key);
 		while (TextSystem.instance.Visible)
 			yield return null;
 	}
@@ -201,36 +201,36 @@ public partial class CommonEvents : Node2D
 			!SaveFile.current.flags.Contains(SaveFile.Flags.WeirdStart);
 		bool noColeKanako = SaveFile.HasFlag(SaveFile.Flags.KanakoFollowing) && !SaveFile.HasFlag(SaveFile.Flags.ColeInParty);
 
-		string item;
+		string key;
 
 		if (kanako)
 		{
-			item = noColeKanako ? "KanakoPhoneEvent1Alt" : "KanakoPhoneEvent1";
-			TextSystem.GetText(item);
+			key = noColeKanako ? "KanakoPhoneEvent1Alt" : "KanakoPhoneEvent1";
+			TextSystem.GetText(key);
 			while (TextSystem.instance.Visible) yield return null;
 		}
 
 		Audio.PlaySound("snd_phone.wav");
-		float p = Audio.music.VolumeDb;
+		float musicVolume = Audio.music.VolumeDb;
 		Audio.music.VolumeDb = Mathf.LinearToDb(0);
 
-		item = "PhoneTry1";
-		TextSystem.GetText(item);
+		key = "PhoneTry1";
+		TextSystem.GetText(key);
 		while (TextSystem.instance.Visible)
 			yield return null;
 
-		Audio.music.VolumeDb = p;
+		Audio.music.VolumeDb = musicVolume;
 
 		if (kanako)
 		{
-			item = noColeKanako ? "KanakoPhoneEvent2Alt" : "KanakoPhoneEvent2";
-			TextSystem.GetText(item);
+			key = noColeKanako ? "KanakoPhoneEvent2Alt" : "KanakoPhoneEvent2";
+			TextSystem.GetText(key);
 			SaveFile.AddFlag(SaveFile.Flags.KanakoPhoneEvent);
 		}
 		else
 		{
-			item = "PhoneTry2";
-			TextSystem.GetText(item);
+			key = "PhoneTry2";
+			TextSystem.GetText(key);
 		}
 
 		while (TextSystem.instance.Visible)
@@ -247,11 +247,11 @@ public partial class CommonEvents : Node2D
 		if (sound?.Length > 0) Audio.PlaySound(sound);
 		entity.anim.Play(anim);
 
-		// The loop leaves before l reaches 1, so the position is snapped to pos after it.
+		// The loop leaves before progress reaches 1, so the position is snapped to pos after it.
 		for (float i = 0; i < frames; i += Main.deltaTime)
 		{
-			float l = i / frames;
-			entity.GlobalPosition = Common.Beizier(start, mid, pos, l);
+			float progress = i / frames;
+			entity.GlobalPosition = Common.Beizier(start, mid, pos, progress);
 			yield return null;
 		}
 
@@ -389,8 +389,8 @@ public partial class CommonEvents : Node2D
 					Position = new(j == 0 ? 0 : sky.GetChild<Sprite2D>(0).Texture.GetWidth() / 3, 0)
 				});
 			CameraController.instance.contents.AddChild(sky);
-			Tween length = sky.CreateTween();
-			length.TweenProperty(sky, "position", new Vector2(0, 20), 40).SetEase(Tween.EaseType.InOut);
+			Tween slide = sky.CreateTween();
+			slide.TweenProperty(sky, "position", new Vector2(0, 20), 40).SetEase(Tween.EaseType.InOut);
 			yield return Coroutine.Wait(times[i]);
 
 			sky.QueueFree();
@@ -407,10 +407,10 @@ public partial class CommonEvents : Node2D
 		text.Open(false);
 		while (text.open) yield return null;
 
-		foreach (Audio.AudioBlock n in DarkWorldTransition.endMusic)
+		foreach (Audio.AudioBlock track in DarkWorldTransition.endMusic)
 		{
-			if (n.file.Contains("complete", StringComparison.OrdinalIgnoreCase)) Audio.PlaySound(n, 1, 1, false);
-			else Audio.ChangeMusic(n, 2);
+			if (track.file.Contains("complete", StringComparison.OrdinalIgnoreCase)) Audio.PlaySound(track, 1, 1, false);
+			else Audio.ChangeMusic(track, 2);
 
 			while (Audio.routine.next != null) yield return null;
 		}
@@ -420,9 +420,9 @@ public partial class CommonEvents : Node2D
 
 		// Target HP is the current HP minus this day's damage, tweened over 1.8 seconds. Nothing
 		// here clamps it at zero.
-		int dmg = Player.instance.baseEntity.hp - DarkWorldTransition.dmgValues[day - 1];
+		int targetHP = Player.instance.baseEntity.hp - DarkWorldTransition.dmgValues[day - 1];
 		Tween hpMove = Player.instance.baseEntity.CreateTween().SetTrans(Tween.TransitionType.Sine);
-		hpMove.TweenProperty(Player.instance.baseEntity, "hp", dmg, 1.8f);
+		hpMove.TweenProperty(Player.instance.baseEntity, "hp", targetHP, 1.8f);
 		hpMove.Play();
 
 		while (hpMove.IsRunning()) yield return null;
@@ -533,22 +533,22 @@ public partial class CommonEvents : Node2D
 		if (letter.sound != null) Audio.PlaySound(letter.sound, letter.soundVol);
 
 		CameraController cc = CameraController.instance;
-		Control obj = GD.Load<PackedScene>("res://Objects/UI/Letter.tscn").Instantiate<Control>();
-		cc.AddChild(obj);
+		Control letterUI = GD.Load<PackedScene>("res://Objects/UI/Letter.tscn").Instantiate<Control>();
+		cc.AddChild(letterUI);
 
-		NinePatchRect back = obj.GetChild<NinePatchRect>(0);
-		letterObj = obj;
+		NinePatchRect back = letterUI.GetChild<NinePatchRect>(0);
+		letterObj = letterUI;
 
 		if (letter.back != null) back.Texture = letter.back;
 		back.SelfModulate = letter.backColor;
 
-		RichTextLabel text = obj.GetChild<RichTextLabel>(1);
+		RichTextLabel text = letterUI.GetChild<RichTextLabel>(1);
 		text.Text = letter.text;
 
 		if (letter.sprites?.Length > 0)
 		{
 			for (int i = 0; i < letter.sprites.Length; i++)
-				obj.AddChild(new Sprite2D()
+				letterUI.AddChild(new Sprite2D()
 				{
 					Texture = letter.sprites[i].tex,
 					Position = letter.sprites[i].pos,
@@ -558,14 +558,14 @@ public partial class CommonEvents : Node2D
 
 		// Sizes the backing to the label's line count: 20 units per line plus 10 of padding. For
 		// example, 12 lines give a height of 250.
-		int l = text.GetLineCount();
-		back.Size = new(220, 20 * l + 10);
+		int lines = text.GetLineCount();
+		back.Size = new(220, 20 * lines + 10);
 
 		int scroll = 0;
 		// Ignores input for 10 units of delta time so the key press that opened the letter does
 		// not close it at once.
 		for (float i = 0; i < 10; i += Main.deltaTime) yield return null;
-		while (!(Input.IsActionJustPressed(Main.keys[4]) || Input.IsActionJustPressed(Main.keys[5])))
+		while (!(Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]) || Input.IsActionJustPressed(Main.keys[5])))
 		{
 			if (Input.IsActionJustPressed(Main.keys[0]))
 			{
@@ -577,11 +577,11 @@ public partial class CommonEvents : Node2D
 				// height of 250, the offset stops at 140.
 				if (scroll < back.Size.Y / 2) scroll += 20;
 			}
-			obj.Position = new(0, -scroll);
+			letterUI.Position = new(0, -scroll);
 			yield return null;
 		}
 
-		obj.QueueFree();
+		letterUI.QueueFree();
 		letterObj = null;
 
 		yield break;
@@ -601,8 +601,8 @@ public partial class CommonEvents : Node2D
 		}
 		else
 		{
-			string item = "WaterFill";
-			TextSystem.GetText(item);
+			string key = "WaterFill";
+			TextSystem.GetText(key);
 			while (TextSystem.instance.Visible)
 				yield return null;
 
@@ -612,8 +612,8 @@ public partial class CommonEvents : Node2D
 				for (float i = 0; i < 40; i += Main.deltaTime) yield return null;
 
 				Audio.PlaySound("snd_won.wav");
-				item = "GunFilledWater";
-				TextSystem.GetText(item);
+				key = "GunFilledWater";
+				TextSystem.GetText(key);
 				while (TextSystem.instance.Visible)
 					yield return null;
 
@@ -784,7 +784,7 @@ public partial class CommonEvents : Node2D
 			}
 
 			Audio.PlaySound("snd_fall2.wav");
-			Coroutine cor = Coroutine.Start(SpinEntity(Player.entity));
+			Coroutine spin = Coroutine.Start(SpinEntity(Player.entity));
 			for (int i = 1; i < partyEntities.Length; i++)
 				partyEntities[i].Visible = false;
 			// The leader is hidden while falling and the followers are turned off. Everyone is
@@ -799,7 +799,7 @@ public partial class CommonEvents : Node2D
 				yield return null;
 			}
 
-			Coroutine.Stop(cor, false);
+			Coroutine.Stop(spin, false);
 			Player.entity.Modulate = Main.colorWhite;
 
 			Player.entity.ShakeAnimChange("LandDW", 10, 1, "snd_grab.wav");
@@ -996,8 +996,8 @@ public partial class CommonEvents : Node2D
 
 	public static IEnumerator KnockDoorSound()
 	{
-		AudioStreamPlayer ap = Audio.PlaySound("snd_knock_ch1.wav");
-		while (GodotObject.IsInstanceValid(ap)) yield return null;
+		AudioStreamPlayer knock = Audio.PlaySound("snd_knock_ch1.wav");
+		while (GodotObject.IsInstanceValid(knock)) yield return null;
 		yield return Coroutine.Wait(30);
 		yield break;
 	}
@@ -1011,14 +1011,14 @@ public partial class CommonEvents : Node2D
 	{
 		parent.AddChild(prefab.Instantiate<Control>());
 
-		Control obj = parent.GetChild<Control>(parent.GetChildCount() - 1);
-		obj.GlobalPosition = pos;
+		Control warning = parent.GetChild<Control>(parent.GetChildCount() - 1);
+		warning.GlobalPosition = pos;
 
-		Control piece = obj.GetChild<Control>(0);
+		Control piece = warning.GetChild<Control>(0);
 		piece.Size = size;
 		// Centres the piece on the object's position by offsetting it by half its size.
 		piece.Position = piece.Size / -2;
 
-		return obj;
+		return warning;
 	}
 }
