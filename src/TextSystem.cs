@@ -172,19 +172,19 @@ public partial class TextSystem : NinePatchRect {
 
 	static readonly char[] punctuation = [ '.', ',', '?', '!' ];
 
-    public static string SetButtonString(string a) {
-        SetButtonString(ref a);
-        return a;
+    public static string SetButtonString(string message) {
+        SetButtonString(ref message);
+        return message;
     }
-    public static void SetButtonString(ref string a) {
-        foreach (string b in buttonText.Keys) {
-            if (a.Contains(b)) {
+    public static void SetButtonString(ref string message) {
+        foreach (string tag in buttonText.Keys) {
+            if (message.Contains(tag)) {
                 if (Main.controller) {
-                    a = a.Replace(b, (string)buttonText[b][1]);
+                    message = message.Replace(tag, (string)buttonText[tag][1]);
                 } else {
 					// The keyboard path casts the first event bound to the action to a key event.
 					// If that event is anything else, the cast throws.
-					a = a.Replace(b, $"[{((InputEventKey)(InputMap.ActionGetEvents(Main.keys[(int)buttonText[b][0]])[0])).Keycode}]");
+					message = message.Replace(tag, $"[{((InputEventKey)(InputMap.ActionGetEvents(Main.keys[(int)buttonText[tag][0]])[0])).Keycode}]");
 				}
             }
         }
@@ -198,265 +198,265 @@ public partial class TextSystem : NinePatchRect {
 	/// </summary>
 	public static void LoadText(in string filename, ref Collections.Dictionary<string, TextBlock[]> dictionary) {
 		dictionary.Clear();
-        using var a = FileAccess.Open(Texts.textFolder + "/" + filename, FileAccess.ModeFlags.Read);
+        using var file = FileAccess.Open(Texts.textFolder + "/" + filename, FileAccess.ModeFlags.Read);
         // GetAsText(true) drops carriage returns, so files with CRLF endings still split cleanly
         // on '\n'.
-        string[] b = a.GetAsText(true).Split('\n');
-        bool c = false;
-        for (int i = 0; i < b.Length; i++) {
+        string[] lines = file.GetAsText(true).Split('\n');
+        bool topLock = false;
+        for (int i = 0; i < lines.Length; i++) {
             // Reset per line, so a "top:lock" only carries to the blocks after it within the same
             // key.
-            c = false;
+            topLock = false;
             // The outer loop does not skip lines the inner loop has consumed, so any line starting
             // with '@', even inside a key's body, also opens a key.
-            if (b[i].Length > 0 && b[i][0] == '@') {
-                Collections.List<TextBlock> d = new();
-                string key = b[i].Remove(0, 1);
-                TextBlock e = new();
-                if (c) {
-                    e.top = true;
+            if (lines[i].Length > 0 && lines[i][0] == '@') {
+                Collections.List<TextBlock> blocks = new();
+                string key = lines[i].Remove(0, 1);
+                TextBlock block = new();
+                if (topLock) {
+                    block.top = true;
                 }
-                for (int j = i + 1; j < b.Length; j++) {
+                for (int j = i + 1; j < lines.Length; j++) {
                     // The key's last block is only added here; if no END line is reached, that
                     // block is never stored.
-                    if (b[j] == "END") {
-                        d.Add(e);
+                    if (lines[j] == "END") {
+                        blocks.Add(block);
                         break;
-                    } else if (b[j].Length > 0) {
-                        if (b[j][0] == '.') {
-                            d.Add(e);
-                            e = new();
-                            if (c) {
-                                e.top = true;
+                    } else if (lines[j].Length > 0) {
+                        if (lines[j][0] == '.') {
+                            blocks.Add(block);
+                            block = new();
+                            if (topLock) {
+                                block.top = true;
                             }
-                        } else if (b[j][0] == '>') {
+                        } else if (lines[j][0] == '>') {
                             // Commands are colon separated, so arguments cannot contain ':'.
                             // Command names are case-insensitive, but flag and item names below go
                             // through Enum.Parse, which throws on an unknown name and stops the
                             // whole file from loading.
-                            string[] k = b[j].Remove(0, 1).Split(':');
-                            string l = k[0].ToLower();
-                            switch (l) {
+                            string[] args = lines[j].Remove(0, 1).Split(':');
+                            string command = args[0].ToLower();
+                            switch (command) {
                                 case "setflag":
                                 case "flag":
-									e.setFlags = new();
-                                    for (int s = 1; s < k.Length; s++) {
-                                        e.setFlags.Add((SaveFile.Flags)Enum.Parse(typeof(SaveFile.Flags), (string)k[s]));
+									block.setFlags = new();
+                                    for (int s = 1; s < args.Length; s++) {
+                                        block.setFlags.Add((SaveFile.Flags)Enum.Parse(typeof(SaveFile.Flags), args[s]));
                                     }
                                     break;
 
                                 case "look":
                                 case "turn":
                                 case "face":
-                                    e.turnChar.Add(new string[]{ (string)k[1], (string)k[2] });
+                                    block.turnChar.Add(new string[]{ args[1], args[2] });
                                     break;
                                 
                                 case "talkanim":
-                                    e.talkAnim = (StringName)k[1];
+                                    block.talkAnim = (StringName)args[1];
                                     break;
                                 case "endanim":
-                                    e.endAnim = (StringName)k[1];
+                                    block.endAnim = (StringName)args[1];
                                     break;
                                 case "bleep":
-                                    e.bleep = (string)k[1];
+                                    block.bleep = args[1];
                                     break;
                                 case "portrait":
                                 case "p":
-                                    e.portrait = (StringName)k[1];
+                                    block.portrait = (StringName)args[1];
                                     break;
                                 
                                 case "setvalue":
                                 case "value":
                                     // Stored as three ints; the third defaults to 0 when omitted.
-                                    e.setValue.Add(new int[]{ Convert.ToInt32(k[1]), Convert.ToInt32(k[2]), k.Length > 3 ?  Convert.ToInt32(k[3]) : 0 });
+                                    block.setValue.Add(new int[]{ Convert.ToInt32(args[1]), Convert.ToInt32(args[2]), args.Length > 3 ?  Convert.ToInt32(args[3]) : 0 });
                                     break;
                                 case "number":
-                                    e.inputNumber = Convert.ToInt32(k[1]);
+                                    block.inputNumber = Convert.ToInt32(args[1]);
                                     break;
 
                                 case "animshake":
                                 case "shakeanim":
-                                    if (k.Length > 4) {
+                                    if (args.Length > 4) {
                                         // Rebuilds the arguments so index 3 reads "true" (shake
                                         // on) and keeps the optional sound at index 4, then reuses
                                         // the "anim" case.
-                                        k = new[]{ k[0], k[1], k[2], "true", k[4] };
+                                        args = new[]{ args[0], args[1], args[2], "true", args[4] };
                                     } else {
-                                        k = new[]{ k[0], k[1], k[2], "true" };
+                                        args = new[]{ args[0], args[1], args[2], "true" };
                                     }
                                     goto case "anim";
                                 case "anim":
                                     // Stored as [target, animation, shake, sound]. "true" or
                                     // "shake" turns shaking on, and the sound defaults to
                                     // snd_wing_ch1.wav.
-                                    e.anims.Add(new object[]{ (StringName)k[1], (StringName)k[2], k.Length > 3 && (k[3] == "true" || k[3] == "shake"), k.Length > 4 ? (string)k[4] : "snd_wing_ch1.wav" });
+                                    block.anims.Add(new object[]{ (StringName)args[1], (StringName)args[2], args.Length > 3 && (args[3] == "true" || args[3] == "shake"), args.Length > 4 ? args[4] : "snd_wing_ch1.wav" });
                                     break;
 
                                 case "save":
                                 case "callsave":
-                                    e.callSave = true;
+                                    block.callSave = true;
                                     break;
 
 								#pragma warning disable format
                                 case "additem": case "item":
                                     // Stored as [type, id, count]; the count defaults to 1.
-                                    e.addItem.Add(new object[]{ (Items.Type)Enum.Parse(typeof(Items.Type), (string)k[1]), (Items.IDs)Enum.Parse(typeof(Items.IDs), (string)k[2]), k.Length > 3 ? Convert.ToInt32(k[3]) : 1 });
+                                    block.addItem.Add(new object[]{ (Items.Type)Enum.Parse(typeof(Items.Type), args[1]), (Items.IDs)Enum.Parse(typeof(Items.IDs), args[2]), args.Length > 3 ? Convert.ToInt32(args[3]) : 1 });
                                     break;
 
                                 case "soultype":
-                                    e.soulType = Convert.ToInt32(k[1]);
+                                    block.soulType = Convert.ToInt32(args[1]);
                                     break;
                                 case "showmoney":
-                                    e.showMoney = true;
+                                    block.showMoney = true;
                                     break;
                                 case "heal":
-                                    e.heal = true;
+                                    block.heal = true;
                                     break;
                                 case "mini":
-                                    e.mini.Add(new MiniText(){ 
-										text = k[2],
-										portraitSprite = (string)k[1]
+                                    block.mini.Add(new MiniText(){ 
+										text = args[2],
+										portraitSprite = args[1]
 									});
-                                    if (k.Length > 3) {
-                                        // Only k[3] is checked, so a position needs both
+                                    if (args.Length > 3) {
+                                        // Only args[3] is checked, so a position needs both
                                         // coordinates. Without one, pos stays at miniDefault.
-                                        e.mini[^1].pos = new Vector2(Convert.ToSingle(k[3]), Convert.ToSingle(k[4]));
+                                        block.mini[^1].pos = new Vector2(Convert.ToSingle(args[3]), Convert.ToSingle(args[4]));
                                     }
                                     break;
                                 case "changehp":
-                                    e.changeHP = Convert.ToInt32(k[1]);
+                                    block.changeHP = Convert.ToInt32(args[1]);
                                     break;
                                 case "redirect":
-                                    if (k.Length == 2) {
+                                    if (args.Length == 2) {
                                         // A single argument becomes an unconditional redirect,
                                         // stored under Flags.None.
-                                        e.redirectOnFlag.Add(new object[]{ SaveFile.Flags.None, k[1] });
+                                        block.redirectOnFlag.Add(new object[]{ SaveFile.Flags.None, args[1] });
                                     } else {
-                                        e.redirectOnFlag.Add(new object[]{ (SaveFile.Flags)Enum.Parse(typeof(SaveFile.Flags), (string)k[1]), k[2] });
+                                        block.redirectOnFlag.Add(new object[]{ (SaveFile.Flags)Enum.Parse(typeof(SaveFile.Flags), args[1]), args[2] });
                                     }
                                     break;
                                 case "prompts": case "prompt":
-									e.prompts = new string[k.Length-1];
-                                    for (int t = 0; t < k.Length-1; t++) {
+									block.prompts = new string[args.Length-1];
+                                    for (int t = 0; t < args.Length-1; t++) {
                                         // '@' stands in for a line break, because ':' already
                                         // separates the prompts.
-                                        e.prompts[t] = k[t+1].Replace("@", "\n");
+                                        block.prompts[t] = args[t+1].Replace("@", "\n");
                                     }
                                     break;
                                 case "promptkeep":
-                                    e.keepTextOnPrompt = true;
+                                    block.keepTextOnPrompt = true;
                                     goto case "prompts";
                                 case "presult": case "predirect": case "promptredirect": case "promptresult":
-                                    e.redirects = new StringName[k.Length-1];
-                                    for (int x = 0; x < k.Length-1; x++) {
-                                        e.redirects[x] = k[x+1];
+                                    block.redirects = new StringName[args.Length-1];
+                                    for (int x = 0; x < args.Length-1; x++) {
+                                        block.redirects[x] = args[x+1];
                                     }
                                     break;
                                 case "promptneed":
-									e.promptReq = new Godot.Collections.Array<SaveFile.Flags>();
-                                    for (int y = 0; y < k.Length-1; y++) {
+									block.promptReq = new Godot.Collections.Array<SaveFile.Flags>();
+                                    for (int y = 0; y < args.Length-1; y++) {
                                         // Entries of two characters or fewer, or ones that do not
                                         // parse, become Flags.None. This keeps each entry aligned
                                         // with the prompt at the same index, which the prompt
                                         // setup reads by position.
-                                        if (k[y+1].Length > 2 && Enum.TryParse(k[y+1], true, out SaveFile.Flags f)) {
-                                            e.promptReq.Add(f);
+                                        if (args[y+1].Length > 2 && Enum.TryParse(args[y+1], true, out SaveFile.Flags f)) {
+                                            block.promptReq.Add(f);
                                         } else {
-                                            e.promptReq.Add(SaveFile.Flags.None);
+                                            block.promptReq.Add(SaveFile.Flags.None);
                                         }
                                     }
                                     break;
                                 case "promptlimit":
-									e.promptLimit = new Godot.Collections.Array<SaveFile.Flags>();
-                                    for (int z = 0; z < k.Length-1; z++) {
-                                        if (k[z+1].Length > 2 && Enum.TryParse(k[z+1], true, out SaveFile.Flags f)) {
-                                            e.promptLimit.Add(f);
+									block.promptLimit = new Godot.Collections.Array<SaveFile.Flags>();
+                                    for (int z = 0; z < args.Length-1; z++) {
+                                        if (args[z+1].Length > 2 && Enum.TryParse(args[z+1], true, out SaveFile.Flags f)) {
+                                            block.promptLimit.Add(f);
                                         } else {
-                                            e.promptLimit.Add(SaveFile.Flags.None);
+                                            block.promptLimit.Add(SaveFile.Flags.None);
                                         }
                                     }
                                     break;
                                 case "hide":
-                                    e.hide = true;
+                                    block.hide = true;
                                     break;
                                 case "hidebg":
-                                    e.noBG = true;
+                                    block.noBG = true;
                                     break;
                                 case "slow":
                                     // A bare "slow" sets a per-character delay of 3.
-                                    e.delay = k.Length == 1 ? 3 : Convert.ToInt32(k[1]);
+                                    block.delay = args.Length == 1 ? 3 : Convert.ToInt32(args[1]);
                                     break;
                                 
                                 case "event": case "callevent":
                                     // [eventPointers index:]method name, run on the room by End().
-                                    e.callEvent = new object[]{ k.Length > 2 ? Convert.ToInt32(k[1]) : 0, k[^1] };
+                                    block.callEvent = new object[]{ args.Length > 2 ? Convert.ToInt32(args[1]) : 0, args[^1] };
                                     break;
 
                                 case "instant":
-                                    e.instant = true;
+                                    block.instant = true;
                                     break;
                                 case "instend":
-                                    e.instEnd = true;
+                                    block.instEnd = true;
                                     break;
                                 
                                 case "sound": case "soundstart":
-                                    e.soundStart = (string)k[1];
-                                    if (k.Length > 2 && k[2] == "wait") {
-                                        e.waitSound = true;
+                                    block.soundStart = args[1];
+                                    if (args.Length > 2 && args[2] == "wait") {
+                                        block.waitSound = true;
                                     }
                                     break;
                                 case "soundend":
-                                    e.soundEnd = (string)k[1];
-                                    if (k.Length > 2 && k[2] == "wait") {
-                                        e.waitSound = true;
+                                    block.soundEnd = args[1];
+                                    if (args.Length > 2 && args[2] == "wait") {
+                                        block.waitSound = true;
                                     }
                                     break;
 								#pragma warning restore format
 
                                 case "tc":
-                                    e.getTalker = "caller";
+                                    block.getTalker = "caller";
                                     break;
                                 case "talk":
-                                    e.getTalker = (string)k[1];
+                                    block.getTalker = args[1];
                                     break;
                                 
                                 case "top":
-                                    e.top = true;
-                                    if (k.Length > 1 && k[1] == "lock") {
-                                        c = true;
+                                    block.top = true;
+                                    if (args.Length > 1 && args[1] == "lock") {
+                                        topLock = true;
                                     }
                                     break;
                                 
                                 case "mapflag": case "setmap": case "setmapflag":
-                                    for (int bp = 1; bp < k.Length; bp++) {
-                                        e.setMapFlag.Add((StringName)k[bp]);
+                                    for (int bp = 1; bp < args.Length; bp++) {
+                                        block.setMapFlag.Add((StringName)args[bp]);
                                     }
                                     break;
                                 case "redirectmap":
-                                    e.redirectOnMapFlag = new[]{ (string)k[1], (string)k[2] };
+                                    block.redirectOnMapFlag = new[]{ args[1], args[2] };
                                     break;
 
                                 case "camshake":
-                                    if (k.Length == 1) {
+                                    if (args.Length == 1) {
                                         // Defaults to {5, 1}, and the second value defaults to 1
                                         // when only the first is given.
-                                        e.camShake = new int[]{ 5,  1 };
-                                    } else if (k.Length == 2) {
-                                        e.camShake = new int[]{ Convert.ToInt32(k[1]), 1 };
+                                        block.camShake = new int[]{ 5,  1 };
+                                    } else if (args.Length == 2) {
+                                        block.camShake = new int[]{ Convert.ToInt32(args[1]), 1 };
                                     } else {
-                                        e.camShake = new int[]{ Convert.ToInt32(k[1]), Convert.ToInt32(k[2]) };
+                                        block.camShake = new int[]{ Convert.ToInt32(args[1]), Convert.ToInt32(args[2]) };
                                     }
                                     break;
                                 case "signal":
-                                    e.signal = 1;
+                                    block.signal = 1;
                                     break;
                                 case "signalearly":
                                 case "earlysignal":
-                                    e.signal = 2;
+                                    block.signal = 2;
                                     break;
                                 
                                 case "kprompt":
-                                    e.kprompt = Convert.ToInt32(k[1]);
+                                    block.kprompt = Convert.ToInt32(args[1]);
                                     break;
 
                                 // Unknown commands are ignored silently.
@@ -464,27 +464,27 @@ public partial class TextSystem : NinePatchRect {
                                     break;
                             }
                         } else {
-                            string text = b[j].Replace(shakeFind, "[shake level=6 rate=7]");
+                            string text = lines[j].Replace(shakeFind, "[shake level=6 rate=7]");
                             int line = 0;
                             // Consecutive text lines are joined with '\n' until a blank, '.', '>'
                             // or END line. j is then advanced past them so they are not read
                             // again.
-                            for (int k = j+1; k < b.Length; k++) {
-                                if (b[k].Length == 0 || b[k][0] == '.' || b[k][0] == '>' || b[k] == "END") {
+                            for (int k = j+1; k < lines.Length; k++) {
+                                if (lines[k].Length == 0 || lines[k][0] == '.' || lines[k][0] == '>' || lines[k] == "END") {
                                     break;
                                 } else {
-                                    text = text + "\n" + b[k].Replace(shakeFind, "[shake level=6 rate=7]");
+                                    text = text + "\n" + lines[k].Replace(shakeFind, "[shake level=6 rate=7]");
                                     line++;
                                 }
                             }
-                            e.text = text;
+                            block.text = text;
                             j += line;
                         }
                     }
                 }
                 // On a duplicate key the first definition wins, and later ones are only logged.
                 if (!dictionary.ContainsKey(key)) {
-                    dictionary.Add(key, d.ToArray());
+                    dictionary.Add(key, blocks.ToArray());
                 } else {
                     GD.Print("Text key " + key + " from file " + filename + " already registered before");
                 }
@@ -520,9 +520,9 @@ public partial class TextSystem : NinePatchRect {
 			text.Text = "";
 			numberPrompt = new();
 			for (int i = 0; i < amt; i++) {
-				var a = (RichTextLabel)text.Duplicate();
-				numberPrompt.Add(a);
-				AddChild(a);
+				var digit = (RichTextLabel)text.Duplicate();
+				numberPrompt.Add(digit);
+				AddChild(digit);
 				numberPrompt[i].SetMeta(nPrompt, 0);
 				numberPrompt[i].Position = new Vector2(160 - (20 * amt / 2f) + (i * 20), 10);
 			}
@@ -556,20 +556,20 @@ public partial class TextSystem : NinePatchRect {
 			// The number prompt takes all input while open. Each digit wraps within 0-9.
 			if (numberPrompt is not null) {
 				if (Input.IsActionJustPressed(Main.keys[1])) { // Down
-					int a = numberPrompt[currentPrompt].GetMeta(nPrompt).AsInt32();
-					a--;
-					if (a < 0) {
-						a = 9;
+					int digit = numberPrompt[currentPrompt].GetMeta(nPrompt).AsInt32();
+					digit--;
+					if (digit < 0) {
+						digit = 9;
 					}
-					numberPrompt[currentPrompt].SetMeta(nPrompt, a);
+					numberPrompt[currentPrompt].SetMeta(nPrompt, digit);
 					UpdateNumberInput();
 				} else if (Input.IsActionJustPressed(Main.keys[0])) { // Up
-					int a = numberPrompt[currentPrompt].GetMeta(nPrompt).AsInt32();
-					a++;
-					if (a > 9) {
-						a = 0;
+					int digit = numberPrompt[currentPrompt].GetMeta(nPrompt).AsInt32();
+					digit++;
+					if (digit > 9) {
+						digit = 0;
 					}
-					numberPrompt[currentPrompt].SetMeta(nPrompt, a);
+					numberPrompt[currentPrompt].SetMeta(nPrompt, digit);
 					UpdateNumberInput();
 				} else if (Input.IsActionJustPressed(Main.keys[2])) { // Left
 					if (currentPrompt > 0) {
@@ -581,16 +581,16 @@ public partial class TextSystem : NinePatchRect {
 						currentPrompt++;
 					}
 					UpdateNumberInput();
-				} else if (Input.IsActionJustPressed(Main.keys[4])) { // Confirm
+				} else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) { // Confirm
 					Audio.PlaySound(Audio.commonSounds[2]);
-					string a = "";
+					string digits = "";
 					for (int i = 0; i < numberPrompt.Count; i++) {
-						a += numberPrompt[i].GetMeta(nPrompt).AsInt32().ToString();
+						digits += numberPrompt[i].GetMeta(nPrompt).AsInt32().ToString();
 						numberPrompt[i].QueueFree();
 					}
 					// Digits are joined and then parsed, so 0,4,2 gives 42 and leading zeros are
 					// lost.
-					lastPrompt = Convert.ToInt32(a);
+					lastPrompt = Convert.ToInt32(digits);
 					numberPrompt = null;
 					EmitSignal(SignalName.PromptFinished);
 					CallDeferred(MethodName.End);
@@ -601,9 +601,9 @@ public partial class TextSystem : NinePatchRect {
 				// The second soul circles the chosen prompt on a 40x20 ellipse while drifting
 				// toward it. At frameCount/2 degrees, one lap takes 720 frames.
 				if (current[0].kprompt > -1 && ksoul.Visible) { // Move towards prompt
-					float n = (float)Main.frameCount / (float)2;
-					float a = Mathf.DegToRad(n); // Godot Sine / Cosine take radians, not degrees
-					ksoul.Position = ksoul.Position.Lerp(promptText[current[0].kprompt].Position + ksouloffset + new Vector2(Mathf.Cos(a) * 40, Mathf.Sin(a) * 20), Main.deltaTime * 0.1f);
+					float degrees = (float)Main.frameCount / (float)2;
+					float angle = Mathf.DegToRad(degrees); // Godot Sine / Cosine take radians, not degrees
+					ksoul.Position = ksoul.Position.Lerp(promptText[current[0].kprompt].Position + ksouloffset + new Vector2(Mathf.Cos(angle) * 40, Mathf.Sin(angle) * 20), Main.deltaTime * 0.1f);
 				}
 				text.VisibleCharacters = int.MaxValue;
 
@@ -621,7 +621,7 @@ public partial class TextSystem : NinePatchRect {
 					}
 				}
 
-				if (Input.IsActionJustPressed(Main.keys[4])) { // Prompt Confirm
+				if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) { // Prompt Confirm
 					// Confirm works once an option is chosen, or with nothing chosen if a kprompt
 					// default exists. It also waits until grace has run out.
 					if (currentPrompt > -1 || (currentPrompt == -1 && current[0].kprompt > -1)) {
@@ -698,7 +698,7 @@ public partial class TextSystem : NinePatchRect {
 				// Input is only read once firstFrame has been set at the end of a processed frame
 				// and grace has run out.
 				if (firstFrame && grace <= 0) {
-					if (Input.IsActionJustPressed(Main.keys[4])
+					if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])
 					 || Input.IsActionJustPressed(Main.keys[5])
 					 || current[0].instEnd
 					 || Input.IsActionPressed(Main.keys[6])) { // Advance past diag branch
@@ -734,10 +734,10 @@ public partial class TextSystem : NinePatchRect {
 									inPrompt = true;
 									currentPrompt = -1;
 									if (current[0].kprompt > -1 && SaveFile.HasFlag(SaveFile.Flags.KanakoFollowing)) {
-										var k = Party.GetOWEntityByID(Entity.IDs.Kanako);
+										var kanako = Party.GetOWEntityByID(Entity.IDs.Kanako);
 										// The second soul starts at Kanako's soul on screen and
 										// then drifts to its prompt.
-										instance.ksoul.Position = CameraController.GetViewportPoint(k.soul ?? k.GetNode<Node2D>("Soul")) + CameraController.instance.Offset;
+										instance.ksoul.Position = CameraController.GetViewportPoint(kanako.soul ?? kanako.GetNode<Node2D>("Soul")) + CameraController.instance.Offset;
 										instance.ksoul.Visible = true;
 										Audio.PlaySound(Audio.commonSounds[0]); // Select Sound
 									}
@@ -761,11 +761,11 @@ public partial class TextSystem : NinePatchRect {
 												}
 											}
 											if (t == 1) {
-												var l = current[0].prompts[t].Split('\n');
+												var lines = current[0].prompts[t].Split('\n');
 												int longest = 0;
-												for (int u = 0; u < l.Length; u++) {
-													if (l[u].Length > longest) {
-														longest = l[u].Length;
+												for (int u = 0; u < lines.Length; u++) {
+													if (lines[u].Length > longest) {
+														longest = lines[u].Length;
 													}
 												}
 												// The right option moves left as its longest line
@@ -879,16 +879,16 @@ public partial class TextSystem : NinePatchRect {
 			// The talk animation is chosen in this order: talkOverride, then the remembered base
 			// plus talkAnim (for example "Sit" + "Talk" gives "SitTalk"), then plain "Talk" if the
 			// chosen one is missing.
-			string a;
+			string chosen;
 			if (current[0].talking.talkOverride?.Length > 2) {
-				a = current[0].talking.talkOverride;
+				chosen = current[0].talking.talkOverride;
 			} else if (current[0].talkAnim?.ToString().Length > 2) {
-				a = current[0].talking.lastAnim + (string)current[0].talkAnim;
+				chosen = current[0].talking.lastAnim + (string)current[0].talkAnim;
 			} else {
-				a = talkString;
+				chosen = talkString;
 			}
-			if (current[0].talking.anim.HasAnimation(a)) {
-				current[0].talking.anim.Play((StringName)a);
+			if (current[0].talking.anim.HasAnimation(chosen)) {
+				current[0].talking.anim.Play((StringName)chosen);
 			} else {
 				if (current[0].talking.anim.HasAnimation(talkString)) {
 					current[0].talking.anim.Play(talkString);
@@ -916,29 +916,29 @@ public partial class TextSystem : NinePatchRect {
         }
     }
 	public static MiniText GenerateMiniTextObj(in MiniText source, in bool invisible = true) {
-        var obj = miniTextObj.Instantiate<AnimatedSprite2D>();
-        instance.AddChild(obj);
-        var a = new MiniText(){
-			portraitObj = obj,
-			textObj = obj.GetChild<RichTextLabel>(0),
+        var sprite = miniTextObj.Instantiate<AnimatedSprite2D>();
+        instance.AddChild(sprite);
+        var mini = new MiniText(){
+			portraitObj = sprite,
+			textObj = sprite.GetChild<RichTextLabel>(0),
 			startP = source.pos + (Vector2.Right * 10),
 			pos = source.pos
         };
-        a.textObj.Text = source.text;
+        mini.textObj.Text = source.text;
         // "BLANK" or "null" hides only the portrait. SelfModulate does not tint children, so the
         // text label stays visible.
         if (source.portraitSprite == blankString || source.portraitSprite == nullString) {
-            obj.SelfModulate = Main.colorClear;
+            sprite.SelfModulate = Main.colorClear;
         } else {
-            obj.Play(source.portraitSprite);
+            sprite.Play(source.portraitSprite);
 			// Stop resets to the first frame, so a still portrait is shown.
-			obj.Stop();
+			sprite.Stop();
         }
-        obj.Position = a.startP;
+        sprite.Position = mini.startP;
 	    if (invisible) {
-            obj.Modulate = Main.colorClear;
+            sprite.Modulate = Main.colorClear;
         }
-		return a;
+		return mini;
 	}
     static void DestroyMiniText() {
         if (instance.miniTexts?.Count > 0) {
@@ -985,73 +985,73 @@ public partial class TextSystem : NinePatchRect {
 	/// _PhysicsProcess to type.
 	/// </summary>
 	static void DoText() {
-		TextBlock a = current[0];
-		foreach (object[] r in a.redirectOnFlag) {
-			if ((SaveFile.Flags)r[0] == SaveFile.Flags.None || SaveFile.HasFlag((SaveFile.Flags)r[0])) {
-				GetText((string)r[1]);
+		TextBlock block = current[0];
+		foreach (object[] redirect in block.redirectOnFlag) {
+			if ((SaveFile.Flags)redirect[0] == SaveFile.Flags.None || SaveFile.HasFlag((SaveFile.Flags)redirect[0])) {
+				GetText((string)redirect[1]);
 				return;
 			}
 		}
-		if (a.redirectOnMapFlag != null && Room.current != null && Room.current.tempFlags.Contains(a.redirectOnMapFlag[0])) {
-			GetText(a.redirectOnMapFlag[1]);
+		if (block.redirectOnMapFlag != null && Room.current != null && Room.current.tempFlags.Contains(block.redirectOnMapFlag[0])) {
+			GetText(block.redirectOnMapFlag[1]);
 			return;
 		}
 
-		if (a.setFlags != null) {
-			foreach (SaveFile.Flags f in a.setFlags) {
-				SaveFile.AddFlag(f);
+		if (block.setFlags != null) {
+			foreach (SaveFile.Flags flag in block.setFlags) {
+				SaveFile.AddFlag(flag);
 			}
 		}
-		foreach (StringName f in a.setMapFlag) {
-			Room.current.tempFlags.Add(f);
+		foreach (StringName mapFlag in block.setMapFlag) {
+			Room.current.tempFlags.Add(mapFlag);
 		}
 		// [index, value, mode]: mode 1 adds to the value, anything else sets it.
-		foreach (int[] v in a.setValue) {
-			SaveFile.current.values[v[0]] = (v[2] == 1 ? SaveFile.current.values[v[0]] : 0) + v[1];
+		foreach (int[] value in block.setValue) {
+			SaveFile.current.values[value[0]] = (value[2] == 1 ? SaveFile.current.values[value[0]] : 0) + value[1];
 		}
-		foreach (object[] i in a.addItem) {
-			for (int n = 0; n < (int)i[2] && !Items.CheckFull((Items.Type)i[0]); n++) {
-				Items.AddItem((Items.IDs)i[1], (Items.Type)i[0]);
+		foreach (object[] item in block.addItem) {
+			for (int n = 0; n < (int)item[2] && !Items.CheckFull((Items.Type)item[0]); n++) {
+				Items.AddItem((Items.IDs)item[1], (Items.Type)item[0]);
 			}
 		}
-		if (a.changeHP != 0) {
-			Party.ChangeHP(a.changeHP, true);
+		if (block.changeHP != 0) {
+			Party.ChangeHP(block.changeHP, true);
 		}
-		if (a.heal) {
+		if (block.heal) {
 			Party.Heal();
 		}
 		// "party" targets the whole party, any other name goes through Room.GetEntity.
-		foreach (string[] t in a.turnChar) {
-			if (Enum.TryParse(t[1], true, out Entity.Direction d)) {
-				if (t[0] == partyString) {
-					Party.LookAt(d);
+		foreach (string[] turn in block.turnChar) {
+			if (Enum.TryParse(turn[1], true, out Entity.Direction dir)) {
+				if (turn[0] == partyString) {
+					Party.LookAt(dir);
 				} else {
-					Room.GetEntity(t[0])?.LookAt(d);
+					Room.GetEntity(turn[0])?.LookAt(dir);
 				}
-			} else if (Room.GetEntity(t[1]) is Entity look) {
-				if (t[0] == partyString) {
+			} else if (Room.GetEntity(turn[1]) is Entity look) {
+				if (turn[0] == partyString) {
 					Party.LookAt(look.GlobalPosition);
 				} else {
-					Room.GetEntity(t[0])?.LookAt(look.GlobalPosition);
+					Room.GetEntity(turn[0])?.LookAt(look.GlobalPosition);
 				}
 			}
 		}
-		foreach (object[] n in a.anims) {
-			if (n[0].ToString() == partyString) {
-				Party.PlayAnim((StringName)n[1]);
-			} else if (Room.GetEntity(n[0].ToString()) is Entity e) {
-				if ((bool)n[2]) {
-					e.ShakeAnimChange((StringName)n[1], sound: (string)n[3]);
+		foreach (object[] animEntry in block.anims) {
+			if (animEntry[0].ToString() == partyString) {
+				Party.PlayAnim((StringName)animEntry[1]);
+			} else if (Room.GetEntity(animEntry[0].ToString()) is Entity entity) {
+				if ((bool)animEntry[2]) {
+					entity.ShakeAnimChange((StringName)animEntry[1], sound: (string)animEntry[3]);
 				} else {
-					e.anim.Play((StringName)n[1]);
+					entity.anim.Play((StringName)animEntry[1]);
 				}
 			}
 		}
-		if (a.camShake != null) {
-			CameraController.Shake(a.camShake[0], a.camShake[1]);
+		if (block.camShake != null) {
+			CameraController.Shake(block.camShake[0], block.camShake[1]);
 		}
-		if (a.getTalker != null) {
-			a.talking = Room.GetEntity(a.getTalker);
+		if (block.getTalker != null) {
+			block.talking = Room.GetEntity(block.getTalker);
 		}
 		if (overridePlayer && IsInstanceValid(Player.instance)) {
 			Party.StopMoving();
@@ -1063,20 +1063,20 @@ public partial class TextSystem : NinePatchRect {
 		}
 
 		bool dw = SaveFile.HasFlag(SaveFile.Flags.IsInDW);
-		string t2 = a.tags != null ? string.Concat(a.tags) : a.text ?? "";
-		t2 = Regex.Replace(t2, regex["money"], m => (dw ? "D$" : "$") + m.Groups[2].Value);
-		t2 = Regex.Replace(t2, regex["var"], m => SaveFile.current.values[Convert.ToInt32(m.Groups[2].Value)].ToString());
-		SetButtonString(ref t2);
+		string message = block.tags != null ? string.Concat(block.tags) : block.text ?? "";
+		message = Regex.Replace(message, regex["money"], m => (dw ? "D$" : "$") + m.Groups[2].Value);
+		message = Regex.Replace(message, regex["var"], m => SaveFile.current.values[Convert.ToInt32(m.Groups[2].Value)].ToString());
+		SetButtonString(ref message);
 
 		DestroyMiniText();
 		instance.Texture = dw ? dwTex : lwTex;
 		instance.text.Material = dw ? DWMat : null;
 		instance.text.AddThemeColorOverride(dropShadowColor, dw ? shadowColor : Main.colorClearB);
-		instance.Position = new Vector2(instance.Position.X, a.top ? topY : bottomY);
-		instance.Modulate = a.hide ? Main.colorClear : Main.colorWhite;
-		instance.SelfModulate = a.noBG ? Main.colorClear : Main.colorWhite;
-		instance.moneyBox.Visible = a.showMoney;
-		if (a.showMoney) {
+		instance.Position = new Vector2(instance.Position.X, block.top ? topY : bottomY);
+		instance.Modulate = block.hide ? Main.colorClear : Main.colorWhite;
+		instance.SelfModulate = block.noBG ? Main.colorClear : Main.colorWhite;
+		instance.moneyBox.Visible = block.showMoney;
+		if (block.showMoney) {
 			instance.moneyBox.Text = dw ? " D$ " + SaveFile.current.dollars : " $ " + SaveFile.current.gold;
 		}
 		for (int i = 0; i < instance.promptText.Length; i++) {
@@ -1085,23 +1085,23 @@ public partial class TextSystem : NinePatchRect {
 		instance.soul.Visible = false;
 		instance.ksoul.Visible = false;
 
-		bool face = a.portrait != null && !a.portrait.IsEmpty;
+		bool face = block.portrait != null && !block.portrait.IsEmpty;
 		instance.portrait.Visible = face;
 		if (face) {
-			instance.portrait.Play(a.portrait);
+			instance.portrait.Play(block.portrait);
 		}
 		instance.text.Position = face ? textDiagPos : textDefaultPos;
 		instance.text.Size = face ? textDiagSize : textDefaultSize;
-		instance.text.Text = t2;
+		instance.text.Text = message;
 		// An empty block has nothing to type, so it counts as shown.
-		instance.text.VisibleRatio = a.instant || t2.Length == 0 ? 1 : 0;
+		instance.text.VisibleRatio = block.instant || message.Length == 0 ? 1 : 0;
 
 		// The bleep follows the block's own bleep, else the portrait, else the talker's name.
 		instance.continuous = false;
 		float volume = 1;
-		AssignBleep(a.bleep ?? (face ? (string)a.portrait : a.talking?.Name), ref volume);
-		if (a.soundStart?.Length > 1) {
-			extraSound = Audio.PlaySound(a.soundStart);
+		AssignBleep(block.bleep ?? (face ? (string)block.portrait : block.talking?.Name), ref volume);
+		if (block.soundStart?.Length > 1) {
+			extraSound = Audio.PlaySound(block.soundStart);
 		}
 
 		wait = 0;
@@ -1110,7 +1110,7 @@ public partial class TextSystem : NinePatchRect {
 		firstFrame = false;
 		instance.Visible = true;
 		TalkerIdle(true);
-		if (a.signal == 2) {
+		if (block.signal == 2) {
 			instance.EmitSignal(SignalName.EventNotifierEarly);
 		}
 	}
@@ -1161,12 +1161,12 @@ public partial class TextSystem : NinePatchRect {
 			return;
 		}
 		bleepPlayer ??= TextSystem.bleepPlayer;
-		bool flag = false;
+		bool found = false;
 		bleepPlayer.Bus = Audio.soundBus;
 		if (name?.Length > 0) {
 			foreach (string key in bleeps.Keys) {
 				if (name.Contains(key)) {
-					flag = true;
+					found = true;
 					object[] value = bleeps[key];
 					bleepPlayer.Stream = (AudioStream)value[0];
 					bleepPlayer.PitchScale = (float)value[1];
@@ -1179,7 +1179,7 @@ public partial class TextSystem : NinePatchRect {
 						bleepPlayer.Bus = (String)value[3];
 					}
 					if (value.Length > 4) {
-						if (value[4] is bool a && a) {
+						if (value[4] is bool isContinuous && isContinuous) {
 							TextSystem.instance.continuous = true;
 						}
 					}
@@ -1190,7 +1190,7 @@ public partial class TextSystem : NinePatchRect {
 		}
 		// With no match, the default bleep plays at pitch 1. The bus is still reset to the sound
 		// bus.
-		if (!flag) {
+		if (!found) {
 			bleepPlayer.Stream = defaultBleep;
 			bleepPlayer.PitchScale = 1;
 		}
