@@ -46,10 +46,10 @@ public partial class ChujinDWEvents : Node2D
 			endMidPos ??= new Vector2[] { nodes[3].GetChild<Node2D>(0).GlobalPosition, nodes[4].GetChild<Node2D>(0).GlobalPosition };
 			for (int j = 0; j < 2; j++)
 			{
-				var e = Party.party[j].oEntity;
+				var member = Party.party[j].oEntity;
 				// Party member j curves from its current spot toward nodes[3+j]'s child, using
 				// nodes[3+j] as the other Bezier point.
-				e.GlobalPosition = Common.Beizier(startMidPos[j], endMidPos[j], nodes[3 + j].GlobalPosition, normal);
+				member.GlobalPosition = Common.Beizier(startMidPos[j], endMidPos[j], nodes[3 + j].GlobalPosition, normal);
 			}
 			// The faller drops from 140 above nodes[1] to 20 below it, a 160-unit fall over the
 			// 30-unit duration.
