@@ -43,7 +43,7 @@ public partial class BearingStuffing : Node2D
 	{
 		entity.anim.Play(stuffanim);
 		// Holds 15 ticks of the stuffing animation before the sound and the throw.
-		for (float render = 0; render < 15; render+=Main.deltaTime) {yield return null;}
+		for (float wait = 0; wait < 15; wait+=Main.deltaTime) {yield return null;}
 		Audio.PlaySound(sound);
 		BearingStuffingBullets bullet = (BearingStuffingBullets)BattleDR.NewBullet(bulletBase, entity.GlobalPosition + new Vector2(-50, -25), this);
 		bullet.source = this;

@@ -5,7 +5,7 @@ public partial class BearingStuffingBullets : MoveAhead
 {
 	public BearingStuffing source;
 	public int size = 3;
-	public void Break(Node node, Node node2)
+	public void Break(Node hitBy, Node thisBullet)
 	{
 		// Drops freed bullets from the pool before touching it.
 		source.pool.RemoveAll(x => !IsInstanceValid(x));
