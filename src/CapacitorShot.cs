@@ -33,7 +33,7 @@ public partial class CapacitorShot : Node2D {
 	
 	public override void _Process(double delta) {
 		if (delay > 0.0f) {
-			delay -= (float)Main.deltaTime;
+			delay -= Main.deltaTime;
 		}
 		
 		if (entity == null) {
@@ -74,7 +74,7 @@ public partial class CapacitorShot : Node2D {
 			return;
 
 		} else if (travelTime?.Length > 1) {
-			time += (float)Main.deltaTime;
+			time += Main.deltaTime;
 			
 			// Each receiver has its own travel time, so travelTime needs at least as many entries
 			// as areas when it is used.
@@ -86,7 +86,7 @@ public partial class CapacitorShot : Node2D {
 			entity.GlobalPosition = GlobalPosition.Lerp(target.GlobalPosition, time / travelTime[current]);
 		} else {
 			if (time < 30f) {
-				time += (float)Main.deltaTime;
+				time += Main.deltaTime;
 				entity.GlobalPosition = GlobalPosition.Lerp(target.GlobalPosition, time / 30f);
 			}
 		}
