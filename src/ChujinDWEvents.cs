@@ -61,7 +61,7 @@ public partial class ChujinDWEvents : Node2D
 
         StringName batAnimHit = "Bat1";
         StringName baseBallAnim = "Spit";
-        StringName batAnimHit0 = "Bat0";
+        StringName batAnimReady = "Bat0";
         
         float batCoolDown = 0;
         float baseBallCoolDown = 0;
@@ -183,7 +183,7 @@ public partial class ChujinDWEvents : Node2D
                 
             else
             {
-                player.anim.Play(batAnimHit0);
+                player.anim.Play(batAnimReady);
 
                 if (Input.IsActionJustPressed(Main.keys[4]))
                 {
