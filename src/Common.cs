@@ -112,12 +112,12 @@ public class Common
     public static Vector2 Hop(Vector2 start, Vector2 end, float t, float height) => start.Lerp(end, t) + Vector2.Down * Arc(t, height);
     public static Vector2[] PosFromNode(in IList<Node2D> list)
     {
-        Vector2[] newLst = new Vector2[list.Count];
-        for (int i = 0; i < newLst.Length; i++)
+        Vector2[] positions = new Vector2[list.Count];
+        for (int i = 0; i < positions.Length; i++)
         {
-            newLst[i] = list[i].GlobalPosition;
+            positions[i] = list[i].GlobalPosition;
         }
-        return newLst;
+        return positions;
     }
     public static void FillArray(ref List<int> array, in int max, in int start = 0)
 	{
@@ -186,11 +186,11 @@ public class Common
 
 		for (int i = 0; i < fields.Length; i++) values[i] = fields[i].GetValue(en);
 
-		ulong a = en.GetInstanceId();
+		ulong instanceId = en.GetInstanceId();
 		en.SetScript(GD.Load<Script>("res://Scripts/" + subFolder + typeof(TargetClass) + ".cs"));
 		// The reference is looked up again by instance id so en points at the object as it is
 		// after SetScript.
-		en = GodotObject.InstanceFromId(a) as BaseClass;
+		en = GodotObject.InstanceFromId(instanceId) as BaseClass;
 
 		for (int i = 0; i < fields.Length; i++)
 			try
