@@ -457,7 +457,7 @@ public partial class BattleDR : Node2D {
 		}
 		// Up to two rerolls when the pick repeats the previous attack; the third pick is kept even
 		// if it repeats.
-		int anti = 2;
+		int rerollsLeft = 2;
 		string attack = null;
 		int rand = 0;
 		while (true) {
@@ -475,8 +475,8 @@ public partial class BattleDR : Node2D {
 			} else {
 				rand = Main.RandomRange(0, possible.Count-1);
 				attack = (string)possible[rand][0];
-				if ((StringName)attack == lastAttack && anti > 0) {
-					anti--;
+				if ((StringName)attack == lastAttack && rerollsLeft > 0) {
+					rerollsLeft--;
 					continue;
 				}
 				break;
@@ -762,31 +762,31 @@ public partial class BattleDR : Node2D {
 			if (party[targets[i]].HP > 0) {
 				if (hit.type == IBullet.Type.Green) {
 					if (hit.HasMeta("Heal")) {
-						int hurt2 = hit.GetMeta("Heal", default(Variant)).As<int>();
-						party[targets[i]].Heal(hurt2);
+						int heal = hit.GetMeta("Heal", default(Variant)).As<int>();
+						party[targets[i]].Heal(heal);
 					}
 				} else {
 					// Damage is attack scaled by up to plus or minus damageRand, less DEF, and at
 					// least 1 before modifiers. Example: attack 20, roll 0, DEF 5 gives 15.
-					int hurt2 = Mathf.RoundToInt(Mathf.Clamp((attack*(1+Main.RandomRange(-damageRand, damageRand))) - party[targets[i]].DEF, 1, 999));
+					int damage = Mathf.RoundToInt(Mathf.Clamp((attack*(1+Main.RandomRange(-damageRand, damageRand))) - party[targets[i]].DEF, 1, 999));
 					if (party[targets[i]].defMod != null) {
-						hurt2 = Mathf.Clamp(hurt2-(party[targets[i]].defMod[1]/2), 0, 999);
+						damage = Mathf.Clamp(damage-(party[targets[i]].defMod[1]/2), 0, 999);
 					}
 					if (party[targets[i]].selectedAction?[0] == Battlers.ActionType.Guard) {
 						// Guarding halves damage; the 0.2 term is never larger than the half.
-						hurt2 = (int)Mathf.Max(hurt2/2f, hurt2*0.2f);
+						damage = (int)Mathf.Max(damage/2f, damage*0.2f);
 					}
 					if (party[targets[i]].HasElecDef() && hit.HasMeta(elecTag)) {
-						hurt2 /= 2;
+						damage /= 2;
 					}
 					bool endure = party[targets[i]].HasEndure() && party[targets[i]].HP > 1;
-					party[targets[i]].HP -= hurt2;
+					party[targets[i]].HP -= damage;
 					// Endure holds a member at 1 HP only if they were above 1 before the hit; a
 					// cantKill board always clamps to 1.
 					if (activeBoard.cantKill || endure) {
 						party[targets[i]].HP = Mathf.Clamp(party[targets[i]].HP, 1, party[targets[i]].MAXHP);
 						if (!activeBoard.cantKill && party[targets[i]].HP == 1) {
-							ShowFloatingText(Texts.common[103], party[targets[i]].center+((Node2D)party[targets[i]].entity).GlobalPosition);
+							ShowFloatingText(Texts.common[103], party[targets[i]].center+party[targets[i]].entity.GlobalPosition);
 						}
 					}
 					if (party[targets[i]].HP <= 0) {
@@ -805,15 +805,14 @@ public partial class BattleDR : Node2D {
 								DWMenu.instance.letterBox[1].Reparent(DWMenu.instance, true);
 								DWMenu.instance.letterBox[1].ZIndex = 0;
 								DWMenu.instance.letterBox[1].Position = DWMenu.defaultLetterbox2Pos;
-								Node2D pos = soul;
-								Coroutine.Start(GameOver.DoGameOver(CameraController.GetViewportPoint(pos)));
+								Coroutine.Start(GameOver.DoGameOver(CameraController.GetViewportPoint(soul)));
 								ProcessMode = ProcessModeEnum.Always;
 								return true;
 							}
 						} else {
 							// A downed member drops to minus half of MAXHP.
 							party[targets[i]].HP = -party[targets[i]].MAXHP/2;
-							ShowFloatingText(Texts.common[127], ((Node2D)party[targets[i]].entity).GlobalPosition+new Vector2(-16,0), Main.colorRed);
+							ShowFloatingText(Texts.common[127], party[targets[i]].entity.GlobalPosition+new Vector2(-16,0), Main.colorRed);
 							party[targets[i]].entity.currentAnim = Entity.Animations.KO;
 							party[targets[i]].selectedAction = null;
 							// With the single target down, later hits on this board pick a random
@@ -823,11 +822,11 @@ public partial class BattleDR : Node2D {
 							}
 						}
 					} else {
-						ShowFloatingText(hurt2.ToString(), ((Node2D)party[targets[i]].entity).GlobalPosition+new Vector2(-16,0), Main.colorWhite);
+						ShowFloatingText(damage.ToString(), party[targets[i]].entity.GlobalPosition+new Vector2(-16,0), Main.colorWhite);
 						party[targets[i]].entity.currentAnim = Entity.Animations.Hurt;
 						Coroutine.Start(party[targets[i]].entity.DelayedAnim(30, party[targets[i]].selectedAction?[0] == Battlers.ActionType.Guard ? Entity.Animations.ShortArms : Entity.Animations.Hurt_2));
 					}
-					turnDamageTaken += hurt2;
+					turnDamageTaken += damage;
 					hurt = true;
 				}
 			}
@@ -851,13 +850,13 @@ public partial class BattleDR : Node2D {
 	}
 
 	public int HowManyOf(Entity.IDs id) {
-		int num = 0;
+		int count = 0;
 		for (int i = 0; i < enemies.Count; i++) {
 			if (enemies[i].id == id) {
-				num++;
+				count++;
 			}
 		}
-		return num;
+		return count;
 	}
 
 	public static Node2D NewBullet(in PackedScene type, Vector2 pos, Node2D parent = null, bool local = false) {
