@@ -1097,11 +1097,11 @@ public partial class DWMenu : Control {
 								break;
 							case 1:
 								textToStore += Texts.common[8];
-								int amt = 1;
+								int fluffIcons = 1;
 								if (Party.party[(int)Party.IDs.Kanako].HasEquip(Items.IDs.FluffyBand) > 0) {
-									amt++;
+									fluffIcons++;
 								}
-								for (int j = 0; j < amt; j++) {
+								for (int j = 0; j < fluffIcons; j++) {
 									textToStore += "[img]res://Sprites/Menus/Menu Sprites/StatFluff.tres[/img]";
 								}
 								break;
@@ -1110,14 +1110,14 @@ public partial class DWMenu : Control {
 								// Guts icons: floor(value / 5) + 1, plus one with the kanabo. For
 								// example, a value of 12 gives 3. Above 5 icons, one icon is shown
 								// with a count.
-								int amt2 = Mathf.FloorToInt(SaveFile.current.values[12] / 5f) + 1;
+								int gutsIcons = Mathf.FloorToInt(SaveFile.current.values[SaveFile.kanakoAngry] / 5f) + 1;
 								if (Party.party[(int)Party.IDs.Kanako].HasEquip(Items.IDs.MetalKanabo) > 0) {
-									amt2++;
+									gutsIcons++;
 								}
-								if (amt2 > 5) {
-									textToStore += $"[img]res://Sprites/Menus/Menu Sprites/StatGuts.tres[/img] x {amt2}";
+								if (gutsIcons > 5) {
+									textToStore += $"[img]res://Sprites/Menus/Menu Sprites/StatGuts.tres[/img] x {gutsIcons}";
 								} else {
-									for (int j = 0; j < amt2; j++) {
+									for (int j = 0; j < gutsIcons; j++) {
 										textToStore += "[img]res://Sprites/Menus/Menu Sprites/StatGuts.tres[/img]";
 									}
 								}
