@@ -16,9 +16,9 @@ public partial class DarkRootVines : Node
 
     AnimationPlayer[] anim = new AnimationPlayer[5];
     StringName path = "Paths";
-    float lt;
+    float growDelay;
     int amt;
-    int ogAmt;
+    int extraRoots;
     public override void _EnterTree()
 	{
         // Counts the other DarkRoot enemies plus this one, so one vine is active for each.
@@ -27,10 +27,10 @@ public partial class DarkRootVines : Node
         {
             if (i < amt)
             {
-                Array<NodePath> index = vines[i].GetMeta(path).As<Array<NodePath>>();
+                Array<NodePath> paths = vines[i].GetMeta(path).As<Array<NodePath>>();
                 anim[i] = vines[i].GetChild<AnimationPlayer>(0);
                 // The second path in the vine's "Paths" metadata marks where its shots come from.
-                points.Add(vines[i].GetNode<Node2D>(index[1]));
+                points.Add(vines[i].GetNode<Node2D>(paths[1]));
                 // Shakes the camera whenever this vine's visibility changes.
                 points[points.Count - 1].GetParent<Node2D>().VisibilityChanged += Shake;
                 cd.Add(GetCD());
@@ -38,9 +38,9 @@ public partial class DarkRootVines : Node
             else Main.SetActive(vines[i], false);
         }
         // Counts only the extra DarkRoots. Each one adds 15 to every later cooldown.
-        ogAmt = amt - 1;
+        extraRoots = amt - 1;
         holder.RotationDegrees = (float)GD.RandRange(0, 360);
-        lt = (float)GD.RandRange(30, 60);
+        growDelay = (float)GD.RandRange(30, 60);
     }
 
     float GetCD() => (float)GD.RandRange(30, 100);
@@ -49,14 +49,14 @@ public partial class DarkRootVines : Node
     {
         if (amt > 0)
         {
-            lt -= Main.deltaTime;
-            if (lt <= 0)
+            growDelay -= Main.deltaTime;
+            if (growDelay <= 0)
             {
                 // Vines grow from the highest active index down, so the last vine set up in
                 // _EnterTree appears first, and growth stops once amt reaches zero.
                 anim[amt - 1].Play("Play");
                 Audio.PlaySound(grow);
-                lt = (float)GD.RandRange(50, 80);
+                growDelay = (float)GD.RandRange(50, 80);
                 amt--;
             }
         }
@@ -74,7 +74,7 @@ public partial class DarkRootVines : Node
                 }
                 // The cooldown resets even when the vine is hidden. For example, with one extra
                 // DarkRoot the range is 30..100 × 1.5 + 15, which gives 60..165.
-                cd[i] = GetCD() * 1.5f + ogAmt * 15;
+                cd[i] = GetCD() * 1.5f + extraRoots * 15;
             }
         }
     }
