@@ -70,15 +70,15 @@ public partial class DarkSlugBehavior : SupportBulletBase
             {
                 snailObj.FlipH = target.Value > snailObj.Position.X;
 
-                float f = salted ? 1.2f : 1;
+                float speedMult = salted ? 1.2f : 1;
 
                 if (target.Value > snailObj.Position.X)
                 {
-                    snailObj.Position += Vector2.Right * Main.deltaTime * speed * f;
+                    snailObj.Position += Vector2.Right * Main.deltaTime * speed * speedMult;
                 }
                 else
                 {
-                    snailObj.Position += Vector2.Left * Main.deltaTime * speed * f;
+                    snailObj.Position += Vector2.Left * Main.deltaTime * speed * speedMult;
                 }
             }
             else
