@@ -41,8 +41,8 @@ public partial class JumpVent : Node2D {
 
 		// Each member's jump starts partyDelay after the previous one; only the last coroutine is
 		// kept, so the wait below covers just the final jumper.
-		foreach(var car in parties) {
-			jump = Coroutine.Start(Jump(car));
+		foreach(var member in parties) {
+			jump = Coroutine.Start(Jump(member));
 
 			t = 0;
 			while(t < partyDelay) {
