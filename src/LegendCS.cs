@@ -26,11 +26,11 @@ public partial class LegendCS : Sprite2D
 		float duration = 2f;
 		int i = 0;
 		
-		Sprite2D sprite = sprites[0];
-		sprite.Visible = true;
-		sprite.Modulate = sprite.Modulate with { A = 0f };
+		Sprite2D firstSprite = sprites[0];
+		firstSprite.Visible = true;
+		firstSprite.Modulate = firstSprite.Modulate with { A = 0f };
 
-		Sprite2D sprite2 = sprites[1];
+		Sprite2D secondSprite = sprites[1];
 
 		Color start;
 		Color end;
@@ -43,60 +43,60 @@ public partial class LegendCS : Sprite2D
 			while (startTime + duration/2f > (float)Main.timeInSecs)
 			{
 				float t = ((float)Main.timeInSecs - startTime)/(duration/2);
-				start = sprite.Modulate;
+				start = firstSprite.Modulate;
 				start.A = t;
-				sprite.Modulate = start;
+				firstSprite.Modulate = start;
 				yield return null;
 			}
 			// The loop exits with alpha just below 1, so it is pinned here.
-			sprite.Modulate = sprite.Modulate with { A = 1f };
+			firstSprite.Modulate = firstSprite.Modulate with { A = 1f };
 				
 			if (i == 0)
 			{
-				sprite2.Visible = true;
-				sprite2.Modulate = sprite2.Modulate with { A = 0f };
+				secondSprite.Visible = true;
+				secondSprite.Modulate = secondSprite.Modulate with { A = 0f };
 			}
 			else
 			{
-				sprite.Visible = true;
-				sprite.Modulate = sprite.Modulate with { A = 0f };
+				firstSprite.Visible = true;
+				firstSprite.Modulate = firstSprite.Modulate with { A = 0f };
 			}
 
 			startTime = (float)Main.timeInSecs;
 			while (startTime + duration/2f > (float)Main.timeInSecs)
 			{
 				float t = ((float)Main.timeInSecs - startTime)/(duration/2);
-				end = sprite.Modulate;
+				end = firstSprite.Modulate;
 				end.A = 1f - t;
-				sprite.Modulate = end;
+				firstSprite.Modulate = end;
 					
 				if (i == 0)
 				{
-					start = sprite2.Modulate;
+					start = secondSprite.Modulate;
 					start.A = t;
-					sprite2.Modulate = start;
+					secondSprite.Modulate = start;
 				}
 				else
 				{
-					start = sprite.Modulate;
+					start = firstSprite.Modulate;
 					start.A = t;
-					sprite.Modulate = start;
-					end = sprite2.Modulate;
+					firstSprite.Modulate = start;
+					end = secondSprite.Modulate;
 					end.A = 1f - t;
-					sprite2.Modulate = end;
+					secondSprite.Modulate = end;
 				}
 				yield return null;
 			}
 				
 			if (i == 0)
 			{
-				sprite.Visible = false;
-				sprite.Modulate = sprite.Modulate with { A = 0f };
+				firstSprite.Visible = false;
+				firstSprite.Modulate = firstSprite.Modulate with { A = 0f };
 			}
 			else
 			{
-				sprite2.Visible = false;
-				sprite2.Modulate = sprite2.Modulate with { A = 0f };
+				secondSprite.Visible = false;
+				secondSprite.Modulate = secondSprite.Modulate with { A = 0f };
 			}
 			
 			// Toggles between 0 and 1 to choose which branch runs on the next pass.
