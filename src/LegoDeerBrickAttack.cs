@@ -27,17 +27,17 @@ public partial class LegoDeerBrickAttack : Node
 	private List<Brick> bricks = new();
 	private float count;
 	private float cd = 15;
-	private int amt;
+	private int bricksTossed;
 
 
-	private int z;
+	private int savedZIndex;
 
 	public override void _Ready()
 	{
 		entity = BattleDR.current.activeBoard.caller.entity;
 		head = (Node2D)entity.extras[0];
 		
-		z = entity.ZIndex;
+		savedZIndex = entity.ZIndex;
 		entity.ZIndex = 1000;
 		entity.Modulate = Main.colorWhite;
 
@@ -65,7 +65,7 @@ public partial class LegoDeerBrickAttack : Node
 			// land aligned to the board.
 			b.target = BattleDR.current.activeBoard.ToGlobal(BattleDR.current.activeBoard.ToLocal(BattleDR.current.soul.GlobalPosition).Snapped(8));
 			// Each new brick draws above the ones tossed before it.
-			b.obj.ZIndex = amt;
+			b.obj.ZIndex = bricksTossed;
 			
 			b.obj.Modulate = Main.colorDark;
 
@@ -77,7 +77,7 @@ public partial class LegoDeerBrickAttack : Node
 			bricks.Add(b);
 
 			cd = GD.RandRange(40, 70);
-			amt++;
+			bricksTossed++;
 		}
 
 		// Iterates backwards so that RemoveAt doesn't skip the next brick.
@@ -113,6 +113,6 @@ public partial class LegoDeerBrickAttack : Node
 	{
 		entity.Reparent(BattleDR.current, true);
 		entity.FlipSprite(false);
-		entity.ZIndex = z;
+		entity.ZIndex = savedZIndex;
 	}
 }
