@@ -26,8 +26,7 @@ public partial class MarkerBehavior : SupportBulletBase
 
 			entity.anim.Play("Lick");
 			BattleDR.current.activeBoard.AddChild(licking = lick.Instantiate<Sprite2D>());
-			var pos = new Vector2(GD.RandRange(-100, 100), 150);
-			licking.Position = pos;
+			licking.Position = new Vector2(GD.RandRange(-100, 100), 150);
 			var xPos = BattleDR.current.activeBoard.boardSize.X / 2.2f;
 			licking.LookAt(BattleDR.current.activeBoard.GlobalPosition +
 			               Vector2.Right * (float)GD.RandRange(-xPos, xPos));
