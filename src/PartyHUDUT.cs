@@ -51,10 +51,10 @@ public partial class PartyHUDUT : Control
 		sb.Append(linked.name + "\n" + Texts.common[110]+" ");
 		// Health scaled to eight segments, e.g. 30 of 80 HP gives 3, so segments 0 to 2 are
 		// yellow.
-		float avgPart = (float)linked.UTHP / (float)linked.MAXUTHP * barSegments;
+		float filledSegments = (float)linked.UTHP / (float)linked.MAXUTHP * barSegments;
 		for (int i = 0; i < barSegments; i++)
 		{
-			if (i < avgPart)
+			if (i < filledSegments)
 				sb.Append("[img color=yellow]res://Sprites/Menus/Menu Sprites/HPBar3.tres[/img]");
 			else
 				sb.Append("[img color=red]res://Sprites/Menus/Menu Sprites/HPBar3.tres[/img]");
