@@ -19,8 +19,7 @@ public partial class PenGuyEvents : Node2D
         // crashout is still set from earlier losses.
         if (SaveFile.current.flags.Contains(SaveFile.Flags.BeatMemoryGame))
         {
-            var key = "PenGuy3";
-            TextSystem.GetText(key);
+            TextSystem.GetText("PenGuy3");
             Player.instance.canInput = false;
             return;
         }
@@ -37,13 +36,11 @@ public partial class PenGuyEvents : Node2D
         // a patient third loss, and -1 once the outburst scene has run.
         if (crashout == 2)
         {
-            var routine = KanakoConvince();
-            CommonEvents.DoEvent(routine);
+            CommonEvents.DoEvent(KanakoConvince());
         }
         else if (crashout == 1)
         {
-            var routine = KanakoCrashout();
-            CommonEvents.DoEvent(routine);
+            CommonEvents.DoEvent(KanakoCrashout());
         }
         else
             Main.inEvent = Coroutine.Start(PenGuyMinigame());
@@ -109,7 +106,7 @@ public partial class PenGuyEvents : Node2D
             kanako.anim.Stop(false);
             // Index 0 is the player and index 1 is the first follower. The same array is reused
             // below as start and end points for entities[0].
-            var posA = Party.GetPositions();
+            var positions = Party.GetPositions();
             var targetPoints = new Vector2[]
             {
                 Player.entity.GlobalPosition + new Vector2(40, 20),
@@ -123,8 +120,8 @@ public partial class PenGuyEvents : Node2D
             while (time <= targetTime)
             {
                 float interpolant = Mathf.Min(time / targetTime, 1);
-                Player.entity.GlobalPosition = posA[0].Lerp(targetPoints[0], interpolant);
-                kanako.GlobalPosition = posA[1].Lerp(targetPoints[1], interpolant);
+                Player.entity.GlobalPosition = positions[0].Lerp(targetPoints[0], interpolant);
+                kanako.GlobalPosition = positions[1].Lerp(targetPoints[1], interpolant);
                 yield return null;
                 time += Main.deltaTime;
             }
@@ -133,8 +130,8 @@ public partial class PenGuyEvents : Node2D
             yield return Coroutine.Wait(60);
             Audio.PlaySound("snd_explosion.wav");
             kanako.anim.Play("FrontSwing");
-            var m = (Node2D)Main.Particle("KanakoHit", objects[0].GlobalPosition + Vector2.Up * 30, 100, Room.current);
-            m.Scale = Vector2.One * 1.5f;
+            var hitEffect = (Node2D)Main.Particle("KanakoHit", objects[0].GlobalPosition + Vector2.Up * 30, 100, Room.current);
+            hitEffect.Scale = Vector2.One * 1.5f;
             Player.entity.anim.Play("Hurt");
             Player.entity.sprite.FlipH = true;
             CameraController.Shake(30, 1);
@@ -148,20 +145,20 @@ public partial class PenGuyEvents : Node2D
             entities[0].Reparent(Room.current);
             entities[0].anim.Play("Surprise");
             entities[3].anim.Play("Surprise");
-            posA[0] = entities[0].GlobalPosition;
-            posA[1] = posA[0] + Vector2.Left * 100;
+            positions[0] = entities[0].GlobalPosition;
+            positions[1] = positions[0] + Vector2.Left * 100;
             time = 0;
-            float timeN = 10;
-            while (time < timeN)
+            float duration = 10;
+            while (time < duration)
             {
-                entities[0].GlobalPosition = posA[0].Lerp(posA[1], time / timeN);
+                entities[0].GlobalPosition = positions[0].Lerp(positions[1], time / duration);
                 yield return null;
                 time += Main.deltaTime;
             }
 
             yield return Coroutine.Wait(60);
-            var k = (Node2D)Main.Particle("BadExplosion", objects[1].GlobalPosition + Vector2.Up * 30, 0, Room.current);
-            k.Scale = Vector2.One * 1.5f;
+            var explosion = (Node2D)Main.Particle("BadExplosion", objects[1].GlobalPosition + Vector2.Up * 30, 0, Room.current);
+            explosion.Scale = Vector2.One * 1.5f;
             // The stall is freed here, after the second explosion, so it must not be used again in
             // this scene.
             objects[0].QueueFree();
@@ -172,14 +169,14 @@ public partial class PenGuyEvents : Node2D
             entities[0].anim.Play("Idle");
             yield return TextSystem.Routine("KanakoAngry2");
             entities[3].LookAt(Entity.Direction.East);
-            posA[0] = entities[0].GlobalPosition;
-            posA[1] = posA[0] + Vector2.Left * 200;
+            positions[0] = entities[0].GlobalPosition;
+            positions[1] = positions[0] + Vector2.Left * 200;
             time = 0;
-            timeN = 40;
+            duration = 40;
 
-            while (time < timeN)
+            while (time < duration)
             {
-                entities[0].GlobalPosition = posA[0].Lerp(posA[1], Mathf.SmoothStep(0, 1, time / timeN));
+                entities[0].GlobalPosition = positions[0].Lerp(positions[1], Mathf.SmoothStep(0, 1, time / duration));
                 yield return null;
                 time += Main.deltaTime;
             }
@@ -194,16 +191,16 @@ public partial class PenGuyEvents : Node2D
                 objects[2].QueueFree();
             kanako.LookAt(Entity.Direction.North);
             yield return TextSystem.Routine("KanakoAngry3");
-            SaveFile.current.values[12]++;
+            SaveFile.current.values[SaveFile.kanakoAngry]++;
             SaveFile.AddFlag(SaveFile.Flags.PenGuyAngerEvent);
             SaveFile.AddFlag(SaveFile.Flags.YellowPaintEvent);
-            SaveFile.current.values[17]++;
+            SaveFile.current.values[SaveFile.angerMoments]++;
         }
         else
         {
-            Entity par = Player.entity;
+            Entity player = Player.entity;
             var tPos = kanako.GlobalPosition + Vector2.Right * 18;
-            par.DoAutoMove(tPos, 0.5f, Entity.Animations.Walk, Entity.Animations.Idle);
+            player.DoAutoMove(tPos, 0.5f, Entity.Animations.Walk, Entity.Animations.Idle);
             // Waits until the automatic move has finished before the hand-on-shoulder animation
             // starts.
             while (Player.entity.moving != null)
@@ -220,7 +217,7 @@ public partial class PenGuyEvents : Node2D
             TextSystem.overridePlayer = false;
             yield return TextSystem.Routine("KanakoAngryAbort");
             // The abort path sets this to exactly 1, while the outburst path increments it.
-            SaveFile.current.values[12] = 1;
+            SaveFile.current.values[SaveFile.kanakoAngry] = 1;
             yield return Coroutine.Wait(30);
             Player.entity.LookAt(Entity.Direction.South);
             
@@ -239,8 +236,7 @@ public partial class PenGuyEvents : Node2D
         // A game already in progress only gets a reminder line; no new game is started.
         if (memoryGame.running)
         {
-            var key = "PenGuyGameRunning";
-            TextSystem.GetText(key);
+            TextSystem.GetText("PenGuyGameRunning");
             while (TextSystem.instance.Visible)
                 yield return null;
         }
@@ -303,12 +299,11 @@ public partial class PenGuyEvents : Node2D
                 // used, and a second loss on that path shows no line at all.
                 if (!SaveFile.HasFlag(SaveFile.Flags.PenGuyAvoidCrashOut)
                 && SaveFile.HasFlag(SaveFile.Flags.FightMore)
-                && SaveFile.current.values[12] >= 6)
+                && SaveFile.current.values[SaveFile.kanakoAngry] >= 6)
                 {
                     // The key is built from the loss count, e.g. a second loss gives
                     // "KanakoStartAnger2".
-                    var key = "KanakoStartAnger" + losses.ToString();
-                    TextSystem.GetText(key);
+                    TextSystem.GetText("KanakoStartAnger" + losses.ToString());
 
                     // This branch and the one below only arm crashout from the third loss onward;
                     // earlier losses only show text.
@@ -317,15 +312,13 @@ public partial class PenGuyEvents : Node2D
                 }
                 else if (losses == 1)
                 {
-                    var key = "KanakoLossNormal";
-                    TextSystem.GetText(key);
+                    TextSystem.GetText("KanakoLossNormal");
                 }
                 else if (losses >= 3)
                 {
-                    var key = "KanakoLossNoPatience";
-                    TextSystem.GetText(key);
+                    TextSystem.GetText("KanakoLossNoPatience");
                     crashout = 2;
-                    SaveFile.current.values[12] += 1;
+                    SaveFile.current.values[SaveFile.kanakoAngry] += 1;
                 }
 
                 Party.StopMoving(true);
@@ -347,8 +340,7 @@ public partial class PenGuyEvents : Node2D
                 yield return null;
             Party.LookAt(Vector2.Up);
             SaveFile.AddFlag(SaveFile.Flags.BeatMemoryGame);
-            var key = "PenGuyEvent3";
-            TextSystem.GetText(key);
+            TextSystem.GetText("PenGuyEvent3");
 
             while (TextSystem.instance.Visible)
                 yield return null;
@@ -402,8 +394,7 @@ public partial class PenGuyEvents : Node2D
     {
         if (memoryGame.running)
         {
-            var key = "PenGuyGameRunning";
-            TextSystem.GetText(key);
+            TextSystem.GetText("PenGuyGameRunning");
             while (TextSystem.instance.Visible)
                 yield return null;
         }
@@ -411,16 +402,15 @@ public partial class PenGuyEvents : Node2D
         {
             if (!SaveFile.HasFlag(SaveFile.Flags.PenGuyReturn))
             {
-                var key = "PenGuyReturn";
-                TextSystem.GetText(key);
+                TextSystem.GetText("PenGuyReturn");
                 while (TextSystem.instance.Visible)
                     yield return null;
 
                 SaveFile.AddFlag(SaveFile.Flags.PenGuyReturn);
             }
 
-            var key2 = "PenGuyGamePrompt";
-            TextSystem.GetText(key2);
+            var key = "PenGuyGamePrompt";
+            TextSystem.GetText(key);
             while (TextSystem.instance.Visible)
                 yield return null;
 
@@ -428,8 +418,8 @@ public partial class PenGuyEvents : Node2D
             // and a refusal returns before that.
             if (TextSystem.lastPrompt == 0)
             {
-                key2 = "PenGuyMinigameStart";
-                TextSystem.GetText(key2);
+                key = "PenGuyMinigameStart";
+                TextSystem.GetText(key);
 
                 while (TextSystem.instance.Visible)
                     yield return null;
@@ -439,8 +429,8 @@ public partial class PenGuyEvents : Node2D
             }
             else
             {
-                key2 = "PenGuyRefuse";
-                TextSystem.GetText(key2);
+                key = "PenGuyRefuse";
+                TextSystem.GetText(key);
                 while (TextSystem.instance.Visible)
                     yield return null;
                 yield break;
@@ -460,15 +450,13 @@ public partial class PenGuyEvents : Node2D
         // Both branches continue to the same slide-away and flag, and only the line differs.
         if (SaveFile.current.flags.Contains(SaveFile.Flags.WeirdStart))
         {
-            var key = "YellowPaintEvent2";
-            TextSystem.GetText(key);
+            TextSystem.GetText("YellowPaintEvent2");
             while (TextSystem.instance.Visible)
                 yield return null;
         }
         else
         {
-            var key = "YellowPaintEvent1";
-            TextSystem.GetText(key);
+            TextSystem.GetText("YellowPaintEvent1");
             while (TextSystem.instance.Visible)
                 yield return null;
             Audio.PlaySound("snd_slidewhistle.wav");
@@ -675,7 +663,7 @@ public partial class PenGuyEvents : Node2D
             time += Main.deltaTime;
         }
 
-        SaveFile.current.values[12] += 1;
+        SaveFile.current.values[SaveFile.kanakoAngry] += 1;
         yield return Coroutine.Wait(30);
         yield return TextSystem.Routine("PenniltonEscape");
 
