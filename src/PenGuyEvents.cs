@@ -559,8 +559,8 @@ public partial class PenGuyEvents : Node2D
         {
             yield return TextSystem.Routine("PenniltonAngry1");
             var kanako = Player.instance.followers[0];
-            var startPOS = kanako.GlobalPosition;
-            var targetPosT = entities[2].GlobalPosition + Vector2.Left * 30;
+            var startPos = kanako.GlobalPosition;
+            var targetPos = entities[2].GlobalPosition + Vector2.Left * 30;
             kanako.doTrail = true;
             kanako.anim.Play("Execution_Jump");
             kanako.sprite.FlipH = false;
@@ -570,23 +570,23 @@ public partial class PenGuyEvents : Node2D
 
             while (timeA <= targetTime)
             {
-                kanako.GlobalPosition = startPOS.Lerp(targetPosT, Mathf.Min(timeA / targetTime, 1));
+                kanako.GlobalPosition = startPos.Lerp(targetPos, Mathf.Min(timeA / targetTime, 1));
                 yield return null;
                 timeA += Main.deltaTime;
             }
             kanako.doTrail = false;
             kanako.anim.Play("Execution_3");
             Audio.PlaySound("snd_laz_c_ch1.wav");
-            startPOS = entities[2].GlobalPosition;
+            startPos = entities[2].GlobalPosition;
             // The knockback pushes 40 pixels right over 20 frames, eased with SmoothStep.
-            targetPosT = startPOS + Vector2.Right * 40;
+            targetPos = startPos + Vector2.Right * 40;
             var floatingText = BattleDR.ShowFloatingText(Texts.common[122], entities[2].GlobalPosition);
             entities[2].anim.Play("Hurt");
             timeA = 0;
 
             while (timeA <= knockTime)
             {
-                entities[2].GlobalPosition = startPOS.Lerp(targetPosT, Mathf.SmoothStep(0, 1, Mathf.Min(timeA / knockTime, 1)));
+                entities[2].GlobalPosition = startPos.Lerp(targetPos, Mathf.SmoothStep(0, 1, Mathf.Min(timeA / knockTime, 1)));
                 yield return null;
                 timeA += Main.deltaTime;
             }
@@ -602,27 +602,27 @@ public partial class PenGuyEvents : Node2D
         {
             yield return TextSystem.Routine("PenniltonNormal1");
             Player.entity.anim.Play("Push");
-            var targetPos = Player.entity.GlobalPosition;
-            var startPos = entities[2].GlobalPosition + Vector2.Left * 30;
+            var startPos = Player.entity.GlobalPosition;
+            var targetPos = entities[2].GlobalPosition + Vector2.Left * 30;
             float timeA = 0;
             const float targetTime = 15;
             const float knockTime = 20;
             while (timeA <= targetTime)
             {
-                Player.entity.GlobalPosition = targetPos.Lerp(startPos, Mathf.Min(timeA / targetTime, 1));
+                Player.entity.GlobalPosition = startPos.Lerp(targetPos, Mathf.Min(timeA / targetTime, 1));
                 yield return null;
                 timeA += Main.deltaTime;
             }
             Audio.PlaySound("snd_laz_c_ch1.wav");
-            targetPos = entities[2].GlobalPosition;
-            startPos = targetPos + Vector2.Right * 40;
+            startPos = entities[2].GlobalPosition;
+            targetPos = startPos + Vector2.Right * 40;
             var floatingText = BattleDR.ShowFloatingText(Texts.common[122], entities[2].GlobalPosition);
             entities[2].anim.Play("Prepare");
             timeA = 0;
 
             while (timeA <= knockTime)
             {
-                entities[2].GlobalPosition = targetPos.Lerp(startPos, Mathf.SmoothStep(0, 1, Mathf.Min(timeA / knockTime, 1)));
+                entities[2].GlobalPosition = startPos.Lerp(targetPos, Mathf.SmoothStep(0, 1, Mathf.Min(timeA / knockTime, 1)));
                 yield return null;
                 timeA += Main.deltaTime;
             }
@@ -634,30 +634,30 @@ public partial class PenGuyEvents : Node2D
         }
 
         Audio.PlaySound("snd_jump_ch1.wav");
-        var startPos2 = entities[2].GlobalPosition;
+        var escapeStart = entities[2].GlobalPosition;
         entities[2].anim.Play("Jump");
         float time = 0;
-        const float targetTime2 = 40;
-        while (time <= targetTime2)
+        const float jumpTime = 40;
+        while (time <= jumpTime)
         {
             // Arcs from the current spot to marker 6 with a height argument of 70. The party turns
             // each frame to follow it.
-            entities[2].GlobalPosition = Common.Beizier(in startPos2, 70, markers[6].GlobalPosition, Mathf.Min(time / targetTime2, 1f));
+            entities[2].GlobalPosition = Common.Beizier(in escapeStart, 70, markers[6].GlobalPosition, Mathf.Min(time / jumpTime, 1f));
             Party.LookAt(entities[2].GlobalPosition);
             yield return null;
             time += Main.deltaTime;
         }
         entities[2].anim.Play("Run");
         Audio.PlaySound("snd_escaped.wav");
-        startPos2 = entities[2].GlobalPosition;
+        escapeStart = entities[2].GlobalPosition;
         // Runs 250 pixels left over 80 frames, then the entity is freed once the escape line is
         // done.
-        var targetPos2 = startPos2 + Vector2.Left * 250;
+        var escapeTarget = escapeStart + Vector2.Left * 250;
         time = 0;
-        const float targetTime3 = 80;
-        while (time <= targetTime3)
+        const float runTime = 80;
+        while (time <= runTime)
         {
-            entities[2].GlobalPosition = startPos2.Lerp(targetPos2, Mathf.Min(time / targetTime3, 1));
+            entities[2].GlobalPosition = escapeStart.Lerp(escapeTarget, Mathf.Min(time / runTime, 1));
             Party.LookAt(entities[2].GlobalPosition);
             yield return null;
             time += Main.deltaTime;
