@@ -12,8 +12,8 @@ public partial class PencellerSolo : Node
 	{
 		// One routine per Penceller already in battle plus one, each starting 60 later than the
 		// previous.
-		int p = BattleDR.current.HowManyOf(Entity.IDs.Penceller) + 1;
-		for (int i = 0; i < p; i++)
+		int routineCount = BattleDR.current.HowManyOf(Entity.IDs.Penceller) + 1;
+		for (int i = 0; i < routineCount; i++)
 			routines.Add(Coroutine.Start(Routine(i * 60, i), this));
 		// Holds the board timer open while routines run; _Process zeroes it once all have
 		// finished.
@@ -57,7 +57,7 @@ public partial class PencellerSolo : Node
 				Node2D soul = BattleDR.current.soul;
 
 				// angle offset is based on the position of the soul (narrower gaps should be more to the center)
-				float snap = Mathf.Snapped(((Node2D)bullet).GlobalPosition.AngleToPoint(soul.GlobalPosition), rand);
+				float snap = Mathf.Snapped(bullet.GlobalPosition.AngleToPoint(soul.GlobalPosition), rand);
 				offset = Mathf.LerpAngle(offset, snap % MathF.Tau, Main.deltaTime / 60f * spd);
 				// Turning speeds up by 1 a second the longer the bullet aims, and drops back to 0.1
 				// after each shot.
@@ -70,11 +70,10 @@ public partial class PencellerSolo : Node
 
 				Audio.PlaySound(shootSound);
 
-				Node n = bullet.Duplicate();
-				MoveAhead p = n as MoveAhead;
-				bullet.AddSibling(p);
-				p.Fade(rand);
-				p.index = 15 - i;
+				MoveAhead shot = bullet.Duplicate() as MoveAhead;
+				bullet.AddSibling(shot);
+				shot.Fade(rand);
+				shot.index = 15 - i;
 
 				// create a new instance
 				bullet = bulletPrefab.Instantiate<MoveAhead>().With(x =>
