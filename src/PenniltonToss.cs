@@ -138,7 +138,7 @@ public partial class PenniltonToss : Node2D
 
 
     //When the bullet takes damge
-    void OnHit(Node other, Node other2)
+    void OnHit(Node other, Node thisBullet)
     {
         if (other is SoulBullet)
         {
@@ -173,12 +173,12 @@ public partial class PenniltonToss : Node2D
 
     //Just to pass 0 args
     void CreateShardsSimple() => CreateShards();
-    void CreateShards(float s = 2, int amt1 = 1, int amt2 = 2, float angle = 30)
+    void CreateShards(float speed = 2, int minCount = 1, int maxCount = 2, float angle = 30)
     {
-        for (int i = 0, j = GD.RandRange(amt1, amt2); i < j; i++)
+        for (int i = 0, j = GD.RandRange(minCount, maxCount); i < j; i++)
         {
             var shard = (BasicGravity)BattleDR.NewBullet(in shards, coinLastPos);
-            shard.direction = Vector2.Up.Rotated(Mathf.DegToRad((float)GD.RandRange(-angle, angle))) * s;
+            shard.direction = Vector2.Up.Rotated(Mathf.DegToRad((float)GD.RandRange(-angle, angle))) * speed;
         }
         // Every shard burst, including the one on destruction, blocks hit shards for 20 units.
         shardCD = 20;
