@@ -19,9 +19,9 @@ public partial class PinkPencellerAttack : Node2D
     private Node2D arm;
     private Node2D point;
     private int zindex;
-    private int count;
-    private List<object[]> bdata = new();
-    private int amt;
+    private int homingShots;
+    private List<object[]> pendingShots = new();
+    private int shotsFired;
 
     private Coroutine moving;
 
@@ -49,17 +49,16 @@ public partial class PinkPencellerAttack : Node2D
     {
         // Walks backwards so RemoveAt skips nothing; a freed warning fires its shot at the
         // position saved with it.
-        for (var bt = bdata.Count -1; bt >= 0; bt--)
+        for (var i = pendingShots.Count -1; i >= 0; i--)
         {
-            if (!IsInstanceValid((Node)bdata[bt][0]))
+            if (!IsInstanceValid((Node)pendingShots[i][0]))
             {
-                var pos = (Vector2)bdata[bt][1];
-                Shoot(pos);
-                bdata.RemoveAt(bt);
+                Shoot((Vector2)pendingShots[i][1]);
+                pendingShots.RemoveAt(i);
             }
         }
         // Aims at the oldest pending warning, otherwise at the soul.
-        if (bdata.Count > 0) arm.LookAt(((Control)bdata[0][0]).GlobalPosition);
+        if (pendingShots.Count > 0) arm.LookAt(((Control)pendingShots[0][0]).GlobalPosition);
         else arm.LookAt(BattleDR.current.soul.GlobalPosition);
         arm.RotationDegrees += 180;
         // Cooldown runs only when no recoil move is in progress, including before the first shot.
@@ -82,7 +81,7 @@ public partial class PinkPencellerAttack : Node2D
                 AddChild(warn);
                 warn.GlobalPosition = pos;
                 // Stores the outer node, since warn is reassigned to its child below.
-                bdata.Add([warn, pos]);
+                pendingShots.Add([warn, pos]);
                 warn = warn.GetChild<Control>(0);
                 warn.Size /= 2;
                 // After halving, centres the child on the marked spot.
@@ -97,34 +96,34 @@ public partial class PinkPencellerAttack : Node2D
     {
         moving = Coroutine.Start(Common.Move(entity, entity.GlobalPosition, 20, false, entity.GlobalPosition + Vector2.Right * 15));
         Audio.PlaySound(bulletSound, 1f, .8f);
-        var bt = (MoveAhead)BattleDR.NewBullet(bullet, point.GlobalPosition);
-        bt.LookAt(pos);
-        bt.speed = bt.GlobalPosition.DirectionTo(pos) * 1f;
-        bt.acceleration = bt.speed * .035f;
+        var shot = (MoveAhead)BattleDR.NewBullet(bullet, point.GlobalPosition);
+        shot.LookAt(pos);
+        shot.speed = shot.GlobalPosition.DirectionTo(pos) * 1f;
+        shot.acceleration = shot.speed * .035f;
         if (type == Type.Easier)
         {
-            bt.acceleration = bt.speed * .025f;
-            bt.speed *= .8f;
+            shot.acceleration = shot.speed * .025f;
+            shot.speed *= .8f;
         }
         else if (type == Type.Harder)
         {
             // Only even-numbered shots home, at most three per attack; the rest are 1.5 times
             // faster with stronger acceleration.
-            if (amt % 2 == 0 && count < 3)
+            if (shotsFired % 2 == 0 && homingShots < 3)
             {
-                bt.homing = .015f;
-                bt.acceleration = bt.speed * .015f;
-                ++count;
-                bt.speed *= 1.15f;
+                shot.homing = .015f;
+                shot.acceleration = shot.speed * .015f;
+                ++homingShots;
+                shot.speed *= 1.15f;
             }
             else
             {
-                bt.acceleration = bt.speed * .045f;
-                bt.speed *= 1.5f;
+                shot.acceleration = shot.speed * .045f;
+                shot.speed *= 1.5f;
             }
-            bt.rotateTowards = true;
+            shot.rotateTowards = true;
         }
-        ++amt;
+        ++shotsFired;
     }
 
     public override void _ExitTree()
