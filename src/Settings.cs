@@ -132,17 +132,17 @@ public partial class Settings : RichTextLabel
         }
     }
 
-    private void ToggleSettings(int i)
+    private void ToggleSettings(int direction)
     {
         switch (option)
         {
             case (int)SettingIndex.SFXVol:
                 // Volume moves in steps of 10 and is kept within 0 to 100.
-                file.sfxVol = Mathf.Clamp(file.sfxVol + i * 10, 0, 100);
+                file.sfxVol = Mathf.Clamp(file.sfxVol + direction * 10, 0, 100);
                 UpdateVolume();
                 break;
             case (int)SettingIndex.MusicVol:
-                file.musVol = Mathf.Clamp(file.musVol + i * 10, 0, 100);
+                file.musVol = Mathf.Clamp(file.musVol + direction * 10, 0, 100);
                 UpdateVolume();
                 break;
             case (int)SettingIndex.AutoFire:
@@ -175,10 +175,10 @@ public partial class Settings : RichTextLabel
             case (int)SettingIndex.Fullscreen:
                 // The three modes 0, 1 and 2 match the windowed, fullscreen and alternate
                 // fullscreen labels.
-                file.fullscreen = (int)Main.Repeat(file.fullscreen + i, 3);
+                file.fullscreen = (int)Main.Repeat(file.fullscreen + direction, 3);
                 break;
             case (int)SettingIndex.FPS:
-                file.fpsMode = (int)Main.Repeat(file.fpsMode + i, 3);
+                file.fpsMode = (int)Main.Repeat(file.fpsMode + direction, 3);
                 break;
         }
         // Rebuilds the text so the new value shows at once.
@@ -222,7 +222,7 @@ public partial class Settings : RichTextLabel
     }
     private IEnumerator InputRebind()
     {
-        int[] k = { 68, 69, 70, 71, 72, 73, 74 };
+        int[] actionNames = { 68, 69, 70, 71, 72, 73, 74 };
         soul.Visible = false;
         Text = "";
         opt.Text = "";
@@ -235,10 +235,10 @@ public partial class Settings : RichTextLabel
         yield return null;
         lastKey = null;
         // Only the first seven actions are offered for rebinding. UpdateKeys writes eight.
-        for (int currentKey = 0; currentKey < k.Length; currentKey++)
+        for (int currentKey = 0; currentKey < actionNames.Length; currentKey++)
         {
             var action = InputMap.ActionGetEvents(Main.keys[currentKey]);
-            Text = Texts.common[75].Replace("@", "\n" + Texts.common[k[currentKey]]) + "\n" +
+            Text = Texts.common[75].Replace("@", "\n" + Texts.common[actionNames[currentKey]]) + "\n" +
             Texts.common[94].Replace("#", ((InputEventKey)action[0]).Keycode.ToString()) + "\n" +
             Texts.common[76] + "\n\n" +
             Texts.common[95].Replace("@", "\n");
@@ -269,7 +269,7 @@ public partial class Settings : RichTextLabel
             }
         }
         UpdateKeys();
-        var lz = ZIndex;
+        var oldZIndex = ZIndex;
         // The index is raised so the reminder text draws above this menu. It is restored
         // afterwards.
         ZIndex = 500;
@@ -280,7 +280,7 @@ public partial class Settings : RichTextLabel
         }
         // One more frame passes so the press that closed the reminder is not read by the menu.
         yield return null;
-        ZIndex = lz;
+        ZIndex = oldZIndex;
         soul.Visible = true;
         _EnterTree();
     }
@@ -362,9 +362,9 @@ public partial class Settings : RichTextLabel
             // 480.
             DisplayServer.WindowSetSize(new Vector2I(641, 480));
             var window = Main.instance.GetWindow();
-            var res = DisplayServer.ScreenGetUsableRect(window.CurrentScreen);
-            var screenSize = window.GetSizeWithDecorations();
-            window.Position = res.Position + (res.Size / 2 - screenSize / 2);
+            var usableRect = DisplayServer.ScreenGetUsableRect(window.CurrentScreen);
+            var windowSize = window.GetSizeWithDecorations();
+            window.Position = usableRect.Position + (usableRect.Size / 2 - windowSize / 2);
             DisplayServer.WindowSetSize(new Vector2I(640, 480));
         }
     }
