@@ -3,7 +3,7 @@ using Godot;
 public partial class SpriteParticle : CpuParticles2D {
 
 	[Export] Sprite2D source;
-	AtlasTexture temp;
+	AtlasTexture atlas;
 
 	bool lastFlip;
 	static readonly Vector2 invertScale = new Vector2(-1, 1);
@@ -12,14 +12,14 @@ public partial class SpriteParticle : CpuParticles2D {
 	public override void _EnterTree()
 	{
 		// Reuses one AtlasTexture when the node re-enters the tree.
-		temp ??= new AtlasTexture();
-		Texture = temp;
+		atlas ??= new AtlasTexture();
+		Texture = atlas;
 	}
 
 	public override void _Process(double delta)
 	{
-		temp.Region = source.RegionRect;
-		temp.Atlas = source.Texture;
+		atlas.Region = source.RegionRect;
+		atlas.Atlas = source.Texture;
 		// Scale is rewritten only when the flip changes.
 		if (source.FlipH!= lastFlip) {
 			lastFlip = source.FlipH;
