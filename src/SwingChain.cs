@@ -23,10 +23,10 @@ public partial class SwingChain : Node2D {
 		}
 	}
 	void SetPos(Node2D obj) {
-		Vector2 posi = obj.Position;
+		Vector2 localPos = obj.Position;
 		// TopLevel keeps the points fixed while this node moves along the curve.
 		obj.TopLevel = true;
-		obj.GlobalPosition = GlobalPosition + posi;
+		obj.GlobalPosition = GlobalPosition + localPos;
 	}
 
 	public override void _Process(double delta) {
@@ -55,8 +55,7 @@ public partial class SwingChain : Node2D {
 		for (int i = 0;i <chain.Length;i++) {
 			// v stays below 1, so no link sits on the swinging end.
 			float v = (float)i / chain.Length;
-			Node2D s = chain[i];
-			s.GlobalPosition = start.GlobalPosition.Lerp(GlobalPosition, v);
+			chain[i].GlobalPosition = start.GlobalPosition.Lerp(GlobalPosition, v);
 		}
 
 	}
