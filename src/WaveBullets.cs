@@ -60,28 +60,28 @@ public partial class WaveBullets : Node2D
 
         if (usePlayerDirection) direction = GlobalPosition.DirectionTo(DWMenu.instance.soulBody.GlobalPosition);
 
-        var n_skip = Main.RandomRange(0, skipVariance);
-        var n_bulletsPerWave = Main.RandomRange(0, bulletsPerWave);
-        var nn_angleVariance = Main.RandomRange(-angleVariance, angleVariance);
+        var extraSkip = Main.RandomRange(0, skipVariance);
+        var gapStart = Main.RandomRange(0, bulletsPerWave);
+        var angleOffset = Main.RandomRange(-angleVariance, angleVariance);
 
         if (sound != null) Audio.PlaySound(sound, soundVolume);
 
-        // Local skip shadows the field: from the random index n_bulletsPerWave on, skip + n_skip
+        // Local skip shadows the field: from the random index gapStart on, skip + extraSkip
         // slots stay empty, leaving one gap in the fan.
-        for (int i = 0, skip = this.skip + n_skip; i < bulletsPerWave + this.skip; i++)
+        for (int i = 0, skip = this.skip + extraSkip; i < bulletsPerWave + this.skip; i++)
         {
         if (skip > 0)
             {
-                if(i >= n_bulletsPerWave) {skip--; continue; }
+                if(i >= gapStart) {skip--; continue; }
             }
 
-            var bulletPos = Main.RandomRange(0, bullets.Length-1);
-            var n = (float)i/(bulletsPerWave);
+            var bulletIndex = Main.RandomRange(0, bullets.Length-1);
+            var t = (float)i/(bulletsPerWave);
             // E.g. maxAngle 35, bulletsPerWave 10: i = 0 gives -17.5°, i = 5 gives 0°, straight
             // along direction, plus the wave's shared offset.
-            var b = direction.Rotated(Mathf.DegToRad(Mathf.Lerp(0, maxAngle, n) - maxAngle / 2 + nn_angleVariance));
+            var shotDir = direction.Rotated(Mathf.DegToRad(Mathf.Lerp(0, maxAngle, t) - maxAngle / 2 + angleOffset));
 
-            bulletObjs.Add(bullets[bulletPos].Duplicate() as Node2D);
+            bulletObjs.Add(bullets[bulletIndex].Duplicate() as Node2D);
 
 
             actualHolder.AddChild(bulletObjs[^1]);
@@ -89,7 +89,7 @@ public partial class WaveBullets : Node2D
             // transform.
             bulletObjs[^1].GlobalPosition = GlobalPosition;
             Main.SetActive(bulletObjs[^1], true);
-            if(bulletObjs[^1] is MoveAhead ma) ma.speed = b * speed;
+            if(bulletObjs[^1] is MoveAhead ma) ma.speed = shotDir * speed;
         }
         
     }
