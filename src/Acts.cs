@@ -2578,7 +2578,7 @@ public class Acts
 
         while (BattleDR.current.diag.Count != 0)
             yield return null;
-        Audio.PlaySound(Audio.commonSounds[2]);
+        Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
         if (GodotObject.IsInstanceValid(blurb))
             blurb.QueueFree();
         // Sorting by distance from the roulette's vertical center puts the hat nearest the middle
@@ -2924,7 +2924,7 @@ public class Acts
             }
             if (Input.IsActionJustPressed(Main.keys[4]))
             {
-                Audio.PlaySound(Audio.commonSounds[2]);
+                Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                 current += 1;
                 if(current < 3)
                     arrow.GlobalPosition = new Vector2(arrow.GlobalPosition.X, lights[current].GlobalPosition.Y);

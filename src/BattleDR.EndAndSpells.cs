@@ -11,7 +11,7 @@ public partial class BattleDR : Node2D
 	{
 		if (Input.IsActionJustPressed(Main.keys[6]))
 		{
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			checkingStats++;
 			// checkingStats cycles 0, 1, 2: 1 shows the party, 2 shows enemies, and 0 returns to
 			// the normal menu.

@@ -414,7 +414,7 @@ public partial class BattleDR : Node2D
             else if (option >= maxOption)
                 option = 0;
         }
-        Audio.PlaySound(Audio.commonSounds[0]);
+        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
     }
 
     static public IEnumerator Heal(Battlers target, int amt, bool playParticles = true, bool doColor = true, bool showText = true, bool playSound = true)

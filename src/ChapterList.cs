@@ -49,7 +49,7 @@ public partial class ChapterList : RichTextLabel
 		} else if (Input.IsActionJustPressed(Main.keys[1]) && selected < max - 1) {
 			selected++;
 		} else return;
-		Audio.PlaySound(Audio.commonSounds[0]);
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		UpdateSelected();
 	}
 	void UpdateSelected() {

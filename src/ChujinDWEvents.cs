@@ -88,7 +88,7 @@ public partial class ChujinDWEvents : Node2D
             {
 
                 baseBall.Visible = false;
-                Audio.PlaySound(Audio.commonSounds[0]);
+                Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 
                 Audio.ChangeMusic((AudioStream)null, 0.5f, 1.0f, 1.0f);
 

@@ -286,40 +286,40 @@ public partial class DWMenu : Control {
 			if (--option < 0) option = maxOption - 1;
 
 			UpdateMenus();
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		} else if (Input.IsActionJustPressed(Main.keys[3], false)) {
 			if (++option >= maxOption) option = 0;
 
 			UpdateMenus();
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		} else if (Input.IsActionJustPressed(Main.keys[4], false)) {
 			switch (option) {
 				case 0:
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					currentMenu = Menus.Items;
 					UpdateMenus();
 					break;
 				case 1:
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					option = 0;
 					currentMenu = Menus.Equip;
 					UpdateMenus();
 					break;
 				case 2:
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					option = 0;
 					currentMenu = Menus.Magic;
 					UpdateMenus();
 					break;
 				case 3:
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					// Exit runs before DoTalk, so the talk starts with the room enabled and the
 					// menu closed.
 					Exit();
 					Talk.DoTalk();
 					break;
 				case 4:
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					mainBox.Visible = true;
 					mainText.Text = "";
 					soulBody.Visible = false;
@@ -348,13 +348,13 @@ public partial class DWMenu : Control {
 
 		if (subberOption == 5) {
 			if (Input.IsActionJustPressed(Main.keys[4], false)) {
-				Audio.PlaySound(Audio.commonSounds[2]);
+				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				subOption = 1;
 				subberOption = 0;
 				SaveFile.current.dwItems.Remove(itemList[option]);
 				UpdateMenus();
 			} else if (Input.IsActionJustPressed(Main.keys[5], false)) {
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				subOption = 1;
 				subberOption = 0;
 				UpdateMenus();
@@ -364,32 +364,32 @@ public partial class DWMenu : Control {
 				// Confirming a category with nothing in it only plays the buzzer. Category 2 reads
 				// the key items, and the other two read the normal items.
 				if ((subOption == 2 && SaveFile.current.dwKey.Count == 0) || (subOption < 2 && SaveFile.current.dwItems.Count == 0)) {
-					Audio.PlaySound(Audio.commonSounds[1]);
+					Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 				} else {
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					subberOption = subOption + 1;
 					UpdateMenus();
 				}
 			} else if (subberOption > 0) {
 				// Confirming in category 1 asks whether to discard instead of using the item.
 				if (subOption == 1) {
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					subberOption = 5;
 					UpdateMenus();
 				} else {
 					if (Texts.items[itemList[option]].cantUse) {
-						Audio.PlaySound(Audio.commonSounds[1]);
+						Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 						return;
 					}
 					// Instant-use items skip target selection. Passing selectedParty -1 makes
 					// UseItem skip its per-member healing.
 					if (Texts.items[itemList[option]].instantUse) {
 						selectedParty = -1;
-						Audio.PlaySound(Audio.commonSounds[2]);
+						Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 						UseItem(selectedParty, itemList[option]);
 						return;
 					}
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					subberOption = -1;
 					selectedParty = 0;
 				}
@@ -398,12 +398,12 @@ public partial class DWMenu : Control {
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[5], false)) {
 			if (subberOption == 0) {
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				option = 0;
 				currentMenu = Menus.Main;
 				UpdateMenus();
 			} else {
-				Audio.PlaySound(Audio.commonSounds[2]);
+				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				subberOption = 0;
 				option = 0;
 				selectedParty = -1;
@@ -415,18 +415,18 @@ public partial class DWMenu : Control {
 				// wrapping.
 				if ((option -= 2) < 0) option = 0;
 
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[1], false)) {
 			if (subberOption > 0) {
 				if ((option += 2) >= maxOption) option = maxOption - 1;
 
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[2], false)) {
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			if (subberOption == 0) {
 				if ((subOption -= 1) < 0) subOption = 2;
 
@@ -439,7 +439,7 @@ public partial class DWMenu : Control {
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[3], false)) {
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			if (subberOption == 0) {
 				if ((subOption += 1) >= 3) subOption = 0;
 
@@ -468,13 +468,13 @@ public partial class DWMenu : Control {
 
 		if (Input.IsActionJustPressed(Main.keys[4], false)) {
 			if (subOption == 0) {
-				Audio.PlaySound(Audio.commonSounds[2]);
+				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				maxOption = 0;
 				subOption = 1;
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[5], false)) {
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			if (subOption == 0) {
 				option = 2;
 				currentMenu = Menus.Main;
@@ -487,25 +487,25 @@ public partial class DWMenu : Control {
 			if (subOption == 1) {
 				if (maxOption > 0) maxOption -= 1;
 
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[1], false)) {
 			if (subOption == 1) {
 				if (maxOption < acts.Length - 1) maxOption += 1;
 
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[2], false)) {
 			if (subOption == 0) {
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				if (--option < 0) option = SaveFile.current.activeParty.Count - 1;
 
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[3], false) && subOption == 0) {
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			if (++option >= SaveFile.current.activeParty.Count) option = 0;
 
 			UpdateMenus();
@@ -526,7 +526,7 @@ public partial class DWMenu : Control {
 		}
 
 		if (Input.IsActionJustPressed(Main.keys[5], false)) {
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			if (subOption == 0) {
 				option = 1;
 				currentMenu = Menus.Main;
@@ -543,19 +543,19 @@ public partial class DWMenu : Control {
 		} else if (Input.IsActionJustPressed(Main.keys[4], false)) {
 			if (subOption == 0) {
 				subOption = 1;
-				Audio.PlaySound(Audio.commonSounds[2]);
+				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				UpdateMenus();
 			} else if (subOption == 1) {
 				scrollBar.current = 0;
 				if (subberOption == 0 && SaveFile.current.dwWeapon.Count == 0) {
-					Audio.PlaySound(Audio.commonSounds[1]);
+					Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 				} else {
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					subOption = 2;
 					UpdateMenus();
 				}
 			} else if (subberOption == 0 && maxOption >= SaveFile.current.dwWeapon.Count) {
-				Audio.PlaySound(Audio.commonSounds[1]);
+				Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 			} else if (EquipItem(subberOption, SaveFile.current.activeParty[option], maxOption, option)) {
 				subOption = 1;
 				UpdateMenus();
@@ -568,7 +568,7 @@ public partial class DWMenu : Control {
 				listLow = 5;
 				if (subberOption < 0) subberOption = 2;
 
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateMenus();
 			} else if (subOption == 2) {
 				if (maxOption > 0) {
@@ -578,7 +578,7 @@ public partial class DWMenu : Control {
 					// listLow 9.
 					if (listLow - 5 > maxOption) listLow -= 1;
 				}
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateEquipListCurrent();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[1], false)) {
@@ -588,7 +588,7 @@ public partial class DWMenu : Control {
 				listLow = 5;
 				if (subberOption > 2) subberOption = 0;
 
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateMenus();
 			} else if (subOption == 2) {
 				// The limit is 47 because itemListText and scrollBar.max hold 48 rows.
@@ -596,18 +596,18 @@ public partial class DWMenu : Control {
 					maxOption += 1;
 					if (listLow < maxOption) listLow += 1;
 				}
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				UpdateEquipListCurrent();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[2], false)) {
 			if (subOption == 0) {
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				if (--option < 0) option = SaveFile.current.activeParty.Count - 1;
 
 				UpdateMenus();
 			}
 		} else if (Input.IsActionJustPressed(Main.keys[3], false) && subOption == 0) {
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			if (++option >= SaveFile.current.activeParty.Count) option = 0;
 
 			UpdateMenus();
@@ -646,7 +646,7 @@ public partial class DWMenu : Control {
 				}
 				ShowDiagBlurb(id, playerID);
 			} else {
-				Audio.PlaySound(Audio.commonSounds[1]);
+				Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 				ShowDiagBlurb(id, playerID);
 				return false;
 			}
@@ -666,13 +666,13 @@ public partial class DWMenu : Control {
 					}
 					ShowDiagBlurb(id, playerID);
 				} else {
-					Audio.PlaySound(Audio.commonSounds[1]);
+					Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 					ShowDiagBlurb(id, playerID);
 					return false;
 				}
 			} catch {
 				if (Party.party[playerID].EQUIP[slot] == -1) {
-					Audio.PlaySound(Audio.commonSounds[1]);
+					Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 					return false;
 				} else {
 					Audio.PlaySound("snd_equip_ch1.wav");

@@ -145,7 +145,7 @@ public partial class GenericList : RichTextLabel
 		{
 			if (Input.IsActionJustPressed(Main.keys[4]))
 			{
-				Audio.PlaySound(Audio.commonSounds[2]);
+				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				EmitSignal(SignalName.Selected);
 			}
 			else
@@ -168,7 +168,7 @@ public partial class GenericList : RichTextLabel
 
 	void Scroll(in int amt)
 	{
-		Audio.PlaySound(Audio.commonSounds[0]);
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		// An empty options array gives a clamp range of 0 to -1.
 		current = Mathf.Clamp(current + amt, 0, options.Length - 1);
 

@@ -229,7 +229,7 @@ public partial class IntroScene : Node2D
 						option = 0;
 						menu = 2;
 					}
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 
 					UpdateButtons();
 				}
@@ -238,13 +238,13 @@ public partial class IntroScene : Node2D
 					// Repeat wraps the cursor between the two main buttons, so 1 + 1 becomes 0.
 					option = (int)Main.Repeat(option + 1, 2);
 					UpdateButtons();
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				}
 				else if (Input.IsActionJustPressed(Main.keys[(int)Texts.Controls.LeftArrow_2]))
 				{
 					option = (int)Main.Repeat(option - 1, 2);
 					UpdateButtons();
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				}
 
 				break;
@@ -255,7 +255,7 @@ public partial class IntroScene : Node2D
 			case 2:
 				if (Input.IsActionJustPressed(Main.keys[(int)Texts.Controls.Confirm_2]))
 				{
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					baseText = texts[3];
 					// Once state is nonzero the submenu shows one entry, and confirming always
 					// gives texts[4] and returns to the main menu.
@@ -296,13 +296,13 @@ public partial class IntroScene : Node2D
 				{
 					option = (int)Main.Repeat(option + 1, 2);
 					UpdateButtons();
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				}
 				else if (Input.IsActionJustPressed(Main.keys[(int)Texts.Controls.UpArrow_2]) && state == 0)
 				{
 					option = (int)Main.Repeat(option - 1, 2);
 					UpdateButtons();
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				}
 				else if (Input.IsActionJustPressed(Main.keys[(int)Texts.Controls.ExitMenu]))
 				{
@@ -311,7 +311,7 @@ public partial class IntroScene : Node2D
 					// the one that opened it.
 					option = 1;
 					UpdateButtons(true);
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				}
 
 

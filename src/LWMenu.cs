@@ -90,7 +90,7 @@ public partial class LWMenu : Control
 							option = maxOption - 1;
 						}
 						UpdateMenus();
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
 					if (Input.IsActionJustPressed(Main.keys[1]))
@@ -101,7 +101,7 @@ public partial class LWMenu : Control
 							option = 0;
 						}
 						UpdateMenus();
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
 					if (Input.IsActionJustPressed(Main.keys[4]))
@@ -111,7 +111,7 @@ public partial class LWMenu : Control
 							case 0:
 								if (SaveFile.current.lwItems.Count > 0)
 								{
-									Audio.PlaySound(Audio.commonSounds[2]);
+									Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 									currentMenu = Menus.Item;
 									// Only non-None slots are listed, so list positions line up
 									// with lwItems only while no None sits before a real item.
@@ -139,18 +139,18 @@ public partial class LWMenu : Control
 								}
 								else
 								{
-									Audio.PlaySound(Audio.commonSounds[1]);
+									Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 									return;
 								}
 							case 1:
 								currentMenu = Menus.Stats;
 								UpdateMenus();
-								Audio.PlaySound(Audio.commonSounds[2]);
+								Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 								return;
 							case 2:
 								if (SaveFile.current.letters.Count > 0)
 								{
-									Audio.PlaySound(Audio.commonSounds[2]);
+									Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 									currentMenu = Menus.Mail;
 									List<string> items = [];
 									for (int i = 0; i < SaveFile.current.letters.Count; i++)
@@ -178,18 +178,18 @@ public partial class LWMenu : Control
 								}
 								else
 								{
-									Audio.PlaySound(Audio.commonSounds[1]);
+									Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 									return;
 								}
 							case 3:
-								Audio.PlaySound(Audio.commonSounds[2]);
+								Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 								Exit();
 								// The menu closes before the call starts so the world and player
 								// input are restored first.
 								Talk.DoTalk();
 								return;
 							case 4:
-								Audio.PlaySound(Audio.commonSounds[2]);
+								Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 								currentMenu = Menus.Settings;
 								UpdateMenus();
 								return;
@@ -225,7 +225,7 @@ public partial class LWMenu : Control
 						// Going back leaves the cursor on the Mail entry of the main list.
 						option = 2;
 						Return(option);
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
 					break;
@@ -246,7 +246,7 @@ public partial class LWMenu : Control
 							option = maxOption - 1;
 						}
 						UpdateMenus();
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
 					if (Input.IsActionJustPressed(Main.keys[1]) || Input.IsActionJustPressed(Main.keys[3]))
@@ -258,7 +258,7 @@ public partial class LWMenu : Control
 							option = 0;
 						}
 						UpdateMenus();
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
 					if (Input.IsActionJustPressed(Main.keys[4]))
@@ -280,19 +280,19 @@ public partial class LWMenu : Control
 							itemOpt[2].Text = Texts.common[20];
 							itemOpt[0].Visible = true;
 							UpdateMenus();
-							Audio.PlaySound(Audio.commonSounds[2]);
+							Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 							return;
 						}
 						lastItem = selected;
 						switch (option)
 						{
 							case 0:
-								Audio.PlaySound(Audio.commonSounds[2]);
+								Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 								Items.UseItem(SaveFile.current.lwItems[selected]);
 								Exit();
 								return;
 							case 1:
-								Audio.PlaySound(Audio.commonSounds[2]);
+								Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 								TextSystem.GetText(Texts.items[SaveFile.current.lwItems[selected]].descriptionLW);
 								// Deferred so the player is stopped after this frame and after
 								// Exit has turned input back on.
@@ -305,13 +305,13 @@ public partial class LWMenu : Control
 								// refusal sound and stays open.
 								if (Texts.items[SaveFile.current.lwItems[selected]].tossEvent?.Length > 0)
 								{
-									Audio.PlaySound(Audio.commonSounds[2]);
+									Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 									CommonEvents.DoEvent(Texts.items[SaveFile.current.lwItems[selected]].tossEvent);
 									Exit();
 								}
 								else
 								{
-									Audio.PlaySound(Audio.commonSounds[1]);
+									Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 								}
 								return;
 							default:
@@ -328,7 +328,7 @@ public partial class LWMenu : Control
 							option = selected;
 							maxOption = SaveFile.current.lwItems.Count;
 							itemOpt[0].Visible = false;
-							Audio.PlaySound(Audio.commonSounds[0]);
+							Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 							UpdateMenus();
 							itemList.ProcessMode = ProcessModeEnum.Inherit;
 							return;
@@ -342,7 +342,7 @@ public partial class LWMenu : Control
 						itemList.ProcessMode = ProcessModeEnum.Disabled;
 						option = 0;
 						Return(option);
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
 					break;
@@ -351,7 +351,7 @@ public partial class LWMenu : Control
 					if (Input.IsActionJustPressed(Main.keys[5]))
 					{
 						Return(1);
-						Audio.PlaySound(Audio.commonSounds[0]);
+						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 					}
 					break;
 				case Menus.Settings:
@@ -389,7 +389,7 @@ public partial class LWMenu : Control
 		// The room is disabled to pause the world while the menu is open; Exit turns it back on.
 		Room.current.ProcessMode = ProcessModeEnum.Disabled;
 		Player.instance.canInput = false;
-		Audio.PlaySound(Audio.commonSounds[0]);
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		mainOpt.Text = Texts.common[21] + "\n" + Texts.common[22] + "\n" + Texts.common[23] + "\n" + Texts.common[16] + "\n" + Texts.common[17];
 		Visible = true;
 		DWMenu.SetSoul(soul);
@@ -414,7 +414,7 @@ public partial class LWMenu : Control
 		Player.instance.canInput = true;
 		itemList.ProcessMode = ProcessModeEnum.Disabled;
 		Room.current.ProcessMode = ProcessModeEnum.Inherit;
-		Audio.PlaySound(Audio.commonSounds[0]);
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 	}
 	/// <summary>
 	/// Slot 1 falls back to slot 2 when it is empty or has no light-world name; a slot of -1 is

@@ -301,7 +301,7 @@ public partial class MainMenu : Control
     {
         if (Input.IsActionJustPressed(Main.keys[5]))
         {
-            Audio.PlaySound(Audio.commonSounds[0]);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             if (current == 3)
             {
                 Cancel();
@@ -349,7 +349,7 @@ public partial class MainMenu : Control
         switch (current)
         {
             case 2:
-                Audio.PlaySound(Audio.commonSounds[2]);
+                Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                 if (option == 3)
                 {
                     current = 1;
@@ -367,10 +367,10 @@ public partial class MainMenu : Control
                 // Copy and erase need a saved file.
                 if (option > 3 && saves[file] == null)
                 {
-                    Audio.PlaySound(Audio.commonSounds[1]);
+                    Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                     return;
                 }
-                Audio.PlaySound(Audio.commonSounds[2]);
+                Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                 if (option == 4)
                 {
                     current = 4;
@@ -397,13 +397,13 @@ public partial class MainMenu : Control
                 // A file can't be copied onto itself, and copying over a saved file asks twice.
                 if (SelectedFile() == file)
                 {
-                    Audio.PlaySound(Audio.commonSounds[1]);
+                    Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                 }
                 else if (saves[SelectedFile()] != null && copySlot != SelectedFile())
                 {
                     copySlot = SelectedFile();
                     top.Text = mes[6];
-                    Audio.PlaySound(Audio.commonSounds[1]);
+                    Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                 }
                 else
                 {
@@ -412,7 +412,7 @@ public partial class MainMenu : Control
                 break;
             case 5:
                 // The erase waits a moment, so the confirming press can't act on the rebuilt menu.
-                Audio.PlaySound(Audio.commonSounds[2]);
+                Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                 delay = Coroutine.Start(Coroutine.Wait(30));
                 delay.onEnd = FileDelete;
                 break;
@@ -426,7 +426,7 @@ public partial class MainMenu : Control
         {
             top.Text = mes[5];
         }
-        Audio.PlaySound(Audio.commonSounds[0]);
+        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
     }
     /// <summary>
     /// Shows what can be done with the chosen file and dims the others.
@@ -450,7 +450,7 @@ public partial class MainMenu : Control
     {
         if (Input.IsActionJustPressed(Main.keys[5]) || (Input.IsActionJustPressed(Main.keys[4]) && chapterList.selected == chapterList.max - 1))
         {
-            Audio.PlaySound(Audio.commonSounds[0]);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             chapterList.Visible = false;
             OpenFile();
         }
@@ -458,10 +458,10 @@ public partial class MainMenu : Control
         {
             if (chapterList.selected >= Settings.file.unlocked)
             {
-                Audio.PlaySound(Audio.commonSounds[1]);
+                Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                 return;
             }
-            Audio.PlaySound(Audio.commonSounds[2]);
+            Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
             Main.inEvent = Coroutine.Start(LoadFile(file, false));
         }
     }

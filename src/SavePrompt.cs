@@ -108,7 +108,7 @@ public partial class SavePrompt : NinePatchRect
                         // worked.
                         if (SaveFile.Save())
                         {
-                            Audio.PlaySound(Audio.commonSounds[3]);
+                            Audio.PlaySound(Audio.commonSounds[Audio.saveSound]);
                             Modulate = Main.colorYellow;
                             text.Text = "[center]\n" + Texts.common[96];
                         }
@@ -124,7 +124,7 @@ public partial class SavePrompt : NinePatchRect
                         return;
                     case 2:
                         QueueFree();
-                        Audio.PlaySound(Audio.commonSounds[0]);
+                        Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
                         var memory = ResourceLoader.Load<PackedScene>("res://Objects/UI/BattleMemory.tscn").Instantiate<Control>();
                         CameraController.instance.ui.AddChild(memory);
                         // The memory menu is added to the camera UI, so this prompt being freed
@@ -140,7 +140,7 @@ public partial class SavePrompt : NinePatchRect
         soul.Position = options[current].Position + new Vector2(-10, 8);
         if (!noSound)
         {
-            Audio.PlaySound(Audio.commonSounds[0], 1, 1, false);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound], 1, 1, false);
         }
     }
 }

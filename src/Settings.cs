@@ -93,7 +93,7 @@ public partial class Settings : RichTextLabel
             {
                 option -= 1;
             }
-            Audio.PlaySound(Audio.commonSounds[0]);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             return;
         }
         if (Input.IsActionJustPressed(Main.keys[1]))
@@ -102,30 +102,30 @@ public partial class Settings : RichTextLabel
             {
                 option += 1;
             }
-            Audio.PlaySound(Audio.commonSounds[0]);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             return;
         }
         if (Input.IsActionJustPressed(Main.keys[2]))
         {
             ToggleSettings(-1);
-            Audio.PlaySound(Audio.commonSounds[0]);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             return;
         }
         if (Input.IsActionJustPressed(Main.keys[3]))
         {
             ToggleSettings(1);
-            Audio.PlaySound(Audio.commonSounds[0]);
+            Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             return;
         }
         if (Input.IsActionJustPressed(Main.keys[4]))
         {
             ToggleSettings(1);
-            Audio.PlaySound(Audio.commonSounds[2]);
+            Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
             return;
         }
         if (Input.IsActionJustPressed(Main.keys[5]))
         {
-            Audio.PlaySound(Audio.commonSounds[2]);
+            Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
             SaveSettings();
             QueueFree();
             return;
@@ -215,7 +215,7 @@ public partial class Settings : RichTextLabel
                 }
                 else
                 {
-                    Audio.PlaySound(Audio.commonSounds[1]);
+                    Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
                 }
             }
         }

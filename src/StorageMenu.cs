@@ -48,7 +48,7 @@ public partial class StorageMenu : Control
 		}
 		if (Input.IsActionJustPressed(Main.keys[5]))
 		{
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			Player.instance.canInput = true;
 			QueueFree();
 			return;
@@ -61,7 +61,7 @@ public partial class StorageMenu : Control
 		if (Input.IsActionJustPressed(Main.keys[2]) || Input.IsActionJustPressed(Main.keys[3]))
 		{
 			selectedList = Input.IsActionJustPressed(Main.keys[2]) ? 1 : 0;
-			Audio.PlaySound(Audio.commonSounds[0]);
+			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 			UpdateCursor();
 			return;
 		}
@@ -96,7 +96,7 @@ public partial class StorageMenu : Control
 		{
 			listLow[selectedList] = next + maxList - 1;
 		}
-		Audio.PlaySound(Audio.commonSounds[0]);
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 		UpdateCursor();
 	}
 	private void MoveItem()
@@ -105,12 +105,12 @@ public partial class StorageMenu : Control
 		// An empty slot, or no room on the other side, refuses the move.
 		if (option[selectedList] >= listRef[selectedList].Count || listRef[to].Count >= names[to].Length)
 		{
-			Audio.PlaySound(Audio.commonSounds[1]);
+			Audio.PlaySound(Audio.commonSounds[Audio.buzzerSound]);
 			return;
 		}
 		listRef[to].Add(listRef[selectedList][option[selectedList]]);
 		listRef[selectedList].RemoveAt(option[selectedList]);
-		Audio.PlaySound(Audio.commonSounds[2]);
+		Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 		UpdateLists();
 	}
 	private void UpdateCursor()

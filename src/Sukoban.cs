@@ -34,7 +34,7 @@ public partial class Sukoban : Node2D
 				help.Text = TextSystem.SetButtonString($"[center][color=gray]{Texts.common[54]}");
 			if (Input.IsActionJustPressed(Main.keys[6]))
 			{
-				Audio.PlaySound(Audio.commonSounds[0]);
+				Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				Stop();
 				return;
 			}

@@ -514,7 +514,7 @@ public partial class TextSystem : NinePatchRect {
 	/// 170.
 	/// </summary>
 	void UpdateNumberInput(int amt = -1) {
-		Audio.PlaySound(Audio.commonSounds[0]); // Select sound
+		Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]); // Select sound
 		if (numberPrompt is null) {
 			currentPrompt = 0;
 			text.Text = "";
@@ -582,7 +582,7 @@ public partial class TextSystem : NinePatchRect {
 					}
 					UpdateNumberInput();
 				} else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) { // Confirm
-					Audio.PlaySound(Audio.commonSounds[2]);
+					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 					string digits = "";
 					for (int i = 0; i < numberPrompt.Count; i++) {
 						digits += numberPrompt[i].GetMeta(nPrompt).AsInt32().ToString();
@@ -630,7 +630,7 @@ public partial class TextSystem : NinePatchRect {
 								currentPrompt = current[0].kprompt;
 							}
 							ksoul.Visible = false;
-							Audio.PlaySound(Audio.commonSounds[2]);
+							Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 							inPrompt = false;
 							lastPrompt = currentPrompt;
 							for (int i = 0; i < 4; i++) {
@@ -653,16 +653,16 @@ public partial class TextSystem : NinePatchRect {
 				// are shown.
 				if (Input.IsActionJustPressed(Main.keys[0]) && current[0].prompts.Length >= 3 && current[0].prompts[2]?.Length > 0 && promptText[2].Visible) { // Up
 					currentPrompt = 2;
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				} else if (Input.IsActionJustPressed(Main.keys[1]) && current[0].prompts.Length >= 4 && current[0].prompts[3]?.Length > 0 && promptText[3].Visible) { // Down
 					currentPrompt = 3;
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				} else if (Input.IsActionJustPressed(Main.keys[2])) { // Left
 					currentPrompt = 0;
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				} else if (Input.IsActionJustPressed(Main.keys[3])) { // Right
 					currentPrompt = 1;
-					Audio.PlaySound(Audio.commonSounds[0]);
+					Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 				}
 			} else {
 				if (text.VisibleRatio < 1) { // Once the text starts...
@@ -739,7 +739,7 @@ public partial class TextSystem : NinePatchRect {
 										// then drifts to its prompt.
 										instance.ksoul.Position = CameraController.GetViewportPoint(kanako.soul ?? kanako.GetNode<Node2D>("Soul")) + CameraController.instance.Offset;
 										instance.ksoul.Visible = true;
-										Audio.PlaySound(Audio.commonSounds[0]); // Select Sound
+										Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]); // Select Sound
 									}
 									soul.Position = new Vector2(149, 39);
 									redirects = current[0].redirects;
