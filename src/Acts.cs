@@ -1065,7 +1065,7 @@ public class Acts
         yield return null;
         while (actBar.currentTime > 0)
         {
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 pressed = true;
                 break;
@@ -1314,7 +1314,7 @@ public class Acts
 
             if (timer > 90)
             {
-                if (Input.IsActionJustPressed(Main.keys[4]) && bar.GlobalPosition.X > 69 && bar.GlobalPosition.X < 89)
+                if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]) && bar.GlobalPosition.X > 69 && bar.GlobalPosition.X < 89)
                 {
                     Audio.PlaySound("snd_spearrise_ch1.wav");
                     CameraController.Shake(20, 3);
@@ -2340,7 +2340,7 @@ public class Acts
         BattleDR.DoDiag(new string[1] { GetNarration(101, target) });
         while (actBar.currentTime > 0)
         {
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 actors[0].entity.anim.Play();
                 actBar.ProcessMode = Node.ProcessModeEnum.Disabled;
@@ -2672,7 +2672,7 @@ public class Acts
         BattleUT.current.SetText("[shake level=6 rate=7]" + Texts.battleNarration[117], "June", false, true);
         while (true)
         {
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 if (BattleUT.current.mainText.VisibleRatio < 1)
                     BattleUT.current.mainText.VisibleRatio = 99999;
@@ -2833,7 +2833,7 @@ public class Acts
             cursor.Position = new Vector2(Mathf.Clamp(cursor.Position.X + axis.X, 0, window.Size.X),
                 Mathf.Clamp(cursor.Position.Y + axis.Y, 0, window.Size.Y));
 
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 for (int i = 0; i < 4; i++)
                 {
@@ -2922,7 +2922,7 @@ public class Acts
                     lights[i].Position = new Vector2(Common.SinOverTime(0.25f * (i + 1), i * 2) * dist[i],
                         lights[i].Position.Y);               
             }
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
                 current += 1;

@@ -59,7 +59,7 @@ public partial class BattleDR : Node2D {
 				if (AttackActionCommand.actionCD > 0) {
 					AttackActionCommand.actionCD -= Main.deltaTime;
 				}
-				if (Input.IsActionJustPressed(Main.keys[4])) {
+				if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) {
 					for (int i = 0; i < bars.Length; i++) {
 						if (!bars[order[i]].active) {
 							bars[order[i]].Activate();
@@ -532,7 +532,7 @@ public partial class BattleDR : Node2D {
 
 	void ShootBullet() {
 		if (shootCD <= 0 && shots.Count < 5) {
-			if ((!Settings.file.autoFire && Input.IsActionJustPressed(Main.keys[4])) || (Settings.file.autoFire && Input.IsActionPressed(Main.keys[4]))) {
+			if ((!Settings.file.autoFire && Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) || (Settings.file.autoFire && Input.IsActionPressed(Main.keys[Main.Keybinds.Confirm]))) {
 				shootCD = defaultShootCD;
 				
 				SoulBullet bullet;
@@ -547,7 +547,7 @@ public partial class BattleDR : Node2D {
 	void DodgeInput() {
 		// A dodge needs shootCD to have counted down to -30, which is the recharge shown by
 		// overlayCounter.
-		if (shootCD <= -30 && Input.IsActionJustPressed(Main.keys[4])) {
+		if (shootCD <= -30 && Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) {
 			shootCD = 15f;
 			iFrames = 15f;
 			Audio.PlaySound(dodgeSound);

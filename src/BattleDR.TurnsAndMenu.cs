@@ -637,7 +637,7 @@ public partial class BattleDR : Node2D
     /// </summary>
     void MenuInput()
     {
-        bool confirm = Input.IsActionJustPressed(Main.keys[4]);
+        bool confirm = Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]);
         bool cancel = Input.IsActionJustPressed(Main.keys[5]);
         int move = (Input.IsActionJustPressed(Main.keys[3]) ? 1 : 0) - (Input.IsActionJustPressed(Main.keys[2]) ? 1 : 0);
         int moveV = (Input.IsActionJustPressed(Main.keys[1]) ? 1 : 0) - (Input.IsActionJustPressed(Main.keys[0]) ? 1 : 0);

@@ -736,7 +736,7 @@ public partial class BattleDR : Node2D
 			}
 			// inputCD stops the same key press that closed the previous line from also skipping
 			// the next one.
-			if ((inputCD <= 0f) && Input.IsActionJustPressed(Main.keys[4]))
+			if ((inputCD <= 0f) && Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 			{
 				AdvanceDiag();
 			}

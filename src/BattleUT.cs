@@ -122,7 +122,7 @@ public partial class BattleUT : Node2D
 		}
 		if (state > State.ACTMENU)
 		{
-			if (state == State.ATTACKING && Input.IsActionJustPressed(Main.keys[4]))
+			if (state == State.ATTACKING && Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 				HitNext();
 			return;
 		}
@@ -133,7 +133,7 @@ public partial class BattleUT : Node2D
 			ChangeOption(-1);
 		else if (Input.IsActionJustPressed(Main.keys[state == State.MAIN ? 3 : 1]))
 			ChangeOption(1);
-		else if (Input.IsActionJustPressed(Main.keys[4]))
+		else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 			Confirm();
 		else if (Input.IsActionJustPressed(Main.keys[5]))
 			Cancel();
@@ -494,7 +494,7 @@ public partial class BattleUT : Node2D
 		yield return null;
 		while (true)
 		{
-			if (Input.IsActionJustPressed(Main.keys[4]))
+			if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 			{
 				if (mainText.VisibleRatio < 1)
 					mainText.VisibleRatio = 1;

@@ -77,7 +77,7 @@ public partial class Bench : Area2D, Interacteable {
 			yield return null;
 		}
 
-		while (!Input.IsActionJustPressed(Main.keys[4]) && !Input.IsActionJustPressed(Main.keys[5]) && wait.GetResult() == null) {
+		while (!Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]) && !Input.IsActionJustPressed(Main.keys[5]) && wait.GetResult() == null) {
 			yield return null;
 		}
 

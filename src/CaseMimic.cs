@@ -152,7 +152,7 @@ public partial class CaseMimic : SupportBulletBase
             // Keeps the reticle within 100 of its parent's origin, e.g. (120, 0) becomes (100, 0).
             reticle.Position = reticle.Position.LimitLength(100);
 
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 Party.party[0].entity.anim.Play();
 

@@ -185,7 +185,7 @@ public partial class ChujinDWEvents : Node2D
             {
                 player.anim.Play(batAnimReady);
 
-                if (Input.IsActionJustPressed(Main.keys[4]))
+                if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                 {
                     player.anim.Play(batAnimHit);
                     Audio.PlaySound(batHitSound);

@@ -292,7 +292,7 @@ public partial class DWMenu : Control {
 
 			UpdateMenus();
 			Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
-		} else if (Input.IsActionJustPressed(Main.keys[4], false)) {
+		} else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm], false)) {
 			switch (option) {
 				case 0:
 					Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
@@ -347,7 +347,7 @@ public partial class DWMenu : Control {
 		}
 
 		if (subberOption == 5) {
-			if (Input.IsActionJustPressed(Main.keys[4], false)) {
+			if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm], false)) {
 				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				subOption = 1;
 				subberOption = 0;
@@ -359,7 +359,7 @@ public partial class DWMenu : Control {
 				subberOption = 0;
 				UpdateMenus();
 			}
-		} else if (Input.IsActionJustPressed(Main.keys[4], false)) {
+		} else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm], false)) {
 			if (subberOption == 0) {
 				// Confirming a category with nothing in it only plays the buzzer. Category 2 reads
 				// the key items, and the other two read the normal items.
@@ -466,7 +466,7 @@ public partial class DWMenu : Control {
 			soulBody.Position = new(-2, 1 + 13 * maxOption);
 		}
 
-		if (Input.IsActionJustPressed(Main.keys[4], false)) {
+		if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm], false)) {
 			if (subOption == 0) {
 				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				maxOption = 0;
@@ -540,7 +540,7 @@ public partial class DWMenu : Control {
 				subOption = 1;
 				UpdateMenus();
 			}
-		} else if (Input.IsActionJustPressed(Main.keys[4], false)) {
+		} else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm], false)) {
 			if (subOption == 0) {
 				subOption = 1;
 				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);

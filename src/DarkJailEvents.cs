@@ -439,7 +439,7 @@ public partial class DarkJailEvents : Node, IEvent
             }
 
             // Petting lasts until the action in Main.keys[4] is pressed.
-            while(!Input.IsActionJustPressed(Main.keys[4]))
+            while(!Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                 yield return null;
 
             Party.ChangeCollider(true);

@@ -310,7 +310,7 @@ public partial class FightingGame : Node2D
 		{
 			// Only the first hit of a chain can be cancelled into another Attack, which then plays
 			// Attack2 because Attack1 is still current.
-			if (cancombo && Input.IsActionJustPressed(Main.keys[4]))
+			if (cancombo && Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 			{
 				data[0].move = Coroutine.Start(Attack(), this);
 				yield break;
@@ -402,7 +402,7 @@ public partial class FightingGame : Node2D
 				else buffers.Clear();
 			}
 		}
-		if (Input.IsActionJustPressed(Main.keys[4]))
+		if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 		{
 			data[0].move = Coroutine.Start(Attack(), this);
 			return;

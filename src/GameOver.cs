@@ -110,7 +110,7 @@ public class GameOver
 
             MoveSoul(soul, option);
 
-            if (Input.IsActionJustPressed(Main.keys[4]))
+            if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
             {
                 break;
             }

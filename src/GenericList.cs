@@ -143,7 +143,7 @@ public partial class GenericList : RichTextLabel
 		}
 		else
 		{
-			if (Input.IsActionJustPressed(Main.keys[4]))
+			if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 			{
 				Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);
 				EmitSignal(SignalName.Selected);

@@ -104,7 +104,7 @@ public partial class LWMenu : Control
 						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
-					if (Input.IsActionJustPressed(Main.keys[4]))
+					if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 					{
 						switch (option)
 						{
@@ -211,7 +211,7 @@ public partial class LWMenu : Control
 					{
 						return;
 					}
-					if (Input.IsActionJustPressed(Main.keys[4]))
+					if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 					{
 						// The list index addresses letters directly, since every letter gets a
 						// row.
@@ -261,7 +261,7 @@ public partial class LWMenu : Control
 						Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
 						return;
 					}
-					if (Input.IsActionJustPressed(Main.keys[4]))
+					if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 					{
 						if (subOption == 0)
 						{

@@ -271,7 +271,7 @@ public partial class MainMenu : Control
         {
             case 0:
                 // The files show once the intro noise has ended, or at once on confirm.
-                if (IsInstanceValid(introsound) && !Input.IsActionJustPressed(Main.keys[4]))
+                if (IsInstanceValid(introsound) && !Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
                 {
                     return;
                 }
@@ -342,7 +342,7 @@ public partial class MainMenu : Control
                 MoveCursor(0);
             }
         }
-        if (!Input.IsActionJustPressed(Main.keys[4]))
+        if (!Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
         {
             return;
         }
@@ -448,13 +448,13 @@ public partial class MainMenu : Control
     /// </summary>
     private void ChapterInput()
     {
-        if (Input.IsActionJustPressed(Main.keys[5]) || (Input.IsActionJustPressed(Main.keys[4]) && chapterList.selected == chapterList.max - 1))
+        if (Input.IsActionJustPressed(Main.keys[5]) || (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]) && chapterList.selected == chapterList.max - 1))
         {
             Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             chapterList.Visible = false;
             OpenFile();
         }
-        else if (Input.IsActionJustPressed(Main.keys[4]))
+        else if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
         {
             if (chapterList.selected >= Settings.file.unlocked)
             {

@@ -145,7 +145,7 @@ public partial class Player : Node
 			Halt();
 			return;
 		}
-		if (Input.IsActionJustPressed(Main.keys[4])) Confirm();
+		if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm])) Confirm();
 		else if (Input.IsActionJustPressed(Main.keys[6]) && !lockMenu) Menu();
 		else Move();
 	}

@@ -117,7 +117,7 @@ public partial class Settings : RichTextLabel
             Audio.PlaySound(Audio.commonSounds[Audio.scrollSound]);
             return;
         }
-        if (Input.IsActionJustPressed(Main.keys[4]))
+        if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
         {
             ToggleSettings(1);
             Audio.PlaySound(Audio.commonSounds[Audio.selectSound]);

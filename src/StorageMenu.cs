@@ -53,7 +53,7 @@ public partial class StorageMenu : Control
 			QueueFree();
 			return;
 		}
-		if (Input.IsActionJustPressed(Main.keys[4]))
+		if (Input.IsActionJustPressed(Main.keys[Main.Keybinds.Confirm]))
 		{
 			MoveItem();
 			return;
