@@ -270,7 +270,7 @@ public class Acts
                 // Only the dontFlee branch bumps these counters here, because that enemy is never
                 // deleted by this routine.
                 BattleDR.current.resultAmts[2][1]++;
-                SaveFile.current.values[1]++;
+                SaveFile.current.values[SaveFile.sparedTotal]++;
                 target.entity.anim.Pause();
             }
 
@@ -669,7 +669,7 @@ public class Acts
     /// </summary>
     public IEnumerator HugTestEnemy(Battlers target)
     {
-        if (SaveFile.current.values[13] < 5)
+        if (SaveFile.current.values[SaveFile.hugAmt] < 5)
         {
             BattleDR.DoDiag(new string[] { GetNarration(83, target) });
             // The second party member is added to the actor list, so actors[1] below is that
@@ -718,22 +718,22 @@ public class Acts
                 SaveFile.AddFlag(SaveFile.Flags.FirstHug);
                 // Only the very first hug increments values[0]. Later hugs advance values[13]
                 // instead.
-                SaveFile.current.values[0]++;
+                SaveFile.current.values[SaveFile.kanakoCounter]++;
             }
             else
             {
-                TextSystem.GetText("KanaHug" + SaveFile.current.values[13]);
-                if (SaveFile.current.values[13] >= 3)
+                TextSystem.GetText("KanaHug" + SaveFile.current.values[SaveFile.hugAmt]);
+                if (SaveFile.current.values[SaveFile.hugAmt] >= 3)
                     actors[1].entity.anim.Play("HugUpset");
-                if (SaveFile.current.values[13] < 5)
-                    SaveFile.current.values[13]++;
+                if (SaveFile.current.values[SaveFile.hugAmt] < 5)
+                    SaveFile.current.values[SaveFile.hugAmt]++;
             }
             while (TextSystem.instance.Visible)
                 yield return null;
 
             // Checked after the increment, so the hug that brings the counter to 5 is the one that
             // gets pushed away, and the knockback goes 25 px further.
-            if (SaveFile.current.values[13] >= 5)
+            if (SaveFile.current.values[SaveFile.hugAmt] >= 5)
             {
                 actors[1].entity.anim.Play("PushAway");
                 actors[0].entity.anim.Play("Splat");
@@ -759,7 +759,7 @@ public class Acts
             for (float i = 0; i < 20; i += Main.deltaTime)
                 yield return null;
             // The return trail only shows while the hug count is below 4.
-            actors[0].entity.doTrail = SaveFile.current.values[13] < 4;
+            actors[0].entity.doTrail = SaveFile.current.values[SaveFile.hugAmt] < 4;
             if (!pushed)
                 actors[0].entity.sprite.FlipH = true;
 
@@ -784,10 +784,10 @@ public class Acts
             {
                 if (BattleDR.current.enemies[i].id == Entity.IDs.FoxBoss)
                 {
-                    if (SaveFile.current.values[13] < 4)
+                    if (SaveFile.current.values[SaveFile.hugAmt] < 4)
                         AddSpare(BattleDR.current.enemies[i], 10);
                 }
-                else if (SaveFile.current.values[13] < 3)
+                else if (SaveFile.current.values[SaveFile.hugAmt] < 3)
                     AddSpare(BattleDR.current.enemies[i], 5);
             }
         }
@@ -1206,7 +1206,7 @@ public class Acts
         float multiplier = 1.15f;
         if (actors[0].HasEquip(Items.IDs.MetalKanabo) > 0)
             multiplier = 1.35f;
-        BattleDR.current.DoDamage(actors[0], target, multiplier + SaveFile.current.values[12] / 20f, false, true, false, true);
+        BattleDR.current.DoDamage(actors[0], target, multiplier + SaveFile.current.values[SaveFile.kanakoAngry] / 20f, false, true, false, true);
 
         Audio.PlaySound("snd_heavydamage.wav");
         CameraController.Shake(20, 4);

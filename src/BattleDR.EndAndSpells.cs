@@ -292,9 +292,9 @@ public partial class BattleDR : Node2D
 		state = State.Override;
 		Vector2[] startPositions = new Vector2[party.Count];
 		// values[13] is counted down once per finished battle and never goes below zero.
-		if (SaveFile.current.values[13] > 0)
+		if (SaveFile.current.values[SaveFile.hugAmt] > 0)
 		{
-			SaveFile.current.values[13]--;
+			SaveFile.current.values[SaveFile.hugAmt]--;
 		}
 		for (int j = 0; j < party.Count; j++)
 		{
@@ -468,12 +468,12 @@ public partial class BattleDR : Node2D
 		}
 		if (lastPotentialEndState == EndState.Defeated && SaveFile.HasFlag(SaveFile.Flags.KanakoFollowing))
 		{
-			SaveFile.current.values[19]++;
+			SaveFile.current.values[SaveFile.kanakoViolentBattles]++;
 			// After more than 10 battles ended by defeat while KanakoFollowing is set, values[12]
 			// goes up once; the flag keeps it from going up again.
-			if (!SaveFile.HasFlag(SaveFile.Flags.KanaAngryFromBattle) && SaveFile.current.values[19] > 10)
+			if (!SaveFile.HasFlag(SaveFile.Flags.KanaAngryFromBattle) && SaveFile.current.values[SaveFile.kanakoViolentBattles] > 10)
 			{
-				SaveFile.current.values[12]++;
+				SaveFile.current.values[SaveFile.kanakoAngry]++;
 				SaveFile.AddFlag(SaveFile.Flags.KanaAngryFromBattle);
 			}
 		}
@@ -599,17 +599,17 @@ public partial class BattleDR : Node2D
 				SaveFile.current.values[3]++;
 				break;
 			case EndState.Spared:
-				SaveFile.current.values[1]++;
+				SaveFile.current.values[SaveFile.sparedTotal]++;
 				// The spare bonus grows by one per spare on record and stops at 20, so the 25th
 				// spare adds MONEY + 20.
-				current.prizeM += target.MONEY + Mathf.Min(SaveFile.current.values[1], 20);
+				current.prizeM += target.MONEY + Mathf.Min(SaveFile.current.values[SaveFile.sparedTotal], 20);
 				lastSpare++;
 				break;
 			case EndState.Defeated:
-				SaveFile.current.values[2]++;
+				SaveFile.current.values[SaveFile.defeatedTotal]++;
 				// Defeats pay 1.5x MONEY rounded, plus one per recorded defeat up to 50: MONEY 10
 				// with 60 defeats gives 15 + 50 = 65.
-				current.prizeM += Mathf.RoundToInt(target.MONEY * 1.5f) + Mathf.Min(SaveFile.current.values[2], 50);
+				current.prizeM += Mathf.RoundToInt(target.MONEY * 1.5f) + Mathf.Min(SaveFile.current.values[SaveFile.defeatedTotal], 50);
 				lastDefeat++;
 				break;
 			case EndState.Apprehended:

@@ -129,7 +129,7 @@ public partial class BearFortDuoMinigame : EventCaller
         // counters.
         if (SaveFile.HasFlag(SaveFile.Flags.BBallPity2) && !SaveFile.HasFlag(SaveFile.Flags.BBallPitied))
         {
-            bool angry = SaveFile.HasFlag(SaveFile.Flags.FightMore) && (SaveFile.current.values[12] >= 7 || (SaveFile.current.values[12] >= 6 && SaveFile.current.values[17] >= 1));
+            bool angry = SaveFile.HasFlag(SaveFile.Flags.FightMore) && (SaveFile.current.values[SaveFile.kanakoAngry] >= 7 || (SaveFile.current.values[SaveFile.kanakoAngry] >= 6 && SaveFile.current.values[SaveFile.angerMoments] >= 1));
             if (angry)
             {
                 Party.ChangeCollider(false);
@@ -152,8 +152,8 @@ public partial class BearFortDuoMinigame : EventCaller
                 yield return TextSystem.Routine("BBallPityAngry3");
                 Player.entity.anim.Play("SideIdleWeird");
                 SaveFile.AddFlag(SaveFile.Flags.BBallAngry);
-                SaveFile.current.values[12]++;
-                SaveFile.current.values[17]++;
+                SaveFile.current.values[SaveFile.kanakoAngry]++;
+                SaveFile.current.values[SaveFile.angerMoments]++;
                 baller.LookAt(Entity.Direction.East);
                 Party.ChangeCollider(true);
             }

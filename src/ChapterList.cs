@@ -131,7 +131,7 @@ public partial class ChapterList : RichTextLabel
 			SaveFile.current.lwItems.Add(Items.IDs.BallOfJunk);
 			SaveFile.current.room = Room.IDs.MartletHouse;
 			SaveFile.current.activeParty = [0];
-			SaveFile.current.values[9] = 1;
+			SaveFile.current.values[SaveFile.currentDay] = 1;
 			SaveFile.current.lv = 2;
 			SaveFile.current.position = new Vector2(790, -420);
 			Party.party[0].AddBonus(true, 5, 10, 5);
@@ -147,10 +147,10 @@ public partial class ChapterList : RichTextLabel
 			// Chapter 2 then adds 2 to whatever values[0] holds.
 			if (MainMenu.altStart) {
 				SaveFile.AddFlag(SaveFile.Flags.KanaViolentCh1);
-				SaveFile.current.values[12] = 9;
-				SaveFile.current.values[19] = 10;
-				SaveFile.current.values[2] = 15;
-			} else SaveFile.current.values[0] = 3;
+				SaveFile.current.values[SaveFile.kanakoAngry] = 9;
+				SaveFile.current.values[SaveFile.kanakoViolentBattles] = 10;
+				SaveFile.current.values[SaveFile.defeatedTotal] = 15;
+			} else SaveFile.current.values[SaveFile.kanakoCounter] = 3;
 		}
 		if (selected >= 2) {
 			SaveFile.AddFlag(SaveFile.Flags.ChujinFountainSealed);
@@ -164,11 +164,11 @@ public partial class ChapterList : RichTextLabel
 			SaveFile.AddFlag(SaveFile.Flags.LateDay2);
 			SaveFile.AddFlag(SaveFile.Flags.MelodyEventDay2Night);
 			SaveFile.AddFlag(SaveFile.Flags.Day2KanakoDiscussion);
-			SaveFile.current.values[9] = 2;
-			SaveFile.current.values[5] = 300;
+			SaveFile.current.values[SaveFile.currentDay] = 2;
+			SaveFile.current.values[SaveFile.gameProgress] = 300;
 			// This adds to the value set by chapter 1 instead of replacing it, so on the normal
 			// path it ends at 5.
-			SaveFile.current.values[0] += 2;
+			SaveFile.current.values[SaveFile.kanakoCounter] += 2;
 			// This adds to the 350 from chapter 1, giving 420 dollars for chapter 2 or later.
 			SaveFile.current.dollars += 70;
 			SaveFile.current.lv = 3;
@@ -187,11 +187,11 @@ public partial class ChapterList : RichTextLabel
 			Party.party[2].EQUIP[2] = 31;
 		}
 		if (selected >= 3) {
-			SaveFile.current.values[9] = 3;
+			SaveFile.current.values[SaveFile.currentDay] = 3;
 			SaveFile.current.lv = 4;
 		}
 		if (selected >= 4) {
-			SaveFile.current.values[9] = 4;
+			SaveFile.current.values[SaveFile.currentDay] = 4;
 			SaveFile.current.lv = 5;
 		}
 		SaveFile.current.partyData = Party.GetPartyStats();

@@ -406,8 +406,8 @@ public partial class ChujinDWEvents : Node2D
 		yield return TextSystem.Routine("PostTramAlt5");
 		// The progress counters and flags are written only at the very end, so leaving the scene
 		// part way through saves none of it.
-		SaveFile.current.values[12]++;
-		SaveFile.current.values[0]++;
+		SaveFile.current.values[SaveFile.kanakoAngry]++;
+		SaveFile.current.values[SaveFile.kanakoCounter]++;
 		SaveFile.AddFlag(SaveFile.Flags.AxisTrashEvent);
 		SaveFile.AddFlag(SaveFile.Flags.AxisTrashPuzzleTalk);
 		SaveFile.AddFlag(SaveFile.Flags.AxisHandGet);
@@ -416,6 +416,6 @@ public partial class ChujinDWEvents : Node2D
 		Player.instance.ResetFollowStep();
 		Player.entity.LookAt(Entity.Direction.South, false);
 		// Story value 5 is set last, after the flags and the follow step reset.
-		SaveFile.current.values[5] = 21;
+		SaveFile.current.values[SaveFile.gameProgress] = 21;
 	}
 }

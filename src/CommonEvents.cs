@@ -902,7 +902,7 @@ public partial class CommonEvents : Node2D
 
 		SaveFile.AddFlag(SaveFile.Flags.DrankMineSoda);
 		SaveFile.current.flags.Remove(SaveFile.Flags.MinesGotSoda);
-		SaveFile.current.values[0]--;
+		SaveFile.current.values[SaveFile.kanakoCounter]--;
 
 		yield return TextSystem.Routine("DrinkSodaEvent");
 	}

@@ -228,7 +228,7 @@ public partial class DarkJailEvents : Node, IEvent
             if(BattleDR.lastResult != BattleDR.EndState.Apprehended)
             {
                 TextSystem.GetText("WardenPostTutorialBeatUp");
-                SaveFile.current.values[12] ++;
+                SaveFile.current.values[SaveFile.kanakoAngry] ++;
             }
             else
                 TextSystem.GetText("WardenPostTutorial");

@@ -336,7 +336,7 @@ public partial class DarkWorldTransition : Control
             TextSystem.GetText(in key);
             while (TextSystem.instance.Visible)
                 yield return null;
-            SaveFile.current.values[5] = 12;
+            SaveFile.current.values[SaveFile.gameProgress] = 12;
         }
         else if (!SaveFile.HasFlag(SaveFile.Flags.Day2End) && SaveFile.HasFlag(SaveFile.Flags.WardenTalkDay2) && !SaveFile.HasFlag(SaveFile.Flags.PostWardenOutDWTalkDay2))
         {
@@ -345,7 +345,7 @@ public partial class DarkWorldTransition : Control
             while (TextSystem.instance.Visible)
                 yield return null;
             SaveFile.AddFlag(SaveFile.Flags.PostWardenOutDWTalkDay2);
-            SaveFile.current.values[5] = 13;
+            SaveFile.current.values[SaveFile.gameProgress] = 13;
         }
         Player.instance.ResetFollowStep();
         Party.ChangeCollider(true);

@@ -301,7 +301,7 @@ public partial class Fountain : Sprite2D
 		Coroutine.Stop(dance, true);
 
 		// Only the hard-mode close increments this value.
-		SaveFile.current.values[0]++;
+		SaveFile.current.values[SaveFile.kanakoCounter]++;
 	}
 	private void DoubleSoulPulse()
 	{

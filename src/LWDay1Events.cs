@@ -19,7 +19,7 @@ public partial class LWDay1Events : Node2D
     {
 		// Save value 5 becomes 10 here; TrapdoorEvent later sets it to 11 on entering the dark
 		// world.
-		SaveFile.current.values[5] = 10;
+		SaveFile.current.values[SaveFile.gameProgress] = 10;
 		SaveFile.AddFlag(SaveFile.Flags.NightTime);
 		// Places the leader and the first follower at the first two scene nodes.
 		Party.SetPosition(new Vector2[] { instance.nodes[0].GlobalPosition, instance.nodes[1].GlobalPosition });
@@ -137,7 +137,7 @@ public partial class LWDay1Events : Node2D
 			while (!darkCoroutine.done) yield return null;
 			TextSystem.GetText("LWD1Trapdoor2");
 			while (TextSystem.instance.Visible) yield return null;
-			SaveFile.current.values[5] = 11; // entered dark world values
+			SaveFile.current.values[SaveFile.gameProgress] = 11; // entered dark world values
 		}
 
 	}
@@ -238,7 +238,7 @@ public partial class LWDay1Events : Node2D
 				player.Stop();
 				Player.instance.followers[0].anim.Play("PhoneAnswer");
 				// Answering the call adds one to save value 0.
-				SaveFile.current.values[0]++;
+				SaveFile.current.values[SaveFile.kanakoCounter]++;
 				TextSystem.GetText("MartHouseCheckD1-2A");
             } else
             {
@@ -331,7 +331,7 @@ public partial class LWDay1Events : Node2D
 		yield return TextSystem.Routine(SaveFile.HasFlag(SaveFile.Flags.KanaViolentCh1) ? "KanakoDiscussDay1Weird" : "KanakoDiscussDay1");
 		// Save value 12 drops by 5 only when the KanaViolentCh1 flag is set and prompt 0 is
 		// chosen; the normal dialogue never changes it.
-		if (SaveFile.HasFlag(SaveFile.Flags.KanaViolentCh1) && TextSystem.lastPrompt == 0) SaveFile.current.values[12] -= 5;
+		if (SaveFile.HasFlag(SaveFile.Flags.KanaViolentCh1) && TextSystem.lastPrompt == 0) SaveFile.current.values[SaveFile.kanakoAngry] -= 5;
 		timer = 0f;
 		while (timer < 60)
 		{
@@ -613,7 +613,7 @@ public partial class LWDay1Events : Node2D
 	IEnumerator LetterEvent()
 	{
 		// Reading the letter advances the board to its second letter set.
-		SaveFile.current.values[9] = 1;
+		SaveFile.current.values[SaveFile.currentDay] = 1;
 		SaveFile.current.lwItems.Add(Items.IDs.RedLetter);
 		AnimationPlayer player = (AnimationPlayer)other[0];
 		CameraController cam = CameraController.instance;
@@ -878,7 +878,7 @@ public partial class LWDay1Events : Node2D
 		Player.entity.LookAt(Vector2.Down);
 		Party.Heal(false);
 		SaveFile.AddFlag(SaveFile.Flags.Day1End);
-		SaveFile.current.values[9] = 1;
+		SaveFile.current.values[SaveFile.currentDay] = 1;
 		// Night ends here, so ColesLamp and DayEnd act as daytime from now on.
 		SaveFile.current.flags.Remove(SaveFile.Flags.NightTime);
 		time = 0f;
@@ -895,7 +895,7 @@ public partial class LWDay1Events : Node2D
 			while (IsInstanceValid(save)) yield return null;
         }
 		// Save value 17 is reset to 0 once the day has fully ended.
-		SaveFile.current.values[17] = 0;
+		SaveFile.current.values[SaveFile.angerMoments] = 0;
 	}
 
 	public void ColesLamp()
@@ -1225,7 +1225,7 @@ public partial class LWDay1Events : Node2D
 			yield return TextSystem.Routine("BoardBack");
 			// Save value 9 picks the letter set: 0 shows the first, 1 the second, other values
 			// show nothing. LetterEvent and the dream both set it to 1.
-			switch (SaveFile.current.values[9])
+			switch (SaveFile.current.values[SaveFile.currentDay])
 			{
 				case 0: // first letter
 					Main.inEvent = Coroutine.Start(CommonEvents.ReadLetter(Texts.letters[SaveFile.Letters.Bulletin1B], SaveFile.Letters.None));
@@ -1239,7 +1239,7 @@ public partial class LWDay1Events : Node2D
 		}
 		else
 		{
-			switch (SaveFile.current.values[9])
+			switch (SaveFile.current.values[SaveFile.currentDay])
 			{
 				case 0: // first letter
 					Main.inEvent = Coroutine.Start(CommonEvents.ReadLetter(Texts.letters[SaveFile.Letters.Bulletin1], SaveFile.Letters.None));

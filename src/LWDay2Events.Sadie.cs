@@ -152,7 +152,7 @@ public partial class LWDay2Events : Node2D
 		SaveFile.current.flags.Remove(SaveFile.Flags.MagicDoorActive);
 		SaveFile.AddFlag(SaveFile.Flags.ChujinFountainSealed);
 		// Story progress value for this point; the Sadie scene later moves it to 201.
-		SaveFile.current.values[5] = 200;
+		SaveFile.current.values[SaveFile.gameProgress] = 200;
 		yield return CommonEvents.EndRoutine(true, 0.5f);
 		Room.current.DoMusic(-1);
 		Party.ChangeCollider(true);
@@ -244,17 +244,17 @@ public partial class LWDay2Events : Node2D
                     {
 						yield return Coroutine.Wait(200);
 						yield return TextSystem.Routine("KanaD2DateRejectAltA");
-						SaveFile.current.values[0]--;
-						SaveFile.current.values[12] += 2;
+						SaveFile.current.values[SaveFile.kanakoCounter]--;
+						SaveFile.current.values[SaveFile.kanakoAngry] += 2;
 					}
 					else
                     {
-						SaveFile.current.values[5] = 201;
+						SaveFile.current.values[SaveFile.gameProgress] = 201;
 						SaveFile.AddFlag(SaveFile.Flags.SadieEventDay2_2);
 						SaveFile.AddFlag(SaveFile.Flags.KanakoDateDay2Start);
 						SaveFile.AddFlag(SaveFile.Flags.CanEnterMines);
 						Room.current.DoMusic(-1);
-						SaveFile.current.values[0]++;
+						SaveFile.current.values[SaveFile.kanakoCounter]++;
 						yield break;
 					}
                 }
@@ -264,7 +264,7 @@ public partial class LWDay2Events : Node2D
 				}
 
 				//BAD ENDING
-				SaveFile.current.values[0] -= 5;
+				SaveFile.current.values[SaveFile.kanakoCounter] -= 5;
 				yield return CameraController.WaitTransition(Main.colorBlack, 60, 20);
 				SaveFile.AddFlag(SaveFile.Flags.NightTime);
 				// Reloading the room resets the party, so positions are saved and restored to keep
@@ -276,21 +276,21 @@ public partial class LWDay2Events : Node2D
 				yield return TextSystem.Routine("Day2MinesDate_1P3_2");
 				Room.current.DoMusic(-1);
 				yield return CameraController.WaitTransition(Main.colorClearB, 60);
-				SaveFile.current.values[5] = 201;
+				SaveFile.current.values[SaveFile.gameProgress] = 201;
 			}
 			else
 			{
-				SaveFile.current.values[5] = 201;
+				SaveFile.current.values[SaveFile.gameProgress] = 201;
 				SaveFile.AddFlag(SaveFile.Flags.KanakoDateDay2Start);
 				SaveFile.AddFlag(SaveFile.Flags.CanEnterMines);
-				SaveFile.current.values[0]++;
+				SaveFile.current.values[SaveFile.kanakoCounter]++;
 			}
 		}
 		else 
 		{
 			//fail!
 			yield return TextSystem.Routine("PostSadieDay2_DateFail");
-			SaveFile.current.values[5] = 201;
+			SaveFile.current.values[SaveFile.gameProgress] = 201;
 		}
 		SaveFile.AddFlag(SaveFile.Flags.SadieEventDay2_2);
 	}

@@ -118,9 +118,9 @@ public partial class LWDay2Events : Node2D
 					yield return null;
 
 				if (SaveFile.HasFlag(SaveFile.Flags.WeirdStart))
-					SaveFile.current.values[0] -= 2;
+					SaveFile.current.values[SaveFile.kanakoCounter] -= 2;
 				else
-					SaveFile.current.values[0] += 1;
+					SaveFile.current.values[SaveFile.kanakoCounter] += 1;
 			}
 			else
 			{
@@ -129,7 +129,7 @@ public partial class LWDay2Events : Node2D
 				while (TextSystem.instance.Visible)
 					yield return null;
 				if (SaveFile.HasFlag(SaveFile.Flags.WeirdStart))
-					SaveFile.current.values[0] += 3;
+					SaveFile.current.values[SaveFile.kanakoCounter] += 3;
 			}
 		}
 

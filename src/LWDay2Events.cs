@@ -269,7 +269,7 @@ public partial class LWDay2Events : Node2D
 			}
 			if (TextSystem.lastPrompt == 0)
 			{
-				SaveFile.current.values[0]++;
+				SaveFile.current.values[SaveFile.kanakoCounter]++;
 				Audio.PlaySound("snd_bell_ch1.wav");
 				Player.entity.Shake(10);
 				Player.entity.anim.Play(Player.entity.animMod == Entity.AnimMods.Hat ? "ThumbsUpBackHat" : "ThumbsUpBack");

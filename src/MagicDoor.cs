@@ -88,7 +88,7 @@ public partial class MagicDoor : Sprite2D
 			targets.Add(gardenerDid ? Room.IDs.ChujinDWGardener : Room.IDs.ChujinDWEntranceHall);
 			pos.Add(gardenerDid ? new(-128, -120) : new(544, 202));
 
-			if (SaveFile.current.values[5] >= 23)
+			if (SaveFile.current.values[SaveFile.gameProgress] >= 23)
 			{
 				tpNotes.Add(names[3]);
 				targets.Add(Room.IDs.ChujinDWUpstairsBalloons);

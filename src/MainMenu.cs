@@ -633,7 +633,7 @@ public partial class MainMenu : Control
         }
         if (SaveFile.HasFlag(SaveFile.Flags.Day1End))
         {
-            SaveFile.current.values[9] = 1;
+            SaveFile.current.values[SaveFile.currentDay] = 1;
         }
         if (SaveFile.current.room == Room.IDs.ChujinDWTown || SaveFile.HasFlag(SaveFile.Flags.Puzzle3_DW2))
         {

@@ -131,7 +131,7 @@ public partial class SchoolDWEvents : Node2D, IEvent
 
         // Which line plays depends only on comparing save values 1 and 2; a tie takes the first
         // branch.
-        if (SaveFile.current.values[1] >= SaveFile.current.values[2])
+        if (SaveFile.current.values[SaveFile.sparedTotal] >= SaveFile.current.values[SaveFile.defeatedTotal])
         {
             TextSystem.GetText("ChaseEvent3a");
         }
@@ -176,7 +176,7 @@ public partial class SchoolDWEvents : Node2D, IEvent
         if (TextSystem.lastPrompt != 0)
         {
             // Fight sequence
-            SaveFile.current.values[12]++;
+            SaveFile.current.values[SaveFile.kanakoAngry]++;
             Audio.PlaySound("snd_weaponpull.wav", 1, 1);
             for (int i = 0; i < 2; i++)
             {

@@ -110,7 +110,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 		} else {
 			// The fight choice is recorded in save value 12. Each pass through this branch adds
 			// one.
-			SaveFile.current.values[12]++;
+			SaveFile.current.values[SaveFile.kanakoAngry]++;
 			Audio.PlaySound("snd_weaponpull.wav");
 			entities[0].currentAnim = Entity.Animations.BattleStart;
 			time = 0;

@@ -80,7 +80,7 @@ public class Talk
         {
             // Once values[5] is past 11, these three rooms take priority over the rest of the day
             // 1 chain.
-            if (SaveFile.current.values[5] > 11)
+            if (SaveFile.current.values[SaveFile.gameProgress] > 11)
             {
                 if (Room.current.id == Room.IDs.Hospital)
                 {
@@ -116,7 +116,7 @@ public class Talk
             }
             // values[5] equal to 10 always returns here, so no later day 1 check can run at that
             // stage.
-            if (SaveFile.current.values[5] == 10)
+            if (SaveFile.current.values[SaveFile.gameProgress] == 10)
             {
                 if (SaveFile.HasFlag(SaveFile.Flags.SchoolCheckedLock))
                 {
@@ -136,7 +136,7 @@ public class Talk
                 return;
             }
             // The same holds for 11, which always ends in one of two lines.
-            if (SaveFile.current.values[5] == 11)
+            if (SaveFile.current.values[SaveFile.gameProgress] == 11)
             {
                 if (SaveFile.HasFlag(SaveFile.Flags.WardenTalkEndDay1))
                 {
@@ -220,14 +220,14 @@ public class Talk
                     return;
                 }
             }
-            else if (SaveFile.current.values[5] < 10)
+            else if (SaveFile.current.values[SaveFile.gameProgress] < 10)
             {
                 if (SaveFile.HasFlag(SaveFile.Flags.KanaAngryFromBattle) && !HasFlag(SaveFile.Flags.KanaAngryTalk))
                 {
                     TextSystem.GetText("KanakoAngryTalk");
                     // The increment runs once per save, because KanakoAngryTalk is set by the same
                     // check that lets this line through.
-                    SaveFile.current.values[12]++;
+                    SaveFile.current.values[SaveFile.kanakoAngry]++;
                     return;
                 }
                 if (Room.current.id == Room.IDs.SchoolDWFortTreasure)
@@ -280,7 +280,7 @@ public class Talk
                 }
                 // When values[5] is 2, this whole group is skipped and only the default line can
                 // follow.
-                if (SaveFile.current.values[5] != 2)
+                if (SaveFile.current.values[SaveFile.gameProgress] != 2)
                 {
                     if (Room.current.id == Room.IDs.SchoolDWFortBigCorridor && !HasFlag(SaveFile.Flags.KanakoTalkFortBigCorridor))
                     {
@@ -364,7 +364,7 @@ public class Talk
                         TextSystem.GetText("KanakoTalkApprehend");
                         return;
                     }
-                    if (SaveFile.current.values[6] > 6 && !HasFlag(SaveFile.Flags.WeaponTalk))
+                    if (SaveFile.current.values[SaveFile.totalFights] > 6 && !HasFlag(SaveFile.Flags.WeaponTalk))
                     {
                         TextSystem.GetText("KanakoTalkWeapon");
                         return;
@@ -394,16 +394,16 @@ public class Talk
                     }
                     // Comes before the check below, so once values[5] reaches 1 this line wins
                     // first.
-                    if (SaveFile.current.values[5] >= 1 && !HasFlag(SaveFile.Flags.KanakoBearTalk))
+                    if (SaveFile.current.values[SaveFile.gameProgress] >= 1 && !HasFlag(SaveFile.Flags.KanakoBearTalk))
                     {
                         TextSystem.GetText("KanakoBearTalk");
                         return;
                     }
                     // Together with the inner < 1 test, the rescue line only applies while
                     // values[5] is 0 or below.
-                    if (SaveFile.current.values[5] != 1)
+                    if (SaveFile.current.values[SaveFile.gameProgress] != 1)
                     {
-                        if (SaveFile.current.values[5] < 1 && !HasFlag(SaveFile.Flags.KanakoFirstDWTalk))
+                        if (SaveFile.current.values[SaveFile.gameProgress] < 1 && !HasFlag(SaveFile.Flags.KanakoFirstDWTalk))
                         {
                             TextSystem.GetText("KanakoTalkAfterRescue");
                             return;
@@ -422,7 +422,7 @@ public class Talk
             // With WeirdStart set, all of day 2 falls through to the default line.
             if (!SaveFile.HasFlag(SaveFile.Flags.WeirdStart))
             {
-                if (SaveFile.current.values[5] >= 201)
+                if (SaveFile.current.values[SaveFile.gameProgress] >= 201)
                 {
                     if (Room.current.id == Room.IDs.MartletHouse)
                     {
@@ -506,7 +506,7 @@ public class Talk
                         }
                         // Each case ends with break to reach the default line when nothing
                         // matches. The default case handles 21 and every other value not listed.
-                        switch (SaveFile.current.values[5])
+                        switch (SaveFile.current.values[SaveFile.gameProgress])
                         {
                             case 27:
                                 switch (Room.current.id)
@@ -698,7 +698,7 @@ public class Talk
                                 }
                                 break;
                             default:
-                                if (SaveFile.current.values[5] == 21)
+                                if (SaveFile.current.values[SaveFile.gameProgress] == 21)
                                 {
                                     if (SaveFile.HasFlag(SaveFile.Flags.TramAltD2))
                                     {
@@ -718,7 +718,7 @@ public class Talk
                                 }
                                 // Covers 21 and any unlisted value up to 24. Larger unlisted
                                 // values skip straight to the default line.
-                                if (SaveFile.current.values[5] <= 24)
+                                if (SaveFile.current.values[SaveFile.gameProgress] <= 24)
                                 {
                                     if (Room.current.id == Room.IDs.ChujinDWFactoryLeft && !SaveFile.HasFlag(SaveFile.Flags.FactoryPuzzle2) && !HasFlag(SaveFile.Flags.TalkFactoryLeft))
                                     {
