@@ -165,7 +165,7 @@ public partial class ChujinDWEvents : Node2D
 		while (!Party.IsStopped()) { yield return null; }
 		Party.ChangeCollider();
 		Audio.PlaySound("snd_noise.wav");
-		// The room stays darkened until the spear is gone, then line 183 restores it to
+		// The room stays darkened until the spear is gone, then it is restored to
 		// Main.colorWhite.
 		Room.current.Modulate = Main.colorDark;
 		for (float i = 0; i < 60; i += Main.deltaTime)

@@ -213,7 +213,7 @@ public partial class PenGuyEvents : Node2D
             yield return Coroutine.Wait(60);
             kanako.anim.Play();
             yield return Coroutine.Wait(60);
-            // Turned off only for the abort line. Line 209 turns it back on for both branches.
+            // Turned off only for the abort line. The shared ending below turns it back on.
             TextSystem.overridePlayer = false;
             yield return TextSystem.Routine("KanakoAngryAbort");
             // The abort path sets this to exactly 1, while the outburst path increments it.

@@ -98,8 +98,8 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 			string anim = "KPanicRun";
 			entities[0].ShakeAnimChange(anim, 10, 1, "snd_grab.wav");
 			entities[0].anim.Stop();
-			entities[0].sprite.FlipH = !true;
-			entities[1].Visible = !true;
+			entities[0].sprite.FlipH = false;
+			entities[1].Visible = false;
 			yield return Coroutine.Wait(30);
 			entities[0].DoAutoMove(objects[16].GlobalPosition, 1, Entity.Animations.None, Entity.Animations.None);
 			while (entities[0].moving != null) {
@@ -164,7 +164,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 			CameraController.Shake(15, 5);
 			entities[6].shake = 0;
 			entities[1].currentAnim = Entity.Animations.Idle;
-			entities[1].UpdateAnim(!!Convert.ToBoolean(1));
+			entities[1].UpdateAnim(true);
 			yield return null;
 			entities[1].anim.Play("Surprise");
 			entities[1].sprite.FlipH = true;
@@ -176,7 +176,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 		// The collider is disabled so the scripted arc or curve motion is not blocked by
 		// collisions.
 		entities[0].collider.Disabled = true;
-		var cameraPan = Coroutine.Start(CameraController.Pan(CameraController.instance.GlobalPosition + startpos[3] / 2, .5f, !!Convert.ToBoolean(1), 400));
+		var cameraPan = Coroutine.Start(CameraController.Pan(CameraController.instance.GlobalPosition + startpos[3] / 2, .5f, true, 400));
 		Coroutine arc = null;
 		if (TextSystem.lastPrompt == 0) {
 			arc = Coroutine.Start(Common.Arc(entities[0], startpos[0], startpos[2] + Vector2.Up * 50, objects[12].GlobalPosition, 100));
@@ -238,7 +238,7 @@ public partial class SchoolDWEvents : Node2D, IEvent {
 		}
 		// Entity 1 was hidden in the flee branch, so it is made visible again before the room
 		// change.
-		entities[1].Visible = !!Convert.ToBoolean(1);
+		entities[1].Visible = true;
 		Room.LoadRoom(Room.IDs.SchoolDWLake, true);
 		yield return null;
 		Main.inEvent = Coroutine.Start(LakeFallEvent());

@@ -261,8 +261,8 @@ public partial class TosterRockets : Node2D
             bulletData.obj = bullet;
             // Maps the three origins to a tilt side, so the outer rockets splay apart and the top
             // one picks a side per pattern.
-            if (left) { bulletData.SetUp(i < 2 ? !System.Convert.ToBoolean(i) : true); }
-            else { bulletData.SetUp(i > 1 ? System.Convert.ToBoolean(i) : false); }
+            if (left) { bulletData.SetUp(i != 1); }
+            else { bulletData.SetUp(i > 1); }
             bulletData.parent = this;
 
             bullets.Add(bulletData);
