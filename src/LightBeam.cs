@@ -34,12 +34,17 @@ public partial class LightBeam : Line2D
         // exist.
         if (!set)
         {
-            tester.AddExceptionRid(Player.entity.GetRid());
-            for (int i = 0; i < Player.instance.followers.Count; i++)
-            {
-                tester.AddExceptionRid(Player.instance.followers[i].GetRid());
-            }
+            ExcludeParty();
             set = true;
+        }
+    }
+
+    void ExcludeParty()
+    {
+        tester.AddExceptionRid(Player.entity.GetRid());
+        for (int i = 0; i < Player.instance.followers.Count; i++)
+        {
+            tester.AddExceptionRid(Player.instance.followers[i].GetRid());
         }
     }
 
@@ -135,13 +140,7 @@ public partial class LightBeam : Line2D
         // added again once they have been set.
         tester.ClearExceptions();
         if (set)
-        {
-            tester.AddExceptionRid(Player.entity.GetRid());
-            for (int i = 0; i < Player.instance.followers.Count; i++)
-            {
-                tester.AddExceptionRid(Player.instance.followers[i].GetRid());
-            }
-        }
+            ExcludeParty();
         while (true)
         {
             bool rescan = false;
