@@ -154,10 +154,11 @@ public partial class CameraController : Camera2D
         else
             instance.cover.ZIndex = 4000;
         instance.cover.Visible = true;
+        // A new transition replaces a fade that is still running instead of competing with it.
+        if (transitionRoutine?.done == false)
+            Coroutine.Stop(transitionRoutine, false);
         if (time == 0F)
         {
-            if (transitionRoutine?.done == false)
-                Coroutine.Stop(transitionRoutine, false);
             transitionRoutine = null;
             instance.cover.SelfModulate = color;
         }
@@ -165,9 +166,6 @@ public partial class CameraController : Camera2D
         {
             // Without startColor the fade begins from whatever colour the cover currently has.
             instance.cover.SelfModulate = startColor ?? instance.cover.SelfModulate;
-            // A new fade replaces one that is still running instead of competing with it.
-            if (transitionRoutine?.done == false)
-                Coroutine.Stop(transitionRoutine, false);
             transitionRoutine = Coroutine.Start(DelayedTransition(color, time, instance.cover.SelfModulate));
         }
     }
