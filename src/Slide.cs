@@ -15,7 +15,7 @@ public partial class Slide : Area2D {
 		// Every child becomes a reference point, the dust node included. The sound player must
 		// stay added after this loop, because it is not a Node2D and the cast would fail.
 		foreach (Node c in GetChildren()) areas.Add((Node2D)c);
-		if (sound == null) AddChild(sound = new AudioStreamPlayer{
+		AddChild(sound = new AudioStreamPlayer{
 			Stream = GD.Load<AudioStream>("res://Audio/Sounds/slide.wav"),
 			Bus = "Sound",
 			VolumeDb = Mathf.LinearToDb(1.5f)
