@@ -87,6 +87,7 @@ public partial class BellCircleSwap : Node2D
 		}
 		
 		Audio.PlaySound(noise);
+		shotCD = 30;
 		
 		entity.Modulate = Main.colorGlow;
 		
