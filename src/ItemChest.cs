@@ -13,6 +13,10 @@ public partial class ItemChest : StaticBody2D, Interacteable
 		Texts.common[34], //Key
 		Texts.common[42], //Weapon
 		Texts.common[43], //Equip
+		Texts.common[12], //Money
+		Texts.common[41], //LightWorld
+		Texts.common[119], //Storage
+		Texts.common[41], //DarkWorld
     };
     [Export] private Texture2D[] tex;
     [Export] private Sprite2D sprite;

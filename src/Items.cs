@@ -187,8 +187,7 @@ public partial class Items : Godot.Node
     }
 
     /// <summary>
-    /// Adds without any capacity check; call CheckFull first. Money, Storage and unknown types are
-    /// ignored.
+    /// Adds without any capacity check; call CheckFull first. Money and unknown types are ignored.
     /// </summary>
     public static void AddItem(IDs id, Type inv) 
     {
@@ -221,6 +220,9 @@ public partial class Items : Godot.Node
                 break;
             case Type.DarkWorld:
                 SaveFile.current.dwItems.Add(id);
+                break;
+            case Type.Storage:
+                SaveFile.current.storage.Add(id);
                 break;
             default:
                 break;

@@ -92,6 +92,8 @@ public class StartTests
 		SaveFile.current = new SaveFile();
 		Items.AddItem(Items.IDs.BrickCandy, Items.Type.Normal);
 		Assert.Equal([Items.IDs.BrickCandy], SaveFile.current.lwItems);
+		Items.AddItem(Items.IDs.BrickCandy, Items.Type.Storage);
+		Assert.Equal([Items.IDs.BrickCandy], SaveFile.current.storage);
 		SaveFile.AddFlag(SaveFile.Flags.IsInDW);
 		Items.AddItem(Items.IDs.BrickCandy, Items.Type.Normal);
 		Assert.Equal([Items.IDs.BrickCandy], SaveFile.current.dwItems);
